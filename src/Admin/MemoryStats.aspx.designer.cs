@@ -1,0 +1,7 @@
+namespace WebSite.Admin
+{
+    public partial class MemoryStats
+    {
+        protected global::System.Web.UI.HtmlControls.HtmlForm form1;
+    }
+}

@@ -1,0 +1,9 @@
+namespace WebSite.Admin
+{
+    public partial class SalesByBrandDetailed
+    {
+        protected global::System.Web.UI.WebControls.DropDownList lstStore;
+
+        protected ucDateRangePicker ucDateRangePicker;
+    }
+}

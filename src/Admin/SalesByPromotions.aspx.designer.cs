@@ -1,0 +1,9 @@
+namespace WebSite.Admin
+{
+    public partial class SalesByPromotions
+    {
+        protected ucDateRangePicker ucDateRangePicker;
+
+        protected global::System.Web.UI.HtmlControls.HtmlAnchor lnkDownload;
+    }
+}

@@ -1,0 +1,7 @@
+namespace WebSite.Admin
+{
+    public partial class SalesList
+    {
+        protected ucDateRangePicker ucDateRangePicker1;
+    }
+}

@@ -1,0 +1,59 @@
+using Pos.Shared;
+using System;
+using System.Collections.Generic;
+using System.Web.UI;
+using System.Web.UI.WebControls;
+using WebSite;
+
+namespace WebSite.Admin
+{
+  public partial class PageReferrers : Page
+  {
+    protected GridView grid;
+    protected Button cmdAdd;
+    protected SqlDataSource SqlReferrers;
+
+    private List<Referrer> _referrers = Referrer.FindAll();
+
+    protected void Page_PreRender(object sender, EventArgs e)
+    {
+      SessionVariable.EnsurePermission(Permission.ManageReferrers);
+      grid.DataSource = _referrers;
+      grid.DataBind();
+    }
+
+    protected void Page_Load(object sender, EventArgs e)
+    {
+      Pos.Shared.UtilWeb.RegisterJavascriptVariable(this, "_settings", new { RefDisplayWelcome = Pos.Shared.Settings.Current.RefDisplayWelcome });
+    }
+
+    protected void cmdAdd_Click(object sender, EventArgs e)
+    {
+      Referrer obj = new Referrer();
+      obj.Save();
+      _referrers = Referrer.FindAll();
+      grid.EditIndex = _referrers.Count - 1;
+    }
+
+    protected void grid_RowEditing(object sender, GridViewEditEventArgs e)
+    {
+      grid.EditIndex = e.NewEditIndex;
+    }
+
+    protected void grid_RowUpdating(object sender, GridViewUpdateEventArgs e)
+    {
+      Referrer obj = _referrers[e.RowIndex];
+      obj.Code = e.NewValues["Code"].ToString();
+      obj.Name = e.NewValues["Name"].ToString();
+      obj.Save();
+      grid.EditIndex = -1;
+    }
+
+    protected void grid_RowDeleting(object sender, GridViewDeleteEventArgs e)
+    {
+      Referrer obj = _referrers[e.RowIndex];
+      obj.Delete();
+      _referrers = Referrer.FindAll();
+    }
+  }
+}

@@ -1,0 +1,7 @@
+namespace WebSite.Admin.import
+{
+    public partial class ImportFacebook
+    {
+        protected global::System.Web.UI.WebControls.Button cmdImport;
+    }
+}

@@ -1,0 +1,57 @@
+namespace WebSite.Admin.onetime
+{
+	using Pos.Shared;
+	using System;
+	using System.Text.RegularExpressions;
+	using System.Web.UI;
+	using System.Web.UI.WebControls;
+
+	public class RemplacerTitreProduit : Page
+	{
+		protected TextBox txtReplaceFrom;
+		protected TextBox txtReplaceBy;
+		protected CheckBox chkFr;
+		protected CheckBox chkEn;
+		protected Button cmdReplace;
+
+		protected void Page_Load(object sender, EventArgs e)
+		{
+		}
+
+		protected void cmdReplace_Click(object sender, EventArgs e)
+		{
+			if (string.IsNullOrWhiteSpace(this.txtReplaceFrom.Text))
+			{
+				UserMessage.AddMessage(MsgCategory.INVALID, "Pas de texte qui sera remplacé");
+			}
+			else
+			{
+				int num = 0;
+				foreach (Product product in Product.FindAll(false))
+				{
+					bool flag = false;
+					if ((product.TitleFr != null) && product.TitleFr.Contains(this.txtReplaceFrom.Text))
+					{
+						// Contains is case-sensitive, but the replace is a case-insensitive regex,
+						// so only titles holding the exact casing are touched and the search text
+						// is read as a pattern.
+						product.TitleFr = Regex.Replace(product.TitleFr, this.txtReplaceFrom.Text, this.txtReplaceBy.Text, RegexOptions.IgnoreCase);
+						flag = true;
+					}
+					if ((product.TitleEn != null) && product.TitleEn.Contains(this.txtReplaceFrom.Text))
+					{
+						product.TitleEn = Regex.Replace(product.TitleEn, this.txtReplaceFrom.Text, this.txtReplaceBy.Text, RegexOptions.IgnoreCase);
+						flag = true;
+					}
+					// Only products with a changed title are saved and counted in the message.
+					if (flag)
+					{
+						product.Save();
+						num++;
+					}
+				}
+				UserMessage.AddMessage(MsgCategory.INFORMATION, string.Format("Remplacement effectué sur {0} produits", num));
+			}
+		}
+	}
+}

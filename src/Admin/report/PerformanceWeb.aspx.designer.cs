@@ -1,0 +1,7 @@
+namespace WebSite.Admin.report
+{
+    public partial class PerformanceWeb
+    {
+        protected ucDateRangePicker ucDateRangePicker;
+    }
+}

@@ -1,0 +1,12 @@
+using System;
+using System.Web.UI;
+
+namespace WebSite.Fr.emails
+{
+    public partial class PageNewComputer : Page
+    {
+        protected void Page_Load(object sender, EventArgs e)
+        {
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace WebSite
+{
+    public partial class NoWebSite
+    {
+        protected global::System.Web.UI.HtmlControls.HtmlForm form1;
+    }
+}
