@@ -1,0 +1,283 @@
+-- Schema of the shop / point-of-sale database: every table and column that the first commit's SQL names,
+-- in its shape after the patches of Admin/Patch.aspx.cs (a new install starts at settings Version 548).
+
+-- used by: Admin/Patch.aspx.cs
+CREATE TABLE [dbo].[ApiKeys] (
+    [id] int identity(1,1) not null primary key,
+    [Token] varchar(100) NOT NULL,
+    [Data] varbinary(max) NULL
+)
+GO
+
+-- used by: Admin/Patch.aspx.cs, Admin/POS_Delete.aspx.cs
+CREATE TABLE [dbo].[CashierCounts] (
+    [idPos] int NULL,
+    [IsOtherPaymentsReconcile] bit NOT NULL DEFAULT (0),
+    [IsCashReconcile] bit NOT NULL DEFAULT (1)
+)
+GO
+
+-- used by: Admin/ImportDatabaseCubeCart.aspx.cs
+CREATE TABLE [dbo].[category] (
+    [id] int identity(1,1) not null primary key,
+    [data] varbinary(max) NULL
+)
+GO
+
+-- used by: Admin/AjaxComputers.ashx.cs, Admin/Security.aspx.cs
+CREATE TABLE [dbo].[Computers] (
+    [id] int identity(1,1) not null primary key,
+    [ComputerName] nvarchar(255) NOT NULL DEFAULT (N''),
+    [pos] int NOT NULL DEFAULT (0),
+    [Authorized] bit NOT NULL DEFAULT (0),
+    [DateLastUpdate] datetime NULL,
+    [DateCreated] datetime NULL,
+    [lastIp] nvarchar(50) NOT NULL DEFAULT (N'')
+)
+GO
+
+-- used by: AdminGeneral.aspx.cs, Admin/Contest.aspx.cs, Admin/ImportDatabaseCubeCart.aspx.cs, Admin/Patch.aspx.cs, Fr/Password_Change.aspx.cs
+CREATE TABLE [dbo].[customer] (
+    [id] int identity(1,1) not null primary key,
+    [data] varbinary(max) NULL,
+    [Newsletter] bit NOT NULL DEFAULT (0),
+    [Email] nvarchar(255) NULL,
+    [DateCreated] datetime NULL,
+    [contest] bit NOT NULL DEFAULT (0),
+    [passwordReset] uniqueidentifier NULL
+)
+GO
+
+-- used by: Admin/ApiListDeletedObject.cs, Admin/ApiUndeleteObject.cs
+CREATE TABLE [dbo].[deleted] (
+    [id] int identity(1,1) not null primary key,
+    [idDeleted] int NULL,
+    [type] int NULL,
+    [data] nvarchar(max) NOT NULL DEFAULT (N''),
+    [date] datetime NOT NULL DEFAULT (getdate())
+)
+GO
+
+-- used by: Admin/ApiUndeleteObject.cs
+CREATE TABLE [dbo].[Employees] (
+    [id] int identity(1,1) not null primary key,
+    [data] varbinary(max) NULL
+)
+GO
+
+-- used by: Admin/ApiUndeleteObject.cs
+CREATE TABLE [dbo].[GenericPages] (
+    [id] int identity(1,1) not null primary key,
+    [data] varbinary(max) NULL
+)
+GO
+
+-- used by: Admin/GiftCards.aspx.cs, Admin/ImportGiftCard.aspx.cs, Admin/Patch.aspx.cs, Admin/POS_Delete.aspx.cs
+CREATE TABLE [dbo].[Gift] (
+    [number] nvarchar(50) NOT NULL DEFAULT (N''),
+    [amount] decimal(18,4) NOT NULL DEFAULT (0),
+    [date] datetime NULL,
+    [userid] int NULL,
+    [validfrom] datetime NULL,
+    [validto] datetime NULL,
+    [idPos] int NULL,
+    [to] nvarchar(255) NULL,
+    [From] nvarchar(255) NULL,
+    [Message] nvarchar(2000) NULL
+)
+GO
+
+-- used by: Admin/ImportDatabaseCubeCart.aspx.cs
+CREATE TABLE [dbo].[images] (
+    [id] int identity(1,1) not null primary key,
+    [data] varbinary(max) NULL
+)
+GO
+
+-- used by: AdminGeneral.aspx.cs
+CREATE TABLE [dbo].[InternetOrder] (
+    [id] int identity(1,1) not null primary key,
+    [Status] int NOT NULL DEFAULT (0),
+    [IdCustomer] int NULL,
+    [DateModified] datetime NULL,
+    [data] varbinary(max) NULL
+)
+GO
+
+-- used by: Admin/Patch.aspx.cs
+CREATE TABLE [dbo].[messages] (
+    [data] varbinary(max) NULL
+)
+GO
+
+-- used by: AdminGeneral.aspx.cs, Admin/ImportDatabaseCubeCart.aspx.cs, Admin/ImportProduct.aspx.cs, Admin/InventoryProblems.aspx.cs, Admin/onetime/ImportProductWithSupplier.aspx.cs, Admin/Patch.aspx.cs, Admin/POS_Delete.aspx.cs, Admin/SalesByBrandHandler.cs, Admin/SalesByCategoryHandler.cs, Service.asmx.cs
+CREATE TABLE [dbo].[Order] (
+    [id] int identity(1,1) not null primary key,
+    [type] int NOT NULL DEFAULT (0),
+    [IdCustomer] int NULL,
+    [idStore] int NULL,
+    [idPos] int NULL,
+    [DateCreated] datetime NULL,
+    [IsRestockFromATransfer] bit NOT NULL DEFAULT (0),
+    [DeliveryOption] int NOT NULL DEFAULT (0),
+    [ShipSticker] bit NOT NULL DEFAULT (0)
+)
+GO
+
+-- used by: AdminGeneral.aspx.cs, Admin/ApiFixInventoryInvoice.cs, Admin/ImportDatabaseCubeCart.aspx.cs, Admin/ImportProduct.aspx.cs, Admin/InventoryProblems.aspx.cs, Admin/onetime/ImportProductWithSupplier.aspx.cs, Admin/Patch.aspx.cs, Admin/SalesByBrandHandler.cs, Admin/SalesByCategoryHandler.cs, Service.asmx.cs
+CREATE TABLE [dbo].[OrderLine] (
+    [id] int identity(1,1) not null primary key,
+    [idOrder] int NULL,
+    [idProduct] int NOT NULL DEFAULT (0),
+    [Qty] decimal(18,4) NOT NULL DEFAULT (0),
+    [UnitPrice] decimal(18,4) NULL,
+    [SubTotal] decimal(18,4) NOT NULL DEFAULT (0),
+    [tax1] decimal(18,4) NULL,
+    [tax2] decimal(18,4) NULL,
+    [InvBefore] decimal(18,4) NOT NULL DEFAULT (0),
+    [Cost] money NULL
+)
+GO
+
+-- used by: Admin/POS_Delete.aspx.cs
+CREATE TABLE [dbo].[pos] (
+    [id] int identity(1,1) not null primary key
+)
+GO
+
+-- used by: Admin/ApiUndeleteObject.cs, Admin/ImportDatabaseCubeCart.aspx.cs, Admin/Patch.aspx.cs, Global.asax.cs
+CREATE TABLE [dbo].[Products] (
+    [id] int identity(1,1) not null primary key,
+    [code] nvarchar(100) NULL,
+    [Data] varbinary(max) NULL
+)
+GO
+
+-- used by: Admin/ApiUndeleteObject.cs
+CREATE TABLE [dbo].[Promotions] (
+    [id] int identity(1,1) not null primary key,
+    [data] varbinary(max) NULL
+)
+GO
+
+-- used by: Admin/Patch.aspx.cs
+CREATE TABLE [dbo].[Punchs] (
+    [idEmployee] int NULL,
+    [date] datetime NULL
+)
+GO
+
+-- used by: Admin/Patch.aspx.cs
+CREATE TABLE [dbo].[Roles] (
+    [Id] int identity(100,1) not null primary key,
+    [Data] varbinary(max) NULL
+)
+GO
+
+-- used by: Admin/GenerateData.aspx.cs
+CREATE TABLE [dbo].[SalesStats] (
+    [date] datetime NULL
+)
+GO
+
+-- used by: Admin/Patch.aspx.cs
+CREATE TABLE [dbo].[Sessions] (
+    [key] varchar(100) NOT NULL,
+    [value] varbinary(1000) NOT NULL,
+    [Expiration] datetime NOT NULL,
+    [Sliding] int NOT NULL,
+    CONSTRAINT [PK_Sessions] PRIMARY KEY ([key])
+)
+GO
+
+-- used by: Admin/Patch.aspx.cs
+CREATE TABLE [dbo].[settings] (
+    [key] nvarchar(100) NOT NULL,
+    [value] nvarchar(max) NULL,
+    CONSTRAINT [PK_settings] PRIMARY KEY ([key])
+)
+GO
+
+-- used by: Admin/Patch.aspx.cs
+CREATE TABLE [dbo].[Specifications] (
+    [Id] int identity(1,1) not null primary key,
+    [Data] varbinary(max) NULL
+)
+GO
+
+-- used by: Global.asax.cs (Db.Attributs)
+CREATE TABLE [dbo].[attributs] (
+    [id] int identity(1,1) not null primary key,
+    [data] varbinary(max) NULL
+)
+GO
+
+-- used by: Global.asax.cs (CustomRedirect)
+CREATE TABLE [dbo].[CustomRedirects] (
+    [id] int identity(1,1) not null primary key,
+    [data] varbinary(max) NULL
+)
+GO
+
+-- used by: Global.asax.cs (Db.Groups)
+CREATE TABLE [dbo].[groups] (
+    [id] int identity(1,1) not null primary key,
+    [data] varbinary(max) NULL
+)
+GO
+
+-- used by: Global.asax.cs (Db.QuickSelectPages)
+CREATE TABLE [dbo].[QuickSelectPages] (
+    [id] int identity(1,1) not null primary key,
+    [data] varbinary(max) NULL
+)
+GO
+
+-- used by: Global.asax.cs (Referrer)
+CREATE TABLE [dbo].[referrers] (
+    [id] int identity(1,1) not null primary key,
+    [data] varbinary(max) NULL
+)
+GO
+
+-- used by: Global.asax.cs (Db.Stickers)
+CREATE TABLE [dbo].[stickers] (
+    [id] int identity(1,1) not null primary key,
+    [data] varbinary(max) NULL
+)
+GO
+
+-- used by: Global.asax.cs (Db.Stores)
+CREATE TABLE [dbo].[stores] (
+    [id] int identity(1,1) not null primary key,
+    [data] varbinary(max) NULL
+)
+GO
+
+-- used by: Global.asax.cs (Tax)
+CREATE TABLE [dbo].[taxes] (
+    [id] int identity(1,1) not null primary key,
+    [data] varbinary(max) NULL
+)
+GO
+
+-- used by: Oblelor/Models/ReferrerAction.cs
+CREATE TABLE [dbo].[ReferrerActions] (
+    [id] int identity(1,1) not null primary key,
+    [IdReferrer] int NOT NULL,
+    [Type] int NOT NULL,
+    [Date] datetime NOT NULL,
+    [Ip] nvarchar(50) NULL,
+    [Url] nvarchar(max) NULL
+)
+GO
+
+-- used by: Oblelor/Scheduler.cs
+CREATE TABLE [dbo].[ScheduleItems] (
+    [Id] int identity(1,1) not null primary key,
+    [Date] datetime NOT NULL,
+    [Action] nvarchar(100) NOT NULL,
+    [Data] nvarchar(max) NULL,
+    [Done] bit NOT NULL DEFAULT (0)
+)
+GO

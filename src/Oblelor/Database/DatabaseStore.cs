@@ -1,0 +1,15 @@
+using System.Collections.Generic;
+using System.Linq;
+using Pos.Shared;
+
+namespace Oblelor.Database
+{
+    public class DatabaseStore : DatabaseWithNotification<Store>
+    {
+        public DatabaseStore(CommunicationServer server) : base("stores", server)
+        {
+        }
+
+        public List<Store> ActiveStores => Find().Where(s => s.Enable).ToList();
+    }
+}

@@ -1,0 +1,77 @@
+using System;
+using System.Collections.Generic;
+using System.Data.SqlClient;
+using System.Linq;
+using System.Text;
+using Newtonsoft.Json;
+using Pos.Shared;
+using WebSite;
+
+namespace Oblelor.Database
+{
+    /// <summary>
+    /// The objects of one table, stored as their id and their data (JSON), with the columns that
+    /// queries name beside them. Each change is told to the point-of-sale clients connected to the
+    /// communication server.
+    /// </summary>
+    public class DatabaseWithNotification<T> where T : StandardObject
+    {
+        protected readonly string Table;
+        protected readonly CommunicationServer Server;
+
+        public DatabaseWithNotification(string table, CommunicationServer server)
+        {
+            Table = table;
+            Server = server;
+        }
+
+        public static byte[] Serialize(T obj) => Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(obj));
+
+        public static T Deserialize(byte[] data) => data == null ? null : JsonConvert.DeserializeObject<T>(Encoding.UTF8.GetString(data));
+
+        public virtual List<T> Find() => Select("", new SqlParameter[0]);
+
+        public virtual T Get(int id) => Select(" where id = @id", new[] { new SqlParameter("@id", id) }).FirstOrDefault();
+
+        protected List<T> Select(string where, SqlParameter[] parameters)
+        {
+            var list = new List<T>();
+            using (var conn = Sql.GetConnection())
+            using (var reader = Sql.CreateCommand(conn, $"select id, data from {Table}{where} order by id", parameters).ExecuteReader())
+            {
+                while (reader.Read())
+                {
+                    var obj = Deserialize(reader[1] as byte[]);
+                    if (obj != null)
+                    {
+                        obj.Id = reader.GetInt32(0);
+                        list.Add(obj);
+                    }
+                }
+            }
+            return list;
+        }
+
+        /// <summary>Values of the table's other columns, by column name.</summary>
+        protected virtual Dictionary<string, object> Columns(T obj) => new Dictionary<string, object>();
+
+        public virtual void Upsert(T obj)
+        {
+            var columns = Columns(obj);
+            columns["data"] = Serialize(obj);
+            var parameters = columns.Select((c, i) => new SqlParameter("@p" + i, c.Value ?? DBNull.Value)).ToArray();
+            var names = columns.Keys.Select(k => "[" + k + "]").ToList();
+            if (obj.Id == 0)
+            {
+                var sql = $"insert into {Table} ({string.Join(", ", names)}) values ({string.Join(", ", parameters.Select(p => p.ParameterName))}); select SCOPE_IDENTITY()";
+                obj.Id = Convert.ToInt32(Sql.ExectScalar(sql, parameters));
+            }
+            else
+            {
+                var set = string.Join(", ", names.Select((n, i) => n + " = @p" + i));
+                Sql.ExectSql($"update {Table} set {set} where id = @id", parameters.Concat(new[] { new SqlParameter("@id", obj.Id) }).ToArray());
+            }
+            Server?.NotifyChange(typeof(T).Name, obj.Id);
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Oblelor.Models
+{
+    public enum ReferrerActionType
+    {
+        Visit = 0,
+    }
+}

@@ -1,0 +1,7 @@
+namespace Oblelor.Models
+{
+    /// <summary>A label layout printed for the products (table stickers).</summary>
+    public class Sticker : StandardObject
+    {
+    }
+}

@@ -1,0 +1,8 @@
+namespace Pos.Shared
+{
+    public enum InternetOrderStatus
+    {
+        /// <summary>A cart not paid yet.</summary>
+        WaitingPayment = 0,
+    }
+}

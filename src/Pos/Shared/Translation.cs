@@ -1,0 +1,64 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Web;
+using System.Web.UI;
+using Newtonsoft.Json;
+
+namespace Pos.Shared
+{
+    /// <summary>The site's texts in French and English (App_Data\Texts.json), in the language of the request.</summary>
+    public static class Translation
+    {
+        private static Dictionary<string, Dictionary<string, string>> _texts;
+
+        /// <summary>"fr" or "en", for the current request (set by Global.TrackLanguage).</summary>
+        public static string Lang
+        {
+            get => HttpContext.Current?.Items["lang"] as string ?? "fr";
+            set { if (HttpContext.Current != null) HttpContext.Current.Items["lang"] = value; }
+        }
+
+        public static bool IsFrench => Lang == "fr";
+
+        public static bool IsEnglish(string code) => string.Equals(code, "en", StringComparison.OrdinalIgnoreCase);
+
+        private static Dictionary<string, Dictionary<string, string>> Texts
+        {
+            get
+            {
+                if (_texts == null)
+                {
+                    var file = Path.Combine(Util.LocalFolder, "Texts.json");
+                    _texts = new Dictionary<string, Dictionary<string, string>>(StringComparer.OrdinalIgnoreCase);
+                    foreach (var pair in JsonConvert.DeserializeObject<Dictionary<string, Dictionary<string, string>>>(File.ReadAllText(file)))
+                    {
+                        _texts[pair.Key] = pair.Value;
+                    }
+                }
+                return _texts;
+            }
+        }
+
+        /// <summary>The text of the key in the current language; the key itself when it has none.</summary>
+        public static string GetText(string key)
+        {
+            return Texts.TryGetValue(key, out var byLang) && byLang.TryGetValue(Lang, out var text) ? text : key;
+        }
+
+        /// <summary>Sends the text of the key to the page's scripts (see Render).</summary>
+        public static void AddToPage(Page page, string key)
+        {
+            var onPage = page.Items["texts"] as Dictionary<string, string> ?? new Dictionary<string, string>();
+            onPage[key] = GetText(key);
+            page.Items["texts"] = onPage;
+        }
+
+        /// <summary>The script that gives the page's texts to javascript, as _texts.</summary>
+        public static string Render(Page page)
+        {
+            var onPage = page.Items["texts"] as Dictionary<string, string> ?? new Dictionary<string, string>();
+            return "<script>var _texts = " + JsonConvert.SerializeObject(onPage) + ";</script>";
+        }
+    }
+}

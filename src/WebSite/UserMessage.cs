@@ -1,0 +1,43 @@
+using System.Collections.Generic;
+using System.Web;
+
+namespace WebSite
+{
+    /// <summary>A message shown to the user on the next page rendered; kept in the session until shown.</summary>
+    public class UserMessage
+    {
+        public MsgCategory Category { get; set; }
+        public string Text { get; set; }
+        public string Title { get; set; }
+        /// <summary>Identifies a message that scripts look for.</summary>
+        public string MsgId { get; set; }
+
+        public static List<UserMessage> GetMessages()
+        {
+            var context = HttpContext.Current;
+            var messages = (context.Session?["messages"] ?? context.Items["messages"]) as List<UserMessage>;
+            if (messages == null)
+            {
+                messages = new List<UserMessage>();
+                if (context.Session != null)
+                {
+                    context.Session["messages"] = messages;
+                }
+                else
+                {
+                    context.Items["messages"] = messages;
+                }
+            }
+            return messages;
+        }
+
+        public static UserMessage AddMessage(MsgCategory category, string text, string title = null)
+        {
+            var message = new UserMessage { Category = category, Text = text, Title = title };
+            GetMessages().Add(message);
+            return message;
+        }
+
+        public static void ClearMessage() => GetMessages().Clear();
+    }
+}

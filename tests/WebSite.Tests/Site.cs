@@ -1,0 +1,90 @@
+using System;
+using System.Data.SqlClient;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Threading;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace WebSite.Tests
+{
+    /// <summary>The site that ./test starts on a new database (nginx + fastcgi-mono-server4 over the SQL Server stand-in).</summary>
+    public static class Site
+    {
+        public static readonly string Url = Environment.GetEnvironmentVariable("SITE_URL") ?? "http://127.0.0.1:8080";
+        public static readonly string Db = "Data Source=127.0.0.1,14330;Initial Catalog=oblelor;User ID=sa;Password=x;Encrypt=false";
+        public static readonly string Root = FindRoot();
+
+        private static string FindRoot()
+        {
+            var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+            while (!File.Exists(Path.Combine(dir.FullName, "src", "Web.config")))
+            {
+                dir = dir.Parent;
+            }
+            return dir.FullName;
+        }
+
+        public static HttpClient Client(CookieContainer cookies = null) =>
+            new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, CookieContainer = cookies ?? new CookieContainer() })
+            { BaseAddress = new Uri(Url), Timeout = TimeSpan.FromMinutes(5) };
+
+        public static HttpResponseMessage Get(string path, CookieContainer cookies = null) => Client(cookies).GetAsync(path).Result;
+
+        public static object Scalar(string sql, params SqlParameter[] parameters)
+        {
+            using (var c = new SqlConnection(Db))
+            {
+                c.Open();
+                var cmd = new SqlCommand(sql, c);
+                cmd.Parameters.AddRange(parameters);
+                return cmd.ExecuteScalar();
+            }
+        }
+
+        public static int Count(string sql, params SqlParameter[] parameters) => Convert.ToInt32(Scalar(sql, parameters));
+
+        /// <summary>Inserts an object as the site stores it (id, data in JSON); returns its id.</summary>
+        public static int Insert(string table, string json) =>
+            Convert.ToInt32(Scalar($"insert into {table} (data) values (@d); select SCOPE_IDENTITY()",
+                new SqlParameter("@d", System.Text.Encoding.UTF8.GetBytes(json))));
+
+        public static void SetSetting(string key, string value)
+        {
+            Scalar("delete from settings where [key] = @k; insert into settings ([key], [value]) values (@k, @v)",
+                new SqlParameter("@k", key), new SqlParameter("@v", (object)value ?? DBNull.Value));
+        }
+
+        public static string Log(string name)
+        {
+            var file = Path.Combine(Root, "src", "App_Data", "Logs", name + ".log");
+            return File.Exists(file) ? File.ReadAllText(file) : "";
+        }
+
+        /// <summary>The lines of the startup log since the last start.</summary>
+        public static string LastStartLog()
+        {
+            var log = Log("startup");
+            return log.Substring(Math.Max(0, log.LastIndexOf("Application_Start", StringComparison.Ordinal)));
+        }
+
+        /// <summary>Starts the application again (as a change of Web.config does) and waits for its start to end.</summary>
+        public static void Restart()
+        {
+            var starts = CountStarts();
+            File.SetLastWriteTime(Path.Combine(Root, "src", "Web.config"), DateTime.Now);
+            for (var i = 0; i < 120 && CountStarts() == starts; i++)
+            {
+                Thread.Sleep(1000);
+                try { Get("/ErrorPages/Oups.aspx"); } catch (Exception) { }
+            }
+            Assert.True(CountStarts() > starts, "the application did not start again");
+            Thread.Sleep(2000);
+        }
+
+        private static int CountStarts() => Log("startup").Split('\n').Count(l => l.Contains("scheduler started"));
+    }
+}
