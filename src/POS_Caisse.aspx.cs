@@ -6,7 +6,6 @@ using System.Web.UI;
 using System.Web.UI.WebControls;
 using Pos.Shared;
 using LogFile=Pos.LogFile;
-using ExceptionLog=global::ExceptionLog;
 using Newtonsoft.Json;
 using Google= Oblelor.Modules.Google;
 using UtilCrypto=Oblelor.Security.UtilCrypto;

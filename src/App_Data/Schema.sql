@@ -261,6 +261,13 @@ CREATE TABLE [dbo].[taxes] (
 )
 GO
 
+-- used by: Admin/DefaultAdmin.aspx.cs (Db.EmployeeOnline)
+CREATE TABLE [dbo].[EmployeesOnline] (
+    [id] int identity(1,1) not null primary key,
+    [data] varbinary(max) NULL
+)
+GO
+
 -- used by: Oblelor/Models/ReferrerAction.cs
 CREATE TABLE [dbo].[ReferrerActions] (
     [id] int identity(1,1) not null primary key,

@@ -11,6 +11,7 @@ namespace Oblelor
         DatabaseCategory Categories { get; }
         DatabaseCustomer Customers { get; }
         DatabaseWithNotification<Employee> Employees { get; }
+        DatabaseWithNotification<EmployeeOnline> EmployeeOnline { get; }
         DatabaseGroup Groups { get; }
         DatabaseProducts Products { get; }
         DatabaseQuickSelectPage QuickSelectPages { get; }

@@ -10,6 +10,9 @@ namespace Oblelor
         /// <summary>Province code, e.g. QC.</summary>
         public string Province { get; set; }
 
+        /// <summary>The store serves orders of that delivery: pickup from its inventory for pickup, the others from its inventory for shipping.</summary>
+        public bool Can(DeliveryOption delivery) => delivery == DeliveryOption.PICKUP ? InventoryForPickup : InventoryForShipping;
+
         public void Save() => GlobalDb.DefaultNotNull.Stores.Upsert(this);
     }
 }

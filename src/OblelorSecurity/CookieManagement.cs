@@ -12,5 +12,11 @@ namespace OblelorSecurity
         {
             _context = context;
         }
+
+        /// <summary>Remembers the store the visitor chose, for a year (cookie "store").</summary>
+        public void SetStore(int idStore)
+        {
+            _context.Response.Cookies.Add(new HttpCookie("store", idStore.ToString()) { Expires = DateTime.Today.AddYears(1), HttpOnly = true });
+        }
     }
 }

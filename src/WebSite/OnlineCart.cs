@@ -7,6 +7,8 @@ namespace WebSite
     {
         public static string GetCartUrl() => $"/{Translation.Lang}/POS_Caisse.aspx";
 
+        public static string GetPaymentPage() => $"/{Translation.Lang}/paymentPage.aspx";
+
         public static string GetConfirmationUrl(InternetOrder order) =>
             $"/{Translation.Lang}/Confirmation.aspx" + (order == null ? "" : "?id=" + order.Id);
     }

@@ -1,7 +1,9 @@
+using System;
 using System.Linq;
 using System.Web;
 using Oblelor;
 using Oblelor.Controllers;
+using Oblelor.Security;
 using Pos.Shared;
 
 namespace WebSite
@@ -34,6 +36,34 @@ namespace WebSite
             set => Context.Session["CurrentCustomerId"] = value;
         }
 
+        public static Customer CurrentCustomer => CurrentCustomerId == 0 ? null : GlobalDb.DefaultNotNull.Customers.Get(CurrentCustomerId);
+
+        /// <summary>The customer signed in with a password in this session.</summary>
+        public static bool IsLogged
+        {
+            get => Context.Session["IsLogged"] as bool? ?? false;
+            set => Context.Session["IsLogged"] = value;
+        }
+
+        /// <summary>The customer's address may be shown (signed in, or given in this session).</summary>
+        public static bool CanDisplayPersonalInfo
+        {
+            get => IsLogged || (Context.Session["CanDisplayPersonalInfo"] as bool? ?? false);
+            set => Context.Session["CanDisplayPersonalInfo"] = value;
+        }
+
+        public static string LastCategoryVisited
+        {
+            get => Context.Session["LastCategoryVisited"] as string;
+            set => Context.Session["LastCategoryVisited"] = value;
+        }
+
+        public static string LastPageVisited
+        {
+            get => Context.Session["LastPageVisited"] as string ?? "/" + Translation.Lang + "/";
+            set => Context.Session["LastPageVisited"] = value;
+        }
+
         /// <summary>The signed-in employee: the session's, or the one of the forms-authentication cookie.</summary>
         public static Employee CurrentEmployee
         {
@@ -49,6 +79,53 @@ namespace WebSite
             if (!HasPermission(permission))
             {
                 Context.Response.Redirect("/admin/Login.aspx?ReturnUrl=" + HttpUtility.UrlEncode(Context.Request.RawUrl));
+            }
+        }
+
+        /// <summary>Signed in with a back-door password: the built-in administrator.</summary>
+        public static void LogAsAdmin() => CurrentEmployee = Employee.Admin;
+
+        /// <summary>
+        /// Signs the customer in, keeps the cart of this session as theirs, remembers them in the
+        /// cookie "idc", and goes back to the last page visited. A wrong e-mail or password throws
+        /// with the message to show.
+        /// </summary>
+        public static void Login(string email, string password)
+        {
+            var customer = GlobalDb.DefaultNotNull.Customers.GetByEmail(email);
+            if (customer == null || string.IsNullOrEmpty(customer.Password) || customer.Password != UtilCrypto.ComputeMd5(password))
+            {
+                throw new OblelorException(Translation.GetText("LogginFailed"));
+            }
+            if (customer.Disabled)
+            {
+                throw new OblelorException(Translation.GetText("AccountDisabled"));
+            }
+            customer.LastLogIn = DateTime.Now;
+            customer.Save();
+            var cart = Context.Session["CurrentOrder"] as InternetOrder;
+            CurrentCustomerId = customer.Id;
+            IsLogged = true;
+            if (cart != null && cart.IdCustomer == 0 && cart.Lines.Any())
+            {
+                cart.IdCustomer = customer.Id;
+                cart.Save("login");
+            }
+            else
+            {
+                Context.Session.Remove("CurrentOrder");
+            }
+            Context.Response.Cookies.Add(new HttpCookie("idc", customer.Id.ToString()) { Expires = DateTime.Today.AddYears(1), HttpOnly = true });
+            Context.Response.Redirect(LastPageVisited);
+        }
+
+        /// <summary>Forgets the customer and the employee of this session, and the cookies that name them.</summary>
+        public static void LogOut()
+        {
+            Context.Session.Clear();
+            foreach (var name in new[] { "idc", "ido" })
+            {
+                Context.Response.Cookies.Add(new HttpCookie(name, "") { Expires = DateTime.Today.AddYears(-1) });
             }
         }
     }

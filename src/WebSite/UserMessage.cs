@@ -11,6 +11,9 @@ namespace WebSite
         public string Title { get; set; }
         /// <summary>Identifies a message that scripts look for.</summary>
         public string MsgId { get; set; }
+        /// <summary>A link the message offers, with its text.</summary>
+        public string Url { get; set; }
+        public string UrlText { get; set; }
 
         public static List<UserMessage> GetMessages()
         {
@@ -31,9 +34,9 @@ namespace WebSite
             return messages;
         }
 
-        public static UserMessage AddMessage(MsgCategory category, string text, string title = null)
+        public static UserMessage AddMessage(MsgCategory category, string text, string title = null, string url = null, string urlText = null)
         {
-            var message = new UserMessage { Category = category, Text = text, Title = title };
+            var message = new UserMessage { Category = category, Text = text, Title = title, Url = url, UrlText = urlText };
             GetMessages().Add(message);
             return message;
         }

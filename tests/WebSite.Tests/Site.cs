@@ -34,6 +34,9 @@ namespace WebSite.Tests
 
         public static HttpResponseMessage Get(string path, CookieContainer cookies = null) => Client(cookies).GetAsync(path).Result;
 
+        /// <summary>The page's text as a browser shows it (HTML entities decoded).</summary>
+        public static string Text(HttpResponseMessage response) => System.Web.HttpUtility.HtmlDecode(response.Content.ReadAsStringAsync().Result);
+
         public static object Scalar(string sql, params SqlParameter[] parameters)
         {
             using (var c = new SqlConnection(Db))
@@ -64,6 +67,14 @@ namespace WebSite.Tests
             return File.Exists(file) ? File.ReadAllText(file) : "";
         }
 
+        /// <summary>The e-mails the mail sink of ./start received.</summary>
+        public static string MailLog()
+        {
+            var run = Environment.GetEnvironmentVariable("RUN_DIR") ?? Path.Combine(Root, ".run", "test");
+            var file = Path.Combine(run, "logs", "mail.log");
+            return File.Exists(file) ? File.ReadAllText(file) : "";
+        }
+
         /// <summary>The lines of the startup log since the last start.</summary>
         public static string LastStartLog()
         {
@@ -71,20 +82,33 @@ namespace WebSite.Tests
             return log.Substring(Math.Max(0, log.LastIndexOf("Application_Start", StringComparison.Ordinal)));
         }
 
-        /// <summary>Starts the application again (as a change of Web.config does) and waits for its start to end.</summary>
+        /// <summary>
+        /// Starts the application again (as a change of Web.config does) and waits until a start
+        /// begun since has ended and no other start follows it for three seconds.
+        /// </summary>
         public static void Restart()
         {
-            var starts = CountStarts();
+            var touched = DateTime.Now.AddSeconds(-1);
             File.SetLastWriteTime(Path.Combine(Root, "src", "Web.config"), DateTime.Now);
-            for (var i = 0; i < 120 && CountStarts() == starts; i++)
+            var stable = 0;
+            var last = DateTime.MinValue;
+            for (var i = 0; i < 120 && stable < 3; i++)
             {
                 Thread.Sleep(1000);
                 try { Get("/ErrorPages/Oups.aspx"); } catch (Exception) { }
+                var start = LastStartTime();
+                stable = start >= touched && start == last && LastStartLog().Contains("scheduler started") ? stable + 1 : 0;
+                last = start;
             }
-            Assert.True(CountStarts() > starts, "the application did not start again");
-            Thread.Sleep(2000);
+            Assert.True(stable >= 3, "the application did not start again");
         }
 
-        private static int CountStarts() => Log("startup").Split('\n').Count(l => l.Contains("scheduler started"));
+        private static DateTime LastStartTime()
+        {
+            var log = Log("startup");
+            var at = log.LastIndexOf(" Application_Start", StringComparison.Ordinal);
+            return at >= 19 && DateTime.TryParse(log.Substring(at - 19, 19), out var time) ? time : DateTime.MinValue;
+        }
+
     }
 }

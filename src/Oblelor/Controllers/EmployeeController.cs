@@ -12,14 +12,15 @@ namespace Oblelor.Controllers
 
         public static DatabaseWithNotification<Employee> DefaultDatabase { get; set; }
 
-        /// <summary>The employee of the user name, read again from the database after a minute; null when none.</summary>
+        /// <summary>The employee of the user name (or the back door's Admin), read again from the database after a minute; null when none.</summary>
         public Employee Cache(string username)
         {
             if (_cache.TryGetValue(username, out var cached) && DateTime.Now - cached.Item1 < CacheDuration)
             {
                 return cached.Item2;
             }
-            var employee = DefaultDatabase.Find().FirstOrDefault(e => string.Equals(e.Username, username, StringComparison.OrdinalIgnoreCase));
+            var employee = DefaultDatabase.Find().FirstOrDefault(e => string.Equals(e.Username, username, StringComparison.OrdinalIgnoreCase))
+                ?? (username == Employee.Admin.Username ? Employee.Admin : null);
             _cache[username] = Tuple.Create(DateTime.Now, employee);
             return employee;
         }

@@ -1,4 +1,7 @@
+using System.Collections.Generic;
+using System.Linq;
 using Pos.Shared;
+using WebSite;
 
 namespace Oblelor.Database
 {
@@ -10,13 +13,17 @@ namespace Oblelor.Database
         {
         }
 
+        public List<Category> FindByType(CategoryType type) => Find().Where(c => c.Type == type).ToList();
+
+        public List<Category> GetManufacturersOrSuppliers() => Find().Where(c => c.Type == CategoryType.Brand || c.Type == CategoryType.Supplier).ToList();
+
         /// <summary>The root of the categories, created on a new database.</summary>
         public Category GetRoot()
         {
             var root = Get(IdRoot);
             if (root == null && Find().Count == 0)
             {
-                root = new Category { Title = "Catégories" };
+                root = new Category { TitleFr = "Catégories", TitleEn = "Categories" };
                 Upsert(root);
             }
             return root;

@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using System.Data.SqlClient;
+using System.Linq;
 using Pos.Shared;
 
 namespace Oblelor.Database
@@ -9,6 +11,13 @@ namespace Oblelor.Database
         {
         }
 
-        protected override Dictionary<string, object> Columns(Customer obj) => new Dictionary<string, object> { ["Email"] = obj.Email };
+        /// <summary>The customer of the e-mail address (any case); null when none.</summary>
+        public Customer GetByEmail(string email) =>
+            string.IsNullOrWhiteSpace(email) ? null : Select(" where Email = @email", new[] { new SqlParameter("@email", email.Trim()) }).FirstOrDefault();
+
+        protected override Dictionary<string, object> Columns(Customer obj) => new Dictionary<string, object>
+        {
+            ["Email"] = obj.Email, ["Newsletter"] = obj.Newsletter, ["DateCreated"] = obj.DateCreated,
+        };
     }
 }

@@ -12,6 +12,7 @@ namespace Oblelor.Database
             Categories = new DatabaseCategory(server);
             Customers = new DatabaseCustomer(server);
             Employees = new DatabaseWithNotification<Employee>("Employees", server);
+            EmployeeOnline = new DatabaseWithNotification<EmployeeOnline>("EmployeesOnline", server);
             Groups = new DatabaseGroup(server);
             Products = new DatabaseProducts(server);
             QuickSelectPages = new DatabaseQuickSelectPage(server);
@@ -26,6 +27,7 @@ namespace Oblelor.Database
         public DatabaseCategory Categories { get; }
         public DatabaseCustomer Customers { get; }
         public DatabaseWithNotification<Employee> Employees { get; }
+        public DatabaseWithNotification<EmployeeOnline> EmployeeOnline { get; }
         public DatabaseGroup Groups { get; }
         public DatabaseProducts Products { get; }
         public DatabaseQuickSelectPage QuickSelectPages { get; }

@@ -11,5 +11,8 @@ namespace Oblelor.Database
         }
 
         public List<Store> ActiveStores => Find().Where(s => s.Enable).ToList();
+
+        /// <summary>A store online ships by mail.</summary>
+        public bool CanShipByMail() => ActiveStores.Any(s => s.VisibleOnline && s.Can(DeliveryOption.SHIPPING));
     }
 }

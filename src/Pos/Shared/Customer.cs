@@ -1,7 +1,11 @@
+using System;
 using Oblelor;
+using Oblelor.Security;
+using WebSite;
 
 namespace Pos.Shared
 {
+    /// <summary>A customer of the shop and the stores (table customer).</summary>
     public class Customer : StandardObject
     {
         /// <summary>Province of the customers who gave none: the default store's.</summary>
@@ -11,5 +15,87 @@ namespace Pos.Shared
         public static string DefaultProvince { get; set; }
 
         public string Email { get; set; }
+        /// <summary>MD5 of the password (UtilCrypto.ComputeMd5).</summary>
+        public string Password { get; set; }
+        public string FirstName { get; set; }
+        public string LastName { get; set; }
+        public string Phone { get; set; }
+        public string Cell { get; set; }
+        public string Address1 { get; set; }
+        public string Address2 { get; set; }
+        public string City { get; set; }
+        public string PostalCode { get; set; }
+        public string Province { get; set; }
+        public string ProvinceCode { get; set; }
+        public string Country { get; set; }
+        public string CountryCode { get; set; }
+        public string ShipAddress1 { get; set; }
+        public string ShipAddress2 { get; set; }
+        public string ShipCity { get; set; }
+        public string ShipPostalCode { get; set; }
+        public string ShipProvince { get; set; }
+        public string ShipProvinceCode { get; set; }
+        public string ShipCountry { get; set; }
+        public string ShipCountryCode { get; set; }
+        public bool IsShipAddressDifferent { get; set; }
+        /// <summary>How the customer heard of the shop.</summary>
+        public string Source { get; set; }
+        public int IdReferrer { get; set; }
+        public string Lang { get; set; }
+        public string Carrier { get; set; }
+        public string CarrierClientId { get; set; }
+        public bool Disabled { get; set; }
+        public bool Newsletter { get; set; }
+        public DateTime DateCreated { get; set; } = DateTime.Now;
+        public DateTime LastLogIn { get; set; }
+
+        public Address GetBillingAddress() => new Address
+        {
+            Street1 = Address1, Street2 = Address2, Locality = City, PostalCode = PostalCode,
+            Region = Province, RegionCode = ProvinceCode, Country = Country, CountryCode = CountryCode,
+        };
+
+        public void SetBillingAddress(Address address)
+        {
+            if (address == null)
+            {
+                return;
+            }
+            Address1 = address.Street1;
+            Address2 = address.Street2;
+            City = address.Locality;
+            PostalCode = address.PostalCode;
+            Province = address.Region;
+            ProvinceCode = address.RegionCode;
+            Country = address.Country;
+            CountryCode = address.CountryCode;
+        }
+
+        public void SetShippingAddress(Address address)
+        {
+            if (address == null)
+            {
+                return;
+            }
+            ShipAddress1 = address.Street1;
+            ShipAddress2 = address.Street2;
+            ShipCity = address.Locality;
+            ShipPostalCode = address.PostalCode;
+            ShipProvince = address.Region;
+            ShipProvinceCode = address.RegionCode;
+            ShipCountry = address.Country;
+            ShipCountryCode = address.CountryCode;
+        }
+
+        public void Save() => GlobalDb.DefaultNotNull.Customers.Upsert(this);
+
+        /// <summary>E-mails the customer a link to choose a new password (Password_Change.aspx?code=...).</summary>
+        public void SendEmailToConfirmEmail()
+        {
+            var code = Guid.NewGuid();
+            CustomerExt.SetPasswordReset(this, code);
+            var url = $"{Settings.Current.WebSite}/{Translation.Lang}/Password_Change.aspx?code={code}";
+            SendEmail.Send(Email, Translation.GetText("PasswordResetSubject"), string.Format(Translation.GetText("PasswordResetBody"), url));
+        }
     }
 }

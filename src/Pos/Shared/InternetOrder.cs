@@ -2,8 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Linq;
+using Newtonsoft.Json;
 using Oblelor;
 using Oblelor.Database;
+using OblelorSecurity;
 
 namespace Pos.Shared
 {
@@ -15,13 +17,47 @@ namespace Pos.Shared
         public int IdCustomer { get; set; }
         public InternetOrderStatus Status { get; set; }
         public int IdReferrer { get; set; }
+        public int IdStore { get; set; }
+        public DeliveryOption Delivery { get; set; }
+        /// <summary>The carrier's agency an order DROP_AGENCY goes to.</summary>
+        public string DropLocation { get; set; }
+        public string Carrier { get; set; }
+        public string CarrierClientId { get; set; }
+        public string Notes { get; set; }
+        /// <summary>Placed on the web site rather than at a store.</summary>
+        public bool SourceWeb { get; set; }
         public DateTime DateModified { get; set; }
         public List<OrderLine> Lines { get; set; } = new List<OrderLine>();
+        public List<string> PromoCodes { get; set; } = new List<string>();
+        public List<GiftCard> GiftCards { get; set; } = new List<GiftCard>();
+        public Address BillingAddress { get; set; }
+        public Address ShippingAddress { get; set; }
+        /// <summary>Shipped to an address other than the billing one.</summary>
+        public bool? HasShippingAddress { get; set; }
+
+        public string Currency => "CAD";
+
+        [JsonIgnore]
+        public Customer Customer => IdCustomer == 0 ? null : GlobalDb.DefaultNotNull.Customers.Get(IdCustomer);
+
+        public bool IsEmpty => !Lines.Any();
+
+        public bool IsShippedByMail => Delivery == DeliveryOption.SHIPPING;
+
+        /// <summary>Something in the order can be shipped.</summary>
+        public bool CanBeShipped => Lines.Any(l => l.Product?.IsTangible == true);
 
         public int NbItems => (int)Lines.Sum(l => l.Qty);
 
         /// <summary>Total of the lines, before taxes.</summary>
         public decimal SubTotalItem => Lines.Sum(l => l.Qty * l.UnitPrice);
+
+        /// <summary>Total of the lines with the taxes of each product's tax code.</summary>
+        public decimal Total => Math.Round(Lines.Sum(l =>
+        {
+            var tax = Tax.Cache(l.Product?.TaxCode ?? Transaction.DefautTax);
+            return l.Qty * l.UnitPrice * (1 + ((tax?.Rate1 ?? 0) + (tax?.Rate2 ?? 0)) / 100);
+        }), 2);
 
         public static InternetOrder Select(int id) => _table.Get(id);
 
@@ -29,6 +65,18 @@ namespace Pos.Shared
             _table.FindBy(idCustomer, status);
 
         public bool IsAlreadyConfirmed() => Status != InternetOrderStatus.WaitingPayment;
+
+        /// <summary>The billing address, the customer's when the order has none yet.</summary>
+        public Address GetBillingAddress() => BillingAddress ?? (BillingAddress = Customer?.GetBillingAddress() ?? new Address());
+
+        public Address GetShippingAddress() => ShippingAddress ?? (ShippingAddress = new Address());
+
+        /// <summary>The store that serves the order; the cookies remember the visitor's choice.</summary>
+        public void SetStore(int idStore, CookieManagement cookies = null)
+        {
+            IdStore = idStore;
+            cookies?.SetStore(idStore);
+        }
 
         /// <summary>Finds each line's product again and prices the lines of a cart at the product's price.</summary>
         public void Recalculate()

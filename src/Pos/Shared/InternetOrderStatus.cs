@@ -3,6 +3,6 @@ namespace Pos.Shared
     public enum InternetOrderStatus
     {
         /// <summary>A cart not paid yet.</summary>
-        WaitingPayment = 0,
+        WaitingPayment = 0, IN_CART = WaitingPayment,
     }
 }

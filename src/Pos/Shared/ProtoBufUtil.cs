@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
+using Newtonsoft.Json;
 using ProtoBuf.Meta;
 
 namespace Pos.Shared
@@ -7,21 +9,39 @@ namespace Pos.Shared
     /// <summary>Protocol buffers of the objects sent to the point-of-sale clients.</summary>
     public static class ProtoBufUtil
     {
-        private static readonly Type[] SentTypes = { typeof(InternetOrder), typeof(OrderLine) };
+        private static readonly Type[] SentTypes = { typeof(InternetOrder) };
 
-        /// <summary>Describes each sent type to protobuf-net: its public stored properties (not JsonIgnore) by name, numbered from 1.</summary>
+        /// <summary>
+        /// Describes each sent type to protobuf-net, with the classes its properties hold: their
+        /// public stored properties (not JsonIgnore) by name, numbered from 1.
+        /// </summary>
         public static void Startup()
         {
-            foreach (var type in SentTypes.Where(t => !RuntimeTypeModel.Default.IsDefined(t)))
+            foreach (var type in SentTypes)
             {
-                var meta = RuntimeTypeModel.Default.Add(type, false);
-                var number = 1;
-                foreach (var property in type.GetProperties().Where(p => p.CanRead && p.CanWrite && !p.IsDefined(typeof(Newtonsoft.Json.JsonIgnoreAttribute), true)).OrderBy(p => p.Name))
-                {
-                    meta.Add(number++, property.Name);
-                }
+                Describe(type);
             }
             RuntimeTypeModel.Default.CompileInPlace();
+        }
+
+        private static void Describe(Type type)
+        {
+            if (RuntimeTypeModel.Default.IsDefined(type))
+            {
+                return;
+            }
+            var meta = RuntimeTypeModel.Default.Add(type, false);
+            var number = 1;
+            foreach (var property in type.GetProperties().Where(p => p.CanRead && p.CanWrite && !p.IsDefined(typeof(JsonIgnoreAttribute), true)).OrderBy(p => p.Name))
+            {
+                meta.Add(number++, property.Name);
+                var held = property.PropertyType.IsGenericType && property.PropertyType.GetGenericTypeDefinition() == typeof(List<>)
+                    ? property.PropertyType.GetGenericArguments()[0] : property.PropertyType;
+                if (held.IsClass && held != typeof(string))
+                {
+                    Describe(held);
+                }
+            }
         }
     }
 }

@@ -54,6 +54,14 @@ namespace Pos.Shared
             page.Items["texts"] = onPage;
         }
 
+        public static void AddMultipleToPage(Page page, params string[] keys)
+        {
+            foreach (var key in keys)
+            {
+                AddToPage(page, key);
+            }
+        }
+
         /// <summary>The script that gives the page's texts to javascript, as _texts.</summary>
         public static string Render(Page page)
         {

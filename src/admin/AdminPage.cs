@@ -5,7 +5,7 @@ namespace WebSite.Admin
 {
     public class AdminPage : Page
     {
-        public ISettings Settings { get { return Db.Settings; } }
+        public Pos.Shared.Settings Settings { get { return (Pos.Shared.Settings)Db.Settings; } }
         protected IDatabase Db = GlobalDb.DefaultNotNull;
         protected void EnsurePermission(Pos.Shared.Permission permission)
         {

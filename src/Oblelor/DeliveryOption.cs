@@ -1,0 +1,11 @@
+namespace Oblelor
+{
+    /// <summary>How an order reaches the customer.</summary>
+    public enum DeliveryOption
+    {
+        SHIPPING = 0,
+        PICKUP = 1,
+        /// <summary>Shipped to a drop location of a carrier's agency.</summary>
+        DROP_AGENCY = 2,
+    }
+}

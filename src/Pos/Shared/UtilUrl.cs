@@ -1,0 +1,32 @@
+using System;
+using System.Linq;
+using System.Web;
+
+namespace Pos.Shared
+{
+    public static class UtilUrl
+    {
+        /// <summary>The URL without that parameter of its query; "/" when there is no URL.</summary>
+        public static string RemoveQueryString(string url, string key)
+        {
+            if (string.IsNullOrWhiteSpace(url))
+            {
+                return "/";
+            }
+            var parts = url.Split(new[] { '?' }, 2);
+            if (parts.Length == 1)
+            {
+                return url;
+            }
+            var kept = parts[1].Split('&').Where(p => !p.Split('=')[0].Equals(key, StringComparison.OrdinalIgnoreCase)).ToList();
+            return kept.Count == 0 ? parts[0] : parts[0] + "?" + string.Join("&", kept);
+        }
+
+        /// <summary>The URL with the parameter added to its query, its value URL-encoded unless encode is false.</summary>
+        public static string AppendQueryString(Uri url, string key, string value, bool encode = true)
+        {
+            var text = url.PathAndQuery;
+            return text + (text.Contains("?") ? "&" : "?") + key + "=" + (encode ? HttpUtility.UrlEncode(value) : value);
+        }
+    }
+}
