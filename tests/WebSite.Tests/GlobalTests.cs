@@ -57,6 +57,30 @@ namespace WebSite.Tests
         }
 
         [Fact]
+        public void SchedulerRunsTheDueWorkItems()
+        {
+            var idProduct = (int)Site.Scalar("select id from products where code = 'Note'");
+            var idCustomer = Site.Insert("customer", "{\"Email\":\"panier@example.com\"}");
+            Site.Scalar("update customer set Email = 'panier@example.com' where id = @id", new SqlParameter("@id", idCustomer));
+            var idCart = Site.Insert("InternetOrder", "{\"IdCustomer\":" + idCustomer + ",\"Lines\":[{\"IdProduct\":" + idProduct + ",\"Qty\":1}]}");
+            var due = "insert into ScheduleItems (Date, Action, Data, Done) values (@d, @a, @data, 0)";
+            Site.Scalar(due, new SqlParameter("@d", System.DateTime.Now), new SqlParameter("@a", "SendEmailCartAbandon"), new SqlParameter("@data", idCart.ToString()));
+            Site.Scalar(due, new SqlParameter("@d", System.DateTime.Now), new SqlParameter("@a", "SendMessage"),
+                new SqlParameter("@data", "{\"To\":\"plus-tard@example.com\",\"Subject\":\"Rappel\",\"Body\":\"Bonjour\"}"));
+            Site.Scalar(due, new SqlParameter("@d", System.DateTime.Now.AddDays(1)), new SqlParameter("@a", "SendMessage"), new SqlParameter("@data", "{}"));
+
+            for (var i = 0; i < 45 && Site.Count("select count(*) from ScheduleItems where Done = 0") > 1; i++)
+            {
+                System.Threading.Thread.Sleep(1000);
+            }
+            Assert.Equal(1, Site.Count("select count(*) from ScheduleItems where Done = 0"));
+            System.Threading.Thread.Sleep(1000);
+            Assert.Contains("panier@example.com", Site.MailLog());
+            Assert.Contains("Votre panier vous attend", Site.MailLog());
+            Assert.Contains("plus-tard@example.com", Site.MailLog());
+        }
+
+        [Fact]
         public void CrawlersListedAreBlocked()
         {
             var client = Site.Client();
