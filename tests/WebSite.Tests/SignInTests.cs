@@ -36,7 +36,8 @@ namespace WebSite.Tests
             var client = SignedIn("Secret-marie", cookies);
             var home = client.GetAsync("/admin/Default.aspx").Result;
             Assert.Equal(HttpStatusCode.OK, home.StatusCode);
-            Assert.Contains("Déconnexion", home.Content.ReadAsStringAsync().Result);
+            Assert.Contains("Déconnexion", Site.Text(home));
+            Assert.Contains("$('.multi-store').hide();", Site.Text(home));
 
             client.GetAsync("/admin/Login.aspx?action=Logout").Wait();
             Assert.StartsWith("/admin/Login.aspx?ReturnUrl=", client.GetAsync("/admin/Default.aspx").Result.Headers.Location.ToString());
@@ -70,8 +71,9 @@ namespace WebSite.Tests
         public void EmailedLinkSignsInUntilItExpires()
         {
             AddEmployee("lien", "Secret-lien", Permission.GeneralManagement);
+            AddEmployee("patron", "Secret-patron", Permission.Administrator | Permission.GeneralManagement);
             Site.SetSetting("_EncryptionKey", "clef-de-test");
-            Site.Restart();
+            Site.Restart(SignedIn("Secret-patron", new CookieContainer()));
             var hash = Employee.ComputeMd5WithSeed("Secret-lien");
 
             var cookies = new CookieContainer();

@@ -83,13 +83,21 @@ namespace WebSite.Tests
         }
 
         /// <summary>
-        /// Starts the application again (as a change of Web.config does) and waits until a start
-        /// begun since has ended and no other start follows it for three seconds.
+        /// Starts the application again (as a change of Web.config does, or an administrator's
+        /// ?restart=true) and waits until a start begun since has ended and no other start follows
+        /// it for three seconds.
         /// </summary>
-        public static void Restart()
+        public static void Restart(HttpClient administrator = null)
         {
             var touched = DateTime.Now.AddSeconds(-1);
-            File.SetLastWriteTime(Path.Combine(Root, "src", "Web.config"), DateTime.Now);
+            if (administrator == null)
+            {
+                File.SetLastWriteTime(Path.Combine(Root, "src", "Web.config"), DateTime.Now);
+            }
+            else
+            {
+                Assert.Contains("a redémarré", Text(administrator.GetAsync("/admin/Default.aspx?restart=true").Result));
+            }
             var stable = 0;
             var last = DateTime.MinValue;
             for (var i = 0; i < 120 && stable < 3; i++)
