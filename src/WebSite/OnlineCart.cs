@@ -5,7 +5,7 @@ namespace WebSite
     /// <summary>The pages of the online cart, in the current language.</summary>
     public static class OnlineCart
     {
-        public static string GetCartUrl() => $"/{Translation.Lang}/POS_Caisse.aspx";
+        public static string GetCartUrl() => $"/{Translation.Lang}/POS_Sommaire.aspx";
 
         public static string GetPaymentPage() => $"/{Translation.Lang}/paymentPage.aspx";
 

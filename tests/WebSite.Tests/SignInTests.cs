@@ -141,8 +141,10 @@ namespace WebSite.Tests
             Assert.Equal(HttpStatusCode.OK, client.GetAsync("/admin/MemoryStats.aspx").Result.StatusCode);
 
             var upload = new MultipartFormDataContent { { new ByteArrayContent(Encoding.UTF8.GetBytes("bonjour")), "files[]", "note.txt" } };
-            Assert.Contains("\"name\":\"note.txt\"", client.PostAsync("/admin/FileUpload.ashx", upload).Result.Content.ReadAsStringAsync().Result);
-            Assert.Equal("bonjour", client.GetStringAsync("/files/note.txt").Result);
+            var stored = client.PostAsync("/admin/FileUpload.ashx", upload).Result.Content.ReadAsStringAsync().Result;
+            var url = Regex.Match(stored, "\"url\":\"([^\"]*)\"").Groups[1].Value.Replace("\\/", "/");
+            Assert.Matches("/files/note[^/]*\\.txt$", url);
+            Assert.Equal("bonjour", client.GetStringAsync(new Uri(url).PathAndQuery).Result);
         }
 
         [Fact]

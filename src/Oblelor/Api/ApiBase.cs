@@ -23,6 +23,8 @@ namespace Oblelor.Api
 
         public IDatabase Db { get; set; } = GlobalDb.Default;
 
+        public Pos.Shared.Settings Settings => (Pos.Shared.Settings)Db.Settings;
+
         public bool IsReusable => false;
 
         public IHttpHandler GetHttpHandler(RequestContext requestContext)

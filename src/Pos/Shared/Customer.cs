@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using Oblelor;
 using Oblelor.Security;
 using WebSite;
@@ -8,11 +9,23 @@ namespace Pos.Shared
     /// <summary>A customer of the shop and the stores (table customer).</summary>
     public class Customer : StandardObject
     {
+        private static readonly Dictionary<string, string> Provinces = new Dictionary<string, string>
+        {
+            ["AB"] = "Alberta", ["BC"] = "Colombie-Britannique", ["MB"] = "Manitoba", ["NB"] = "Nouveau-Brunswick",
+            ["NL"] = "Terre-Neuve-et-Labrador", ["NS"] = "Nouvelle-Écosse", ["NT"] = "Territoires du Nord-Ouest", ["NU"] = "Nunavut",
+            ["ON"] = "Ontario", ["PE"] = "Île-du-Prince-Édouard", ["QC"] = "Québec", ["SK"] = "Saskatchewan", ["YT"] = "Yukon",
+        };
+        private static string _defaultProvince;
+
         /// <summary>Province of the customers who gave none: the default store's.</summary>
         public static string DefaultProvinceCode { get; set; } = "QC";
 
         /// <summary>Name of the default province, found again from DefaultProvinceCode when set to null.</summary>
-        public static string DefaultProvince { get; set; }
+        public static string DefaultProvince
+        {
+            get => _defaultProvince ?? (Provinces.TryGetValue(DefaultProvinceCode ?? "", out var name) ? _defaultProvince = name : DefaultProvinceCode);
+            set => _defaultProvince = value;
+        }
 
         public string Email { get; set; }
         /// <summary>MD5 of the password (UtilCrypto.ComputeMd5).</summary>
