@@ -16,7 +16,9 @@ namespace WebSite.Tests
         [Fact]
         public void StartCreatesBaseDataOnce()
         {
-            Site.Get("/ErrorPages/Oups.aspx");
+            // The first start on a new database sets Version 548; the default group and the gift-card
+            // specification come at the next start, after which nothing is created again.
+            Site.Restart();
             for (var start = 0; start < 2; start++)
             {
                 Assert.DoesNotContain("ERROR", Site.LastStartLog());
@@ -25,15 +27,14 @@ namespace WebSite.Tests
                     Assert.Equal(1, CountCode(code));
                 }
                 Assert.Equal("548", Site.Scalar("select [value] from settings where [key] = 'Version'"));
-                Assert.Equal(1, Site.Count("select count(*) from stores"));
                 Assert.Equal(Site.Scalar("select min(id) from stores").ToString(), Site.Scalar("select [value] from settings where [key] = 'DefaultStore'"));
                 Assert.Equal(Site.Scalar("select min(id) from stickers").ToString(), Site.Scalar("select [value] from settings where [key] = 'IdStickerDefault'"));
+                Assert.Equal(Site.Scalar("select min(id) from Specifications").ToString(), Site.Scalar("select [value] from settings where [key] = 'IdSpecificationGiftCard'"));
+                foreach (var table in new[] { "stores", "stickers", "groups", "QuickSelectPages", "Specifications", "Promotions", "category" })
+                {
+                    Assert.Equal(1, Site.Count($"select count(*) from {table}"));
+                }
                 Assert.Equal(3, Site.Count("select count(*) from taxes"));
-                Assert.Equal(1, Site.Count("select count(*) from groups"));
-                Assert.Equal(1, Site.Count("select count(*) from QuickSelectPages"));
-                Assert.Equal(1, Site.Count("select count(*) from Specifications"));
-                Assert.Equal(1, Site.Count("select count(*) from Promotions"));
-                Assert.Equal(1, Site.Count("select count(*) from category"));
                 if (start == 0)
                 {
                     Site.Restart();
@@ -164,6 +165,16 @@ namespace WebSite.Tests
             finally
             {
                 Site.SetSetting("TmpPage", "false");
+                Site.SetSetting("UrlExternal", "https://boutique.example/");
+                Site.Restart();
+            }
+            try
+            {
+                Assert.Equal("https://boutique.example/", Site.Get("/").Headers.Location.ToString());
+            }
+            finally
+            {
+                Site.SetSetting("UrlExternal", null);
                 Site.Restart();
             }
         }
