@@ -29,9 +29,5 @@ namespace Oblelor
         public bool HasPermission(Pos.Shared.Permission permission) => (Permissions & permission) == permission;
 
         public override string ToString() => $"#{Id} {Username}";
-
-        public override bool Equals(object obj) => obj is Employee other && other.Id == Id && other.Username == Username;
-
-        public override int GetHashCode() => Id;
     }
 }
