@@ -149,31 +149,25 @@ namespace WebSite.Tests
         {
             Site.SetSetting("TmpPage", "true");
             Site.Insert("CustomRedirects", "{\"Prefix\":\"/ancienne-boutique\",\"Redirect\":\"/fr/\"}");
-            Site.Restart();
             try
             {
+                Site.Restart();
                 var home = Site.Get("/");
                 Assert.Equal(HttpStatusCode.OK, home.StatusCode);
                 Assert.Contains("<h1>Contact</h1>", home.Content.ReadAsStringAsync().Result);
 
-                // Mono answers 404, now and then (about 1 in 30), to a request that a handler ended
-                // with a redirect: the same request is asked again.
-                var old = Enumerable.Range(0, 3).Select(i => Site.Get("/ancienne-boutique/produit-12")).First(r => r.StatusCode != HttpStatusCode.NotFound);
+                var old = Site.Get("/ancienne-boutique/produit-12");
                 Assert.Equal(HttpStatusCode.MovedPermanently, old.StatusCode);
                 Assert.Equal("/fr/", old.Headers.Location.ToString());
-            }
-            finally
-            {
+
                 Site.SetSetting("TmpPage", "false");
                 Site.SetSetting("UrlExternal", "https://boutique.example/");
                 Site.Restart();
-            }
-            try
-            {
                 Assert.Equal("https://boutique.example/", Site.Get("/").Headers.Location.ToString());
             }
             finally
             {
+                Site.SetSetting("TmpPage", "false");
                 Site.SetSetting("UrlExternal", null);
                 Site.Restart();
             }
