@@ -122,7 +122,7 @@ src=""{video.GetThumbmailUrl()}"" onclick=""swapImageWithParent(this)""  />");
             }
             else if (!oProduct.CanBeAddedToCart(SessionVariable.CurrentOrder))
             {
-                sb.AppendFormat("title=\"{1}\" onclick=\"addToCart({0}, this, true)\"><div class=\"product-add-to-cart-delay\"></div>", oProduct.Id, InternetOrder.OutOfStockText);
+                sbAdd.AppendFormat("title=\"{1}\" onclick=\"addToCart({0}, this, true)\"><div class=\"product-add-to-cart-delay\"></div>", oProduct.Id, InternetOrder.OutOfStockText);
             }
             else if (oProduct.Price == 0) // Detail
             {

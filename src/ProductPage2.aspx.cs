@@ -918,7 +918,7 @@ namespace WebSite
 			Attribut attribut = Db.Attributs.Cache(Settings.Current.SortingDefaultAttrib);
 			// A value of 0 means there is no primary value to match, so suggestions keep their
 			// default thumbnail.
-			ushort primaryAttributValueToMatch = attribut != null ? (_product.GetAttribValues(attribut.Id)?.FirstOrDefault() ?? 0) : 0;
+			ushort primaryAttributValueToMatch = attribut != null ? (_product.GetAttribValues(attribut.Id)?.FirstOrDefault() ?? 0) : (ushort)0;
 			List<ProductApi> prods2 = new List<ProductApi>();
 			var lang = Translation.Lang;
 			var order = SessionVariable.CurrentOrder;

@@ -11,6 +11,10 @@ GO
 
 -- used by: Admin/Patch.aspx.cs, Admin/POS_Delete.aspx.cs
 CREATE TABLE [dbo].[CashierCounts] (
+    [id] int identity(1,1) not null primary key,
+    [idStore] int NULL,
+    [Date] datetime NULL,
+    [data] varbinary(max) NULL,
     [idPos] int NULL,
     [IsOtherPaymentsReconcile] bit NOT NULL DEFAULT (0),
     [IsCashReconcile] bit NOT NULL DEFAULT (1)
@@ -120,7 +124,8 @@ CREATE TABLE [dbo].[Order] (
     [DateCreated] datetime NULL,
     [IsRestockFromATransfer] bit NOT NULL DEFAULT (0),
     [DeliveryOption] int NOT NULL DEFAULT (0),
-    [ShipSticker] bit NOT NULL DEFAULT (0)
+    [ShipSticker] bit NOT NULL DEFAULT (0),
+    [data] varbinary(max) NULL
 )
 GO
 
@@ -135,7 +140,8 @@ CREATE TABLE [dbo].[OrderLine] (
     [tax1] decimal(18,4) NULL,
     [tax2] decimal(18,4) NULL,
     [InvBefore] decimal(18,4) NOT NULL DEFAULT (0),
-    [Cost] money NULL
+    [Cost] money NULL,
+    [data] varbinary(max) NULL
 )
 GO
 
@@ -286,5 +292,37 @@ CREATE TABLE [dbo].[ScheduleItems] (
     [Action] nvarchar(100) NOT NULL,
     [Data] nvarchar(max) NULL,
     [Done] bit NOT NULL DEFAULT (0)
+)
+GO
+
+-- used by: Unsubscribe.aspx.cs, Inscription_Journal.aspx.cs, fr/emails (Newsletter.CampaignRecipient)
+CREATE TABLE [dbo].[CampaignRecipients] (
+    [IdUnique] uniqueidentifier NOT NULL PRIMARY KEY,
+    [IdUser] int NOT NULL DEFAULT (0),
+    [Email] nvarchar(255) NULL,
+    [UnsubscribeByUser] bit NOT NULL DEFAULT (0)
+)
+GO
+
+-- used by: admin/Portfolio.aspx.cs, fr/Project.aspx.cs (WebSite.Pages.Portfolio)
+CREATE TABLE [dbo].[Portfolios] (
+    [id] int identity(1,1) not null primary key,
+    [data] varbinary(max) NULL
+)
+GO
+
+-- used by: Pos/Shared/ProductFamily.cs (suggestions of the product pages)
+CREATE TABLE [dbo].[ProductFamilies] (
+    [id] int identity(1,1) not null primary key,
+    [data] varbinary(max) NULL
+)
+GO
+
+-- used by: WebSite.Report (admin/ReportPage.cs: the saved reports of a period)
+CREATE TABLE [dbo].[Reports] (
+    [id] int identity(1,1) not null primary key,
+    [DateStart] datetime NOT NULL,
+    [Type] int NOT NULL,
+    [data] varbinary(max) NULL
 )
 GO

@@ -1,7 +1,61 @@
+using System.Collections.Generic;
+using System.Linq;
+using Newtonsoft.Json;
+using Pos.Shared;
+using WebSite.Models;
+
 namespace Oblelor
 {
     /// <summary>An attribute of products, such as size or colour (table attributs).</summary>
     public class Attribut : StandardObject
     {
+        public string NameFr { get; set; }
+        public string NameEn { get; set; }
+        /// <summary>The values, in the order they are shown.</summary>
+        public List<AttributValue> Values { get; set; } = new List<AttributValue>();
+        /// <summary>Attributes are shown by this order.</summary>
+        public int DisplayOrder { get; set; }
+        /// <summary>The variants of a product are chosen by this attribute.</summary>
+        public bool IsMatrix { get; set; }
+        public bool VisibleOnline { get; set; }
+        /// <summary>The value is added to the product's title (TitleWeb).</summary>
+        public bool AddToDescription { get; set; }
+        /// <summary>The product page filters the variants by this attribute.</summary>
+        public bool FilterProductPage { get; set; }
+        /// <summary>Sent to the page with the product's data, not listed with the attributes.</summary>
+        public bool ExportOnline { get; set; }
+        /// <summary>An attribute whose values group this one's (a colour's shade); 0 for none.</summary>
+        public int IdAttributeBasedOn { get; set; }
+
+        [JsonIgnore]
+        public string Name => Translation.Lang == "en" && !string.IsNullOrWhiteSpace(NameEn) ? NameEn : NameFr;
+
+        public AttributValue GetValue(ushort id) => Values.FirstOrDefault(v => v.Id == id);
+
+        [JsonIgnore]
+        public IEnumerable<AttributValue> ValuesSorted => Values;
+
+        /// <summary>The position of each value (by id) in the order they are shown.</summary>
+        public Dictionary<ushort, int> GetSortingOrder()
+        {
+            var order = new Dictionary<ushort, int>();
+            foreach (var value in Values)
+            {
+                if (!order.ContainsKey(value.Id))
+                {
+                    order[value.Id] = order.Count;
+                }
+            }
+            return order;
+        }
+
+        /// <summary>The attribute for the page's script; with onlyValuesGiven, only those values (those the products use).</summary>
+        public MiniAttrib ToMini(bool onlyValuesGiven, HashSet<ushort> values) => new MiniAttrib
+        {
+            Id = Id,
+            Title = Name,
+            Values = Values.Where(v => !onlyValuesGiven || (values != null && values.Contains(v.Id)))
+                .Select(v => new MiniAttribValue { Id = v.Id, Text = v.Title }).ToList(),
+        };
     }
 }

@@ -7,7 +7,7 @@ using WebSite;
 namespace Oblelor
 {
     /// <summary>Settings stored as key and value in the settings table, read once and kept in memory.</summary>
-    public class SettingsBase : ISettings
+    public class SettingsBase
     {
         protected readonly ConcurrentDictionary<string, string> Values = new ConcurrentDictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 

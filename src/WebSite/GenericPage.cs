@@ -11,8 +11,17 @@ namespace WebSite
         private static readonly DatabaseWithNotification<GenericPage> _table = new DatabaseWithNotification<GenericPage>("GenericPages", null);
 
         public Bilingual Path { get; set; } = new Bilingual();
+        public Bilingual Title { get; set; } = new Bilingual();
+        public Bilingual Content { get; set; } = new Bilingual();
+        public Bilingual MetaDescription { get; set; } = new Bilingual();
+        public Bilingual MetaKeywords { get; set; } = new Bilingual();
+        public bool Visible { get; set; }
 
         public static List<GenericPage> FindAll() => _table.Find();
+
+        public static GenericPage Select(int id) => _table.Get(id);
+
+        public void Save() => _table.Upsert(this);
 
         /// <summary>Routes the page's path of each language to that language's generic.aspx, with the page's id.</summary>
         public void RegisterRoute()

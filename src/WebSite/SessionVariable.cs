@@ -36,6 +36,9 @@ namespace WebSite
             set => Context.Session["CurrentCustomerId"] = value;
         }
 
+        /// <summary>The products the signed-in customer wishes; null for none.</summary>
+        public static System.Collections.Generic.Dictionary<int, DateTime> CurrentWishlist => CurrentCustomer?.Wishlist;
+
         public static Customer CurrentCustomer => CurrentCustomerId == 0 ? null : GlobalDb.DefaultNotNull.Customers.Get(CurrentCustomerId);
 
         /// <summary>The customer signed in with a password in this session.</summary>

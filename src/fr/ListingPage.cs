@@ -12,7 +12,7 @@ using Oblelor.Database;
 using Pos.Shared;
 using Settings = Pos.Shared.Settings;
 using WebSite.Models;
-using ScriptManagerExtentions = WebSiteShareCode.ScriptManagerExtentions;
+using ScriptManagerExtentions = WebSite.ScriptManagerExtentions;
 
 namespace WebSite.Fr
 {
@@ -418,7 +418,7 @@ src=""{1}"" onclick=""swapImageWithParent(this)""  />", HttpUtility.HtmlEncode(o
             }
             else if (!oProduct.CanBeAddedToCart(SessionVariable.CurrentOrder))
             {
-                sb.AppendFormat("title=\"{1}\" onclick=\"addToCart({0}, this, true)\"><div class=\"product-add-to-cart-delay\"></div>", oProduct.Id, InternetOrder.OutOfStockText);
+                addToCart.AppendFormat("title=\"{1}\" onclick=\"addToCart({0}, this, true)\"><div class=\"product-add-to-cart-delay\"></div>", oProduct.Id, InternetOrder.OutOfStockText);
             }
             else if (oProduct.Price == 0)
             {

@@ -33,6 +33,23 @@ namespace Oblelor.Database
 
         public virtual T Get(int id) => Select(" where id = @id", new[] { new SqlParameter("@id", id) }).FirstOrDefault();
 
+        /// <summary>The object of the given id, read once per request.</summary>
+        public T Cache(int id)
+        {
+            var items = System.Web.HttpContext.Current?.Items;
+            var key = Table + "#" + id;
+            if (items?[key] is T cached)
+            {
+                return cached;
+            }
+            var obj = Get(id);
+            if (items != null && obj != null)
+            {
+                items[key] = obj;
+            }
+            return obj;
+        }
+
         protected List<T> Select(string where, SqlParameter[] parameters)
         {
             var list = new List<T>();

@@ -1,4 +1,8 @@
 using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using System.Web;
+using Newtonsoft.Json;
 using Oblelor;
 using WebSite;
 
@@ -12,8 +16,48 @@ namespace Pos.Shared
         public int IdParent { get; set; }
         public CategoryType Type { get; set; }
 
+        public string DescriptionFr { get; set; }
+        public string DescriptionEn { get; set; }
+        /// <summary>The text of its tile among the sub-categories of its parent.</summary>
+        public string DescriptionSubCatFr { get; set; }
+        public string DescriptionSubCatEn { get; set; }
+        public Bilingual SeoTitle { get; set; } = new Bilingual();
+        public Bilingual SeoDescription { get; set; } = new Bilingual();
+        /// <summary>Its picture (table images); 0 for none.</summary>
+        public int ImageId { get; set; }
+        public bool Active { get; set; } = true;
+        /// <summary>Holds no products of its own: its listing shows its sub-categories as tiles.</summary>
+        public bool WithoutProduct { get; set; }
+        /// <summary>Categories are shown by this order, then by title.</summary>
+        public int DisplayOrder { get; set; }
+        /// <summary>A text added to the page of each of its products.</summary>
+        public string DescriptionIncludedFr { get; set; }
+        public string DescriptionIncludedEn { get; set; }
+        /// <summary>Its description is added to the page of each of its products.</summary>
+        public bool IncludeDescriptionInProduct { get; set; }
+
+        private static bool English => Translation.Lang == "en";
+
         /// <summary>The title in the current language (French when there is no English one).</summary>
-        public string Title => Translation.Lang == "en" && !string.IsNullOrWhiteSpace(TitleEn) ? TitleEn : TitleFr;
+        public string Title => English && !string.IsNullOrWhiteSpace(TitleEn) ? TitleEn : TitleFr;
+
+        public string GetTitle(string lang) => lang == "en" && !string.IsNullOrWhiteSpace(TitleEn) ? TitleEn : TitleFr;
+
+        [JsonIgnore]
+        public string Description => English && !string.IsNullOrWhiteSpace(DescriptionEn) ? DescriptionEn : DescriptionFr;
+
+        [JsonIgnore]
+        public string DescriptionSubCat => English && !string.IsNullOrWhiteSpace(DescriptionSubCatEn) ? DescriptionSubCatEn : DescriptionSubCatFr;
+
+        [JsonIgnore]
+        public string DescriptionIncluded => English && !string.IsNullOrWhiteSpace(DescriptionIncludedEn) ? DescriptionIncludedEn : DescriptionIncludedFr;
+
+        [JsonIgnore]
+        public bool IsVisibleOnline => Active;
+
+        /// <summary>A link to its listing, with rel=nofollow when nofollow.</summary>
+        public string GetLink(bool nofollow) =>
+            $"<a href=\"{HttpUtility.HtmlAttributeEncode(GetUrl())}\"{(nofollow ? " rel=\"nofollow\"" : "")}>{HttpUtility.HtmlEncode(Title)}</a>";
 
         /// <summary>The titles from below the root down to this category, separated by " > ".</summary>
         public string GetTitleFull()
@@ -28,5 +72,62 @@ namespace Pos.Shared
         }
 
         public string GetTitleWithSupplierTag() => Type == CategoryType.Supplier ? Title + " (fournisseur)" : Title;
+
+        /// <summary>The ids of its parents, the nearest first, up to the root.</summary>
+        [JsonIgnore]
+        public List<int> IdCategoryParents
+        {
+            get
+            {
+                var ids = new List<int>();
+                var categories = GlobalDb.DefaultNotNull.Categories;
+                for (var c = IdParent == 0 ? null : categories.Cache(IdParent); c != null && c.Id != Id && !ids.Contains(c.Id); c = c.IdParent == 0 ? null : categories.Cache(c.IdParent))
+                {
+                    ids.Add(c.Id);
+                }
+                return ids;
+            }
+        }
+
+        /// <summary>Its sub-categories, active ones only unless includeInactive, in the order they are shown.</summary>
+        public List<Category> GetChildren(bool includeInactive = false) =>
+            GlobalDb.DefaultNotNull.Categories.Find().Where(c => c.IdParent == Id && c.Id != Id && (includeInactive || c.Active))
+                .OrderBy(c => c.DisplayOrder).ThenBy(c => c.Title).ToList();
+
+        [JsonIgnore]
+        public List<int> IdChildren => GetChildren(true).Select(c => c.Id).ToList();
+
+        /// <summary>Its listing's address: its products, or a brand's.</summary>
+        public string GetUrl()
+        {
+            var listing = new ProductListing(GlobalDb.DefaultNotNull);
+            if (Type == CategoryType.Brand)
+            {
+                listing.AddBrand(Id);
+            }
+            else
+            {
+                listing.IdCategory = Id;
+            }
+            return listing.ToUrl();
+        }
+
+        /// <summary>Its picture, else the picture of the first of the products that has one.</summary>
+        public string GetImageUrl(IEnumerable<Product> products) =>
+            ImageId != 0 ? Product.GetUrlPicture(ImageId, Title, 300) : products.FirstOrDefault(p => p.HasPicture)?.GetPictureUrl(300);
+
+        /// <summary>The links to its parents and itself, as the listing shows them.</summary>
+        public string GetBreadcrumb(ProductListing listing)
+        {
+            var sb = new StringBuilder("<nav class=\"breadcrumb\">");
+            foreach (var link in listing.GetBreadcumbLinks())
+            {
+                sb.AppendFormat("<a href=\"{0}\">{1}</a> &gt; ", HttpUtility.HtmlAttributeEncode(link.a), HttpUtility.HtmlEncode(link.c));
+            }
+            sb.AppendFormat("<span>{0}</span></nav>", HttpUtility.HtmlEncode(Title));
+            return sb.ToString();
+        }
+
+        public void Save() => GlobalDb.DefaultNotNull.Categories.Upsert(this);
     }
 }

@@ -27,11 +27,18 @@ namespace Pos.Shared
             set => _defaultProvince = value;
         }
 
+        /// <summary>The customer groups (table groups) the customer is in.</summary>
+        public HashSet<int> IdGroups { get; set; }
+        /// <summary>The products the customer wishes, with the date each was added.</summary>
+        public Dictionary<int, DateTime> Wishlist { get; set; }
+
         public string Email { get; set; }
         /// <summary>MD5 of the password (UtilCrypto.ComputeMd5).</summary>
         public string Password { get; set; }
         public string FirstName { get; set; }
         public string LastName { get; set; }
+
+        public string Name => $"{FirstName} {LastName}".Trim();
         public string Phone { get; set; }
         public string Cell { get; set; }
         public string Address1 { get; set; }

@@ -16,7 +16,29 @@ namespace Pos.Shared
 
         public static List<Store> ActiveStoresOnline => ActiveStores.Where(s => s.VisibleOnline).ToList();
 
+        /// <summary>The stores online the order sees: its own when the customer picked one, else all; all for no order.</summary>
+        public static IEnumerable<Store> GetActiveStoresOnline(InternetOrder order) =>
+            order != null && order.IdStore != 0 && Pos.Shared.Settings.Current.PickStoreEnable
+                ? ActiveStoresOnline.Where(s => s.Id == order.IdStore)
+                : ActiveStoresOnline;
+
+        /// <summary>The variants of the group (products of that GroupByKey) shown online, or all of them; null for no key.</summary>
+        public static List<Product> GetGroupOf(string groupByKey, bool evenNotOnline = false) =>
+            string.IsNullOrWhiteSpace(groupByKey) ? null
+                : Product.All().Where(p => string.Equals(p.GroupByKey, groupByKey, System.StringComparison.OrdinalIgnoreCase) && (evenNotOnline || p.CanBeViewOnline)).ToList();
+
+        /// <summary>The variants shown online of the group whose key reads so in an address (Product.UriKey).</summary>
+        public static List<Product> GetGroupOfFromUri(string uriKey) =>
+            Product.All().Where(p => !string.IsNullOrWhiteSpace(p.GroupByKey) && p.CanBeViewOnline && Product.UriKey(p.GroupByKey) == Product.UriKey(uriKey)).ToList();
+
         public static IEnumerable<Store> StoresThatCanDelivery(InternetOrder order, DeliveryOption delivery) =>
             ActiveStoresOnline.Where(s => s.Can(delivery));
+
+        public static Promotion GetPromotion(int id) => Promotion.Cache(id);
+
+        public static List<Promotion> GetPromotions() => Promotion.FindAll();
+
+        /// <summary>A promotion gives loyalty points.</summary>
+        public static bool HasPoint => Promotion.FilterByPoints(GetPromotions()).Any();
     }
 }

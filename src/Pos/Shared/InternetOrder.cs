@@ -37,6 +37,44 @@ namespace Pos.Shared
 
         public string Currency => "CAD";
 
+        /// <summary>What a product that can't be added to the cart for want of stock says.</summary>
+        public static string OutOfStockText => Translation.GetText("OutOfStock");
+
+        /// <summary>Earns loyalty points: the order has a customer.</summary>
+        [JsonIgnore]
+        public bool CanHavePoints => IdCustomer != 0;
+
+        /// <summary>The promotions running for this order that give the product the largest rebate, alone and in a group.</summary>
+        public PromotionPercentage GetBestPromotion(Product product)
+        {
+            var best = new PromotionPercentage();
+            if (product == null || product.Price == 0)
+            {
+                return best;
+            }
+            foreach (var promotion in Promotion.FilterByContext(Promotion.FindAll(), this).Where(p => p.Points == 0 && p.IsAffecting(product)))
+            {
+                var percentage = promotion.RebateAmount(product) * 100 / product.Price;
+                if (promotion.IsGroup)
+                {
+                    if (best.GroupPromo == null || percentage > best.GroupPercentage)
+                    {
+                        best.GroupPromo = promotion;
+                        best.GroupPercentage = percentage;
+                    }
+                }
+                else if (best.SinglePromo == null || percentage > best.SinglePercentage)
+                {
+                    best.SinglePromo = promotion;
+                    best.SinglePercentage = percentage;
+                }
+            }
+            return best;
+        }
+
+        /// <summary>The product's price for this order: with the best promotion of the product alone.</summary>
+        public decimal GetPriceOf(Product product) => product.Price - (GetBestPromotion(product).SinglePromo?.RebateAmount(product) ?? 0);
+
         [JsonIgnore]
         public Customer Customer => IdCustomer == 0 ? null : GlobalDb.DefaultNotNull.Customers.Get(IdCustomer);
 
@@ -76,6 +114,20 @@ namespace Pos.Shared
         {
             IdStore = idStore;
             cookies?.SetStore(idStore);
+        }
+
+        /// <summary>Adds the quantity of the product: to its line when the order has one, else on a new line at the product's price.</summary>
+        public void AddItem(Product product, decimal qty)
+        {
+            var line = Lines.FirstOrDefault(l => l.IdProduct == product.Id);
+            if (line == null)
+            {
+                Lines.Add(new OrderLine { IdProduct = product.Id, Product = product, Qty = qty, UnitPrice = product.Price });
+            }
+            else
+            {
+                line.Qty += qty;
+            }
         }
 
         /// <summary>Finds each line's product again and prices the lines of a cart at the product's price.</summary>

@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using Newtonsoft.Json;
 
 namespace Pos.Shared
@@ -7,6 +10,32 @@ namespace Pos.Shared
         public int IdProduct { get; set; }
         public decimal Qty { get; set; }
         public decimal UnitPrice { get; set; }
+
+        /// <summary>Qty, as the listing names it.</summary>
+        [JsonIgnore]
+        public decimal Quantity { get => Qty; set => Qty = value; }
+
+        /// <summary>The promotion the line's price comes from.</summary>
+        [JsonIgnore]
+        public Promotion PromotionActive { get; set; }
+
+        /// <summary>The unit price set by hand (or with the rebate), instead of UnitPrice.</summary>
+        public decimal? UnitPriceOverrided { get; set; }
+
+        /// <summary>Dollars that earn points: the line's amount times the points per dollar of each points promotion affecting its product.</summary>
+        public decimal ComputePointsValue(IEnumerable<Promotion> pointPromotions)
+        {
+            var product = Product ?? Pos.Shared.Product.Cache(IdProduct);
+            if (product == null || product.NoPoints)
+            {
+                return 0;
+            }
+            var amount = (UnitPriceOverrided ?? UnitPrice) * Qty;
+            return pointPromotions.Where(p => p.IsAffecting(product)).Sum(p => amount * p.Points);
+        }
+
+        /// <summary>The whole points of a points value.</summary>
+        public static int ValueToPoints(decimal value) => (int)Math.Floor(value);
 
         /// <summary>The line's product; null when it is no longer sold.</summary>
         [JsonIgnore]

@@ -1,4 +1,12 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Text;
+using System.Web;
+using Newtonsoft.Json;
 using Oblelor;
+using WebSite;
 
 namespace Pos.Shared
 {
@@ -20,6 +28,467 @@ namespace Pos.Shared
         /// <summary>Shipping cost of the product; -1: none.</summary>
         public decimal ShippingCost { get; set; }
         public bool NotDisplayWebSite { get; set; }
+
+        public string DescriptionFr { get; set; }
+        public string DescriptionEn { get; set; }
+        /// <summary>The categories the product is in (not their parents).</summary>
+        public HashSet<int> IdCategories { get; set; } = new HashSet<int>();
+        public int IdCategoryDefault { get; set; }
+        public int IdCategoryBrand { get; set; }
+        /// <summary>The primary picture (table images).</summary>
+        public int PictureId { get; set; }
+        /// <summary>All the pictures, the primary one first.</summary>
+        public List<int> Pictures { get; set; } = new List<int>();
+        public List<Video> Videos { get; set; } = new List<Video>();
+        public DateTime DateCreated { get; set; }
+        /// <summary>The date a pre-ordered product arrives, or the date of an event.</summary>
+        public DateTime AvailableAt { get; set; }
+        /// <summary>A favourite (star) product, since DateProductStar.</summary>
+        public bool IsFavorite { get; set; }
+        public DateTime DateProductStar { get; set; }
+        /// <summary>The variants of one product share this key.</summary>
+        public string GroupByKey { get; set; }
+        /// <summary>The values (ids of Attribut.Values) of each attribute, by attribute id.</summary>
+        public Dictionary<int, HashSet<ushort>> AttributeValues { get; set; }
+        /// <summary>The inventory at each store, by store id.</summary>
+        public Dictionary<int, ProductInventory> Inventories { get; set; }
+        /// <summary>The specifications (table Specifications) the customer gives when ordering it.</summary>
+        public List<int> Specifications { get; set; }
+        /// <summary>Ordered before it arrives on AvailableAt; otherwise shown as soon available until then.</summary>
+        public bool PreOrder { get; set; }
+        /// <summary>Volume of a product sold in several formats (the variant's format).</summary>
+        public decimal Volume { get; set; }
+        public string Keywords { get; set; }
+        public Bilingual SeoTitle { get; set; } = new Bilingual();
+        public Bilingual SeoDescription { get; set; } = new Bilingual();
+        /// <summary>The note shown to the cashiers (and online with the setting WebDisplayScreenNote).</summary>
+        public string NoteScreen { get; set; }
+        /// <summary>Only sold at the store, not shipped by mail.</summary>
+        public bool CannotBeShipped { get; set; }
+        /// <summary>The suppliers (categories of type Supplier) of the product.</summary>
+        public HashSet<int> IdCategorySuppliers { get; set; }
+        /// <summary>Only these customer groups see the product online; null for everyone.</summary>
+        public HashSet<int> IdGroupsVisible { get; set; }
+        /// <summary>Only the orders of these stores see the product online; null for all stores.</summary>
+        public HashSet<int> IdStoresVisible { get; set; }
+
+        /// <summary>A product made from its group of variants (GetTemplate), not stored.</summary>
+        [JsonIgnore]
+        public bool IsCombine { get; private set; }
+
+        /// <summary>The highest price of the variants of a combined product.</summary>
+        [JsonIgnore]
+        public decimal PriceMax { get; private set; }
+
+        private static bool English => Translation.Lang == "en";
+
+        [JsonIgnore]
+        public string Title => English && !string.IsNullOrWhiteSpace(TitleEn) ? TitleEn : TitleFr;
+
+        [JsonIgnore]
+        public string Description => English && !string.IsNullOrWhiteSpace(DescriptionEn) ? DescriptionEn : DescriptionFr;
+
+        /// <summary>The title followed by the values of the attributes added to the description (a variant's size, colour...).</summary>
+        [JsonIgnore]
+        public string TitleWeb
+        {
+            get
+            {
+                if (IsCombine || AttributeValues == null)
+                {
+                    return Title;
+                }
+                var extras = new List<string>();
+                foreach (var pair in AttributeValues)
+                {
+                    var attribut = GlobalDb.DefaultNotNull.Attributs.Cache(pair.Key);
+                    if (attribut != null && attribut.AddToDescription)
+                    {
+                        extras.AddRange(pair.Value.Select(v => attribut.GetValue(v)?.Title).Where(t => !string.IsNullOrWhiteSpace(t)));
+                    }
+                }
+                return extras.Count == 0 ? Title : Title + " " + string.Join(" ", extras);
+            }
+        }
+
+        /// <summary>The title without the values of the variant.</summary>
+        public string GetTitleNoExtra() => Title;
+
+        [JsonIgnore]
+        public Category CategoryBrand => IdCategoryBrand == 0 ? null : GlobalDb.DefaultNotNull.Categories.Get(IdCategoryBrand);
+
+        /// <summary>The product's categories with all their parents.</summary>
+        [JsonIgnore]
+        public HashSet<int> IdCategoriesComplete
+        {
+            get
+            {
+                var ids = new HashSet<int>();
+                var categories = GlobalDb.DefaultNotNull.Categories;
+                foreach (var id in IdCategories.Concat(new[] { IdCategoryDefault }).Where(i => i != 0))
+                {
+                    for (var c = categories.Get(id); c != null && ids.Add(c.Id); c = c.IdParent == 0 ? null : categories.Get(c.IdParent))
+                    {
+                    }
+                }
+                return ids;
+            }
+        }
+
+        /// <summary>The product's own page: /{lang}/p/{id}/{title}, /{lang}/p/{key} for a combined product.</summary>
+        public string GetUrl(string lang = null)
+        {
+            lang = lang ?? Translation.Lang;
+            if (IsCombine)
+            {
+                return $"/{lang}/p/{UriKey(GroupByKey)}";
+            }
+            var title = lang == "en" && !string.IsNullOrWhiteSpace(TitleEn) ? TitleEn : TitleFr;
+            return $"/{lang}/p/{Id}/{UriKey(title)}";
+        }
+
+        /// <summary>The text as it stands in an address: lower case, without accents, words joined by "-".</summary>
+        public static string UriKey(string text)
+        {
+            var sb = new StringBuilder();
+            foreach (var c in (text ?? "").Normalize(NormalizationForm.FormD).ToLowerInvariant())
+            {
+                if (CharUnicodeInfo.GetUnicodeCategory(c) == UnicodeCategory.NonSpacingMark)
+                {
+                    continue;
+                }
+                if (char.IsLetterOrDigit(c))
+                {
+                    sb.Append(c);
+                }
+                else if (sb.Length > 0 && sb[sb.Length - 1] != '-')
+                {
+                    sb.Append('-');
+                }
+            }
+            return sb.ToString().Trim('-');
+        }
+
+        /// <summary>The address of the picture #idFile (table images); null for none.</summary>
+        public static string GetUrlPicture(int idFile, string title, int size) => idFile == 0 ? null : $"/i/{idFile}.jpg";
+
+        public string GetPictureUrl(int size) => GetUrlPicture(PictureId, TitleWeb, size);
+
+        [JsonIgnore]
+        public string PictureUrl => GetPictureUrl(0);
+
+        [JsonIgnore]
+        public string PictureUrlThumbnail => GetPictureUrl(300);
+
+        [JsonIgnore]
+        public bool HasPicture => PictureId != 0;
+
+        /// <summary>The pictures of the product, the primary first.</summary>
+        [JsonIgnore]
+        public IEnumerable<int> PicturesIncludingCategories => new[] { PictureId }.Concat(Pictures).Where(id => id != 0).Distinct();
+
+        /// <summary>The videos of the product.</summary>
+        [JsonIgnore]
+        public IEnumerable<Video> VideosInherited => Videos ?? new List<Video>();
+
+        [JsonIgnore]
+        public IEnumerable<Video> VideosIncludingCategories => VideosInherited;
+
+        [JsonIgnore]
+        public bool IsGiftCard => Code == "CertificatCadeau";
+
+        /// <summary>Shown on the web site (at its address; Hidden ones are not listed).</summary>
+        [JsonIgnore]
+        public bool CanBeViewOnline => !NotDisplayWebSite;
+
+        /// <summary>Still bought from the supplier when out of stock.</summary>
+        [JsonIgnore]
+        public bool CanBeReorder => Status != ProductStatus.Disabled;
+
+        /// <summary>Can be ordered before it arrives, on AvailableAt.</summary>
+        [JsonIgnore]
+        public bool IsPreOrder => Type != ProductType.Event && PreOrder && AvailableAt > DateTime.Now;
+
+        public bool IsNewProduct() => DateCreated >= DateTime.Today.AddDays(-7 * Settings.Current.NewProductNbWeeks);
+
+        /// <summary>The inventory at the store, created empty when there is none.</summary>
+        public ProductInventory GetInventoryForStore(int idStore)
+        {
+            if (Inventories == null)
+            {
+                Inventories = new Dictionary<int, ProductInventory>();
+            }
+            if (!Inventories.TryGetValue(idStore, out var inventory))
+            {
+                inventory = Inventories[idStore] = new ProductInventory();
+            }
+            return inventory;
+        }
+
+        /// <summary>Quantity on hand at all stores.</summary>
+        [JsonIgnore]
+        public decimal InStock => Inventories?.Values.Sum(i => i.Qty) ?? 0;
+
+        /// <summary>Quantity the order can get: at its store when the customer picks one, else at the stores online.</summary>
+        public decimal QtyAvailableOnline(InternetOrder order)
+        {
+            if (order != null && order.IdStore != 0 && Settings.Current.PickStoreEnable)
+            {
+                return QtyAvailableOnline(order.IdStore);
+            }
+            return DatabaseInterface.ActiveStoresOnline.Sum(s => QtyAvailableOnline(s.Id));
+        }
+
+        public decimal QtyAvailableOnline(int idStore) => Inventories != null && Inventories.TryGetValue(idStore, out var inventory) ? inventory.Qty : 0;
+
+        /// <summary>In stock for the order (services always are; an event while places are left).</summary>
+        public bool IsInStock(InternetOrder order = null) => Type == ProductType.Service || QtyAvailableOnline(order) > 0;
+
+        /// <summary>
+        /// Can be ordered online: shown on the site, a single product (not a group), an event with
+        /// places left and not past, anything else in stock, pre-ordered, ordered from the supplier
+        /// on demand, or still bought from the supplier unless the settings keep products out of
+        /// stock out of the cart.
+        /// </summary>
+        public bool CanBeAddedToCart(InternetOrder order = null)
+        {
+            if (!CanBeViewOnline || IsCombine)
+            {
+                return false;
+            }
+            if (Type == ProductType.Event)
+            {
+                return AvailableAt >= DateTime.Today && IsInStock(order);
+            }
+            return IsInStock(order) || IsPreOrder || Status == ProductStatus.SpecialOrederOnly
+                || (CanBeReorder && !Settings.Current.PreventAddToCartIfOutOfStock);
+        }
+
+        /// <summary>The stores online that have it, for a title: " (Store: 3, Other: 1)"; empty when none has it.</summary>
+        public string GetInventoryHtmlForAllStores()
+        {
+            if (Type == ProductType.Service)
+            {
+                return "";
+            }
+            var lines = DatabaseInterface.ActiveStoresOnline.Select(s => new { s.Name, Qty = QtyAvailableOnline(s.Id) }).Where(s => s.Qty > 0)
+                .Select(s => $"{HttpUtility.HtmlAttributeEncode(s.Name)}: {s.Qty:0.##}").ToList();
+            return lines.Count == 0 ? "" : " (" + string.Join(", ", lines) + ")";
+        }
+
+        [JsonIgnore]
+        public DateTime DateAvailableAt => AvailableAt;
+
+        /// <summary>Arrives on AvailableAt, later than now, and cannot be pre-ordered.</summary>
+        [JsonIgnore]
+        public bool IsSoonAvailable => Type != ProductType.Event && !PreOrder && AvailableAt > DateTime.Now;
+
+        [JsonIgnore]
+        public bool IsPreOrderOrSoonAvailable => IsPreOrder || IsSoonAvailable;
+
+        /// <summary>The format of the variant: its volume.</summary>
+        [JsonIgnore]
+        public string TitleBulk => Volume.ToString("0.###");
+
+        [JsonIgnore]
+        public decimal VolumeNormalized => Volume;
+
+        /// <summary>The product's note for the screen.</summary>
+        [JsonIgnore]
+        public string NoteScreenWithCats => NoteScreen;
+
+        [JsonIgnore]
+        public IEnumerable<int> DistributorsEffective => IdCategorySuppliers ?? new HashSet<int>();
+
+        /// <summary>The category under the root that the default category is in.</summary>
+        [JsonIgnore]
+        public int IdCategoryRoot
+        {
+            get
+            {
+                var categories = GlobalDb.DefaultNotNull.Categories;
+                var seen = new HashSet<int>();
+                for (var c = categories.Get(IdCategoryDefault); c != null && seen.Add(c.Id); c = categories.Get(c.IdParent))
+                {
+                    if (c.IdParent == Oblelor.Database.DatabaseCategory.IdRoot || c.IdParent == 0)
+                    {
+                        return c.Id;
+                    }
+                }
+                return 0;
+            }
+        }
+
+        public bool CanViewByGroupEffective(IEnumerable<int> idGroups) =>
+            IdGroupsVisible == null || IdGroupsVisible.Count == 0 || (idGroups != null && idGroups.Any(IdGroupsVisible.Contains));
+
+        public bool CanViewByStoreEffective(int idStore) =>
+            IdStoresVisible == null || IdStoresVisible.Count == 0 || idStore == 0 || IdStoresVisible.Contains(idStore);
+
+        /// <summary>The key of the product's group; "#id" for a product in none.</summary>
+        [JsonIgnore]
+        public string GroupByKeyOrId => string.IsNullOrWhiteSpace(GroupByKey) ? "#" + Id : GroupByKey;
+
+        /// <summary>The variants of the product's group shown online; null when it is in none.</summary>
+        public List<Product> GetProductsSameGroup() => string.IsNullOrWhiteSpace(GroupByKey) ? null : DatabaseInterface.GetGroupOf(GroupByKey);
+
+        /// <summary>The product as the pages list it: its group combined (GetCombined) when products are grouped, else itself.</summary>
+        public Product GetTemplate()
+        {
+            if (IsCombine || !Settings.Current.GroupProducts)
+            {
+                return this;
+            }
+            var group = GetProductsSameGroup();
+            return group != null && group.Count > 1 ? GetCombined(group) : this;
+        }
+
+        /// <summary>
+        /// One product standing for the variants: the first one's titles, descriptions, categories and
+        /// picture, the lowest price (and the highest as PriceMax), the inventories summed.
+        /// </summary>
+        public static Product GetCombined(IList<Product> group)
+        {
+            var first = group.FirstOrDefault(p => p.HasPicture) ?? group[0];
+            var combined = (Product)first.MemberwiseClone();
+            combined.IsCombine = true;
+            combined.Price = group.Min(p => p.Price);
+            combined.PriceMax = group.Max(p => p.Price);
+            combined.IdCategories = new HashSet<int>(group.SelectMany(p => p.IdCategories ?? new HashSet<int>()));
+            combined.Inventories = new Dictionary<int, ProductInventory>();
+            foreach (var pair in group.Where(p => p.Inventories != null).SelectMany(p => p.Inventories))
+            {
+                var inventory = combined.GetInventoryForStore(pair.Key);
+                inventory.Qty += pair.Value.Qty;
+                inventory.QtyInTransfer += pair.Value.QtyInTransfer;
+                inventory.QtyOrdered += pair.Value.QtyOrdered;
+            }
+            combined.AttributeValues = null;
+            return combined;
+        }
+
+        /// <summary>The values of the attribute (ids of Attribut.Values); null when it has none.</summary>
+        public HashSet<ushort> GetAttribValues(int idAttribut) =>
+            AttributeValues != null && AttributeValues.TryGetValue(idAttribut, out var values) ? values : null;
+
+        /// <summary>The values of the attribute; for an attribute based on another, the values of that one that they stand for.</summary>
+        public HashSet<ushort> GetAttribValuesComplete(Attribut attribut)
+        {
+            if (attribut == null)
+            {
+                return null;
+            }
+            var values = GetAttribValues(attribut.Id);
+            if (values != null)
+            {
+                return values;
+            }
+            var basedOn = AttributeValues?.Keys.Select(id => GlobalDb.DefaultNotNull.Attributs.Cache(id)).FirstOrDefault(a => a != null && a.IdAttributeBasedOn == attribut.Id);
+            if (basedOn == null)
+            {
+                return null;
+            }
+            return new HashSet<ushort>(GetAttribValues(basedOn.Id).Select(basedOn.GetValue).Where(v => v?.ReferenceValues != null).SelectMany(v => v.ReferenceValues));
+        }
+
+        /// <summary>The titles of the attribute's values, separated by ", ".</summary>
+        public string GetAttributValuesStr(int idAttribut)
+        {
+            var values = GetAttribValues(idAttribut);
+            var attribut = GlobalDb.DefaultNotNull.Attributs.Cache(idAttribut);
+            return values == null || attribut == null ? null : string.Join(", ", values.Select(attribut.GetValue).Where(v => v != null).Select(v => v.Title));
+        }
+
+        public bool IsAttributSet(int idAttribut, ushort idValue) => GetAttribValues(idAttribut)?.Contains(idValue) ?? false;
+
+        /// <summary>The inventory at the store; with store 0, the inventories of the stores online summed.</summary>
+        public ProductInventory GetInventoryForStoreOrAllStores(int idStore)
+        {
+            if (idStore != 0)
+            {
+                return Inventories != null && Inventories.TryGetValue(idStore, out var inventory) ? inventory : new ProductInventory();
+            }
+            var total = new ProductInventory();
+            foreach (var store in DatabaseInterface.ActiveStoresOnline)
+            {
+                var inventory = GetInventoryForStoreOrAllStores(store.Id);
+                total.Qty += inventory.Qty;
+                total.QtyInTransfer += inventory.QtyInTransfer;
+                total.QtyOrdered += inventory.QtyOrdered;
+            }
+            return total;
+        }
+
+        /// <summary>Quantity ordered from the supplier for the store; with store 0, for the stores online.</summary>
+        public decimal GetQtyOrderedAtSupplier(int idStore) => GetInventoryForStoreOrAllStores(idStore).QtyOrdered;
+
+        /// <summary>
+        /// The price as the product page shows it, in the class given: with a promotion that lowers it,
+        /// the regular price struck out then the price with the rebate; else the price (from the lowest
+        /// to the highest for a combined product).
+        /// </summary>
+        public string GetPriceHtml(Promotion promotion, string cssClass)
+        {
+            var rebate = promotion?.RebateAmount(this) ?? 0;
+            if (rebate != 0)
+            {
+                return $"<div class=\"{cssClass}\"><del class=\"price-original\">{Price:c}</del> <span class=\"price-discount\">{Price - rebate:c}</span></div>";
+            }
+            var price = PriceMax > Price ? $"{Price:c} - {PriceMax:c}" : $"{Price:c}";
+            return $"<div class=\"{cssClass}\"><span class=\"price\">{price}</span></div>";
+        }
+
+        /// <summary>The product's pictures as img elements, the primary one first.</summary>
+        public string RenderImages()
+        {
+            var sb = new StringBuilder();
+            var title = HttpUtility.HtmlAttributeEncode(TitleWeb);
+            foreach (var id in PicturesIncludingCategories)
+            {
+                sb.Append($"<img class=\"product-image\" src=\"{GetUrlPicture(id, TitleWeb, 0)}\" alt=\"{title}\" />");
+            }
+            return sb.ToString();
+        }
+
+        /// <summary>The product of the given id, read once per request.</summary>
+        public static Product Cache(int id)
+        {
+            if (id == 0)
+            {
+                return null;
+            }
+            var items = HttpContext.Current?.Items;
+            var key = "Product#" + id;
+            if (items?[key] is Product cached)
+            {
+                return cached;
+            }
+            var product = GlobalDb.DefaultNotNull.Products.Get(id);
+            if (items != null && product != null)
+            {
+                items[key] = product;
+            }
+            return product;
+        }
+
+        /// <summary>All the products, read once per request.</summary>
+        internal static List<Product> All()
+        {
+            var items = HttpContext.Current?.Items;
+            if (items?["Product.All"] is List<Product> cached)
+            {
+                return cached;
+            }
+            var list = GlobalDb.DefaultNotNull.Products.Find();
+            if (items != null)
+            {
+                items["Product.All"] = list;
+            }
+            return list;
+        }
+
+        /// <summary>The products listed on the web site: shown online and not hidden.</summary>
+        public static List<Product> AllWebSite() => All().Where(p => p.CanBeViewOnline && p.Status != ProductStatus.Hidden).ToList();
 
         public void Save() => GlobalDb.DefaultNotNull.Products.Upsert(this);
     }

@@ -4,5 +4,12 @@ namespace Pos.Shared
     {
         Regular = 0,
         Hidden = 1,
+        HIDDEN = Hidden,
+        /// <summary>No longer bought from the supplier: sold while the inventory lasts.</summary>
+        Disabled = 2,
+        GRATUIT = Disabled,
+        /// <summary>Not kept in inventory: ordered from the supplier for each sale.</summary>
+        SpecialOrederOnly = 3,
+        ON_ORDER = SpecialOrederOnly,
     }
 }

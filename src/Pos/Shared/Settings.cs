@@ -7,7 +7,7 @@ using Oblelor;
 namespace Pos.Shared
 {
     /// <summary>The site's settings (table settings).</summary>
-    public class Settings : SettingsBase
+    public class Settings : SettingsBase, ISettings
     {
         private static Settings _current;
 
@@ -34,8 +34,31 @@ namespace Pos.Shared
         public PortfolioSettings ModulePortfolioSettings =>
             _modulePortfolioSettings ?? (_modulePortfolioSettings = JsonConvert.DeserializeObject<PortfolioSettings>(Get("_ModulePortfolioSettings") ?? "{}"));
 
-        /// <summary>The links of the admin links page: a JSON list of {Text, Url}.</summary>
-        public JArray Links => JArray.Parse(Get("Links") ?? "[]");
+        /// <summary>The links of the admin links page and of the home page's links module: a JSON list of {Title, Url}, each {Fr, En}.</summary>
+        public List<Link> Links => JsonConvert.DeserializeObject<List<Link>>(Get("Links") ?? "[]") ?? new List<Link>();
+
+        /// <summary>The home page (HomePageSetting in JSON), written by admin/ConfigureHomePage.</summary>
+        public string HomePageSettings => Get("_HomePageSettings");
+
+        public string HomePageMessageFr => Get("_HomePageMessageFr");
+        public string HomePageMessageEn => Get("_HomePageMessageEn");
+
+        /// <summary>The home page's banner module spans the page's width.</summary>
+        public bool BannerFullWidth => GetBool("_BannerFullWidth");
+
+        /// <summary>How many new products the home page shows.</summary>
+        public int NewProductCountMax => Util.StrToInt(Get("_NewProductCountMax"), 24);
+
+        /// <summary>How many favourite (star) products the home page shows.</summary>
+        public int NbStarProducts => Util.StrToInt(Get("_NbStarProducts"), 24);
+
+        /// <summary>HTML of the home page's modules when the page has no product template of its own.</summary>
+        public string NewProductsTemplate => Get("_NewProductsTemplate");
+        public string StarProductsTemplate => Get("_StarProductsTemplate");
+        public string LinksTemplate => Get("_LinksTemplate");
+
+        public string StarProductsDescriptionFr => Get("_StarProductsDescriptionFr");
+        public string StarProductsDescriptionEn => Get("_StarProductsDescriptionEn");
 
         public bool CanCreateAccount => GetBool("CanCreateAccount");
 
@@ -72,6 +95,55 @@ namespace Pos.Shared
         public string Email => Get("Email");
 
         public SmtpSetting Smtp => Newtonsoft.Json.JsonConvert.DeserializeObject<SmtpSetting>(GetPrivate("Smtp") ?? "{}");
+
+        /// <summary>The variants of a product (same GroupByKey) show as one product with a choice.</summary>
+        public bool GroupProducts => GetBool("GroupProducts");
+
+        /// <summary>A product out of stock cannot be put in the cart.</summary>
+        public bool PreventAddToCartIfOutOfStock => GetBool("PreventAddToCartIfOutOfStock");
+
+        /// <summary>A product is new for that many weeks after its creation (4 when not set).</summary>
+        public int NewProductNbWeeks => Util.StrToInt(GetPrivate("NewProductNbWeeks"), 4);
+
+        public int ProductNbSuggestions => Util.StrToInt(GetPrivate("ProductNbSuggestions"), 0);
+
+        /// <summary>Size in pixels of a product's primary picture.</summary>
+        public int DisplayProductPrimaryImageSize => Util.StrToInt(GetPrivate("DisplayProductPrimaryImageSize"), 300);
+
+        /// <summary>The product page shows the inventory of all stores as one line.</summary>
+        public bool DisplayProductOnlineInventoryIsAllStores => Util.ToBool(GetPrivate("DisplayProductOnlineInventoryIsAllStores"));
+
+        /// <summary>The attribute whose value picks a suggestion's picture.</summary>
+        public int SortingDefaultAttrib => GetInt("SortingDefaultAttrib");
+
+        public int MatrixMaxElementBeforeDropDown => GetInt("MatrixMaxElementBeforeDropDown");
+
+        public bool WebMatrixFilterSelectAllByDefault => GetBool("WebMatrixFilterSelectAllByDefault");
+
+        /// <summary>The customer sees the inventory of every store, not only of the order's store.</summary>
+        public bool PickStoreCanViewAllStore => GetBool("PickStoreCanViewAllStore");
+
+        /// <summary>The product page shows the quantity in stock rather than "in stock".</summary>
+        public bool WebDisplayInventory => GetBool("WebDisplayInventory");
+
+        public bool WebDisplayScreenNote => GetBool("WebDisplayScreenNote");
+
+        public bool TransferCountDisplay => GetBool("TransferCountDisplay");
+
+        public bool SupplierOrderCountDisplay => GetBool("SupplierOrderCountDisplay");
+
+        /// <summary>Products on a page of a listing (24 when not set).</summary>
+        public int NbProductsPerPage => Util.StrToInt(Get("NbProductsPerPage"), 24);
+
+        /// <summary>How many new products the new products' listing shows; 0 for all.</summary>
+        public int NewProductCountMaxListing => GetInt("NewProductCountMaxListing");
+
+        /// <summary>Visitors not signed in see the shop (true when not set).</summary>
+        public bool CanViewSiteAnonymous => Get("CanViewSiteAnonymous") == null || GetBool("CanViewSiteAnonymous");
+
+        /// <summary>StampExchangeNb loyalty points are worth StampExchangeValue dollars (100 for 1 when not set).</summary>
+        public double StampExchangeValue => double.TryParse(Get("StampExchangeValue"), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var value) ? value : 1;
+        public int StampExchangeNb => Util.StrToInt(Get("StampExchangeNb"), 100);
 
         public int IdStickerDefault => GetInt("IdStickerDefault");
 

@@ -21,6 +21,9 @@ namespace Pos.Shared
 
         public static bool IsFrench => Lang == "fr";
 
+        /// <summary>The other language of the site.</summary>
+        public static string LangInverted => Lang == "en" ? "fr" : "en";
+
         public static bool IsEnglish(string code) => string.Equals(code, "en", StringComparison.OrdinalIgnoreCase);
 
         private static Dictionary<string, Dictionary<string, string>> Texts
@@ -44,6 +47,31 @@ namespace Pos.Shared
         public static string GetText(string key)
         {
             return Texts.TryGetValue(key, out var byLang) && byLang.TryGetValue(Lang, out var text) ? text : key;
+        }
+
+        /// <summary>Where a text stands: alone (Info), or after other words (ToEnd: its first letter in lower case).</summary>
+        public enum Format
+        {
+            Info,
+            ToEnd,
+        }
+
+        public static string GetText(string key, Format format)
+        {
+            var text = GetText(key);
+            return format == Format.ToEnd && text.Length > 0 ? char.ToLower(text[0]) + text.Substring(1) : text;
+        }
+
+        /// <summary>The text of the key in the current language; the default value when it has none.</summary>
+        public static string GetText(string key, string defaultValue) =>
+            Texts.TryGetValue(key, out var byLang) && byLang.TryGetValue(Lang, out var text) ? text : defaultValue;
+
+        /// <summary>Sends the text under the key to the page's scripts (see Render).</summary>
+        public static void AddTextToPage(Page page, string key, string text)
+        {
+            var onPage = page.Items["texts"] as Dictionary<string, string> ?? new Dictionary<string, string>();
+            onPage[key] = text;
+            page.Items["texts"] = onPage;
         }
 
         /// <summary>Sends the text of the key to the page's scripts (see Render).</summary>

@@ -6,6 +6,10 @@ namespace Pos.Shared
 {
     public static class UtilUrl
     {
+        /// <summary>The address with the request's scheme and host before it; null for none.</summary>
+        public static string ToAbsoluteUrl(string url) =>
+            string.IsNullOrEmpty(url) || HttpContext.Current == null ? url : new Uri(HttpContext.Current.Request.Url, url).ToString();
+
         /// <summary>The URL without that parameter of its query; "/" when there is no URL.</summary>
         public static string RemoveQueryString(string url, string key)
         {

@@ -5,6 +5,32 @@ namespace Pos.Shared
 {
     public static class UtilWeb
     {
+        /// <summary>Adds the script file to the page, once.</summary>
+        public static void AddJs(Page page, string url) =>
+            page.ClientScript.RegisterClientScriptInclude(typeof(UtilWeb), url, url);
+
+        /// <summary>The text of the HTML without its tags; decoded (&amp;amp; to &amp;) when decode is true.</summary>
+        public static string StripHTML(string html, bool decode)
+        {
+            if (string.IsNullOrEmpty(html))
+            {
+                return html;
+            }
+            var text = System.Text.RegularExpressions.Regex.Replace(html, "<[^>]*>", " ");
+            text = System.Text.RegularExpressions.Regex.Replace(decode ? System.Web.HttpUtility.HtmlDecode(text) : text, @"\s+", " ");
+            return text.Trim();
+        }
+
+        /// <summary>Plain text as HTML: encoded, its line breaks as &lt;br&gt;.</summary>
+        public static string TextToHtml(this string text) =>
+            text == null ? null : System.Web.HttpUtility.HtmlEncode(text).Replace("\r\n", "<br>").Replace("\n", "<br>");
+
+        /// <summary>The CSS class that hides an element that is not visible.</summary>
+        public static string VisilityClass(bool visible) => visible ? "" : "hidden";
+
+        /// <summary>The date as the pages show it, in the current culture: 5 mars 2025.</summary>
+        public static string DateToString(System.DateTime date) => date.ToString("d MMMM yyyy");
+
         /// <summary>Declares a javascript variable holding the value in JSON, at the top of the page's form.</summary>
         public static void RegisterJavascriptVariable(Control control, string name, object value)
         {

@@ -5,6 +5,7 @@ namespace Oblelor.Modules.Google
     {
         public string item_id { get; set; }
         public string item_name { get; set; }
+        public string item_category { get; set; }
         public decimal price { get; set; }
         public decimal quantity { get; set; }
     }

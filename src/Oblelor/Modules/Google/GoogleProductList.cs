@@ -16,5 +16,16 @@ namespace Oblelor.Modules.Google
                 price = l.UnitPrice,
                 quantity = l.Qty,
             }).ToList();
+
+        /// <summary>The products as Google Analytics items (price with the order's best promotion), named in the language given.</summary>
+        public static List<GoogleProduct> GetGoogleProducts(IEnumerable<Product> products, DatabaseCategory categories, InternetOrder order, string lang) =>
+            products.Select(p => new GoogleProduct
+            {
+                item_id = p.Code ?? p.Id.ToString(),
+                item_name = lang == "en" && !string.IsNullOrWhiteSpace(p.TitleEn) ? p.TitleEn : p.TitleFr,
+                item_category = categories.Cache(p.IdCategoryDefault)?.GetTitle(lang),
+                price = p.Price - (order?.GetBestPromotion(p).SinglePromo?.RebateAmount(p) ?? 0),
+                quantity = 1,
+            }).ToList();
     }
 }

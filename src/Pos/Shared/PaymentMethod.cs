@@ -1,0 +1,18 @@
+namespace Pos.Shared
+{
+    /// <summary>How a customer pays (keys of Payments.Amounts); the spellings the pages use are aliases of one value.</summary>
+    public enum PaymentMethod
+    {
+        None = 0,
+        Cash = 1, Comptant = Cash,
+        Cheque = 2,
+        Debit = 3,
+        CreditCardVisa = 4,
+        CreditCardMasterCard = 5,
+        CreditCardAmex = 6,
+        GiftCard = 7,
+        PayPal = 8,
+        InteracTransfer = 9,
+        CreditNote = 21,
+    }
+}

@@ -1,0 +1,24 @@
+namespace Pos.Shared
+{
+    public static class PaymentModeUtil
+    {
+        /// <summary>The name of the payment method as the reports show it.</summary>
+        public static string ToString(PaymentMethod method)
+        {
+            switch (method)
+            {
+                case PaymentMethod.Cash: return "Comptant";
+                case PaymentMethod.Cheque: return "Chèque";
+                case PaymentMethod.Debit: return "Débit";
+                case PaymentMethod.CreditCardVisa: return "Visa";
+                case PaymentMethod.CreditCardMasterCard: return "MasterCard";
+                case PaymentMethod.CreditCardAmex: return "American Express";
+                case PaymentMethod.GiftCard: return "Carte cadeau";
+                case PaymentMethod.PayPal: return "PayPal";
+                case PaymentMethod.InteracTransfer: return "Virement Interac";
+                case PaymentMethod.CreditNote: return "Note de crédit";
+                default: return method.ToString();
+            }
+        }
+    }
+}

@@ -1,0 +1,17 @@
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Pos.Shared
+{
+    /// <summary>How a transaction was paid: the amount of each payment method, and the gift cards used.</summary>
+    public class Payments
+    {
+        public Dictionary<PaymentMethod, decimal> Amounts { get; set; } = new Dictionary<PaymentMethod, decimal>();
+        public List<GiftAmount> GiftCards { get; set; }
+
+        /// <summary>The methods that paid something.</summary>
+        public IEnumerable<PaymentMethod> Methods() => Amounts.Where(a => a.Value != 0).Select(a => a.Key);
+
+        public decimal Get(PaymentMethod method) => Amounts.TryGetValue(method, out var amount) ? amount : 0;
+    }
+}

@@ -1,0 +1,18 @@
+namespace Pos.Shared
+{
+    /// <summary>The inventory of a product at one store.</summary>
+    public class ProductInventory
+    {
+        /// <summary>Quantity on hand.</summary>
+        public decimal Qty { get; set; }
+        public decimal QtyMin { get; set; }
+        public decimal QtyMax { get; set; }
+        /// <summary>Quantity on its way from another store.</summary>
+        public decimal QtyInTransfer { get; set; }
+        /// <summary>Quantity ordered from the supplier, not received yet.</summary>
+        public decimal QtyOrdered { get; set; }
+
+        [Newtonsoft.Json.JsonIgnore]
+        public decimal InStock => Qty;
+    }
+}

@@ -1,0 +1,8 @@
+namespace Pos.Shared
+{
+    /// <summary>What Transaction.Find reads besides the transactions themselves.</summary>
+    public enum TransactionSearchOptions
+    {
+        None = 0,
+    }
+}

@@ -1,0 +1,20 @@
+namespace Pos.Shared
+{
+    /// <summary>What a point-of-sale transaction ([Order].type) records; the spellings the pages use are aliases of one value.</summary>
+    public enum TransactionType
+    {
+        None = 0,
+        /// <summary>A sale to a customer (with its returns as negative lines).</summary>
+        Sales = 1, Sale = Sales, Invoice = Sales, Regular = Sales, Payment = Sales, Delivery = Sales,
+        /// <summary>Goods received at the store, from a supplier or from another store.</summary>
+        TransfertIn = 2, Entry = TransfertIn,
+        /// <summary>Goods sent to another store (IdStoreTransferTo).</summary>
+        Transfer = 3,
+        /// <summary>Money taken from or put in the cash drawer.</summary>
+        PettyCash = 4,
+        /// <summary>Inventory counted or adjusted by an employee.</summary>
+        Inventory = 5, Adjust = Inventory,
+        /// <summary>Goods ordered from a supplier.</summary>
+        SupplierOrder = 6,
+    }
+}
