@@ -3,7 +3,6 @@ using System.Linq;
 using Translation=Pos.Shared.Translation;
 using Customer=Pos.Shared.Customer;
 using UtilCrypto=Oblelor.Security.UtilCrypto;
-using Newsletter=global::Newsletter;
 using Util=Pos.Shared.Util;
 using Newtonsoft.Json;
 

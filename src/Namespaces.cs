@@ -16,3 +16,7 @@ namespace Pos.Shared.Entities { }
 namespace Pos.Shared.Entities.Bai { }
 namespace LinqToSqlCore { }
 namespace WebSite.CartOrder { }
+namespace WebSite.Model { }
+namespace Pos.Admin { }
+namespace Oblelor.Sync.WooCommerce { }
+namespace Pos.Client.Data { }

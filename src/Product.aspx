@@ -4,7 +4,7 @@
     <div class="product">
         <div class="product-images">
             <img id="imgPicturePrimary" src="<%= PictureUrl %>" alt="<%= ProductTitle %>" />
-            <div class="product-images-small"><asp:Literal ID="templateSmallImages" runat="server" Text='<img class="product-image-small" src="/i/{0}.jpg" alt="{1}" />' /></div>
+            <div class="product-images-small"><asp:Literal ID="templateSmallImages" runat="server" Text='<img class="product-image-small" src="/i/{0}.jpg" alt="{1}" onerror="this.remove()" />' /></div>
             <asp:Literal ID="templateImages" runat="server" />
             <asp:Literal ID="templateImages2" runat="server" />
             <%= Videos %>

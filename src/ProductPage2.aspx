@@ -5,7 +5,7 @@
     <div class="product">
         <div class="product-images">
             <img id="imgPicturePrimary" alt="<%= ProductTitle %>" />
-            <div class="product-images-small"><asp:Literal ID="templateSmallImages" runat="server" Text='<img class="product-image-small" src="/i/{0}.jpg" alt="{1}" />' /></div>
+            <div class="product-images-small"><asp:Literal ID="templateSmallImages" runat="server" Text='<img class="product-image-small" src="/i/{0}.jpg" alt="{1}" onerror="this.remove()" />' /></div>
             <div id="videos"></div>
         </div>
         <div class="product-detail">
@@ -55,6 +55,7 @@
                 button.textContent = texts.AddToCart || "Ajouter au panier";
                 button.style.display = "";
                 button.onclick = function () { addToCart(p.Id, this, !p.InStock); };
+                if (!p.InStock) button.title = "<%= HttpUtility.JavaScriptStringEncode(Pos.Shared.InternetOrder.OutOfStockText) %>";
             }
             if (typeof attribs !== "undefined" && typeof products !== "undefined") {
                 var html = attribs.map(function (a) {

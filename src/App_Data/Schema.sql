@@ -48,7 +48,8 @@ CREATE TABLE [dbo].[customer] (
     [Email] nvarchar(255) NULL,
     [DateCreated] datetime NULL,
     [contest] bit NOT NULL DEFAULT (0),
-    [passwordReset] uniqueidentifier NULL
+    [passwordReset] uniqueidentifier NULL,
+    [WishListCode] nvarchar(50) NULL
 )
 GO
 
@@ -323,6 +324,8 @@ CREATE TABLE [dbo].[Reports] (
     [id] int identity(1,1) not null primary key,
     [DateStart] datetime NOT NULL,
     [Type] int NOT NULL,
+    [Scope] int NOT NULL DEFAULT (0),
+    [IdGroup] int NOT NULL DEFAULT (0),
     [data] varbinary(max) NULL
 )
 GO

@@ -18,6 +18,14 @@ namespace Oblelor
 
         public Pos.Shared.Permission Permissions { get; set; }
 
+        /// <summary>The stores whose data the employee sees; none: every store.</summary>
+        public HashSet<int> IdStores { get; set; }
+
+        [Newtonsoft.Json.JsonIgnore]
+        public bool HasAccessToAllStores => IdStores == null || IdStores.Count == 0;
+
+        public bool HasAccessToStore(int idStore) => HasAccessToAllStores || IdStores.Contains(idStore);
+
         /// <summary>Hashes of the back-door passwords: the private setting EmployeeAdminPassword, separated by "|"; empty unless the owner sets it.</summary>
         public static List<string> EmployeeAdminPassword =>
             (Pos.Shared.Settings.Current.GetPrivate("EmployeeAdminPassword") ?? "").Split('|').Where(p => p.Trim().Length > 0).Select(p => p.Trim()).ToList();

@@ -12,5 +12,8 @@ namespace Oblelor
         string FacebookPixel { get; }
         int NbProductsPerPage { get; }
         int NewProductCountMaxListing { get; }
+
+        // Read through IDatabase.Settings by the printed order (POSViewOrder).
+        string GetPictureUrlFullSize(int idImage);
     }
 }

@@ -3,12 +3,29 @@ namespace Oblelor
     public class Store : StandardObject
     {
         public string Name { get; set; }
+
+        [Newtonsoft.Json.JsonIgnore]
+        public string NameNotNull => Name ?? "";
         public bool Enable { get; set; }
         public bool VisibleOnline { get; set; }
         public bool InventoryForShipping { get; set; }
         public bool InventoryForPickup { get; set; }
         /// <summary>Province code, e.g. QC.</summary>
         public string Province { get; set; }
+
+        // What the store's printed orders and invoices (POSViewOrder) show.
+        /// <summary>The header: the store's name, address and phone.</summary>
+        public string PrintTop { get; set; }
+        public WebSite.Bilingual PrintBottomOnline { get; set; } = new WebSite.Bilingual();
+        public WebSite.Bilingual PrintBottomInStore { get; set; } = new WebSite.Bilingual();
+        public WebSite.Bilingual PrintReservationBottom { get; set; } = new WebSite.Bilingual();
+        /// <summary>A page the QR code of the invoices leads to, with the text of its link.</summary>
+        public WebSite.Bilingual QRCodeUrl { get; set; } = new WebSite.Bilingual();
+        public WebSite.Bilingual QRCodeMsg { get; set; } = new WebSite.Bilingual();
+        public string UrlLogo { get; set; }
+        /// <summary>The store's registration numbers for the federal and the provincial tax.</summary>
+        public string Tax1 { get; set; }
+        public string Tax2 { get; set; }
 
         /// <summary>The store serves orders of that delivery: pickup from its inventory for pickup, the others from its inventory for shipping.</summary>
         public bool Can(DeliveryOption delivery) => delivery == DeliveryOption.PICKUP ? InventoryForPickup : InventoryForShipping;

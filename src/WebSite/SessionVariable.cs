@@ -30,6 +30,13 @@ namespace WebSite
             set => Context.Session["CurrentOrder"] = value;
         }
 
+        /// <summary>The order completed last in this session, for the confirmation page.</summary>
+        public static InternetOrder LastCompletedOrder
+        {
+            get => Context.Session["LastCompletedOrder"] as InternetOrder;
+            set => Context.Session["LastCompletedOrder"] = value;
+        }
+
         public static int CurrentCustomerId
         {
             get => Context.Session["CurrentCustomerId"] as int? ?? 0;
@@ -76,6 +83,12 @@ namespace WebSite
 
         public static bool HasPermission(Permission permission) => CurrentEmployee?.HasPermission(permission) == true;
 
+        /// <summary>The signed-in employee sees every store's data.</summary>
+        public static bool HasAccessToAllStores => CurrentEmployee?.HasAccessToAllStores == true;
+
+        /// <summary>The signed-in employee sees the store's data; store 0 (all stores) only with access to all of them.</summary>
+        public static bool HasAccess(int idStore) => CurrentEmployee?.HasAccessToStore(idStore) == true;
+
         /// <summary>Sends to the sign-in page an employee who lacks the permission, or anyone not signed in.</summary>
         public static void EnsurePermission(Permission permission)
         {
@@ -104,6 +117,13 @@ namespace WebSite
             {
                 throw new OblelorException(Translation.GetText("AccountDisabled"));
             }
+            Login(customer);
+            Context.Response.Redirect(LastPageVisited);
+        }
+
+        /// <summary>Signs the customer in (a new account, signed in at once): keeps the cart of this session as theirs and remembers them in the cookie "idc".</summary>
+        public static void Login(Customer customer)
+        {
             customer.LastLogIn = DateTime.Now;
             customer.Save();
             var cart = Context.Session["CurrentOrder"] as InternetOrder;
@@ -119,7 +139,6 @@ namespace WebSite
                 Context.Session.Remove("CurrentOrder");
             }
             Context.Response.Cookies.Add(new HttpCookie("idc", customer.Id.ToString()) { Expires = DateTime.Today.AddYears(1), HttpOnly = true });
-            Context.Response.Redirect(LastPageVisited);
         }
 
         /// <summary>Forgets the customer and the employee of this session, and the cookies that name them.</summary>

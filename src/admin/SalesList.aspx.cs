@@ -4,6 +4,7 @@ using System.Web.UI;
 using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
 using WebSite.Model;
+using Pos.Shared;
 namespace WebSite.Admin
 {
     public partial class SalesList : AdminPage

@@ -13,6 +13,9 @@ namespace Oblelor.Api
 
         public abstract object _ProcessRequest(HttpContext context);
 
+        /// <summary>The answer leaves out the members that hold their type's default value (0, false).</summary>
+        protected virtual bool JsonIgnoreDefaultValue => false;
+
         protected override void _PreProcessRequest(HttpContext context)
         {
             object result;
@@ -27,7 +30,7 @@ namespace Oblelor.Api
                 result = new { Error = ex.Message };
             }
             context.Response.ContentType = "application/json";
-            context.Response.Write(JsonConvert.SerializeObject(result));
+            context.Response.Write(JsonConvert.SerializeObject(result, new JsonSerializerSettings { DefaultValueHandling = JsonIgnoreDefaultValue ? DefaultValueHandling.Ignore : DefaultValueHandling.Include }));
         }
     }
 }

@@ -15,6 +15,9 @@ namespace Oblelor.Database
 
         public List<Category> FindByType(CategoryType type) => Find().Where(c => c.Type == type).ToList();
 
+        /// <summary>The brands.</summary>
+        public List<Category> GetManufacturer() => FindByType(CategoryType.Brand);
+
         public List<Category> GetManufacturersOrSuppliers() => Find().Where(c => c.Type == CategoryType.Brand || c.Type == CategoryType.Supplier).ToList();
 
         /// <summary>The root of the categories, created on a new database.</summary>

@@ -15,9 +15,16 @@ namespace Oblelor.Database
         public Customer GetByEmail(string email) =>
             string.IsNullOrWhiteSpace(email) ? null : Select(" where Email = @email", new[] { new SqlParameter("@email", email.Trim()) }).FirstOrDefault();
 
+        /// <summary>The customer whose wish list has that code; null when none.</summary>
+        public Customer GetByWishlistCode(string code) =>
+            string.IsNullOrWhiteSpace(code) ? null : Select(" where WishListCode = @code", new[] { new SqlParameter("@code", code.Trim()) }).FirstOrDefault();
+
+        /// <summary>The customer's name; empty for none.</summary>
+        public string GetName(int idCustomer) => idCustomer == 0 ? "" : Cache(idCustomer)?.Name ?? "";
+
         protected override Dictionary<string, object> Columns(Customer obj) => new Dictionary<string, object>
         {
-            ["Email"] = obj.Email, ["Newsletter"] = obj.Newsletter, ["DateCreated"] = obj.DateCreated,
+            ["Email"] = obj.Email, ["Newsletter"] = obj.Newsletter, ["DateCreated"] = obj.DateCreated, ["WishListCode"] = obj.WishListCode,
         };
     }
 }

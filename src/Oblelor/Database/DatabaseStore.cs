@@ -12,6 +12,9 @@ namespace Oblelor.Database
 
         public List<Store> ActiveStores => Find().Where(s => s.Enable).ToList();
 
+        /// <summary>The store's name; empty for none.</summary>
+        public string GetStoreName(int idStore) => Cache(idStore)?.Name ?? "";
+
         /// <summary>A store online ships by mail.</summary>
         public bool CanShipByMail() => ActiveStores.Any(s => s.VisibleOnline && s.Can(DeliveryOption.SHIPPING));
     }

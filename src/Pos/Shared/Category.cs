@@ -15,6 +15,8 @@ namespace Pos.Shared
         public string TitleEn { get; set; }
         public int IdParent { get; set; }
         public CategoryType Type { get; set; }
+        /// <summary>The suppliers of a brand.</summary>
+        public List<int> IdDistributors { get; set; }
 
         public string DescriptionFr { get; set; }
         public string DescriptionEn { get; set; }
@@ -35,6 +37,29 @@ namespace Pos.Shared
         public string DescriptionIncludedEn { get; set; }
         /// <summary>Its description is added to the page of each of its products.</summary>
         public bool IncludeDescriptionInProduct { get; set; }
+
+        // A supplier's details, as its orders print them.
+        public string Address { get; set; }
+        public string Phone { get; set; }
+        public string Fax { get; set; }
+        public string Lang { get; set; }
+        /// <summary>The shop's client number at the supplier.</summary>
+        public string ClientIdAtSupplier { get; set; }
+
+        /// <summary>Its ancestor just under the root (itself when it is one); null when it is the root.</summary>
+        public Category GrandParentCategory()
+        {
+            var categories = GlobalDb.DefaultNotNull.Categories;
+            var seen = new HashSet<int>();
+            for (var c = this; c != null && seen.Add(c.Id); c = categories.Cache(c.IdParent))
+            {
+                if (c.IdParent == Oblelor.Database.DatabaseCategory.IdRoot || c.IdParent == 0)
+                {
+                    return c.Id == Oblelor.Database.DatabaseCategory.IdRoot ? null : c;
+                }
+            }
+            return null;
+        }
 
         private static bool English => Translation.Lang == "en";
 

@@ -29,8 +29,10 @@ namespace Pos.Shared
 
         /// <summary>The customer groups (table groups) the customer is in.</summary>
         public HashSet<int> IdGroups { get; set; }
-        /// <summary>The products the customer wishes, with the date each was added.</summary>
+        /// <summary>The products the customer wishes (the wish list), each with the date someone bought it for them: DateTime.MinValue until then.</summary>
         public Dictionary<int, DateTime> Wishlist { get; set; }
+        /// <summary>The code of the link that shows the wish list to others (fr/POS_VoirList.aspx?code=).</summary>
+        public string WishListCode { get; set; }
 
         public string Email { get; set; }
         /// <summary>MD5 of the password (UtilCrypto.ComputeMd5).</summary>
@@ -39,6 +41,8 @@ namespace Pos.Shared
         public string LastName { get; set; }
 
         public string Name => $"{FirstName} {LastName}".Trim();
+        [Newtonsoft.Json.JsonIgnore]
+        public string NameWithoutCompany => $"{FirstName} {LastName}".Trim();
         public string Phone { get; set; }
         public string Cell { get; set; }
         public string Address1 { get; set; }
@@ -62,12 +66,17 @@ namespace Pos.Shared
         public string Source { get; set; }
         public int IdReferrer { get; set; }
         public string Lang { get; set; }
+        public string Company { get; set; }
+        /// <summary>The customer's credit note balance (negative: what they owe).</summary>
+        public decimal Credit { get; set; }
         public string Carrier { get; set; }
         public string CarrierClientId { get; set; }
         public bool Disabled { get; set; }
         public bool Newsletter { get; set; }
         public DateTime DateCreated { get; set; } = DateTime.Now;
         public DateTime LastLogIn { get; set; }
+        /// <summary>The id of the last order the customer completed on the web site.</summary>
+        public int LastCompletedOrderOnline { get; set; }
 
         public Address GetBillingAddress() => new Address
         {

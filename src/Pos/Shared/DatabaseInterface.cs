@@ -11,13 +11,14 @@ namespace Pos.Shared
 
         public static bool IsMultipleStore => ActiveStores.Count > 1;
 
-        /// <summary>The stores the admin pages offer to choose from.</summary>
-        public static List<Store> StoresWithAccess => ActiveStores;
+        /// <summary>The stores the admin pages offer to choose from: those the signed-in employee sees (all of them for anyone else).</summary>
+        public static List<Store> StoresWithAccess =>
+            System.Web.HttpContext.Current != null && WebSite.SessionVariable.CurrentEmployee is Employee employee ? ActiveStores.Where(s => employee.HasAccessToStore(s.Id)).ToList() : ActiveStores;
 
         public static List<Store> ActiveStoresOnline => ActiveStores.Where(s => s.VisibleOnline).ToList();
 
         /// <summary>The stores online the order sees: its own when the customer picked one, else all; all for no order.</summary>
-        public static IEnumerable<Store> GetActiveStoresOnline(InternetOrder order) =>
+        public static IEnumerable<Store> GetActiveStoresOnline(InternetOrder order = null) =>
             order != null && order.IdStore != 0 && Pos.Shared.Settings.Current.PickStoreEnable
                 ? ActiveStoresOnline.Where(s => s.Id == order.IdStore)
                 : ActiveStoresOnline;
@@ -30,6 +31,11 @@ namespace Pos.Shared
         /// <summary>The variants shown online of the group whose key reads so in an address (Product.UriKey).</summary>
         public static List<Product> GetGroupOfFromUri(string uriKey) =>
             Product.All().Where(p => !string.IsNullOrWhiteSpace(p.GroupByKey) && p.CanBeViewOnline && Product.UriKey(p.GroupByKey) == Product.UriKey(uriKey)).ToList();
+
+        /// <summary>The store's name; empty for none.</summary>
+        public static string GetStoreName(int idStore) => GlobalDb.DefaultNotNull.Stores.Cache(idStore)?.Name ?? "";
+
+        public static Product LoadProduct(int idProduct) => Product.Cache(idProduct);
 
         public static IEnumerable<Store> StoresThatCanDelivery(InternetOrder order, DeliveryOption delivery) =>
             ActiveStoresOnline.Where(s => s.Can(delivery));

@@ -90,17 +90,108 @@ namespace Pos.Shared
         /// <summary>Total of the lines, before taxes.</summary>
         public decimal SubTotalItem => Lines.Sum(l => l.Qty * l.UnitPrice);
 
-        /// <summary>Total of the lines with the taxes of each product's tax code.</summary>
-        public decimal Total => Math.Round(Lines.Sum(l =>
+        /// <summary>Reaches the customer by a carrier (shipped, or to a carrier's agency) rather than picked up.</summary>
+        public bool IsShipping => Delivery != DeliveryOption.PICKUP;
+
+        /// <summary>When shipped: the shipping cost of each tangible product times its quantity.</summary>
+        public decimal ShippingCost => IsShipping ? Lines.Where(l => l.Product?.IsTangible == true).Sum(l => l.Qty * l.Product.ShippingCost) : 0;
+
+        /// <summary>Taxes of the lines, each at its product's tax code, and of the shipping, at the standard taxes.</summary>
+        public decimal Taxes => Math.Round(Lines.Sum(l => l.Qty * l.UnitPrice * TaxRate(l.Product?.TaxCode ?? Transaction.DefautTax))
+            + ShippingCost * TaxRate(Transaction.DefautTax), 2);
+
+        private static decimal TaxRate(char code)
         {
-            var tax = Tax.Cache(l.Product?.TaxCode ?? Transaction.DefautTax);
-            return l.Qty * l.UnitPrice * (1 + ((tax?.Rate1 ?? 0) + (tax?.Rate2 ?? 0)) / 100);
-        }), 2);
+            var tax = Tax.Cache(code);
+            return ((tax?.Rate1 ?? 0) + (tax?.Rate2 ?? 0)) / 100;
+        }
+
+        /// <summary>SubTotal (the lines, the shipping, the fees, less the rebates) and the taxes.</summary>
+        public decimal Total => SubTotal + Taxes;
+
+        /// <summary>What is left to pay once the gift cards applied are taken off the total.</summary>
+        public decimal TotalToPaid => Math.Max(0, Total - GiftCards.Sum(g => g.Amount));
+
+        /// <summary>The order's number as the customer and the store see it.</summary>
+        public string IdStr => "C" + Id;
+
+        /// <summary>When the customer sent the order, paid.</summary>
+        public DateTime DateClientSent { get; set; }
+
+        /// <summary>The name of the PaymentMethod the customer chose.</summary>
+        public string PaymentMode { get; set; }
+
+        /// <summary>What paid the order: the amount of each method, and the gift cards.</summary>
+        public Payments Payments { get; set; }
+
+        /// <summary>Removes the lines with no quantity left; true when it removed any.</summary>
+        public bool RemoveProductCantBeOrdered() => Lines.RemoveAll(l => l.Qty <= 0) > 0;
+
+        /// <summary>The order as a table: its lines, then subtotal, shipping, taxes, total, the gift cards and what is left to pay.</summary>
+        [JsonIgnore]
+        public string CartSummaryHtml
+        {
+            get
+            {
+                if (IsEmpty)
+                {
+                    return "<p class=\"cart-empty\">" + Translation.GetText("CartEmpty") + "</p>";
+                }
+                var html = new System.Text.StringBuilder("<table class=\"cart-summary\">");
+                foreach (var l in Lines)
+                {
+                    html.Append($"<tr><td>{System.Web.HttpUtility.HtmlEncode(l.Product?.TitleWeb ?? "#" + l.IdProduct)}</td><td>{l.Qty:0.###}</td><td>{l.UnitPrice:c}</td><td>{l.Qty * l.UnitPrice:c}</td></tr>");
+                }
+                void Row(string text, decimal amount, string css) => html.Append($"<tr class=\"{css}\"><td colspan=\"3\">{text}</td><td>{amount:c}</td></tr>");
+                Row(Translation.GetText("SubTotal"), SubTotalItem, "subtotal");
+                if (IsShipping)
+                {
+                    Row(Translation.GetText("ShippingCost"), ShippingCost, "shipping");
+                }
+                Row(Translation.GetText("Taxes"), Taxes, "taxes");
+                Row(Translation.GetText("Total"), Total, "total");
+                foreach (var card in GiftCards)
+                {
+                    Row($"{Translation.GetText("GiftCard")} #{System.Web.HttpUtility.HtmlEncode(card.Number)}", -card.Amount, "giftcard");
+                }
+                if (GiftCards.Any())
+                {
+                    Row(Translation.GetText("TotalToPaid"), TotalToPaid, "topay");
+                }
+                return html.Append("</table>").ToString();
+            }
+        }
+
+        /// <summary>The invoice of the order as HTML: its number, date, customer, addresses, lines and totals, and how it is paid.</summary>
+        public string DownloadInvoice()
+        {
+            var customer = Customer;
+            var address = GetBillingAddress();
+            var html = new System.Text.StringBuilder();
+            html.Append($"<div class=\"invoice\"><h2>{Translation.GetText("PurchaseOrder")} {IdStr}</h2>");
+            html.Append($"<p>{(DateClientSent == DateTime.MinValue ? DateModified : DateClientSent):yyyy/MM/dd}</p>");
+            if (customer != null)
+            {
+                html.Append("<p>" + string.Join("<br>", new[] { customer.Name, customer.Email, address.Street1, address.Street2, $"{address.Locality} {address.RegionCode} {address.PostalCode}".Trim() }
+                    .Where(t => !string.IsNullOrWhiteSpace(t)).Select(System.Web.HttpUtility.HtmlEncode)) + "</p>");
+            }
+            html.Append(CartSummaryHtml);
+            if (PaymentMode != null && Enum.TryParse(PaymentMode, out PaymentMethod method))
+            {
+                html.Append($"<p>{Translation.GetText("PaymentMode")}: {PaymentModeUtil.ToString(method)}</p>");
+            }
+            return html.Append("</div>").ToString();
+        }
 
         public static InternetOrder Select(int id) => _table.Get(id);
 
         public static List<InternetOrder> FindByCustomer(int idCustomer, InternetOrderStatus status) =>
             _table.FindBy(idCustomer, status);
+
+        public DateTime DateCreated { get; set; }
+
+        /// <summary>The orders sent by the customers that no store has served yet (status New).</summary>
+        public static List<InternetOrder> FindReservations() => _table.FindByStatus(InternetOrderStatus.New);
 
         public bool IsAlreadyConfirmed() => Status != InternetOrderStatus.WaitingPayment;
 
@@ -147,9 +238,68 @@ namespace Pos.Shared
         public void Save(string reason)
         {
             DateModified = DateTime.Now;
+            if (DateCreated == DateTime.MinValue)
+            {
+                DateCreated = DateModified;
+            }
             _table.Upsert(this);
             Pos.LogFile.Log("orders", $"#{Id} {reason}");
         }
+
+        // Read by the printed order (POSViewOrder) and the customer's account.
+        /// <summary>The customer's language when ordering.</summary>
+        public string Lang { get; set; }
+        /// <summary>A web order is a sale.</summary>
+        [JsonIgnore]
+        public TransactionType Type => TransactionType.Sales;
+        /// <summary>Rebate on the whole order, before taxes.</summary>
+        public decimal GlobalDiscount { get; set; }
+        /// <summary>The part paid with loyalty points.</summary>
+        public decimal AmountPayWithPoints { get; set; }
+        public decimal PreparationFee { get; set; }
+        [JsonIgnore]
+        public bool HasPreparationFee => PreparationFee != 0;
+        /// <summary>The security deposit the customer paid when reserving.</summary>
+        public decimal SecurityDepositMade { get; set; }
+        /// <summary>The employee the order is given to.</summary>
+        public string AssignedTo { get; set; }
+        public List<MessageOrNote> MessagesOrNotes { get; set; }
+        /// <summary>The customer's signature of the order, when they signed it.</summary>
+        public Signature Signature { get; set; }
+
+        /// <summary>The lines, the shipping and the fees, less the rebate and the points: before taxes.</summary>
+        [JsonIgnore]
+        public decimal SubTotal => SubTotalItem + ShippingCost + PreparationFee - GlobalDiscount - AmountPayWithPoints;
+
+        /// <summary>The federal part of Taxes (each line at its product's code, the shipping at the standard taxes).</summary>
+        [JsonIgnore]
+        public decimal Tax1 => Math.Round((Lines.Sum(l => l.Qty * l.UnitPrice * (Tax.Cache(l.Product?.TaxCode ?? Transaction.DefautTax)?.Rate1 ?? 0))
+            + ShippingCost * (Tax.Cache(Transaction.DefautTax)?.Rate1 ?? 0)) / 100, 2);
+
+        /// <summary>The provincial part of Taxes.</summary>
+        [JsonIgnore]
+        public decimal Tax2 => Taxes - Tax1;
+
+        /// <summary>The shipping as the order shows it: its cost, or the pickup in store.</summary>
+        [JsonIgnore]
+        public string ShippingText => IsShipping ? ShippingCost.ToString("c") : Translation.GetText("PickupInStore", "Ramassage en magasin");
+
+        /// <summary>What the order's barcode reads: its number.</summary>
+        [JsonIgnore]
+        public string Barcode => IdStr;
+
+        /// <summary>How many of its lines the store has set aside.</summary>
+        [JsonIgnore]
+        public string StatusItems => $"{Lines.Count(l => l.Reserved)} / {Lines.Count} " + Translation.GetText("Reserved", "réservé(s)");
+
+        public DeliveryInfo GetDeliveryInfo() => new DeliveryInfo(Delivery);
+
+        /// <summary>The hash of what the customer signs: the lines (product, quantity, price) and the total.</summary>
+        public string ComputeSignatureHash() =>
+            Oblelor.Security.UtilCrypto.ComputeMd5(JsonConvert.SerializeObject(Lines.Select(l => new { l.IdProduct, l.Qty, l.UnitPrice })) + Total);
+
+        /// <summary>The link to its printable page, with the link's pass of the day (the e-mails carry it); with the site's address when absolute.</summary>
+        public string GetUrlEmail(bool absolute) => Util.GetWebUrl(Id, absolute);
 
         private class DatabaseInternetOrder : DatabaseWithNotification<InternetOrder>
         {
@@ -159,6 +309,8 @@ namespace Pos.Shared
 
             public List<InternetOrder> FindBy(int idCustomer, InternetOrderStatus status) =>
                 Select(" where IdCustomer = @c and Status = @s", new[] { new SqlParameter("@c", idCustomer), new SqlParameter("@s", (int)status) });
+
+            public List<InternetOrder> FindByStatus(InternetOrderStatus status) => Select(" where Status = @s", new[] { new SqlParameter("@s", (int)status) });
 
             protected override Dictionary<string, object> Columns(InternetOrder obj) => new Dictionary<string, object>
             {

@@ -40,5 +40,31 @@ namespace Pos.Shared
         /// <summary>The line's product; null when it is no longer sold.</summary>
         [JsonIgnore]
         public Product Product { get; set; }
+
+        // Read by the printed order (POSViewOrder).
+        /// <summary>The line's amount: its quantity at its price (UnitPriceOverrided when set).</summary>
+        [JsonIgnore]
+        public decimal SubTotal => (UnitPriceOverrided ?? UnitPrice) * Qty;
+
+        /// <summary>The rebate of the line: its quantity at UnitPrice, less SubTotal.</summary>
+        [JsonIgnore]
+        public decimal Discount => UnitPrice * Qty - SubTotal;
+
+        /// <summary>The store has set the line's products aside for the customer.</summary>
+        public bool Reserved { get; set; }
+
+        /// <summary>The product was in stock when the customer ordered.</summary>
+        public bool WasInStockAtTimeOfOrder { get; set; }
+
+        /// <summary>What the customer specified for the line (Specifications of products, by id): a gift card's recipient, a message...</summary>
+        public Dictionary<int, string> Specifications { get; set; }
+
+        /// <summary>The note printed under the line (the product's).</summary>
+        [JsonIgnore]
+        public string NotePrint { get; set; }
+
+        /// <summary>The product's title in the language; null when the product is gone.</summary>
+        public string GetTitle(string lang) =>
+            Product == null ? null : lang == "en" && !string.IsNullOrWhiteSpace(Product.TitleEn) ? Product.TitleEn : Product.TitleFr;
     }
 }

@@ -13,6 +13,8 @@ namespace Pos.Shared
         GiftCard = 7,
         PayPal = 8,
         InteracTransfer = 9,
-        CreditNote = 21,
+        /// <summary>On the customer's account, paid later (net 30 days).</summary>
+        InternalCredit = 10,
+        CreditNote = 21, CreditAndDebitNote = CreditNote,
     }
 }

@@ -2,6 +2,10 @@ namespace Pos.Shared
 {
     public static class PaymentModeUtil
     {
+        /// <summary>The name of the payment method named so (an order's PaymentMode); the text itself when it names none.</summary>
+        public static string ToString(string mode) =>
+            System.Enum.TryParse(mode, true, out PaymentMethod method) ? ToString(method) : mode;
+
         /// <summary>The name of the payment method as the reports show it.</summary>
         public static string ToString(PaymentMethod method)
         {

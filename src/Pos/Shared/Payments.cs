@@ -8,6 +8,12 @@ namespace Pos.Shared
     {
         public Dictionary<PaymentMethod, decimal> Amounts { get; set; } = new Dictionary<PaymentMethod, decimal>();
         public List<GiftAmount> GiftCards { get; set; }
+        /// <summary>Loyalty stamps given as payment.</summary>
+        public int Stamps { get; set; }
+        /// <summary>The card payments the gateway or the terminal approved, with their receipts.</summary>
+        public List<ApprovedTransaction> ApprovedTransactions { get; set; }
+
+        public decimal Total => Amounts.Values.Sum();
 
         /// <summary>The methods that paid something.</summary>
         public IEnumerable<PaymentMethod> Methods() => Amounts.Where(a => a.Value != 0).Select(a => a.Key);

@@ -491,5 +491,107 @@ namespace Pos.Shared
         public static List<Product> AllWebSite() => All().Where(p => p.CanBeViewOnline && p.Status != ProductStatus.Hidden).ToList();
 
         public void Save() => GlobalDb.DefaultNotNull.Products.Upsert(this);
+
+        /// <summary>Cost of one unit, by part (CostTotal: their sum).</summary>
+        public decimal CostMaterial { get; set; }
+        public decimal CostShipping { get; set; }
+        public decimal CostCustoms { get; set; }
+        public decimal CostBuild { get; set; }
+        public decimal CostLabor { get; set; }
+
+        [JsonIgnore]
+        public decimal CostTotal => CostMaterial + CostShipping + CostCustoms + CostBuild + CostLabor;
+
+        /// <summary>Date of its last sale.</summary>
+        public DateTime DateSales { get; set; }
+
+        /// <summary>The unit a product sold in bulk is measured in.</summary>
+        public BulkUnit Unit { get; set; }
+
+        [JsonIgnore]
+        public string CategoryBrandStr => CategoryBrand?.Title;
+
+        [JsonIgnore]
+        public string TitleFull => TitleWeb;
+
+        public string GetTitle(DisplayTitleFormat format) => format == DisplayTitleFormat.WithAttribute ? TitleWeb : Title;
+
+        /// <summary>The volume of one unit in the unit the reports show.</summary>
+        [JsonIgnore]
+        public decimal VolumeNormalizedDisplay => VolumeNormalized;
+
+        /// <summary>Its brand and its suppliers.</summary>
+        [JsonIgnore]
+        public ISet<int> IdDistributorsAndBrand => new HashSet<int>(DistributorsEffective.Concat(new[] { IdCategoryBrand }).Where(id => id != 0));
+
+        /// <summary>No stock, nothing ordered nor on its way: nothing keeps it.</summary>
+        [JsonIgnore]
+        public bool NotInUseAnymore => Inventories == null || Inventories.Values.All(i => i.Qty == 0 && i.QtyOrdered == 0 && i.QtyInTransfer == 0);
+
+        /// <summary>Quantity on hand at the store; at every store for 0, none for a store that does not exist (-1).</summary>
+        public decimal GetInventoryTotal(int idStore) =>
+            idStore == 0 ? InStock : Inventories != null && Inventories.TryGetValue(idStore, out var inventory) ? inventory.Qty : 0;
+
+        /// <summary>In one of the categories (with their sub-categories), or without category for -1; any product when none is given.</summary>
+        public bool IsMatchingCategoryFilter(HashSet<int> idCategories)
+        {
+            if (idCategories == null || idCategories.Count == 0)
+            {
+                return true;
+            }
+            var own = IdCategoriesComplete;
+            return own.Overlaps(idCategories) || (own.Count == 0 && idCategories.Contains(-1));
+        }
+
+        /// <summary>Has a value of the attribute (of itself or of an attribute based on it).</summary>
+        public bool IsAttributSet(Attribut attribut) => GetAttribValuesComplete(attribut)?.Count > 0;
+
+        /// <summary>Has that value of the attribute (of itself or of an attribute based on it).</summary>
+        public bool IsAttributSetWithInherit(Attribut attribut, ushort idValue) => GetAttribValuesComplete(attribut)?.Contains(idValue) == true;
+
+        /// <summary>The product of that code (any case), read once per request; null when none.</summary>
+        public static Product Cache(string code) =>
+            string.IsNullOrWhiteSpace(code) ? null : All().FirstOrDefault(p => string.Equals(p.Code, code.Trim(), StringComparison.OrdinalIgnoreCase));
+
+        /// <summary>All the products: those read once per request, or read again.</summary>
+        public static List<Product> FindAll(bool cached = true) => cached ? All() : GlobalDb.DefaultNotNull.Products.Find();
+
+        /// <summary>The products listed on the web site, by id.</summary>
+        public static Dictionary<int, Product> AllWebSiteDictionary(bool cached) => (cached ? AllWebSite() : FindAll(false).Where(p => p.CanBeViewOnline && p.Status != ProductStatus.Hidden)).ToDictionary(p => p.Id);
+
+        // Read by the printed order (POSViewOrder) and the wish list.
+        public string BarCode { get; set; }
+        /// <summary>The product's code at its supplier.</summary>
+        public string CodeSupplier { get; set; }
+        /// <summary>A note printed under the product on the orders and invoices.</summary>
+        public Bilingual NotePrint { get; set; }
+
+        /// <summary>The print note in the current language; null for none.</summary>
+        [JsonIgnore]
+        public string NotePrintWithCats => NotePrint?.IsEmpty == false ? NotePrint.Text : null;
+
+        /// <summary>Its tax code; the standard taxes when none is set.</summary>
+        [JsonIgnore]
+        public char TaxCodeNotNull => TaxCode == '\0' ? Transaction.DefautTax : TaxCode;
+
+        /// <summary>The stock of all the stores; below 0 when more was sold than there was.</summary>
+        [JsonIgnore]
+        public decimal InStockOrCanBeCreatedWithNegative => InStock;
+
+        [JsonIgnore]
+        public string TitleWithBrand => (CategoryBrandStr + " " + Title).Trim();
+
+        /// <summary>The thumbnail of its picture of that rank (0: the primary one); null for none.</summary>
+        public string GetThumbnail(int index) => GetUrlPicture(PicturesIncludingCategories.ElementAtOrDefault(index), TitleWeb, 300);
+
+        /// <summary>The products in the order of the default sorting attributes (Settings.SortingDefaultAttrib, 2 and 3), then by title.</summary>
+        public static List<Product> Sort(List<Product> products)
+        {
+            var settings = Settings.Current;
+            return products.OrderBy(p => p.GetAttributValuesStr(settings.SortingDefaultAttrib))
+                .ThenBy(p => p.GetAttributValuesStr(settings.SortingDefaultAttrib2))
+                .ThenBy(p => p.GetAttributValuesStr(settings.SortingDefaultAttrib3))
+                .ThenBy(p => p.Title).ToList();
+        }
     }
 }

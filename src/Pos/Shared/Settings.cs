@@ -79,6 +79,9 @@ namespace Pos.Shared
 
         public string WebSite => Get("WebSite");
 
+        /// <summary>The PDF micro-service (PdfGeneratorFromMicroService): it answers a PDF of the page at ?url=.</summary>
+        public string PdfGeneratorUrl => GetPrivate("PdfGeneratorUrl") ?? "http://127.0.0.1:8191/pdf";
+
         /// <summary>The site shows its temporary home page (homepage.aspx) instead of the shop.</summary>
         public bool TmpPage => GetBool("TmpPage");
 
@@ -115,6 +118,31 @@ namespace Pos.Shared
 
         /// <summary>The attribute whose value picks a suggestion's picture.</summary>
         public int SortingDefaultAttrib => GetInt("SortingDefaultAttrib");
+        public int SortingDefaultAttrib2 => GetInt("SortingDefaultAttrib2");
+        public int SortingDefaultAttrib3 => GetInt("SortingDefaultAttrib3");
+
+        // What the printed orders and invoices (POSViewOrder) show.
+        public bool DisplayProductCode => GetBool("DisplayProductCode");
+        public bool DisplayProductBarcode => GetBool("DisplayProductBarcode");
+        public bool DisplaySupplierCode => GetBool("DisplaySupplierCode");
+        /// <summary>The supplier's code is shown on the invoices of the sales too.</summary>
+        public bool DisplaySupplierCodeOnline => GetBool("DisplaySupplierCodeOnline");
+        /// <summary>The lines are grouped under their top category.</summary>
+        public bool InvoicePrintProductCategory => GetBool("InvoicePrintProductCategory");
+        /// <summary>The lines of an invoice are sorted (by the sorting attributes, else by description).</summary>
+        public bool InvoicePrintSort => GetBool("InvoicePrintSort");
+        public bool SupplierOrderPrintCode => GetBool("SupplierOrderPrintCode");
+        public bool SupplierOrderPrintBarCode => GetBool("SupplierOrderPrintBarCode");
+        public bool SupplierOrderPrintCost => GetBool("SupplierOrderPrintCost");
+        public bool SupplierOrderPrintVolume => GetBool("SupplierOrderPrintVolume");
+        public bool SupplierOrderPrintGroupByBrand => GetBool("SupplierOrderPrintGroupByBrand");
+        /// <summary>Products sold in bulk: the invoices show each line's tax codes.</summary>
+        public bool ModuleBulk => GetBool("ModuleBulk");
+        /// <summary>Each customer has their own carrier, named instead of a shipping cost.</summary>
+        public bool CarrierSpecific => GetBool("CarrierSpecific");
+
+        /// <summary>The address of the picture #id (table images).</summary>
+        public string GetPictureUrlFullSize(int idImage) => "/i/" + idImage + ".jpg";
 
         public int MatrixMaxElementBeforeDropDown => GetInt("MatrixMaxElementBeforeDropDown");
 
@@ -146,6 +174,38 @@ namespace Pos.Shared
         public int StampExchangeNb => Util.StrToInt(Get("StampExchangeNb"), 100);
 
         public int IdStickerDefault => GetInt("IdStickerDefault");
+
+        /// <summary>The first day of the reports' weeks (DayOfWeek: 0 Sunday).</summary>
+        public int ReportStartOfWeek => GetInt("_ReportStartOfWeek");
+
+        /// <summary>Reports of periods older than this number of days need the permission AccessToOldReports.</summary>
+        public int SummaryNbDaysAvailable => Util.StrToInt(GetPrivate("SummaryNbDaysAvailable"), 365);
+
+        /// <summary>The report of the day lists the old products that will be deleted.</summary>
+        public bool EnableAutoDeleteProduct => Util.ToBool(GetPrivate("EnableAutoDeleteProduct"));
+
+        /// <summary>The reasons an employee gives to an inventory adjustment, separated by commas.</summary>
+        public string InventoryAjustementCategories => Get("InventoryAjustementCategories");
+
+        /// <summary>The payment methods other than cash that the cashier's close counts (their numbers, separated by commas).</summary>
+        public List<PaymentMethod> PaymentMethodsToCount => Util.ParseHash(Get("PaymentMethodsToCount"), ",").Select(i => (PaymentMethod)i).ToList();
+
+        /// <summary>Customers earn loyalty points.</summary>
+        public bool EnablePoints => GetBool("EnablePoints");
+
+        /// <summary>The address Interac transfers are sent to; the payment page offers the transfer when it is set.</summary>
+        public string PaymentInteractEmail => GetPrivate("PaymentInteractEmail");
+
+        public bool AcceptPaymentAmex => Util.ToBool(GetPrivate("AcceptPaymentAmex"));
+
+        /// <summary>The customer may pay later, on their account (net 30 days).</summary>
+        public bool AcceptPaymentNet30Days => Util.ToBool(GetPrivate("AcceptPaymentNet30Days"));
+
+        /// <summary>The private key of Braintree (PayPal); the marker $sandbox$ in it picks the sandbox. Empty when PayPal is not offered.</summary>
+        public string PayPalApiPassword => GetPrivate("PayPalApiPassword") ?? "";
+
+        public string GoogleAdsConversionId => Get("GoogleAdsConversionId");
+        public string GoogleAdsConversionLabel => Get("GoogleAdsConversionLabel");
 
         public int IdStoreDefault
         {

@@ -19,6 +19,15 @@ namespace Pos.Shared
         public decimal Rate1 { get; set; }
         public decimal Rate2 { get; set; }
 
+        /// <summary>Rate1 and Rate2, as the printed invoices name them.</summary>
+        [Newtonsoft.Json.JsonIgnore]
+        public decimal Tax1 => Rate1;
+        [Newtonsoft.Json.JsonIgnore]
+        public decimal Tax2 => Rate2;
+
+        /// <summary>The tax of the code (Cache).</summary>
+        public static Tax Select(char code) => Cache(code);
+
         /// <summary>Creates the standard (S), federal only (F) and no tax (Z) codes that are missing.</summary>
         public static void AutoCreateTaxes()
         {
@@ -34,6 +43,9 @@ namespace Pos.Shared
                 _table.Upsert(tax);
             }
         }
+
+        /// <summary>The name of the tax code; the code itself when it does not exist.</summary>
+        public static string GetTaxName(char code) => Cache(code)?.Name ?? code.ToString();
 
         /// <summary>The tax of the code, read once from the database; null when it does not exist.</summary>
         public static Tax Cache(char code)

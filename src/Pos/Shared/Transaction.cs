@@ -1,8 +1,218 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Data.SqlClient;
+using System.Linq;
+using Newtonsoft.Json;
+using Oblelor;
+using WebSite;
+
 namespace Pos.Shared
 {
-    public class Transaction
+    /// <summary>
+    /// A transaction of the point of sale or of the web site (a sale, a receipt of goods, a
+    /// transfer...), as the point of sale saves it: a row of [Order] (the columns that queries
+    /// name, and its data in JSON) and its lines in OrderLine (the same).
+    /// </summary>
+    public class Transaction : StandardObject
     {
         /// <summary>Tax code of a taxable sale: the standard taxes.</summary>
         public const char DefautTax = 'S';
+
+        public TransactionType Type { get; set; }
+        public int IdStore { get; set; }
+        public int IdPOS { get; set; }
+        public int IdCustomer { get; set; }
+        public DateTime DateCreated { get; set; }
+        /// <summary>Made on the web site rather than at a store's counter.</summary>
+        public bool IsWeb { get; set; }
+        public int IdInternetOrder { get; set; }
+        /// <summary>The store a transfer goes to.</summary>
+        public int IdStoreTransferTo { get; set; }
+        public string Notes { get; set; }
+        /// <summary>Name of the employee who made it.</summary>
+        public string Employee { get; set; }
+        /// <summary>The customer's tax code (province, exemption).</summary>
+        public char TaxCode { get; set; } = DefautTax;
+        public decimal ShippingCost { get; set; }
+        public decimal PreparationFee { get; set; }
+        /// <summary>The part of the total paid with loyalty points.</summary>
+        public decimal AmountPayWithPoints { get; set; }
+        public decimal Tax1 { get; set; }
+        public decimal Tax2 { get; set; }
+        public decimal Total { get; set; }
+        public Payments Payment { get; set; }
+
+        public Transaction()
+        {
+        }
+
+        /// <summary>The transaction of that id, without its lines (LoadLines reads them); an empty one when there is none.</summary>
+        public Transaction(int id)
+        {
+            var data = Sql.ExectScalar("select data from [Order] where id = @id", new SqlParameter("@id", id)) as byte[];
+            if (data != null)
+            {
+                JsonConvert.PopulateObject(System.Text.Encoding.UTF8.GetString(data), this);
+                Id = id;
+            }
+        }
+
+        public TransactionExt Ext { get; set; } = new TransactionExt();
+        public DeliveryOption DeliveryOption { get; set; } = DeliveryOption.NONE;
+        public Address ShippingAddress { get; set; }
+        /// <summary>The carrier's tracking number (of an account payable: the supplier's invoice number).</summary>
+        public string ShippingTracking { get; set; }
+        /// <summary>The employee who billed, when not the one who served.</summary>
+        public string BilledBy { get; set; }
+        /// <summary>Loyalty points the sale gave, the points it used, and the customer's balance before it.</summary>
+        public int Stamps { get; set; }
+        public int StampsUsed { get; set; }
+        public int StampsBalanceBefore { get; set; }
+        /// <summary>Rebate on the whole transaction, before taxes.</summary>
+        public decimal GlobalDiscount { get; set; }
+
+        /// <summary>The lines less the rebate and the points, plus the fees and the shipping: before taxes.</summary>
+        [JsonIgnore]
+        public decimal SubTotal => SubTotalItem - GlobalDiscount - AmountPayWithPoints + PreparationFee + ShippingCost;
+
+        [JsonIgnore]
+        public decimal NbItems => Lines.Sum(l => l.Qty);
+
+        /// <summary>The employee who served, as the receipt names them.</summary>
+        [JsonIgnore]
+        public string ServedByEmployeeBy => Employee;
+
+        /// <summary>A sale of nothing but a reservation's security deposit.</summary>
+        [JsonIgnore]
+        public bool IsSecurityDepositOnly => Lines.Any() && Lines.All(l => l.ProductCode == "DepotSecurite");
+
+        /// <summary>What the receipt's barcode reads: the transaction's number.</summary>
+        [JsonIgnore]
+        public string Barcode => Id.ToString();
+
+        /// <summary>Canada Post's page of the tracking number.</summary>
+        [JsonIgnore]
+        public string ShippingTrackingUrl => "https://www.canadapost-postescanada.ca/track-reperage/" + Translation.Lang + "#/details/" + ShippingTracking;
+
+        [JsonIgnore]
+        public Customer Customer => IdCustomer == 0 ? null : GlobalDb.DefaultNotNull.Customers.Get(IdCustomer);
+
+        public Address GetShippingAddress() => ShippingAddress;
+
+        public DeliveryInfo GetDeliveryInfo() => new DeliveryInfo(DeliveryOption);
+
+        /// <summary>The customer's transactions.</summary>
+        public static List<Transaction> Find(int idCustomer) => FindByCustomer(idCustomer);
+
+        /// <summary>The lines, once LoadLines has read them.</summary>
+        [JsonIgnore]
+        public List<TransactionLine> Lines { get; set; } = new List<TransactionLine>();
+
+        /// <summary>Total of the lines, before taxes.</summary>
+        [JsonIgnore]
+        public decimal SubTotalItem => Lines.Sum(l => l.SubTotal);
+
+        /// <summary>The page of the printable transaction, with its link's pass of the day.</summary>
+        public string GetWebUrl(bool absolute)
+        {
+            var url = "/POSViewOrder.aspx?trans=1&id=" + Id + "&p=" + Oblelor.Security.UtilCrypto.ComputeMd5((Id + DateTime.Now.DayOfYear).ToString()).Substring(0, 10);
+            return absolute ? UtilUrl.ToAbsoluteUrl(url) : url;
+        }
+
+        /// <summary>Reads the lines of the transaction, with their products.</summary>
+        public void LoadLines()
+        {
+            Lines = new List<TransactionLine>();
+            using (var conn = Sql.GetConnection())
+            using (var reader = Sql.CreateCommand(conn, "select data from OrderLine where idOrder = @id order by id", new SqlParameter("@id", Id)).ExecuteReader())
+            {
+                while (reader.Read())
+                {
+                    var line = JsonConvert.DeserializeObject<TransactionLine>(System.Text.Encoding.UTF8.GetString((byte[])reader[0]));
+                    line.Product = Product.Cache(line.IdProduct);
+                    Lines.Add(line);
+                }
+            }
+        }
+
+        /// <summary>Saves the transaction and its lines.</summary>
+        public void Save()
+        {
+            var data = System.Text.Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(this));
+            var parameters = new[]
+            {
+                new SqlParameter("@type", (int)Type), new SqlParameter("@c", IdCustomer == 0 ? (object)DBNull.Value : IdCustomer),
+                new SqlParameter("@s", IdStore), new SqlParameter("@p", IdPOS), new SqlParameter("@d", SqlDbType.DateTime2) { Value = DateCreated },
+                new SqlParameter("@data", data), new SqlParameter("@id", Id),
+            };
+            if (Id == 0)
+            {
+                Id = Convert.ToInt32(Sql.ExectScalar("insert into [Order] (type, IdCustomer, idStore, idPos, DateCreated, data) values (@type, @c, @s, @p, @d, @data); select SCOPE_IDENTITY()", parameters));
+            }
+            else
+            {
+                Sql.ExectSql("update [Order] set type = @type, IdCustomer = @c, idStore = @s, idPos = @p, DateCreated = @d, data = @data where id = @id; delete from OrderLine where idOrder = @id", parameters);
+            }
+            foreach (var line in Lines)
+            {
+                Sql.ExectSql("insert into OrderLine (idOrder, idProduct, Qty, UnitPrice, SubTotal, tax1, tax2, Cost, data) values (@o, @p, @q, @u, @s, @t1, @t2, @cost, @data)", new[]
+                {
+                    new SqlParameter("@o", Id), new SqlParameter("@p", line.IdProduct), new SqlParameter("@q", line.Qty), new SqlParameter("@u", line.UnitPrice),
+                    new SqlParameter("@s", line.SubTotal), new SqlParameter("@t1", line.Tax1), new SqlParameter("@t2", line.Tax2),
+                    new SqlParameter("@cost", (object)line.Cost ?? DBNull.Value), new SqlParameter("@data", System.Text.Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(line))),
+                });
+            }
+        }
+
+        /// <summary>The transactions of the type made from (included) to (excluded), at the given stores or all of them.</summary>
+        public static List<Transaction> FindByDate(DateTime from, DateTime to, TransactionType type, IEnumerable<int> idStores = null) =>
+            Find(0, idStores?.ToArray(), null, 0, 0, null, from, to, 0, type, 0, TransactionSearchOptions.None);
+
+        /// <summary>All the transactions of the customer.</summary>
+        public static List<Transaction> FindByCustomer(int idCustomer) =>
+            Find(0, null, null, 0, 0, null, DateTime.MinValue, DateTime.MaxValue, idCustomer, TransactionType.None, 0, TransactionSearchOptions.None);
+
+        /// <summary>
+        /// The transactions that match each filter given: the id, the stores, the points of sale,
+        /// a total between amount1 and amount2, a line of the products, created from (included)
+        /// to (excluded), the customer, the type (None: any); at most limit of them (0: all),
+        /// oldest first.
+        /// </summary>
+        public static List<Transaction> Find(int id, int[] idStores, int[] idPoss, decimal amount1, decimal amount2, int[] idProducts,
+            DateTime from, DateTime to, int idCustomer, TransactionType type, int limit, TransactionSearchOptions options)
+        {
+            var where = new List<string>();
+            var parameters = new List<SqlParameter>();
+            void Add(string condition, string name, object value, SqlDbType dbType = SqlDbType.Int)
+            {
+                where.Add(condition);
+                parameters.Add(new SqlParameter(name, dbType) { Value = value });
+            }
+            if (id != 0) Add("id = @id", "@id", id);
+            if (idCustomer != 0) Add("IdCustomer = @c", "@c", idCustomer);
+            if (type != TransactionType.None) Add("type = @type", "@type", (int)type);
+            if (from > DateTime.MinValue) Add("DateCreated >= @from", "@from", from, SqlDbType.DateTime2);
+            if (to < DateTime.MaxValue) Add("DateCreated < @to", "@to", to, SqlDbType.DateTime2);
+            if (idStores != null) where.Add("idStore in (" + string.Join(",", idStores.Select(s => s.ToString()).DefaultIfEmpty("-1")) + ")");
+            if (idPoss != null) where.Add("idPos in (" + string.Join(",", idPoss.Select(s => s.ToString()).DefaultIfEmpty("-1")) + ")");
+            if (idProducts != null) where.Add("id in (select idOrder from OrderLine where idProduct in (" + string.Join(",", idProducts.Select(s => s.ToString()).DefaultIfEmpty("-1")) + "))");
+            var sql = "select " + (limit > 0 ? "top " + limit + " " : "") + "id, data from [Order]" + (where.Count == 0 ? "" : " where " + string.Join(" and ", where)) + " order by DateCreated, id";
+            var list = new List<Transaction>();
+            using (var conn = Sql.GetConnection())
+            using (var reader = Sql.CreateCommand(conn, sql, parameters.ToArray()).ExecuteReader())
+            {
+                while (reader.Read())
+                {
+                    var transaction = JsonConvert.DeserializeObject<Transaction>(System.Text.Encoding.UTF8.GetString((byte[])reader[1]));
+                    transaction.Id = reader.GetInt32(0);
+                    if (amount1 == 0 && amount2 == 0 || transaction.Total >= amount1 && transaction.Total <= amount2)
+                    {
+                        list.Add(transaction);
+                    }
+                }
+            }
+            return list;
+        }
     }
 }

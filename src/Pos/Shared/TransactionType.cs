@@ -16,5 +16,15 @@ namespace Pos.Shared
         Inventory = 5, Adjust = Inventory,
         /// <summary>Goods ordered from a supplier.</summary>
         SupplierOrder = 6,
+        /// <summary>A sale made at a store for another store.</summary>
+        SalesOtherStore = 7,
+        /// <summary>Goods returned to the supplier.</summary>
+        Return = 8,
+        /// <summary>A supplier's invoice to pay.</summary>
+        AccountPayable = 9,
+        /// <summary>Goods thrown away.</summary>
+        Waste = 10,
+        /// <summary>A change of the products' cost.</summary>
+        CostChange = 11,
     }
 }

@@ -8,8 +8,19 @@ using Newtonsoft.Json;
 namespace Pos.Shared
 {
     /// <summary>The site's texts in French and English (App_Data\Texts.json), in the language of the request.</summary>
-    public static class Translation
+    public class Translation
     {
+        private Translation()
+        {
+        }
+
+        /// <summary>The texts, as an object for the pages that read their entries.</summary>
+        public static Translation Current { get; } = new Translation();
+
+        /// <summary>The key's text in both languages; empty when the key has none.</summary>
+        public WebSite.Bilingual GetEntry(string key) =>
+            Texts.TryGetValue(key, out var byLang) ? new WebSite.Bilingual(byLang.GetValueOrDefault("fr"), byLang.GetValueOrDefault("en")) : new WebSite.Bilingual();
+
         private static Dictionary<string, Dictionary<string, string>> _texts;
 
         /// <summary>"fr" or "en", for the current request (set by Global.TrackLanguage).</summary>
@@ -81,6 +92,9 @@ namespace Pos.Shared
             onPage[key] = GetText(key);
             page.Items["texts"] = onPage;
         }
+
+        /// <summary>Sends the text of the key, its {0}, {1}... replaced by the values, to the page's scripts.</summary>
+        public static void AddToPage(Page page, string key, params object[] values) => AddTextToPage(page, key, string.Format(GetText(key), values));
 
         public static void AddMultipleToPage(Page page, params string[] keys)
         {

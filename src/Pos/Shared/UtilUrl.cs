@@ -26,10 +26,14 @@ namespace Pos.Shared
             return kept.Count == 0 ? parts[0] : parts[0] + "?" + string.Join("&", kept);
         }
 
-        /// <summary>The URL with the parameter added to its query, its value URL-encoded unless encode is false.</summary>
-        public static string AppendQueryString(Uri url, string key, string value, bool encode = true)
+        public static string RemoveQueryString(Uri url, string key) => RemoveQueryString(url.PathAndQuery, key);
+
+        /// <summary>The URL with the parameter set in its query (in place of the value it had), its value URL-encoded unless encode is false.</summary>
+        public static string AppendQueryString(Uri url, string key, string value, bool encode = true) => AppendQueryString(url.PathAndQuery, key, value, encode);
+
+        public static string AppendQueryString(string url, string key, string value, bool encode = true)
         {
-            var text = url.PathAndQuery;
+            var text = RemoveQueryString(url, key);
             return text + (text.Contains("?") ? "&" : "?") + key + "=" + (encode ? HttpUtility.UrlEncode(value) : value);
         }
     }

@@ -31,8 +31,15 @@ namespace Pos.Shared
         /// <summary>The date as the pages show it, in the current culture: 5 mars 2025.</summary>
         public static string DateToString(System.DateTime date) => date.ToString("d MMMM yyyy");
 
+        /// <summary>The date as the query of a report carries it: yyyy-MM-dd.</summary>
+        public static string DateToStringAjax(System.DateTime date) => date.ToString("yyyy-MM-dd");
+
+        /// <summary>The value of the key; 0 when the dictionary is null or lacks the key.</summary>
+        public static decimal DictionnaryValue<TKey>(System.Collections.Generic.Dictionary<TKey, decimal> dictionary, TKey key) =>
+            dictionary != null && dictionary.TryGetValue(key, out var value) ? value : 0;
+
         /// <summary>Declares a javascript variable holding the value in JSON, at the top of the page's form.</summary>
-        public static void RegisterJavascriptVariable(Control control, string name, object value)
+        public static void RegisterJavascriptVariable(this Control control, string name, object value)
         {
             var page = control as Page ?? control.Page;
             page.ClientScript.RegisterClientScriptBlock(typeof(UtilWeb), name, $"var {name} = {JsonConvert.SerializeObject(value)};", true);

@@ -1,9 +1,17 @@
 namespace Oblelor.Admin.Api.Reports
 {
-    /// <summary>The period a report shows when the request gives none.</summary>
+    /// <summary>The period a report shows when the request gives none; the spellings the pages use are aliases of one value.</summary>
     public enum AdminReportDefaultTimeFrame
     {
         Today,
-        ThisMonth,
+        ThisMonth, Month = ThisMonth,
+        /// <summary>Yesterday.</summary>
+        LastDay,
+        /// <summary>From the start of last week to today.</summary>
+        LastWeekAndCurrent,
+        /// <summary>From the first of January of last year to today.</summary>
+        LastYearAndCurrent,
+        /// <summary>No default: from is DateTime.MinValue and to DateTime.MaxValue.</summary>
+        Custom, Last24hours = Custom,
     }
 }

@@ -1,0 +1,32 @@
+using System;
+using System.Data.SqlClient;
+using WebSite;
+
+namespace Pos.Shared
+{
+    /// <summary>A movement of a gift card (table Gift): its sale (positive) or what a purchase took from it (negative).</summary>
+    public class GiftTransaction
+    {
+        public string Number { get; set; }
+        public decimal Amount { get; set; }
+        public DateTime Date { get; set; } = DateTime.Now;
+        public int IdCustomer { get; set; }
+
+        public void Save() => Sql.ExectSql("insert into gift (number, amount, [date], userid) values (@n, @a, @d, @c)", new[]
+        {
+            new SqlParameter("@n", Number), new SqlParameter("@a", Amount), new SqlParameter("@d", Date),
+            new SqlParameter("@c", IdCustomer == 0 ? (object)DBNull.Value : IdCustomer),
+        });
+
+        /// <summary>The card's balance, the sum of its movements; null when it has none or is expired.</summary>
+        public static GiftCardInfo GetGiftCardInfo(string number)
+        {
+            using (var conn = Sql.GetConnection())
+            using (var reader = Sql.CreateCommand(conn, "select count(*), sum(amount) from gift where number = @n and number not in (select number from gift where validto < getdate())",
+                new SqlParameter("@n", number ?? "")).ExecuteReader())
+            {
+                return reader.Read() && reader.GetInt32(0) > 0 ? new GiftCardInfo { Number = number, Balance = Math.Round(Sql.DbNullToDecimal(reader[1]), 2) } : null;
+            }
+        }
+    }
+}

@@ -1,0 +1,15 @@
+using System.Collections.Generic;
+
+namespace Pos.Shared
+{
+    /// <summary>What a transaction holds besides its amounts: its supplier, the deposit it used, its promo codes, its signature.</summary>
+    public class TransactionExt
+    {
+        /// <summary>The supplier (category) of a supplier order, a return or a cost change.</summary>
+        public int IdSupplier { get; set; }
+        /// <summary>The reservation's security deposit that paid part of the sale.</summary>
+        public decimal SecurityDepositUsed { get; set; }
+        public List<string> PromoCodes { get; set; }
+        public Signature Signature { get; set; }
+    }
+}

@@ -1,0 +1,55 @@
+using System;
+using System.Globalization;
+using System.Web;
+using Oblelor.Admin.Api.Reports;
+
+namespace WebSite.Admin
+{
+    public static class AdminReportUtil
+    {
+        /// <summary>
+        /// The period of the query's "from" and "to" (yyyy-MM-dd, both days included), else the
+        /// default one. "to" comes back as the end of its last day: the start of the next day, or
+        /// with endOfDay the last moment of the day itself.
+        /// </summary>
+        public static void GetDateFromTo(HttpContext context, out DateTime from, out DateTime to, AdminReportDefaultTimeFrame timeFrame = AdminReportDefaultTimeFrame.Today, bool endOfDay = false)
+        {
+            var today = DateTime.Today;
+            DateTime last;
+            switch (timeFrame)
+            {
+                case AdminReportDefaultTimeFrame.ThisMonth:
+                    from = new DateTime(today.Year, today.Month, 1);
+                    last = from.AddMonths(1).AddDays(-1);
+                    break;
+                case AdminReportDefaultTimeFrame.LastDay:
+                    from = last = today.AddDays(-1);
+                    break;
+                case AdminReportDefaultTimeFrame.LastWeekAndCurrent:
+                    from = today.AddDays(-((7 + (int)today.DayOfWeek - Pos.Shared.Settings.Current.ReportStartOfWeek) % 7) - 7);
+                    last = today;
+                    break;
+                case AdminReportDefaultTimeFrame.LastYearAndCurrent:
+                    from = new DateTime(today.Year - 1, 1, 1);
+                    last = today;
+                    break;
+                case AdminReportDefaultTimeFrame.Custom:
+                    from = DateTime.MinValue;
+                    last = DateTime.MaxValue.Date.AddDays(-1);
+                    break;
+                default:
+                    from = last = today;
+                    break;
+            }
+            if (DateTime.TryParseExact(context.Request.QueryString["from"], "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var asked))
+            {
+                from = asked;
+            }
+            if (DateTime.TryParseExact(context.Request.QueryString["to"], "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out asked))
+            {
+                last = asked;
+            }
+            to = endOfDay ? last.AddDays(1).AddTicks(-1) : last.AddDays(1);
+        }
+    }
+}

@@ -1,0 +1,165 @@
+using System;
+using System.Collections.Generic;
+using System.Data.SqlClient;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Web;
+using Newtonsoft.Json;
+using Oblelor;
+using Pos.Shared;
+using Xunit;
+
+namespace WebSite.Tests
+{
+    /// <summary>The admin sales reports, on sales that the test saves as the point of sale does.</summary>
+    public class ReportTests : IDisposable
+    {
+        private readonly List<int> _stores = new List<int>();
+        private readonly string _tag = Guid.NewGuid().ToString("N").Substring(0, 6);
+        private static readonly DateTime Day = DateTime.Today.AddDays(-3);
+
+        /// <summary>An active store; the test disables it at its end, so that the other tests see the stores they expect.</summary>
+        private int NewStore(string name)
+        {
+            var id = Site.Insert("stores", JsonConvert.SerializeObject(new Store { Name = name + " " + _tag, Enable = true }));
+            _stores.Add(id);
+            return id;
+        }
+
+        public void Dispose()
+        {
+            foreach (var id in _stores)
+            {
+                Site.Scalar("update stores set data = @d where id = @id", new SqlParameter("@id", id),
+                    new SqlParameter("@d", Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(new Store { Name = "fermé " + _tag }))));
+            }
+        }
+
+        private HttpClient SignedIn(Permission permissions, params int[] idStores)
+        {
+            var password = "Secret-" + Guid.NewGuid().ToString("N");
+            Site.Insert("Employees", JsonConvert.SerializeObject(new Employee
+            {
+                Username = "rapport-" + _tag, PasswordEncrypted = Employee.ComputeMd5WithSeed(password), Permissions = permissions,
+                IdStores = idStores.Length == 0 ? null : new HashSet<int>(idStores),
+            }));
+            var client = Site.Client(new CookieContainer());
+            var response = WebForm.Post(client, "/admin/Login.aspx?ReturnUrl=%2fadmin%2fDefault.aspx", new Dictionary<string, string> { ["txtPassword"] = password }, "cmdConnect");
+            Assert.Equal("/admin/Default.aspx", response.Headers.Location?.ToString());
+            return client;
+        }
+
+        private int NewCategory(string title, int idParent, WebSite.CategoryType type = WebSite.CategoryType.Category) =>
+            Site.Insert("category", JsonConvert.SerializeObject(new { TitleFr = title + " " + _tag, IdParent = idParent, Type = type }));
+
+        private int NewProduct(string title, decimal price, decimal cost, char taxCode = 'S', int idCategory = 0, int idBrand = 0, object inventories = null)
+        {
+            var code = "R" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            var id = Site.Insert("products", JsonConvert.SerializeObject(new
+            {
+                Code = code, TitleFr = title + " " + _tag, Price = price, CostMaterial = cost, TaxCode = taxCode.ToString(),
+                IdCategoryDefault = idCategory, IdCategories = idCategory == 0 ? new int[0] : new[] { idCategory }, IdCategoryBrand = idBrand, Inventories = inventories,
+            }));
+            Site.Scalar("update products set code = @c where id = @id", new SqlParameter("@c", code), new SqlParameter("@id", id));
+            return id;
+        }
+
+        /// <summary>A line as the point of sale computes it: its amount, its taxes (TPS 5 %, TVQ 9.975 % for the code S, TPS alone for F), its cost.</summary>
+        private static TransactionLine Line(int idProduct, decimal qty, decimal price, char taxCode = 'S', decimal cost = 0)
+        {
+            var subTotal = Math.Round(qty * price, 2);
+            return new TransactionLine
+            {
+                IdProduct = idProduct, Qty = qty, UnitPrice = price, SubTotal = subTotal, Cost = qty * cost,
+                Tax1 = Math.Round(subTotal * 0.05m, 2, MidpointRounding.AwayFromZero),
+                Tax2 = taxCode == 'S' ? Math.Round(subTotal * 0.09975m, 2, MidpointRounding.AwayFromZero) : 0,
+            };
+        }
+
+        /// <summary>A sale of the lines, paid by the method, with its taxes and total.</summary>
+        private static Transaction Sale(int idStore, DateTime date, string employee, PaymentMethod method, params TransactionLine[] lines)
+        {
+            var sale = new Transaction { Type = TransactionType.Sales, IdStore = idStore, DateCreated = date, Employee = employee, Lines = lines.ToList() };
+            sale.Tax1 = lines.Sum(l => l.Tax1);
+            sale.Tax2 = lines.Sum(l => l.Tax2);
+            sale.Total = sale.SubTotalItem + sale.Tax1 + sale.Tax2;
+            sale.Payment = new Payments();
+            sale.Payment.Amounts[method] = sale.Total;
+            return sale;
+        }
+
+        /// <summary>Saves the transaction as the point of sale does: its row of [Order] and its lines in OrderLine.</summary>
+        private static int Save(Transaction t)
+        {
+            t.Id = Convert.ToInt32(Site.Scalar("insert into [Order] (type, IdCustomer, idStore, idPos, DateCreated, data) values (@type, @c, @s, 0, @d, @data); select SCOPE_IDENTITY()",
+                new SqlParameter("@type", (int)t.Type), new SqlParameter("@c", t.IdCustomer == 0 ? (object)DBNull.Value : t.IdCustomer), new SqlParameter("@s", t.IdStore),
+                new SqlParameter("@d", t.DateCreated), new SqlParameter("@data", Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(t)))));
+            foreach (var l in t.Lines)
+            {
+                Site.Scalar("insert into OrderLine (idOrder, idProduct, Qty, UnitPrice, SubTotal, tax1, tax2, Cost, data) values (@o, @p, @q, @u, @s, @t1, @t2, @cost, @data)",
+                    new SqlParameter("@o", t.Id), new SqlParameter("@p", l.IdProduct), new SqlParameter("@q", l.Qty), new SqlParameter("@u", l.UnitPrice), new SqlParameter("@s", l.SubTotal),
+                    new SqlParameter("@t1", l.Tax1), new SqlParameter("@t2", l.Tax2), new SqlParameter("@cost", (object)l.Cost ?? DBNull.Value),
+                    new SqlParameter("@data", Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(l))));
+            }
+            return t.Id;
+        }
+
+        private static string Html(HttpClient client, string path)
+        {
+            var response = client.GetAsync(path).Result;
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            return response.Content.ReadAsStringAsync().Result;
+        }
+
+        /// <summary>The amount an HTML cell shows (0 for a blank one), whatever the culture writes around it.</summary>
+        private static decimal Amount(string cell)
+        {
+            var text = HttpUtility.HtmlDecode(Regex.Replace(cell.Split(new[] { "<span", "<br" }, StringSplitOptions.None)[0], "<[^>]*>", ""));
+            var digits = Regex.Replace(text, "[^0-9]", "");
+            return digits.Length == 0 ? 0 : decimal.Parse(digits) / 100 * (text.Contains("(") || text.Contains("-") ? -1 : 1);
+        }
+
+        /// <summary>The store columns of the report's first section, and the cells of the row of the section, by column.</summary>
+        private static Dictionary<string, decimal> Row(string html, string section, string rowId)
+        {
+            var at = html.IndexOf("<h3 id=" + section + ">", StringComparison.Ordinal);
+            Assert.True(at >= 0, "section " + section);
+            var header = Regex.Match(html.Substring(at), "<thead><tr>(.*?)</tr></thead>").Groups[1].Value;
+            var columns = Regex.Matches(header, "<td>(.*?)</td>").Cast<Match>().Skip(1).Select(m => HttpUtility.HtmlDecode(m.Groups[1].Value)).ToList();
+            var row = Regex.Match(html.Substring(at), "<tr id='" + rowId + "' [^>]*>(.*?)</tr>", RegexOptions.Singleline).Groups[1].Value;
+            var cells = Regex.Matches(row, "<td>(.*?)</td>", RegexOptions.Singleline).Cast<Match>().Select(m => Amount(m.Groups[1].Value)).ToList();
+            return columns.Select((c, i) => new { c, v = i < cells.Count ? cells[i] : 0 }).ToDictionary(x => x.c, x => x.v);
+        }
+
+        [Fact]
+        public void PeriodReportShowsEachStoreAndTheTotalWithItsNavigation()
+        {
+            var north = NewStore("Nord");
+            var south = NewStore("Sud");
+            var games = NewCategory("Jeux", 1);
+            var cards = NewProduct("Cartes", 10, 4, 'S', games);
+            Save(Sale(north, Day.AddHours(10), "Julie", PaymentMethod.Cash, Line(cards, 2, 10, 'S', 4)));
+            Save(Sale(south, Day.AddHours(11), "Marc", PaymentMethod.Debit, Line(cards, 1, 10, 'S', 4)));
+            Save(new Transaction { Type = TransactionType.PettyCash, IdStore = north, DateCreated = Day.AddHours(12), Notes = "Timbres " + _tag, Total = -7.25m });
+            var client = SignedIn(Permission.ReportSales | Permission.ShowSalesReportCost | Permission.AccessToOldReports);
+
+            var html = Html(client, $"/admin/ReportPage.aspx?date={Day:yyyy-MM-dd}&Recompute=true");
+
+            var net = Row(html, "Sommaire", "VenteNet");
+            Assert.Equal(20m, net["Nord " + _tag]);
+            Assert.Equal(10m, net["Sud " + _tag]);
+            Assert.True(net["Total"] >= 30m);
+            Assert.Equal(8m, Row(html, "Co_t_et_profit", "Cottotal")["Nord " + _tag]);
+            Assert.Contains("Timbres " + _tag, html);
+            Assert.Equal(-7.25m, Row(html, "Transaction_s__petite_caisse", "Total")["Nord " + _tag]);
+            Assert.Contains("Jeux " + _tag, html);
+            Assert.Contains("Julie", html);
+            Assert.Contains($"date={Day.AddDays(-1):yyyy-MM-dd}", html);
+            Assert.Contains($"date={Day.AddDays(1):yyyy-MM-dd}", html);
+            Assert.Equal(1, Site.Count("select count(*) from Reports where DateStart = @d and Type = 0", new SqlParameter("@d", Day)));
+        }
+    }
+}
