@@ -11,7 +11,7 @@
     <div class="header">
         <img id="logo" runat="server" alt="" />
         <div><%= HeaderText %></div>
-        <div>TPS : <%: Tax1 %> &nbsp; TVQ : <%: Tax2 %></div>
+        <% if (!string.IsNullOrEmpty(Tax1)) { %><div>TPS : <%: Tax1 %> &nbsp; TVQ : <%: Tax2 %></div><% } %>
     </div>
     <h1 id="divTitle" runat="server"></h1>
     <div>Date : <asp:Literal ID="lblOrderDate" runat="server" /> <% if (OrderId != null && OrderId != InvoiceNumber) { %>&nbsp; Commande : <%: OrderId %><% } %></div>

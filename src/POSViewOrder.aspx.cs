@@ -148,7 +148,7 @@ namespace WebSite
                 Response.ContentType = "application/pdf";
                 Response.AddHeader("Content-Disposition", $"attachment;filename=\"{idTrans}.pdf\"");
                 Response.OutputStream.Write(pdfBytes, 0, pdfBytes.Length);
-                Response.Flush();
+                Response.End();
                 return;
             }
 

@@ -142,7 +142,7 @@ namespace WebSite.Admin
                     if (type == ReportType.Range)
                     {
 
-                        AdminReportUtil.GetDateFromTo(Context, out _dateStart, out _dateTo, AdminReportDefaultTimeFrame.ThisMonth);
+                        AdminReportUtil.GetDateFromTo(Context, out _dateStart, out _dateTo, AdminReportDefaultTimeFrame.ThisMonth, true);
                         // Periods older than the configured summary window require an extra
                         // permission. The same check is repeated in the non-range branch.
                         if (_dateStart < DateTime.Today.AddDays(-Pos.Shared.Settings.Current.SummaryNbDaysAvailable))

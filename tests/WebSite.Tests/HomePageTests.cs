@@ -128,7 +128,7 @@ namespace WebSite.Tests
             Site.Insert("Promotions", JsonConvert.SerializeObject(new Promotion { Description = "Vingt pour cent", DescriptionShort = "-20 % " + _key, Percentage = 20, IsPermanent = true, IdProducts = new HashSet<int> { idPromo } }));
             var idOut = AddProduct(new Product { TitleFr = "Épuisé " + _key, Price = 8m, DateCreated = DateTime.Now });
             var idGone = AddProduct(new Product { TitleFr = "Fin de série " + _key, Price = 8m, DateCreated = DateTime.Now, Status = ProductStatus.Disabled });
-            var idLater = AddProduct(new Product { TitleFr = "Bientôt " + _key, Price = 8m, DateCreated = DateTime.Now, AvailableAt = DateTime.Today.AddDays(20) });
+            var idLater = AddProduct(new Product { TitleFr = "Bientôt " + _key, Price = 8m, DateCreated = DateTime.Now, PreOrder = true, AvailableAt = DateTime.Today.AddDays(20) });
 
             var html = Site.Text(Site.Get("/fr/"));
 
@@ -143,7 +143,7 @@ namespace WebSite.Tests
             Assert.Contains("onclick=\"addToCart(" + idOut + ", this)\"", outOfStock);
             Assert.DoesNotContain("price-original", outOfStock);
 
-            Assert.DoesNotContain("onclick=\"addToCart(" + idGone + ", this)\"", Card(html, idGone));
+            Assert.Contains("onclick=\"addToCart(" + idGone + ", this, true)\"", Card(html, idGone));
 
             Assert.Contains("Précommande : disponible le", Card(html, idLater));
         }

@@ -60,7 +60,7 @@ namespace WebSite.Tests
             Assert.Contains($"<div class=\"product-promotion\" title=\"Solde {key}\">Balles {key} -25%</div>", html);
             Assert.Contains($"<a href=\"/fr/m/{brand}/marque-{key}\">Marque {key}</a>", html);
             Assert.Contains($"href=\"/fr/c/{balls}/balles-{key}?brand={brand}\">Marque {key}</a>", html);
-            Assert.Contains($"href=\"/fr/c/{balls}/balles-{key}?min=25&max=49.99\">", html.Replace("&amp;", "&"));
+            Assert.Contains($"href=\"/fr/c/{balls}/balles-{key}?max=24.99\">0 $ - 25 $</a> <span class=count>(2)</span>", html);
 
             Assert.Equal(new List<int> { red }, Cards(Html($"/fr/c/{balls}/balles-{key}?brand={brand}")));
             Assert.Equal(new List<int> { blue }, Cards(Html($"/fr/c/{balls}/balles-{key}?min=15&max=25")));

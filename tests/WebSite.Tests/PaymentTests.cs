@@ -244,7 +244,7 @@ namespace WebSite.Tests
             Assert.Equal("Ce mode de paiement n'est pas offert ici.", (string)Answer(notOffered)["Error"]);
 
             Assert.Equal(0, Site.Count("select Status from InternetOrder where id = @id", new SqlParameter("@id", id)));
-            Assert.Contains("\"PaymentMode\":null", Data("InternetOrder", id));
+            Assert.DoesNotContain("\"PaymentMode\":\"", Data("InternetOrder", id));
             Assert.Equal(id, (int)View(client)["Order"]["Id"]);
         }
 

@@ -280,9 +280,9 @@ namespace Pos.Shared
         [JsonIgnore]
         public decimal Tax2 => Taxes - Tax1;
 
-        /// <summary>The shipping as the order shows it: its cost, or the pickup in store.</summary>
+        /// <summary>The shipping cost as the order shows it.</summary>
         [JsonIgnore]
-        public string ShippingText => IsShipping ? ShippingCost.ToString("c") : Translation.GetText("PickupInStore", "Ramassage en magasin");
+        public string ShippingText => ShippingCost.ToString("c");
 
         /// <summary>What the order's barcode reads: its number.</summary>
         [JsonIgnore]

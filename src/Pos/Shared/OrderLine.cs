@@ -37,9 +37,11 @@ namespace Pos.Shared
         /// <summary>The whole points of a points value.</summary>
         public static int ValueToPoints(decimal value) => (int)Math.Floor(value);
 
-        /// <summary>The line's product; null when it is no longer sold.</summary>
+        private Product _product;
+
+        /// <summary>The line's product (read once, when first asked for); null when it is no longer sold.</summary>
         [JsonIgnore]
-        public Product Product { get; set; }
+        public Product Product { get => _product ?? (_product = Pos.Shared.Product.Cache(IdProduct)); set => _product = value; }
 
         // Read by the printed order (POSViewOrder).
         /// <summary>The line's amount: its quantity at its price (UnitPriceOverrided when set).</summary>

@@ -115,7 +115,7 @@ namespace Pos.Shared
         public string GetTitleNoExtra() => Title;
 
         [JsonIgnore]
-        public Category CategoryBrand => IdCategoryBrand == 0 ? null : GlobalDb.DefaultNotNull.Categories.Get(IdCategoryBrand);
+        public Category CategoryBrand => IdCategoryBrand == 0 ? null : GlobalDb.DefaultNotNull.Categories.Cache(IdCategoryBrand);
 
         /// <summary>The product's categories with all their parents.</summary>
         [JsonIgnore]
@@ -125,9 +125,9 @@ namespace Pos.Shared
             {
                 var ids = new HashSet<int>();
                 var categories = GlobalDb.DefaultNotNull.Categories;
-                foreach (var id in IdCategories.Concat(new[] { IdCategoryDefault }).Where(i => i != 0))
+                foreach (var id in (IdCategories ?? new HashSet<int>()).Concat(new[] { IdCategoryDefault }).Where(i => i != 0))
                 {
-                    for (var c = categories.Get(id); c != null && ids.Add(c.Id); c = c.IdParent == 0 ? null : categories.Get(c.IdParent))
+                    for (var c = categories.Cache(id); c != null && ids.Add(c.Id); c = c.IdParent == 0 ? null : categories.Cache(c.IdParent))
                     {
                     }
                 }
@@ -229,6 +229,25 @@ namespace Pos.Shared
         [JsonIgnore]
         public decimal InStock => Inventories?.Values.Sum(i => i.Qty) ?? 0;
 
+        /// <summary>The stores online, read once per request.</summary>
+        private static List<Store> StoresOnline
+        {
+            get
+            {
+                var items = HttpContext.Current?.Items;
+                if (items?["Product.StoresOnline"] is List<Store> cached)
+                {
+                    return cached;
+                }
+                var stores = DatabaseInterface.ActiveStoresOnline;
+                if (items != null)
+                {
+                    items["Product.StoresOnline"] = stores;
+                }
+                return stores;
+            }
+        }
+
         /// <summary>Quantity the order can get: at its store when the customer picks one, else at the stores online.</summary>
         public decimal QtyAvailableOnline(InternetOrder order)
         {
@@ -236,7 +255,7 @@ namespace Pos.Shared
             {
                 return QtyAvailableOnline(order.IdStore);
             }
-            return DatabaseInterface.ActiveStoresOnline.Sum(s => QtyAvailableOnline(s.Id));
+            return StoresOnline.Sum(s => QtyAvailableOnline(s.Id));
         }
 
         public decimal QtyAvailableOnline(int idStore) => Inventories != null && Inventories.TryGetValue(idStore, out var inventory) ? inventory.Qty : 0;
@@ -271,7 +290,7 @@ namespace Pos.Shared
             {
                 return "";
             }
-            var lines = DatabaseInterface.ActiveStoresOnline.Select(s => new { s.Name, Qty = QtyAvailableOnline(s.Id) }).Where(s => s.Qty > 0)
+            var lines = StoresOnline.Select(s => new { s.Name, Qty = QtyAvailableOnline(s.Id) }).Where(s => s.Qty > 0)
                 .Select(s => $"{HttpUtility.HtmlAttributeEncode(s.Name)}: {s.Qty:0.##}").ToList();
             return lines.Count == 0 ? "" : " (" + string.Join(", ", lines) + ")";
         }
@@ -308,7 +327,7 @@ namespace Pos.Shared
             {
                 var categories = GlobalDb.DefaultNotNull.Categories;
                 var seen = new HashSet<int>();
-                for (var c = categories.Get(IdCategoryDefault); c != null && seen.Add(c.Id); c = categories.Get(c.IdParent))
+                for (var c = categories.Cache(IdCategoryDefault); c != null && seen.Add(c.Id); c = categories.Cache(c.IdParent))
                 {
                     if (c.IdParent == Oblelor.Database.DatabaseCategory.IdRoot || c.IdParent == 0)
                     {
@@ -409,7 +428,7 @@ namespace Pos.Shared
                 return Inventories != null && Inventories.TryGetValue(idStore, out var inventory) ? inventory : new ProductInventory();
             }
             var total = new ProductInventory();
-            foreach (var store in DatabaseInterface.ActiveStoresOnline)
+            foreach (var store in StoresOnline)
             {
                 var inventory = GetInventoryForStoreOrAllStores(store.Id);
                 total.Qty += inventory.Qty;

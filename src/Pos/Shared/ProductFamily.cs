@@ -17,7 +17,5 @@ namespace Pos.Shared
 
         /// <summary>The products to suggest with the product; null when it is not of the family.</summary>
         public ProductPack GetSuggestionsFor(Product product) => Products != null && Products.IsMatch(product) ? Suggestions : null;
-
-        public void Save() => _table.Upsert(this);
     }
 }

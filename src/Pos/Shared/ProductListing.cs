@@ -26,7 +26,6 @@ namespace Pos.Shared
         private const int IdRoot = Oblelor.Database.DatabaseCategory.IdRoot;
         private readonly IDatabase _db;
         private Dictionary<int, HashSet<ushort>> _attributs = new Dictionary<int, HashSet<ushort>>();
-        private List<Product> _products;
 
         public ProductListing(IDatabase db)
         {
@@ -144,14 +143,14 @@ namespace Pos.Shared
         {
             if (IdBrands == null) IdBrands = new HashSet<int>();
             IdBrands.Add(idBrand);
-            _products = null;
+            _filtered.Clear();
         }
 
         public void AttributFilterAdd(int idAttribut, ushort value)
         {
             if (!_attributs.TryGetValue(idAttribut, out var values)) _attributs[idAttribut] = values = new HashSet<ushort>();
             values.Add(value);
-            _products = null;
+            _filtered.Clear();
         }
 
         public bool AttributFilterContains(int idAttribut, ushort value) => _attributs.TryGetValue(idAttribut, out var values) && values.Contains(value);
@@ -210,15 +209,19 @@ namespace Pos.Shared
         /// <summary>The products passing the filters but one (category, brand, price, attr{id}).</summary>
         public List<Product> ProductsWithoutFilter(string filter) => Filter(filter);
 
+        /// <summary>The products passing the filters, by the filter left aside.</summary>
+        private Dictionary<string, List<Product>> _filtered = new Dictionary<string, List<Product>>();
+
         private List<Product> Filter(string skip)
         {
+            if (_filtered.TryGetValue(skip ?? "", out var filtered)) return filtered;
             var words = IsSearchQueryDefined ? SearchQuery.Split(' ').Select(Normalize).Where(w => w.Length > 0).ToArray() : null;
             var promotions = ListedPromotions();
-            return Product.AllWebSite().Where(p => Match(p, skip, promotions, words)).ToList();
+            return _filtered[skip ?? ""] = Product.AllWebSite().Where(p => Match(p, skip, promotions, words)).ToList();
         }
 
         /// <summary>The products of the listing, all its filters applied, unsorted.</summary>
-        public List<Product> Products => _products ?? (_products = Filter(null));
+        public List<Product> Products => Filter(null);
 
         /// <summary>The products of the listing in its order (a new list).</summary>
         public List<Product> GetProductSorted()
@@ -247,7 +250,7 @@ namespace Pos.Shared
             var clone = (ProductListing)MemberwiseClone();
             clone.IdBrands = IdBrands == null ? null : new HashSet<int>(IdBrands);
             clone._attributs = _attributs.ToDictionary(a => a.Key, a => new HashSet<ushort>(a.Value));
-            clone._products = null;
+            clone._filtered = new Dictionary<string, List<Product>>();
             return clone;
         }
 
@@ -492,50 +495,40 @@ namespace Pos.Shared
         /// <summary>A link taking out each filter added to the listing (brands, attribute values, price, stock), then one taking them all out.</summary>
         public string RenderRemoveFilters()
         {
-            var sb = new StringBuilder();
+            var links = new List<KeyValuePair<string, string>>();
             foreach (var idBrand in IdBrands ?? new HashSet<int>())
             {
-                if (IdCategory > IdRoot || IdBrands.Count > 1 || IsSearchQueryDefined || IdPromotion != 0 || IsPromos || IsLiquidation || IsDiscount || IsNew || IsFavorite)
-                {
-                    sb.AppendFormat("<a class=remove-filter rel=nofollow href=\"{0}\">{1} ✕</a> ", HttpUtility.HtmlAttributeEncode(ToUrlWithBrandToogled(idBrand)), HttpUtility.HtmlEncode(GetCategory(idBrand)?.Title));
-                }
+                links.Add(new KeyValuePair<string, string>(ToUrlWithBrandToogled(idBrand), GetCategory(idBrand)?.Title));
             }
             foreach (var filter in _attributs)
             {
                 var attribut = _db.Attributs.Cache(filter.Key);
-                foreach (var value in filter.Value)
-                {
-                    sb.AppendFormat("<a class=remove-filter rel=nofollow href=\"{0}\">{1} ✕</a> ", HttpUtility.HtmlAttributeEncode(ToUrlToogleAttrib(filter.Key, value)), HttpUtility.HtmlEncode(attribut?.GetValue(value)?.Title ?? value.ToString()));
-                }
+                links.AddRange(filter.Value.Select(v => new KeyValuePair<string, string>(ToUrlToogleAttrib(filter.Key, v), attribut?.GetValue(v)?.Title ?? v.ToString())));
             }
             if (PriceMin != 0 || PriceMax != 0)
             {
-                sb.AppendFormat("<a class=remove-filter rel=nofollow href=\"{0}\">{1} ✕</a> ", HttpUtility.HtmlAttributeEncode(ToUrlWithPrice(0, 0)), HttpUtility.HtmlEncode(Translation.GetText("Price")));
+                links.Add(new KeyValuePair<string, string>(ToUrlWithPrice(0, 0), Translation.GetText("Price")));
             }
             if (IsFilterAvailableInStore)
             {
-                var clone = Clone();
-                clone.IsFilterAvailableInStore = false;
-                clone.Page = 0;
-                sb.AppendFormat("<a class=remove-filter rel=nofollow href=\"{0}\">{1} ✕</a> ", HttpUtility.HtmlAttributeEncode(clone.ToUrl()), HttpUtility.HtmlEncode(Translation.GetText("InStock")));
+                var inStock = Clone();
+                inStock.IsFilterAvailableInStore = false;
+                inStock.Page = 0;
+                links.Add(new KeyValuePair<string, string>(inStock.ToUrl(), Translation.GetText("InStock")));
             }
-            if (sb.Length > 0)
+            if (links.Count == 0) return "";
+            var all = Clone();
+            all.IdBrands = null;
+            all._attributs.Clear();
+            all.PriceMin = all.PriceMax = 0;
+            all.IsFilterAvailableInStore = false;
+            all.Page = 0;
+            var sb = new StringBuilder();
+            foreach (var link in links)
             {
-                var clone = Clone();
-                clone._attributs.Clear();
-                clone.PriceMin = clone.PriceMax = 0;
-                clone.IsFilterAvailableInStore = false;
-                clone.Page = 0;
-                if (clone.IdCategory > IdRoot || clone.IsSearchQueryDefined || clone.IdPromotion != 0 || clone.IsPromos || clone.IsLiquidation || clone.IsDiscount || clone.IsNew || clone.IsFavorite)
-                {
-                    clone.IdBrands = null;
-                }
-                else if (clone.IdBrands != null && clone.IdBrands.Count > 1)
-                {
-                    clone.IdBrands = new HashSet<int> { clone.IdBrands.First() };
-                }
-                sb.AppendFormat("<a class=remove-filters rel=nofollow href=\"{0}\">{1}</a>", HttpUtility.HtmlAttributeEncode(clone.ToUrl()), HttpUtility.HtmlEncode(Translation.GetText("RemoveFilters")));
+                sb.AppendFormat("<a class=remove-filter rel=nofollow href=\"{0}\">{1} ✕</a> ", HttpUtility.HtmlAttributeEncode(link.Key), HttpUtility.HtmlEncode(link.Value));
             }
+            sb.AppendFormat("<a class=remove-filters rel=nofollow href=\"{0}\">{1}</a>", HttpUtility.HtmlAttributeEncode(all.ToUrl()), HttpUtility.HtmlEncode(Translation.GetText("RemoveFilters")));
             return sb.ToString();
         }
         #endregion

@@ -77,7 +77,7 @@ namespace Pos.Shared
             {
                 return false;
             }
-            return IdProducts.Contains(product.Id) || IdCategories.Contains(product.IdCategoryBrand) || IdCategories.Overlaps(product.IdCategoriesComplete);
+            return IdProducts.Contains(product.Id) || (IdCategories.Count > 0 && (IdCategories.Contains(product.IdCategoryBrand) || IdCategories.Overlaps(product.IdCategoriesComplete)));
         }
 
         /// <summary>The rebate on one of the product at its price, to the cent; 0 when it doesn't affect it.</summary>
