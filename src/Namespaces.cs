@@ -20,3 +20,6 @@ namespace WebSite.Model { }
 namespace Pos.Admin { }
 namespace Oblelor.Sync.WooCommerce { }
 namespace Pos.Client.Data { }
+namespace Pos.Shared.ModelNotMapped { }
+namespace Pos.Resources { }
+namespace Oblelor.Admin.Models { }

@@ -81,8 +81,9 @@ namespace WebSite
             ? ComputeReport(PreviousStartingDate, DateStart.AddDays(-1), Type, Scope, IdGroup)
             : Get(PreviousStartingDate, Type, Scope, IdGroup));
 
+        /// <summary>The store's figures; store 0: all the stores together.</summary>
         public ReportForOneStore GetReportForStore(int idStore) =>
-            Stores.TryGetValue(idStore, out var report) ? report : new ReportForOneStore { IdStore = idStore };
+            idStore == 0 ? GetReportForAllStores() : Stores.TryGetValue(idStore, out var report) ? report : new ReportForOneStore { IdStore = idStore };
 
         /// <summary>All the stores together.</summary>
         public ReportForOneStore GetReportForAllStores()

@@ -16,7 +16,7 @@ namespace WebSite.Admin
     public class BannersPage : System.Web.UI.Page
     {
         protected HtmlGenericControl bilingualMsg;
-        protected FileUpload FileUploadBannerImage;
+        protected System.Web.UI.WebControls.FileUpload FileUploadBannerImage;
         protected TextBox txtBannerLink;
         protected CheckBox chkOpenLinkNewTab;
         protected TextBox txtNewBannerTitleFr;

@@ -119,14 +119,14 @@ namespace WebSite.Tests
 
             // The point of sale's links carry the employee's password, encrypted with the key it shares with the site, until they expire.
             Site.SetSetting("_EncryptionKey", "clef-de-test");
-            var pass = AdminPass("clef-de-test", "employee", DateTime.Now.AddHours(1));
-            if (Site.Text(Site.Get("/POSViewOrder.aspx?trans=1&id=" + idSale + "&pass=" + pass)).Contains(expired))
-            {
-                Site.Restart();
-            }
-            Assert.Contains("Bol vendu", Site.Text(Site.Get("/POSViewOrder.aspx?trans=1&id=" + idSale + "&pass=" + pass)));
             var old = AdminPass("clef-de-test", "employee", DateTime.Now.AddMinutes(-1));
+            if (!Site.Text(Site.Get("/POSViewOrder.aspx?trans=1&id=" + idSale + "&pass=" + old)).Contains(expired))
+            {
+                Site.Restart(); // the site reads the key at its start
+            }
             Assert.Contains(expired, Site.Text(Site.Get("/POSViewOrder.aspx?trans=1&id=" + idSale + "&pass=" + old)));
+            var pass = AdminPass("clef-de-test", "employee", DateTime.Now.AddHours(1));
+            Assert.Contains("Bol vendu", Site.Text(Site.Get("/POSViewOrder.aspx?trans=1&id=" + idSale + "&pass=" + pass)));
         }
 
         [Fact]
@@ -137,13 +137,13 @@ namespace WebSite.Tests
             var untaxed = Product("Livre", 5m, 'Z');
             var text = Site.Text(Site.Get(WebOrderUrl(WebOrder(idCustomer, 1, "0", (taxable, 1, 12.34m), (untaxed, 1, 5m)))));
 
-            string Row(string label) => Regex.Match(text, label + @"\s+\D*([\d.,]+)").Groups[1].Value;
-            Assert.Equal("17.34", Row("Sous-total des articles").Replace(',', '.'));
-            Assert.Equal("2.00", Row("Livraison par la poste").Replace(',', '.'));
-            // TPS 5 % of 12.34 + 2.00; TVQ the rest of 14.975 % of it; the book (Z) is not taxed.
-            Assert.Equal("0.72", Row("TPS").Replace(',', '.'));
-            Assert.Equal("1.43", Row("TVQ").Replace(',', '.'));
-            Assert.Equal("21.49", Row("Total").Replace(',', '.'));
+            string Row(string id) => Regex.Match(text, "id=\"" + id + "\".*?(\\d+[.,]\\d\\d)", RegexOptions.Singleline).Groups[1].Value.Replace(',', '.');
+            Assert.Equal("17.34", Row("rowSubTotalItem"));
+            Assert.Equal("2.00", Row("rowTransport"));
+            // TPS: 5 % of 12.34 + 2.00; TVQ: the rest of 14.975 % of it; the book (Z) is not taxed.
+            Assert.Equal("0.72", Row("rowtps"));
+            Assert.Equal("1.43", Row("rowtvp"));
+            Assert.Equal("21.49", Row("rowTotal"));
         }
 
         [Fact]
@@ -159,10 +159,9 @@ namespace WebSite.Tests
             var client = SignedIn(email);
 
             var page = client.GetStringAsync("/fr/Account.aspx").Result;
-            Assert.Contains($"POSViewOrder.aspx?id={idReservation}&amp;p=", page);
-            Assert.Contains($"POSViewOrder.aspx?trans=1&amp;id={idSale}&amp;p=", page);
+            Assert.Contains($"POSViewOrder.aspx?id={idReservation}&p=", page);
             Assert.Contains("track-reperage", page);
-            var link = HttpUtility.HtmlDecode(Regex.Match(page, $"href=\"([^\"]*POSViewOrder.aspx\\?trans=1&amp;id={idSale}&amp;[^\"]*)\"").Groups[1].Value);
+            var link = Regex.Match(page, $"href=\"([^\"]*POSViewOrder.aspx\\?trans=1&id={idSale}&p=[^\"]*)\"").Groups[1].Value;
             Assert.Contains("Thé vendu", Site.Text(client.GetAsync(link).Result));
 
             var updated = WebForm.Post(client, "/fr/Account.aspx", new Dictionary<string, string>

@@ -8,6 +8,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Web;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using Oblelor;
 using Pos.Shared;
 using Xunit;
@@ -160,6 +161,60 @@ namespace WebSite.Tests
             Assert.Contains($"date={Day.AddDays(-1):yyyy-MM-dd}", html);
             Assert.Contains($"date={Day.AddDays(1):yyyy-MM-dd}", html);
             Assert.Equal(1, Site.Count("select count(*) from Reports where DateStart = @d and Type = 0", new SqlParameter("@d", Day)));
+        }
+
+        private static JArray Json(HttpClient client, string path) => JArray.Parse(Html(client, path));
+
+        private static JObject Find(JArray rows, string key, object value) => rows.Cast<JObject>().Single(r => r[key].ToString() == value.ToString());
+
+        [Fact]
+        public void SalesByBrandGivesTheStockSalesAndReceiptsOfTheBrandAndItsSupplier()
+        {
+            var store = NewStore("Marques");
+            var supplier = NewCategory("Fournisseur", 0, WebSite.CategoryType.Supplier);
+            var brand = Site.Insert("category", JsonConvert.SerializeObject(new { TitleFr = "Marque " + _tag, Type = WebSite.CategoryType.Brand, IdDistributors = new[] { supplier } }));
+            var product = NewProduct("Toupie", 10, 4, 'S', 0, brand, new Dictionary<int, object> { [store] = new { Qty = 6 } });
+            Save(Sale(store, Day.AddHours(10), "Julie", PaymentMethod.Cash, Line(product, 2, 10, 'S', 4)));
+            Save(new Transaction { Type = TransactionType.TransfertIn, IdStore = store, DateCreated = Day.AddHours(9), Lines = { Line(product, 5, 0) } });
+            var client = SignedIn(Permission.ReportSalesByCategory);
+
+            Assert.Contains("/Api/SalesByBrand", Html(client, $"/admin/SalesByBrandDetailed.aspx?idBrand={brand}&from={Day:yyyy-MM-dd}&to={Day:yyyy-MM-dd}"));
+            var row = (JObject)Json(client, $"/Api/SalesByBrand?idBrand={brand}&store={store}&from={Day:yyyy-MM-dd}&to={Day:yyyy-MM-dd}").Single();
+            Assert.Equal("Toupie " + _tag, (string)row["Title"]);
+            Assert.Equal(new[] { 6m, 24m, 2m, 20m, 1m, 2m, 8m, 5m },
+                new[] { "Inventory", "InventoryValue", "QtySold", "AmtSold", "Tax1", "Tax2", "Cost", "QtyReceived" }.Select(k => (decimal)row[k]));
+
+            Assert.Contains("/Api/SalesByBrandSummary", Html(client, "/admin/SalesByBrandSummary.aspx"));
+            var rows = Json(client, $"/Api/SalesByBrandSummary?store={store}&from={Day:yyyy-MM-dd}&to={Day:yyyy-MM-dd}");
+            foreach (var id in new[] { brand, supplier })
+            {
+                var summary = Find(rows, "Id", id);
+                Assert.Equal(new[] { 6m, 2m, 8m, 20m, 5m },
+                    new[] { "InventoryQty", "SoldQty", "SoldCost", "SoldPrice", "RestockQty" }.Select(k => (decimal)summary[k]));
+            }
+        }
+
+        [Fact]
+        public void SalesByCategoryGivesTheProductsAndTheRootCategoriesWithTheirSubCategories()
+        {
+            var store = NewStore("Catégories");
+            var toys = NewCategory("Jouets", 1);
+            var balls = NewCategory("Balles", toys);
+            var ball = NewProduct("Balle", 5, 2, 'S', balls, 0, new Dictionary<int, object> { [store] = new { Qty = 3 } });
+            var other = NewProduct("Autre", 5, 2, 'S');
+            Save(Sale(store, Day.AddHours(10), "Julie", PaymentMethod.Cash, Line(ball, 4, 5, 'S', 2), Line(other, 1, 5, 'S', 2)));
+            Save(new Transaction { Type = TransactionType.TransfertIn, IdStore = store, DateCreated = Day.AddHours(9), Lines = { Line(ball, 7, 0) } });
+            var client = SignedIn(Permission.ReportSalesByCategory | Permission.ReportSales);
+
+            Assert.Contains("_customFields", Html(client, $"/admin/SalesByCategoryDetailed.aspx?idCats={toys}"));
+            var row = (JObject)Json(client, $"/Api/SalesByCategory?idCats={toys}&store={store}&from={Day:yyyy-MM-dd}&to={Day:yyyy-MM-dd}").Single();
+            Assert.Equal("Balle " + _tag, (string)row["Title"]);
+            Assert.Equal(new[] { 3m, 6m, 4m, 20m, 8m, 7m },
+                new[] { "Inventory", "InventoryValue", "QtySold", "AmtSold", "Cost", "QtyReceived" }.Select(k => (decimal)row[k]));
+
+            Assert.Contains("/Api/SalesByCategorySummary", Html(client, "/admin/SalesByCategorySummary.aspx"));
+            var summary = Find(Json(client, $"/Api/SalesByCategorySummary?store={store}&from={Day:yyyy-MM-dd}&to={Day:yyyy-MM-dd}"), "Id", toys);
+            Assert.Equal(new[] { 3m, 4m, 8m, 20m, 7m }, new[] { "InventoryQty", "SoldQty", "SoldCost", "SoldPrice", "RestockQty" }.Select(k => (decimal)summary[k]));
         }
     }
 }

@@ -21,8 +21,10 @@ namespace Oblelor.Api
 
         public abstract string HandlerPath { get; }
 
+        [Newtonsoft.Json.JsonIgnore]
         public IDatabase Db { get; set; } = GlobalDb.Default;
 
+        [Newtonsoft.Json.JsonIgnore]
         public Pos.Shared.Settings Settings => (Pos.Shared.Settings)Db.Settings;
 
         public bool IsReusable => false;

@@ -13,13 +13,13 @@ namespace Oblelor.Security
     /// </summary>
     public static class Encryption
     {
-        /// <summary>The value of the link; "EXPIRED" once its time is past; null when it can't be read.</summary>
+        /// <summary>The value of the link; "EXPIRED" once its time is past, or when it can't be read (no key, not one of ours).</summary>
         public static string DecryptWithDate(string text)
         {
             var key = Settings.Current.GetPrivate("EncryptionKey");
             if (string.IsNullOrEmpty(key))
             {
-                return null;
+                return "EXPIRED";
             }
             try
             {
@@ -44,7 +44,7 @@ namespace Oblelor.Security
             }
             catch (Exception)
             {
-                return null;
+                return "EXPIRED";
             }
         }
     }
