@@ -68,14 +68,14 @@ namespace WebSite.Tests
             return id;
         }
 
-        /// <summary>A line as the point of sale computes it: its amount, its taxes (TPS 5 %, TVQ 9.975 % for the code S, TPS alone for F), its cost.</summary>
+        /// <summary>A line as the point of sale computes it: its amount, its taxes (TPS 5 %, TVQ 9.975 % for the code S, TPS alone for F, none for Z), its cost.</summary>
         private static TransactionLine Line(int idProduct, decimal qty, decimal price, char taxCode = 'S', decimal cost = 0)
         {
             var subTotal = Math.Round(qty * price, 2);
             return new TransactionLine
             {
                 IdProduct = idProduct, Qty = qty, UnitPrice = price, SubTotal = subTotal, Cost = qty * cost,
-                Tax1 = Math.Round(subTotal * 0.05m, 2, MidpointRounding.AwayFromZero),
+                Tax1 = taxCode == 'Z' ? 0 : Math.Round(subTotal * 0.05m, 2, MidpointRounding.AwayFromZero),
                 Tax2 = taxCode == 'S' ? Math.Round(subTotal * 0.09975m, 2, MidpointRounding.AwayFromZero) : 0,
             };
         }
@@ -123,15 +123,16 @@ namespace WebSite.Tests
             return digits.Length == 0 ? 0 : decimal.Parse(digits) / 100 * (text.Contains("(") || text.Contains("-") ? -1 : 1);
         }
 
-        /// <summary>The store columns of the report's first section, and the cells of the row of the section, by column.</summary>
+        /// <summary>The cells of the row (its id, a pattern) of the report's section, by the column's store name.</summary>
         private static Dictionary<string, decimal> Row(string html, string section, string rowId)
         {
             var at = html.IndexOf("<h3 id=" + section + ">", StringComparison.Ordinal);
             Assert.True(at >= 0, "section " + section);
             var header = Regex.Match(html.Substring(at), "<thead><tr>(.*?)</tr></thead>").Groups[1].Value;
             var columns = Regex.Matches(header, "<td>(.*?)</td>").Cast<Match>().Skip(1).Select(m => HttpUtility.HtmlDecode(m.Groups[1].Value)).ToList();
-            var row = Regex.Match(html.Substring(at), "<tr id='" + rowId + "' [^>]*>(.*?)</tr>", RegexOptions.Singleline).Groups[1].Value;
-            var cells = Regex.Matches(row, "<td>(.*?)</td>", RegexOptions.Singleline).Cast<Match>().Select(m => Amount(m.Groups[1].Value)).ToList();
+            var row = Regex.Match(html.Substring(at), "<tr id='" + rowId + "' [^>]*>(.*?)</tr>", RegexOptions.Singleline);
+            Assert.True(row.Success, "row " + rowId);
+            var cells = Regex.Matches(row.Groups[1].Value, "<td>(.*?)</td>", RegexOptions.Singleline).Cast<Match>().Select(m => Amount(m.Groups[1].Value)).ToList();
             return columns.Select((c, i) => new { c, v = i < cells.Count ? cells[i] : 0 }).ToDictionary(x => x.c, x => x.v);
         }
 
@@ -215,6 +216,99 @@ namespace WebSite.Tests
             Assert.Contains("/Api/SalesByCategorySummary", Html(client, "/admin/SalesByCategorySummary.aspx"));
             var summary = Find(Json(client, $"/Api/SalesByCategorySummary?store={store}&from={Day:yyyy-MM-dd}&to={Day:yyyy-MM-dd}"), "Id", toys);
             Assert.Equal(new[] { 3m, 4m, 8m, 20m, 7m }, new[] { "InventoryQty", "SoldQty", "SoldCost", "SoldPrice", "RestockQty" }.Select(k => (decimal)summary[k]));
+        }
+
+        /// <summary>Posts the page back as its list does when the user picks the value.</summary>
+        private static HttpResponseMessage PostBack(HttpClient client, string path, string listId, string value)
+        {
+            var html = client.GetStringAsync(path).Result;
+            var fields = Regex.Matches(html, "<input type=\"hidden\" name=\"([^\"]+)\" id=\"[^\"]*\" value=\"([^\"]*)\"").Cast<Match>()
+                .ToDictionary(m => m.Groups[1].Value, m => HttpUtility.HtmlDecode(m.Groups[2].Value));
+            var name = Regex.Match(html, "<select name=\"([^\"]*" + listId + ")\"").Groups[1].Value;
+            fields["__EVENTTARGET"] = name;
+            fields[name] = value;
+            return client.PostAsync(path, new FormUrlEncodedContent(fields)).Result;
+        }
+
+        [Fact]
+        public void ReportTotalsAndTaxesAddUpTheSalesWithTheirReturnsGiftCardsAndScope()
+        {
+            var store = NewStore("Totaux");
+            var taxed = NewProduct("Taxé", 10, 4, 'S');
+            var federal = NewProduct("Livre", 20, 8, 'F');
+            var gift = Site.Insert("products", JsonConvert.SerializeObject(new { Code = "CertificatCadeau", TitleFr = "Carte cadeau " + _tag, TaxCode = "Z" }));
+            Save(Sale(store, Day.AddHours(9), "Julie", PaymentMethod.Cash, Line(taxed, 2, 10, 'S', 4)));
+            Save(Sale(store, Day.AddHours(10), "Julie", PaymentMethod.Debit, Line(federal, 1, 20, 'F', 8)));
+            Save(Sale(store, Day.AddHours(11), "Julie", PaymentMethod.Cash, Line(taxed, -1, 10, 'S', 4)));
+            var web = Sale(store, Day.AddHours(12), null, PaymentMethod.Cash, Line(taxed, 1, 10, 'S', 4));
+            web.IsWeb = true;
+            Save(web);
+            Save(Sale(store, Day.AddHours(13), "Marc", PaymentMethod.Cash, Line(gift, 1, 25, 'Z')));
+            var client = SignedIn(Permission.ReportSales | Permission.AccessToOldReports);
+            var column = "Totaux " + _tag;
+
+            var html = Html(client, $"/admin/ReportPage.aspx?date={Day:yyyy-MM-dd}&Recompute=true");
+            Assert.Equal(50m, Row(html, "Sommaire", "Venteavantrabais")[column]);
+            Assert.Equal(-10m, Row(html, "Sommaire", "Remboursement")[column]);
+            Assert.Equal(40m, Row(html, "Sommaire", "VenteNet")[column]);
+            Assert.Equal(25m, Row(html, "Sommaire", "Cartescadeauxmises")[column]);
+            Assert.Equal(2m, Row(html, "Sommaire", "TPS")[column]);
+            Assert.Equal(2m, Row(html, "Sommaire", "TVQ")[column]);
+            Assert.Equal(69m, Row(html, "Sommaire", "Total")[column]);
+            Assert.Equal(20m, Row(html, "Taxes_par_type_de_produit_taxable", "F\\w*soustotalvendu")[column]);
+            Assert.Equal(1m, Row(html, "Taxes_par_type_de_produit_taxable", "F\\w*taxefdral")[column]);
+            Assert.Equal(2m, Row(html, "Taxes_par_type_de_produit_taxable", "S\\w*taxeprovincial")[column]);
+            Assert.Equal(48m, Row(html, "Mode_de_paiement", "Comptant")[column]);
+            Assert.Equal(21m, Row(html, "Mode_de_paiement", "Dbit")[column]);
+
+            Assert.Equal(10m, Row(Html(client, $"/admin/ReportPage.aspx?date={Day:yyyy-MM-dd}&scope=2&Recompute=true"), "Sommaire", "VenteNet")[column]);
+            Assert.Equal(30m, Row(Html(client, $"/admin/ReportPage.aspx?date={Day:yyyy-MM-dd}&scope=1&Recompute=true"), "Sommaire", "VenteNet")[column]);
+        }
+
+        [Fact]
+        public void WeekStartsOnTheDayChosenOnTheReport()
+        {
+            var client = SignedIn(Permission.ReportSales);
+            var wednesday = DateTime.Today.AddDays(-14 - ((int)DateTime.Today.DayOfWeek + 7 - 3) % 7);
+            var before = Site.Scalar("select [value] from settings where [key] = '_ReportStartOfWeek'") as string ?? "0";
+            try
+            {
+                var moved = PostBack(client, $"/admin/ReportPage.aspx?type=Week&date={wednesday:yyyy-MM-dd}", "lstStartOfWeek", "1");
+                Assert.Contains($"date={wednesday.AddDays(-2):yyyy-MM-dd}", moved.Headers.Location.ToString());
+                Assert.Equal("1", Site.Scalar("select [value] from settings where [key] = '_ReportStartOfWeek'"));
+                var html = Html(client, $"/admin/ReportPage.aspx?type=Week&date={wednesday:yyyy-MM-dd}");
+                Assert.Contains($"date={wednesday.AddDays(-9):yyyy-MM-dd}", html);
+                Assert.Contains($"date={wednesday.AddDays(5):yyyy-MM-dd}", html);
+
+                PostBack(client, $"/admin/ReportPage.aspx?type=Week&date={wednesday:yyyy-MM-dd}", "lstStartOfWeek", "0");
+                Assert.Contains($"date={wednesday.AddDays(-3 + 7):yyyy-MM-dd}", Html(client, $"/admin/ReportPage.aspx?type=Week&date={wednesday:yyyy-MM-dd}"));
+            }
+            finally
+            {
+                PostBack(client, $"/admin/ReportPage.aspx?type=Week&date={wednesday:yyyy-MM-dd}", "lstStartOfWeek", before);
+            }
+        }
+
+        [Fact]
+        public void AnEmployeeOfOneStoreSeesOnlyItsRows()
+        {
+            var mine = NewStore("Mien");
+            var other = NewStore("Autre");
+            var category = NewCategory("Accès", 1);
+            var product = NewProduct("Dé", 3, 1, 'S', category);
+            Save(Sale(mine, Day.AddHours(10), "Julie", PaymentMethod.Cash, Line(product, 1, 3, 'S', 1)));
+            Save(Sale(other, Day.AddHours(10), "Marc", PaymentMethod.Cash, Line(product, 2, 3, 'S', 1)));
+            var client = SignedIn(Permission.ReportSales | Permission.ReportSalesByCategory | Permission.AccessToOldReports, mine);
+
+            var net = Row(Html(client, $"/admin/ReportPage.aspx?date={Day:yyyy-MM-dd}&Recompute=true"), "Sommaire", "VenteNet");
+            Assert.Equal(3m, net["Mien " + _tag]);
+            Assert.DoesNotContain("Autre " + _tag, net.Keys);
+            Assert.DoesNotContain("Total", net.Keys);
+
+            var range = $"&from={Day:yyyy-MM-dd}&to={Day:yyyy-MM-dd}";
+            Assert.Equal(1m, (decimal)Json(client, $"/Api/SalesByCategory?idCats={category}&store={mine}{range}").Single()["QtySold"]);
+            Assert.Empty(Json(client, $"/Api/SalesByCategory?idCats={category}&store={other}{range}"));
+            Assert.Empty(Json(client, $"/Api/SalesByCategory?idCats={category}{range}"));
         }
     }
 }
