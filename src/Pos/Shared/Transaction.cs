@@ -165,9 +165,9 @@ namespace Pos.Shared
             }
         }
 
-        /// <summary>The transactions of the type made from (included) to (excluded), at the given stores or all of them.</summary>
+        /// <summary>The transactions of the type made from (included) to (excluded), at the given stores or (none given) all of them.</summary>
         public static List<Transaction> FindByDate(DateTime from, DateTime to, TransactionType type, IEnumerable<int> idStores = null) =>
-            Find(0, idStores?.ToArray(), null, 0, 0, null, from, to, 0, type, 0, TransactionSearchOptions.None);
+            Find(0, idStores?.Any() == true ? idStores.ToArray() : null, null, 0, 0, null, from, to, 0, type, 0, TransactionSearchOptions.None);
 
         /// <summary>All the transactions of the customer.</summary>
         public static List<Transaction> FindByCustomer(int idCustomer) =>

@@ -44,15 +44,32 @@ namespace Pos.Shared
                 if (_texts == null)
                 {
                     var file = Path.Combine(Util.LocalFolder, "Texts.json");
-                    _texts = new Dictionary<string, Dictionary<string, string>>(StringComparer.OrdinalIgnoreCase);
+                    var texts = new Dictionary<string, Dictionary<string, string>>(StringComparer.OrdinalIgnoreCase);
                     foreach (var pair in JsonConvert.DeserializeObject<Dictionary<string, Dictionary<string, string>>>(File.ReadAllText(file)))
                     {
-                        _texts[pair.Key] = pair.Value;
+                        texts[pair.Key] = pair.Value;
                     }
+                    // The custom texts take the place of the original, the shop's own over Oblelor's over Probance's.
+                    foreach (var custom in new[] { CustomTexts.LoadFromSetting(true, true), CustomTexts.LoadFromSetting(), CustomTexts.LoadFromSetting(true) })
+                    {
+                        foreach (var entry in custom.Entries)
+                        {
+                            if (!texts.TryGetValue(entry.Key, out var byLang))
+                            {
+                                texts[entry.Key] = byLang = new Dictionary<string, string>();
+                            }
+                            if (!string.IsNullOrEmpty(entry.Value?.Fr)) byLang["fr"] = entry.Value.Fr;
+                            if (!string.IsNullOrEmpty(entry.Value?.En)) byLang["en"] = entry.Value.En;
+                        }
+                    }
+                    _texts = texts;
                 }
                 return _texts;
             }
         }
+
+        /// <summary>Reads the texts again at their next use, with the custom texts saved since.</summary>
+        public static void FlushCache() => _texts = null;
 
         /// <summary>The text of the key in the current language; the key itself when it has none.</summary>
         public static string GetText(string key)
