@@ -23,3 +23,7 @@ namespace Pos.Client.Data { }
 namespace Pos.Shared.ModelNotMapped { }
 namespace Pos.Resources { }
 namespace Oblelor.Admin.Models { }
+namespace WebSite.Admin.Api { }
+namespace Common { }
+namespace Oblelor.Common { }
+namespace WebSite.Admin.import { }

@@ -92,10 +92,12 @@ CREATE TABLE [dbo].[Gift] (
 )
 GO
 
--- used by: Admin/ImportDatabaseCubeCart.aspx.cs
+-- used by: Admin/ImportDatabaseCubeCart.aspx.cs, Pos/Shared/Images.cs and WebSite/ImageUpload.cs (the image sync: DateSync is null until sent)
 CREATE TABLE [dbo].[images] (
     [id] int identity(1,1) not null primary key,
-    [data] varbinary(max) NULL
+    [data] varbinary(max) NULL,
+    [md5] varchar(32) NULL,
+    [DateSync] datetime NULL
 )
 GO
 
@@ -148,7 +150,8 @@ GO
 
 -- used by: Admin/POS_Delete.aspx.cs
 CREATE TABLE [dbo].[pos] (
-    [id] int identity(1,1) not null primary key
+    [id] int identity(1,1) not null primary key,
+    [data] varbinary(max) NULL
 )
 GO
 
@@ -327,5 +330,14 @@ CREATE TABLE [dbo].[Reports] (
     [Scope] int NOT NULL DEFAULT (0),
     [IdGroup] int NOT NULL DEFAULT (0),
     [data] varbinary(max) NULL
+)
+GO
+
+-- used by: Pos/Shared/Credit.cs (admin/ImportCustomer.aspx.cs: the customers' credit notes)
+CREATE TABLE [dbo].[credit] (
+    [id] int identity(1,1) not null primary key,
+    [IdCustomer] int NOT NULL,
+    [Amount] decimal(18,4) NOT NULL DEFAULT (0),
+    [Date] datetime NULL
 )
 GO

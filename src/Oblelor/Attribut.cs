@@ -20,15 +20,23 @@ namespace Oblelor
         public bool VisibleOnline { get; set; }
         /// <summary>The value is added to the product's title (TitleWeb).</summary>
         public bool AddToDescription { get; set; }
+        /// <summary>Deleted; undelete (admin/api/deleted-object-undelete) clears it.</summary>
+        public bool IsDeleted { get; set; }
         /// <summary>The product page filters the variants by this attribute.</summary>
         public bool FilterProductPage { get; set; }
         /// <summary>Sent to the page with the product's data, not listed with the attributes.</summary>
         public bool ExportOnline { get; set; }
         /// <summary>An attribute whose values group this one's (a colour's shade); 0 for none.</summary>
         public int IdAttributeBasedOn { get; set; }
+        /// <summary>Offered only to the products of these categories; null for all products.</summary>
+        public HashSet<int> IdCategories { get; set; }
+        /// <summary>Not offered when a product is created.</summary>
+        public bool NotVisibleToNewProduct { get; set; }
 
         [JsonIgnore]
         public string Name => Translation.Lang == "en" && !string.IsNullOrWhiteSpace(NameEn) ? NameEn : NameFr;
+
+        public override string ToString() => Name;
 
         public AttributValue GetValue(ushort id) => Values.FirstOrDefault(v => v.Id == id);
 

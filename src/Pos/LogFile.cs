@@ -9,15 +9,23 @@ namespace Pos
     {
         private static readonly object _lock = new object();
 
-        public static void Log(string name, string text, bool newLine = true, bool withDate = true, bool perDay = false)
+        /// <summary>The file of the log: App_Data\Logs\{name}[-yyyy-MM-dd].log, its folder created if asked.</summary>
+        public static string GetLogFilename(string name, bool perDay = false, bool createFolder = false)
         {
             var folder = Path.Combine(Util.LocalFolder, "Logs");
-            var file = Path.Combine(folder, name + (perDay ? DateTime.Today.ToString("-yyyy-MM-dd") : "") + ".log");
+            if (createFolder)
+            {
+                Directory.CreateDirectory(folder);
+            }
+            return Path.Combine(folder, name + (perDay ? DateTime.Today.ToString("-yyyy-MM-dd") : "") + ".log");
+        }
+
+        public static void Log(string name, string text, bool newLine = true, bool withDate = true, bool perDay = false)
+        {
             var line = (withDate ? DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss ") : "") + text + (newLine ? Environment.NewLine : "");
             lock (_lock)
             {
-                Directory.CreateDirectory(folder);
-                File.AppendAllText(file, line);
+                File.AppendAllText(GetLogFilename(name, perDay, true), line);
             }
         }
     }

@@ -16,6 +16,8 @@ namespace WebSite
         public Bilingual MetaDescription { get; set; } = new Bilingual();
         public Bilingual MetaKeywords { get; set; } = new Bilingual();
         public bool Visible { get; set; }
+        /// <summary>Deleted; undelete (admin/api/deleted-object-undelete) clears it.</summary>
+        public bool Delete { get; set; }
 
         public static List<GenericPage> FindAll() => _table.Find();
 

@@ -172,9 +172,7 @@ where [order].DateCreated >= @from and [order].DateCreated < @to order by orderl
                 {
                     if (byId.TryGetValue(reader.GetInt32(0), out var transaction))
                     {
-                        var line = JsonConvert.DeserializeObject<TransactionLine>(System.Text.Encoding.UTF8.GetString((byte[])reader[1]));
-                        line.Product = Product.Cache(line.IdProduct);
-                        transaction.Lines.Add(line);
+                        transaction.Lines.Add(Transaction.ReadLine(reader[1]));
                     }
                 }
             }

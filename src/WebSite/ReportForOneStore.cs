@@ -139,6 +139,7 @@ namespace WebSite
                     TotalSupplierOrder += t.SubTotalItem;
                     break;
                 case TransactionType.Inventory:
+                case TransactionType.Adjust:
                     Adjustements.AddRange(t.Lines.Select(l => new Adjustement
                     {
                         Employee = t.Employee, IdStore = t.IdStore, IdProduct = l.IdProduct, QtyChange = l.Qty, Total = Cost(l), Category = t.Notes,
@@ -214,8 +215,8 @@ namespace WebSite
                     Util.AddToDictionary(QtyByCategory, idCategory, line.Qty);
                     Util.AddToDictionary(CostByCategory, idCategory, cost);
                 }
-                AddTaxes(TaxesPerProduct, product?.TaxCode ?? Transaction.DefautTax, line);
-                AddTaxes(TaxesPerCustomer, t.TaxCode, line);
+                AddTaxes(TaxesPerProduct, product?.TaxCode ?? Transaction.DefautTax, line.SubTotal, line.Tax1, line.Tax2);
+                AddTaxes(TaxesPerCustomer, t.TaxCode, line.SubTotal, line.Tax1, line.Tax2);
             }
             Sales += sales;
             NbItems += items;
@@ -224,15 +225,15 @@ namespace WebSite
             AddToList(NbItemsPerEmployes, employee, items);
         }
 
-        private static void AddTaxes(Dictionary<char, Taxes> taxes, char code, TransactionLine line)
+        private static void AddTaxes(Dictionary<char, Taxes> taxes, char code, decimal subTotal, decimal tax1, decimal tax2)
         {
             if (!taxes.TryGetValue(code, out var sum))
             {
                 sum = taxes[code] = new Taxes();
             }
-            sum.SubTotal += line.SubTotal;
-            sum.Tax1 += line.Tax1;
-            sum.Tax2 += line.Tax2;
+            sum.SubTotal += subTotal;
+            sum.Tax1 += tax1;
+            sum.Tax2 += tax2;
         }
 
         private static void AddToList(Dictionary<string, List<decimal>> lists, string key, decimal value)
@@ -268,7 +269,7 @@ namespace WebSite
             {
                 foreach (var kv in d.Item2)
                 {
-                    AddTaxes(d.Item1, kv.Key, new TransactionLine { SubTotal = kv.Value.SubTotal, Tax1 = kv.Value.Tax1, Tax2 = kv.Value.Tax2 });
+                    AddTaxes(d.Item1, kv.Key, kv.Value.SubTotal, kv.Value.Tax1, kv.Value.Tax2);
                 }
             }
             foreach (var d in new[] { (SalesPerEmployes, other.SalesPerEmployes), (NbItemsPerEmployes, other.NbItemsPerEmployes) })

@@ -15,6 +15,21 @@ namespace WebSite
         public string Url { get; set; }
         public string UrlText { get; set; }
 
+        public UserMessage()
+        {
+        }
+
+        public UserMessage(MsgCategory category, string text, string title)
+        {
+            Category = category;
+            Text = text;
+            Title = title;
+        }
+
+        /// <summary>The message as the admin master page shows it.</summary>
+        public string ToHtml() =>
+            $"<div class=\"msg msg-{Category}\">" + (Title == null ? "" : $"<b>{HttpUtility.HtmlEncode(Title)}</b> ") + HttpUtility.HtmlEncode(Text) + "</div>";
+
         public static List<UserMessage> GetMessages()
         {
             var context = HttpContext.Current;

@@ -125,7 +125,7 @@ namespace WebSite.Admin
 
         protected HtmlGenericControl step1;
 
-        protected FileUpload file;
+        protected System.Web.UI.WebControls.FileUpload file;
 
         protected CheckBox chkMatrixAcomba;
 

@@ -9,7 +9,7 @@ using WebSite;
 
 namespace WebSite.Admin
 {
-    public class InventoryProblems : AdminPage
+    public partial class InventoryProblems : AdminPage
     {
         #region Private fields
 

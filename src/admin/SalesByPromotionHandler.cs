@@ -63,7 +63,7 @@ namespace WebSite.Admin
                 var rebate = row.RebateGiven == 0 && row.DirectSales == 0 ? 0 : row.RebateGiven / (row.DirectSales + row.RebateGiven);
                 var profit = row.DirectSales == 0 ? -1 : (row.DirectSales - row.Cost) / row.DirectSales;
                 csv.AppendLine(string.Join(";", new object[] { "\"" + row.PromotionName.Replace("\"", "\"\"") + "\"", row.NbSales, row.NbItems, row.DirectSales, row.RebateGiven, rebate, row.Cost, profit, row.IndirectSales }
-                    .Select(v => Convert.ToString(v, CultureInfo.InvariantCulture))));
+                    .Select(v => v is decimal d ? d.ToString("0.##########", CultureInfo.InvariantCulture) : Convert.ToString(v, CultureInfo.InvariantCulture))));
             }
             context.Response.ContentType = "text/csv";
             context.Response.AddHeader("Content-Disposition", "attachment; filename=\"promotions.csv\"");

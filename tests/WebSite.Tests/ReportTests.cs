@@ -22,7 +22,7 @@ namespace WebSite.Tests
         private readonly string _tag = Guid.NewGuid().ToString("N").Substring(0, 6);
         private static readonly DateTime Day = DateTime.Today.AddDays(-3);
 
-        /// <summary>An active store; the test disables it at its end, so that the other tests see the stores they expect.</summary>
+        /// <summary>An active store; the test deletes it at its end, so that the other tests see the stores they expect.</summary>
         private int NewStore(string name)
         {
             var id = Site.Insert("stores", JsonConvert.SerializeObject(new Store { Name = name + " " + _tag, Enable = true }));
@@ -34,8 +34,7 @@ namespace WebSite.Tests
         {
             foreach (var id in _stores)
             {
-                Site.Scalar("update stores set data = @d where id = @id", new SqlParameter("@id", id),
-                    new SqlParameter("@d", Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(new Store { Name = "fermé " + _tag }))));
+                Site.Scalar("delete from stores where id = @id", new SqlParameter("@id", id));
             }
         }
 
@@ -161,7 +160,7 @@ namespace WebSite.Tests
             Assert.Contains("Julie", html);
             Assert.Contains($"date={Day.AddDays(-1):yyyy-MM-dd}", html);
             Assert.Contains($"date={Day.AddDays(1):yyyy-MM-dd}", html);
-            Assert.Equal(1, Site.Count("select count(*) from Reports where DateStart = @d and Type = 0", new SqlParameter("@d", Day)));
+            Assert.Equal(1, Site.Count("select count(*) from Reports where DateStart = @d and Type = 0 and Scope = 0 and IdGroup = 0", new SqlParameter("@d", Day)));
         }
 
         private static JArray Json(HttpClient client, string path) => JArray.Parse(Html(client, path));
@@ -296,8 +295,8 @@ namespace WebSite.Tests
             var other = NewStore("Autre");
             var category = NewCategory("Accès", 1);
             var product = NewProduct("Dé", 3, 1, 'S', category);
-            Save(Sale(mine, Day.AddHours(10), "Julie", PaymentMethod.Cash, Line(product, 1, 3, 'S', 1)));
-            Save(Sale(other, Day.AddHours(10), "Marc", PaymentMethod.Cash, Line(product, 2, 3, 'S', 1)));
+            var sold = Save(Sale(mine, Day.AddHours(10), "Julie", PaymentMethod.Cash, Line(product, 1, 3, 'S', 1)));
+            var soldElsewhere = Save(Sale(other, Day.AddHours(10), "Marc", PaymentMethod.Cash, Line(product, 2, 3, 'S', 1)));
             var client = SignedIn(Permission.ReportSales | Permission.ReportSalesByCategory | Permission.AccessToOldReports, mine);
 
             var net = Row(Html(client, $"/admin/ReportPage.aspx?date={Day:yyyy-MM-dd}&Recompute=true"), "Sommaire", "VenteNet");
@@ -309,6 +308,156 @@ namespace WebSite.Tests
             Assert.Equal(1m, (decimal)Json(client, $"/Api/SalesByCategory?idCats={category}&store={mine}{range}").Single()["QtySold"]);
             Assert.Empty(Json(client, $"/Api/SalesByCategory?idCats={category}&store={other}{range}"));
             Assert.Empty(Json(client, $"/Api/SalesByCategory?idCats={category}{range}"));
+
+            var ids = JObject.Parse(Html(client, "/admin/ajax/SalesList.axd?" + range))["aaData"].Select(r => (int)r[0]).ToList();
+            Assert.Contains(sold, ids);
+            Assert.DoesNotContain(soldElsewhere, ids);
+        }
+
+        [Fact]
+        public void SalesByPromotionsTotalsEachCodeAndDownloadsTheSameRows()
+        {
+            var store = NewStore("Promos");
+            var product = NewProduct("Casse-tête", 10, 3);
+            var code = "PROMO-" + _tag;
+            TransactionLine Promo(decimal qty) { var l = Line(product, qty, 9, 'S', 3); l.Discount = qty; l.PromotionalCodeUsed = code; return l; }
+            Save(Sale(store, Day.AddHours(10), "Julie", PaymentMethod.Cash, Promo(2), Line(product, 1, 10, 'S', 3)));
+            Save(Sale(store, Day.AddHours(11), "Julie", PaymentMethod.Cash, Promo(1)));
+            var client = SignedIn(Permission.SALES_BY_PROMOTION);
+            var query = $"?from={Day:yyyy-MM-dd}&to={Day:yyyy-MM-dd}&idStore={store}";
+
+            var html = Html(client, "/admin/SalesByPromotions.aspx" + query);
+            var row = (JObject)JArray.Parse(Regex.Match(html, "var _promotions = (\\[.*?\\]);(?=var |//|\\r|\\n)").Groups[1].Value).Single();
+            Assert.Equal(code, (string)row["PromotionName"]);
+            Assert.Equal(new[] { 2m, 3m, 27m, 3m, 9m, 37m, 0.1m },
+                new[] { "NbSales", "NbItems", "DirectSales", "RebateGiven", "Cost", "IndirectSales", "RebatePercentage" }.Select(k => (decimal)row[k]));
+
+            var download = HttpUtility.HtmlDecode(Regex.Match(html, "lnkDownload\" href=\"([^\"]*)\"").Groups[1].Value);
+            var file = client.GetAsync(download).Result;
+            Assert.Equal("text/csv", file.Content.Headers.ContentType.MediaType);
+            var line = $"\"{code}\";2;3;27;3;0.1;9;";
+            Assert.Contains(line, file.Content.ReadAsStringAsync().Result);
+            Assert.Contains(line, client.GetStringAsync((string)row["Url"]).Result);
+            Assert.DoesNotContain(code, client.GetStringAsync(download + "&promohash=1").Result);
+        }
+
+        [Fact]
+        public void SalesListGivesTheSalesAndReservationsAndSalesDetailsTheirLines()
+        {
+            var store = NewStore("Liste");
+            var product = NewProduct("Bille", 2, 1);
+            var customer = Site.Insert("customer", JsonConvert.SerializeObject(new { FirstName = "Léa", LastName = "Liste" + _tag }));
+            var sale = Sale(store, Day.AddHours(10), "Julie", PaymentMethod.Cash, Line(product, 3, 2, 'S', 1));
+            sale.IdCustomer = customer;
+            var id = Save(sale);
+            var reservation = Site.Insert("InternetOrder", JsonConvert.SerializeObject(new { Status = InternetOrderStatus.New, IdStore = store, IdCustomer = customer, SourceWeb = true, Lines = new[] { new { IdProduct = product, Qty = 1, UnitPrice = 2 } } }));
+            Site.Scalar("update InternetOrder set Status = 1, IdCustomer = @c where id = @id", new SqlParameter("@c", customer), new SqlParameter("@id", reservation));
+            var client = SignedIn(Permission.SALES);
+
+            Assert.Contains("/admin/ajax/SalesList.axd", Html(client, "/admin/SalesList.aspx"));
+            var rows = JObject.Parse(Html(client, $"/admin/ajax/SalesList.axd?from={Day:yyyy-MM-dd}&to={Day:yyyy-MM-dd}"))["aaData"];
+            var row = rows.Single(r => (int)r[0] == id);
+            Assert.Equal(6.9m, (decimal)row[1]);
+            Assert.Equal("Léa Liste" + _tag, (string)row[2]);
+            Assert.Equal("Liste " + _tag, (string)row[9]);
+            Assert.Contains("Comptant", (string)row[10]);
+            Assert.Contains(rows, r => (int)r[0] == 0 && (int)r[11] == reservation);
+            var ofCustomer = JObject.Parse(Html(client, $"/admin/ajax/SalesList.axd?idCustomer={customer}"))["aaData"].Where(r => (int)r[0] != 0).ToList();
+            Assert.Equal(id, (int)ofCustomer.Single()[0]);
+
+            Assert.Contains("\"/Admin/SalesDetails\"", Html(client, "/admin/SalesDetails.aspx"));
+            var line = JObject.Parse(Html(client, $"/Admin/SalesDetails?from={Day:yyyy-MM-dd}&to={Day:yyyy-MM-dd}"))["aaData"].Single(r => (int)r[0] == id);
+            Assert.Equal(new object[] { "Liste " + _tag, "Léa Liste" + _tag, "Julie", "Bille " + _tag, 3m, 6m }, new object[] { (string)line[2], (string)line[3], (string)line[4], (string)line[6], (decimal)line[7], (decimal)line[10] });
+        }
+
+        [Fact]
+        public void ChosenProductsAreSavedThenGiveTheirSalesPerStore()
+        {
+            var north = NewStore("Nord");
+            var south = NewStore("Sud");
+            var product = NewProduct("Choisi", 10, 4);
+            var code = (string)Site.Scalar("select code from products where id = @id", new SqlParameter("@id", product));
+            Save(Sale(north, Day.AddHours(10), "Julie", PaymentMethod.Cash, Line(product, 2, 10)));
+            Save(Sale(south, Day.AddHours(11), "Marc", PaymentMethod.Cash, Line(product, 1, 10)));
+            var client = SignedIn(Permission.ReportSales);
+            var before = Site.Scalar("select [value] from settings where [key] = '_ReportProducts'") as string ?? "";
+            try
+            {
+                WebForm.Post(client, "/admin/ReportProductsSales.aspx", new Dictionary<string, string> { ["txtCodes"] = "\r\n" + code + "\r\ninconnu-" + _tag }, "cmdSave");
+                Assert.Contains(code, (string)Site.Scalar("select [value] from settings where [key] = '_ReportProducts'"));
+
+                var headers = Regex.Matches(Html(client, "/admin/ReportProductsSales.aspx"), "<th>(.*?)</th>").Cast<Match>().Select(m => HttpUtility.HtmlDecode(m.Groups[1].Value)).ToList();
+                var row = JObject.Parse(Html(client, $"/admin/AjaxProductsSales.ashx?from={Day:yyyy-MM-dd}&to={Day:yyyy-MM-dd}"))["aaData"].Single();
+                Assert.Equal(code, (string)row[0]);
+                Assert.Equal(2m, (decimal)row[headers.IndexOf("Qté Nord " + _tag)]);
+                Assert.Equal(20m, (decimal)row[headers.IndexOf("Vente Nord " + _tag)]);
+                Assert.Equal(1m, (decimal)row[headers.IndexOf("Qté Sud " + _tag)]);
+                Assert.Equal(3m, (decimal)row[headers.IndexOf("Qté Total")]);
+                Assert.Equal(30m, (decimal)row[headers.IndexOf("Vente Total")]);
+            }
+            finally
+            {
+                WebForm.Post(client, "/admin/ReportProductsSales.aspx", new Dictionary<string, string> { ["txtCodes"] = before }, "cmdSave");
+            }
+        }
+
+        /// <summary>The rows of a chart the page writes as a javascript array, the header first.</summary>
+        private static List<string[]> Chart(string html, string name) =>
+            Regex.Matches(Regex.Match(html, "drawTable\\('" + name + "', \\[(.*?)\\]\\);").Groups[1].Value, "\\[(.*?)\\]").Cast<Match>()
+                .Select(m => m.Groups[1].Value.Split(',').Select(v => v.Trim().Trim('\'')).ToArray()).ToList();
+
+        [Fact]
+        public void SalesChartsShowTheNetSalesPerPeriodPerHalfHourAndPerAttributeValue()
+        {
+            var store = NewStore("Graphiques");
+            var day = DateTime.Today.AddDays(-5);
+            var colour = Site.Insert("attributs", JsonConvert.SerializeObject(new { NameFr = "Couleur " + _tag, Values = new[] { new { Id = 1, TitleFr = "Rouge" }, new { Id = 2, TitleFr = "Bleu" } } }));
+            var red = Site.Insert("products", JsonConvert.SerializeObject(new { Code = "R" + _tag, TitleFr = "Chandail " + _tag, Price = 10, AttributeValues = new Dictionary<int, int[]> { [colour] = new[] { 1 } }, Inventories = new Dictionary<int, object> { [store] = new { Qty = 4 } } }));
+            Save(Sale(store, day.AddHours(10).AddMinutes(5), "Julie", PaymentMethod.Cash, Line(red, 2, 10)));
+            Save(Sale(store, day.AddHours(10).AddMinutes(25), "Julie", PaymentMethod.Cash, Line(red, 1, 10)));
+            var client = SignedIn(Permission.UpdateTexts | Permission.ReportSales | Permission.BackOffice | Permission.REPORT_BY_ATTRIB);
+            Html(client, $"/admin/ReportPage.aspx?date={day:yyyy-MM-dd}&Recompute=true&Save=true");
+
+            var html = Html(client, "/admin/SalesStats.aspx");
+            foreach (var name in new[] { "chartDay", "chartWeek", "chartMonth", "chartYear" })
+            {
+                var rows = Chart(html, name);
+                var column = Array.IndexOf(rows[0], "Graphiques " + _tag);
+                Assert.True(column > 0, name);
+                Assert.Single(rows.Skip(1), r => r[column] != "0.00" && r[column] != "0,00");
+                Assert.Contains(rows.Skip(1), r => decimal.Parse(r[column].Replace(',', '.'), System.Globalization.CultureInfo.InvariantCulture) == 30m);
+            }
+
+            var byTime = Html(client, $"/admin/ReportByTime.aspx?from={day.AddDays(-6):yyyy-MM-dd}&to={day:yyyy-MM-dd}&store={store}");
+            Assert.Contains(new System.Globalization.CultureInfo("fr-CA").DateTimeFormat.GetDayName(day.DayOfWeek), byTime);
+            Assert.Matches("\\['10:00',2,34[.,]50\\]", byTime);
+
+            var byAttribute = Html(client, $"/admin/ReportByAttrib.aspx?attrib1={colour}&from={day:yyyy-MM-dd}&to={day:yyyy-MM-dd}");
+            Assert.Matches("\\['Rouge',3(\\.0*)?,4(\\.0*)?\\]", byAttribute);
+            Assert.DoesNotContain("['Bleu'", byAttribute);
+        }
+
+        [Fact]
+        public void CashierClosesOfARangeAndTheCustomerAndNotSoldReportsBehindTheirChecks()
+        {
+            var mine = NewStore("Caisse");
+            var other = NewStore("Ailleurs");
+            Site.Scalar("insert into CashierCounts (idStore, Date, data) values (@s, @d, @data)", new SqlParameter("@s", mine), new SqlParameter("@d", Day.AddHours(21)),
+                new SqlParameter("@data", Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(new CashierCounts { IdStore = mine, Date = Day.AddHours(21), Unbalance = -1.25m, Depot = 200 }))));
+            var product = NewProduct("Client", 10, 4);
+            var client = SignedIn(Permission.ReportSales | Permission.ReportProduct, mine);
+
+            var counts = Regex.Match(Html(client, $"/admin/ReportCashierCounts.aspx?from={Day:yyyy-MM-dd}&to={Day:yyyy-MM-dd}"), "var _cashierCounts = (\\[.*?\\]);(?=var |//|\\r|\\n)").Groups[1].Value;
+            var count = JArray.Parse(counts).Single(c => (int)c["IdStore"] == mine);
+            Assert.Equal(-1.25m, (decimal)count["Unbalance"]);
+            Assert.DoesNotContain(JArray.Parse(Regex.Match(Html(client, $"/admin/ReportCashierCounts.aspx?from={Day.AddDays(1):yyyy-MM-dd}&to={Day.AddDays(1):yyyy-MM-dd}"), "var _cashierCounts = (\\[.*?\\]);").Groups[1].Value), c => (int)c["IdStore"] == mine);
+
+            Assert.Contains($"var _filterProduct = \"Client {_tag}\";", Html(client, $"/admin/ReportCustomers.aspx?idProduct={product}"));
+            Assert.StartsWith("/admin/Login.aspx", SignedIn(Permission.ReportProduct).GetAsync("/admin/ReportCustomers.aspx").Result.Headers.Location.ToString());
+
+            Assert.Equal($"/admin/ReportProductNotSold.aspx?idStore={mine}", client.GetAsync("/admin/ReportProductNotSold.aspx").Result.Headers.Location.ToString());
+            Assert.Contains("Vous n'avez pas accès au magasin Ailleurs " + _tag, HttpUtility.HtmlDecode(Html(client, $"/admin/ReportProductNotSold.aspx?idStore={other}")));
+            Assert.Contains($"<option value=\"{mine}\">Caisse {_tag}</option>", Html(client, $"/admin/ReportProductNotSold.aspx?idStore={mine}"));
         }
     }
 }

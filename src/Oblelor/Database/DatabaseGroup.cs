@@ -9,6 +9,10 @@ namespace Oblelor.Database
         {
         }
 
+        /// <summary>The group of that name (any case); null for none.</summary>
+        public Group GetByName(string name) =>
+            Find().FirstOrDefault(g => string.Equals(g.Name?.Trim(), name?.Trim(), System.StringComparison.CurrentCultureIgnoreCase));
+
         /// <summary>The group every customer belongs to by default.</summary>
         public void EnsureDefaultGroupExist()
         {

@@ -15,6 +15,13 @@ namespace Oblelor.Database
         /// <summary>The store's name; empty for none.</summary>
         public string GetStoreName(int idStore) => Cache(idStore)?.Name ?? "";
 
+        /// <summary>The store's name; the company's name for a store without one.</summary>
+        public string StoreNameOrCompanyName(int idStore)
+        {
+            var name = GetStoreName(idStore);
+            return string.IsNullOrWhiteSpace(name) ? Pos.Shared.Settings.Current.Name : name;
+        }
+
         /// <summary>A store online ships by mail.</summary>
         public bool CanShipByMail() => ActiveStores.Any(s => s.VisibleOnline && s.Can(DeliveryOption.SHIPPING));
     }

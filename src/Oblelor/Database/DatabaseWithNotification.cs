@@ -90,5 +90,31 @@ namespace Oblelor.Database
             }
             Server?.NotifyChange(typeof(T).Name, obj.Id);
         }
+
+        /// <summary>The kind of the objects in the deleted table; none for the objects it does not keep.</summary>
+        private static readonly ObjectType? DeletedType =
+            typeof(T) == typeof(Attribut) ? ObjectType.Attrib : Enum.TryParse<ObjectType>(typeof(T).Name, out var type) ? type : (ObjectType?)null;
+
+        /// <summary>Deletes the object; the deleted table keeps a copy of it (id, type, its data in JSON) for Restore.</summary>
+        public virtual void Delete(int id)
+        {
+            var obj = Get(id);
+            if (obj != null && DeletedType != null)
+            {
+                Sql.ExectSql("insert into deleted (idDeleted, [type], data) values (@id, @type, @data)", new[]
+                {
+                    new SqlParameter("@id", id), new SqlParameter("@type", (int)DeletedType), new SqlParameter("@data", JsonConvert.SerializeObject(obj)),
+                });
+            }
+            Sql.ExectSql($"delete from {Table} where id = @id", new[] { new SqlParameter("@id", id) });
+            Server?.NotifyChange(typeof(T).Name, id);
+        }
+
+        /// <summary>Puts back a deleted object under its own id.</summary>
+        public virtual void Restore(T obj)
+        {
+            Sql.ExectScalar($"SET IDENTITY_INSERT {Table} ON; insert into {Table} (id) values (@id)", new SqlParameter("@id", obj.Id));
+            Upsert(obj);
+        }
     }
 }

@@ -28,6 +28,8 @@ namespace Pos.Shared
         /// <summary>Its picture (table images); 0 for none.</summary>
         public int ImageId { get; set; }
         public bool Active { get; set; } = true;
+        /// <summary>Deleted; undelete (admin/api/deleted-object-undelete) clears it.</summary>
+        public bool IsDeleted { get; set; }
         /// <summary>Holds no products of its own: its listing shows its sub-categories as tiles.</summary>
         public bool WithoutProduct { get; set; }
         /// <summary>Categories are shown by this order, then by title.</summary>
@@ -45,6 +47,22 @@ namespace Pos.Shared
         public string Lang { get; set; }
         /// <summary>The shop's client number at the supplier.</summary>
         public string ClientIdAtSupplier { get; set; }
+        /// <summary>A supplier's or brand's reference in the shop's other systems (normalized: letters and digits, lower case).</summary>
+        public string Ref { get; set; }
+        public string Address1 { get; set; }
+        public string Address2 { get; set; }
+        public string City { get; set; }
+        public string Province { get; set; }
+        public string Country { get; set; }
+        public string PostalCode { get; set; }
+        public string Cell { get; set; }
+        public string Email { get; set; }
+        public string WebSite { get; set; }
+        /// <summary>The supplier's account in the accounting.</summary>
+        public string Accounting { get; set; }
+        /// <summary>The person to reach at the supplier.</summary>
+        public string Name { get; set; }
+        public string Notes { get; set; }
 
         /// <summary>Its ancestor just under the root (itself when it is one); null when it is the root.</summary>
         public Category GrandParentCategory()

@@ -33,6 +33,7 @@ namespace Pos.Shared
                 }
                 _server = new WebSocketServer(IPAddress.Loopback, Port);
                 _server.AddWebSocketService<Client>(Path);
+                _server.AddWebSocketService<WebSocketServerAdmin>(WebSocketServerAdmin.Path);
                 _server.Start();
                 Pos.LogFile.Log("startup", "communication server listening on port " + Port);
             }
@@ -44,6 +45,22 @@ namespace Pos.Shared
             {
                 _server?.Stop();
                 _server = null;
+            }
+        }
+
+        /// <summary>Sends the text to every client connected at the path.</summary>
+        public void Broadcast(string path, string text)
+        {
+            try
+            {
+                if (_server?.IsListening == true)
+                {
+                    _server.WebSocketServices[path].Sessions.Broadcast(text);
+                }
+            }
+            catch (Exception ex)
+            {
+                ExceptionLog.Log("Broadcast", ex);
             }
         }
 

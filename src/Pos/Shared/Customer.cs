@@ -17,6 +17,9 @@ namespace Pos.Shared
         };
         private static string _defaultProvince;
 
+        /// <summary>Deleted; undelete (admin/api/deleted-object-undelete) clears it.</summary>
+        public bool IsDeleted { get; set; }
+
         /// <summary>Province of the customers who gave none: the default store's.</summary>
         public static string DefaultProvinceCode { get; set; } = "QC";
 
@@ -40,7 +43,19 @@ namespace Pos.Shared
         public string FirstName { get; set; }
         public string LastName { get; set; }
 
-        public string Name => $"{FirstName} {LastName}".Trim();
+        /// <summary>First and last names; set, the last word becomes the last name and the words before it the first name.</summary>
+        [Newtonsoft.Json.JsonIgnore]
+        public string Name
+        {
+            get => $"{FirstName} {LastName}".Trim();
+            set
+            {
+                var name = value?.Trim() ?? "";
+                var i = name.LastIndexOf(' ');
+                FirstName = i == -1 ? name : name.Substring(0, i).Trim();
+                LastName = i == -1 ? "" : name.Substring(i + 1);
+            }
+        }
         [Newtonsoft.Json.JsonIgnore]
         public string NameWithoutCompany => $"{FirstName} {LastName}".Trim();
         public string Phone { get; set; }
@@ -77,6 +92,20 @@ namespace Pos.Shared
         public DateTime LastLogIn { get; set; }
         /// <summary>The id of the last order the customer completed on the web site.</summary>
         public int LastCompletedOrderOnline { get; set; }
+        /// <summary>Loyalty points.</summary>
+        public int Points { get; set; }
+        /// <summary>A note about the customer, shown when billing them unless NoteDoNotPopupOnBilling.</summary>
+        public string Notes { get; set; }
+        public bool NoteDoNotPopupOnBilling { get; set; }
+        /// <summary>The birthday (year 1900 when only its month is known); DateTime.MinValue for none.</summary>
+        public DateTime BirthDay { get; set; }
+
+        /// <summary>The number (its digits) is the customer's phone or cell already.</summary>
+        public bool HasPhoneOrCell(string phone)
+        {
+            var digits = Util.PhoneNormalized(phone) ?? "";
+            return digits == (Util.PhoneNormalized(Phone) ?? "") || digits == (Util.PhoneNormalized(Cell) ?? "");
+        }
 
         public Address GetBillingAddress() => new Address
         {

@@ -9,6 +9,9 @@ namespace Pos.Shared
     {
         private static List<Store> ActiveStores => GlobalDb.DefaultNotNull.Stores.ActiveStores;
 
+        /// <summary>A gift card's number: "amis" and 8 digits (the cards of the loyalty program), or 8 to 19 digits.</summary>
+        public const string GiftCardPattern = @"^(amis\d{8}|\d{8,19})$";
+
         public static bool IsMultipleStore => ActiveStores.Count > 1;
 
         /// <summary>The stores the admin pages offer to choose from: those the signed-in employee sees (all of them for anyone else).</summary>

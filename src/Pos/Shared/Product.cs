@@ -310,7 +310,7 @@ namespace Pos.Shared
         public string TitleBulk => Volume.ToString("0.###");
 
         [JsonIgnore]
-        public decimal VolumeNormalized => Volume;
+        public decimal VolumeNormalized => Unit == BulkUnit.Gram ? Volume / 1000 : Volume;
 
         /// <summary>The product's note for the screen.</summary>
         [JsonIgnore]
@@ -511,6 +511,25 @@ namespace Pos.Shared
 
         public void Save() => GlobalDb.DefaultNotNull.Products.Upsert(this);
 
+        /// <summary>Deletes the product; the deleted objects keep a copy (admin/api/deleted-object-undelete puts it back).</summary>
+        public void Delete() => GlobalDb.DefaultNotNull.Products.Delete(Id);
+
+        /// <summary>Still in use: not a product no longer bought from the supplier (Disabled).</summary>
+        public bool Active => Status != ProductStatus.Disabled;
+
+        /// <summary>Forgets the products read during this request, so that they are read again.</summary>
+        public static void CacheRemoveAll()
+        {
+            var items = HttpContext.Current?.Items;
+            if (items != null)
+            {
+                foreach (var key in items.Keys.OfType<string>().Where(k => k.StartsWith("product", StringComparison.OrdinalIgnoreCase)).ToList())
+                {
+                    items.Remove(key);
+                }
+            }
+        }
+
         /// <summary>Cost of one unit, by part (CostTotal: their sum).</summary>
         public decimal CostMaterial { get; set; }
         public decimal CostShipping { get; set; }
@@ -573,10 +592,10 @@ namespace Pos.Shared
             string.IsNullOrWhiteSpace(code) ? null : All().FirstOrDefault(p => string.Equals(p.Code, code.Trim(), StringComparison.OrdinalIgnoreCase));
 
         /// <summary>All the products: those read once per request, or read again.</summary>
-        public static List<Product> FindAll(bool cached = true) => cached ? All() : GlobalDb.DefaultNotNull.Products.Find();
+        public static List<Product> FindAll(bool loadFromCache = true) => loadFromCache ? All() : GlobalDb.DefaultNotNull.Products.Find();
 
         /// <summary>The products listed on the web site, by id.</summary>
-        public static Dictionary<int, Product> AllWebSiteDictionary(bool cached) => (cached ? AllWebSite() : FindAll(false).Where(p => p.CanBeViewOnline && p.Status != ProductStatus.Hidden)).ToDictionary(p => p.Id);
+        public static Dictionary<int, Product> AllWebSiteDictionary(bool reload) => (!reload ? AllWebSite() : FindAll(false).Where(p => p.CanBeViewOnline && p.Status != ProductStatus.Hidden)).ToDictionary(p => p.Id);
 
         // Read by the printed order (POSViewOrder) and the wish list.
         public string BarCode { get; set; }
@@ -612,5 +631,123 @@ namespace Pos.Shared
                 .ThenBy(p => p.GetAttributValuesStr(settings.SortingDefaultAttrib3))
                 .ThenBy(p => p.Title).ToList();
         }
+
+        // Written by the product import (admin/ImportProduct).
+        /// <summary>The product's id in the system it was imported from; 0 for none.</summary>
+        public int IdReference { get; set; }
+        /// <summary>The clearance price; 0 for none.</summary>
+        public decimal PriceLiquidation { get; set; }
+        /// <summary>The margin over the cost, in percent; kept as set when ProfitPercentageIsLock.</summary>
+        public decimal ProfitPercentage { get; set; }
+        public bool ProfitPercentageIsLock { get; set; }
+        /// <summary>Shipping cost added for each unit.</summary>
+        public decimal PerItemShippingCost { get; set; }
+        /// <summary>A note only the employees read.</summary>
+        public string NoteInternal { get; set; }
+        /// <summary>Weighed at the counter: its price is for one kg.</summary>
+        public bool SaleByWeight { get; set; }
+        /// <summary>Bought by volume (a case, a bag) rather than by unit.</summary>
+        public bool BulkPurchase { get; set; }
+        /// <summary>The products added to the invoice with it (a deposit), by id, with their quantity for one unit.</summary>
+        public Dictionary<int, decimal> SubItems { get; set; }
+        /// <summary>The generic fields, named by the texts TextField1 to TextField3.</summary>
+        public string TextField1Fr { get; set; }
+        public string TextField1En { get; set; }
+        public string TextField2Fr { get; set; }
+        public string TextField2En { get; set; }
+        public string TextField3Fr { get; set; }
+        public string TextField3En { get; set; }
+        /// <summary>The reference unit of its bulk family, whose stock its sales take, and how many of that unit one of it holds; 0 for none.</summary>
+        public int ReInventoryIdProduct { get; set; }
+        public decimal ReInventoryQty { get; set; }
+
+        /// <summary>Marked to be deleted rather than saved (a matrix's parent row in an import); not stored.</summary>
+        [JsonIgnore]
+        public bool IsDeleted { get; set; }
+
+        /// <summary>Told when BarcodeAdd or AddPicture change the product.</summary>
+        public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
+
+        /// <summary>The barcodes of BarCode, which holds them separated by commas.</summary>
+        [JsonIgnore]
+        public string[] BarcodesParsed => (BarCode ?? "").Split(new[] { ',', ';', ' ', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
+
+        /// <summary>Adds the barcode to those of the product, unless it has it already or it is blank.</summary>
+        public void BarcodeAdd(string barcode)
+        {
+            barcode = barcode?.Replace(" ", "");
+            if (string.IsNullOrWhiteSpace(barcode) || BarcodesParsed.Contains(barcode, StringComparer.OrdinalIgnoreCase))
+            {
+                return;
+            }
+            BarCode = string.Join(",", BarcodesParsed.Concat(new[] { barcode }));
+            PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(nameof(BarCode)));
+        }
+
+        /// <summary>Adds the picture (table images) to those of the product, as the primary one when it has none; false when it had it already.</summary>
+        public bool AddPicture(int idPicture)
+        {
+            if (idPicture == 0 || PictureId == idPicture || (Pictures ?? (Pictures = new List<int>())).Contains(idPicture))
+            {
+                return false;
+            }
+            if (PictureId == 0)
+            {
+                PictureId = idPicture;
+            }
+            Pictures.Add(idPicture);
+            PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(nameof(Pictures)));
+            return true;
+        }
+
+        /// <summary>Measured in kg or g, and its volume is 1 kg.</summary>
+        [JsonIgnore]
+        public bool Is1Kg => (Unit == BulkUnit.Kilogram || Unit == BulkUnit.Gram) && VolumeNormalized == 1;
+
+        /// <summary>The reference unit of a bulk family (BulkMatrixConfigure): in a group, with a volume, taking its stock from no other product.</summary>
+        [JsonIgnore]
+        public bool IsBulkReference => ReInventoryIdProduct == 0 && Volume > 0 && !string.IsNullOrWhiteSpace(GroupByKey);
+
+        /// <summary>The key of the product's group; its title when it is in none.</summary>
+        [JsonIgnore]
+        public string GroupByKeyOrTitle => string.IsNullOrWhiteSpace(GroupByKey) ? Title : GroupByKey;
+
+        private static bool SameKindOfUnit(BulkUnit a, BulkUnit b) => a == b || (a == BulkUnit.Kilogram || a == BulkUnit.Gram) && (b == BulkUnit.Kilogram || b == BulkUnit.Gram);
+
+        /// <summary>
+        /// Makes the products (saved, each with a volume: the formats of one product) a bulk family:
+        /// one group (the reference's key, else its title), whose reference is the product already
+        /// reference, else the smallest; each other one takes its stock from the reference
+        /// (ReInventoryIdProduct), by its volume in the reference's. With remove, a product measured
+        /// in another kind of unit than the reference is taken out of the family instead. Returns the
+        /// reference; null for no product. Nothing is saved.
+        /// </summary>
+        public static Product BulkMatrixConfigure(List<Product> products, bool remove)
+        {
+            if (products == null || products.Count == 0)
+            {
+                return null;
+            }
+            var reference = products.FirstOrDefault(p => p.IsBulkReference) ?? products.OrderBy(p => p.VolumeNormalized).First();
+            var key = string.IsNullOrWhiteSpace(reference.GroupByKey) ? reference.TitleFr : reference.GroupByKey;
+            reference.GroupByKey = key;
+            reference.ReInventoryIdProduct = 0;
+            reference.ReInventoryQty = 0;
+            foreach (var product in products.Where(p => p != reference))
+            {
+                if (remove && !SameKindOfUnit(product.Unit, reference.Unit))
+                {
+                    product.GroupByKey = null;
+                    product.ReInventoryIdProduct = 0;
+                    product.ReInventoryQty = 0;
+                    continue;
+                }
+                product.GroupByKey = key;
+                product.ReInventoryIdProduct = reference.Id;
+                product.ReInventoryQty = Util.SafeDivision(product.VolumeNormalized, reference.VolumeNormalized);
+            }
+            return reference;
+        }
+
     }
 }

@@ -11,6 +11,9 @@ namespace Pos.Shared
         public decimal QtyInTransfer { get; set; }
         /// <summary>Quantity ordered from the supplier, not received yet.</summary>
         public decimal QtyOrdered { get; set; }
+        /// <summary>Quantities counted in the shop and in the back store during an inventory recount (admin/InventoryRecount sets both to 0 at its start).</summary>
+        public decimal QtyFrontStore { get; set; }
+        public decimal QtyBackStore { get; set; }
 
         [Newtonsoft.Json.JsonIgnore]
         public decimal InStock => Qty;

@@ -2,9 +2,9 @@ namespace Pos.Shared
 {
     public enum ProductStatus
     {
-        Regular = 0,
+        Regular = 0, Featured = Regular,
         Hidden = 1,
-        HIDDEN = Hidden,
+        HIDDEN = Hidden, Cache = Hidden,
         /// <summary>No longer bought from the supplier: sold while the inventory lasts.</summary>
         Disabled = 2,
         GRATUIT = Disabled,

@@ -29,7 +29,7 @@ namespace Pos.Shared
         public string Authentication => Get("Authentication");
 
         /// <summary>Where the admin pages' scripts reach the communication server.</summary>
-        public string WebSocketUrl => Get("WebSocketUrl") ?? $"ws://127.0.0.1:{CommunicationServer.Current.Port}{CommunicationServer.Path}";
+        public string WebSocketUrl => Get("WebSocketUrl") ?? $"ws://127.0.0.1:{CommunicationServer.Current.Port}";
 
         public PortfolioSettings ModulePortfolioSettings =>
             _modulePortfolioSettings ?? (_modulePortfolioSettings = JsonConvert.DeserializeObject<PortfolioSettings>(Get("_ModulePortfolioSettings") ?? "{}"));
@@ -82,6 +82,9 @@ namespace Pos.Shared
         /// <summary>The PDF micro-service (PdfGeneratorFromMicroService): it answers a PDF of the page at ?url=.</summary>
         public string PdfGeneratorUrl => GetPrivate("PdfGeneratorUrl") ?? "http://127.0.0.1:8191/pdf";
 
+        /// <summary>The image host that the image sync sends the images to (ImageUpload.UploadFile): it stores the body of a PUT at {url}{id}.</summary>
+        public string ImageHostUrl => GetPrivate("ImageHostUrl") ?? "http://127.0.0.1:8192/images/";
+
         /// <summary>The site shows its temporary home page (homepage.aspx) instead of the shop.</summary>
         public bool TmpPage => GetBool("TmpPage");
 
@@ -104,6 +107,12 @@ namespace Pos.Shared
 
         /// <summary>A product out of stock cannot be put in the cart.</summary>
         public bool PreventAddToCartIfOutOfStock => GetBool("PreventAddToCartIfOutOfStock");
+
+        /// <summary>Only the month of the customers' birthday is kept (stored as a date of 1900).</summary>
+        public bool DisableBirthdayDay => GetBool("DisableBirthdayDay");
+
+        /// <summary>New customers receive the newsletter unless they say otherwise.</summary>
+        public bool NewsletterSubscribeByDefault => GetBool("NewsletterSubscribeByDefault");
 
         /// <summary>A product is new for that many weeks after its creation (4 when not set).</summary>
         public int NewProductNbWeeks => Util.StrToInt(GetPrivate("NewProductNbWeeks"), 4);
@@ -206,6 +215,19 @@ namespace Pos.Shared
 
         public string GoogleAdsConversionId => Get("GoogleAdsConversionId");
         public string GoogleAdsConversionLabel => Get("GoogleAdsConversionLabel");
+
+        /// <summary>The category of the recycled products, that an inventory recount may leave out or count alone; 0 for none.</summary>
+        public int RecycleCategory => GetInt("RecycleCategory");
+
+        /// <summary>The store is counting its inventory (admin/InventoryRecount): the ids of such stores are in the setting InventoryModeStores, separated by commas.</summary>
+        public bool IsInventoryMode(int idStore) => Util.ParseHash(Get("InventoryModeStores"), ",").Contains(idStore);
+
+        public void SetInventoryMode(int idStore, bool inventoryMode)
+        {
+            var stores = Util.ParseHash(Get("InventoryModeStores"), ",");
+            if (inventoryMode) stores.Add(idStore); else stores.Remove(idStore);
+            Update("InventoryModeStores", string.Join(",", stores));
+        }
 
         public int IdStoreDefault
         {

@@ -18,6 +18,10 @@ namespace Pos.Shared
         public string Name { get; set; }
         public decimal Rate1 { get; set; }
         public decimal Rate2 { get; set; }
+        /// <summary>The rule that limits the tax to some products or places; empty for a tax of general use.</summary>
+        public string Match { get; set; }
+
+        public static List<Tax> Find() => _table.Find();
 
         /// <summary>Rate1 and Rate2, as the printed invoices name them.</summary>
         [Newtonsoft.Json.JsonIgnore]

@@ -129,11 +129,17 @@ namespace Pos.Shared
             {
                 while (reader.Read())
                 {
-                    var line = JsonConvert.DeserializeObject<TransactionLine>(System.Text.Encoding.UTF8.GetString((byte[])reader[0]));
-                    line.Product = Product.Cache(line.IdProduct);
-                    Lines.Add(line);
+                    Lines.Add(ReadLine(reader[0]));
                 }
             }
+        }
+
+        /// <summary>The line of its data in OrderLine, with its product.</summary>
+        internal static TransactionLine ReadLine(object data)
+        {
+            var line = JsonConvert.DeserializeObject<TransactionLine>(System.Text.Encoding.UTF8.GetString((byte[])data));
+            line.Product = Product.Cache(line.IdProduct);
+            return line;
         }
 
         /// <summary>Saves the transaction and its lines.</summary>
@@ -163,6 +169,13 @@ namespace Pos.Shared
                     new SqlParameter("@cost", (object)line.Cost ?? DBNull.Value), new SqlParameter("@data", System.Text.Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(line))),
                 });
             }
+        }
+
+        /// <summary>Saves under its own id a transaction that is not in the table (one put back from the deleted objects), with its lines.</summary>
+        public void SaveInsert()
+        {
+            Sql.ExectScalar("SET IDENTITY_INSERT [Order] ON; insert into [Order] (id) values (@id)", new SqlParameter("@id", Id));
+            Save();
         }
 
         /// <summary>The transactions of the type made from (included) to (excluded), at the given stores or (none given) all of them.</summary>

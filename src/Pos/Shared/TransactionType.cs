@@ -7,15 +7,15 @@ namespace Pos.Shared
         /// <summary>A sale to a customer (with its returns as negative lines).</summary>
         Sales = 1, Sale = Sales, Invoice = Sales, Regular = Sales, Payment = Sales, Delivery = Sales,
         /// <summary>Goods received at the store, from a supplier or from another store.</summary>
-        TransfertIn = 2, Entry = TransfertIn,
+        TransfertIn = 2, Entry = TransfertIn, Restock = TransfertIn, ReceptionMdse = TransfertIn,
         /// <summary>Goods sent to another store (IdStoreTransferTo).</summary>
         Transfer = 3,
         /// <summary>Money taken from or put in the cash drawer.</summary>
         PettyCash = 4,
         /// <summary>Inventory counted or adjusted by an employee.</summary>
-        Inventory = 5, Adjust = Inventory,
+        Inventory = 5,
         /// <summary>Goods ordered from a supplier.</summary>
-        SupplierOrder = 6,
+        SupplierOrder = 6, PurchaseOrder = SupplierOrder,
         /// <summary>A sale made at a store for another store.</summary>
         SalesOtherStore = 7,
         /// <summary>Goods returned to the supplier.</summary>
@@ -26,5 +26,9 @@ namespace Pos.Shared
         Waste = 10,
         /// <summary>A change of the products' cost.</summary>
         CostChange = 11,
+        /// <summary>Inventory changed by a quantity (the inventory audit starts counting anew after it).</summary>
+        Adjust = 12,
+        /// <summary>A return the customer brought back, not put back in inventory.</summary>
+        ReturnTaken = 13,
     }
 }

@@ -90,6 +90,10 @@ namespace Pos.Shared
             return format == Format.ToEnd && text.Length > 0 ? char.ToLower(text[0]) + text.Substring(1) : text;
         }
 
+        /// <summary>The text of the key in French (fr) or English; the key itself when it has none.</summary>
+        public static string GetText(string key, bool fr) =>
+            Texts.TryGetValue(key, out var byLang) && byLang.TryGetValue(fr ? "fr" : "en", out var text) ? text : key;
+
         /// <summary>The text of the key in the current language; the default value when it has none.</summary>
         public static string GetText(string key, string defaultValue) =>
             Texts.TryGetValue(key, out var byLang) && byLang.TryGetValue(Lang, out var text) ? text : defaultValue;

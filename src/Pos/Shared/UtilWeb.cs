@@ -44,5 +44,22 @@ namespace Pos.Shared
             var page = control as Page ?? control.Page;
             page.ClientScript.RegisterClientScriptBlock(typeof(UtilWeb), name, $"var {name} = {JsonConvert.SerializeObject(value)};", true);
         }
+
+        /// <summary>Adds the style sheet to the page's head.</summary>
+        public static void AddCss(Page page, string url) =>
+            page.Header.Controls.Add(new System.Web.UI.HtmlControls.HtmlLink { Href = url, Attributes = { ["rel"] = "stylesheet" } });
+
+        /// <summary>The script tag of the file beside the page, its address carrying the file's date so that browsers load a new version.</summary>
+        public static string JsInclude(Page page, string file)
+        {
+            var url = System.Web.VirtualPathUtility.Combine(page.AppRelativeVirtualPath, file);
+            var path = page.Server.MapPath(url);
+            var version = System.IO.File.Exists(path) ? System.IO.File.GetLastWriteTimeUtc(path).Ticks : 0;
+            return $"<script src=\"{System.Web.VirtualPathUtility.ToAbsolute(url)}?v={version}\"></script>";
+        }
+
+        /// <summary>Declares a javascript variable holding the value in JSON without its null and default members.</summary>
+        public static void RegisterJsCompact(Page page, string name, object value) =>
+            page.ClientScript.RegisterClientScriptBlock(typeof(UtilWeb), name, $"var {name} = {Util.SerializedJsonNoDefault(value)};", true);
     }
 }

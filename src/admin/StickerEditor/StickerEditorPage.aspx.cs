@@ -18,7 +18,7 @@ namespace WebSite.Admin.StickerEditor
             Response.Cache.SetNoStore();
             UtilWeb.AddCss(this, "/admin/stickerEditor/sticker.min.css");
 
-            UtilWeb.RegisterJavascriptVariable(this, "_attribs", _db.Attributs.Find().OrderBy(a => a.SortingOrder));
+            UtilWeb.RegisterJavascriptVariable(this, "_attribs", _db.Attributs.Find().OrderBy(a => a.DisplayOrder));
             UtilWeb.RegisterJavascriptVariable(this, "_stickers", _db.Stickers.Find().OrderBy(a => a.Name));
             UtilWeb.RegisterJavascriptVariable(this, "_IdStickerDefault", Settings.Current.IdStickerDefault);
             UtilWeb.RegisterJavascriptVariable(this, "_groups", _db.Groups.Find().Select(g => new h<int, string>(g.Id, g.Name)));

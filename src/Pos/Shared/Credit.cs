@@ -1,0 +1,23 @@
+using System;
+using System.Data.SqlClient;
+using WebSite;
+
+namespace Pos.Shared
+{
+    /// <summary>A movement of a customer's credit notes (table credit): credit given (positive) or used (negative).</summary>
+    public class Credit
+    {
+        public int IdCustomer { get; set; }
+        public decimal Amount { get; set; }
+        public DateTime Date { get; set; } = DateTime.Now;
+
+        public void Save() => Sql.ExectSql("insert into credit (IdCustomer, Amount, [Date]) values (@c, @a, @d)", new[]
+        {
+            new SqlParameter("@c", IdCustomer), new SqlParameter("@a", Amount), new SqlParameter("@d", Date),
+        });
+
+        /// <summary>The customer's balance of credit notes: the sum of their movements.</summary>
+        public static decimal GetBalanceOfCustomer(int idCustomer) =>
+            idCustomer == 0 ? 0 : Sql.DbNullToDecimal(Sql.ExectScalar("select sum(Amount) from credit where IdCustomer = @c", new SqlParameter("@c", idCustomer)));
+    }
+}

@@ -1,0 +1,70 @@
+using System.Linq;
+using Oblelor;
+using Pos.Shared;
+
+namespace WebSite.Admin
+{
+    /// <summary>What the product imports read from a cell: a code told from a barcode, a unit.</summary>
+    public static class ImportProductHelper
+    {
+        /// <summary>A product's code and barcode.</summary>
+        public class CodeBarcode
+        {
+            public string Code { get; set; }
+            public string Barcode { get; set; }
+        }
+
+        /// <summary>A barcode: 8 digits (EAN-8) or 11 to 14 (UPC, EAN-13, GTIN-14).</summary>
+        private static bool IsBarcode(string text) => text.All(char.IsDigit) && (text.Length == 8 || text.Length >= 11 && text.Length <= 14);
+
+        /// <summary>
+        /// The two values, written in either column, told apart: the first that reads as a barcode is
+        /// the barcode, the other one the code; when both or neither read as a barcode, they stay as given.
+        /// </summary>
+        public static CodeBarcode UnmixedCodeBarcode(string code, string barcode)
+        {
+            code = string.IsNullOrWhiteSpace(code) ? null : code.Trim();
+            barcode = string.IsNullOrWhiteSpace(barcode) ? null : barcode.Trim();
+            var codeIsBarcode = code != null && IsBarcode(code);
+            var barcodeIsBarcode = barcode != null && IsBarcode(barcode);
+            if (codeIsBarcode && !barcodeIsBarcode)
+            {
+                return new CodeBarcode { Code = barcode, Barcode = code };
+            }
+            return new CodeBarcode { Code = code, Barcode = barcode };
+        }
+
+        /// <summary>The unit a text names: kg, g, or units ("un", "unité"); Unknown for any other.</summary>
+        public static BulkUnit ParseUnit(string text)
+        {
+            switch (Util.StripAccent(text ?? "").Trim().TrimEnd('.').ToLowerInvariant())
+            {
+                case "kg":
+                case "kgs":
+                case "kilo":
+                case "kilos":
+                case "kilogramme":
+                case "kilogrammes":
+                case "kilogram":
+                    return BulkUnit.Kilogram;
+                case "g":
+                case "gr":
+                case "grs":
+                case "gramme":
+                case "grammes":
+                case "gram":
+                case "grams":
+                    return BulkUnit.Gram;
+                case "un":
+                case "u":
+                case "unit":
+                case "units":
+                case "unite":
+                case "unites":
+                    return BulkUnit.Units;
+                default:
+                    return BulkUnit.Unknown;
+            }
+        }
+    }
+}
