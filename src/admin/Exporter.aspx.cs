@@ -17,7 +17,7 @@ namespace WebSite.Admin
 
         protected void cmdProduct_Click(object sender, EventArgs e)
         {
-            var relativeFilePath = "\\export\\product.json";
+            var relativeFilePath = "/export/product.json";
 			var path = Server.MapPath(relativeFilePath);
 			Util.CreateFolderIfNeeded(path);
             var products = Product.FindAll(false);

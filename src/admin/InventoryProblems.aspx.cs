@@ -167,10 +167,11 @@ order by [order].idStore, orderline.id ";
             var pi = p.GetInventoryForStore(idStore);
 
             decimal curInv = pi.Qty;
+            string value = WriteValue(curInv, currentInventory, true, 0);
             _sbStore.Append("<tr><td colspan=5>Inventaire");
             if (_nbErrorForCurrentStore > 0)
                 _sbStore.AppendFormat(" <a href=?fix={0}>fix</a>", p.Id);
-            _sbStore.AppendFormat("</td><td>{0}</td></tr>", WriteValue(curInv, currentInventory, true, 0));
+            _sbStore.AppendFormat("</td><td>{0}</td></tr>", value);
             _sbStore.Append("</table></div>");
 
             if (_fix && ((int)curInv != currentInventory))

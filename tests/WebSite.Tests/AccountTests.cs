@@ -119,12 +119,10 @@ namespace WebSite.Tests
 
             // The point of sale's links carry the employee's password, encrypted with the key it shares with the site, until they expire.
             Site.SetSetting("_EncryptionKey", "clef-de-test");
+            Site.Restart(); // the site reads the key at its start
             var old = AdminPass("clef-de-test", "employee", DateTime.Now.AddMinutes(-1));
-            if (!Site.Text(Site.Get("/POSViewOrder.aspx?trans=1&id=" + idSale + "&pass=" + old)).Contains(expired))
-            {
-                Site.Restart(); // the site reads the key at its start
-            }
             Assert.Contains(expired, Site.Text(Site.Get("/POSViewOrder.aspx?trans=1&id=" + idSale + "&pass=" + old)));
+            Assert.Contains(expired, Site.Text(Site.Get("/POSViewOrder.aspx?trans=1&id=" + idSale + "&pass=pas-un-lien")));
             var pass = AdminPass("clef-de-test", "employee", DateTime.Now.AddHours(1));
             Assert.Contains("Bol vendu", Site.Text(Site.Get("/POSViewOrder.aspx?trans=1&id=" + idSale + "&pass=" + pass)));
         }

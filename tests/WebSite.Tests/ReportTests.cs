@@ -141,7 +141,7 @@ namespace WebSite.Tests
             var north = NewStore("Nord");
             var south = NewStore("Sud");
             var games = NewCategory("Jeux", 1);
-            var cards = NewProduct("Cartes", 10, 4, 'S', games);
+            var cards = NewProduct("Cartes", 10, 4, 'S', games, 0, new Dictionary<int, object> { [north] = new { Qty = 5 } });
             Save(Sale(north, Day.AddHours(10), "Julie", PaymentMethod.Cash, Line(cards, 2, 10, 'S', 4)));
             Save(Sale(south, Day.AddHours(11), "Marc", PaymentMethod.Debit, Line(cards, 1, 10, 'S', 4)));
             Save(new Transaction { Type = TransactionType.PettyCash, IdStore = north, DateCreated = Day.AddHours(12), Notes = "Timbres " + _tag, Total = -7.25m });
@@ -154,6 +154,8 @@ namespace WebSite.Tests
             Assert.Equal(10m, net["Sud " + _tag]);
             Assert.True(net["Total"] >= 30m);
             Assert.Equal(8m, Row(html, "Co_t_et_profit", "Cottotal")["Nord " + _tag]);
+            var dbg = Html(client, $"/admin/ReportPage.aspx?date={Day:yyyy-MM-dd}&CountInventory=true"); System.IO.File.WriteAllText("/tmp/r/test.html", dbg);
+            Assert.Equal(20m, Row(dbg, "Statistique", "ValeurInventaire")["Nord " + _tag]);
             Assert.Contains("Timbres " + _tag, html);
             Assert.Equal(-7.25m, Row(html, "Transaction_s__petite_caisse", "Total")["Nord " + _tag]);
             Assert.Contains("Jeux " + _tag, html);
