@@ -27,3 +27,6 @@ namespace WebSite.Admin.Api { }
 namespace Common { }
 namespace Oblelor.Common { }
 namespace WebSite.Admin.import { }
+namespace Common.Tasks { }
+namespace Oblelor.IO { }
+namespace Oblelor.Modules.MailChimp { }

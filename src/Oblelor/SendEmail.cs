@@ -1,4 +1,8 @@
+using System;
 using System.Net;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 using System.Net.Mail;
 using Pos.Shared;
 
@@ -7,11 +11,11 @@ namespace Oblelor
     public static class SendEmail
     {
         /// <summary>Sends an HTML e-mail from the site's address through the mail server of the settings.</summary>
-        public static void Send(string to, string subject, string html)
+        public static void Send(string to, string subject, string html, string from = null)
         {
             var smtp = Settings.Current.Smtp;
             using (var client = new SmtpClient(smtp.Host, smtp.Port) { EnableSsl = smtp.EnableSsl })
-            using (var message = new MailMessage(Settings.Current.Email ?? "noreply@localhost", to, subject, html) { IsBodyHtml = true })
+            using (var message = new MailMessage(string.IsNullOrEmpty(from) ? Settings.Current.Email ?? "noreply@localhost" : from, to, subject, html) { IsBodyHtml = true })
             {
                 if (!string.IsNullOrEmpty(smtp.Username))
                 {
@@ -19,6 +23,64 @@ namespace Oblelor
                 }
                 client.Send(message);
             }
+        }
+
+        /// <summary>
+        /// Mails the customer the e-mail page at that address under /fr/emails/ (fetched from the site,
+        /// in the customer's language): its title is the subject, what it renders the body. From the
+        /// given address, the site's when none; on a background thread when sendAsync.
+        /// </summary>
+        public static SendMailStatus SendToCustomer(string url, Customer customer, out string reason, bool sendAsync, string from = null)
+        {
+            reason = null;
+            if (!Util.IsEmailValid(customer?.Email))
+            {
+                reason = "Invalid e-mail address: " + customer?.Email;
+                return SendMailStatus.NoEmail;
+            }
+            string html;
+            try
+            {
+                html = GetPage(url);
+            }
+            catch (Exception ex)
+            {
+                reason = ex.Message;
+                return SendMailStatus.Error;
+            }
+            var subject = GetTitle(html);
+            if (sendAsync)
+            {
+                Task.Run(() => Send(customer.Email, subject, html, from));
+                return SendMailStatus.Sended;
+            }
+            try
+            {
+                Send(customer.Email, subject, html, from);
+                return SendMailStatus.Sended;
+            }
+            catch (Exception ex)
+            {
+                reason = ex.Message;
+                return SendMailStatus.Error;
+            }
+        }
+
+        /// <summary>What the e-mail page (its address under /fr/emails/, or absolute) renders.</summary>
+        public static string GetPage(string url)
+        {
+            var absolute = url.StartsWith("http", StringComparison.OrdinalIgnoreCase) ? url : Settings.Current.WebSite.TrimEnd('/') + "/fr/emails/" + url.TrimStart('/');
+            using (var client = new WebClient { Encoding = Encoding.UTF8 })
+            {
+                return client.DownloadString(absolute);
+            }
+        }
+
+        /// <summary>The text of the page's title element.</summary>
+        public static string GetTitle(string html)
+        {
+            var match = Regex.Match(html ?? "", "<title[^>]*>(.*?)</title>", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+            return match.Success ? WebUtility.HtmlDecode(match.Groups[1].Value.Trim()) : "";
         }
     }
 }

@@ -7,6 +7,8 @@ namespace Oblelor
         [Newtonsoft.Json.JsonIgnore]
         public string NameNotNull => Name ?? "";
         public bool Enable { get; set; }
+        /// <summary>The store is the setting DefaultStore (set by the admin's store page).</summary>
+        public bool IsDefault { get; set; }
         public bool VisibleOnline { get; set; }
         public bool InventoryForShipping { get; set; }
         public bool InventoryForPickup { get; set; }
@@ -23,6 +25,8 @@ namespace Oblelor
         public WebSite.Bilingual QRCodeUrl { get; set; } = new WebSite.Bilingual();
         public WebSite.Bilingual QRCodeMsg { get; set; } = new WebSite.Bilingual();
         public string UrlLogo { get; set; }
+        /// <summary>The address the e-mails to the store's customers come from (the site's when empty).</summary>
+        public string EmailCustomers { get; set; }
         /// <summary>The store's registration numbers for the federal and the provincial tax.</summary>
         public string Tax1 { get; set; }
         public string Tax2 { get; set; }

@@ -21,4 +21,8 @@ public static class ExceptionLog
             Pos.LogFile.Log("startup", "ERROR: " + message + " " + ex.Message);
         }
     }
+
+    /// <summary>Mails an error report to the shop's address.</summary>
+    public static void SendErrorEmail(string subject, string errors) =>
+        Oblelor.SendEmail.Send(Pos.Shared.Settings.Current.Email ?? "noreply@localhost", subject, "<pre>" + HttpUtility.HtmlEncode(errors) + "</pre>");
 }

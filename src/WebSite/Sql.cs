@@ -66,7 +66,7 @@ namespace WebSite
             }
         }
 
-        public static int DbNullToInt(object value, int defaultValue = 0) =>
+        public static int DbNullToInt(this object value, int defaultValue = 0) =>
             value == null || value is DBNull ? defaultValue : Convert.ToInt32(value);
 
         public static string DbNullToString(object value, string defaultValue = "") =>

@@ -34,6 +34,19 @@ namespace WebSite.Tests
         }
 
         [Fact]
+        public void AProductOnPromotionGoesInTheCartAtItsPromotionPrice()
+        {
+            var id = NewProduct("");
+            Site.Insert("Promotions", "{\"Description\":\"Quart de rabais\",\"Percentage\":25,\"IdProducts\":[" + id + "],\"InfoValidFrom\":\"2020-01-01T00:00:00\",\"InfoValidTo\":\"2099-01-01T00:00:00\"}");
+            var client = Site.Client();
+
+            var answer = client.PostAsync($"/ajax/cart/add?id={id}&qty=2", null).Result.Content.ReadAsStringAsync().Result;
+
+            Assert.Contains("\"SubTotalItem\":8.24", answer);
+            Assert.Contains("$4.12", Site.Text(client.GetAsync("/fr/POS_Sommaire.aspx").Result));
+        }
+
+        [Fact]
         public void AProductThatCannotBeOrderedOnlineIsRefused()
         {
             var hidden = NewProduct(",\"NotDisplayWebSite\":true");

@@ -64,6 +64,10 @@ namespace Pos.Shared
             }
         }
 
+        /// <summary>Sends the object (its type's name and its JSON) to every point-of-sale client.</summary>
+        public void Broadcast(object obj) =>
+            Broadcast(Path, JsonConvert.SerializeObject(new { Type = "object", Object = obj.GetType().Name, Data = obj }));
+
         public void NotifyChange(string type, int id)
         {
             try

@@ -31,6 +31,10 @@ namespace Pos.Shared
 
         public void Remove(string code) => Entries.Remove(code);
 
-        public void SaveToSetting() => Settings.Current.Update(_key, JsonConvert.SerializeObject(Entries));
+        public void SaveToSetting()
+        {
+            Settings.Current.Update(_key, JsonConvert.SerializeObject(Entries));
+            Translation.FlushCache();
+        }
     }
 }

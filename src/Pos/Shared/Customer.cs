@@ -32,6 +32,8 @@ namespace Pos.Shared
 
         /// <summary>The customer groups (table groups) the customer is in.</summary>
         public HashSet<int> IdGroups { get; set; }
+
+        public bool IsPartOfGroup(int idGroup) => IdGroups?.Contains(idGroup) == true;
         /// <summary>The products the customer wishes (the wish list), each with the date someone bought it for them: DateTime.MinValue until then.</summary>
         public Dictionary<int, DateTime> Wishlist { get; set; }
         /// <summary>The code of the link that shows the wish list to others (fr/POS_VoirList.aspx?code=).</summary>

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data.SqlClient;
 using WebSite;
 
@@ -17,6 +18,25 @@ namespace Pos.Shared
             new SqlParameter("@n", Number), new SqlParameter("@a", Amount), new SqlParameter("@d", Date),
             new SqlParameter("@c", IdCustomer == 0 ? (object)DBNull.Value : IdCustomer),
         });
+
+        /// <summary>The movements of the card, oldest first.</summary>
+        public static List<GiftTransaction> Find(string number)
+        {
+            var list = new List<GiftTransaction>();
+            using (var conn = Sql.GetConnection())
+            using (var reader = Sql.CreateCommand(conn, "select number, amount, [date], userid from gift where number = @n order by [date]", new SqlParameter("@n", number ?? "")).ExecuteReader())
+            {
+                while (reader.Read())
+                {
+                    list.Add(new GiftTransaction
+                    {
+                        Number = reader.GetString(0), Amount = Sql.DbNullToDecimal(reader[1]),
+                        Date = reader[2] is DBNull ? DateTime.MinValue : reader.GetDateTime(2), IdCustomer = Sql.DbNullToInt(reader[3]),
+                    });
+                }
+            }
+            return list;
+        }
 
         /// <summary>The card's balance, the sum of its movements; null when it has none or is expired.</summary>
         public static GiftCardInfo GetGiftCardInfo(string number)

@@ -185,6 +185,10 @@ namespace Pos.Shared
 
         public static InternetOrder Select(int id) => _table.Get(id);
 
+        /// <summary>The orders of that status (of that customer when not 0), at most limit of them, the newest.</summary>
+        public static List<InternetOrder> FindByStatus(InternetOrderStatus status, int limit, int idCustomer) =>
+            (idCustomer == 0 ? _table.FindByStatus(status) : _table.FindBy(idCustomer, status)).OrderByDescending(o => o.Id).Take(limit).ToList();
+
         public static List<InternetOrder> FindByCustomer(int idCustomer, InternetOrderStatus status) =>
             _table.FindBy(idCustomer, status);
 
@@ -207,13 +211,13 @@ namespace Pos.Shared
             cookies?.SetStore(idStore);
         }
 
-        /// <summary>Adds the quantity of the product: to its line when the order has one, else on a new line at the product's price.</summary>
+        /// <summary>Adds the quantity of the product: to its line when the order has one, else on a new line at its price for the order (with its promotion).</summary>
         public void AddItem(Product product, decimal qty)
         {
             var line = Lines.FirstOrDefault(l => l.IdProduct == product.Id);
             if (line == null)
             {
-                Lines.Add(new OrderLine { IdProduct = product.Id, Product = product, Qty = qty, UnitPrice = product.Price });
+                Lines.Add(new OrderLine { IdProduct = product.Id, Product = product, Qty = qty, UnitPrice = GetPriceOf(product) });
             }
             else
             {
@@ -221,7 +225,7 @@ namespace Pos.Shared
             }
         }
 
-        /// <summary>Finds each line's product again and prices the lines of a cart at the product's price.</summary>
+        /// <summary>Finds each line's product again and prices the lines of a cart at the product's price for the order (with its promotion).</summary>
         public void Recalculate()
         {
             var products = GlobalDb.DefaultNotNull.Products;
@@ -230,7 +234,7 @@ namespace Pos.Shared
                 line.Product = products.Get(line.IdProduct);
                 if (line.Product != null && Status == InternetOrderStatus.WaitingPayment)
                 {
-                    line.UnitPrice = line.Product.Price;
+                    line.UnitPrice = GetPriceOf(line.Product);
                 }
             }
         }

@@ -15,6 +15,10 @@ namespace Pos.Shared
         InteracTransfer = 9,
         /// <summary>On the customer's account, paid later (net 30 days).</summary>
         InternalCredit = 10,
+        /// <summary>The shop's own methods, named in its texts (admin/Settings).</summary>
+        Generic1 = 11,
+        Generic2 = 12,
+        Hidden1 = 13,
         CreditNote = 21, CreditAndDebitNote = CreditNote,
     }
 }

@@ -511,11 +511,17 @@ namespace Pos.Shared
 
         public void Save() => GlobalDb.DefaultNotNull.Products.Upsert(this);
 
+        /// <summary>Forgets the copy of the product read during this request (its categories moved).</summary>
+        public void ResetCaching() => HttpContext.Current?.Items.Remove("Product#" + Id);
+
         /// <summary>Deletes the product; the deleted objects keep a copy (admin/api/deleted-object-undelete puts it back).</summary>
         public void Delete() => GlobalDb.DefaultNotNull.Products.Delete(Id);
 
         /// <summary>Still in use: not a product no longer bought from the supplier (Disabled).</summary>
         public bool Active => Status != ProductStatus.Disabled;
+
+        /// <summary>Forgets the products read during this request, so that the new-product window just saved applies to them.</summary>
+        public static void FlushNewProduct() => CacheRemoveAll();
 
         /// <summary>Forgets the products read during this request, so that they are read again.</summary>
         public static void CacheRemoveAll()

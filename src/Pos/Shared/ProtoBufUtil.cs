@@ -9,7 +9,7 @@ namespace Pos.Shared
     /// <summary>Protocol buffers of the objects sent to the point-of-sale clients.</summary>
     public static class ProtoBufUtil
     {
-        private static readonly Type[] SentTypes = { typeof(InternetOrder) };
+        private static readonly Type[] SentTypes = { typeof(InternetOrder), typeof(Transaction), typeof(SaleStats) };
 
         /// <summary>
         /// Describes each sent type to protobuf-net, with the classes its properties hold: their
@@ -22,6 +22,13 @@ namespace Pos.Shared
                 Describe(type);
             }
             RuntimeTypeModel.Default.CompileInPlace();
+        }
+
+        /// <summary>Writes the list as a protocol buffer (protobuf-net's list of T).</summary>
+        public static void SendToStream<T>(System.IO.Stream stream, List<T> list)
+        {
+            Describe(typeof(T));
+            ProtoBuf.Serializer.Serialize(stream, list);
         }
 
         private static void Describe(Type type)

@@ -14,7 +14,7 @@ namespace Pos.Shared
         public List<SalePerStoreAndProduct> Stat { get; set; }
 
         /// <summary>The stats of each day with sales from (included) to (excluded; no end when null), oldest first.</summary>
-        public static List<SaleStats> GetStatsSince(DateTime from, DateTime? to)
+        public static List<SaleStats> GetStatsSince(DateTime from, DateTime? to = null)
         {
             var rows = new List<Tuple<DateTime, SalePerStoreAndProduct>>();
             var parameters = new List<SqlParameter> { new SqlParameter("@from", SqlDbType.DateTime2) { Value = from }, new SqlParameter("@type", (int)TransactionType.Sales) };
@@ -38,6 +38,19 @@ where [order].type = @type and [order].DateCreated >= @from" + (to == null ? "" 
             return rows.GroupBy(r => r.Item1).OrderBy(g => g.Key)
                 .Select(day => new SaleStats { Date = day.Key, Stat = Sum(day.Select(r => r.Item2)) }).ToList();
         }
+
+        /// <summary>
+        /// Brings the stats up to today. They are read from the sales transactions each time they
+        /// are asked for (GetStatsSince), so there is nothing stored to bring up to date.
+        /// </summary>
+        public static void RecomputeToDate()
+        {
+        }
+
+        /// <summary>The stats summed per week, weeks starting on that day; each dated on its first day, oldest first.</summary>
+        public static List<SaleStats> GroupByWeek(List<SaleStats> stats, DayOfWeek firstDayOfWeek) =>
+            stats.GroupBy(s => s.Date.Date.AddDays(-(((int)s.Date.DayOfWeek - (int)firstDayOfWeek + 7) % 7))).OrderBy(g => g.Key)
+                .Select(week => new SaleStats { Date = week.Key, Stat = Sum(week.SelectMany(s => s.Stat)) }).ToList();
 
         /// <summary>The sales from (included) to (excluded), per store and product.</summary>
         public static List<SalePerStoreAndProduct> GetTotalStatsBetween(DateTime from, DateTime to) =>

@@ -170,10 +170,10 @@ namespace Pos.Shared
         public bool SupplierOrderCountDisplay => GetBool("SupplierOrderCountDisplay");
 
         /// <summary>Products on a page of a listing (24 when not set).</summary>
-        public int NbProductsPerPage => Util.StrToInt(Get("NbProductsPerPage"), 24);
+        public int NbProductsPerPage => Util.StrToInt(Get("_NbOfProductPerPage"), 24);
 
         /// <summary>How many new products the new products' listing shows; 0 for all.</summary>
-        public int NewProductCountMaxListing => GetInt("NewProductCountMaxListing");
+        public int NewProductCountMaxListing => GetInt("_NewProductCountMaxListing");
 
         /// <summary>Visitors not signed in see the shop (true when not set).</summary>
         public bool CanViewSiteAnonymous => Get("CanViewSiteAnonymous") == null || GetBool("CanViewSiteAnonymous");
@@ -217,7 +217,7 @@ namespace Pos.Shared
         public string GoogleAdsConversionLabel => Get("GoogleAdsConversionLabel");
 
         /// <summary>The category of the recycled products, that an inventory recount may leave out or count alone; 0 for none.</summary>
-        public int RecycleCategory => GetInt("RecycleCategory");
+        public int RecycleCategory => GetInt("EnableRecycleProductCategory");
 
         /// <summary>The store is counting its inventory (admin/InventoryRecount): the ids of such stores are in the setting InventoryModeStores, separated by commas.</summary>
         public bool IsInventoryMode(int idStore) => Util.ParseHash(Get("InventoryModeStores"), ",").Contains(idStore);
@@ -228,6 +228,38 @@ namespace Pos.Shared
             if (inventoryMode) stores.Add(idStore); else stores.Remove(idStore);
             Update("InventoryModeStores", string.Join(",", stores));
         }
+
+        /// <summary>Products grouped on the POS and the shop by (admin/InternalSettings).</summary>
+        public GroupProductBy GroupBy
+        {
+            get => (GroupProductBy)GetInt("GroupBy");
+            set => Update("GroupBy", (int)value);
+        }
+
+        public bool GroupInactifProduct => GetBool("GroupInactifProduct");
+        public bool PriceIncludeTaxes => GetBool("PriceIncludeTaxes");
+        public bool EnableExpirationPerStore => GetBool("EnableExpirationPerStore");
+
+        // The MySQL database that the imports read (admin/import/MySqlHelper), kept private.
+        public string MySqlDatabase { get => GetPrivate("MySqlDatabase"); set => Update("_MySqlDatabase", value); }
+        public string MySqlUsername { get => GetPrivate("MySqlUsername"); set => Update("_MySqlUsername", value); }
+        public string MySqlPassword { get => GetPrivate("MySqlPassword"); set => Update("_MySqlPassword", value); }
+
+        // The web shop's display options (admin/WebSettingsWeb).
+        public bool ProductMatrixIncludeMultipleDimensionChange => Util.ToBool(GetPrivate("ProductMatrixIncludeMultipleDimensionChange"));
+        public int AttributValueVisibleMax => Util.StrToInt(GetPrivate("AttributValueVisibleMax"), 0);
+        public DisplayTitleFormat ProductTitleWeb => (DisplayTitleFormat)GetInt("ProductTitleWeb");
+        public bool DisplayProductCodeOnline => GetBool("DisplayProductCodeOnline");
+
+        /// <summary>Every setting, by key (the configuration editor admin/config/).</summary>
+        public Dictionary<string, string> AllSettings => Values.ToDictionary(v => v.Key, v => v.Value);
+
+        /// <summary>Where the shop's notices to its staff and its orders to suppliers go.</summary>
+        public string EmailAdmin => Get("EmailAdmin");
+        public string EmailSupplierOrder => Get("EmailSupplierOrder");
+
+        /// <summary>The places customers may pick their order up besides the stores (a JSON list of names).</summary>
+        public string[] DropLocations => JsonConvert.DeserializeObject<string[]>(Get("DropLocations") ?? "[]");
 
         public int IdStoreDefault
         {

@@ -98,6 +98,19 @@ namespace Pos.Shared
         [JsonIgnore]
         public Customer Customer => IdCustomer == 0 ? null : GlobalDb.DefaultNotNull.Customers.Get(IdCustomer);
 
+        [JsonIgnore]
+        public Store Store => GlobalDb.DefaultNotNull.Stores.Cache(IdStore);
+
+        /// <summary>Records the shipping tracking number (the transaction's data only, its lines stay).</summary>
+        public void SetShippingTracking(string trackingCode)
+        {
+            ShippingTracking = trackingCode;
+            Sql.ExectSql("update [Order] set data = @data where id = @id", new[]
+            {
+                new SqlParameter("@data", System.Text.Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(this))), new SqlParameter("@id", Id),
+            });
+        }
+
         public Address GetShippingAddress() => ShippingAddress;
 
         public DeliveryInfo GetDeliveryInfo() => new DeliveryInfo(DeliveryOption);
@@ -185,6 +198,31 @@ namespace Pos.Shared
         /// <summary>All the transactions of the customer.</summary>
         public static List<Transaction> FindByCustomer(int idCustomer) =>
             Find(0, null, null, 0, 0, null, DateTime.MinValue, DateTime.MaxValue, idCustomer, TransactionType.None, 0, TransactionSearchOptions.None);
+
+        /// <summary>
+        /// Find, also keeping only the transactions with a line of a product of the categories, of
+        /// that internet order (reservation), with the text searched in their notes, employee,
+        /// shipping tracking or customer's name.
+        /// </summary>
+        public static List<Transaction> Find(int id, IEnumerable<int> idStores, IEnumerable<int> idPoss, decimal amount1, decimal amount2, int[] idProducts,
+            DateTime from, DateTime to, int idCustomer, TransactionType type, int limit, TransactionSearchOptions options, int[] idCategories, int idReservation, string search)
+        {
+            if (idCategories != null)
+            {
+                var inCategories = Product.FindAll().Where(p => p.IdCategoriesComplete.Overlaps(idCategories)).Select(p => p.Id);
+                idProducts = (idProducts == null ? inCategories : inCategories.Intersect(idProducts)).ToArray();
+            }
+            var filtered = idReservation != 0 || !string.IsNullOrWhiteSpace(search);
+            var list = Find(id, idStores?.ToArray(), idPoss?.ToArray(), amount1, amount2, idProducts, from, to, idCustomer, type, filtered ? 0 : limit, options);
+            if (!filtered)
+            {
+                return list;
+            }
+            bool Has(string text) => text != null && text.IndexOf(search.Trim(), StringComparison.OrdinalIgnoreCase) >= 0;
+            var found = list.Where(t => (idReservation == 0 || t.IdInternetOrder == idReservation)
+                && (string.IsNullOrWhiteSpace(search) || Has(t.Notes) || Has(t.Employee) || Has(t.ShippingTracking) || Has(t.Customer?.Name)));
+            return (limit > 0 ? found.Take(limit) : found).ToList();
+        }
 
         /// <summary>
         /// The transactions that match each filter given: the id, the stores, the points of sale,

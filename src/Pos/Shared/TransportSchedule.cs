@@ -13,5 +13,7 @@ namespace Pos.Shared
 
         public static List<TransportSchedule> All =>
             JsonConvert.DeserializeObject<List<TransportSchedule>>(Settings.Current.GetPrivate("TransportSchedules") ?? "[]");
+
+        public static List<TransportSchedule> Find() => All;
     }
 }
