@@ -30,3 +30,5 @@ namespace WebSite.Admin.import { }
 namespace Common.Tasks { }
 namespace Oblelor.IO { }
 namespace Oblelor.Modules.MailChimp { }
+namespace WebSite.Fournisseur { }
+namespace Pos.Shared.BusinessRule { }

@@ -229,7 +229,7 @@ group by idProduct, UnitPrice, idCustomer", sbWhereClause), cn);
                         if (idCustomer == 0) continue;
 
                         var customer = Db.Customers.Get(idCustomer);
-                        if (customer?.IsPartOfGroup(idGroupFilter) != false)
+                        if (customer?.IsPartOfGroup(idGroupFilter) != true)
                             continue;
                     }
 

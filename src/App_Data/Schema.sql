@@ -341,3 +341,17 @@ CREATE TABLE [dbo].[credit] (
     [Date] datetime NULL
 )
 GO
+
+-- used by: Pos/Shared/Communication.cs (the e-mails' titles and texts: fr/emails/GenericPage.aspx, admin/Communication*)
+CREATE TABLE [dbo].[Communication] (
+    [id] int not null primary key,
+    [data] varbinary(max) NULL
+)
+GO
+
+-- used by: Pos.Shared.Communication (admin/CommunicationPage, AjaxCommunication; id = CommunicationType)
+CREATE TABLE [dbo].[Communications] (
+    [id] int not null primary key,
+    [data] varbinary(max) NULL
+)
+GO

@@ -51,7 +51,7 @@ namespace WebSite.Admin
                     if (id == CommunicationType.SupplierCommand)
                         context.Response.Write(db.Categories.FindByEmail(email).FirstOrDefault()?.Id ?? 0);
                     else
-                        context.Response.Write(db.Customers.GetByEmail(email));
+                        context.Response.Write(db.Customers.GetByEmail(email)?.Id ?? 0);
                     break;
                 case "sendEmail":
                     if (id == CommunicationType.SupplierCommand)

@@ -15,6 +15,10 @@ namespace Oblelor.Database
 
         public List<Category> FindByType(CategoryType type) => Find().Where(c => c.Type == type).ToList();
 
+        /// <summary>The categories (suppliers) of that e-mail address, any case.</summary>
+        public List<Category> FindByEmail(string email) =>
+            string.IsNullOrWhiteSpace(email) ? new List<Category>() : Find().Where(c => string.Equals(c.Email?.Trim(), email.Trim(), System.StringComparison.OrdinalIgnoreCase)).ToList();
+
         /// <summary>The brands.</summary>
         public List<Category> GetManufacturer() => FindByType(CategoryType.Brand);
 

@@ -19,6 +19,10 @@ namespace Oblelor.Database
         public Customer GetByWishlistCode(string code) =>
             string.IsNullOrWhiteSpace(code) ? null : Select(" where WishListCode = @code", new[] { new SqlParameter("@code", code.Trim()) }).FirstOrDefault();
 
+        /// <summary>The customers of that name (any case, spaces around ignored).</summary>
+        public List<Customer> FindByName(string name) =>
+            string.IsNullOrWhiteSpace(name) ? new List<Customer>() : Find().Where(c => string.Equals(c.Name?.Trim(), name.Trim(), System.StringComparison.CurrentCultureIgnoreCase)).ToList();
+
         /// <summary>The customer's name; empty for none.</summary>
         public string GetName(int idCustomer) => idCustomer == 0 ? "" : Cache(idCustomer)?.Name ?? "";
 

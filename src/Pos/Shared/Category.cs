@@ -57,6 +57,10 @@ namespace Pos.Shared
         public string PostalCode { get; set; }
         public string Cell { get; set; }
         public string Email { get; set; }
+        /// <summary>A supplier's password at the supplier intranet (UtilCrypto.ComputeMd5WithSalt of it).</summary>
+        public string Password { get; set; }
+        /// <summary>The token of a supplier's access link to the supplier intranet (its access e-mail carries it).</summary>
+        public string OnlineAccessToken { get; set; }
         public string WebSite { get; set; }
         /// <summary>The supplier's account in the accounting.</summary>
         public string Accounting { get; set; }

@@ -17,6 +17,9 @@ namespace Pos.Shared
 
         public int Version => GetInt("Version");
 
+        /// <summary>Hours after which a cart left before payment is reminded to its customer.</summary>
+        public int AbandonCartNbHours => GetInt("AbandonCartNbHours");
+
         /// <summary>The company's name.</summary>
         public string Name => Get("Name");
 

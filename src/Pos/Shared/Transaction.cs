@@ -155,6 +155,19 @@ namespace Pos.Shared
             return line;
         }
 
+        /// <summary>Adds the quantity of the product to its line of the transaction (a new line the first time).</summary>
+        public TransactionLine AddLine(Product product, decimal qty)
+        {
+            var line = Lines.FirstOrDefault(l => l.IdProduct == product.Id);
+            if (line == null)
+            {
+                line = new TransactionLine { IdProduct = product.Id, ProductCode = product.Code, TaxCode = product.TaxCode, Desc = product.TitleFull, Product = product };
+                Lines.Add(line);
+            }
+            line.Qty += qty;
+            return line;
+        }
+
         /// <summary>Saves the transaction and its lines.</summary>
         public void Save()
         {

@@ -13,7 +13,7 @@ namespace Pos.Shared
         /// <summary>Money taken from or put in the cash drawer.</summary>
         PettyCash = 4,
         /// <summary>Inventory counted or adjusted by an employee.</summary>
-        Inventory = 5,
+        Inventory = 5, INVENTORY = Inventory,
         /// <summary>Goods ordered from a supplier.</summary>
         SupplierOrder = 6, PurchaseOrder = SupplierOrder,
         /// <summary>A sale made at a store for another store.</summary>

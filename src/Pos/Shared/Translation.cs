@@ -94,8 +94,9 @@ namespace Pos.Shared
         public static string GetText(string key, bool fr) =>
             Texts.TryGetValue(key, out var byLang) && byLang.TryGetValue(fr ? "fr" : "en", out var text) ? text : key;
 
-        /// <summary>The text of the key in French (fr) or English (admin/Settings).</summary>
-        public string GetT(string key, bool fr) => GetText(key, fr);
+        /// <summary>The text of the key in French (fr) or English, for an editor (admin/Settings): empty when it has none.</summary>
+        public string GetT(string key, bool fr) =>
+            Texts.TryGetValue(key, out var byLang) && byLang.TryGetValue(fr ? "fr" : "en", out var text) ? text : "";
 
         /// <summary>The text of the key in the current language; the default value when it has none.</summary>
         public static string GetText(string key, string defaultValue) =>

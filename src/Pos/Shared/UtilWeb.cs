@@ -21,6 +21,18 @@ namespace Pos.Shared
             return text.Trim();
         }
 
+        /// <summary>The number that follows the marker in the text ("Stock actuel: 12" after ":" gives 12); the default when there is none.</summary>
+        public static decimal FindNumberAfter(string marker, string text, decimal defaultValue)
+        {
+            var pos = text == null ? -1 : text.IndexOf(marker, System.StringComparison.Ordinal);
+            if (pos == -1)
+            {
+                return defaultValue;
+            }
+            var m = System.Text.RegularExpressions.Regex.Match(text.Substring(pos + marker.Length), @"^\s*(-?[0-9]+(?:[.,][0-9]+)?)");
+            return m.Success ? Util.StrToDecimal(m.Groups[1].Value) : defaultValue;
+        }
+
         /// <summary>Plain text as HTML: encoded, its line breaks as &lt;br&gt;.</summary>
         public static string TextToHtml(this string text) =>
             text == null ? null : System.Web.HttpUtility.HtmlEncode(text).Replace("\r\n", "<br>").Replace("\n", "<br>");

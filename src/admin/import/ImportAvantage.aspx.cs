@@ -20,9 +20,9 @@ namespace WebSite.Admin.import
         int _idSupplierCurrent;
         private Dictionary<string, Product> _productsAlreadyImported;
 
-        protected FileUpload FileUploadCustomer;
+        protected System.Web.UI.WebControls.FileUpload FileUploadCustomer;
         protected Button cmdImportCustomer;
-        protected FileUpload FileUploadProducts;
+        protected System.Web.UI.WebControls.FileUpload FileUploadProducts;
         protected Button cmdImportProducts;
 
         protected void Page_Load(object sender, EventArgs e)
