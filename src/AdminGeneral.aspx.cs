@@ -502,7 +502,7 @@ select IdCustomer from InternetOrder where status = 1 or status = 2 and IdCustom
             {
                 // The cart status is formatted into the SQL text as an integer, while the date
                 // goes in as a parameter.
-                SqlCommand cmd = new SqlCommand(string.Format("select id from internetorder (nolock) where Status = {0} and IdCustomer != 0 and DateModified > @pDate", (int)OrderStatus.Cart), conn);
+                SqlCommand cmd = new SqlCommand(string.Format("select id from internetorder (nolock) where Status = {0} and IdCustomer != 0 and DateModified > @pDate", (int)InternetOrderStatus.Cart), conn);
                 // An empty or invalid day count gives 0, which makes the date limit now, so only
                 // carts modified after this moment are selected.
                 cmd.Parameters.Add("@pDate", SqlDbType.DateTime).Value = DateTime.Now.AddDays(-Util.StrToInt(txtAbandonCartNbDays.Text, 0));

@@ -32,3 +32,5 @@ namespace Oblelor.IO { }
 namespace Oblelor.Modules.MailChimp { }
 namespace WebSite.Fournisseur { }
 namespace Pos.Shared.BusinessRule { }
+namespace Pos.Admin.Api.Reports { }
+namespace Oblelor.Admin.Reports { }

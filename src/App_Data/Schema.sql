@@ -111,8 +111,9 @@ CREATE TABLE [dbo].[InternetOrder] (
 )
 GO
 
--- used by: Admin/Patch.aspx.cs
+-- used by: Admin/Patch.aspx.cs, Oblelor/MessageEmployee.cs (AdminGeneral.aspx.cs)
 CREATE TABLE [dbo].[messages] (
+    [id] int identity(1,1) not null primary key,
     [data] varbinary(max) NULL
 )
 GO
@@ -170,10 +171,13 @@ CREATE TABLE [dbo].[Promotions] (
 )
 GO
 
--- used by: Admin/Patch.aspx.cs
+-- used by: Admin/Patch.aspx.cs, Oblelor.Database.DatabasePunch (admin/WebPunch.aspx)
 CREATE TABLE [dbo].[Punchs] (
+    [id] int identity(1,1) not null primary key,
+    [data] varbinary(max) NULL,
     [idEmployee] int NULL,
-    [date] datetime NULL
+    [date] datetime NULL,
+    [idStore] int NULL
 )
 GO
 
@@ -339,13 +343,6 @@ CREATE TABLE [dbo].[credit] (
     [IdCustomer] int NOT NULL,
     [Amount] decimal(18,4) NOT NULL DEFAULT (0),
     [Date] datetime NULL
-)
-GO
-
--- used by: Pos/Shared/Communication.cs (the e-mails' titles and texts: fr/emails/GenericPage.aspx, admin/Communication*)
-CREATE TABLE [dbo].[Communication] (
-    [id] int not null primary key,
-    [data] varbinary(max) NULL
 )
 GO
 

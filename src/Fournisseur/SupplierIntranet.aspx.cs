@@ -10,9 +10,7 @@ using System.Text;
 using System.Web;
 using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
-using static Pos.Admin.Api.Reports.ReportProductSale;
 using static Pos.Shared.Category;
-using static Pos.Shared.ReportConfig;
 
 namespace WebSite.Fournisseur
 {
@@ -187,7 +185,7 @@ namespace WebSite.Fournisseur
                 accessToken = Request.QueryString["OnlineAccessToken"];
                 Session["SupplierLoginSession"] = _session;
 
-                var token = accessToken == _session.Supplier.OnlineAccessToken;
+                var token = accessToken != null && accessToken == _session.Supplier.OnlineAccessToken;
                 Context.Response.Headers.Add("X-Oblelor-Access-Token-Valid", token.ToString());
                 if ( token )
                 {
@@ -262,7 +260,7 @@ namespace WebSite.Fournisseur
                 return;
             }
 
-            if (Request.QueryString["OnlineAccessToken"] == _session.Supplier.OnlineAccessToken)
+            if (Request.QueryString["OnlineAccessToken"] != null && Request.QueryString["OnlineAccessToken"] == _session.Supplier.OnlineAccessToken)
             {
                 // On met à jour le mot de passe 
 
@@ -311,6 +309,7 @@ namespace WebSite.Fournisseur
         void BindData()
         {
             divReport.Visible = true;
+            _NbSales = TotalSales = TotalCost = InvNbItems = InvTotalSales = InvTotalCost = 0; // Login then PreRender both bind on the sign-in post
             cmdLogOut.Text = "Déconnexion " + SupplierName;
 
             var sb = new StringBuilder();

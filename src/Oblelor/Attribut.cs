@@ -40,6 +40,9 @@ namespace Oblelor
 
         public AttributValue GetValue(ushort id) => Values.FirstOrDefault(v => v.Id == id);
 
+        /// <summary>A yes/no field: a product has it or not (it has one value at most, no list to choose from).</summary>
+        public bool IsYesOrNo => Values == null || Values.Count <= 1;
+
         [JsonIgnore]
         public IEnumerable<AttributValue> ValuesSorted => Values;
 

@@ -22,6 +22,12 @@ namespace Oblelor
         public HashSet<int> IdStores { get; set; }
 
         [Newtonsoft.Json.JsonIgnore]
+        public HashSet<int> Stores => IdStores;
+
+        /// <summary>The employee's punches are left out of the timesheets and the hours of the reports.</summary>
+        public bool IsPunchDisable { get; set; }
+
+        [Newtonsoft.Json.JsonIgnore]
         public bool HasAccessToAllStores => IdStores == null || IdStores.Count == 0;
 
         public bool HasAccessToStore(int idStore) => HasAccessToAllStores || IdStores.Contains(idStore);

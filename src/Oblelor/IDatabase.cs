@@ -10,10 +10,11 @@ namespace Oblelor
         DatabaseWithNotification<Attribut> Attributs { get; }
         DatabaseCategory Categories { get; }
         DatabaseCustomer Customers { get; }
-        DatabaseWithNotification<Employee> Employees { get; }
+        DatabaseEmployee Employees { get; }
         DatabaseWithNotification<EmployeeOnline> EmployeeOnline { get; }
         DatabaseGroup Groups { get; }
         DatabaseProducts Products { get; }
+        DatabasePunch Punchs { get; }
         DatabaseQuickSelectPage QuickSelectPages { get; }
         DatabaseSpecification Specifications { get; }
         DatabaseSticker Stickers { get; }

@@ -14,6 +14,23 @@ namespace WebSite
         public static int UploadImage(byte[] data) =>
             Convert.ToInt32(Sql.ExectScalar("insert into images (data) values (@d); select SCOPE_IDENTITY()", new SqlParameter("@d", data)));
 
+        /// <summary>
+        /// Stores the image as UploadImage(data), as a smaller JPEG first when compress is set and that gives one;
+        /// md5 (when known) is recorded with it. The table keeps no kind of image: type tells only the caller's use.
+        /// </summary>
+        public static int UploadImage(byte[] data, bool compress, Images.Type type = Images.Type.Product, string md5 = null)
+        {
+            if (compress)
+            {
+                using (var stream = new System.IO.MemoryStream(data))
+                using (var img = System.Drawing.Image.FromStream(stream))
+                {
+                    data = Images.CompressToJpg(img, data.Length, 2000) ?? data;
+                }
+            }
+            return Convert.ToInt32(Sql.ExectScalar("insert into images (data, md5) values (@d, @md5); select SCOPE_IDENTITY()", new SqlParameter("@d", data), new SqlParameter("@md5", (object)md5 ?? DBNull.Value)));
+        }
+
         /// <summary>Sends the image #idImage (its MD5, computed when not known) and records it as sent; throws when the host refuses it.</summary>
         public static void UploadFile(int idImage, string md5)
         {

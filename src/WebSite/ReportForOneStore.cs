@@ -215,7 +215,7 @@ namespace WebSite
                     Util.AddToDictionary(QtyByCategory, idCategory, line.Qty);
                     Util.AddToDictionary(CostByCategory, idCategory, cost);
                 }
-                AddTaxes(TaxesPerProduct, product?.TaxCode ?? Transaction.DefautTax, line.SubTotal, line.Tax1, line.Tax2);
+                AddTaxes(TaxesPerProduct, line.TaxCode != '\0' ? line.TaxCode : product?.TaxCode ?? Transaction.DefautTax, line.SubTotal, line.Tax1, line.Tax2);
                 AddTaxes(TaxesPerCustomer, t.TaxCode, line.SubTotal, line.Tax1, line.Tax2);
             }
             Sales += sales;

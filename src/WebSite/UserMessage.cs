@@ -56,6 +56,8 @@ namespace WebSite
             return message;
         }
 
+        public static UserMessage AddMessage(MsgCategory category, string text, string titleOverride) => AddMessage(category, text, titleOverride, null, null);
+
         public static void ClearMessage() => GetMessages().Clear();
     }
 }

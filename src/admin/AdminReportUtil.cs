@@ -12,6 +12,10 @@ namespace WebSite.Admin
         /// default one. "to" comes back as the end of its last day: the start of the next day, or
         /// with endOfDay the last moment of the day itself.
         /// </summary>
+        /// <summary>The day of a yyyy-MM-dd text (as a date field sends it), else of the text in the site's culture.</summary>
+        public static DateTime ParseDate(string text) =>
+            DateTime.TryParseExact(text?.Trim(), "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var date) ? date : DateTime.Parse(text).Date;
+
         public static void GetDateFromTo(HttpContext context, out DateTime from, out DateTime to, AdminReportDefaultTimeFrame timeFrame = AdminReportDefaultTimeFrame.Today, bool endOfDay = false)
         {
             var today = DateTime.Today;
@@ -24,6 +28,10 @@ namespace WebSite.Admin
                     break;
                 case AdminReportDefaultTimeFrame.LastDay:
                     from = last = today.AddDays(-1);
+                    break;
+                case AdminReportDefaultTimeFrame.ThisWeek:
+                    from = today.AddDays(-((7 + (int)today.DayOfWeek - Pos.Shared.Settings.Current.ReportStartOfWeek) % 7));
+                    last = from.AddDays(6);
                     break;
                 case AdminReportDefaultTimeFrame.LastWeekAndCurrent:
                     from = today.AddDays(-((7 + (int)today.DayOfWeek - Pos.Shared.Settings.Current.ReportStartOfWeek) % 7) - 7);

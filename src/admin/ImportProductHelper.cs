@@ -34,6 +34,21 @@ namespace WebSite.Admin
             return new CodeBarcode { Code = code, Barcode = barcode };
         }
 
+        /// <summary>The category of that title (created when missing), or, with a sub-category name, that sub-category under it; null for a blank name.</summary>
+        public static Category GetCategoryOrCreated(string name, string subCategoryName)
+        {
+            var id = ImportCategoryHelper.GetCategory(name, CategoryType.Category);
+            id = ImportCategoryHelper.GetCategory(subCategoryName, CategoryType.Category, null, id);
+            return id == 0 ? null : GlobalDb.DefaultNotNull.Categories.Get(id);
+        }
+
+        /// <summary>The brand of that name (created when missing); null for a blank name.</summary>
+        public static Category GetBrand(string name)
+        {
+            var id = ImportCategoryHelper.GetCategory(name, CategoryType.Brand);
+            return id == 0 ? null : GlobalDb.DefaultNotNull.Categories.Get(id);
+        }
+
         /// <summary>The unit a text names: kg, g, or units ("un", "unité"); Unknown for any other.</summary>
         public static BulkUnit ParseUnit(string text)
         {

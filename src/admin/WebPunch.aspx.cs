@@ -252,8 +252,8 @@ namespace WebSite.Admin
           obj.IdStore = Settings.IdStoreDefault;
         }
         var date = AdminReportUtil.ParseDate(txtAddDate.Text);
-        obj.TimePunchIn = obj.TimePunchInCorrected = date.AddHours(Pos.Shared.Util.StrToInt(txtAddFromHours.Text, 0)).AddMinutes(Pos.Shared.Util.StrToInt(txtAddFromMinutes.Text, 0));
-        obj.TimePunchOut = obj.TimePunchOutCorrected = date.AddHours(Pos.Shared.Util.StrToInt(txtAddToHours.Text, 0)).AddMinutes(Pos.Shared.Util.StrToInt(txtAddToMinutes.Text, 0));
+        obj.TimePunchIn = (DateTime)(obj.TimePunchInCorrected = date.AddHours(Pos.Shared.Util.StrToInt(txtAddFromHours.Text, 0)).AddMinutes(Pos.Shared.Util.StrToInt(txtAddFromMinutes.Text, 0)));
+        obj.TimePunchOut = (DateTime)(obj.TimePunchOutCorrected = date.AddHours(Pos.Shared.Util.StrToInt(txtAddToHours.Text, 0)).AddMinutes(Pos.Shared.Util.StrToInt(txtAddToMinutes.Text, 0)));
         if (obj.TimePunchOutCorrected <= obj.TimePunchInCorrected)
         {
           UserMessage.AddMessage(MsgCategory.Error, "La time de fin doit être après la temps du début :)", titleOverride: "Impossible d'ajouter la période de temps");

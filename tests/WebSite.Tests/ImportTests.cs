@@ -43,7 +43,7 @@ namespace WebSite.Tests
         /// Posts the form of the page as a browser does (multipart when a file is sent): its hidden
         /// fields, the choice of each list, the fields given by ID (a check box by "on"), the button clicked.
         /// </summary>
-        private static string Submit(HttpClient client, string path, string html, Dictionary<string, string> fieldsById, string buttonId, string fileId = null, byte[] file = null)
+        internal static string Submit(HttpClient client, string path, string html, Dictionary<string, string> fieldsById, string buttonId, string fileId = null, byte[] file = null)
         {
             var names = Regex.Matches(html, "<(input|select|textarea)[^>]*>").Cast<Match>().Select(m => Attribute(m.Value, "name")).Where(n => n != null).ToList();
             string NameOf(string id) => names.First(n => n == id || n.EndsWith("$" + id));
@@ -95,11 +95,11 @@ namespace WebSite.Tests
 
         private static Dictionary<string, string> On(params string[] ids) => ids.ToDictionary(id => id, id => "on");
 
-        private static JObject Data(object bytes) => bytes is byte[] data ? JObject.Parse(Encoding.UTF8.GetString(data)) : null;
+        internal static JObject Data(object bytes) => bytes is byte[] data ? JObject.Parse(Encoding.UTF8.GetString(data)) : null;
 
         private static JObject Product(string code) => Data(Site.Scalar("select data from products where code = @c", new SqlParameter("@c", code)));
 
-        private static List<JObject> Rows(string table)
+        internal static List<JObject> Rows(string table)
         {
             var rows = new List<JObject>();
             using (var c = new SqlConnection(Site.Db))

@@ -154,8 +154,7 @@ namespace WebSite.Tests
             Assert.Equal(10m, net["Sud " + _tag]);
             Assert.True(net["Total"] >= 30m);
             Assert.Equal(8m, Row(html, "Co_t_et_profit", "Cottotal")["Nord " + _tag]);
-            var dbg = Html(client, $"/admin/ReportPage.aspx?date={Day:yyyy-MM-dd}&CountInventory=true"); System.IO.File.WriteAllText("/tmp/r/test.html", dbg);
-            Assert.Equal(20m, Row(dbg, "Statistique", "ValeurInventaire")["Nord " + _tag]);
+            Assert.Equal(20m, Row(Html(client, $"/admin/ReportPage.aspx?date={Day:yyyy-MM-dd}&CountInventory=true"), "Statistique", "ValeurInventaire")["Nord " + _tag]);
             Assert.Contains("Timbres " + _tag, html);
             Assert.Equal(-7.25m, Row(html, "Transaction_s__petite_caisse", "Total")["Nord " + _tag]);
             Assert.Contains("Jeux " + _tag, html);

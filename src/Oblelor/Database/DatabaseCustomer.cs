@@ -23,12 +23,15 @@ namespace Oblelor.Database
         public List<Customer> FindByName(string name) =>
             string.IsNullOrWhiteSpace(name) ? new List<Customer>() : Find().Where(c => string.Equals(c.Name?.Trim(), name.Trim(), System.StringComparison.CurrentCultureIgnoreCase)).ToList();
 
+        /// <summary>The customers taking part in the contest.</summary>
+        public List<Customer> FindInContest() => Select(" where contest = 1", new SqlParameter[0]);
+
         /// <summary>The customer's name; empty for none.</summary>
         public string GetName(int idCustomer) => idCustomer == 0 ? "" : Cache(idCustomer)?.Name ?? "";
 
         protected override Dictionary<string, object> Columns(Customer obj) => new Dictionary<string, object>
         {
-            ["Email"] = obj.Email, ["Newsletter"] = obj.Newsletter, ["DateCreated"] = obj.DateCreated, ["WishListCode"] = obj.WishListCode,
+            ["Email"] = obj.Email, ["Newsletter"] = obj.Newsletter, ["DateCreated"] = obj.DateCreated, ["WishListCode"] = obj.WishListCode, ["contest"] = obj.Contest,
         };
     }
 }

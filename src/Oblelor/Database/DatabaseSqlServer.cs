@@ -11,10 +11,11 @@ namespace Oblelor.Database
             Attributs = new DatabaseWithNotification<Attribut>("attributs", server);
             Categories = new DatabaseCategory(server);
             Customers = new DatabaseCustomer(server);
-            Employees = new DatabaseWithNotification<Employee>("Employees", server);
+            Employees = new DatabaseEmployee(server);
             EmployeeOnline = new DatabaseWithNotification<EmployeeOnline>("EmployeesOnline", server);
             Groups = new DatabaseGroup(server);
             Products = new DatabaseProducts(server);
+            Punchs = new DatabasePunch(server);
             QuickSelectPages = new DatabaseQuickSelectPage(server);
             Specifications = new DatabaseSpecification(server);
             Stickers = new DatabaseSticker(server);
@@ -26,10 +27,11 @@ namespace Oblelor.Database
         public DatabaseWithNotification<Attribut> Attributs { get; }
         public DatabaseCategory Categories { get; }
         public DatabaseCustomer Customers { get; }
-        public DatabaseWithNotification<Employee> Employees { get; }
+        public DatabaseEmployee Employees { get; }
         public DatabaseWithNotification<EmployeeOnline> EmployeeOnline { get; }
         public DatabaseGroup Groups { get; }
         public DatabaseProducts Products { get; }
+        public DatabasePunch Punchs { get; }
         public DatabaseQuickSelectPage QuickSelectPages { get; }
         public DatabaseSpecification Specifications { get; }
         public DatabaseSticker Stickers { get; }

@@ -82,6 +82,8 @@ namespace Oblelor.Database
             {
                 var sql = $"insert into {Table} ({string.Join(", ", names)}) values ({string.Join(", ", parameters.Select(p => p.ParameterName))}); select SCOPE_IDENTITY()";
                 obj.Id = Convert.ToInt32(Sql.ExectScalar(sql, parameters));
+                // The data holds the id too, for the code that reads only the data (Customer.Deserialize).
+                Sql.ExectSql($"update {Table} set data = @data where id = @id", new[] { new SqlParameter("@data", Serialize(obj)), new SqlParameter("@id", obj.Id) });
             }
             else
             {

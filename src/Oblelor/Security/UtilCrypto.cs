@@ -6,6 +6,11 @@ namespace Oblelor.Security
 {
     public static class UtilCrypto
     {
+        private const string Salt = "Oblelor";
+
+        /// <summary>The MD5 of the salted text (the stored form of a password).</summary>
+        public static string ComputeMd5WithSalt(string text) => ComputeMd5(Salt + text);
+
         /// <summary>The MD5 of the text, in lower-case hexadecimal.</summary>
         public static string ComputeMd5(string text)
         {

@@ -28,6 +28,8 @@ namespace Pos.Shared
         /// <summary>Its picture (table images); 0 for none.</summary>
         public int ImageId { get; set; }
         public bool Active { get; set; } = true;
+        /// <summary>Values of the custom fields (attribute id: value ids) that the category's products get.</summary>
+        public Dictionary<int, HashSet<ushort>> AttributeValues { get; set; }
         /// <summary>Deleted; undelete (admin/api/deleted-object-undelete) clears it.</summary>
         public bool IsDeleted { get; set; }
         /// <summary>Holds no products of its own: its listing shows its sub-categories as tiles.</summary>
@@ -67,6 +69,9 @@ namespace Pos.Shared
         /// <summary>The person to reach at the supplier.</summary>
         public string Name { get; set; }
         public string Notes { get; set; }
+
+        /// <summary>Its type as the admin pages name it.</summary>
+        public string GetTypeStr() => Type == CategoryType.Supplier ? "Fournisseur" : Type == CategoryType.Brand ? "Marque" : "Catégorie";
 
         /// <summary>Its ancestor just under the root (itself when it is one); null when it is the root.</summary>
         public Category GrandParentCategory()

@@ -57,6 +57,12 @@ namespace Pos.Shared
         /// <summary>Mails the supplier this e-mail (GenericPage.aspx reads the supplier as idCustomer).</summary>
         public SendMailStatus SendSupplier(Category supplier, bool sendAsync)
         {
+            if (string.IsNullOrEmpty(supplier.OnlineAccessToken))
+            {
+                // The access link (GenericPage) carries the supplier's token: a new one the first time.
+                supplier.OnlineAccessToken = System.Guid.NewGuid().ToString("N");
+                supplier.Save();
+            }
             var asCustomer = new Customer { Id = supplier.Id, Email = supplier.Email };
             return SendEmail.SendToCustomer($"GenericPage.aspx?idCommunication={(int)Id}&idCustomer={supplier.Id}", asCustomer, out _, sendAsync);
         }

@@ -68,6 +68,43 @@ namespace Pos.Shared
         public void Broadcast(object obj) =>
             Broadcast(Path, JsonConvert.SerializeObject(new { Type = "object", Object = obj.GetType().Name, Data = obj }));
 
+        /// <summary>Tells every point-of-sale client of the flag (a new program to take, its error log to send...).</summary>
+        public void BroadcastFlag(ObjectType flag) => Broadcast(Path, JsonConvert.SerializeObject(new { Type = "flag", Object = flag.ToString() }));
+
+        /// <summary>Tells every point-of-sale client that the object is deleted (Send, 0: its whole local database, to receive again).</summary>
+        public void BroadcastDelete(Oblelor.StandardObject obj) => Broadcast(Path, JsonConvert.SerializeObject(new { Type = "deleted", Object = obj.ObjectType.ToString(), Id = obj.Id }));
+
+        private System.Security.Cryptography.X509Certificates.X509Certificate2 _certificate;
+
+        /// <summary>The certificate file (private setting CommunicationServerCertificate, a .pfx) for the secure connections of the clients.</summary>
+        private static string CertificateFile => Settings.Current.GetPrivate("CommunicationServerCertificate");
+
+        /// <summary>When the certificate in use expires; "Aucun certificat" when none is configured.</summary>
+        public string SslExpiration
+        {
+            get
+            {
+                if (_certificate == null)
+                {
+                    CheckForCertificateUpdate(null);
+                }
+                return _certificate == null ? "Aucun certificat" : _certificate.NotAfter.ToString("yyyy-MM-dd HH:mm");
+            }
+        }
+
+        /// <summary>Takes the given certificate, or (null) the one in the certificate file, when it expires later than the one in use.</summary>
+        public void CheckForCertificateUpdate(System.Security.Cryptography.X509Certificates.X509Certificate2 certificate)
+        {
+            if (certificate == null && !string.IsNullOrWhiteSpace(CertificateFile) && System.IO.File.Exists(CertificateFile))
+            {
+                certificate = new System.Security.Cryptography.X509Certificates.X509Certificate2(CertificateFile);
+            }
+            if (certificate != null && (_certificate == null || certificate.NotAfter > _certificate.NotAfter))
+            {
+                _certificate = certificate;
+            }
+        }
+
         public void NotifyChange(string type, int id)
         {
             try

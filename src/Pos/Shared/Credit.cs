@@ -16,6 +16,23 @@ namespace Pos.Shared
             new SqlParameter("@c", IdCustomer), new SqlParameter("@a", Amount), new SqlParameter("@d", Date),
         });
 
+        /// <summary>Sets each customer's credit (Customer.Credit) to the balance of their movements; returns how many changed.</summary>
+        public static int RecalculateAll()
+        {
+            var count = 0;
+            foreach (var customer in Oblelor.GlobalDb.DefaultNotNull.Customers.Find())
+            {
+                var balance = GetBalanceOfCustomer(customer.Id);
+                if (customer.Credit != balance)
+                {
+                    customer.Credit = balance;
+                    customer.Save();
+                    count++;
+                }
+            }
+            return count;
+        }
+
         /// <summary>The customer's balance of credit notes: the sum of their movements.</summary>
         public static decimal GetBalanceOfCustomer(int idCustomer) =>
             idCustomer == 0 ? 0 : Sql.DbNullToDecimal(Sql.ExectScalar("select sum(Amount) from credit where IdCustomer = @c", new SqlParameter("@c", idCustomer)));

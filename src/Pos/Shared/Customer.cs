@@ -90,6 +90,8 @@ namespace Pos.Shared
         public string CarrierClientId { get; set; }
         public bool Disabled { get; set; }
         public bool Newsletter { get; set; }
+        /// <summary>The customer takes part in the current contest (column contest).</summary>
+        public bool Contest { get; set; }
         public DateTime DateCreated { get; set; } = DateTime.Now;
         public DateTime LastLogIn { get; set; }
         /// <summary>The id of the last order the customer completed on the web site.</summary>
@@ -148,6 +150,12 @@ namespace Pos.Shared
         }
 
         public void Save() => GlobalDb.DefaultNotNull.Customers.Upsert(this);
+
+        /// <summary>The customer of its stored data (customer.data).</summary>
+        public static Customer Deserialize(byte[] data) => Oblelor.Database.DatabaseWithNotification<Customer>.Deserialize(data);
+
+        /// <summary>Deletes the customer; the deleted objects keep a copy.</summary>
+        public void Delete() => GlobalDb.DefaultNotNull.Customers.Delete(Id);
 
         /// <summary>E-mails the customer a link to choose a new password (Password_Change.aspx?code=...).</summary>
         public void SendEmailToConfirmEmail()

@@ -38,6 +38,10 @@ namespace Pos.Shared
             return list;
         }
 
+        /// <summary>Resets the card to a new, unused one: its movements are removed, so that it can be sold again.</summary>
+        public static void ReInitialise(string number) =>
+            Sql.ExectSql("delete from gift where number = @n", new[] { new SqlParameter("@n", number) });
+
         /// <summary>The card's balance, the sum of its movements; null when it has none or is expired.</summary>
         public static GiftCardInfo GetGiftCardInfo(string number)
         {

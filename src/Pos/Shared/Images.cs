@@ -27,6 +27,14 @@ namespace Pos.Shared
             return list;
         }
 
+        /// <summary>What an image shows: a product's picture, the site's (active) content, a reference picture.</summary>
+        public enum Type
+        {
+            Product,
+            Active,
+            Reference,
+        }
+
         public static int GetNbImages() => Convert.ToInt32(Sql.ExectScalar("select count(*) from images"));
 
         /// <summary>Every image is to be sent again.</summary>

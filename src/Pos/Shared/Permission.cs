@@ -46,5 +46,7 @@ namespace Pos.Shared
         ReportsPOSPaymentMode = 1L << 37,
         SALES_BY_PROMOTION = 1L << 38,
         ShowSalesReportCost = 1L << 39,
+        /// <summary>The maintenance buttons (AdminGeneral.aspx).</summary>
+        PrivilegedButton4 = 1L << 40,
     }
 }

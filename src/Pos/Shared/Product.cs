@@ -12,6 +12,24 @@ namespace Pos.Shared
 {
     public class Product : StandardObject
     {
+        public Product()
+        {
+        }
+
+        /// <summary>A product; a new one (isNew) is dated now.</summary>
+        public Product(bool isNew)
+        {
+            if (isNew)
+            {
+                DateCreated = DateTime.Now;
+            }
+        }
+
+        /// <summary>A product as Product(bool); db is not kept: Save writes to the default database.</summary>
+        public Product(bool isNew, IDatabase db) : this(isNew)
+        {
+        }
+
         public string Code { get; set; }
         public string TitleFr { get; set; }
         public string TitleEn { get; set; }
@@ -211,6 +229,15 @@ namespace Pos.Shared
 
         public bool IsNewProduct() => DateCreated >= DateTime.Today.AddDays(-7 * Settings.Current.NewProductNbWeeks);
 
+        [System.Runtime.Serialization.OnDeserialized]
+        private void SetInventoriesStore(System.Runtime.Serialization.StreamingContext context)
+        {
+            foreach (var inventory in Inventories ?? new Dictionary<int, ProductInventory>())
+            {
+                inventory.Value.IdStore = inventory.Key;
+            }
+        }
+
         /// <summary>The inventory at the store, created empty when there is none.</summary>
         public ProductInventory GetInventoryForStore(int idStore)
         {
@@ -220,7 +247,7 @@ namespace Pos.Shared
             }
             if (!Inventories.TryGetValue(idStore, out var inventory))
             {
-                inventory = Inventories[idStore] = new ProductInventory();
+                inventory = Inventories[idStore] = new ProductInventory { IdStore = idStore };
             }
             return inventory;
         }
@@ -511,11 +538,86 @@ namespace Pos.Shared
 
         public void Save() => GlobalDb.DefaultNotNull.Products.Upsert(this);
 
+        /// <summary>Saves the product as Save() does, on its own connection: the caller's connection and transaction are not used.</summary>
+        public void Save(System.Data.SqlClient.SqlConnection sqlConnection, System.Data.SqlClient.SqlTransaction transaction) => Save();
+
         /// <summary>Forgets the copy of the product read during this request (its categories moved).</summary>
         public void ResetCaching() => HttpContext.Current?.Items.Remove("Product#" + Id);
 
         /// <summary>Deletes the product; the deleted objects keep a copy (admin/api/deleted-object-undelete puts it back).</summary>
         public void Delete() => GlobalDb.DefaultNotNull.Products.Delete(Id);
+
+        /// <summary>The type as stored, a number.</summary>
+        [JsonIgnore]
+        public int TypeInt => (int)Type;
+
+        /// <summary>Takes the custom field off the product.</summary>
+        public void AttributRemove(int idAttribut) => AttributeValues?.Remove(idAttribut);
+
+        /// <summary>Takes the value of the custom field off the product; the field too when it has no value left.</summary>
+        public void AttributRemove(int idAttribut, ushort idValue)
+        {
+            if (AttributeValues != null && AttributeValues.TryGetValue(idAttribut, out var values) && values.Remove(idValue) && values.Count == 0)
+            {
+                AttributeValues.Remove(idAttribut);
+            }
+        }
+
+        /// <summary>
+        /// A product that takes its stock from another (ReInventoryIdProduct, ReInventoryQty of it for one unit) and is
+        /// short at the store (quantity below 0) takes the whole units it lacks from that product: both are saved. Returns
+        /// true when it did; the log (if any) gets a line.
+        /// </summary>
+        public bool CheckForReInventoring(int idStore, List<string> log)
+        {
+            var inventory = GetInventoryForStore(idStore);
+            if (ReInventoryIdProduct == 0 || ReInventoryIdProduct == Id || ReInventoryQty <= 0 || inventory.Qty >= 0)
+            {
+                return false;
+            }
+            var source = GlobalDb.DefaultNotNull.Products.Get(ReInventoryIdProduct);
+            if (source == null)
+            {
+                return false;
+            }
+            var units = Math.Ceiling(-inventory.Qty);
+            source.GetInventoryForStore(idStore).Qty -= units * ReInventoryQty;
+            inventory.Qty += units;
+            source.Save();
+            Save();
+            log?.Add($"{this}: {units} de {source}");
+            return true;
+        }
+
+        /// <summary>
+        /// Takes out of every product what points to nothing: the inventories of stores that no longer exist and the custom
+        /// fields left without a value. Returns how many products were saved.
+        /// </summary>
+        public static int CleanupInvalidData()
+        {
+            var stores = new HashSet<int>(GlobalDb.DefaultNotNull.Stores.Find().Select(s => s.Id));
+            var count = 0;
+            foreach (var product in GlobalDb.DefaultNotNull.Products.Find())
+            {
+                var changed = false;
+                foreach (var idStore in (product.Inventories?.Keys ?? Enumerable.Empty<int>()).Where(id => !stores.Contains(id)).ToList())
+                {
+                    product.Inventories.Remove(idStore);
+                    changed = true;
+                }
+                foreach (var idAttribut in (product.AttributeValues ?? new Dictionary<int, HashSet<ushort>>()).Where(a => a.Value == null || a.Value.Count == 0).Select(a => a.Key).ToList())
+                {
+                    product.AttributeValues.Remove(idAttribut);
+                    changed = true;
+                }
+                if (changed)
+                {
+                    product.Save();
+                    count++;
+                }
+            }
+            return count;
+        }
 
         /// <summary>Still in use: not a product no longer bought from the supplier (Disabled).</summary>
         public bool Active => Status != ProductStatus.Disabled;
@@ -605,6 +707,9 @@ namespace Pos.Shared
 
         // Read by the printed order (POSViewOrder) and the wish list.
         public string BarCode { get; set; }
+        /// <summary>BarCode, under the name the import pages use.</summary>
+        [JsonIgnore]
+        public string Barcodes { get => BarCode; set => BarCode = value; }
         /// <summary>The product's code at its supplier.</summary>
         public string CodeSupplier { get; set; }
         /// <summary>A note printed under the product on the orders and invoices.</summary>

@@ -3,6 +3,14 @@ namespace Pos.Shared
     /// <summary>The inventory of a product at one store.</summary>
     public class ProductInventory
     {
+        /// <summary>The store (the key of Product.Inventories).</summary>
+        public int IdStore { get; set; }
+        /// <summary>Quantity on hand taken by orders being prepared.</summary>
+        public decimal QtyInProcess { get; set; }
+
+        [Newtonsoft.Json.JsonIgnore]
+        public decimal QtyInStockOrInTransfer => Qty + QtyInTransfer;
+
         /// <summary>Quantity on hand.</summary>
         public decimal Qty { get; set; }
         public decimal QtyMin { get; set; }

@@ -11,5 +11,7 @@ namespace Pos.Shared
         /// <summary>Not kept in inventory: ordered from the supplier for each sale.</summary>
         SpecialOrederOnly = 3,
         ON_ORDER = SpecialOrederOnly,
+        /// <summary>Announced, not received yet: arrives on AvailableAt.</summary>
+        Planned = 4,
     }
 }

@@ -144,6 +144,15 @@ namespace Pos.Shared
         public static string Render(IEnumerable<Promotion> promotions) => string.Concat(promotions.Select(p => p.ToHtml()));
 
         /// <summary>Creates the liquidation promotion when there is none; true when it was created.</summary>
+        /// <summary>Deletes the promotions whose end has passed (IsExpired); returns how many.</summary>
+        public static int DeletedExpiredPromotion()
+        {
+            var expired = _table.Find().Where(p => p.IsExpired()).ToList();
+            expired.ForEach(p => _table.Delete(p.Id));
+            HttpContext.Current?.Items.Remove("Promotion.FindAll");
+            return expired.Count;
+        }
+
         public static bool AutoCreateLiquidationPromotion()
         {
             if (_table.Find().Any(p => p.IsLiquidation))

@@ -13,12 +13,34 @@ namespace Pos.Shared
 
         public static Settings Current => _current ?? (_current = new Settings());
 
+        /// <summary>Reads the settings again from the database (those changed there by another program).</summary>
+        public void CacheRemove()
+        {
+            var stored = new Settings();
+            Values.Clear();
+            foreach (var pair in stored.Values)
+            {
+                Values[pair.Key] = pair.Value;
+            }
+            _modulePortfolioSettings = null;
+        }
+
+        /// <summary>The communication server is held stopped, as if the server were down (AdminGeneral).</summary>
+        public bool SimulateServerDown
+        {
+            get => GetBool("SimulateServerDown");
+            set => Update("SimulateServerDown", value);
+        }
+
         private PortfolioSettings _modulePortfolioSettings;
 
         public int Version => GetInt("Version");
 
         /// <summary>Hours after which a cart left before payment is reminded to its customer.</summary>
         public int AbandonCartNbHours => GetInt("AbandonCartNbHours");
+
+        /// <summary>The timesheets (admin/WebPunch.aspx) show the punches store by store.</summary>
+        public bool PunchsGroupByStore => GetBool("PunchsGroupByStore");
 
         /// <summary>The company's name.</summary>
         public string Name => Get("Name");

@@ -29,6 +29,8 @@ namespace Pos.Shared
         public int IdInternetOrder { get; set; }
         /// <summary>The store a transfer goes to.</summary>
         public int IdStoreTransferTo { get; set; }
+        /// <summary>On goods received from another store (TransfertIn): the transfer (Transfer) they came by; its goods are no longer in transfer.</summary>
+        public int IdTransferReceived { get; set; }
         public string Notes { get; set; }
         /// <summary>Name of the employee who made it.</summary>
         public string Employee { get; set; }
@@ -138,11 +140,14 @@ namespace Pos.Shared
         {
             Lines = new List<TransactionLine>();
             using (var conn = Sql.GetConnection())
-            using (var reader = Sql.CreateCommand(conn, "select data from OrderLine where idOrder = @id order by id", new SqlParameter("@id", Id)).ExecuteReader())
+            using (var reader = Sql.CreateCommand(conn, "select data, id, InvBefore from OrderLine where idOrder = @id order by id", new SqlParameter("@id", Id)).ExecuteReader())
             {
                 while (reader.Read())
                 {
-                    Lines.Add(ReadLine(reader[0]));
+                    var line = ReadLine(reader[0]);
+                    line.Id = reader.GetInt32(1);
+                    line.InvBefore = Sql.DbNullToDecimal(reader[2]);
+                    Lines.Add(line);
                 }
             }
         }
@@ -207,6 +212,10 @@ namespace Pos.Shared
         /// <summary>The transactions of the type made from (included) to (excluded), at the given stores or (none given) all of them.</summary>
         public static List<Transaction> FindByDate(DateTime from, DateTime to, TransactionType type, IEnumerable<int> idStores = null) =>
             Find(0, idStores?.Any() == true ? idStores.ToArray() : null, null, 0, 0, null, from, to, 0, type, 0, TransactionSearchOptions.None);
+
+        /// <summary>The transactions of the type made at the store since the date, the newest first.</summary>
+        public static List<Transaction> FindSinceDate(DateTime since, TransactionType type, int idStore) =>
+            Enumerable.Reverse(Find(0, new[] { idStore }, null, 0, 0, null, since, DateTime.MaxValue, 0, type, 0, TransactionSearchOptions.None)).ToList();
 
         /// <summary>All the transactions of the customer.</summary>
         public static List<Transaction> FindByCustomer(int idCustomer) =>

@@ -19,6 +19,11 @@ namespace Pos.Shared
         public string ProductCode { get; set; }
         /// <summary>The tax code the line was taxed with; '\0' for the product's.</summary>
         public char TaxCode { get; set; }
+        /// <summary>The line's row (OrderLine.id) and the product's quantity on hand before it (OrderLine.InvBefore), read by LoadLines.</summary>
+        [Newtonsoft.Json.JsonIgnore]
+        public int Id { get; set; }
+        [Newtonsoft.Json.JsonIgnore]
+        public decimal InvBefore { get; set; }
 
         /// <summary>Cost of the line's quantity; at the product's cost when the line has none.</summary>
         public decimal GetCostTotal(Product product) => Cost ?? (product?.CostTotal ?? 0) * Qty;

@@ -29,6 +29,8 @@ namespace Pos.Shared
         /// <summary>Inventory changed by a quantity (the inventory audit starts counting anew after it).</summary>
         Adjust = 12,
         /// <summary>A return the customer brought back, not put back in inventory.</summary>
-        ReturnTaken = 13,
+        ReturnTaken = 13, CustomerRefund = ReturnTaken,
+        /// <summary>A production finished: the products made are counted anew (the inventory replay starts from 0 after it).</summary>
+        ProductionFinish = 14,
     }
 }

@@ -50,6 +50,17 @@ namespace Pos.Shared
         public static decimal DictionnaryValue<TKey>(System.Collections.Generic.Dictionary<TKey, decimal> dictionary, TKey key) =>
             dictionary != null && dictionary.TryGetValue(key, out var value) ? value : 0;
 
+        /// <summary>The total of the durations of the items.</summary>
+        public static System.TimeSpan Sum<T>(System.Collections.Generic.IEnumerable<T> items, System.Func<T, System.TimeSpan> duration)
+        {
+            var total = System.TimeSpan.Zero;
+            foreach (var item in items)
+            {
+                total += duration(item);
+            }
+            return total;
+        }
+
         /// <summary>Declares a javascript variable holding the value in JSON, at the top of the page's form.</summary>
         public static void RegisterJavascriptVariable(this Control control, string name, object value)
         {
@@ -73,5 +84,34 @@ namespace Pos.Shared
         /// <summary>Declares a javascript variable holding the value in JSON without its null and default members.</summary>
         public static void RegisterJsCompact(Page page, string name, object value) =>
             page.ClientScript.RegisterClientScriptBlock(typeof(UtilWeb), name, $"var {name} = {Util.SerializedJsonNoDefault(value)};", true);
+
+        /// <summary>The text between the first start found and the end after it; null when either is missing.</summary>
+        public static string FindBetween(string start, string end, string text)
+        {
+            var i = text?.IndexOf(start, System.StringComparison.Ordinal) ?? -1;
+            var j = i < 0 ? -1 : text.IndexOf(end, i + start.Length, System.StringComparison.Ordinal);
+            return j < 0 ? null : text.Substring(i + start.Length, j - i - start.Length);
+        }
+
+        /// <summary>The text with every oldValue (compared as told) replaced by newValue (removed when null).</summary>
+        public static string Replace(string text, string oldValue, string newValue = null, System.StringComparison comparison = System.StringComparison.CurrentCultureIgnoreCase)
+        {
+            if (string.IsNullOrEmpty(text) || string.IsNullOrEmpty(oldValue))
+            {
+                return text;
+            }
+            var sb = new System.Text.StringBuilder();
+            int from = 0, i;
+            while ((i = text.IndexOf(oldValue, from, comparison)) >= 0)
+            {
+                sb.Append(text, from, i - from).Append(newValue);
+                from = i + oldValue.Length;
+            }
+            return sb.Append(text, from, text.Length - from).ToString();
+        }
+
+        /// <summary>The text with its runs of spaces made one and no space, dash or comma at either end.</summary>
+        public static string CleanText(string text) =>
+            text == null ? null : System.Text.RegularExpressions.Regex.Replace(text, "\\s+", " ").Trim(' ', '-', ',');
     }
 }

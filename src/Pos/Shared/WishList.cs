@@ -20,6 +20,32 @@ namespace Pos.Shared
             };
         }
 
+        /// <summary>
+        /// Takes off every customer's list the products that no longer exist; a list left empty is deleted (with its
+        /// code). Returns how many lists were deleted.
+        /// </summary>
+        public static int CleanupList()
+        {
+            var products = new HashSet<int>(GlobalDb.DefaultNotNull.Products.Find().Select(p => p.Id));
+            var deleted = 0;
+            foreach (var customer in GlobalDb.DefaultNotNull.Customers.Find().Where(c => c.Wishlist != null))
+            {
+                var gone = customer.Wishlist.Keys.Where(id => !products.Contains(id)).ToList();
+                gone.ForEach(id => customer.Wishlist.Remove(id));
+                if (customer.Wishlist.Count == 0)
+                {
+                    customer.Wishlist = null;
+                    customer.WishListCode = null;
+                    deleted++;
+                }
+                if (gone.Count > 0 || customer.Wishlist == null)
+                {
+                    customer.Save();
+                }
+            }
+            return deleted;
+        }
+
         /// <summary>Takes the product off the customer's list.</summary>
         public static void Remove(int idCustomer, int idProduct)
         {

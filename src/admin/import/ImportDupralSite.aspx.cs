@@ -42,7 +42,7 @@ namespace WebSite.Admin.import
                     }
                     else if (_domain == null)
                     {
-                        _domain = new Uri(uri).Host;
+                        _domain = new Uri(uri).Authority;
                     }
                     string s = wc.DownloadString(uri);
                     HtmlDocument doc = new HtmlDocument();

@@ -61,10 +61,10 @@ namespace WebSite.Admin.onetime
                     new Pos.Shared.Credit
                     {
                         IdCustomer = customer.Id,
-                        Amount = curr
+                        Amount = curr - customer.Credit
                     }.Save();
                     readCount++;
-                    amount += curr;
+                    amount += curr - customer.Credit;
 
                     customer.Credit = curr;
                     customer.Save();

@@ -8,6 +8,5 @@
     <p><a href="<%= WebSite %>"><img src="<%= Logo %>" alt="<%: CompanyName %>" /></a></p>
     <%= EmailContent %>
     <p><%: CompanyName %> — <a href="<%= WebSite %>"><%: WebSite %></a></p>
-    <img src="<%= WebSite %>/i/t.gif?id=<%= IdUnique %>" alt="" width="1" height="1" />
 </body>
 </html>

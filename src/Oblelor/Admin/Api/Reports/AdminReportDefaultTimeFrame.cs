@@ -7,6 +7,8 @@ namespace Oblelor.Admin.Api.Reports
         ThisMonth, Month = ThisMonth,
         /// <summary>Yesterday.</summary>
         LastDay,
+        /// <summary>The current week, from its first day (setting ReportStartOfWeek).</summary>
+        ThisWeek,
         /// <summary>From the start of last week to today.</summary>
         LastWeekAndCurrent,
         /// <summary>From the first of January of last year to today.</summary>

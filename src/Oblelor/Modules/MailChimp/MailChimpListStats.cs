@@ -1,0 +1,7 @@
+namespace Oblelor.Modules.MailChimp
+{
+    public class MailChimpListStats
+    {
+        public int member_count { get; set; }
+    }
+}

@@ -1,0 +1,350 @@
+using System;
+using System.Collections.Generic;
+using System.Data.SqlClient;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Web;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Oblelor;
+using Pos.Shared;
+using Xunit;
+
+namespace WebSite.Tests
+{
+    /// <summary>The one-time migration tools of admin/onetime, on files and data the tests make.</summary>
+    public class OneTimeToolsTests
+    {
+        private readonly string _tag = Guid.NewGuid().ToString("N").Substring(0, 8);
+
+        private HttpClient SignedIn(Permission permissions)
+        {
+            var password = "Secret-" + Guid.NewGuid().ToString("N");
+            Site.Insert("Employees", JsonConvert.SerializeObject(new Employee { Username = "onetime-" + _tag, PasswordEncrypted = Employee.ComputeMd5WithSeed(password), Permissions = permissions }));
+            var client = Site.Client(new CookieContainer());
+            var response = WebForm.Post(client, "/admin/Login.aspx?ReturnUrl=%2fadmin%2fDefault.aspx", new Dictionary<string, string> { ["txtPassword"] = password }, "cmdConnect");
+            Assert.Equal("/admin/Default.aspx", response.Headers.Location?.ToString());
+            return client;
+        }
+
+        private static string Attribute(string tag, string name)
+        {
+            var m = Regex.Match(tag, "\\s" + name + "=\"([^\"]*)\"");
+            return m.Success ? HttpUtility.HtmlDecode(m.Groups[1].Value) : null;
+        }
+
+        /// <summary>Gets the page, then posts its form as a browser does (multipart with the file when one is sent); returns the answer.</summary>
+        private static HttpResponseMessage Post(HttpClient client, string path, Dictionary<string, string> fieldsById, string buttonId, string fileId = null, byte[] file = null)
+        {
+            var html = client.GetStringAsync(path).Result;
+            var names = Regex.Matches(html, "<(input|select|textarea)[^>]*>").Cast<Match>().Select(m => Attribute(m.Value, "name")).Where(n => n != null).ToList();
+            string NameOf(string id) => names.First(n => n == id || n.EndsWith("$" + id));
+            var values = Regex.Matches(html, "<input[^>]*>").Cast<Match>().Where(m => Attribute(m.Value, "type") == "hidden")
+                .ToDictionary(m => Attribute(m.Value, "name"), m => Attribute(m.Value, "value") ?? "");
+            foreach (var field in fieldsById)
+            {
+                values[NameOf(field.Key)] = field.Value;
+            }
+            values[NameOf(buttonId)] = "ok";
+            var content = new MultipartFormDataContent();
+            foreach (var value in values)
+            {
+                content.Add(new StringContent(value.Value), value.Key);
+            }
+            if (file != null)
+            {
+                content.Add(new ByteArrayContent(file), NameOf(fileId), "import.txt");
+            }
+            return client.PostAsync(path, content).Result;
+        }
+
+        private static string Submit(HttpClient client, string path, Dictionary<string, string> fieldsById, string buttonId, string fileId = null, byte[] file = null)
+        {
+            var response = Post(client, path, fieldsById, buttonId, fileId, file);
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            return Site.Text(response);
+        }
+
+        private static JObject Data(object bytes) => bytes is byte[] data ? JObject.Parse(Encoding.UTF8.GetString(data)) : null;
+
+        private static JObject Row(string table, int id) => Data(Site.Scalar($"select data from {table} where id = @id", new SqlParameter("@id", id)));
+
+        private static List<JObject> Rows(string table)
+        {
+            var rows = new List<JObject>();
+            using (var c = new SqlConnection(Site.Db))
+            {
+                c.Open();
+                using (var reader = new SqlCommand($"select id, data from {table}", c).ExecuteReader())
+                {
+                    while (reader.Read())
+                    {
+                        var o = reader.IsDBNull(1) ? null : Data(reader[1]);
+                        if (o != null)
+                        {
+                            o["Id"] = reader.GetInt32(0);
+                            rows.Add(o);
+                        }
+                    }
+                }
+            }
+            return rows;
+        }
+
+        private static decimal[] Credits(int idCustomer)
+        {
+            var values = new List<decimal>();
+            using (var c = new SqlConnection(Site.Db))
+            {
+                c.Open();
+                var cmd = new SqlCommand("select Amount from credit where IdCustomer = @id order by id", c);
+                cmd.Parameters.AddWithValue("@id", idCustomer);
+                using (var reader = cmd.ExecuteReader())
+                {
+                    while (reader.Read())
+                    {
+                        values.Add(reader.GetDecimal(0));
+                    }
+                }
+            }
+            return values.ToArray();
+        }
+
+        private static int InsertProduct(object product)
+        {
+            var id = Site.Insert("products", JsonConvert.SerializeObject(product));
+            Site.Scalar("update products set code = @c where id = @id", new SqlParameter("@c", (object)(string)JObject.FromObject(product)["Code"] ?? DBNull.Value), new SqlParameter("@id", id));
+            return id;
+        }
+
+        private string Phone() => "514" + new Random().Next(1000000, 9999999);
+
+        private static CategoryType TypeOf(JObject category) => category["Type"].ToObject<CategoryType>();
+
+        // 1. Credit balances
+
+        private string ImportCredits(HttpClient client, string file) =>
+            Submit(client, "/admin/onetime/ImportCreditNotes.aspx", new Dictionary<string, string> { ["txtSeparator"] = ";" }, "cmdImport", "FileUpload1", Encoding.Default.GetBytes(file));
+
+        [Fact]
+        public void CreditBalancesAreImportedAndUnknownCustomersCreated()
+        {
+            var client = SignedIn(Permission.OneTimeImportation);
+            var phone = Phone();
+            var id = Site.Insert("customer", JsonConvert.SerializeObject(new { FirstName = "Lise", LastName = "Roy-" + _tag, Phone = $"({phone.Substring(0, 3)}) {phone.Substring(3, 3)}-{phone.Substring(6)}" }));
+            var unknown = Phone();
+
+            var page = ImportCredits(client, $"Tel;Nom;Montant\n{phone};Lise Roy;12.50\n{unknown};Paul Nouveau-{_tag};7\n");
+            Assert.Contains("2 notes de crédit importer pour un total de", page);
+            Assert.Contains("Client non trouvé", page);
+            Assert.Equal(new[] { 12.50m }, Credits(id));
+            Assert.Equal(12.50m, (decimal)Row("customer", id)["Credit"]);
+            var created = Rows("customer").Single(c => (string)c["Phone"] == unknown);
+            Assert.Equal("Nouveau-" + _tag, (string)created["LastName"]);
+            Assert.Equal(new[] { 7m }, Credits((int)created["Id"]));
+        }
+
+        [Fact]
+        public void CreditsMatchByDigitsOfCellOrReferrerAndWriteTheDifference()
+        {
+            var client = SignedIn(Permission.OneTimeImportation);
+            var cell = Phone();
+            var referrer = new Random().Next(100000000, 999999999);
+            var byCell = Site.Insert("customer", JsonConvert.SerializeObject(new { FirstName = "Cell", LastName = _tag, Cell = cell + " " }));
+            var byReferrer = Site.Insert("customer", JsonConvert.SerializeObject(new { FirstName = "Ref", LastName = _tag, IdReferrer = referrer, Credit = 10m }));
+            Site.Scalar("insert into credit (IdCustomer, Amount, [Date]) values (@id, 10, getdate())", new SqlParameter("@id", byReferrer));
+
+            ImportCredits(client, $"Tel;Nom;Montant\n{cell.Substring(0, 3)}.{cell.Substring(3)};x;5\n#{referrer};y;25\n{Phone()};Zero {_tag};0\n");
+            Assert.Equal(new[] { 5m }, Credits(byCell));
+            Assert.Equal(new[] { 10m, 15m }, Credits(byReferrer));
+            Assert.Equal(25m, (decimal)Row("customer", byReferrer)["Credit"]);
+            Assert.DoesNotContain(Rows("customer"), c => (string)c["LastName"] == _tag && (string)c["FirstName"] == "Zero");
+
+            // The same balance again writes nothing.
+            ImportCredits(client, $"Tel;Nom;Montant\n{referrer};y;25\n");
+            Assert.Equal(2, Credits(byReferrer).Length);
+        }
+
+        // 2. GoDaddy shop
+
+        [Fact]
+        public void GoDaddyShopPageGivesTheWebsiteIdThenTheFixedApiIsCalled()
+        {
+            var client = SignedIn(Permission.OneTimeImportation);
+            var port = new Random().Next(20000, 30000);
+            var requested = new List<string>();
+            using (var listener = new HttpListener())
+            {
+                listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+                listener.Start();
+                listener.BeginGetContext(ar =>
+                {
+                    var context = listener.EndGetContext(ar);
+                    requested.Add(context.Request.Url.AbsolutePath);
+                    var body = Encoding.UTF8.GetBytes("<html><script>window.ctx = {\"websiteId\":\"shop" + _tag + "\"};</script></html>");
+                    context.Response.OutputStream.Write(body, 0, body.Length);
+                    context.Response.Close();
+                }, null);
+
+                var response = Post(client, "/admin/onetime/ImportProductGoDaddy.aspx", new Dictionary<string, string> { ["txtUrl"] = $"http://127.0.0.1:{port}/boutique" }, "cmdImport");
+                Assert.Equal(new[] { "/boutique" }, requested);
+                // The product API's address is fixed in the code (https://<id>.mysimplestore.com): here it can't be reached.
+                Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
+                Assert.Contains("shop" + _tag + ".mysimplestore.com", Site.Log("errors") + Site.Text(response));
+            }
+        }
+
+        // 3. Supplier price list
+
+        [Fact]
+        public void SupplierPriceListCreatesAndUpdatesProductsByBarcode()
+        {
+            var client = SignedIn(Permission.OneTimeImportation);
+            var barcode1 = "77" + new Random().Next(10000000, 99999999);
+            var barcode2 = "78" + new Random().Next(10000000, 99999999);
+            var existing = InsertProduct(new { Code = "OLD" + _tag, BarCode = barcode2, TitleFr = "Ancien", Price = 1m });
+            var brand = "Marque" + _tag;
+            var file = "Code barre\tCode\tNom\tInventaire\tCout\tPrix\n" +
+                       "Rapport\t\t\t\t\t\n" +
+                       $"Fournisseur:\t{brand}\t\t\t\t\n" +
+                       $"Département:\tRayon {_tag}\t\t\t\t\n" +
+                       $"{barcode1}\tN{_tag}\t{brand} Savon doux\t3\t$2.50\t$4.99\n" +
+                       $"{barcode2}\tE{_tag}\tShampoing\t0\t$1.10\t$3.00\n";
+            var page = Submit(client, "/admin/onetime/ImportProductWithSupplier.aspx", new Dictionary<string, string> { ["chkUtf8"] = "on" }, "cmdImport", "file", Encoding.UTF8.GetBytes(file));
+            Assert.Contains($"{barcode1} {brand} Savon doux", page);
+
+            var categories = Rows("category");
+            var brandRow = categories.Single(c => string.Equals((string)c["TitleFr"], brand, StringComparison.OrdinalIgnoreCase));
+            Assert.Equal(CategoryType.Brand, TypeOf(brandRow));
+            var department = categories.Single(c => ((string)c["TitleFr"])?.EndsWith(_tag, StringComparison.OrdinalIgnoreCase) == true && TypeOf(c) == CategoryType.Category);
+
+            var created = Rows("products").Single(p => (string)p["BarCode"] == barcode1);
+            Assert.Equal("Savon doux", (string)created["TitleFr"]);
+            Assert.Equal("N" + _tag, (string)created["Code"]);
+            Assert.Equal(4.99m, (decimal)created["Price"]);
+            Assert.Equal(2.50m, (decimal)created["CostMaterial"]);
+            Assert.Equal((int)brandRow["Id"], (int)created["IdCategoryBrand"]);
+            Assert.Equal((int)department["Id"], (int)created["IdCategoryDefault"]);
+
+            var updated = Row("products", existing);
+            Assert.Equal("Shampoing", (string)updated["TitleFr"]);
+            Assert.Equal("E" + _tag, (string)updated["Code"]);
+            Assert.Equal(3m, (decimal)updated["Price"]);
+        }
+
+        // 4. Best suppliers report
+
+        private string ImportBest(HttpClient client, string report) =>
+            Submit(client, "/admin/onetime/ImportSupplierBest.aspx", new Dictionary<string, string>(), "cmdImport", "FileUpload1", Encoding.UTF8.GetPreamble().Concat(Encoding.UTF8.GetBytes(report)).ToArray());
+
+        private static string Block(string code, string name, string region) =>
+            $"{code}\t{name}\n\t12 rue Principale\n\t{region}\n\tligne ignorée\n\tTéléphone: 819-555-1111\n\tTélécopieur: 819-555-2222\n\tE-Mail: achats@example.com\n\tContact: Jean Tremblay\n";
+
+        [Fact]
+        public void BestReportBlocksBecomeSuppliers()
+        {
+            var client = SignedIn(Permission.OneTimeImportation);
+            var report = "Best\nListe des fournisseurs\n\nPage 1\nNo Fournisseur\tNom\n" + Block("B1" + _tag, "Acme " + _tag, "Sherbrooke QC\tNo Client: 4455");
+            var page = ImportBest(client, report);
+            Assert.Contains("Importé 1 fournisseurs", page);
+
+            var supplier = Rows("category").Single(c => (string)c["Ref"] == "B1" + _tag);
+            Assert.Equal(CategoryType.Supplier, TypeOf(supplier));
+            Assert.Equal("Acme " + _tag, (string)supplier["TitleFr"]);
+            Assert.Equal("12 rue Principale", (string)supplier["Address1"]);
+            Assert.Equal("Sherbrooke QC", (string)supplier["Province"]);
+            Assert.Equal("No Client: 4455", (string)supplier["Notes"]);
+            Assert.Equal("819-555-1111", (string)supplier["Phone"]);
+            Assert.Equal("819-555-2222", (string)supplier["Fax"]);
+            Assert.Equal("achats@example.com", (string)supplier["Email"]);
+            Assert.Equal("Jean Tremblay", (string)supplier["Name"]);
+        }
+
+        [Fact]
+        public void BestReportSkipsHeadersAndTabLinesAndUpdatesAKnownCode()
+        {
+            var client = SignedIn(Permission.OneTimeImportation);
+            ImportBest(client, "1\n2\n3\n4\n" + Block("B2" + _tag, "Avant", "QC"));
+            var report = "1\n2\n3\n4\n\tsuite de page\n" + Block("b2" + _tag, "Après " + _tag, "ON") + "\t\n" + Block("B3" + _tag, "Autre", "NB");
+            Assert.Contains("Importé 2 fournisseurs", ImportBest(client, report));
+
+            var suppliers = Rows("category").Where(c => ((string)c["Ref"])?.EndsWith(_tag, StringComparison.OrdinalIgnoreCase) == true).ToList();
+            Assert.Equal(2, suppliers.Count);
+            var updated = suppliers.Single(c => (string)c["Ref"] == "B2" + _tag);
+            Assert.Equal("Après " + _tag, (string)updated["TitleFr"]);
+            Assert.Equal("ON", (string)updated["Province"]);
+        }
+
+        // 5. Title replace
+
+        [Fact]
+        public void TextIsReplacedInProductTitles()
+        {
+            var client = SignedIn(Permission.OneTimeImportation);
+            var id = InsertProduct(new { Code = "T" + _tag, TitleFr = $"Pomme {_tag} rouge", TitleEn = $"Apple {_tag} red", Price = 1m });
+            var other = InsertProduct(new { Code = "U" + _tag, TitleFr = "Poire", Price = 1m });
+
+            var page = Submit(client, "/admin/onetime/RemplacerTitreProduit.aspx", new Dictionary<string, string> { ["txtReplaceFrom"] = _tag, ["txtReplaceBy"] = "bio" }, "cmdReplace");
+            Assert.Contains("Remplacement effectué sur 1 produits", page);
+            Assert.Equal("Pomme bio rouge", (string)Row("products", id)["TitleFr"]);
+            Assert.Equal("Apple bio red", (string)Row("products", id)["TitleEn"]);
+            Assert.Equal("Poire", (string)Row("products", other)["TitleFr"]);
+        }
+
+        // 6. Suppliers to brands
+
+        [Fact]
+        public void EverySupplierBecomesABrand()
+        {
+            var client = SignedIn(Permission.OneTimeImportation);
+            var id = Site.Insert("category", JsonConvert.SerializeObject(new { TitleFr = "Fournisseur " + _tag, Type = CategoryType.Supplier, IdParent = 1, Active = true }));
+
+            var answer = client.GetStringAsync("/admin/api/onetime/supplier-to-brand").Result;
+            Assert.Contains(JArray.Parse(answer), c => (int)c["Id"] == id);
+            Assert.Equal(CategoryType.Brand, TypeOf(Row("category", id)));
+        }
+
+        // 7. Bulk groups lose the barcode of their non-reference product
+
+        private List<string> RemoveBarcodes(HttpClient client) =>
+            JArray.Parse(client.GetStringAsync("/api/remove-barcode-from-volume").Result).Select(t => (string)t).ToList();
+
+        [Fact]
+        public void BulkGroupsLoseTheBarcodeOfTheirPackedProduct()
+        {
+            var client = SignedIn(Permission.OneTimeImportation);
+            var group = "Noix " + _tag;
+            var reference = InsertProduct(new { Code = "R" + _tag, BarCode = "11" + _tag, TitleFr = group + " vrac", Volume = 1m, GroupByKey = group });
+            var bag = InsertProduct(new { Code = "P" + _tag, BarCode = "22" + _tag, TitleFr = group + " sac", Volume = 0.5m, GroupByKey = group, ReInventoryIdProduct = reference });
+
+            Assert.Contains(group + " sac", RemoveBarcodes(client));
+            Assert.Null((string)Row("products", bag)["BarCode"]);
+            Assert.Equal("P" + _tag + "SAC", (string)Row("products", bag)["Code"]);
+            Assert.Equal("11" + _tag, (string)Row("products", reference)["BarCode"]);
+            Assert.DoesNotContain(group + " sac", RemoveBarcodes(client));
+        }
+
+        [Fact]
+        public void OnlyGroupsOfSeveralProductsAllWithAVolumeAreChanged()
+        {
+            var client = SignedIn(Permission.OneTimeImportation);
+            var mixed = "Riz " + _tag;
+            var reference = InsertProduct(new { Code = "R" + _tag, TitleFr = mixed + " vrac", Volume = 1m, GroupByKey = mixed });
+            var noVolume = InsertProduct(new { Code = "N" + _tag, BarCode = "33" + _tag, TitleFr = mixed + " boîte", GroupByKey = mixed, ReInventoryIdProduct = reference });
+            var alone = "Thé " + _tag;
+            var single = InsertProduct(new { Code = "S" + _tag, BarCode = "44" + _tag, TitleFr = alone, Volume = 2m, GroupByKey = alone, ReInventoryIdProduct = reference });
+            var sac = "Café " + _tag;
+            var sacReference = InsertProduct(new { TitleFr = sac + " vrac", Volume = 1m, GroupByKey = sac });
+            var sacOnly = InsertProduct(new { Code = "SAC", TitleFr = sac + " sac", Volume = 1m, GroupByKey = sac, ReInventoryIdProduct = sacReference });
+
+            var changed = RemoveBarcodes(client);
+            Assert.Equal("33" + _tag, (string)Row("products", noVolume)["BarCode"]);
+            Assert.Equal("44" + _tag, (string)Row("products", single)["BarCode"]);
+            Assert.Contains(sac + " sac", changed);
+            Assert.Null((string)Row("products", sacOnly)["Code"]);
+        }
+    }
+}
