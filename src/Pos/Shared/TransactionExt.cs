@@ -11,5 +11,7 @@ namespace Pos.Shared
         public decimal SecurityDepositUsed { get; set; }
         public List<string> PromoCodes { get; set; }
         public Signature Signature { get; set; }
+        /// <summary>The score the customer gave the sale; null when not scored.</summary>
+        public float? Score { get; set; }
     }
 }
