@@ -9,6 +9,33 @@ namespace Oblelor
     /// <summary>An attribute of products, such as size or colour (table attributs).</summary>
     public class Attribut : StandardObject
     {
+        private readonly IDatabase _db;
+
+        public Attribut()
+        {
+        }
+
+        /// <summary>An attribute that Save writes to db.</summary>
+        public Attribut(IDatabase db)
+        {
+            _db = db;
+        }
+
+        /// <summary>A product may hold several values of the attribute.</summary>
+        public bool CanAssignMultipleValues { get; set; }
+        /// <summary>Its values are to be sorted by title (set by the imports; the pages show them as given).</summary>
+        public bool SortingAutomatic { get; set; }
+
+        /// <summary>Saves the attribute, giving each new value (id 0) the next free id.</summary>
+        public void Save()
+        {
+            foreach (var value in Values.Where(v => v.Id == 0))
+            {
+                value.Id = (ushort)(Values.Max(v => (int)v.Id) + 1);
+            }
+            (_db ?? GlobalDb.DefaultNotNull).Attributs.Upsert(this);
+        }
+
         public string NameFr { get; set; }
         public string NameEn { get; set; }
         /// <summary>The values, in the order they are shown.</summary>

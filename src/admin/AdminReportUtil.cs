@@ -7,6 +7,21 @@ namespace WebSite.Admin
 {
     public static class AdminReportUtil
     {
+        /// <summary>Sends the request, when its query has no "from" and "to", to the same page with the period of the default time frame.</summary>
+        public static void RedirectToDefaultDateIfNeeded(HttpContext context, AdminReportDefaultTimeFrame timeFrame)
+        {
+            var query = context.Request.QueryString;
+            if (!string.IsNullOrEmpty(query["from"]) || !string.IsNullOrEmpty(query["to"]))
+            {
+                return;
+            }
+            GetDateFromTo(context, out var from, out var to, timeFrame);
+            var values = HttpUtility.ParseQueryString(query.ToString());
+            values["from"] = from.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+            values["to"] = to.AddDays(-1).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+            context.Response.Redirect(context.Request.Path + "?" + values, true);
+        }
+
         /// <summary>
         /// The period of the query's "from" and "to" (yyyy-MM-dd, both days included), else the
         /// default one. "to" comes back as the end of its last day: the start of the next day, or
@@ -16,7 +31,7 @@ namespace WebSite.Admin
         public static DateTime ParseDate(string text) =>
             DateTime.TryParseExact(text?.Trim(), "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var date) ? date : DateTime.Parse(text).Date;
 
-        public static void GetDateFromTo(HttpContext context, out DateTime from, out DateTime to, AdminReportDefaultTimeFrame timeFrame = AdminReportDefaultTimeFrame.Today, bool endOfDay = false)
+        public static void GetDateFromTo(HttpContext context, out DateTime from, out DateTime to, AdminReportDefaultTimeFrame timeFrame = AdminReportDefaultTimeFrame.Today, bool endOfDay = false, bool forIndividualReport = false)
         {
             var today = DateTime.Today;
             DateTime last;
@@ -31,6 +46,10 @@ namespace WebSite.Admin
                     break;
                 case AdminReportDefaultTimeFrame.ThisWeek:
                     from = today.AddDays(-((7 + (int)today.DayOfWeek - Pos.Shared.Settings.Current.ReportStartOfWeek) % 7));
+                    last = from.AddDays(6);
+                    break;
+                case AdminReportDefaultTimeFrame.PreviousWeek:
+                    from = today.AddDays(-((7 + (int)today.DayOfWeek - Pos.Shared.Settings.Current.ReportStartOfWeek) % 7) - 7);
                     last = from.AddDays(6);
                     break;
                 case AdminReportDefaultTimeFrame.LastWeekAndCurrent:

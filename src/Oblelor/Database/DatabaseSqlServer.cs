@@ -5,6 +5,11 @@ namespace Oblelor.Database
     /// <summary>The site's data in its SQL Server database; changes are told to the clients of the communication server.</summary>
     public class DatabaseSqlServer : IDatabase
     {
+        /// <summary>A database on the site's communication server and settings, apart from GlobalDb.Default (its own copies of the objects).</summary>
+        public DatabaseSqlServer() : this(CommunicationServer.Current, Pos.Shared.Settings.Current)
+        {
+        }
+
         public DatabaseSqlServer(CommunicationServer server, ISettings settings)
         {
             Settings = settings;

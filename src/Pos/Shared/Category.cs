@@ -181,5 +181,12 @@ namespace Pos.Shared
         }
 
         public void Save() => GlobalDb.DefaultNotNull.Categories.Upsert(this);
+
+        /// <summary>The key that finds a category by its title (any case), its parent and its type.</summary>
+        public static string GetCacheKeyByName(string name, int idParent, CategoryType type) => $"{(int)type}/{idParent}/{name?.Trim().ToLowerInvariant()}";
+
+        /// <summary>This category's GetCacheKeyByName.</summary>
+        [JsonIgnore]
+        public string CacheKeyByName => GetCacheKeyByName(TitleFr, IdParent, Type);
     }
 }

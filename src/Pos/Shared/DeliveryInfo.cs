@@ -26,6 +26,8 @@ namespace Pos.Shared
                     case DeliveryOption.SHIPPING: return Translation.GetText("DeliveryShipping", "Livraison par la poste");
                     case DeliveryOption.PICKUP: return Translation.GetText("PickupInStore", "Ramassage en magasin");
                     case DeliveryOption.DROP_AGENCY: return Translation.GetText("DeliveryDropAgency", "Livraison à un point de dépôt");
+                    case DeliveryOption.Online: return Translation.GetText("DeliveryOnline", "En ligne");
+                    case DeliveryOption.Delivery: return Translation.GetText("DeliveryLocal", "Livraison locale");
                     default: return Translation.GetText("DeliveryCounter", "Au comptoir");
                 }
             }

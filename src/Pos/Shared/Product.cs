@@ -447,6 +447,28 @@ namespace Pos.Shared
 
         public bool IsAttributSet(int idAttribut, ushort idValue) => GetAttribValues(idAttribut)?.Contains(idValue) ?? false;
 
+        /// <summary>Adds the value to those the product has of the attribute.</summary>
+        public void AttributSet(int idAttribut, ushort idValue)
+        {
+            if (AttributeValues == null)
+            {
+                AttributeValues = new Dictionary<int, HashSet<ushort>>();
+            }
+            if (!AttributeValues.TryGetValue(idAttribut, out var values))
+            {
+                AttributeValues[idAttribut] = values = new HashSet<ushort>();
+            }
+            values.Add(idValue);
+        }
+
+        /// <summary>AttributeValues, under the name the imports use.</summary>
+        [JsonIgnore]
+        public Dictionary<int, HashSet<ushort>> Attributes { get => AttributeValues; set => AttributeValues = value; }
+
+        /// <summary>Pictures (those after PictureId), under the name the imports use.</summary>
+        [JsonIgnore]
+        public List<int> PicturesSecondary { get => Pictures; set => Pictures = value; }
+
         /// <summary>The inventory at the store; with store 0, the inventories of the stores online summed.</summary>
         public ProductInventory GetInventoryForStoreOrAllStores(int idStore)
         {

@@ -42,6 +42,9 @@ namespace Pos.Shared
         /// <summary>The timesheets (admin/WebPunch.aspx) show the punches store by store.</summary>
         public bool PunchsGroupByStore => GetBool("PunchsGroupByStore");
 
+        /// <summary>Reservations are made for a planned date (the reports show sales by that date).</summary>
+        public bool ReservationDatePlanned => GetBool("ReservationDatePlanned");
+
         /// <summary>The company's name.</summary>
         public string Name => Get("Name");
 

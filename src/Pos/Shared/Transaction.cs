@@ -79,7 +79,24 @@ namespace Pos.Shared
         public decimal SubTotal => SubTotalItem - GlobalDiscount - AmountPayWithPoints + PreparationFee + ShippingCost;
 
         [JsonIgnore]
-        public decimal NbItems => Lines.Sum(l => l.Qty);
+        public int NbItems => (int)Lines.Sum(l => l.Qty);
+
+        /// <summary>Total of the lines before taxes, leaving out the gift cards and the security deposits.</summary>
+        [JsonIgnore]
+        public decimal SubTotalItemNoGiftCardNoSecurityDeposit => Lines.Where(l => l.ProductCode != "DepotSecurite" && l.Product?.IsGiftCard != true).Sum(l => l.SubTotal);
+
+        /// <summary>Reads the lines when they are not read yet, and gives the transaction its Ext when it has none, so that the amounts computed from them hold.</summary>
+        public void EnsureExtCalculated()
+        {
+            if (Lines.Count == 0 && Id != 0)
+            {
+                LoadLines();
+            }
+            if (Ext == null)
+            {
+                Ext = new TransactionExt();
+            }
+        }
 
         /// <summary>The employee who served, as the receipt names them.</summary>
         [JsonIgnore]

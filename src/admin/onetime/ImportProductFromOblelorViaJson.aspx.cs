@@ -40,7 +40,7 @@ namespace WebSite.Admin.onetime
                 JsonSerializer ser = JsonSerializer.Create(Util.JsonSettings);
                 List<ProductImport> lstProduct = ser.Deserialize<List<ProductImport>>(jr);
 
-                var dicLookupIdRefToIdProduct = Product.FindAll(false).ToDictionary(p=> p.IdReference, p=> p);
+                var dicLookupIdRefToIdProduct = Product.FindAll(false).GroupBy(p=> p.IdReference).ToDictionary(g=> g.Key, g=> g.First());
 
                 foreach (ProductImport pImport in lstProduct)
                 {

@@ -8,7 +8,9 @@ namespace Oblelor.Admin.Api.Reports
         /// <summary>Yesterday.</summary>
         LastDay,
         /// <summary>The current week, from its first day (setting ReportStartOfWeek).</summary>
-        ThisWeek,
+        ThisWeek, Week = ThisWeek,
+        /// <summary>The whole week before the current one.</summary>
+        PreviousWeek,
         /// <summary>From the start of last week to today.</summary>
         LastWeekAndCurrent,
         /// <summary>From the first of January of last year to today.</summary>
