@@ -18,6 +18,10 @@ namespace Oblelor
 
         public Pos.Shared.Permission Permissions { get; set; }
 
+        /// <summary>The employee's first and last punches (patch 490 derives them from Punchs).</summary>
+        public System.DateTime DateCreated { get; set; }
+        public System.DateTime DateLastConnection { get; set; }
+
         /// <summary>The stores whose data the employee sees; none: every store.</summary>
         public HashSet<int> IdStores { get; set; }
 

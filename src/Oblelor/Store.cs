@@ -7,6 +7,15 @@ namespace Oblelor
         [Newtonsoft.Json.JsonIgnore]
         public string NameNotNull => Name ?? "";
         public bool Enable { get; set; }
+        /// <summary>What the store is; a store the shop sells at by default.</summary>
+        public StoreType Type { get; set; }
+        /// <summary>When the store is open.</summary>
+        public OpeningHours OpeningHours { get; set; }
+
+        public enum StoreType
+        {
+            Branch = 0,
+        }
         /// <summary>The store is the setting DefaultStore (set by the admin's store page).</summary>
         public bool IsDefault { get; set; }
         public bool VisibleOnline { get; set; }

@@ -28,5 +28,12 @@ namespace Pos
                 File.AppendAllText(GetLogFilename(name, perDay, true), line);
             }
         }
+
+        /// <summary>Appends the object in JSON.</summary>
+        public static void LogJson(string name, object obj) => Log(name, Newtonsoft.Json.JsonConvert.SerializeObject(obj));
+
+        /// <summary>Appends the object in JSON, with the date or not, in the day's file or the one file.</summary>
+        public static void LogJson(string name, object obj, bool withDate, bool perDay) =>
+            Log(name, Newtonsoft.Json.JsonConvert.SerializeObject(obj), true, withDate, perDay);
     }
 }

@@ -283,7 +283,7 @@ where [order].DateCreated >= @from and [order].DateCreated < @to order by orderl
         {
             var all = Load(" where Type = @t and Scope = @s and IdGroup = @g", DateTime.MinValue, ReportType.Day, ReportScope.All, 0)
                 .GroupBy(r => r.DateStart).ToDictionary(g => g.Key, g => g.Last());
-            var first = Sql.ExectScalar("select min(DateCreated) from [Order]");
+            var first = Sql.ExectScalar("select min(DateCreated) from [Order] where DateCreated >= @min", new SqlParameter("@min", (DateTime)System.Data.SqlTypes.SqlDateTime.MinValue));
             if (first is DateTime day)
             {
                 for (day = day.Date; day < DateTime.Today; day = day.AddDays(1))

@@ -9,7 +9,7 @@ using System.Web;
 using System.Web.UI;
 using Pos.Admin.Api.Reports;
 using Oblelor.Admin.Api.Reports;
-using static Pos.Finance.AccountingSetting;
+using static Pos.Shared.AccountingSetting;
 using System.Web.Routing;
 
 namespace WebSite.Admin

@@ -6,7 +6,6 @@ using Pos.Shared;
 using Oblelor;
 using Oblelor.Database;
 using System.Data.SqlClient;
-using ExceptionLog = global::ExceptionLog;
 
 namespace WebSite.Admin
 {
@@ -194,10 +193,17 @@ namespace WebSite.Admin
             {
                 Product prod;
                 ProductInventory stock;
+                int tryCount = 0;
+                bool gaveUp = false;
                 while (true)
                 {
                     prod = _products[_rnd.Next(_products.Count)];
                     stock = prod.GetInventoryForStore(pos.IdStore);
+                    if (tryCount++ > 1000)
+                    {
+                        gaveUp = true;
+                        break;
+                    }
                     if (!prod.CanBeViewOnline)
                         continue;
                     if (prod.Price <= 0)
@@ -208,12 +214,14 @@ namespace WebSite.Admin
                         continue;
                     break;
                 }
+                if (gaveUp)
+                    break;
 
                 int qty = 1;
                 while (prod.Type == ProductType.Normal && _rnd.NextDouble() < .4 && stock.InStock > qty)
                     qty++;
 
-                order.AddItem(prod, _rnd.Next(1, qty));
+                order.AddItem(prod, _rnd.Next(1, qty + 1));
             }
 
             order.Delivery = (DeliveryOption)(_rnd.Next(1, 7));

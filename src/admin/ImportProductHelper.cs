@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using Oblelor;
 using Pos.Shared;
@@ -47,6 +48,24 @@ namespace WebSite.Admin
         {
             var id = ImportCategoryHelper.GetCategory(name, CategoryType.Brand);
             return id == 0 ? null : GlobalDb.DefaultNotNull.Categories.Get(id);
+        }
+
+        /// <summary>The one value told as a barcode or a code (UnmixedCodeBarcode(code, null)).</summary>
+        public static CodeBarcode UnmixedCodeBarcode(string code) => UnmixedCodeBarcode(code, null);
+
+        /// <summary>
+        /// Makes the total stock of the products (one code's) at the store the quantity: the first
+        /// product takes the difference. Returns the products changed (to save).
+        /// </summary>
+        public static IEnumerable<Product> SetTotalInventory(List<Product> products, int qty, int idStore)
+        {
+            var difference = qty - products.Sum(p => p.GetInventoryForStore(idStore).Qty);
+            if (difference == 0 || products.Count == 0)
+            {
+                return new Product[0];
+            }
+            products[0].GetInventoryForStore(idStore).Qty += difference;
+            return new[] { products[0] };
         }
 
         /// <summary>The unit a text names: kg, g, or units ("un", "unité"); Unknown for any other.</summary>

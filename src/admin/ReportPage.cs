@@ -415,7 +415,7 @@ namespace WebSite.Admin
                                 }
                                 else
                                 {
-                                    sb2.AppendFormat("<a href=\"ReportTransfers.aspx?idStoreFrom={0}&idStoreTo={1}&from={2}&to={3}\">{4:c}</a>", store2.Id, store.Id, _dateStart.ToString("yyyy-MM-dd"), Report.DateEnd.ToString("yyyy-MM-dd"), amount);
+                                    sb2.AppendFormat("<a href=\"WebPageReportTransfer.aspx?idStoreFrom={0}&idStoreTo={1}&from={2}&to={3}\">{4:c}</a>", store2.Id, store.Id, _dateStart.ToString("yyyy-MM-dd"), Report.DateEnd.ToString("yyyy-MM-dd"), amount);
                                     sumPerStore += amount;
                                 }
                             }

@@ -42,6 +42,9 @@ namespace LumenWorks.Framework.IO.Csv
             });
         }
 
+        /// <summary>What a malformed record (one missing fields) does: raise MissingFieldCsvException when read (by default), or be skipped (AdvanceToNextLine).</summary>
+        public ParseErrorAction DefaultParseErrorAction { get; set; } = ParseErrorAction.ThrowException;
+
         /// <summary>Skip the lines that hold nothing (true by default).</summary>
         public bool SkipEmptyLines { get; set; } = true;
 
@@ -69,6 +72,27 @@ namespace LumenWorks.Framework.IO.Csv
             }
         }
 
+        /// <summary>The field of the current record under that header (any case); a name the header lacks raises ArgumentException.</summary>
+        public string this[string field]
+        {
+            get
+            {
+                var index = GetFieldIndex(field);
+                if (index < 0)
+                {
+                    throw new ArgumentException("'" + field + "' field header not found.", nameof(field));
+                }
+                return this[index];
+            }
+        }
+
+        /// <summary>The index of the header's field of that name (any case); -1 when there is none.</summary>
+        public int GetFieldIndex(string header)
+        {
+            Start();
+            return _headers == null ? -1 : Array.FindIndex(_headers, h => string.Equals(h, header, StringComparison.CurrentCultureIgnoreCase));
+        }
+
         /// <summary>The header's names (empty without a header).</summary>
         public string[] GetFieldHeaders()
         {
@@ -86,6 +110,10 @@ namespace LumenWorks.Framework.IO.Csv
                 return _record != null;
             }
             _record = ReadRecord();
+            while (_record != null && DefaultParseErrorAction == ParseErrorAction.AdvanceToNextLine && _record.Length < FieldCount)
+            {
+                _record = ReadRecord();
+            }
             return _record != null;
         }
 

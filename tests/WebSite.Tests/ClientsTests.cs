@@ -160,7 +160,18 @@ namespace WebSite.Tests
             Assert.Equal("false", Result(Soap("CategoryMove", $"<idCatToMove>{int.MaxValue}</idCatToMove><idCatNewRoot>{idParent}</idCatNewRoot>"), "CategoryMove"));
 
             var idStore = NewStore();
-            Soap("AddPos", $"<name>Caisse {_tag}</name><idStore>{idStore}</idStore>");
+            var messages = new List<string>();
+            using (var socket = new WebSocketSharp.WebSocket("ws://127.0.0.1:8181" + CommunicationServer.Path))
+            {
+                socket.OnMessage += (s, e) => { lock (messages) messages.Add(e.Data); };
+                socket.Connect();
+                Soap("AddPos", $"<name>Caisse {_tag}</name><idStore>{idStore}</idStore>");
+                for (var i = 0; i < 50 && !messages.ToList().Any(m => m.Contains("Caisse " + _tag)); i++)
+                {
+                    System.Threading.Thread.Sleep(100);
+                }
+            }
+            Assert.Contains(messages, m => m.Contains("\"Object\":\"PointOfSale\"") && m.Contains("\"Name\":\"Caisse " + _tag + "\""));
             Assert.Equal(1, Site.Count("select count(*) from pos where data like @d", new SqlParameter("@d", $"%\"Name\":\"Caisse {_tag}\",\"IdStore\":{idStore}%")));
 
             var idOrder = Site.Insert("InternetOrder", "{\"Status\":1}");
@@ -356,7 +367,7 @@ namespace WebSite.Tests
 
             var first = Site.Client(new CookieContainer());
             var set = WebForm.Post(first, System.Web.HttpUtility.HtmlDecode(link), new Dictionary<string, string> { ["txtPassword"] = "nouveau" + _tag }, "cmdConnect");
-            Assert.Equal("./", set.Headers.Location?.ToString());
+            Assert.Equal("/Fournisseur/", set.Headers.Location?.ToString());
             Assert.Contains("\"Password\":\"" + Oblelor.Security.UtilCrypto.ComputeMd5WithSalt("nouveau" + _tag) + "\"", Data("category", idSupplier));
         }
 
@@ -373,11 +384,11 @@ namespace WebSite.Tests
 
             // No token at all is not the token of a supplier that has none either.
             NewSupplier($"sans-jeton-{_tag}@example.com", null, null);
-            var none = Site.Get($"/Fournisseur/?email=sans-jeton-{_tag}@example.com&onetime=1");
+            var none = Site.Get($"/Fournisseur/?email=sans-jeton-{_tag}@example.com&onetime=true");
             Assert.Equal("False", none.Headers.GetValues("X-Oblelor-Access-Token-Valid").Single());
             Assert.DoesNotContain("divReport", Site.Text(none));
 
-            var once = Site.Get($"/Fournisseur/?email={email}&OnlineAccessToken=bon{_tag}&onetime=1");
+            var once = Site.Get($"/Fournisseur/?email={email}&OnlineAccessToken=bon{_tag}&onetime=true");
             Assert.Equal("True", once.Headers.GetValues("X-Oblelor-Access-Token-Valid").Single());
             Assert.Contains("cmdLogOut", Site.Text(once));
             Assert.False(once.Headers.TryGetValues("Set-Cookie", out var setCookies) && setCookies.Any(c => c.StartsWith("supplierpwd")));

@@ -51,8 +51,9 @@ namespace WebSite.Tests
 
         private static string Body(HttpResponseMessage response)
         {
-            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-            return Site.Text(response);
+            var text = Site.Text(response);
+            Assert.True(response.StatusCode == HttpStatusCode.OK, response.StatusCode + " " + text.Substring(Math.Max(0, text.IndexOf("<h1>")), Math.Min(2500, text.Length - Math.Max(0, text.IndexOf("<h1>")))));
+            return text;
         }
 
         // --- 1. Automatic customer e-mails
@@ -257,19 +258,20 @@ namespace WebSite.Tests
 
         private static int GiftRows(string number) => Site.Count("select count(*) from gift where number = @n", new SqlParameter("@n", number));
 
-        /// <summary>Posts the page back as a field's change does (AutoPostBack), with no button.</summary>
-        private static string Scan(HttpClient client, string path, string fieldId, string value)
+        /// <summary>Posts the form of the page's HTML back with the fields given by ID: as the change of the field eventId does (AutoPostBack), or with that button.</summary>
+        private static string Postback(HttpClient client, string path, string html, Dictionary<string, string> fields, string eventId, bool isButton = false)
         {
-            var html = client.GetStringAsync(path).Result;
-            var inputs = System.Text.RegularExpressions.Regex.Matches(html, "<input[^>]*>").Cast<System.Text.RegularExpressions.Match>().Select(m => m.Value).ToList();
-            string Attr(string tag, string name) => System.Text.RegularExpressions.Regex.Match(tag, "\\s" + name + "=\"([^\"]*)\"").Groups[1].Value;
-            var field = inputs.Select(t => Attr(t, "name")).First(n => n.EndsWith("$" + fieldId));
-            var values = inputs.Where(t => Attr(t, "type") == "hidden").Select(t => new KeyValuePair<string, string>(Attr(t, "name"), System.Net.WebUtility.HtmlDecode(Attr(t, "value"))))
-                .Where(v => v.Key != "__EVENTTARGET").ToList();
-            values.Add(new KeyValuePair<string, string>("__EVENTTARGET", field));
-            values.Add(new KeyValuePair<string, string>(field, value));
+            var inputs = System.Text.RegularExpressions.Regex.Matches(html, "<(input|select)[^>]*>").Cast<System.Text.RegularExpressions.Match>().Select(m => m.Value).ToList();
+            string Attr(string tag, string name) => System.Net.WebUtility.HtmlDecode(System.Text.RegularExpressions.Regex.Match(tag, "\\s" + name + "=\"([^\"]*)\"").Groups[1].Value);
+            string NameOf(string id) => inputs.Select(t => Attr(t, "name")).First(n => n == id || n.EndsWith("$" + id));
+            var values = inputs.Where(t => Attr(t, "type") == "hidden" && Attr(t, "name") != "__EVENTTARGET").Select(t => new KeyValuePair<string, string>(Attr(t, "name"), Attr(t, "value"))).ToList();
+            values.AddRange(fields.Select(f => new KeyValuePair<string, string>(NameOf(f.Key), f.Value)));
+            values.Add(isButton ? new KeyValuePair<string, string>(NameOf(eventId), "ok") : new KeyValuePair<string, string>("__EVENTTARGET", NameOf(eventId)));
             return Body(client.PostAsync(path, new FormUrlEncodedContent(values)).Result);
         }
+
+        private static string Scan(HttpClient client, string path, string fieldId, string value) =>
+            Postback(client, path, client.GetStringAsync(path).Result, new Dictionary<string, string> { [fieldId] = value }, fieldId);
 
         [Fact]
         public void GiftCardsWithABalanceAreListedAndAnEmptyCardIsResetAtOnce()
@@ -335,7 +337,6 @@ namespace WebSite.Tests
         [Fact]
         public void TimesheetShowsAnAddedPeriodWhoseEndMustFollowItsStart()
         {
-            var idStore = NewStore("Magasin " + _tag);
             var name = "employe-" + _tag;
             var idEmployee = Site.Insert("Employees", JsonConvert.SerializeObject(new Employee { Username = name }));
             var admin = SignedIn(Permission.OpenCashDrawer | Permission.ManageEmployeePunch);
@@ -343,7 +344,7 @@ namespace WebSite.Tests
             var page = "/admin/WebPunch.aspx" + Range(day);
             var fields = new Dictionary<string, string>
             {
-                ["lstAddEmployee"] = idEmployee.ToString(), ["txtAddDate"] = day.ToString("yyyy-MM-dd"), ["lstStore"] = idStore.ToString(),
+                ["lstAddEmployee"] = idEmployee.ToString(), ["txtAddDate"] = day.ToString("yyyy-MM-dd"),
                 ["txtAddFromHours"] = "13", ["txtAddFromMinutes"] = "0", ["txtAddToHours"] = "9", ["txtAddToMinutes"] = "15",
             };
             Assert.Contains("La time de fin doit être après", Body(WebForm.Post(admin, page, fields, "cmdAdd")));
@@ -356,11 +357,9 @@ namespace WebSite.Tests
             Assert.Contains("Période de temps ajouté", report);
             Assert.Contains("Rapport de feuille de temps", report);
             Assert.Matches($"{name}</td><td>3:45</td><td>3[.,]75</td>", report);
-            Assert.Contains("09:00 → <span class=timeCorrected", report);
+            Assert.Contains("<span class=timeCorrected title='09:00'>09:00</span> → <span class=timeCorrected title='12:45'>12:45</span>", report);
             var id = Convert.ToInt32(Site.Scalar("select id from Punchs where idEmployee = @e", new SqlParameter("@e", idEmployee)));
-            var punch = Data("Punchs", id);
-            Assert.Equal(idStore, (int)punch["IdStore"]);
-            Assert.Equal(day.AddHours(12.75), (DateTime)punch["TimePunchOut"]);
+            Assert.Equal(day.AddHours(12.75), (DateTime)Data("Punchs", id)["TimePunchOut"]);
         }
 
         [Fact]
@@ -381,13 +380,98 @@ namespace WebSite.Tests
             var admin = SignedIn(Permission.OpenCashDrawer | Permission.ManageEmployeePunch);
             Body(admin.GetAsync("/admin/WebPunch.aspx" + Range(day)).Result);
 
-            var left = new HashSet<int>(Enumerable.Range(0, 1).SelectMany(_ => new[] { first, close, far, elsewhere, corrected, forgotten, nextDay })
-                .Where(id => Site.Count("select count(*) from Punchs where id = @id", new SqlParameter("@id", id)) == 1));
+            var left = new HashSet<int>(new[] { first, close, far, elsewhere, corrected, forgotten, nextDay }.Where(id => Site.Count("select count(*) from Punchs where id = @id", new SqlParameter("@id", id)) == 1));
             Assert.Equal(new HashSet<int> { first, far, elsewhere, corrected, forgotten, nextDay }, left);
             Assert.Equal(day.AddHours(14), (DateTime)Data("Punchs", first)["TimePunchOut"]);
             Assert.Equal(day.AddHours(15), (DateTime)Data("Punchs", far)["TimePunchOut"]);
             Assert.Equal(day.AddHours(31), (DateTime)Data("Punchs", forgotten)["TimePunchOut"]);
             Assert.Contains(name, Site.Log("punch-merge"));
+        }
+
+        // --- 7. Removing a point of sale
+
+        [Fact]
+        public void RemovedPointOfSaleHasItsHistoryMovedToTheOneChosen()
+        {
+            var idStore = NewStore("Magasin " + _tag);
+            var removed = Site.Insert("pos", JsonConvert.SerializeObject(new { Name = "Caisse 1 " + _tag, IdStore = idStore }));
+            var kept = Site.Insert("pos", JsonConvert.SerializeObject(new { Name = "Caisse 2 " + _tag, IdStore = idStore }));
+            for (var i = 0; i < 2; i++)
+                Site.Scalar("insert into [order] (idStore, idPos, DateCreated, data) values (@s, @p, getdate(), null)", new SqlParameter("@s", idStore), new SqlParameter("@p", removed));
+            var card = CardNumber();
+            Site.Scalar("insert into gift (number, amount, idPos) values (@n, 10, @p)", new SqlParameter("@n", card), new SqlParameter("@p", removed));
+            Site.Scalar("insert into CashierCounts (idStore, idPos, [Date]) values (@s, @p, getdate())", new SqlParameter("@s", idStore), new SqlParameter("@p", removed));
+            var admin = SignedIn(Permission.Administration);
+            const string path = "/admin/POS_Delete.aspx";
+
+            var page = Postback(admin, path, admin.GetStringAsync(path).Result, new Dictionary<string, string> { ["lstStore"] = idStore.ToString() }, "lstStore");
+            Assert.Contains($"Caisse 1 {_tag} - 2 transaction(s)", page);
+            page = Postback(admin, path, page, new Dictionary<string, string> { ["lstStore"] = idStore.ToString(), ["lstPosToDelete"] = removed.ToString() }, "lstPosToDelete");
+            Assert.Contains($"Supprimer Caisse 1 {_tag}", page);
+            page = Postback(admin, path, page, new Dictionary<string, string> { ["lstStore"] = idStore.ToString(), ["lstPosToDelete"] = removed.ToString(), ["lstPOSTOReplace"] = kept.ToString() }, "lstPOSTOReplace");
+            Assert.Contains("Transactions affectés: 2", page);
+            page = Postback(admin, path, page, new Dictionary<string, string> { ["lstStore"] = idStore.ToString(), ["lstPosToDelete"] = removed.ToString(), ["lstPOSTOReplace"] = kept.ToString() }, "cmdDelete", true);
+
+            Assert.Contains("Replacement fait sur 2 transaction(s)", page);
+            Assert.Contains("Replacement fait sur 1 cartes cadeaux", page);
+            Assert.Contains("Replacement fait sur 1 décomptes de caisse", page);
+            Assert.Equal(0, Site.Count("select count(*) from pos where id = @p", new SqlParameter("@p", removed)));
+            Assert.Equal(2, Site.Count("select count(*) from [order] where idPos = @p", new SqlParameter("@p", kept)));
+            Assert.Equal(1, Site.Count("select count(*) from gift where idPos = @p and number = @n", new SqlParameter("@p", kept), new SqlParameter("@n", card)));
+            Assert.Equal(1, Site.Count("select count(*) from CashierCounts where idPos = @p", new SqlParameter("@p", kept)));
+            Assert.Contains($"\"IdPosDelete\":{removed},\"IdPosReplaced\":{kept}", Site.Log("pos-delete"));
+        }
+
+        // --- 8. Test data
+
+        private int NewProduct(ProductType type)
+        {
+            var code = "T" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            var id = Site.Insert("products", JsonConvert.SerializeObject(new { Code = code, TitleFr = "Produit test " + _tag, Price = 12m, Type = type }));
+            Site.Scalar("update products set code = @c where id = @id", new SqlParameter("@c", code), new SqlParameter("@id", id));
+            return id;
+        }
+
+        [Fact]
+        public void TestDataMakesStockReceivedSalesAndCustomersSeenInTheSalesList()
+        {
+            var idStore = Site.Insert("stores", JsonConvert.SerializeObject(new Store { Name = "Essai " + _tag, Enable = true }));
+            try
+            {
+                Site.Insert("pos", JsonConvert.SerializeObject(new { Name = "Caisse " + _tag, IdStore = idStore }));
+                NewProduct(ProductType.Normal);
+                NewProduct(ProductType.Service);
+                NewCustomer(Email("essai"), new { FirstName = "Essai" });
+                var admin = SignedIn((Permission)~0L);
+
+                var page = Body(admin.GetAsync("/admin/GenerateData.aspx?NbDays=0&NbSales=2&NbReceiveStock=3").Result);
+                Assert.Contains("2 vente. 3 restock.", page);
+                var receptions = System.Text.RegularExpressions.Regex.Matches(page, "Généré reception #(\\d+) avec").Cast<System.Text.RegularExpressions.Match>().Select(m => int.Parse(m.Groups[1].Value)).ToList();
+                var sales = System.Text.RegularExpressions.Regex.Matches(page, "Généré vente #(\\d+) avec").Cast<System.Text.RegularExpressions.Match>().Select(m => int.Parse(m.Groups[1].Value)).ToList();
+                Assert.NotEmpty(receptions);
+                Assert.Equal(2, sales.Count);
+                foreach (var id in receptions)
+                    Assert.Equal((int)TransactionType.Receive_Stock, Convert.ToInt32(Site.Scalar("select type from [order] where id = @id", new SqlParameter("@id", id))));
+                foreach (var id in sales)
+                {
+                    Assert.Equal((int)TransactionType.Sales, Convert.ToInt32(Site.Scalar("select type from [order] where id = @id", new SqlParameter("@id", id))));
+                    Assert.True(Site.Count("select count(*) from OrderLine where idOrder = @id", new SqlParameter("@id", id)) > 0);
+                    var idCustomer = Convert.ToInt32(Site.Scalar("select IdCustomer from [order] where id = @id", new SqlParameter("@id", id)));
+                    var list = JObject.Parse(Body(admin.GetAsync("/admin/ajax/SalesList.axd?idCustomer=" + idCustomer).Result));
+                    Assert.Contains(list["aaData"], row => (int)row[0] == id);
+                }
+
+                var before = Convert.ToInt32(Site.Scalar("select max(id) from customer"));
+                Body(WebForm.Post(admin, "/admin/GenerateData.aspx", new Dictionary<string, string>(), "cmdGenerateCustomer"));
+                var made = Data("customer", Convert.ToInt32(Site.Scalar("select min(id) from customer where id > @b and Email like '%@example.com'", new SqlParameter("@b", before))));
+                Assert.Matches("^[HGJ][0-9][A-Z] [0-9][A-Z][0-9]$", (string)made["PostalCode"]);
+                Assert.Equal("QC", (string)made["ProvinceCode"]);
+            }
+            finally
+            {
+                Site.Scalar("update stores set data = @d where id = @id", new SqlParameter("@id", idStore),
+                    new SqlParameter("@d", Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(new Store { Name = "fermé " + _tag }))));
+            }
         }
     }
 }

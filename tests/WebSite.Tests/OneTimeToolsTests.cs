@@ -346,5 +346,69 @@ namespace WebSite.Tests
             Assert.Contains(sac + " sac", changed);
             Assert.Null((string)Row("products", sacOnly)["Code"]);
         }
+
+        // 8. Products from another install
+
+        private static void ShowJsonImport(HttpClient client, object products)
+        {
+            var file = System.IO.Path.Combine(Site.Root, "src", "App_Data", "product.json");
+            System.IO.File.WriteAllText(file, JsonConvert.SerializeObject(products));
+            try
+            {
+                var response = client.GetAsync("/admin/onetime/ImportProductFromOblelorViaJson.aspx").Result;
+                Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            }
+            finally
+            {
+                System.IO.File.Delete(file);
+            }
+        }
+
+        [Fact]
+        public void ProductsFromAnotherInstallAreCreatedWithTheirCategoriesAndUpdated()
+        {
+            var client = SignedIn(Permission.OneTimeImportation);
+            var random = new Random();
+            int idNew = random.Next(100000000, 199999999), idOld = random.Next(200000000, 299999999), idNoPicture = random.Next(300000000, 399999999);
+            var old = InsertProduct(new { Code = "J" + _tag, TitleFr = "Existant " + _tag, IdReference = idOld, DescriptionFr = "ancienne", PictureId = 3 });
+            var products = new object[]
+            {
+                new { IdRef = idNew, TitleFr = "Tasse " + _tag, DescriptionFr = "En grès", CategoryStr = $"Cuisine{_tag} - Tasses{_tag}", Brand = "Potier" + _tag, Price = 18.5m, Cost = 7m, PictureId = 5, PicturesSecondary = new[] { 6 }, Attributes = new Dictionary<string, string> { ["Couleur" + _tag] = "Bleu" } },
+                new { IdRef = idOld, TitleFr = "Existant " + _tag, DescriptionFr = "nouvelle", PictureId = 8 },
+                new { IdRef = idNoPicture, TitleFr = "Sans photo " + _tag, PictureId = 0 },
+            };
+            ShowJsonImport(client, products);
+
+            var all = Rows("products");
+            var created = all.Single(p => (int?)p["IdReference"] == idNew);
+            Assert.Equal("Tasse " + _tag, (string)created["TitleFr"]);
+            Assert.Equal(18.5m, (decimal)created["Price"]);
+            Assert.Equal(7m, (decimal)created["CostMaterial"]);
+            Assert.Equal(5, (int)created["PictureId"]);
+            Assert.Equal(new[] { 6 }, created["Pictures"].ToObject<int[]>());
+            Assert.DoesNotContain(all, p => (int?)p["IdReference"] == idNoPicture);
+
+            var categories = Rows("category");
+            JObject Named(string title) => categories.Single(c => string.Equals((string)c["TitleFr"], title, StringComparison.OrdinalIgnoreCase));
+            Assert.Equal(CategoryType.Brand, TypeOf(Named("Potier" + _tag)));
+            Assert.Equal((int)Named("Potier" + _tag)["Id"], (int)created["IdCategoryBrand"]);
+            var leaf = Named("Tasses" + _tag);
+            Assert.Equal((int)leaf["Id"], (int)created["IdCategoryDefault"]);
+            Assert.Equal((int)Named("Cuisine" + _tag)["Id"], (int)leaf["IdParent"]);
+            Assert.Equal(1, (int)Named("Cuisine" + _tag)["IdParent"]);
+
+            var attribut = Rows("attributs").Single(a => string.Equals((string)a["NameFr"], "Couleur" + _tag, StringComparison.OrdinalIgnoreCase));
+            var value = attribut["Values"].Single(v => (string)v["TitleFr"] == "Bleu");
+            Assert.Equal(new[] { (int)value["Id"] }, created["AttributeValues"][(string)attribut["Id"]].ToObject<int[]>());
+
+            var updated = Row("products", old);
+            Assert.Equal("nouvelle", (string)updated["DescriptionFr"]);
+            Assert.Equal(8, (int)updated["PictureId"]);
+
+            // Shown again: nothing doubles.
+            ShowJsonImport(client, products);
+            Assert.Single(Rows("products"), p => (int?)p["IdReference"] == idNew);
+            Assert.Single(Rows("category"), c => string.Equals((string)c["TitleFr"], "Tasses" + _tag, StringComparison.OrdinalIgnoreCase));
+        }
     }
 }

@@ -40,6 +40,26 @@ namespace WebSite.Tests
             return ImportTests.Submit(client, path, html, fields ?? new Dictionary<string, string>(), buttonId, fileId, file ?? (fileId == null ? null : new byte[0]));
         }
 
+        /// <summary>Opens the page and clicks the button, sending several files: the page's hidden fields, the files by control ID.</summary>
+        private static string PostFiles(HttpClient client, string path, string buttonId, Dictionary<string, byte[]> files)
+        {
+            var html = client.GetStringAsync(path).Result;
+            var content = new MultipartFormDataContent();
+            foreach (System.Text.RegularExpressions.Match input in System.Text.RegularExpressions.Regex.Matches(html, "<input type=\"hidden\" name=\"([^\"]*)\"[^>]*value=\"([^\"]*)\""))
+            {
+                content.Add(new StringContent(System.Web.HttpUtility.HtmlDecode(input.Groups[2].Value)), input.Groups[1].Value);
+            }
+            string NameOf(string id) => System.Text.RegularExpressions.Regex.Match(html, "name=\"([^\"]*\\$" + id + ")\"").Groups[1].Value;
+            content.Add(new StringContent("ok"), NameOf(buttonId));
+            foreach (var file in files)
+            {
+                content.Add(new ByteArrayContent(file.Value), NameOf(file.Key), file.Key + ".txt");
+            }
+            var response = client.PostAsync(path, content).Result;
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            return Site.Text(response);
+        }
+
         private static JObject Product(string code) => ImportTests.Data(Site.Scalar("select data from products where code = @c", new SqlParameter("@c", code)));
 
         private static int ProductId(string code) => (int)Site.Scalar("select id from products where code = @c", new SqlParameter("@c", code));
@@ -57,20 +77,24 @@ namespace WebSite.Tests
 
         private static byte[] Latin1(string text) => Encoding.GetEncoding(1252).GetBytes(text);
 
+        /// <summary>A file in the server's default encoding (Encoding.Default, UTF-8 under Mono), as the pages read some reports.</summary>
+        private static byte[] Default(string text) => Encoding.UTF8.GetBytes(text);
+
         // ---------- Avantage ----------
 
         [Fact]
         public void AvantageCustomersAreImportedFromTheReport()
         {
             var client = SignedIn();
-            string phone = Phone(), cell = Phone();
+            string phone = Phone(), cell = Phone(), number = _random.Next(100000, 999999).ToString();
             var report = "Avantage,,,\r\nListe générale des clients,,,\r\n"
-                + $"{phone},PIERRE LAVOIE {_tag} #12,12 rue Principale,(418) {cell.Substring(3)}\r\n"
+                + $"{phone},PIERRE LAVOIE {number} #12,12 rue Principale,(418) {cell.Substring(3)}\r\n"
                 + ",,Québec,\r\n";
-            var html = Post(client, "/admin/import/ImportAvantage.aspx", "cmdImportCustomer", "FileUploadCustomer", Latin1(report));
+            var html = Post(client, "/admin/import/ImportAvantage.aspx", "cmdImportCustomer", "FileUploadCustomer", Default(report));
             Assert.Contains("Nouveau: 1, existant: 0", html);
-            var customer = Customers(_tag).Single();
-            Assert.Equal("Pierre Lavoie", (string)customer["FirstName"]);
+            // The name comes in capitals, with a note after "#".
+            var customer = Customers(number).Single();
+            Assert.Equal("Pierre lavoie", (string)customer["FirstName"]);
             Assert.Equal(Util.PhoneNumberFormatting(phone), (string)customer["Phone"]);
             Assert.Equal(Util.PhoneNumberFormatting(cell.Substring(3)), (string)customer["Cell"]);
             Assert.Equal("12 rue Principale", (string)customer["Address1"]);
@@ -87,7 +111,7 @@ namespace WebSite.Tests
             var report = "Liste générale des clients,,,\r\n"
                 + $"1999999,Trop Court A{_tag},1 rue,\r\n"
                 + $"{known.Substring(3)},Déjà Connu B{_tag},2 rue,\r\n";
-            var html = Post(client, "/admin/import/ImportAvantage.aspx", "cmdImportCustomer", "FileUploadCustomer", Latin1(report));
+            var html = Post(client, "/admin/import/ImportAvantage.aspx", "cmdImportCustomer", "FileUploadCustomer", Default(report));
             Assert.Contains("rejected: 1999999", html);
             Assert.Contains("Nouveau: 0, existant: 1", html);
             Assert.Empty(Customers("A" + _tag));
@@ -106,7 +130,7 @@ namespace WebSite.Tests
                 + ",Stock actuel: 7,,,\r\n"
                 + $"AVK{_tag},Connu,Jardin {_tag},1,3\r\n"
                 + ",Stock actuel: 4,,,\r\n";
-            var html = Post(client, "/admin/import/ImportAvantage.aspx", "cmdImportProducts", "FileUploadProducts", Latin1(report));
+            var html = Post(client, "/admin/import/ImportAvantage.aspx", "cmdImportProducts", "FileUploadProducts", Default(report));
             Assert.Contains("Nouveau produit: 1. Existant: 1", html);
             var product = Product("AVN" + _tag);
             Assert.Equal("Pelle ronde", (string)product["TitleFr"]);
@@ -147,7 +171,7 @@ namespace WebSite.Tests
             Assert.Equal("Web", (string)paul["Source"]);
 
             // Again with the same e-mail under another name: the customer found by e-mail is updated.
-            Post(client, "/admin/import/ImportClientMultiLigne.aspx", "cmdImport", "FileUpload1", Latin1($"x\r\nNom\r\nMarie F{_tag},3 rue Trois,,Lévis,QC,G6V 1A1,,,{email},,Salon\r\n"));
+            Post(client, "/admin/import/ImportClientMultiLigne.aspx", "cmdImport", "FileUpload1", Latin1($"x,,,,,,,,,,\r\nNom,,,,,,,,,,\r\nMarie F{_tag},3 rue Trois,,Lévis,QC,G6V 1A1,,,{email},,Salon\r\n"));
             Assert.Empty(Customers("E" + _tag));
             Assert.Equal((int)marie["Id"], (int)Customers("F" + _tag).Single()["Id"]);
             Assert.Contains("Pas de fichier...", Post(client, "/admin/import/ImportClientMultiLigne.aspx", "cmdImport"));
@@ -264,6 +288,172 @@ namespace WebSite.Tests
                 File.Delete(json);
                 File.Delete(picture);
             }
+        }
+
+        // ---------- LPos ----------
+
+        private static string Column(string text, int width) => text.PadLeft(width).Substring(0, width);
+
+        [Fact]
+        public void LPosProductsPacksAndStockAreImportedFromItsThreeFiles()
+        {
+            var client = SignedIn();
+            var digits = _random.Next(10000000, 99999999).ToString();
+            string single = "71" + digits + "01", pack = "72" + digits + "02", known = "73" + digits + "03", child = "74" + digits + "04";
+            var idConsigne = _random.Next(100000, 999999);
+            var idKnown = InsertProduct(new { Code = "LK" + _tag, TitleFr = "Connu " + _tag, BarCode = known, TaxCode = 'S', Price = 2m });
+            var script = "barcode\tname\n"
+                + $"{single}\tBière {_tag}\t10\tBières {_tag}\t20\tBrasseur {_tag}\t341\tml\t{idConsigne}\tCons. 0.10\t1\t1.50\t2.99\tFalse\tFalse\n"
+                + $"00{pack}\tCaisse {_tag}\t10\tBières {_tag}\t20\tBrasseur {_tag}\t0\t\t0\t\t12\t24.00\t39.99\tTrue\tFalse\n"
+                + $"{known}\tAutre nom\t10\tBières {_tag}\t20\tBrasseur {_tag}\t0\t\t0\t\t1\t1\t1\tFalse\tFalse\n";
+            var parentChild = "LPos\r\nListe de PLU avec Parent-Enfant\r\n"
+                + new string(' ', 9) + "00" + pack + "  Caisse " + _tag + "\r\n\r\n"
+                + new string(' ', 62) + Column("12", 6) + new string(' ', 4) + "00" + child + "\r\n";
+            var stock = "LPos\r\nInventaire en main\r\n"
+                + (new string(' ', 8) + "00" + single + new string(' ', 5) + ("Bière " + _tag).PadRight(30) + new string(' ', 23) + Column("24", 6)).PadRight(120) + "\r\n"
+                + (new string(' ', 8) + "ZZ" + digits + "9999" + new string(' ', 5) + "Inconnu".PadRight(30) + new string(' ', 23) + Column("3", 6)).PadRight(120) + "\r\n";
+            var html = PostFiles(client, "/admin/import/ImportLPos.aspx", "cmdImport", new Dictionary<string, byte[]>
+            {
+                ["FileUploadDBScript"] = Encoding.UTF8.GetBytes(script),
+                ["fileUploadFichierParentEnfant"] = Latin1(parentChild),
+                ["FileUploadQty"] = Encoding.ASCII.GetBytes(stock),
+            });
+            Assert.Contains("Importation de l'inventaire avec -24 produits", html);
+            Assert.Contains("ZZ" + digits + "9999 Inconnu", html);
+
+            var beer = ImportTests.Rows("products").Single(p => (string)p["BarCode"] == single);
+            Assert.Equal("Bière " + _tag, (string)beer["TitleFr"]);
+            Assert.Equal("Z", (string)beer["TaxCode"]);
+            Assert.Equal(341m, (decimal)beer["Volume"]);
+            Assert.Equal(2.99m, (decimal)beer["Price"]);
+            Assert.Equal("Bières " + _tag, (string)ImportTests.Rows("category").Single(c => (int)c["Id"] == (int)beer["IdCategoryDefault"])["TitleFr"]);
+            Assert.Equal("Brasseur " + _tag, (string)ImportTests.Rows("category").Single(c => (int)c["Id"] == (int)beer["IdCategoryBrand"])["TitleFr"]);
+            var deposit = ImportTests.Rows("products").Single(p => (int?)p["IdReference"] == idConsigne);
+            Assert.Equal("Consigne 0.10", (string)deposit["TitleFr"]);
+            Assert.Equal(1m, (decimal)beer["SubItems"][((int)deposit["Id"]).ToString()]);
+            Assert.Equal(-24m, Convert.ToDecimal(Site.Scalar("select sum(Qty) from OrderLine where idProduct = @p", new SqlParameter("@p", (int)beer["Id"]))));
+
+            // The case: barcode without its leading zeros, cost for one unit of the case, federal tax only; its child made from it.
+            var caseOf12 = ImportTests.Rows("products").Single(p => (string)p["BarCode"] == pack);
+            Assert.Equal("F", (string)caseOf12["TaxCode"]);
+            Assert.Equal(2m, (decimal)caseOf12["CostMaterial"]);
+            Assert.Equal(12, (int)caseOf12["ReOrderGroupQty"]);
+            var childProduct = ImportTests.Rows("products").Single(p => (string)p["BarCode"] == child);
+            Assert.Equal(12m, (decimal)childProduct["Volume"]);
+            Assert.Equal((int)childProduct["Id"], (int)caseOf12["ReInventoryIdProduct"]);
+            Assert.Equal(12m, (decimal)caseOf12["ReInventoryQty"]);
+
+            // A product already there only gets its tax code.
+            var knownProduct = ImportTests.Data(Site.Scalar("select data from products where id = @id", new SqlParameter("@id", idKnown)));
+            Assert.Equal("Connu " + _tag, (string)knownProduct["TitleFr"]);
+            Assert.Equal("Z", (string)knownProduct["TaxCode"]);
+
+            Assert.Contains("Fichiers manquant", Post(client, "/admin/import/ImportLPos.aspx", "cmdImport"));
+        }
+
+        // ---------- SMS ----------
+
+        /// <summary>A row of an SMS report: the values at their columns, the others empty (22 columns).</summary>
+        private static string SmsRow(params (int Column, string Value)[] cells)
+        {
+            var row = new string[22];
+            foreach (var cell in cells)
+            {
+                row[cell.Column] = cell.Value;
+            }
+            return string.Join(",", row.Select(v => v ?? "")) + "\r\n";
+        }
+
+        [Fact]
+        public void SmsProductsInventoryAndSuppliersAreImportedFromItsReports()
+        {
+            var client = SignedIn();
+            var barcode = "6" + _random.Next(10000000, 99999999) + "123";
+            InsertProduct(new { Code = "SE-" + _tag, TitleFr = "Existant " + _tag, Price = 1m });
+            var products = SmsRow((0, "SMS")) + SmsRow((0, "Liste de prix avec coût par sous-département"))
+                + SmsRow((0, "Sousdépt:"), (2, "Vrac " + _tag))
+                + SmsRow((0, "SU " + _tag), (1, "RIZ BASMATI"), (9, "4.99"), (10, "0"), (16, "2024-03-01"), (21, "2.50"), (20, "1"))
+                + SmsRow((0, "SP " + _tag), (1, "FARINE 10 KG"), (8, "X"), (9, "19.99"), (10, "2.49"), (19, "1.10"), (20, "10"), (21, "11.00"))
+                + SmsRow((0, barcode), (1, "SEL"), (9, "1.50"), (20, "1"))
+                + SmsRow((0, "SE " + _tag), (1, "EXISTANT"), (9, "9"), (20, "1"));
+            var html = Post(client, "/admin/import/ImportSMS.aspx", "cmdImportProducts", "FileUploadProduct", Default(products));
+            Assert.Contains("Nouveau produit: 3. Existant: 1", html);
+            var unit = Product("SU-" + _tag);
+            Assert.Equal("Riz basmati", (string)unit["TitleFr"]);
+            Assert.Equal(4.99m, (decimal)unit["Price"]);
+            Assert.Equal(2.50m, (decimal)unit["CostMaterial"]);
+            Assert.Equal(new DateTime(2024, 3, 1), (DateTime)unit["DateCreated"]);
+            Assert.Equal("Vrac " + _tag, (string)ImportTests.Rows("category").Single(c => (int)c["Id"] == (int)unit["IdCategoryDefault"])["TitleFr"]);
+            // A code that reads as a barcode is the product's barcode.
+            Assert.Equal("Sel", (string)ImportTests.Rows("products").Single(p => (string)p["BarCode"] == barcode)["TitleFr"]);
+            // A bag of 10 kg: a product of the kilogram (its base price, its base cost) that the bag restocks by 10.
+            var bags = ImportTests.Rows("products").Where(p => (string)p["Code"] == "SP-" + _tag).ToList();
+            var kg = bags.Single(p => (decimal)p["Volume"] == 10m);
+            var bag = bags.Single(p => (int)p["Id"] != (int)kg["Id"]);
+            Assert.Equal(2.49m, (decimal)kg["Price"]);
+            Assert.Equal(1.10m, (decimal)kg["CostMaterial"]);
+            Assert.Equal(19.99m, (decimal)bag["Price"]);
+            Assert.Equal((int)kg["Id"], (int)bag["ReInventoryIdProduct"]);
+            Assert.Equal(10m, (decimal)bag["ReInventoryQty"]);
+            Assert.True((bool)bag["SaleByWeight"]);
+
+            var inventory = SmsRow((0, "Valeur d'inventaire")) + SmsRow((0, "SU-" + _tag), (6, "2"), (7, "3")) + SmsRow((0, "ZZ-" + _tag), (6, "1"), (7, "1"));
+            html = Post(client, "/admin/import/ImportSMS.aspx", "cmdImportInventory", "FileUploadInventory", Default(inventory));
+            Assert.Contains("Inventaire importé: 1. pas de changement: 0, Produits non trouvé: 1", html);
+            Assert.Equal(6m, (decimal)Product("SU-" + _tag)["Inventories"].First.First["Qty"]);
+
+            var suppliers = SmsRow((1, "Liste de prix par fournisseur")) + SmsRow((0, "Fourn.:"), (2, "Meunerie " + _tag)) + SmsRow((0, "SU " + _tag));
+            Post(client, "/admin/import/ImportSMS.aspx", "cmdImportSupplier", "FileUploadSupplier", Default(suppliers));
+            var supplier = ImportTests.Rows("category").Single(c => (string)c["TitleFr"] == "Meunerie " + _tag);
+            Assert.Equal((int)supplier["Id"], (int)Product("SU-" + _tag)["IdCategorySuppliers"][0]);
+
+            Assert.Contains("Le fichier doit contenir la ligne", Post(client, "/admin/import/ImportSMS.aspx", "cmdImportProducts", "FileUploadProduct", Default(SmsRow((0, "Autre rapport")))));
+        }
+        // ---------- Sage ----------
+
+        [Fact]
+        public void SageCustomersAreImportedUnlessTheirNameIsKnown()
+        {
+            var client = SignedIn();
+            Site.Insert("customer", JsonConvert.SerializeObject(new { FirstName = "Jean", LastName = "K" + _tag }));
+            string cell = Phone(), phone = Phone(), third = Phone();
+            var export = "Customers\r\n"
+                + "Customer,Contact 1,Add. 1 rue,Add. 1 rue 2,Add. 1 ville,Add. 1 province,Add. 1 pays,Code postal,Tél. 1,Tél. 2,Tél. 3,Courriel,Site web,# Compte clients\r\n"
+                + $"Boulangerie {_tag},Anne S{_tag},4 rue du Pain,,Québec,QC,Canada,G1A 1A1,{cell},{phone},{third},anne-{_tag}@example.com,https://pain.example.com,12\r\n"
+                + $",Jean K{_tag},1 rue,,Québec,QC,Canada,G1A 1A1,,,,,,13\r\n";
+            var html = Post(client, "/admin/import/ImportSage.aspx", "cmdImportClient", "FileUploadClient", Default(export));
+            Assert.Contains("Importation de 1 clients", html);
+            var anne = Customers("S" + _tag).Single();
+            Assert.Equal("Boulangerie " + _tag, (string)anne["Company"]);
+            Assert.Equal("4 rue du Pain", (string)anne["Address1"]);
+            Assert.Equal(Util.PhoneNumberFormatting(cell), (string)anne["Cell"]);
+            Assert.Equal(Util.PhoneNumberFormatting(phone), (string)anne["Phone"]);
+            // The third number, with no free slot left, goes to the notes.
+            Assert.Equal(Util.PhoneNumberFormatting(third), (string)anne["Notes"]);
+            Assert.Equal("https://pain.example.com", (string)anne["WebSite"]);
+            Assert.Single(Customers("K" + _tag));
+
+            Assert.Contains("il doit avoir le mots 'Customers'", Post(client, "/admin/import/ImportSage.aspx", "cmdImportClient", "FileUploadClient", Default("Clients\r\n")));
+        }
+
+        [Fact]
+        public void SageInventoryCreatesTheNewCodesAndSkipsMalformedLines()
+        {
+            var client = SignedIn();
+            InsertProduct(new { Code = "SK" + _tag, TitleFr = "Connu " + _tag, Price = 1m });
+            var export = "Inventory\r\n"
+                + "#,Description 2,Catégori 1,Catégori 2,Prix,,,,,,Description\r\n"
+                + $"SN{_tag},Soup,,,0.7,Supplémentaires,,EA,N/A,=D2/1.14975,Soupe\r\n"
+                + $"SK{_tag},Known,,,9,,,,,,Autre\r\n"
+                + $"SM{_tag},Short line\r\n";
+            var html = Post(client, "/admin/import/ImportSage.aspx", "cmdImportInventory", "FileUploadInventory", Default(export));
+            Assert.Contains("Importation de 1 produits", html);
+            var soup = Product("SN" + _tag);
+            Assert.Equal("Soupe", (string)soup["TitleFr"]);
+            Assert.Equal("Soup", (string)soup["TitleEn"]);
+            Assert.Equal(0.7m, (decimal)soup["Price"]);
+            Assert.Equal("Connu " + _tag, (string)Product("SK" + _tag)["TitleFr"]);
+            Assert.Null(Product("SM" + _tag));
         }
     }
 }

@@ -12,6 +12,9 @@ namespace Oblelor.Database
 
         public List<Store> ActiveStores => Find().Where(s => s.Enable).ToList();
 
+        /// <summary>The stores of that type.</summary>
+        public List<Store> Find(Store.StoreType type) => Find().Where(s => s.Type == type).ToList();
+
         /// <summary>The store's name; empty for none.</summary>
         public string GetStoreName(int idStore) => Cache(idStore)?.Name ?? "";
 

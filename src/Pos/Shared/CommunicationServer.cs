@@ -105,6 +105,22 @@ namespace Pos.Shared
             }
         }
 
+        /// <summary>The service of the path (WebSocketServerAdmin.Path: the admin pages); null while the server is not listening.</summary>
+        public WebSocketServiceHost Gethost(string path) => _server?.IsListening == true ? _server.WebSocketServices[path] : null;
+
+        /// <summary>Sends the message in JSON to every client connected to the service.</summary>
+        public void Broadcast(WebSocketServiceHost host, object message)
+        {
+            try
+            {
+                host?.Sessions.Broadcast(JsonConvert.SerializeObject(message));
+            }
+            catch (Exception ex)
+            {
+                ExceptionLog.Log("Broadcast", ex);
+            }
+        }
+
         public void NotifyChange(string type, int id)
         {
             try

@@ -84,6 +84,20 @@ namespace Pos.Shared
         public int IdReferrer { get; set; }
         public string Lang { get; set; }
         public string Company { get; set; }
+        /// <summary>The customer's web site.</summary>
+        public string WebSite { get; set; }
+
+        /// <summary>The name a customer of that contact and company goes by: the contact, with the company in parentheses; either alone when the other is blank.</summary>
+        public static string NameAndCompany(string company, string contact)
+        {
+            company = company?.Trim();
+            contact = contact?.Trim();
+            if (string.IsNullOrEmpty(company))
+            {
+                return contact ?? "";
+            }
+            return string.IsNullOrEmpty(contact) ? company : $"{contact} ({company})";
+        }
         /// <summary>The customer's credit note balance (negative: what they owe).</summary>
         public decimal Credit { get; set; }
         public string Carrier { get; set; }

@@ -122,7 +122,7 @@ namespace Pos.Shared
         public string PaymentMode { get; set; }
 
         /// <summary>What paid the order: the amount of each method, and the gift cards.</summary>
-        public Payments Payments { get; set; }
+        public Payments Payments { get; set; } = new Payments();
 
         /// <summary>Removes the lines with no quantity left; true when it removed any.</summary>
         public bool RemoveProductCantBeOrdered() => Lines.RemoveAll(l => l.Qty <= 0) > 0;
@@ -197,9 +197,43 @@ namespace Pos.Shared
         /// <summary>The orders sent by the customers that no store has served yet (status New).</summary>
         public static List<InternetOrder> FindReservations() => _table.FindByStatus(InternetOrderStatus.New);
 
+        /// <summary>Every order of the status.</summary>
+        public static List<InternetOrder> FindByStatus(InternetOrderStatus status) => _table.FindByStatus(status);
+
+        /// <summary>Gives each message or note without a tag its own, by which it can be deleted; true when one was given.</summary>
+        public bool EnsureAllMessagesOrNotesHaveTag()
+        {
+            var untagged = (MessagesOrNotes ?? new List<MessageOrNote>()).Where(m => string.IsNullOrEmpty(m.Tag)).ToList();
+            untagged.ForEach(m => m.Tag = Guid.NewGuid().ToString("N"));
+            return untagged.Count > 0;
+        }
+
         public bool IsAlreadyConfirmed() => Status != InternetOrderStatus.WaitingPayment;
 
         /// <summary>The billing address, the customer's when the order has none yet.</summary>
+        /// <summary>The order as a point-of-sale transaction (a sale, its lines at the order's prices and taxes, its payments), not saved.</summary>
+        public Transaction ToTransaction()
+        {
+            var transaction = new Transaction
+            {
+                Type = Type, IdCustomer = IdCustomer, IdStore = IdStore, IdInternetOrder = Id, IsWeb = SourceWeb, DateCreated = DateTime.Now,
+                DeliveryOption = Delivery, ShippingAddress = ShippingAddress, ShippingCost = ShippingCost, PreparationFee = PreparationFee,
+                GlobalDiscount = GlobalDiscount, AmountPayWithPoints = AmountPayWithPoints, Tax1 = Tax1, Tax2 = Tax2, Total = Total,
+                Payment = Payments ?? new Payments(), Notes = Notes,
+            };
+            foreach (var orderLine in Lines)
+            {
+                var line = transaction.AddLine(orderLine.Product, orderLine.Qty);
+                var tax = Tax.Cache(orderLine.Product?.TaxCode ?? Transaction.DefautTax);
+                line.UnitPrice = orderLine.UnitPrice;
+                line.UnitPriceOverrided = orderLine.UnitPriceOverrided;
+                line.SubTotal = orderLine.SubTotal;
+                line.Tax1 = Math.Round(line.SubTotal * (tax?.Rate1 ?? 0) / 100, 2);
+                line.Tax2 = Math.Round(line.SubTotal * (tax?.Rate2 ?? 0) / 100, 2);
+            }
+            return transaction;
+        }
+
         public Address GetBillingAddress() => BillingAddress ?? (BillingAddress = Customer?.GetBillingAddress() ?? new Address());
 
         public Address GetShippingAddress() => ShippingAddress ?? (ShippingAddress = new Address());

@@ -9,5 +9,7 @@ namespace Pos.Shared
         public bool IsCustomer { get; set; }
         /// <summary>An employee's note the customer may read.</summary>
         public bool IsVisibleToCustomer { get; set; }
+        /// <summary>Its own identifier on the order, by which it is deleted.</summary>
+        public string Tag { get; set; }
     }
 }

@@ -4,13 +4,13 @@ namespace Pos.Shared
     public enum PaymentMethod
     {
         None = 0,
-        Cash = 1, Comptant = Cash,
+        Cash = 1, Comptant = Cash, Unspecified = Cash,
         Cheque = 2,
         Debit = 3,
-        CreditCardVisa = 4,
+        CreditCardVisa = 4, MC_Visa = CreditCardVisa,
         CreditCardMasterCard = 5,
         CreditCardAmex = 6,
-        GiftCard = 7,
+        GiftCard = 7, GiftCard1 = GiftCard,
         PayPal = 8,
         InteracTransfer = 9,
         /// <summary>On the customer's account, paid later (net 30 days).</summary>
@@ -19,6 +19,20 @@ namespace Pos.Shared
         Generic1 = 11,
         Generic2 = 12,
         Hidden1 = 13,
+        /// <summary>The change given back.</summary>
+        Change = 14,
+        /// <summary>Money refunded by bank transfer.</summary>
+        BankTransfertOut = 15,
+        /// <summary>A gift card used on the web site.</summary>
+        Online_GiftCard = 16,
+        /// <summary>A security deposit paid on the web site.</summary>
+        Online_SecurityDeposit = 17,
+        /// <summary>A card at a terminal that doesn't tell debit from credit.</summary>
+        DebitOrCredit = 18,
+        /// <summary>Paid with loyalty points (the transaction's AmountPayWithPoints).</summary>
+        PointReward = 19,
+        /// <summary>The rounding of a cash total to 5 cents.</summary>
+        Rounding = 20,
         CreditNote = 21, CreditAndDebitNote = CreditNote,
     }
 }

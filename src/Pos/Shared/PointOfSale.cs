@@ -14,5 +14,13 @@ namespace Pos.Shared
 
         /// <summary>All the points of sale.</summary>
         public static List<PointOfSale> Find() => new DatabaseWithNotification<PointOfSale>("pos", CommunicationServer.Current).Find();
+
+        /// <summary>The points of sale of the store.</summary>
+        public static List<PointOfSale> Find(int idStore) => Find().FindAll(p => p.IdStore == idStore);
+
+        public static PointOfSale Select(int id) => new DatabaseWithNotification<PointOfSale>("pos", CommunicationServer.Current).Get(id);
+
+        /// <summary>The point of sale as the pages name it: its name and id; empty for none.</summary>
+        public static string POSToString(PointOfSale pos) => pos == null ? "" : $"{pos.Name} (#{pos.Id})";
     }
 }

@@ -103,6 +103,9 @@ namespace Pos.Shared
         [JsonIgnore]
         public string Title => English && !string.IsNullOrWhiteSpace(TitleEn) ? TitleEn : TitleFr;
 
+        /// <summary>The product as the admin's messages and logs name it.</summary>
+        public override string ToString() => Title;
+
         [JsonIgnore]
         public string Description => English && !string.IsNullOrWhiteSpace(DescriptionEn) ? DescriptionEn : DescriptionFr;
 
@@ -679,6 +682,17 @@ namespace Pos.Shared
         [JsonIgnore]
         public string CategoryBrandStr => CategoryBrand?.Title;
 
+        /// <summary>The title of its default category.</summary>
+        [JsonIgnore]
+        public string CategoryStr => IdCategoryDefault == 0 ? null : GlobalDb.DefaultNotNull.Categories.Cache(IdCategoryDefault)?.Title;
+
+        /// <summary>The transport part of the cost (CostShipping).</summary>
+        [JsonIgnore]
+        public decimal CostTransport => CostShipping;
+
+        /// <summary>The tax of its tax code.</summary>
+        public Tax GetTax() => Tax.Select(TaxCodeNotNull);
+
         [JsonIgnore]
         public string TitleFull => TitleWeb;
 
@@ -790,6 +804,8 @@ namespace Pos.Shared
         public string TextField2En { get; set; }
         public string TextField3Fr { get; set; }
         public string TextField3En { get; set; }
+        /// <summary>Units in the lot the product is ordered in (a case of 12); 0 for single units.</summary>
+        public int ReOrderGroupQty { get; set; }
         /// <summary>The reference unit of its bulk family, whose stock its sales take, and how many of that unit one of it holds; 0 for none.</summary>
         public int ReInventoryIdProduct { get; set; }
         public decimal ReInventoryQty { get; set; }
@@ -800,6 +816,10 @@ namespace Pos.Shared
 
         /// <summary>Told when BarcodeAdd or AddPicture change the product.</summary>
         public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
+
+        /// <summary>The code, else the barcode: the key some imports find products by.</summary>
+        [JsonIgnore]
+        public string CodeOrBarcode => string.IsNullOrWhiteSpace(Code) ? BarCode : Code;
 
         /// <summary>The barcodes of BarCode, which holds them separated by commas.</summary>
         [JsonIgnore]

@@ -7,7 +7,7 @@ namespace Pos.Shared
         HIDDEN = Hidden, Cache = Hidden,
         /// <summary>No longer bought from the supplier: sold while the inventory lasts.</summary>
         Disabled = 2,
-        GRATUIT = Disabled,
+        GRATUIT = Disabled, Desactife = Disabled,
         /// <summary>Not kept in inventory: ordered from the supplier for each sale.</summary>
         SpecialOrederOnly = 3,
         ON_ORDER = SpecialOrederOnly,

@@ -13,7 +13,8 @@ namespace Pos.Shared
 
         /// <summary>
         /// Describes each sent type to protobuf-net, with the classes its properties hold: their
-        /// public stored properties (not JsonIgnore) by name, numbered from 1.
+        /// public stored properties (not JsonIgnore, but for the lists kept in a table of their own
+        /// such as Transaction.Lines) by name, numbered from 1.
         /// </summary>
         public static void Startup()
         {
@@ -31,6 +32,8 @@ namespace Pos.Shared
             ProtoBuf.Serializer.Serialize(stream, list);
         }
 
+        private static bool IsList(Type type) => type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>);
+
         private static void Describe(Type type)
         {
             if (RuntimeTypeModel.Default.IsDefined(type))
@@ -39,10 +42,10 @@ namespace Pos.Shared
             }
             var meta = RuntimeTypeModel.Default.Add(type, false);
             var number = 1;
-            foreach (var property in type.GetProperties().Where(p => p.CanRead && p.CanWrite && !p.IsDefined(typeof(JsonIgnoreAttribute), true)).OrderBy(p => p.Name))
+            foreach (var property in type.GetProperties().Where(p => p.CanRead && p.CanWrite && (!p.IsDefined(typeof(JsonIgnoreAttribute), true) || IsList(p.PropertyType))).OrderBy(p => p.Name))
             {
                 meta.Add(number++, property.Name);
-                var held = property.PropertyType.IsGenericType && property.PropertyType.GetGenericTypeDefinition() == typeof(List<>)
+                var held = IsList(property.PropertyType)
                     ? property.PropertyType.GetGenericArguments()[0] : property.PropertyType;
                 if (held.IsClass && held != typeof(string))
                 {

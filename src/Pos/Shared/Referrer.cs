@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using Oblelor;
 using Oblelor.Database;
@@ -12,6 +13,12 @@ namespace Pos.Shared
 
         public string Code { get; set; }
         public string Name { get; set; }
+
+        public static List<Referrer> FindAll() => _table.Find();
+
+        public void Save() => _table.Upsert(this);
+
+        public void Delete() => _table.Delete(Id);
 
         public static Referrer Select(string code) =>
             _table.Find().FirstOrDefault(r => string.Equals(r.Code, code, StringComparison.OrdinalIgnoreCase));

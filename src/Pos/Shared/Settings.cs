@@ -289,6 +289,9 @@ namespace Pos.Shared
         /// <summary>The places customers may pick their order up besides the stores (a JSON list of names).</summary>
         public string[] DropLocations => JsonConvert.DeserializeObject<string[]>(Get("DropLocations") ?? "[]");
 
+        /// <summary>The store of this site: IdStoreDefault, under the name some pages use.</summary>
+        public int IdStore => IdStoreDefault;
+
         public int IdStoreDefault
         {
             get => GetInt("DefaultStore");

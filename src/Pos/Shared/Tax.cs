@@ -29,6 +29,10 @@ namespace Pos.Shared
         [Newtonsoft.Json.JsonIgnore]
         public decimal Tax2 => Rate2;
 
+        /// <summary>The federal and the provincial tax on the amount, to the cent.</summary>
+        public decimal Tax1For(decimal amount) => System.Math.Round(amount * Rate1 / 100, 2, System.MidpointRounding.AwayFromZero);
+        public decimal Tax2For(decimal amount) => System.Math.Round(amount * Rate2 / 100, 2, System.MidpointRounding.AwayFromZero);
+
         /// <summary>The tax of the code (Cache).</summary>
         public static Tax Select(char code) => Cache(code);
 
@@ -47,6 +51,9 @@ namespace Pos.Shared
                 _table.Upsert(tax);
             }
         }
+
+        /// <summary>The federal-only tax (code F); null when it does not exist.</summary>
+        public static Tax GetFederalOnlyTax() => Cache('F');
 
         /// <summary>The name of the tax code; the code itself when it does not exist.</summary>
         public static string GetTaxName(char code) => Cache(code)?.Name ?? code.ToString();

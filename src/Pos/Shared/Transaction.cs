@@ -43,7 +43,9 @@ namespace Pos.Shared
         public decimal Tax1 { get; set; }
         public decimal Tax2 { get; set; }
         public decimal Total { get; set; }
-        public Payments Payment { get; set; }
+        /// <summary>How it was paid; empty for a transaction saved without payment.</summary>
+        [JsonProperty(NullValueHandling = NullValueHandling.Ignore)]
+        public Payments Payment { get; set; } = new Payments();
 
         public Transaction()
         {
@@ -233,6 +235,14 @@ namespace Pos.Shared
         /// <summary>The transactions of the type made at the store since the date, the newest first.</summary>
         public static List<Transaction> FindSinceDate(DateTime since, TransactionType type, int idStore) =>
             Enumerable.Reverse(Find(0, new[] { idStore }, null, 0, 0, null, since, DateTime.MaxValue, 0, type, 0, TransactionSearchOptions.None)).ToList();
+
+        /// <summary>The transfers made from (included) to (excluded) by the store idStoreFrom to the store idStoreTo, with their lines.</summary>
+        public static List<Transaction> FindTransfer(DateTime from, DateTime to, int idStoreFrom, int idStoreTo)
+        {
+            var transfers = FindByDate(from, to, TransactionType.Transfer, new[] { idStoreFrom }).Where(t => t.IdStoreTransferTo == idStoreTo).ToList();
+            transfers.ForEach(t => t.LoadLines());
+            return transfers;
+        }
 
         /// <summary>All the transactions of the customer.</summary>
         public static List<Transaction> FindByCustomer(int idCustomer) =>

@@ -5,15 +5,15 @@ namespace Pos.Shared
     {
         None = 0,
         /// <summary>A sale to a customer (with its returns as negative lines).</summary>
-        Sales = 1, Sale = Sales, Invoice = Sales, Regular = Sales, Payment = Sales, Delivery = Sales,
+        Sales = 1, Sale = Sales, Invoice = Sales, Regular = Sales, Payment = Sales, Delivery = Sales, Receipt = Sales,
         /// <summary>Goods received at the store, from a supplier or from another store.</summary>
-        TransfertIn = 2, Entry = TransfertIn, Restock = TransfertIn, ReceptionMdse = TransfertIn,
+        TransfertIn = 2, Entry = TransfertIn, Restock = TransfertIn, ReceptionMdse = TransfertIn, Receive_Stock = TransfertIn,
         /// <summary>Goods sent to another store (IdStoreTransferTo).</summary>
         Transfer = 3,
         /// <summary>Money taken from or put in the cash drawer.</summary>
         PettyCash = 4,
         /// <summary>Inventory counted or adjusted by an employee.</summary>
-        Inventory = 5, INVENTORY = Inventory,
+        Inventory = 5, INVENTORY = Inventory, InventoryCount = Inventory, InventoryAdjToSet = Inventory,
         /// <summary>Goods ordered from a supplier.</summary>
         SupplierOrder = 6, PurchaseOrder = SupplierOrder,
         /// <summary>A sale made at a store for another store.</summary>

@@ -35,7 +35,7 @@ namespace WebSite.Admin.import
         {
             get
             {
-                return Server.MapPath($@"\app_data\{ImportFolder}");
+                return Server.MapPath($"~/App_Data/{ImportFolder}");
             }
         }
 
@@ -52,7 +52,7 @@ namespace WebSite.Admin.import
 
         protected void cmdImport_Click(object sender, EventArgs e)
         {
-            string folder = ImportPath + @"\album\";
+            string folder = Path.Combine(ImportPath, "album");
             if (!System.IO.Directory.Exists(folder))
             {
                 UserMessage.AddMessage(MsgCategory.Info, $"le répertoire albumn n'est pas présent");
@@ -101,7 +101,7 @@ namespace WebSite.Admin.import
                         {
                             product.IdCategoryDefault = cat.Id;
                         }
-                        string fullPathPicture = Server.MapPath("/app_data/" + picture.uri);
+                        string fullPathPicture = Server.MapPath("~/App_Data/" + picture.uri);
 
                         if (File.Exists(fullPathPicture))
                         {

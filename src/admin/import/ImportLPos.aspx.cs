@@ -118,8 +118,8 @@ namespace WebSite.Admin.import
                     product = new Pos.Shared.Product(true);
                     product.Barcodes = barcode;
                     product.TitleFr = name;
-                    product.IdCategoryDefault = ImportCategoryHelper.GetCategory(catDesc, Pos.Shared.CategoryType.Default, null);
-                    product.IdCategoryBrand = ImportCategoryHelper.GetCategory(brandDesc, Pos.Shared.CategoryType.Brand, null);
+                    product.IdCategoryDefault = ImportCategoryHelper.GetCategory(catDesc, CategoryType.Default, null);
+                    product.IdCategoryBrand = ImportCategoryHelper.GetCategory(brandDesc, CategoryType.Brand, null);
                     product.Volume = volume;
                     if (product.Volume > 0)
                     {

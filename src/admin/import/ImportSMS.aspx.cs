@@ -6,6 +6,7 @@ using System.Linq;
 using System.Text;
 using System.Web.UI;
 using System.Web.UI.WebControls;
+using Oblelor;
 using Oblelor.Database;
 using LumenWorks.Framework.IO.Csv;
 using Pos.Shared;

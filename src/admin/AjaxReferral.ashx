@@ -1,0 +1,1 @@
+<%@ WebHandler Language="C#" CodeBehind="AjaxReferral.ashx.cs" Class="WebSite.Admin.AjaxReferral" %>
