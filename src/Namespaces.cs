@@ -30,6 +30,7 @@ namespace WebSite.Admin.import { }
 namespace Common.Tasks { }
 namespace Oblelor.IO { }
 namespace Oblelor.Modules.MailChimp { }
+namespace Oblelor.Modules.Worker { }
 namespace WebSite.Fournisseur { }
 namespace Pos.Shared.BusinessRule { }
 namespace Pos.Admin.Api.Reports { }

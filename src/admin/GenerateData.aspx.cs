@@ -19,7 +19,7 @@ namespace WebSite.Admin
                                       PaymentMethod.Unspecified,
                                       PaymentMethod.MC_Visa,
                                       PaymentMethod.Debit,
-                                      PaymentMethod.GiftCard1};
+                                      PaymentMethod.GiftCard};
 
         private readonly char[] _postalCodeStart = { 'H', 'G', 'J' };
         private readonly string[] _phonePrefix = { "514", "450", "819", "418", "438" };
@@ -199,7 +199,7 @@ namespace WebSite.Admin
                 {
                     prod = _products[_rnd.Next(_products.Count)];
                     stock = prod.GetInventoryForStore(pos.IdStore);
-                    if (tryCount++ > 1000)
+                    if (tryCount++ > 100000)
                     {
                         gaveUp = true;
                         break;

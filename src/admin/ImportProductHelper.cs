@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using Oblelor;
@@ -35,12 +36,12 @@ namespace WebSite.Admin
             return new CodeBarcode { Code = code, Barcode = barcode };
         }
 
-        /// <summary>The category of that title (created when missing), or, with a sub-category name, that sub-category under it; null for a blank name.</summary>
-        public static Category GetCategoryOrCreated(string name, string subCategoryName)
+        /// <summary>The category of that title (created when missing), or, with a sub-category name, that sub-category under it; the root category for a blank name.</summary>
+        public static Category GetCategoryOrCreated(string name, string subCategoryName = null)
         {
             var id = ImportCategoryHelper.GetCategory(name, CategoryType.Category);
             id = ImportCategoryHelper.GetCategory(subCategoryName, CategoryType.Category, null, id);
-            return id == 0 ? null : GlobalDb.DefaultNotNull.Categories.Get(id);
+            return GlobalDb.DefaultNotNull.Categories.Get(id == 0 ? Oblelor.Database.DatabaseCategory.IdRoot : id);
         }
 
         /// <summary>The brand of that name (created when missing); null for a blank name.</summary>
@@ -66,6 +67,69 @@ namespace WebSite.Admin
             }
             products[0].GetInventoryForStore(idStore).Qty += difference;
             return new[] { products[0] };
+        }
+
+        /// <summary>
+        /// The attribute of that name and its value of that title (any case), created when missing
+        /// (through Oblelor.Import.ImportHelper), or with existingOnly null when either is missing;
+        /// null for a blank name or value.
+        /// </summary>
+        public static Tuple<Attribut, AttributValue> GetAttrib(string name, string value, bool existingOnly = false)
+        {
+            if (string.IsNullOrWhiteSpace(name) || string.IsNullOrWhiteSpace(value))
+            {
+                return null;
+            }
+            var db = GlobalDb.DefaultNotNull;
+            var attribut = db.Attributs.Find().FirstOrDefault(a => string.Equals(a.NameFr?.Trim(), name.Trim(), StringComparison.CurrentCultureIgnoreCase));
+            var attributValue = attribut?.Values.FirstOrDefault(v => string.Equals(v.TitleFr, value.Trim(), StringComparison.CurrentCultureIgnoreCase));
+            if (attributValue == null && !existingOnly)
+            {
+                // The helper adds the attribute and its value where missing as it sets them on a product.
+                var scratch = new Product();
+                var helper = new Oblelor.Import.ImportHelper(db);
+                helper.SetAttribut(scratch, name, value);
+                attribut = db.Attributs.Get(helper.GetAttributId(name));
+                var idValue = scratch.AttributeValues[attribut.Id].First();
+                attributValue = attribut.Values.First(v => v.Id == idValue);
+            }
+            return attributValue == null ? null : Tuple.Create(attribut, attributValue);
+        }
+
+        /// <summary>Downloads the image of the URL and adds it to the product's pictures; returns its id.</summary>
+        public static int AddImageToProduct(Product product, string url)
+        {
+            using (var client = new System.Net.WebClient())
+            {
+                var id = global::WebSite.ImageUpload.UploadImage(client.DownloadData(url));
+                product.AddPicture(id);
+                return id;
+            }
+        }
+
+        /// <summary>
+        /// Gives the product the value of the attribute of that name (through Oblelor.Import.ImportHelper,
+        /// which adds the attribute and the value when missing); a new attribute is a matrix one when isMatrix.
+        /// </summary>
+        public static void AddAttrib(Product product, string name, string value, bool isMatrix)
+        {
+            var helper = new Oblelor.Import.ImportHelper(GlobalDb.DefaultNotNull);
+            var existed = helper.GetAttribut(name) != null;
+            helper.SetAttribut(product, name, value);
+            var attribut = helper.GetAttribut(name);
+            if (!existed && attribut != null && attribut.IsMatrix != isMatrix)
+            {
+                attribut.IsMatrix = isMatrix;
+                GlobalDb.DefaultNotNull.Attributs.Upsert(attribut);
+            }
+        }
+
+        /// <summary>Adds the image file to the product's pictures; returns its id.</summary>
+        public static int AddImageToProductFromPath(Product product, string path)
+        {
+            var id = global::WebSite.ImageUpload.UploadImage(System.IO.File.ReadAllBytes(path));
+            product.AddPicture(id);
+            return id;
         }
 
         /// <summary>The unit a text names: kg, g, or units ("un", "unité"); Unknown for any other.</summary>

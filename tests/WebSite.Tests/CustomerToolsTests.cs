@@ -473,5 +473,59 @@ namespace WebSite.Tests
                     new SqlParameter("@d", Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(new Store { Name = "fermé " + _tag }))));
             }
         }
+
+        // --- 9. Transaction audit
+
+        /// <summary>A sale at the store on the day: one line of that subtotal, its taxes, paid in cash by that amount.</summary>
+        private static int Sale(int idStore, DateTime date, decimal subTotal, decimal tax1, decimal paid)
+        {
+            var data = JsonConvert.SerializeObject(new
+            {
+                Type = TransactionType.Sales, IdStore = idStore, DateCreated = date, Tax1 = tax1, Total = subTotal + tax1,
+                Payment = new { Amounts = new Dictionary<string, decimal> { ["Cash"] = paid } },
+            });
+            var id = Convert.ToInt32(Site.Scalar("insert into [order] (type, idStore, DateCreated, data) values (1, @s, @d, @data); select SCOPE_IDENTITY()",
+                new SqlParameter("@s", idStore), new SqlParameter("@d", date), new SqlParameter("@data", Encoding.UTF8.GetBytes(data))));
+            Site.Scalar("insert into OrderLine (idOrder, idProduct, Qty, UnitPrice, SubTotal, data) values (@o, 0, 1, @u, @u, @data)", new SqlParameter("@o", id), new SqlParameter("@u", subTotal),
+                new SqlParameter("@data", Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(new { IdProduct = 0, Qty = 1, UnitPrice = subTotal, SubTotal = subTotal, ProductCode = "X" }))));
+            return id;
+        }
+
+        [Fact]
+        public void AuditListsTheUnbalancedInvoicesOfADayWhoseReportDisagreesWithTheSales()
+        {
+            var idStore = Site.Insert("stores", JsonConvert.SerializeObject(new Store { Name = "Audit " + _tag, Enable = true }));
+            try
+            {
+                var day = DateTime.Today.AddDays(-1000 - new Random().Next(5000));
+                Sale(idStore, day.AddHours(10), 10m, 1.5m, 11.5m);
+                var admin = SignedIn(Permission.Administrator);
+                var url = $"/api/validate-transactions?from={day:yyyy-MM-dd}&to={day:yyyy-MM-dd}";
+                Assert.DoesNotContain(JArray.Parse(Body(admin.GetAsync(url).Result)), i => (int)i["T"]["IdStore"] == idStore);
+
+                var unbalanced = Sale(idStore, day.AddHours(11), 20m, 0m, 15m);
+                var issues = JArray.Parse(Body(admin.GetAsync(url).Result)).Where(i => (int)i["T"]["IdStore"] == idStore).ToList();
+                var issue = Assert.Single(issues);
+                Assert.Equal(unbalanced, (int)issue["T"]["Id"]);
+                Assert.Equal(20m, (decimal)issue["TotalDebit"]);
+                Assert.Equal(15m, (decimal)issue["TotalCredit"]);
+                Assert.Equal(5m, (decimal)issue["Difference"]);
+                Assert.StartsWith("/admin/Login.aspx", Site.Get(url).Headers.Location?.ToString());
+            }
+            finally
+            {
+                Site.Scalar("update stores set data = @d where id = @id", new SqlParameter("@id", idStore),
+                    new SqlParameter("@d", Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(new Store { Name = "fermé " + _tag }))));
+            }
+        }
+
+        // --- 10. Reservations
+
+        [Fact]
+        public void ReservationsPageOpensOnlyForAnAdministrator()
+        {
+            Assert.Contains("<h1>Réservations</h1>", Body(SignedIn(Permission.Administrator).GetAsync("/admin/reservations.aspx").Result));
+            Assert.StartsWith("/admin/Login.aspx", SignedIn(Permission.GeneralManagement).GetAsync("/admin/reservations.aspx").Result.Headers.Location?.ToString());
+        }
     }
 }

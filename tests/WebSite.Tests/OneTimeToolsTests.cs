@@ -157,7 +157,7 @@ namespace WebSite.Tests
             var byReferrer = Site.Insert("customer", JsonConvert.SerializeObject(new { FirstName = "Ref", LastName = _tag, IdReferrer = referrer, Credit = 10m }));
             Site.Scalar("insert into credit (IdCustomer, Amount, [Date]) values (@id, 10, getdate())", new SqlParameter("@id", byReferrer));
 
-            ImportCredits(client, $"Tel;Nom;Montant\n{cell.Substring(0, 3)}.{cell.Substring(3)};x;5\n#{referrer};y;25\n{Phone()};Zero {_tag};0\n");
+            ImportCredits(client, $"Tel;Nom;Montant\n{cell.Substring(0, 3)}.{cell.Substring(3)};x;5\nR-{referrer};y;25\n{Phone()};Zero {_tag};0\n");
             Assert.Equal(new[] { 5m }, Credits(byCell));
             Assert.Equal(new[] { 10m, 15m }, Credits(byReferrer));
             Assert.Equal(25m, (decimal)Row("customer", byReferrer)["Credit"]);
@@ -189,11 +189,14 @@ namespace WebSite.Tests
                     context.Response.Close();
                 }, null);
 
+                var logged = Site.Log("errors").Length;
                 var response = Post(client, "/admin/onetime/ImportProductGoDaddy.aspx", new Dictionary<string, string> { ["txtUrl"] = $"http://127.0.0.1:{port}/boutique" }, "cmdImport");
                 Assert.Equal(new[] { "/boutique" }, requested);
-                // The product API's address is fixed in the code (https://<id>.mysimplestore.com): here it can't be reached.
+                // The product API's address is fixed in the code (https://<id>.mysimplestore.com): here its name can't be resolved.
                 Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
-                Assert.Contains("shop" + _tag + ".mysimplestore.com", Site.Log("errors") + Site.Text(response));
+                var error = Site.Log("errors").Substring(logged);
+                Assert.Contains("NameResolutionFailure", error);
+                Assert.Contains("ImportProductGoDaddy.cmdImport_Click", error);
             }
         }
 

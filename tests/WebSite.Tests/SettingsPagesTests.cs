@@ -636,5 +636,74 @@ namespace WebSite.Tests
             Assert.Null(_copy.Get("EmployeesOnline", online));
             Assert.Equal(1, Convert.ToInt32(_copy.Scalar("select count(*) from Punchs where idEmployee = @e", new SqlParameter("@e", employee))));
         }
+            private int Version => Convert.ToInt32(_copy.Scalar("select [value] from settings where [key] = 'Version'"));
+
+        private static JArray ApplyAll(HttpClient client)
+        {
+            var response = client.PostAsync("/api/patch/apply", new StringContent("")).Result;
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            return JArray.Parse(response.Content.ReadAsStringAsync().Result);
+        }
+
+        [Fact]
+        public void PatchesTakeTheDatabaseAndTheServedFilesFromAnEarlierVersionTo548()
+        {
+            // The copy's files as an earlier version of the site had them: a robots.txt, a footer with the year in code.
+            var robots = Path.Combine(_copy.Folder, "src", "robots.txt");
+            File.WriteAllText(robots, "User-agent: *\nDisallow: /admin/\n");
+            var master = Path.Combine(_copy.Folder, "src", "fr", "MP.Master");
+            File.WriteAllText(master, File.ReadAllText(master).Replace("</body>", "<!-- © <%= DateTime.Today.Year %> TOUS DROITS RÉSERVÉS -->\n</body>"));
+            // The database taken back to 515: what the steps after it create taken away.
+            _copy.Scalar("drop table ApiKeys; drop table Roles; drop table Sessions; alter table OrderLine drop column Cost");
+
+            var client = _copy.SignedIn(Permission.Administrator);
+            Assert.Contains("Install patch #516", Site.Text(client.GetAsync("/admin/Patch.aspx?moveto=515").Result));
+            Assert.Equal(515, Version);
+
+            // The next step: robots.txt of the served copy gets the bots it bans.
+            var page = Site.Text(WebForm.Post(client, "/admin/Patch.aspx", new Dictionary<string, string>(), "cmdApplyUpdate"));
+            Assert.Contains("Robot PetalBot banni", page);
+            Assert.Contains("Install patch #517", page);
+            Assert.Equal(516, Version);
+            Assert.Contains("User-agent: Bytespider\nDisallow: /", File.ReadAllText(robots).Replace("\r\n", "\n"));
+
+            // Then every pending step, each with its result.
+            var steps = ApplyAll(client);
+            Assert.Equal(Enumerable.Range(516, 32), steps.Select(t => (int)t["PatchNumber"]));
+            Assert.All(steps, t => Assert.True((bool)t["Success"]));
+            Assert.Contains(steps, t => t["Messages"].Any(m => (string)m["Text"] == "Table des clés API"));
+            Assert.Equal(548, Version);
+            Assert.Equal(0, Convert.ToInt32(_copy.Scalar("select count(*) from ApiKeys")));
+            Assert.Equal(0, Convert.ToInt32(_copy.Scalar("select count(*) from Sessions")));
+            _copy.Scalar("select top 1 Cost from OrderLine");
+            Assert.Contains("Disallow: /fr/Listing.aspx\nDisallow: /en/Listing.aspx", File.ReadAllText(robots).Replace("\r\n", "\n"));
+            Assert.Contains("<!-- © <t>YearCurrent</t> <t>AllRightReserves</t> -->", File.ReadAllText(master));
+            Assert.DoesNotContain("Install patch", Site.Text(client.GetAsync("/admin/Patch.aspx").Result));
+
+            // The checkout's own files are untouched.
+            Assert.False(File.Exists(Path.Combine(Site.Root, "src", "robots.txt")));
+            Assert.DoesNotContain("YearCurrent", File.ReadAllText(Path.Combine(Site.Root, "src", "fr", "MP.Master")));
+        }
+
+        [Fact]
+        public void APatchStepThatFailsLeavesTheVersion()
+        {
+            var client = _copy.SignedIn(Permission.Administrator);
+            client.GetAsync("/admin/Patch.aspx?moveto=547").Wait();
+            Assert.Equal(547, Version);
+
+            // Step 548 creates ApiKeys, which this database holds already: it fails and the version stays.
+            var steps = ApplyAll(client);
+            Assert.Single(steps);
+            Assert.False((bool)steps[0]["Success"]);
+            Assert.Contains(steps[0]["Messages"], m => ((string)m["Title"] ?? "").Contains("Failed to install patch #547"));
+            Assert.Equal(547, Version);
+            Assert.Contains("Failed to install patch #548", Site.Text(WebForm.Post(client, "/admin/Patch.aspx", new Dictionary<string, string>(), "cmdApplyUpdate")));
+            Assert.Equal(547, Version);
+
+            _copy.Scalar("drop table ApiKeys");
+            Assert.True((bool)ApplyAll(client).Single()["Success"]);
+            Assert.Equal(548, Version);
+        }
     }
 }

@@ -179,14 +179,14 @@ namespace WebSite.Tests
 
         // ---------- Drupal site ----------
 
-        /// <summary>A few pages of a Drupal catalogue served on 127.0.0.1: a listing in two pages, product pages, a picture.</summary>
-        private sealed class DrupalSite : IDisposable
+        /// <summary>A few pages served on 127.0.0.1 (a Drupal catalogue, pictures) by their path and query.</summary>
+        private sealed class LocalSite : IDisposable
         {
             private readonly HttpListener _listener = new HttpListener();
             private readonly Dictionary<string, byte[]> _pages = new Dictionary<string, byte[]>();
             public readonly string Root;
 
-            public DrupalSite()
+            public LocalSite()
             {
                 var port = 20000 + new Random().Next(20000);
                 Root = $"http://127.0.0.1:{port}";
@@ -226,12 +226,12 @@ namespace WebSite.Tests
             + "<div class=\"views-field-field_photos_produit\"><div><ul><li><a href=\"#\"><img typeof=\"foaf:Image\" src=\"" + picture + "\"></a></li></ul></div></div></body></html>";
 
         [Fact]
-        public void DrupalSiteSetsDescriptionsAndPicturesOfKnownProducts()
+        public void LocalSiteSetsDescriptionsAndPicturesOfKnownProducts()
         {
             var client = SignedIn();
             var known = InsertProduct(new { Code = "DR" + _tag, TitleFr = "Drupal " + _tag, Price = 5m });
             var withPicture = InsertProduct(new { Code = "DP" + _tag, TitleFr = "Avec photo " + _tag, Price = 5m, PictureId = 1, Pictures = new[] { 1 } });
-            using (var site = new DrupalSite())
+            using (var site = new LocalSite())
             {
                 site.Add("/catalogue", "<html><body><ul><li class=\"pager-item\"><a href=\"/catalogue?page=1\">2</a></li></ul>"
                     + "<div class=\"views-field views-field-nothing\"><span><a href=\"/produit/1\">Un</a></span></div></body></html>");
@@ -454,6 +454,209 @@ namespace WebSite.Tests
             Assert.Equal(0.7m, (decimal)soup["Price"]);
             Assert.Equal("Connu " + _tag, (string)Product("SK" + _tag)["TitleFr"]);
             Assert.Null(Product("SM" + _tag));
+        }
+        // ---------- Shopify ----------
+
+        [Fact]
+        public void ShopifyProductsAreImportedWithTheirVariantsAndImages()
+        {
+            var client = SignedIn();
+            var barcode = "7" + _random.Next(10000000, 99999999) + "555";
+            const string Header = "Handle,Title,Body (HTML),Vendor,Type,Tags,Published,Option1 Name,Option1 Value,Option2 Name,Option2 Value,Option3 Name,Option3 Value,"
+                + "Variant SKU,Variant Inventory Qty,Variant Price,Variant Taxable,Variant Barcode,Image Src,Cost per item\r\n";
+            using (var site = new LocalSite())
+            {
+                site.Add("/chandail.png", Png);
+                var export = Header
+                    + $"chandail-{_tag},Chandail {_tag},<p>Doux</p>,Marque {_tag},,Hiver {_tag},TRUE,Taille {_tag},Petit,,,,,S1,3,25.00,TRUE,{barcode},{site.Root}/chandail.png,10.00\r\n"
+                    + $"chandail-{_tag},,,,,,,,Grand,,,,,S2,0,27.00,FALSE,,,11.00\r\n"
+                    + $"cache-{_tag},Caché {_tag},,,,,FALSE,Title,Default Title,,,,,S3,1,5.00,TRUE,,,1\r\n";
+                var html = Post(client, "/admin/import/ImportShopify.aspx", "cmdUpload", "fileUploadProduct", Encoding.UTF8.GetBytes(export),
+                    new Dictionary<string, string> { ["chkCreateProduct"] = "on", ["chkAddPhotos"] = "on" });
+                Assert.Contains("2 produit(s) sauvegardé. 0 produit(s) non importé", html);
+
+                // Imported again: each row finds its variant by handle and size, and nothing is created.
+                html = Post(client, "/admin/import/ImportShopify.aspx", "cmdUpload", "fileUploadProduct", Encoding.UTF8.GetBytes(export),
+                    new Dictionary<string, string> { ["chkCreateProduct"] = "on", ["chkAddPhotos"] = "on" });
+                Assert.Contains("0 produit(s) sauvegardé. 2 produit(s) non importé", html);
+            }
+            var variants = ImportTests.Rows("products").Where(p => (string)p["CodeRef"] == "chandail-" + _tag).OrderBy(p => (int)p["Id"]).ToList();
+            Assert.Equal(2, variants.Count);
+            Assert.All(variants, v => Assert.Equal("Chandail " + _tag, (string)v["TitleFr"]));
+            Assert.Equal("<p>Doux</p>", (string)variants[1]["DescriptionFr"]);
+            Assert.Equal(25m, (decimal)variants[0]["Price"]);
+            Assert.Equal(10m, (decimal)variants[0]["CostMaterial"]);
+            Assert.Equal(barcode, (string)variants[0]["BarCode"]);
+            Assert.Equal(3m, (decimal)variants[0]["Inventories"]["1"]["Qty"]);
+            Assert.Equal(27m, (decimal)variants[1]["Price"]);
+            Assert.Equal("Z", (string)variants[1]["TaxCode"]);
+            Assert.Equal(Png, (byte[])Site.Scalar("select data from images where id = @id", new SqlParameter("@id", (int)variants[0]["PictureId"])));
+            Assert.Equal("Marque " + _tag, (string)ImportTests.Rows("category").Single(c => (int)c["Id"] == (int)variants[0]["IdCategoryBrand"])["TitleFr"]);
+            Assert.Equal("Hiver " + _tag, (string)ImportTests.Rows("category").Single(c => (int)c["Id"] == (int)variants[0]["IdCategoryDefault"])["TitleFr"]);
+            // The size of each variant: the option name of the first row carries over to the next.
+            var size = ImportTests.Rows("attributs").Single(a => (string)a["NameFr"] == "Taille " + _tag);
+            List<string> SizesOf(JObject variant) => variant["AttributeValues"][(string)size["Id"]].Select(id => (string)size["Values"].Single(v => (int)v["Id"] == (int)id)["TitleFr"]).ToList();
+            Assert.Equal(new[] { "Petit" }, SizesOf(variants[0]));
+            Assert.Contains("Grand", SizesOf(variants[1]));
+            // Not published: left out.
+            Assert.DoesNotContain(ImportTests.Rows("products"), p => (string)p["CodeRef"] == "cache-" + _tag);
+            Assert.Contains("Pas de fichier...", Post(client, "/admin/import/ImportShopify.aspx", "cmdUpload"));
+        }
+        [Fact]
+        public void ShopifyPelvilorEnrichesTheProductsItFinds()
+        {
+            var client = SignedIn();
+            if (!ImportTests.Rows("attributs").Any(a => (string)a["NameFr"] == "Format"))
+            {
+                Site.Insert("attributs", JsonConvert.SerializeObject(new { NameFr = "Format", Values = new object[0] }));
+            }
+            var barcode = "8" + _random.Next(10000000, 99999999) + "777";
+            var id = InsertProduct(new { Code = "PV" + _tag, TitleFr = "Tisane " + _tag, BarCode = barcode, Price = 6m, IdCategoryDefault = 1, IdCategories = new[] { 1 } });
+            using (var site = new LocalSite())
+            {
+                site.Add("/tisane.png", Png);
+                var export = "Handle,Title,Body (HTML),Vendor,Type,Tags,Published,Option1 Name,Option1 Value,Option2 Name,Option2 Value,Option3 Name,Option3 Value,Variant Barcode,Image Src\r\n"
+                    + $"tisane-{_tag},Tisane,,Herboriste {_tag},100 g {_tag},\"Tisanes {_tag}, Bio {_tag}\",TRUE,Title,Default Title,,,,,{barcode},{site.Root}/tisane.png\r\n"
+                    + $"inconnu-{_tag},Inconnu {_tag},,,,,TRUE,,,,,,,99{barcode},\r\n";
+                var html = Post(client, "/admin/import/ImportShopifyPelvilor.aspx", "cmdUpload", "fileUploadProduct", Encoding.UTF8.GetBytes(export));
+                Assert.Contains("1 produit(s) sauvegardé. 1 produit(s) non importé", html);
+                Assert.Contains($"99{barcode} Inconnu {_tag}", html);
+            }
+            var product = ImportTests.Data(Site.Scalar("select data from products where id = @id", new SqlParameter("@id", id)));
+            var categories = ImportTests.Rows("category");
+            string TitleOf(JToken idCategory) => (string)categories.Single(c => (int)c["Id"] == (int)idCategory)["TitleFr"];
+            Assert.Equal("Herboriste " + _tag, TitleOf(product["IdCategoryBrand"]));
+            Assert.Equal("Tisanes " + _tag, TitleOf(product["IdCategoryDefault"]));
+            Assert.Equal(new[] { "Bio " + _tag, "Tisanes " + _tag }, product["IdCategories"].Select(TitleOf).OrderBy(t => t));
+            var format = ImportTests.Rows("attributs").First(a => (string)a["NameFr"] == "Format");
+            Assert.Equal("100 g " + _tag, (string)format["Values"].Single(v => (int)v["Id"] == (int)product["AttributeValues"][(string)format["Id"]][0])["TitleFr"]);
+            Assert.Equal(Png, (byte[])Site.Scalar("select data from images where id = @id", new SqlParameter("@id", (int)product["PictureId"])));
+            Assert.Equal("Tisane " + _tag, (string)product["TitleFr"]);
+        }
+        // ---------- Snipcart ----------
+
+        [Fact]
+        public void SnipcartProductsAreImportedWithAProductPerFormat()
+        {
+            var client = SignedIn();
+            var folder = Path.Combine(Site.Root, "src", "App_Data", "import", "snipcart", "images");
+            Directory.CreateDirectory(folder);
+            var picture = Path.Combine(folder, _tag + ".png");
+            File.WriteAllBytes(picture, Png);
+            var json = JsonConvert.SerializeObject(new object[]
+            {
+                new
+                {
+                    id = "SC" + _tag, title = "Miel " + _tag, image = "/" + _tag + ".png", description = "Miel de fleurs", category = "Miels " + _tag, supplier = "Rucher " + _tag, taxable = false,
+                    variants = new object[] { new { format = "250 g", price = "8.50" }, new { format = (string)null, price = "1" }, new { format = "500 g", price = "15" } },
+                },
+                new { id = "SS" + _tag, title = "Cire " + _tag, description = "Bloc", image = "/../../../Web.config" },
+            });
+            try
+            {
+                var html = Post(client, "/admin/import/ImportSnipCart.aspx", "cmdImport", "FileUpload1", Encoding.UTF8.GetBytes(json));
+                Assert.Contains("3 produit sauvegardé", html);
+                Assert.Contains("Chemin d'image invalide", html);
+            }
+            finally
+            {
+                File.Delete(picture);
+            }
+            var small = Product($"SC{_tag}-1");
+            var large = Product($"SC{_tag}-2");
+            Assert.Equal(8.50m, (decimal)small["Price"]);
+            Assert.Equal(15m, (decimal)large["Price"]);
+            Assert.Equal("Miel " + _tag, (string)large["TitleFr"]);
+            Assert.Equal("Miel de fleurs", (string)small["DescriptionFr"]);
+            Assert.Equal("Miels " + _tag, (string)ImportTests.Rows("category").Single(c => (int)c["Id"] == (int)small["IdCategoryDefault"])["TitleFr"]);
+            Assert.Equal("Rucher " + _tag, (string)ImportTests.Rows("category").Single(c => (int)c["Id"] == (int)small["IdCategoryBrand"])["TitleFr"]);
+            Assert.Equal(Png, (byte[])Site.Scalar("select data from images where id = @id", new SqlParameter("@id", (int)small["PictureId"])));
+            var format = ImportTests.Rows("attributs").First(a => (string)a["NameFr"] == "Format");
+            Assert.Equal("500 g", (string)format["Values"].Single(v => (int)v["Id"] == (int)large["AttributeValues"][(string)format["Id"]][0])["TitleFr"]);
+            // Without variants: one product of the id, at price 0.
+            var wax = Product("SS" + _tag);
+            Assert.Equal(0m, (decimal)wax["Price"]);
+            Assert.Equal(0, (int)wax["PictureId"]);
+            Assert.Contains("Fichier manquant", Post(client, "/admin/import/ImportSnipCart.aspx", "cmdImport"));
+        }
+        // ---------- Square ----------
+
+        [Fact]
+        public void SquareItemLibraryIsImportedAndItsStockAdjusted()
+        {
+            var client = SignedIn();
+            string token1 = "T1" + _tag, token2 = "T2" + _tag;
+            var header = "Token,Item Name,Description,Category,SKU,Price,Tax - TPS (5%),Tax - TVQ (9.975%),Current Quantity Boutique\r\n";
+            var export = header
+                + $"{token1},Savon {_tag},Savon doux,Soins {_tag},S{_tag},4.50,Y,Y,5\r\n"
+                + $"{token2},Savon lavande {_tag},,Soins {_tag},L{_tag},5.00,N,N,0\r\n";
+            var html = Post(client, "/admin/import/ImportSquare.aspx", "cmdImport", "FileUploadImport", Encoding.UTF8.GetBytes(export));
+            Assert.Contains("Sauvegarde de 2 produits", html);
+            var soap = ImportTests.Rows("products").Single(p => (string)p["CodeRef"] == token1);
+            var lavender = ImportTests.Rows("products").Single(p => (string)p["CodeRef"] == token2);
+            Assert.Equal(4.50m, (decimal)soap["Price"]);
+            Assert.Equal("S" + _tag, (string)soap["BarCode"]);
+            Assert.Equal("S", (string)soap["TaxCode"]);
+            Assert.Equal("Z", (string)lavender["TaxCode"]);
+            // An empty description is the row before's.
+            Assert.Equal("Savon doux", (string)lavender["DescriptionFr"]);
+            Assert.Equal("Soins " + _tag, (string)ImportTests.Rows("category").Single(c => (int)c["Id"] == (int)soap["IdCategoryDefault"])["TitleFr"]);
+            // The stock of the file against the product's (0): one adjustment of -5.
+            Assert.Equal(-5m, Convert.ToDecimal(Site.Scalar("select sum(Qty) from OrderLine where idProduct = @p", new SqlParameter("@p", (int)soap["Id"]))));
+
+            // Imported again: the same products (by token), updated.
+            Post(client, "/admin/import/ImportSquare.aspx", "cmdImport", "FileUploadImport", Encoding.UTF8.GetBytes(header + $"{token1},Savon {_tag},Savon doux,Soins {_tag},S{_tag},4.75,Y,Y,5\r\n"));
+            Assert.Equal(4.75m, (decimal)ImportTests.Rows("products").Single(p => (string)p["CodeRef"] == token1)["Price"]);
+            Assert.Contains("Pas de fichier", Post(client, "/admin/import/ImportSquare.aspx", "cmdImport"));
+        }
+
+        [Fact]
+        public void SquareApiImportCreatesProductsWithPictureAndStockFromTheStandIn()
+        {
+            var client = SignedIn();
+            using (var site = new LocalSite())
+            {
+                site.Add("/bougie.png", Png);
+                var catalog = new
+                {
+                    objects = new object[]
+                    {
+                        new { type = "IMAGE", id = "IMG" + _tag, image_data = new { url = site.Root + "/bougie.png" } },
+                        new
+                        {
+                            type = "ITEM", id = "IT" + _tag,
+                            item_data = new
+                            {
+                                name = "Bougie " + _tag, description = "Cire d'abeille", image_ids = new[] { "IMG" + _tag },
+                                variations = new object[]
+                                {
+                                    new { type = "ITEM_VARIATION", id = "V1" + _tag, item_variation_data = new { name = "Petite", sku = "B1" + _tag, price_money = new { amount = 1200, currency = "CAD" } } },
+                                    new { type = "ITEM_VARIATION", id = "V2" + _tag, item_variation_data = new { name = "Grande", sku = "B2" + _tag, price_money = new { amount = 2500, currency = "CAD" } } },
+                                },
+                            },
+                        },
+                    },
+                    counts = new object[] { new { catalog_object_id = "V1" + _tag, state = "IN_STOCK", quantity = "7" } },
+                };
+                using (var standIn = new HttpClient())
+                {
+                    Assert.True(standIn.PutAsync("http://127.0.0.1:8194/stand-in/catalog", new StringContent(JsonConvert.SerializeObject(catalog))).Result.IsSuccessStatusCode);
+                }
+                var html = Post(client, "/admin/import/ImportSquare.aspx", "cmdImportViaApiKey", fields: new Dictionary<string, string>
+                {
+                    ["txtSquareApikey"] = "EAAA-stand-in", ["chkImportNew"] = "on", ["chkImportPhotos"] = "on", ["chkImportInventory"] = "on",
+                });
+                Assert.Contains("produit(s) créé(s)", html);
+            }
+            var small = ImportTests.Rows("products").Single(p => (string)p["CodeRef"] == "V1" + _tag);
+            var large = ImportTests.Rows("products").Single(p => (string)p["CodeRef"] == "V2" + _tag);
+            Assert.Equal("Bougie " + _tag + " Petite", (string)small["TitleFr"]);
+            Assert.Equal(12m, (decimal)small["Price"]);
+            Assert.Equal(25m, (decimal)large["Price"]);
+            Assert.Equal("B2" + _tag, (string)large["BarCode"]);
+            Assert.Equal("Cire d'abeille", (string)large["DescriptionFr"]);
+            Assert.Equal(7m, (decimal)small["Inventories"].First.First["Qty"]);
+            Assert.Equal(Png, (byte[])Site.Scalar("select data from images where id = @id", new SqlParameter("@id", (int)small["PictureId"])));
         }
     }
 }

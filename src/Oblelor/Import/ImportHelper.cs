@@ -32,6 +32,10 @@ namespace Oblelor.Import
             }
         }
 
+        /// <summary>The attribute of that name (any case); null when there is none.</summary>
+        public Attribut GetAttribut(string name) =>
+            !string.IsNullOrWhiteSpace(name) && ByName.TryGetValue(name.Trim(), out var attribut) ? attribut : null;
+
         /// <summary>The id of the attribute of that name, created (a matrix attribute, shown last) when missing; 0 for no name.</summary>
         public int GetAttributId(string name)
         {

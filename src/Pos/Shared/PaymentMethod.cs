@@ -10,7 +10,7 @@ namespace Pos.Shared
         CreditCardVisa = 4, MC_Visa = CreditCardVisa,
         CreditCardMasterCard = 5,
         CreditCardAmex = 6,
-        GiftCard = 7, GiftCard1 = GiftCard,
+        GiftCard = 7,
         PayPal = 8,
         InteracTransfer = 9,
         /// <summary>On the customer's account, paid later (net 30 days).</summary>

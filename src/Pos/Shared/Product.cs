@@ -817,6 +817,13 @@ namespace Pos.Shared
         /// <summary>Told when BarcodeAdd or AddPicture change the product.</summary>
         public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
 
+        /// <summary>IdCategories, under the name some imports use.</summary>
+        [JsonIgnore]
+        public HashSet<int> IdCategoryDefaultComplete => IdCategories;
+
+        /// <summary>The product's key in the system it was imported from (a Shopify handle, a Square token).</summary>
+        public string CodeRef { get; set; }
+
         /// <summary>The code, else the barcode: the key some imports find products by.</summary>
         [JsonIgnore]
         public string CodeOrBarcode => string.IsNullOrWhiteSpace(Code) ? BarCode : Code;

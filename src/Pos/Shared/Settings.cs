@@ -269,6 +269,10 @@ namespace Pos.Shared
         public bool EnableExpirationPerStore => GetBool("EnableExpirationPerStore");
 
         // The MySQL database that the imports read (admin/import/MySqlHelper), kept private.
+        /// <summary>The access token of the shop's Square account (admin/import/ImportSquare.aspx); private setting _SquareApiKey.</summary>
+        public string SquareApiKey { get => GetPrivate("SquareApiKey"); set => Update("_SquareApiKey", value); }
+        /// <summary>The address of the Square API: private setting _SquareApiUrl, by default the Square stand-in (stubs/Square) on 127.0.0.1:8194.</summary>
+        public string SquareApiUrl => GetPrivate("SquareApiUrl") ?? "http://127.0.0.1:8194/";
         public string MySqlDatabase { get => GetPrivate("MySqlDatabase"); set => Update("_MySqlDatabase", value); }
         public string MySqlUsername { get => GetPrivate("MySqlUsername"); set => Update("_MySqlUsername", value); }
         public string MySqlPassword { get => GetPrivate("MySqlPassword"); set => Update("_MySqlPassword", value); }

@@ -98,6 +98,19 @@ namespace Pos.Shared
             {
                 Ext = new TransactionExt();
             }
+            Ext.GiftCardSold = Lines.Where(l => l.Product?.IsGiftCard == true).Sum(l => l.SubTotal);
+            Ext.SecurityDepositSold = Lines.Where(l => l.ProductCode == "DepotSecurite" && l.Qty > 0).Sum(l => l.SubTotal);
+        }
+
+        /// <summary>Sales without taxes nor gift cards and security deposits, with the shipping and preparation fees, less the points used (as the sales report counts them).</summary>
+        [JsonIgnore]
+        public decimal NetSales
+        {
+            get
+            {
+                EnsureExtCalculated();
+                return SubTotalItemNoGiftCardNoSecurityDeposit - AmountPayWithPoints + PreparationFee + ShippingCost;
+            }
         }
 
         /// <summary>The employee who served, as the receipt names them.</summary>

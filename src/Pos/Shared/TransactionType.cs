@@ -27,7 +27,7 @@ namespace Pos.Shared
         /// <summary>A change of the products' cost.</summary>
         CostChange = 11,
         /// <summary>Inventory changed by a quantity (the inventory audit starts counting anew after it).</summary>
-        Adjust = 12,
+        Adjust = 12, Withdrawal = Adjust,
         /// <summary>A return the customer brought back, not put back in inventory.</summary>
         ReturnTaken = 13, CustomerRefund = ReturnTaken,
         /// <summary>A production finished: the products made are counted anew (the inventory replay starts from 0 after it).</summary>

@@ -22,7 +22,7 @@ namespace WebSite.Admin.onetime
 
         protected void Page_Load(object sender, EventArgs e)
         {
-            using (StreamReader reader = File.OpenText(Server.MapPath("/app_data/product.json")))
+            using (StreamReader reader = File.OpenText(Server.MapPath("/App_Data/product.json")))
             {
                 foreach(var c in Db.Categories.Find())
                 {
@@ -32,7 +32,7 @@ namespace WebSite.Admin.onetime
                 foreach(Oblelor.Attribut attrib in db.Attributs.Find())
                 {
                     _attribDisplayOrder = Math.Max(_attribDisplayOrder, attrib.DisplayOrder);
-                    _attributesCache.Add(attrib.NameFr, attrib);
+                    _attributesCache[attrib.NameFr ?? ""] = attrib;
                 }
                 _attribDisplayOrder++;
 

@@ -6,7 +6,7 @@ namespace Oblelor.Admin.Api.Reports
         Today,
         ThisMonth, Month = ThisMonth,
         /// <summary>Yesterday.</summary>
-        LastDay,
+        LastDay, FromYesterday = LastDay,
         /// <summary>The current week, from its first day (setting ReportStartOfWeek).</summary>
         ThisWeek, Week = ThisWeek,
         /// <summary>The whole week before the current one.</summary>
