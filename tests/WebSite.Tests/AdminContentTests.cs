@@ -400,7 +400,7 @@ namespace WebSite.Tests
             var page = SignedIn(Permission.ALLOW_CONFIG).GetAsync("/admin/StickerEditor/StickerEditorPage.aspx").Result.Content.ReadAsStringAsync().Result;
             string Variable(string name) => Regex.Match(page, "var " + name + " = (.*?);(var |//)").Groups[1].Value;
 
-            Assert.Contains("{\"Name\":\"Étiquette " + _key + "\",\"Id\":" + sticker + "}", Variable("_stickers"));
+            Assert.Matches("\"Name\":\"Étiquette " + _key + "\"[^}]*\"Id\":" + sticker + "}", Variable("_stickers"));
             Assert.Contains("Générale " + _key, Variable("_taxes"));
             Assert.DoesNotContain("Régionale " + _key, Variable("_taxes"));
             Assert.Contains("{\"Id\":0,\"Name\":\"original\"}", Variable("_bulkUnitInfos"));

@@ -1,3 +1,4 @@
+using System;
 using System.Data.SqlClient;
 using System.Linq;
 using System.Net;
@@ -134,14 +135,15 @@ namespace WebSite.Tests
             var idCustomer = Site.Insert("customer", "{\"Email\":\"cart@example.com\"}");
             var idCart = Site.Insert("InternetOrder", "{\"IdCustomer\":" + idCustomer + ",\"Lines\":[{\"IdProduct\":" + idProduct + ",\"Qty\":2}]}");
             Site.Scalar("update InternetOrder set Status = 0, IdCustomer = @c where id = @id", new SqlParameter("@c", idCustomer), new SqlParameter("@id", idCart));
-            var idReferrer = Site.Insert("referrers", "{\"Code\":\"partenaire\",\"Name\":\"Partenaire\"}");
+            var code = "partenaire" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            var idReferrer = Site.Insert("referrers", "{\"Code\":\"" + code + "\",\"Name\":\"Partenaire\"}");
 
             var cookies = new CookieContainer();
             cookies.Add(new System.Uri(Site.Url), new Cookie("ido", idCart.ToString()));
-            var info = Site.Get("/ajax/loginStatus.axd?ref=partenaire", cookies).Content.ReadAsStringAsync().Result;
+            var info = Site.Get("/ajax/loginStatus.axd?ref=" + code, cookies).Content.ReadAsStringAsync().Result;
 
             Assert.Contains("\"NbItems\":2", info);
-            Assert.Equal(idReferrer, Site.Count("select IdReferrer from ReferrerActions where Type = 0"));
+            Assert.Equal(1, Site.Count("select count(*) from ReferrerActions where Type = 0 and IdReferrer = @r", new SqlParameter("@r", idReferrer)));
             Assert.Contains("\"IdReferrer\":" + idReferrer, Encoding.UTF8.GetString((byte[])Site.Scalar("select data from InternetOrder where id = @id", new SqlParameter("@id", idCart))));
 
             var byCustomer = new CookieContainer();

@@ -288,7 +288,7 @@ namespace WebSite.Tests
             values.AddRange(inputs.Where(t => Attr(t, "type") == "text").Select((t, n) => new KeyValuePair<string, string>(Attr(t, "name"), texts[n])));
             var clicked = inputs.First(t => Attr(t, "value") == button);
             var postBack = Regex.Match(Attr(clicked, "onclick") ?? "", "__doPostBack\\('([^']*)','([^']*)'\\)");
-            if (postBack.Success)
+            if (postBack.Success && postBack.Groups[1].Value != Attr(clicked, "name"))
             {
                 values.RemoveAll(v => v.Key == "__EVENTTARGET" || v.Key == "__EVENTARGUMENT");
                 values.Add(new KeyValuePair<string, string>("__EVENTTARGET", postBack.Groups[1].Value));
@@ -326,8 +326,9 @@ namespace WebSite.Tests
             Assert.True((int)Site.Client(new CookieContainer()).GetAsync("/?ref=" + code).Result.StatusCode < 400);
             Assert.Equal(1, Site.Count("select count(*) from ReferrerActions where IdReferrer = @r", new SqlParameter("@r", id)));
 
-            var renamed = PostBack(client, path, saved, GridRow(PostBack(client, path, saved, GridRow(saved, code), "Modifier"), code), "Enregistrer", code, "Renommé " + _tag);
-            Assert.Contains("Renommé " + _tag, renamed);
+            var edited = PostBack(client, path, saved, GridRow(saved, code), "Modifier");
+            var renamed = PostBack(client, path, edited, GridRow(edited, code), "Enregistrer", code, "Renommé " + _tag);
+            Assert.Contains("Renommé " + _tag, System.Web.HttpUtility.HtmlDecode(renamed));
             var page = Html(client, path);
             Assert.DoesNotContain(code, PostBack(client, path, page, GridRow(page, code), "Supprimer"));
             Assert.Equal(0, Site.Count("select count(*) from referrers where id = @id", new SqlParameter("@id", id)));
