@@ -51,17 +51,6 @@ namespace WebSite.Tests
             _key = settings.Key;
         }
 
-        /// <summary>A signed-in employee with these permissions (and a client signed in with none, to be refused).</summary>
-        private HttpClient SignedIn(Permission permissions)
-        {
-            var name = "contenu-" + Guid.NewGuid().ToString("N").Substring(0, 8);
-            Site.Insert("Employees", $"{{\"Username\":\"{name}\",\"PasswordEncrypted\":\"{Employee.ComputeMd5WithSeed(name)}\",\"Permissions\":{(long)permissions}}}");
-            var client = Site.Client(new CookieContainer());
-            var response = WebForm.Post(client, "/admin/Login.aspx?ReturnUrl=%2fadmin%2fDefault.aspx", new Dictionary<string, string> { ["txtPassword"] = name }, "cmdConnect");
-            Assert.Equal("/admin/Default.aspx", response.Headers.Location?.ToString());
-            return client;
-        }
-
         private static void AssertRefused(HttpResponseMessage response) =>
             Assert.StartsWith("/admin/Login.aspx?ReturnUrl=", response.Headers.Location?.ToString());
 
@@ -126,7 +115,7 @@ namespace WebSite.Tests
         [Fact]
         public void BannerIsAddedShownAndDeleted()
         {
-            var client = SignedIn(Permission.ALLOW_CONFIG);
+            var client = Site.SignedIn(Permission.ALLOW_CONFIG);
             var title = "Bannière " + _key;
             var id = AddBanner(client, title);
 
@@ -144,7 +133,7 @@ namespace WebSite.Tests
             Assert.Contains(HttpUtility.HtmlAttributeEncode(banner.ImageUrl), Site.Get("/fr/").Content.ReadAsStringAsync().Result);
             Assert.Contains(title, Site.Text(client.GetAsync("/admin/BannersPage.aspx").Result));
 
-            var refused = SignedIn(Permission.GeneralManagement);
+            var refused = Site.SignedIn(Permission.GeneralManagement);
             AssertRefused(refused.GetAsync("/admin/BannersPage.aspx?action=delete&id=" + id).Result);
             Assert.Contains(Banners(), b => b.Id == id);
 
@@ -155,7 +144,7 @@ namespace WebSite.Tests
         [Fact]
         public void BannerOrderAfterUpAndDown()
         {
-            var client = SignedIn(Permission.ALLOW_CONFIG);
+            var client = Site.SignedIn(Permission.ALLOW_CONFIG);
             var a = AddBanner(client, "A " + _key);
             var b = AddBanner(client, "B " + _key);
             var c = AddBanner(client, "C " + _key);
@@ -171,7 +160,7 @@ namespace WebSite.Tests
         [Fact]
         public void InfoBoxIsAddedEditedShownAndDeleted()
         {
-            var client = SignedIn(Permission.OnlineConfigInfoBox);
+            var client = Site.SignedIn(Permission.OnlineConfigInfoBox);
             var page = "/admin/HomePageInfoBox.aspx?set=2";
             var fileName = "boite-" + _key + ".png";
             PostWithFile(client, page, new Dictionary<string, string> { ["txtTitle1"] = "Boîte " + _key, ["txtUrl"] = "/fr/b", ["txtDisplayOrder"] = "1" },
@@ -188,7 +177,7 @@ namespace WebSite.Tests
             Assert.Contains("Modifiée " + _key, Site.Text(Site.Get("/fr/")));
             Assert.Contains("Modifiée " + _key, Site.Text(client.GetAsync(page).Result));
 
-            AssertRefused(SignedIn(Permission.ALLOW_CONFIG).GetAsync(page + "&delete=" + box.Id).Result);
+            AssertRefused(Site.SignedIn(Permission.ALLOW_CONFIG).GetAsync(page + "&delete=" + box.Id).Result);
             client.GetAsync(page + "&delete=" + box.Id).Wait();
             Assert.DoesNotContain(Boxes(2), x => x.Id == box.Id);
         }
@@ -200,7 +189,7 @@ namespace WebSite.Tests
         [Fact]
         public void InfoBoxIdIsOneThenTheHighestPlusOne()
         {
-            var client = SignedIn(Permission.OnlineConfigInfoBox);
+            var client = Site.SignedIn(Permission.OnlineConfigInfoBox);
             var set = new Random().Next(100, 1000000);
             var page = "/admin/HomePageInfoBox.aspx?set=" + set;
             void Add(string title) => WebForm.Post(client, page, new Dictionary<string, string> { ["txtTitle1"] = title }, "cmdSaveBox");
@@ -218,7 +207,7 @@ namespace WebSite.Tests
         [Fact]
         public void HomePageMessageIsSavedToTheSettingsTheHomePageReads()
         {
-            var client = SignedIn(Permission.GeneralManagement);
+            var client = Site.SignedIn(Permission.GeneralManagement);
             WebForm.Post(client, "/admin/HomePageMessageEditor.aspx", new Dictionary<string, string> { ["txtMessageFr"] = "Bonjour " + _key, ["txtMessageEn"] = "Hello " + _key }, "cmdSave");
             Assert.Equal("Bonjour " + _key, Setting("_HomePageMessageFr"));
             Assert.Equal("Hello " + _key, Setting("_HomePageMessageEn"));
@@ -233,13 +222,13 @@ namespace WebSite.Tests
             Assert.Contains("Bonjour " + _key, home);
             Assert.Contains("Vendez " + _key, home);
 
-            AssertRefused(SignedIn(Permission.ALLOW_CONFIG).GetAsync("/admin/HomePageMessageEditor.aspx").Result);
+            AssertRefused(Site.SignedIn(Permission.ALLOW_CONFIG).GetAsync("/admin/HomePageMessageEditor.aspx").Result);
         }
 
         [Fact]
         public void HomePageLayoutShowsItsModulesAndBanners()
         {
-            var page = Site.Text(SignedIn(Permission.ALLOW_CONFIG).GetAsync("/admin/ConfigureHomePage.aspx").Result);
+            var page = Site.Text(Site.SignedIn(Permission.ALLOW_CONFIG).GetAsync("/admin/ConfigureHomePage.aspx").Result);
             var settings = JsonConvert.DeserializeObject<HomePageSetting>(Regex.Match(page, "var homepageSettings = (.*?);var ").Groups[1].Value);
             Assert.Equal(new[] { "banner", "boxes2", "freeText", "CommentVendre" }, settings.Modules.Select(m => m.Name));
             Assert.Contains("var _BannerFullWidthTag = false;", page);
@@ -249,7 +238,7 @@ namespace WebSite.Tests
         [Fact]
         public void GenericPageIsCreatedThenOpened()
         {
-            var client = SignedIn(Permission.ALLOW_CONFIG);
+            var client = Site.SignedIn(Permission.ALLOW_CONFIG);
             var created = WebForm.Post(client, "/admin/GenericPageEditor.aspx", new Dictionary<string, string>(), "cmdAddNew");
             var id = int.Parse(Regex.Match(created.Headers.Location.ToString(), "^(/admin/)?GenericPageEditor.aspx\\?id=(\\d+)$").Groups[2].Value);
             Assert.Contains("\"Visible\":true", Encoding.UTF8.GetString((byte[])Site.Scalar("select data from GenericPages where id = @id", new SqlParameter("@id", id))));
@@ -258,13 +247,13 @@ namespace WebSite.Tests
             Assert.Matches("var _genericPage = \\{[^;]*\"Id\":" + id + "\\b", page);
             Assert.Matches("var _pages = \\[[^;]*\"Id\":" + id + "\\b", page);
 
-            AssertRefused(SignedIn(Permission.GeneralManagement).GetAsync("/admin/GenericPageEditor.aspx?id=" + id).Result);
+            AssertRefused(Site.SignedIn(Permission.GeneralManagement).GetAsync("/admin/GenericPageEditor.aspx?id=" + id).Result);
         }
 
         [Fact]
         public void PortfolioIsShownAndSelectOnlyModeOpensTheFirst()
         {
-            var client = SignedIn(Permission.GeneralManagement);
+            var client = Site.SignedIn(Permission.GeneralManagement);
             var id = Site.Insert("Portfolios", "{\"Title\":{\"Fr\":\"Portfolio " + _key + "\"}}");
             var page = client.GetAsync("/admin/Portfolio.aspx?id=" + id).Result.Content.ReadAsStringAsync().Result;
             Assert.Matches("var _portfolio = \\{[^;]*Portfolio " + _key, page);
@@ -274,7 +263,7 @@ namespace WebSite.Tests
             var first = Site.Count("select min(id) from Portfolios");
             Assert.Matches("^(/admin/)?Portfolio.aspx\\?id=" + first + "$", client.GetAsync("/admin/Portfolio.aspx").Result.Headers.Location.ToString());
 
-            AssertRefused(SignedIn(Permission.ALLOW_CONFIG).GetAsync("/admin/Portfolio.aspx?id=" + id).Result);
+            AssertRefused(Site.SignedIn(Permission.ALLOW_CONFIG).GetAsync("/admin/Portfolio.aspx?id=" + id).Result);
         }
 
         private static string Cart() => Site.Text(Site.Get("/fr/POS_Sommaire.aspx"));
@@ -285,7 +274,7 @@ namespace WebSite.Tests
         [Fact]
         public void CustomTextIsListedSavedAndRemoved()
         {
-            var client = SignedIn(Permission.UpdateTexts);
+            var client = Site.SignedIn(Permission.UpdateTexts);
             try
             {
                 Assert.Equal("true", PostJson(client, "/admin/api/dictionary/custom/save", Entry("Magasiner encore " + _key)).Content.ReadAsStringAsync().Result);
@@ -296,7 +285,7 @@ namespace WebSite.Tests
                 Assert.Matches("\"Code\":\"ContinueShopping\"[^}]*\"Text\":\\{\"Fr\":\"Magasiner encore " + _key, page);
                 Assert.Contains("\"Code\":\"AddToCart\"", page);
 
-                AssertRefused(SignedIn(Permission.ALLOW_CONFIG).GetAsync("/admin/config/Text.aspx").Result);
+                AssertRefused(Site.SignedIn(Permission.ALLOW_CONFIG).GetAsync("/admin/config/Text.aspx").Result);
                 Assert.NotEqual(HttpStatusCode.OK, PostJson(Site.Client(), "/admin/api/dictionary/custom/save", Entry("Volé")).StatusCode);
             }
             finally
@@ -310,7 +299,7 @@ namespace WebSite.Tests
         [Fact]
         public void CustomTextTakesThePlaceOfTheOriginal()
         {
-            var client = SignedIn(Permission.UpdateTexts);
+            var client = Site.SignedIn(Permission.UpdateTexts);
             try
             {
                 PostJson(client, "/admin/api/dictionary/custom/save", Entry("Oblelor " + _key, forOblelor: true));
@@ -331,7 +320,7 @@ namespace WebSite.Tests
         [Fact]
         public void FaviconIsUploadedLinkedAndTurnedOff()
         {
-            var client = SignedIn(Permission.Settings);
+            var client = Site.SignedIn(Permission.Settings);
             Assert.Contains("var _faviconSetting = ", client.GetAsync("/admin/config/Favicon.aspx").Result.Content.ReadAsStringAsync().Result);
             var upload = new MultipartFormDataContent { { new ByteArrayContent(Png(64, 64)), "file", "icone.png" } };
             var setting = JsonConvert.DeserializeObject<Dictionary<string, object>>(client.PostAsync("/admin/favicon/upload", upload).Result.Content.ReadAsStringAsync().Result);
@@ -351,14 +340,14 @@ namespace WebSite.Tests
             Assert.Contains("\"IsEnable\":false", client.PostAsync("/admin/favicon/remove", new StringContent("")).Result.Content.ReadAsStringAsync().Result);
             Assert.DoesNotContain("<link rel=\"icon\"", Site.Get("/fr/").Content.ReadAsStringAsync().Result);
 
-            AssertRefused(SignedIn(Permission.ALLOW_CONFIG).GetAsync("/admin/config/Favicon.aspx").Result);
+            AssertRefused(Site.SignedIn(Permission.ALLOW_CONFIG).GetAsync("/admin/config/Favicon.aspx").Result);
             Assert.NotEqual(HttpStatusCode.OK, Site.Client().PostAsync("/admin/favicon/remove", new StringContent("")).Result.StatusCode);
         }
 
         [Fact]
         public void CustomCssIsShownSavedAndDeleted()
         {
-            var client = SignedIn(Permission.ALLOW_CONFIG);
+            var client = Site.SignedIn(Permission.ALLOW_CONFIG);
             var css = "body { color: #" + _key.Substring(0, 6) + "; }";
             Assert.Equal("true", client.PostAsync("/admin/api/editor/save?type=css&file=invoice", new StringContent(css)).Result.Content.ReadAsStringAsync().Result);
             Assert.Equal(css, File.ReadAllText(Path.Combine(Site.Root, "src", "css", "oblelor-custom-invoice.css")));
@@ -376,7 +365,7 @@ namespace WebSite.Tests
         [Fact]
         public void BrandsAreListedAndCategoriesOpen()
         {
-            var client = SignedIn(Permission.EDIT_BRAND);
+            var client = Site.SignedIn(Permission.EDIT_BRAND);
             var brand = Site.Insert("category", JsonConvert.SerializeObject(new { TitleFr = "Marque " + _key, Type = CategoryType.Brand }));
             var supplier = Site.Insert("category", JsonConvert.SerializeObject(new { TitleFr = "Fournisseur " + _key, Type = CategoryType.Supplier }));
             var category = Site.Insert("category", JsonConvert.SerializeObject(new { TitleFr = "Rayon " + _key, IdParent = 1 }));
@@ -386,7 +375,7 @@ namespace WebSite.Tests
             Assert.Contains(supplier, ids);
             Assert.DoesNotContain(category, ids);
 
-            AssertRefused(SignedIn(Permission.ALLOW_CONFIG).GetAsync("/admin/Brands.aspx").Result);
+            AssertRefused(Site.SignedIn(Permission.ALLOW_CONFIG).GetAsync("/admin/Brands.aspx").Result);
             Assert.NotEqual(HttpStatusCode.OK, Site.Get("/BrandsListingHandler").StatusCode);
             Assert.Contains("<h1>Catégories</h1>", Site.Text(client.GetAsync("/admin/Categories.aspx").Result));
         }
@@ -397,7 +386,7 @@ namespace WebSite.Tests
             var sticker = Site.Insert("stickers", "{\"Name\":\"Étiquette " + _key + "\"}");
             Site.Insert("taxes", "{\"TaxCode\":\"W\",\"Name\":\"Générale " + _key + "\"}");
             Site.Insert("taxes", "{\"TaxCode\":\"Y\",\"Name\":\"Régionale " + _key + "\",\"Match\":\"QC\"}");
-            var page = SignedIn(Permission.ALLOW_CONFIG).GetAsync("/admin/StickerEditor/StickerEditorPage.aspx").Result.Content.ReadAsStringAsync().Result;
+            var page = Site.SignedIn(Permission.ALLOW_CONFIG).GetAsync("/admin/StickerEditor/StickerEditorPage.aspx").Result.Content.ReadAsStringAsync().Result;
             string Variable(string name) => Regex.Match(page, "var " + name + " = (.*?);(var |//)").Groups[1].Value;
 
             Assert.Matches("\"Name\":\"Étiquette " + _key + "\"[^}]*\"Id\":" + sticker + "}", Variable("_stickers"));

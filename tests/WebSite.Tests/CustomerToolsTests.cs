@@ -21,19 +21,6 @@ namespace WebSite.Tests
 
         private const string MailChimpUrl = "http://127.0.0.1:8193/3.0/";
 
-        private HttpClient SignedIn(Permission permissions)
-        {
-            var password = "Secret-" + Guid.NewGuid().ToString("N");
-            Site.Insert("Employees", JsonConvert.SerializeObject(new Employee
-            {
-                Username = "crm-" + _tag, PasswordEncrypted = Employee.ComputeMd5WithSeed(password), Permissions = permissions,
-            }));
-            var client = Site.Client(new CookieContainer());
-            var response = WebForm.Post(client, "/admin/Login.aspx?ReturnUrl=%2fadmin%2fDefault.aspx", new Dictionary<string, string> { ["txtPassword"] = password }, "cmdConnect");
-            Assert.Equal("/admin/Default.aspx", response.Headers.Location?.ToString());
-            return client;
-        }
-
         private string Email(string name) => name + "." + _tag + "@example.com";
 
         private static int NewCustomer(string email, object fields)
@@ -82,7 +69,7 @@ namespace WebSite.Tests
         {
             var email = Email("courriel");
             NewCustomer(email, new { FirstName = "Lea", LastName = "Courriel" });
-            var admin = SignedIn(Permission.ALLOW_CONFIG);
+            var admin = Site.SignedIn(Permission.ALLOW_CONFIG);
             var url = "/admin/AjaxCommunication.ashx?id=14&action=";
 
             Assert.Equal("", SendTest(admin, 14, "Demande " + _tag, "<p>Texte " + _tag + "</p>", email));
@@ -104,7 +91,7 @@ namespace WebSite.Tests
         {
             var email = Email("champs");
             NewCustomer(email, new { FirstName = "Lea", LastName = "Champs" + _tag });
-            var admin = SignedIn(Permission.ALLOW_CONFIG);
+            var admin = Site.SignedIn(Permission.ALLOW_CONFIG);
 
             Assert.Equal("", SendTest(admin, 13, "Bonjour {2}", "<p>{0}|{2}|{3:amount}|{3:barcode}|{3:from}|{3:message}<!-- note --></p>", email));
 
@@ -145,7 +132,7 @@ namespace WebSite.Tests
                 Site.Restart();
             }
             var list = (string)JObject.Parse(MailChimp("POST", "lists", new { name = "Liste " + _tag }))["id"];
-            var admin = SignedIn(Permission.MailChimp);
+            var admin = Site.SignedIn(Permission.MailChimp);
             Assert.Contains("Liste " + _tag, Body(WebForm.Post(admin, "/admin/MailChimpAdmin.aspx", new Dictionary<string, string> { ["txtApiKey"] = "cle-us12" }, "cmdTest")));
             var chosen = Body(WebForm.Post(admin, "/admin/MailChimpAdmin.aspx", new Dictionary<string, string> { ["txtApiKey"] = "cle-us12", ["lstList"] = list }, "cmdTest"));
             Assert.Matches("lblListName\"[^>]*>Liste " + _tag, chosen);
@@ -205,7 +192,7 @@ namespace WebSite.Tests
         [Fact]
         public void ContestDrawsAWinnerAmongParticipantsAndANewContestClearsThem()
         {
-            var admin = SignedIn(Permission.MailChimp);
+            var admin = Site.SignedIn(Permission.MailChimp);
             Body(WebForm.Post(admin, "/admin/Contest.aspx", new Dictionary<string, string>(), "cmdNewContest"));
             Assert.Contains("Pas de participant", Body(WebForm.Post(admin, "/admin/Contest.aspx", new Dictionary<string, string>(), "cmdContest")));
             var one = NewCustomer(Email("concours1"), new { FirstName = "Un", LastName = "Concours" + _tag, Phone = "5145550101", Contest = true });
@@ -232,7 +219,7 @@ namespace WebSite.Tests
             var second = NewCustomer(Email("desabo2"), new { Newsletter = true });
             NewCustomer(Email("desabo3"), new { Newsletter = false });
             var kept = NewCustomer(Email("garde"), new { Newsletter = true });
-            var admin = SignedIn(Permission.CustomerManagementEdit);
+            var admin = Site.SignedIn(Permission.CustomerManagementEdit);
 
             var text = $"{Email("desabo1")}\nLea <{Email("desabo2")}>, {Email("garde")}\n{Email("desabo3")}\ninconnu.{_tag}@example.com";
             Assert.Contains("Désabonnement de 2 clients", Body(WebForm.Post(admin, "/admin/CustomerUnsubscribeMass.aspx", new Dictionary<string, string> { ["txtEmail"] = text }, "cmdUnsubscribe")));
@@ -283,7 +270,7 @@ namespace WebSite.Tests
             Gift(empty, 10);
             Gift(empty, -10);
             Gift(expired, 25, 0, DateTime.Today.AddDays(-1));
-            var admin = SignedIn(Permission.GiftReinitialize);
+            var admin = Site.SignedIn(Permission.GiftReinitialize);
 
             var encoded = System.Text.RegularExpressions.Regex.Match(Body(admin.GetAsync("/admin/GiftCards.aspx").Result), "var _giftcards = '(.*?)'").Groups[1].Value;
             var cards = JArray.Parse((string)JToken.Parse("\"" + encoded + "\"")).ToDictionary(c => (string)c["Number"], c => c);
@@ -303,7 +290,7 @@ namespace WebSite.Tests
             string card = CardNumber(), other = CardNumber();
             Gift(card, 40);
             Gift(other, 15);
-            var admin = SignedIn(Permission.GiftReinitialize);
+            var admin = Site.SignedIn(Permission.GiftReinitialize);
             const string page = "/admin/GiftReinitialize.aspx";
 
             Assert.Contains($"La carte cadeau {card} n'est pas vide", Scan(admin, page, "txtCardNumber", card));
@@ -339,7 +326,7 @@ namespace WebSite.Tests
         {
             var name = "employe-" + _tag;
             var idEmployee = Site.Insert("Employees", JsonConvert.SerializeObject(new Employee { Username = name }));
-            var admin = SignedIn(Permission.OpenCashDrawer | Permission.ManageEmployeePunch);
+            var admin = Site.SignedIn(Permission.OpenCashDrawer | Permission.ManageEmployeePunch);
             var day = DateTime.Today.AddDays(-40);
             var page = "/admin/WebPunch.aspx" + Range(day);
             var fields = new Dictionary<string, string>
@@ -377,7 +364,7 @@ namespace WebSite.Tests
             var forgotten = Punch(idEmployee, name, store, day.AddHours(17).AddMinutes(30), day.AddHours(31));
             var nextDay = Punch(idEmployee, name, store, day.AddHours(18), day.AddHours(19));
 
-            var admin = SignedIn(Permission.OpenCashDrawer | Permission.ManageEmployeePunch);
+            var admin = Site.SignedIn(Permission.OpenCashDrawer | Permission.ManageEmployeePunch);
             Body(admin.GetAsync("/admin/WebPunch.aspx" + Range(day)).Result);
 
             var left = new HashSet<int>(new[] { first, close, far, elsewhere, corrected, forgotten, nextDay }.Where(id => Site.Count("select count(*) from Punchs where id = @id", new SqlParameter("@id", id)) == 1));
@@ -401,7 +388,7 @@ namespace WebSite.Tests
             var card = CardNumber();
             Site.Scalar("insert into gift (number, amount, idPos) values (@n, 10, @p)", new SqlParameter("@n", card), new SqlParameter("@p", removed));
             Site.Scalar("insert into CashierCounts (idStore, idPos, [Date]) values (@s, @p, getdate())", new SqlParameter("@s", idStore), new SqlParameter("@p", removed));
-            var admin = SignedIn(Permission.Administration);
+            var admin = Site.SignedIn(Permission.Administration);
             const string path = "/admin/POS_Delete.aspx";
 
             var page = Postback(admin, path, admin.GetStringAsync(path).Result, new Dictionary<string, string> { ["lstStore"] = idStore.ToString() }, "lstStore");
@@ -442,7 +429,7 @@ namespace WebSite.Tests
                 NewProduct(ProductType.Normal);
                 NewProduct(ProductType.Service);
                 NewCustomer(Email("essai"), new { FirstName = "Essai" });
-                var admin = SignedIn((Permission)~0L);
+                var admin = Site.SignedIn((Permission)~0L);
 
                 var page = Body(admin.GetAsync("/admin/GenerateData.aspx?NbDays=0&NbSales=2&NbReceiveStock=3").Result);
                 Assert.Contains("2 vente. 3 restock.", page);
@@ -499,7 +486,7 @@ namespace WebSite.Tests
             {
                 var day = DateTime.Today.AddDays(-1000 - new Random().Next(5000));
                 Sale(idStore, day.AddHours(10), 10m, 1.5m, 11.5m);
-                var admin = SignedIn(Permission.Administrator);
+                var admin = Site.SignedIn(Permission.Administrator);
                 var url = $"/api/validate-transactions?from={day:yyyy-MM-dd}&to={day:yyyy-MM-dd}";
                 Assert.DoesNotContain(JArray.Parse(Body(admin.GetAsync(url).Result)), i => (int)i["T"]["IdStore"] == idStore);
 
@@ -524,8 +511,8 @@ namespace WebSite.Tests
         [Fact]
         public void ReservationsPageOpensOnlyForAnAdministrator()
         {
-            Assert.Contains("<h1>Réservations</h1>", Body(SignedIn(Permission.Administrator).GetAsync("/admin/reservations.aspx").Result));
-            Assert.StartsWith("/admin/Login.aspx", SignedIn(Permission.GeneralManagement).GetAsync("/admin/reservations.aspx").Result.Headers.Location?.ToString());
+            Assert.Contains("<h1>Réservations</h1>", Body(Site.SignedIn(Permission.Administrator).GetAsync("/admin/reservations.aspx").Result));
+            Assert.StartsWith("/admin/Login.aspx", Site.SignedIn(Permission.GeneralManagement).GetAsync("/admin/reservations.aspx").Result.Headers.Location?.ToString());
         }
     }
 }

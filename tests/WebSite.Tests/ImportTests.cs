@@ -23,16 +23,6 @@ namespace WebSite.Tests
 
         private static readonly byte[] Png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8BQDwAEhQGAhKmMIQAAAABJRU5ErkJggg==");
 
-        private HttpClient SignedIn(Permission permissions)
-        {
-            var password = "Secret-" + Guid.NewGuid().ToString("N");
-            Site.Insert("Employees", JsonConvert.SerializeObject(new Employee { Username = "import-" + _tag, PasswordEncrypted = Employee.ComputeMd5WithSeed(password), Permissions = permissions }));
-            var client = Site.Client(new CookieContainer());
-            var response = WebForm.Post(client, "/admin/Login.aspx?ReturnUrl=%2fadmin%2fDefault.aspx", new Dictionary<string, string> { ["txtPassword"] = password }, "cmdConnect");
-            Assert.Equal("/admin/Default.aspx", response.Headers.Location?.ToString());
-            return client;
-        }
-
         private static string Attribute(string tag, string name)
         {
             var m = Regex.Match(tag, "\\s" + name + "=\"([^\"]*)\"");
@@ -134,7 +124,7 @@ namespace WebSite.Tests
         [Fact]
         public void ProductsAreImportedUpdatedAndShownInTheShop()
         {
-            var client = SignedIn(Permission.CategoryEdit);
+            var client = Site.SignedIn(Permission.CategoryEdit);
             var missing = Import(client, "/admin/ImportProduct.aspx", $"Titre;Prix\nRien {_tag};3\n", Encoding.UTF8, On("chkIfNotFoundImport"));
             Assert.Contains("Doit contenir une colonne code ou barcode ou id", missing);
 
@@ -184,7 +174,7 @@ namespace WebSite.Tests
         [Fact]
         public void GoodsReceptionAddsOneReceptionPerDate()
         {
-            var client = SignedIn(Permission.CategoryEdit);
+            var client = Site.SignedIn(Permission.CategoryEdit);
             Import(client, "/admin/ImportProduct.aspx", $"Code;Titre;Prix\nR{_tag};Riz {_tag};4\nP{_tag};Pâtes {_tag};3\n", Encoding.UTF8, On("chkIfNotFoundImport"));
 
             // The reception goes to the newest point of sale of the store chosen (the first one offered).
@@ -207,7 +197,7 @@ namespace WebSite.Tests
         [Fact]
         public void CustomersAreImportedMatchedByEmailThenPhone()
         {
-            var client = SignedIn(Permission.CustomerManagementEdit);
+            var client = Site.SignedIn(Permission.CustomerManagementEdit);
             var phone = "819" + new Random().Next(1000000, 9999999);
             var known = Site.Insert("customer", JsonConvert.SerializeObject(new { FirstName = "Luc", LastName = "Côté " + _tag, Phone = phone }));
             var email = $"jean-{_tag}@example.com";
@@ -234,7 +224,7 @@ namespace WebSite.Tests
         [Fact]
         public void CategoriesSuppliersAndBrandsAreImportedUnderTheirParent()
         {
-            var client = SignedIn(Permission.WebsiteManageAll);
+            var client = Site.SignedIn(Permission.WebsiteManageAll);
             var missing = Import(client, "/admin/ImportCategory.aspx", $"SUPPL ID;Ville\nX{_tag};Laval\n", Encoding.GetEncoding(1252), On("chkImportNew"));
             Assert.Contains("Doit contenir une colonne avec le Titre", missing);
 
@@ -272,7 +262,7 @@ namespace WebSite.Tests
         [Fact]
         public void GiftCardBalancesAreImported()
         {
-            var client = SignedIn(Permission.WebsiteManageAll);
+            var client = Site.SignedIn(Permission.WebsiteManageAll);
             var html = client.GetStringAsync("/admin/ImportGiftCard.aspx").Result;
             Assert.Contains("No file found", Submit(client, "/admin/ImportGiftCard.aspx", html, new Dictionary<string, string>(), "cmdImport"));
 
@@ -288,7 +278,7 @@ namespace WebSite.Tests
         [Fact]
         public void CardNumbersAreNormalizedAndCheckedAndNegativesFlipped()
         {
-            var client = SignedIn(Permission.WebsiteManageAll);
+            var client = Site.SignedIn(Permission.WebsiteManageAll);
             var digits = new Random().Next(100000, 999999).ToString();
             var empty = NewCardNumber();
             var page = GiftImport(client, $"5;AMIS{digits}\n0;{empty}\n3;12AB-{_tag}\n-4;{NewCardNumber()}\n");
@@ -306,7 +296,7 @@ namespace WebSite.Tests
         [Fact]
         public void CreditWrittenIsTheDifferenceFromTheBalance()
         {
-            var client = SignedIn(Permission.CustomerManagementEdit);
+            var client = Site.SignedIn(Permission.CustomerManagementEdit);
             var email = $"credit-{_tag}@example.com";
             var id = Site.Insert("customer", JsonConvert.SerializeObject(new { FirstName = "Anne", LastName = "Roy", Email = email, Credit = 10m }));
             Site.Scalar("update customer set Email = @e where id = @id; insert into credit (IdCustomer, Amount, [Date]) values (@id, 10, getdate())",
@@ -343,7 +333,7 @@ namespace WebSite.Tests
         [Fact]
         public void MatchModesFindTheExistingProduct()
         {
-            var client = SignedIn(Permission.CategoryEdit);
+            var client = Site.SignedIn(Permission.CategoryEdit);
             var brand = Site.Insert("category", JsonConvert.SerializeObject(new { TitleFr = "Acme " + _tag, Type = CategoryType.Brand, IdParent = 1 }));
             var byCode = InsertProduct(new { Code = "C" + _tag, TitleFr = "Code " + _tag, Price = 1 });
             var byBarcode = InsertProduct(new { Code = "D" + _tag, BarCode = "111" + _tag + ",222" + _tag, TitleFr = "Barre " + _tag, Price = 1 });
@@ -379,7 +369,7 @@ namespace WebSite.Tests
         [Fact]
         public void TaxCodesAndCategoryPathsAreReadAsWritten()
         {
-            var client = SignedIn(Permission.CategoryEdit);
+            var client = Site.SignedIn(Permission.CategoryEdit);
             InsertProduct(new { Code = "K" + _tag, TitleFr = "Gardé " + _tag, TaxCode = "F", Price = 1 });
             var file = "Code;Titre;Taxe;Categorie(s)\n"
                 + $"K{_tag};Gardé {_tag};1;\n"

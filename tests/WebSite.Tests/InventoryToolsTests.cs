@@ -38,20 +38,6 @@ namespace WebSite.Tests
             }
         }
 
-        private HttpClient SignedIn(Permission permissions, params int[] idStores)
-        {
-            var password = "Secret-" + Guid.NewGuid().ToString("N");
-            Site.Insert("Employees", JsonConvert.SerializeObject(new Employee
-            {
-                Username = "inventaire-" + _tag, PasswordEncrypted = Employee.ComputeMd5WithSeed(password), Permissions = permissions,
-                IdStores = idStores.Length == 0 ? null : new HashSet<int>(idStores),
-            }));
-            var client = Site.Client(new CookieContainer());
-            var response = WebForm.Post(client, "/admin/Login.aspx?ReturnUrl=%2fadmin%2fDefault.aspx", new Dictionary<string, string> { ["txtPassword"] = password }, "cmdConnect");
-            Assert.Equal("/admin/Default.aspx", response.Headers.Location?.ToString());
-            return client;
-        }
-
         private int NewProduct(string title, object fields = null)
         {
             var json = JObject.FromObject(new { Code = "I" + Guid.NewGuid().ToString("N").Substring(0, 8), TitleFr = title, Price = 10m, CostMaterial = 4m });
@@ -99,7 +85,7 @@ namespace WebSite.Tests
             var barcode = "B" + _tag;
             var first = NewProduct("Balle " + _tag, new { BarCode = barcode });
             var second = NewProduct("Ballon " + _tag, new { BarCode = barcode });
-            var client = SignedIn(Permission.ProductAdd);
+            var client = Site.SignedIn(Permission.ProductAdd);
 
             var html = Html(client, "/admin/BarCodeDupliquer.aspx");
 
@@ -107,7 +93,7 @@ namespace WebSite.Tests
             group = group.Substring(0, group.IndexOf("</table>", StringComparison.Ordinal));
             Assert.Contains("#" + first + "<br>Balle " + _tag, group);
             Assert.Contains("#" + second + "<br>Ballon " + _tag, group);
-            Assert.StartsWith("/admin/Login.aspx", SignedIn(Permission.ReportSales).GetAsync("/admin/BarCodeDupliquer.aspx").Result.Headers.Location.ToString());
+            Assert.StartsWith("/admin/Login.aspx", Site.SignedIn(Permission.ReportSales).GetAsync("/admin/BarCodeDupliquer.aspx").Result.Headers.Location.ToString());
         }
 
         [Fact]
@@ -119,7 +105,7 @@ namespace WebSite.Tests
             var disabled = NewProduct("C " + _tag, new { Code = code.ToUpper(), Status = ProductStatus.Disabled });
             var pair = Enumerable.Range(0, 2).Select(i => NewProduct("Paire " + _tag)).ToList();
             var five = Enumerable.Range(0, 5).Select(i => NewProduct("Cinq " + _tag)).ToList();
-            var client = SignedIn(Permission.ProductAdd);
+            var client = Site.SignedIn(Permission.ProductAdd);
 
             var byCode = Html(client, "/admin/BarCodeDupliquer.aspx?by=code");
             var at = byCode.IndexOf("<h2>Code: " + code, StringComparison.OrdinalIgnoreCase);
@@ -145,7 +131,7 @@ namespace WebSite.Tests
             var other = NewProduct("Yoyo " + _tag);
             Save(TransactionType.PurchaseOrder, store, Day.AddHours(10), (top, -5, 0), (other, -3, 0));
             Save(TransactionType.PurchaseOrder, store, Day.AddHours(11), (top, -1, 5));
-            var client = SignedIn(Permission.ReportInventory);
+            var client = Site.SignedIn(Permission.ReportInventory);
 
             var page = Html(client, $"/admin/ProductsReceivedFromSupplierPage.aspx?idBrand={brand}&from={Day:yyyy-MM-dd}&to={Day:yyyy-MM-dd}");
             Assert.Contains($"Product commander Marque {_tag} du {Day:yyyy-MM-dd} au ", page);
@@ -168,7 +154,7 @@ namespace WebSite.Tests
             Save(TransactionType.Restock, store, Day.AddHours(9), (product, -10, 0));
             Save(TransactionType.Sales, store, Day.AddHours(10), (product, 2, 10));
             var wrong = Save(TransactionType.Sales, store, Day.AddHours(11), (product, 1, 9))[0];
-            var client = SignedIn(Permission.ReportSales, store);
+            var client = Site.SignedIn(Permission.ReportSales, store);
 
             var html = Html(client, "/admin/InventoryProblems.aspx?id=" + product);
             Assert.Contains("<h3>Audit " + _tag + "</h3>", html);
@@ -189,7 +175,7 @@ namespace WebSite.Tests
             Save(TransactionType.ReturnTaken, store, Day.AddHours(10), (product, 3, 987.654m));
             Save(TransactionType.Inventory, store, Day.AddHours(11), (product, 0, 10));
             Save(TransactionType.Sales, store, Day.AddHours(12), (product, 4, 10));
-            var client = SignedIn(Permission.ReportSales, store);
+            var client = Site.SignedIn(Permission.ReportSales, store);
 
             var html = Html(client, "/admin/InventoryProblems.aspx?id=" + product);
 
@@ -208,7 +194,7 @@ namespace WebSite.Tests
             var store = NewStore("Recompte");
             NewStore("Autre");
             var product = NewProduct("Dé " + _tag, new { Inventories = new Dictionary<int, object> { [store] = new { Qty = 5, QtyFrontStore = 3, QtyBackStore = 2 } } });
-            var client = SignedIn(Permission.InventoryRecount);
+            var client = Site.SignedIn(Permission.InventoryRecount);
 
             var response = WebForm.Post(client, "/admin/InventoryRecount.aspx", new Dictionary<string, string> { ["lstInventoryModeStoreStart"] = store.ToString() }, "cmdInventaireStart");
 
@@ -228,7 +214,7 @@ namespace WebSite.Tests
         {
             var images = new[] { "image-a-" + _tag, "image-b-" + _tag };
             var ids = images.Select(i => Site.Insert("images", i)).ToArray();
-            var client = SignedIn(Permission.ProductAdd);
+            var client = Site.SignedIn(Permission.ProductAdd);
             var messages = new List<string>();
             using (var socket = new WebSocketSharp.WebSocket("ws://127.0.0.1:8181/ws"))
             {
@@ -288,7 +274,7 @@ namespace WebSite.Tests
         {
             var product = NewProduct("Lampe " + _tag, new { Price = 12.5m });
             Delete("products", ObjectType.Product, product);
-            var client = SignedIn(Permission.ProductAdd);
+            var client = Site.SignedIn(Permission.ProductAdd);
 
             var listed = JArray.Parse(Html(client, "/admin/api/deleted-object-list?type=Product")).Cast<JObject>().First(o => (int)o["Id"] == product);
             Assert.Contains("TitleFr: Lampe " + _tag, (string)listed["Data"]);
@@ -310,7 +296,7 @@ namespace WebSite.Tests
             Delete("products", ObjectType.Product, product);
             Delete("category", ObjectType.Category, category);
             Delete("customer", ObjectType.Customer, customer);
-            var client = SignedIn(Permission.ProductAdd);
+            var client = Site.SignedIn(Permission.ProductAdd);
 
             foreach (var (type, id) in new[] { ("Product", product), ("Category", category), ("Customer", customer) })
             {
@@ -333,7 +319,7 @@ namespace WebSite.Tests
         {
             var product = NewProduct("Bille " + _tag);
             var line = Save(TransactionType.Sales, NewStore("Correction"), Day, (product, 1, 3))[0];
-            var client = SignedIn(Permission.ReportSales);
+            var client = Site.SignedIn(Permission.ReportSales);
 
             Assert.Equal("true", Html(client, $"/admin/api/fix-inventory-invoice?idOrderLine={line}&invBefore=5"));
             Assert.Equal(5m, InvBefore(line));
@@ -386,7 +372,7 @@ namespace WebSite.Tests
         public void ExportWritesEveryProductAsJsonToDownload()
         {
             var product = NewProduct("Puzzle " + _tag);
-            var client = SignedIn(Permission.ALLOW_EXPORT);
+            var client = Site.SignedIn(Permission.ALLOW_EXPORT);
 
             var response = WebForm.Post(client, "/admin/Exporter.aspx", new Dictionary<string, string>(), "cmdProduct");
             Assert.Contains("Exportation complété", Site.Text(response));

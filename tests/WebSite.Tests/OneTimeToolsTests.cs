@@ -20,16 +20,6 @@ namespace WebSite.Tests
     {
         private readonly string _tag = Guid.NewGuid().ToString("N").Substring(0, 8);
 
-        private HttpClient SignedIn(Permission permissions)
-        {
-            var password = "Secret-" + Guid.NewGuid().ToString("N");
-            Site.Insert("Employees", JsonConvert.SerializeObject(new Employee { Username = "onetime-" + _tag, PasswordEncrypted = Employee.ComputeMd5WithSeed(password), Permissions = permissions }));
-            var client = Site.Client(new CookieContainer());
-            var response = WebForm.Post(client, "/admin/Login.aspx?ReturnUrl=%2fadmin%2fDefault.aspx", new Dictionary<string, string> { ["txtPassword"] = password }, "cmdConnect");
-            Assert.Equal("/admin/Default.aspx", response.Headers.Location?.ToString());
-            return client;
-        }
-
         private static string Attribute(string tag, string name)
         {
             var m = Regex.Match(tag, "\\s" + name + "=\"([^\"]*)\"");
@@ -132,7 +122,7 @@ namespace WebSite.Tests
         [Fact]
         public void CreditBalancesAreImportedAndUnknownCustomersCreated()
         {
-            var client = SignedIn(Permission.OneTimeImportation);
+            var client = Site.SignedIn(Permission.OneTimeImportation);
             var phone = Phone();
             var id = Site.Insert("customer", JsonConvert.SerializeObject(new { FirstName = "Lise", LastName = "Roy-" + _tag, Phone = $"({phone.Substring(0, 3)}) {phone.Substring(3, 3)}-{phone.Substring(6)}" }));
             var unknown = Phone();
@@ -150,7 +140,7 @@ namespace WebSite.Tests
         [Fact]
         public void CreditsMatchByDigitsOfCellOrReferrerAndWriteTheDifference()
         {
-            var client = SignedIn(Permission.OneTimeImportation);
+            var client = Site.SignedIn(Permission.OneTimeImportation);
             var cell = Phone();
             var referrer = new Random().Next(100000000, 999999999);
             var byCell = Site.Insert("customer", JsonConvert.SerializeObject(new { FirstName = "Cell", LastName = _tag, Cell = cell + " " }));
@@ -173,7 +163,7 @@ namespace WebSite.Tests
         [Fact]
         public void GoDaddyShopPageGivesTheWebsiteIdThenTheFixedApiIsCalled()
         {
-            var client = SignedIn(Permission.OneTimeImportation);
+            var client = Site.SignedIn(Permission.OneTimeImportation);
             var port = new Random().Next(20000, 30000);
             var requested = new List<string>();
             using (var listener = new HttpListener())
@@ -205,7 +195,7 @@ namespace WebSite.Tests
         [Fact]
         public void SupplierPriceListCreatesAndUpdatesProductsByBarcode()
         {
-            var client = SignedIn(Permission.OneTimeImportation);
+            var client = Site.SignedIn(Permission.OneTimeImportation);
             var barcode1 = "77" + new Random().Next(10000000, 99999999);
             var barcode2 = "78" + new Random().Next(10000000, 99999999);
             var existing = InsertProduct(new { Code = "OLD" + _tag, BarCode = barcode2, TitleFr = "Ancien", Price = 1m });
@@ -249,7 +239,7 @@ namespace WebSite.Tests
         [Fact]
         public void BestReportBlocksBecomeSuppliers()
         {
-            var client = SignedIn(Permission.OneTimeImportation);
+            var client = Site.SignedIn(Permission.OneTimeImportation);
             var report = "Best\nListe des fournisseurs\n\nPage 1\nNo Fournisseur\tNom\n" + Block("B1" + _tag, "Acme " + _tag, "Sherbrooke QC\tNo Client: 4455");
             var page = ImportBest(client, report);
             Assert.Contains("Importé 1 fournisseurs", page);
@@ -269,7 +259,7 @@ namespace WebSite.Tests
         [Fact]
         public void BestReportSkipsHeadersAndTabLinesAndUpdatesAKnownCode()
         {
-            var client = SignedIn(Permission.OneTimeImportation);
+            var client = Site.SignedIn(Permission.OneTimeImportation);
             ImportBest(client, "1\n2\n3\n4\n" + Block("B2" + _tag, "Avant", "QC"));
             var report = "1\n2\n3\n4\n\tsuite de page\n" + Block("b2" + _tag, "Après " + _tag, "ON") + "\t\n" + Block("B3" + _tag, "Autre", "NB");
             Assert.Contains("Importé 2 fournisseurs", ImportBest(client, report));
@@ -286,7 +276,7 @@ namespace WebSite.Tests
         [Fact]
         public void TextIsReplacedInProductTitles()
         {
-            var client = SignedIn(Permission.OneTimeImportation);
+            var client = Site.SignedIn(Permission.OneTimeImportation);
             var id = InsertProduct(new { Code = "T" + _tag, TitleFr = $"Pomme {_tag} rouge", TitleEn = $"Apple {_tag} red", Price = 1m });
             var other = InsertProduct(new { Code = "U" + _tag, TitleFr = "Poire", Price = 1m });
 
@@ -302,7 +292,7 @@ namespace WebSite.Tests
         [Fact]
         public void EverySupplierBecomesABrand()
         {
-            var client = SignedIn(Permission.OneTimeImportation);
+            var client = Site.SignedIn(Permission.OneTimeImportation);
             var id = Site.Insert("category", JsonConvert.SerializeObject(new { TitleFr = "Fournisseur " + _tag, Type = CategoryType.Supplier, IdParent = 1, Active = true }));
 
             var answer = client.GetStringAsync("/admin/api/onetime/supplier-to-brand").Result;
@@ -318,7 +308,7 @@ namespace WebSite.Tests
         [Fact]
         public void BulkGroupsLoseTheBarcodeOfTheirPackedProduct()
         {
-            var client = SignedIn(Permission.OneTimeImportation);
+            var client = Site.SignedIn(Permission.OneTimeImportation);
             var group = "Noix " + _tag;
             var reference = InsertProduct(new { Code = "R" + _tag, BarCode = "11" + _tag, TitleFr = group + " vrac", Volume = 1m, GroupByKey = group });
             var bag = InsertProduct(new { Code = "P" + _tag, BarCode = "22" + _tag, TitleFr = group + " sac", Volume = 0.5m, GroupByKey = group, ReInventoryIdProduct = reference });
@@ -333,7 +323,7 @@ namespace WebSite.Tests
         [Fact]
         public void OnlyGroupsOfSeveralProductsAllWithAVolumeAreChanged()
         {
-            var client = SignedIn(Permission.OneTimeImportation);
+            var client = Site.SignedIn(Permission.OneTimeImportation);
             var mixed = "Riz " + _tag;
             var reference = InsertProduct(new { Code = "R" + _tag, TitleFr = mixed + " vrac", Volume = 1m, GroupByKey = mixed });
             var noVolume = InsertProduct(new { Code = "N" + _tag, BarCode = "33" + _tag, TitleFr = mixed + " boîte", GroupByKey = mixed, ReInventoryIdProduct = reference });
@@ -370,7 +360,7 @@ namespace WebSite.Tests
         [Fact]
         public void ProductsFromAnotherInstallAreCreatedWithTheirCategoriesAndUpdated()
         {
-            var client = SignedIn(Permission.OneTimeImportation);
+            var client = Site.SignedIn(Permission.OneTimeImportation);
             var random = new Random();
             int idNew = random.Next(100000000, 199999999), idOld = random.Next(200000000, 299999999), idNoPicture = random.Next(300000000, 399999999);
             var old = InsertProduct(new { Code = "J" + _tag, TitleFr = "Existant " + _tag, IdReference = idOld, DescriptionFr = "ancienne", PictureId = 3 });

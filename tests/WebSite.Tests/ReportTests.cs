@@ -38,20 +38,6 @@ namespace WebSite.Tests
             }
         }
 
-        private HttpClient SignedIn(Permission permissions, params int[] idStores)
-        {
-            var password = "Secret-" + Guid.NewGuid().ToString("N");
-            Site.Insert("Employees", JsonConvert.SerializeObject(new Employee
-            {
-                Username = "rapport-" + _tag, PasswordEncrypted = Employee.ComputeMd5WithSeed(password), Permissions = permissions,
-                IdStores = idStores.Length == 0 ? null : new HashSet<int>(idStores),
-            }));
-            var client = Site.Client(new CookieContainer());
-            var response = WebForm.Post(client, "/admin/Login.aspx?ReturnUrl=%2fadmin%2fDefault.aspx", new Dictionary<string, string> { ["txtPassword"] = password }, "cmdConnect");
-            Assert.Equal("/admin/Default.aspx", response.Headers.Location?.ToString());
-            return client;
-        }
-
         private int NewCategory(string title, int idParent, WebSite.CategoryType type = WebSite.CategoryType.Category) =>
             Site.Insert("category", JsonConvert.SerializeObject(new { TitleFr = title + " " + _tag, IdParent = idParent, Type = type }));
 
@@ -145,7 +131,7 @@ namespace WebSite.Tests
             Save(Sale(north, Day.AddHours(10), "Julie", PaymentMethod.Cash, Line(cards, 2, 10, 'S', 4)));
             Save(Sale(south, Day.AddHours(11), "Marc", PaymentMethod.Debit, Line(cards, 1, 10, 'S', 4)));
             Save(new Transaction { Type = TransactionType.PettyCash, IdStore = north, DateCreated = Day.AddHours(12), Notes = "Timbres " + _tag, Total = -7.25m });
-            var client = SignedIn(Permission.ReportSales | Permission.ShowSalesReportCost | Permission.AccessToOldReports);
+            var client = Site.SignedIn(Permission.ReportSales | Permission.ShowSalesReportCost | Permission.AccessToOldReports);
 
             var html = Html(client, $"/admin/ReportPage.aspx?date={Day:yyyy-MM-dd}&Recompute=true");
 
@@ -177,7 +163,7 @@ namespace WebSite.Tests
             var product = NewProduct("Toupie", 10, 4, 'S', 0, brand, new Dictionary<int, object> { [store] = new { Qty = 6 } });
             Save(Sale(store, Day.AddHours(10), "Julie", PaymentMethod.Cash, Line(product, 2, 10, 'S', 4)));
             Save(new Transaction { Type = TransactionType.TransfertIn, IdStore = store, DateCreated = Day.AddHours(9), Lines = { Line(product, 5, 0) } });
-            var client = SignedIn(Permission.ReportSalesByCategory);
+            var client = Site.SignedIn(Permission.ReportSalesByCategory);
 
             Assert.Contains("/Api/SalesByBrand", Html(client, $"/admin/SalesByBrandDetailed.aspx?idBrand={brand}&from={Day:yyyy-MM-dd}&to={Day:yyyy-MM-dd}"));
             var row = (JObject)Json(client, $"/Api/SalesByBrand?idBrand={brand}&store={store}&from={Day:yyyy-MM-dd}&to={Day:yyyy-MM-dd}").Single();
@@ -205,7 +191,7 @@ namespace WebSite.Tests
             var other = NewProduct("Autre", 5, 2, 'S');
             Save(Sale(store, Day.AddHours(10), "Julie", PaymentMethod.Cash, Line(ball, 4, 5, 'S', 2), Line(other, 1, 5, 'S', 2)));
             Save(new Transaction { Type = TransactionType.TransfertIn, IdStore = store, DateCreated = Day.AddHours(9), Lines = { Line(ball, 7, 0) } });
-            var client = SignedIn(Permission.ReportSalesByCategory | Permission.ReportSales);
+            var client = Site.SignedIn(Permission.ReportSalesByCategory | Permission.ReportSales);
 
             Assert.Contains("_customFields", Html(client, $"/admin/SalesByCategoryDetailed.aspx?idCats={toys}"));
             var row = (JObject)Json(client, $"/Api/SalesByCategory?idCats={toys}&store={store}&from={Day:yyyy-MM-dd}&to={Day:yyyy-MM-dd}").Single();
@@ -244,7 +230,7 @@ namespace WebSite.Tests
             web.IsWeb = true;
             Save(web);
             Save(Sale(store, Day.AddHours(13), "Marc", PaymentMethod.Cash, Line(gift, 1, 25, 'Z')));
-            var client = SignedIn(Permission.ReportSales | Permission.AccessToOldReports);
+            var client = Site.SignedIn(Permission.ReportSales | Permission.AccessToOldReports);
             var column = "Totaux " + _tag;
 
             var html = Html(client, $"/admin/ReportPage.aspx?date={Day:yyyy-MM-dd}&Recompute=true");
@@ -268,7 +254,7 @@ namespace WebSite.Tests
         [Fact]
         public void WeekStartsOnTheDayChosenOnTheReport()
         {
-            var client = SignedIn(Permission.ReportSales);
+            var client = Site.SignedIn(Permission.ReportSales);
             var wednesday = DateTime.Today.AddDays(-14 - ((int)DateTime.Today.DayOfWeek + 7 - 3) % 7);
             var before = Site.Scalar("select [value] from settings where [key] = '_ReportStartOfWeek'") as string ?? "0";
             try
@@ -298,7 +284,7 @@ namespace WebSite.Tests
             var product = NewProduct("Dé", 3, 1, 'S', category);
             var sold = Save(Sale(mine, Day.AddHours(10), "Julie", PaymentMethod.Cash, Line(product, 1, 3, 'S', 1)));
             var soldElsewhere = Save(Sale(other, Day.AddHours(10), "Marc", PaymentMethod.Cash, Line(product, 2, 3, 'S', 1)));
-            var client = SignedIn(Permission.ReportSales | Permission.ReportSalesByCategory | Permission.AccessToOldReports, mine);
+            var client = Site.SignedIn(Permission.ReportSales | Permission.ReportSalesByCategory | Permission.AccessToOldReports, mine);
 
             var net = Row(Html(client, $"/admin/ReportPage.aspx?date={Day:yyyy-MM-dd}&Recompute=true"), "Sommaire", "VenteNet");
             Assert.Equal(3m, net["Mien " + _tag]);
@@ -324,7 +310,7 @@ namespace WebSite.Tests
             TransactionLine Promo(decimal qty) { var l = Line(product, qty, 9, 'S', 3); l.Discount = qty; l.PromotionalCodeUsed = code; return l; }
             Save(Sale(store, Day.AddHours(10), "Julie", PaymentMethod.Cash, Promo(2), Line(product, 1, 10, 'S', 3)));
             Save(Sale(store, Day.AddHours(11), "Julie", PaymentMethod.Cash, Promo(1)));
-            var client = SignedIn(Permission.SALES_BY_PROMOTION);
+            var client = Site.SignedIn(Permission.SALES_BY_PROMOTION);
             var query = $"?from={Day:yyyy-MM-dd}&to={Day:yyyy-MM-dd}&idStore={store}";
 
             var html = Html(client, "/admin/SalesByPromotions.aspx" + query);
@@ -353,7 +339,7 @@ namespace WebSite.Tests
             var id = Save(sale);
             var reservation = Site.Insert("InternetOrder", JsonConvert.SerializeObject(new { Status = InternetOrderStatus.New, IdStore = store, IdCustomer = customer, SourceWeb = true, Lines = new[] { new { IdProduct = product, Qty = 1, UnitPrice = 2 } } }));
             Site.Scalar("update InternetOrder set Status = 1, IdCustomer = @c where id = @id", new SqlParameter("@c", customer), new SqlParameter("@id", reservation));
-            var client = SignedIn(Permission.SALES);
+            var client = Site.SignedIn(Permission.SALES);
 
             Assert.Contains("/admin/ajax/SalesList.axd", Html(client, "/admin/SalesList.aspx"));
             var rows = JObject.Parse(Html(client, $"/admin/ajax/SalesList.axd?from={Day:yyyy-MM-dd}&to={Day:yyyy-MM-dd}"))["aaData"];
@@ -380,7 +366,7 @@ namespace WebSite.Tests
             var code = (string)Site.Scalar("select code from products where id = @id", new SqlParameter("@id", product));
             Save(Sale(north, Day.AddHours(10), "Julie", PaymentMethod.Cash, Line(product, 2, 10)));
             Save(Sale(south, Day.AddHours(11), "Marc", PaymentMethod.Cash, Line(product, 1, 10)));
-            var client = SignedIn(Permission.ReportSales);
+            var client = Site.SignedIn(Permission.ReportSales);
             var before = Site.Scalar("select [value] from settings where [key] = '_ReportProducts'") as string ?? "";
             try
             {
@@ -416,7 +402,7 @@ namespace WebSite.Tests
             var red = Site.Insert("products", JsonConvert.SerializeObject(new { Code = "R" + _tag, TitleFr = "Chandail " + _tag, Price = 10, AttributeValues = new Dictionary<int, int[]> { [colour] = new[] { 1 } }, Inventories = new Dictionary<int, object> { [store] = new { Qty = 4 } } }));
             Save(Sale(store, day.AddHours(10).AddMinutes(5), "Julie", PaymentMethod.Cash, Line(red, 2, 10)));
             Save(Sale(store, day.AddHours(10).AddMinutes(25), "Julie", PaymentMethod.Cash, Line(red, 1, 10)));
-            var client = SignedIn(Permission.UpdateTexts | Permission.ReportSales | Permission.BackOffice | Permission.REPORT_BY_ATTRIB);
+            var client = Site.SignedIn(Permission.UpdateTexts | Permission.ReportSales | Permission.BackOffice | Permission.REPORT_BY_ATTRIB);
             Html(client, $"/admin/ReportPage.aspx?date={day:yyyy-MM-dd}&Recompute=true&Save=true");
 
             var html = Html(client, "/admin/SalesStats.aspx");
@@ -446,7 +432,7 @@ namespace WebSite.Tests
             Site.Scalar("insert into CashierCounts (idStore, Date, data) values (@s, @d, @data)", new SqlParameter("@s", mine), new SqlParameter("@d", Day.AddHours(21)),
                 new SqlParameter("@data", Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(new CashierCounts { IdStore = mine, Date = Day.AddHours(21), Unbalance = -1.25m, Depot = 200 }))));
             var product = NewProduct("Client", 10, 4);
-            var client = SignedIn(Permission.ReportSales | Permission.ReportProduct, mine);
+            var client = Site.SignedIn(Permission.ReportSales | Permission.ReportProduct, mine);
 
             var counts = Regex.Match(Html(client, $"/admin/ReportCashierCounts.aspx?from={Day:yyyy-MM-dd}&to={Day:yyyy-MM-dd}"), "var _cashierCounts = (\\[.*?\\]);(?=var |//|\\r|\\n)").Groups[1].Value;
             var count = JArray.Parse(counts).Single(c => (int)c["IdStore"] == mine);
@@ -454,7 +440,7 @@ namespace WebSite.Tests
             Assert.DoesNotContain(JArray.Parse(Regex.Match(Html(client, $"/admin/ReportCashierCounts.aspx?from={Day.AddDays(1):yyyy-MM-dd}&to={Day.AddDays(1):yyyy-MM-dd}"), "var _cashierCounts = (\\[.*?\\]);").Groups[1].Value), c => (int)c["IdStore"] == mine);
 
             Assert.Contains($"var _filterProduct = \"Client {_tag}\";", Html(client, $"/admin/ReportCustomers.aspx?idProduct={product}"));
-            Assert.StartsWith("/admin/Login.aspx", SignedIn(Permission.ReportProduct).GetAsync("/admin/ReportCustomers.aspx").Result.Headers.Location.ToString());
+            Assert.StartsWith("/admin/Login.aspx", Site.SignedIn(Permission.ReportProduct).GetAsync("/admin/ReportCustomers.aspx").Result.Headers.Location.ToString());
 
             Assert.Equal($"/admin/ReportProductNotSold.aspx?idStore={mine}", client.GetAsync("/admin/ReportProductNotSold.aspx").Result.Headers.Location.ToString());
             Assert.Contains("Vous n'avez pas accès au magasin Ailleurs " + _tag, HttpUtility.HtmlDecode(Html(client, $"/admin/ReportProductNotSold.aspx?idStore={other}")));

@@ -167,16 +167,6 @@ namespace WebSite.Tests
 
         private static string Unique(string prefix) => prefix + "-" + Guid.NewGuid().ToString("N").Substring(0, 8);
 
-        private static HttpClient SignedIn(Permission permissions)
-        {
-            var name = Unique("reglages");
-            Site.Insert("Employees", $"{{\"Username\":\"{name}\",\"PasswordEncrypted\":\"{Employee.ComputeMd5WithSeed(name)}\",\"Permissions\":{(long)permissions}}}");
-            var client = Site.Client(new CookieContainer());
-            var response = WebForm.Post(client, "/admin/Login.aspx?ReturnUrl=%2fadmin%2fDefault.aspx", new Dictionary<string, string> { ["txtPassword"] = name }, "cmdConnect");
-            Assert.Equal("/admin/Default.aspx", response.Headers.Location?.ToString());
-            return client;
-        }
-
         private static string Attribute(string tag, string name)
         {
             var m = Regex.Match(tag, "\\s" + name + "=\"([^\"]*)\"");
@@ -225,7 +215,7 @@ namespace WebSite.Tests
         [Fact]
         public void PaymentLabelsAndCashCountAreSavedAndShownAgain()
         {
-            var client = SignedIn(Permission.StoreEdit);
+            var client = Site.SignedIn(Permission.StoreEdit);
             var visa = Unique("Visa");
             var other = Unique("Autre");
             var response = Save(client, "/admin/Settings.aspx", new Dictionary<string, string>
@@ -252,7 +242,7 @@ namespace WebSite.Tests
         [Fact]
         public void SettingsPagesRefuseEmployeesWithoutTheirPermission()
         {
-            var client = SignedIn(Permission.OpenCashDrawer);
+            var client = Site.SignedIn(Permission.OpenCashDrawer);
             foreach (var path in new[] { "/admin/Settings.aspx", "/admin/InternalSettings.aspx", "/admin/WebSettingsWeb.aspx", "/admin/ConfigurationPage.aspx", "/admin/config/Magasin.aspx", "/admin/config/ConfigurationCourrielReservation.aspx" })
             {
                 Assert.StartsWith("/admin/Login.aspx?ReturnUrl=", client.GetAsync(path).Result.Headers.Location?.ToString() ?? path);
@@ -262,7 +252,7 @@ namespace WebSite.Tests
         [Fact]
         public void InternalAndWebShopSettingsAreSavedAndFollowed()
         {
-            var client = SignedIn(Permission.Settings);
+            var client = Site.SignedIn(Permission.Settings);
             var database = Unique("base");
             Save(client, "/admin/InternalSettings.aspx", new Dictionary<string, string>
             {
@@ -292,7 +282,7 @@ namespace WebSite.Tests
                 Assert.True(IsChecked(webPage, "chkPaiementAmex"));
 
                 // The configuration editor, which hands its script every setting, shows what the two pages wrote.
-                var config = Site.Text(SignedIn(Permission.Settings).GetAsync("/admin/ConfigurationPage.aspx").Result);
+                var config = Site.Text(Site.SignedIn(Permission.Settings).GetAsync("/admin/ConfigurationPage.aspx").Result);
                 Assert.Contains($"\"_MySqlDatabase\":\"{database}\"", config);
                 Assert.Contains($"\"_PaymentInteractEmail\":\"{email}\"", config);
             }
@@ -305,7 +295,7 @@ namespace WebSite.Tests
         [Fact]
         public void ConfigurationPagesHandTheirScriptWhatTheyEdit()
         {
-            var client = SignedIn(Permission.Settings | Permission.StoreEdit);
+            var client = Site.SignedIn(Permission.Settings | Permission.StoreEdit);
             var storeName = Unique("Magasin");
             var idStore = Site.Insert("stores", $"{{\"Name\":\"{storeName}\",\"Enable\":true}}");
 

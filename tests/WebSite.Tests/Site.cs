@@ -5,6 +5,9 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Threading;
+using Newtonsoft.Json;
+using Oblelor;
+using Pos.Shared;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -54,6 +57,21 @@ namespace WebSite.Tests
         public static int Insert(string table, string json) =>
             Convert.ToInt32(Scalar($"insert into {table} (data) values (@d); select SCOPE_IDENTITY()",
                 new SqlParameter("@d", System.Text.Encoding.UTF8.GetBytes(json))));
+
+        /// <summary>A client signed in at /admin/Login.aspx as a new employee with these permissions (limited to these stores when given).</summary>
+        public static HttpClient SignedIn(Permission permissions, params int[] idStores)
+        {
+            var password = "Secret-" + Guid.NewGuid().ToString("N");
+            Insert("Employees", JsonConvert.SerializeObject(new Employee
+            {
+                Username = "employe-" + Guid.NewGuid().ToString("N").Substring(0, 8), PasswordEncrypted = Employee.ComputeMd5WithSeed(password), Permissions = permissions,
+                IdStores = idStores.Length == 0 ? null : new System.Collections.Generic.HashSet<int>(idStores),
+            }));
+            var client = Client(new CookieContainer());
+            var response = WebForm.Post(client, "/admin/Login.aspx?ReturnUrl=%2fadmin%2fDefault.aspx", new System.Collections.Generic.Dictionary<string, string> { ["txtPassword"] = password }, "cmdConnect");
+            Assert.Equal("/admin/Default.aspx", response.Headers.Location?.ToString());
+            return client;
+        }
 
         public static void SetSetting(string key, string value)
         {

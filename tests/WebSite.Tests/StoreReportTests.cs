@@ -36,23 +36,6 @@ namespace WebSite.Tests
             }
         }
 
-        private int NewEmployee(Permission permissions, string password, params int[] idStores) =>
-            Site.Insert("Employees", JsonConvert.SerializeObject(new Employee
-            {
-                Username = "magasins-" + _tag + Guid.NewGuid().ToString("N").Substring(0, 4), PasswordEncrypted = Employee.ComputeMd5WithSeed(password), Permissions = permissions,
-                IdStores = idStores.Length == 0 ? null : new HashSet<int>(idStores),
-            }));
-
-        private HttpClient SignedIn(Permission permissions, params int[] idStores)
-        {
-            var password = "Secret-" + Guid.NewGuid().ToString("N");
-            NewEmployee(permissions, password, idStores);
-            var client = Site.Client(new CookieContainer());
-            var response = WebForm.Post(client, "/admin/Login.aspx?ReturnUrl=%2fadmin%2fDefault.aspx", new Dictionary<string, string> { ["txtPassword"] = password }, "cmdConnect");
-            Assert.Equal("/admin/Default.aspx", response.Headers.Location?.ToString());
-            return client;
-        }
-
         private int NewProduct(string title, decimal price, decimal costMaterial, decimal costShipping = 0, char taxCode = 'S')
         {
             var code = "M" + Guid.NewGuid().ToString("N").Substring(0, 8);
@@ -137,7 +120,7 @@ namespace WebSite.Tests
             Save(web);
             var punch = Site.Insert("Punchs", JsonConvert.SerializeObject(new Punch { IdStore = store, IdEmployee = 999999, TimePunchIn = Day.AddHours(9), TimePunchOut = Day.AddHours(12) }));
             Site.Scalar("update Punchs set idEmployee = 999999, [date] = @d, idStore = @s where id = @id", new SqlParameter("@d", Day.AddHours(9)), new SqlParameter("@s", store), new SqlParameter("@id", punch));
-            var client = SignedIn(Permission.ReportSales);
+            var client = Site.SignedIn(Permission.ReportSales);
 
             var redirect = client.GetAsync("/admin/report/PerformanceWeb.aspx").Result;
             Assert.Contains($"from={DateTime.Today:yyyy-MM-dd}", redirect.Headers.Location.ToString());
@@ -164,7 +147,7 @@ namespace WebSite.Tests
         public void TransferReportListsTheLinesSentFromOneStoreToTheOther()
         {
             var (from, to, product) = Transfer();
-            var client = SignedIn(Permission.AdvancedReports | Permission.ReportSales | Permission.AccessToOldReports);
+            var client = Site.SignedIn(Permission.AdvancedReports | Permission.ReportSales | Permission.AccessToOldReports);
 
             Assert.Contains($"WebPageReportTransfer.aspx?idStoreFrom={from}&amp;idStoreTo={to}", Html(client, $"/admin/ReportPage.aspx?date={Day:yyyy-MM-dd}&Recompute=true").Replace("&idStoreTo", "&amp;idStoreTo"));
             var page = Html(client, $"/admin/WebPageReportTransfer.aspx?idStoreFrom={from}&idStoreTo={to}&" + Range);
@@ -180,13 +163,13 @@ namespace WebSite.Tests
         public void TransferCostsCarryTheTaxesOfTheProductsCode()
         {
             var (from, to, product) = Transfer();
-            var client = SignedIn(Permission.AdvancedReports, from);
+            var client = Site.SignedIn(Permission.AdvancedReports, from);
 
             var row = (JArray)((JArray)JObject.Parse(Html(client, $"/admin/ReportTransfer.axd?idStoreFrom={from}&idStoreTo={to}&" + Range))["aaData"]).Single();
             // 3 × (4 material + 1 transport) = 15; TPS 0.75, TVQ 1.50 (1.49625 rounded); 17.25 with taxes.
             Assert.Equal(new[] { 3m, 4m, 1m, 0m, 5m, 15m, 0.75m, 1.50m, 17.25m }, Enumerable.Range(2, 9).Select(i => (decimal)row[i]));
             Assert.Equal("S", (string)row[12]);
-            var other = SignedIn(Permission.AdvancedReports, NewStore("Ailleurs"));
+            var other = Site.SignedIn(Permission.AdvancedReports, NewStore("Ailleurs"));
             Assert.Equal("", other.GetAsync($"/admin/ReportTransfer.axd?idStoreFrom={from}&idStoreTo={to}&" + Range).Result.Content.ReadAsStringAsync().Result);
         }
 
@@ -216,7 +199,7 @@ namespace WebSite.Tests
             Save(Sale(store, Day.AddDays(-1).AddHours(12), 0, Paid(PaymentMethod.Debit), Line(game, 1, 10)));
             Site.SetSetting("_AccountingSetting", JsonConvert.SerializeObject(Accounts));
             Site.Restart();
-            var client = SignedIn(Permission.ReportSales);
+            var client = Site.SignedIn(Permission.ReportSales);
 
             Assert.Contains("from=", client.GetAsync("/admin/AcombaReport.aspx").Result.Headers.Location.ToString());
             var html = Html(client, "/admin/AcombaReport.aspx?" + Range);
@@ -244,7 +227,7 @@ namespace WebSite.Tests
         public void AccountingSettingsPageShowsTheAccountsPerTaxPaymentMethodAndCategory()
         {
             Assert.Contains("Login.aspx", Site.Client().GetAsync("/admin/AccountingIntegrationPage.aspx").Result.Headers.Location.ToString());
-            var client = SignedIn(Permission.AccountingSettings);
+            var client = Site.SignedIn(Permission.AccountingSettings);
 
             var html = Html(client, "/admin/AccountingIntegrationPage.aspx");
             var taxes = Variable(html, "_accountingSettings")["AccountByTaxCode"];
@@ -267,8 +250,8 @@ namespace WebSite.Tests
             var game = NewProduct("Billes", 20, 8);
             // 2 × 20 + 5 shipping, TPS 2.00, TVQ 3.99: 50.99, paid 20 cash and 30.99 Visa.
             Save(Sale(store, day.AddHours(10), 5, new Dictionary<PaymentMethod, decimal> { [PaymentMethod.Cash] = 20, [PaymentMethod.CreditCardVisa] = 0 }, Line(game, 2, 20)));
-            Assert.Contains("Login.aspx", SignedIn(Permission.ReportSales).GetAsync("/admin/PaymentMode.aspx").Result.Headers.Location.ToString());
-            var client = SignedIn(Permission.ReportsPOSPaymentMode);
+            Assert.Contains("Login.aspx", Site.SignedIn(Permission.ReportSales).GetAsync("/admin/PaymentMode.aspx").Result.Headers.Location.ToString());
+            var client = Site.SignedIn(Permission.ReportsPOSPaymentMode);
 
             var html = Html(client, $"/admin/PaymentMode.aspx?from={day:yyyy-MM-dd}&to={day:yyyy-MM-dd}");
             Assert.Contains("_SummaryByPaymentMethod.forEach", html);
@@ -311,7 +294,7 @@ namespace WebSite.Tests
         {
             const string path = "/admin/WebPageReferrers.aspx";
             Assert.Contains("Login.aspx", Site.Client().GetAsync(path).Result.Headers.Location.ToString());
-            var client = SignedIn(Permission.ManageReferrers);
+            var client = Site.SignedIn(Permission.ManageReferrers);
             var code = "REF" + _tag;
 
             var added = Html(client, path);
@@ -364,14 +347,14 @@ namespace WebSite.Tests
                 ["Sales"] = Permission.ReportSales, ["Inventory"] = Permission.ReportSales, ["Employees"] = Permission.ReportEmployee,
                 ["NotificationsByCustomer"] = Permission.ReportNotifications, ["CustomersSummary"] = Permission.ReportSales,
             };
-            var other = SignedIn(Permission.ManageReferrers);
+            var other = Site.SignedIn(Permission.ManageReferrers);
             foreach (var page in pages)
             {
                 Assert.Contains("Login.aspx", other.GetAsync($"/admin/report/{page.Key}.aspx?{Range}").Result.Headers.Location.ToString());
-                Assert.Contains("<h1>", Html(SignedIn(page.Value), $"/admin/report/{page.Key}.aspx?{Range}"));
+                Assert.Contains("<h1>", Html(Site.SignedIn(page.Value), $"/admin/report/{page.Key}.aspx?{Range}"));
             }
             Assert.Contains("<h1>Ajustements d'inventaire</h1>", Html(Site.Client(), "/admin/report/InventoryAdjustement.aspx"));
-            var sales = SignedIn(Permission.ReportSales);
+            var sales = Site.SignedIn(Permission.ReportSales);
             Assert.Equal(false, (bool)Variable(Html(sales, "/admin/report/Sales.aspx"), "_displayBarcodes"));
             var week = sales.GetAsync("/admin/report/CustomersSummary.aspx").Result.Headers.Location.ToString();
             var from = DateTime.Parse(Regex.Match(week, "from=([0-9-]+)").Groups[1].Value);

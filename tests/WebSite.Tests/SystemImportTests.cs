@@ -23,16 +23,6 @@ namespace WebSite.Tests
 
         private static readonly byte[] Png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8BQDwAEhQGAhKmMIQAAAABJRU5ErkJggg==");
 
-        private HttpClient SignedIn()
-        {
-            var password = "Secret-" + Guid.NewGuid().ToString("N");
-            Site.Insert("Employees", JsonConvert.SerializeObject(new Employee { Username = "imports2-" + _tag, PasswordEncrypted = Employee.ComputeMd5WithSeed(password), Permissions = Permission.ProductAdd | Permission.CustomerManagementEdit }));
-            var client = Site.Client(new CookieContainer());
-            var response = WebForm.Post(client, "/admin/Login.aspx?ReturnUrl=%2fadmin%2fDefault.aspx", new Dictionary<string, string> { ["txtPassword"] = password }, "cmdConnect");
-            Assert.Equal("/admin/Default.aspx", response.Headers.Location?.ToString());
-            return client;
-        }
-
         /// <summary>Opens the page and clicks the button, sending the file in the upload control given (none when null).</summary>
         private static string Post(HttpClient client, string path, string buttonId, string fileId = null, byte[] file = null, Dictionary<string, string> fields = null)
         {
@@ -85,7 +75,7 @@ namespace WebSite.Tests
         [Fact]
         public void AvantageCustomersAreImportedFromTheReport()
         {
-            var client = SignedIn();
+            var client = Site.SignedIn(Permission.ProductAdd | Permission.CustomerManagementEdit);
             string phone = Phone(), cell = Phone(), number = _random.Next(100000, 999999).ToString();
             var report = "Avantage,,,\r\nListe générale des clients,,,\r\n"
                 + $"{phone},PIERRE LAVOIE {number} #12,12 rue Principale,(418) {cell.Substring(3)}\r\n"
@@ -104,7 +94,7 @@ namespace WebSite.Tests
         [Fact]
         public void AvantageSkipsImplausibleAndKnownPhonesAndNeedsAFile()
         {
-            var client = SignedIn();
+            var client = Site.SignedIn(Permission.ProductAdd | Permission.CustomerManagementEdit);
             var known = Phone();
             Site.Insert("customer", JsonConvert.SerializeObject(new { FirstName = "Connu", LastName = "K" + _tag, Phone = Util.PhoneNumberFormatting(known) }));
             // The report gives the known number without its area code: its last seven digits match.
@@ -122,7 +112,7 @@ namespace WebSite.Tests
         [Fact]
         public void AvantageProductsAreCreatedUnderTheirSupplierAndStockOfKnownOnesIsAdded()
         {
-            var client = SignedIn();
+            var client = Site.SignedIn(Permission.ProductAdd | Permission.CustomerManagementEdit);
             var known = InsertProduct(new { Code = "AVK" + _tag, TitleFr = "Connu " + _tag, Price = 3m });
             var report = "Analyse des stocks par fournisseur,,,,\r\n"
                 + $"FOURNISSEUR: 12 Acme {_tag},,,,\r\n"
@@ -148,7 +138,7 @@ namespace WebSite.Tests
         [Fact]
         public void MultiLineCustomersAreImportedAndMatchedByEmailThenName()
         {
-            var client = SignedIn();
+            var client = Site.SignedIn(Permission.ProductAdd | Permission.CustomerManagementEdit);
             var email = $"multi-{_tag}@example.com";
             var byName = Site.Insert("customer", JsonConvert.SerializeObject(new { FirstName = "Paul", LastName = "N" + _tag }));
             var file = "Rapport,,,,,,,,,,\r\n"
@@ -228,7 +218,7 @@ namespace WebSite.Tests
         [Fact]
         public void LocalSiteSetsDescriptionsAndPicturesOfKnownProducts()
         {
-            var client = SignedIn();
+            var client = Site.SignedIn(Permission.ProductAdd | Permission.CustomerManagementEdit);
             var known = InsertProduct(new { Code = "DR" + _tag, TitleFr = "Drupal " + _tag, Price = 5m });
             var withPicture = InsertProduct(new { Code = "DP" + _tag, TitleFr = "Avec photo " + _tag, Price = 5m, PictureId = 1, Pictures = new[] { 1 } });
             using (var site = new LocalSite())
@@ -258,7 +248,7 @@ namespace WebSite.Tests
         [Fact]
         public void FacebookPhotosBecomeProductsOnce()
         {
-            var client = SignedIn();
+            var client = Site.SignedIn(Permission.ProductAdd | Permission.CustomerManagementEdit);
             var folder = Path.Combine(Site.Root, "src", "App_Data", "photos_and_videos");
             var album = Path.Combine(folder, "album");
             Directory.CreateDirectory(album);
@@ -297,7 +287,7 @@ namespace WebSite.Tests
         [Fact]
         public void LPosProductsPacksAndStockAreImportedFromItsThreeFiles()
         {
-            var client = SignedIn();
+            var client = Site.SignedIn(Permission.ProductAdd | Permission.CustomerManagementEdit);
             var digits = _random.Next(10000000, 99999999).ToString();
             string single = "71" + digits + "01", pack = "72" + digits + "02", known = "73" + digits + "03", child = "74" + digits + "04";
             var idConsigne = _random.Next(100000, 999999);
@@ -367,7 +357,7 @@ namespace WebSite.Tests
         [Fact]
         public void SmsProductsInventoryAndSuppliersAreImportedFromItsReports()
         {
-            var client = SignedIn();
+            var client = Site.SignedIn(Permission.ProductAdd | Permission.CustomerManagementEdit);
             var barcode = "6" + _random.Next(10000000, 99999999) + "123";
             InsertProduct(new { Code = "SE-" + _tag, TitleFr = "Existant " + _tag, Price = 1m });
             var products = SmsRow((0, "SMS")) + SmsRow((0, "Liste de prix avec coût par sous-département"))
@@ -414,7 +404,7 @@ namespace WebSite.Tests
         [Fact]
         public void SageCustomersAreImportedUnlessTheirNameIsKnown()
         {
-            var client = SignedIn();
+            var client = Site.SignedIn(Permission.ProductAdd | Permission.CustomerManagementEdit);
             Site.Insert("customer", JsonConvert.SerializeObject(new { FirstName = "Jean", LastName = "K" + _tag }));
             string cell = Phone(), phone = Phone(), third = Phone();
             var export = "Customers\r\n"
@@ -439,7 +429,7 @@ namespace WebSite.Tests
         [Fact]
         public void SageInventoryCreatesTheNewCodesAndSkipsMalformedLines()
         {
-            var client = SignedIn();
+            var client = Site.SignedIn(Permission.ProductAdd | Permission.CustomerManagementEdit);
             InsertProduct(new { Code = "SK" + _tag, TitleFr = "Connu " + _tag, Price = 1m });
             var export = "Inventory\r\n"
                 + "#,Description 2,Catégori 1,Catégori 2,Prix,,,,,,Description\r\n"
@@ -460,7 +450,7 @@ namespace WebSite.Tests
         [Fact]
         public void ShopifyProductsAreImportedWithTheirVariantsAndImages()
         {
-            var client = SignedIn();
+            var client = Site.SignedIn(Permission.ProductAdd | Permission.CustomerManagementEdit);
             var barcode = "7" + _random.Next(10000000, 99999999) + "555";
             const string Header = "Handle,Title,Body (HTML),Vendor,Type,Tags,Published,Option1 Name,Option1 Value,Option2 Name,Option2 Value,Option3 Name,Option3 Value,"
                 + "Variant SKU,Variant Inventory Qty,Variant Price,Variant Taxable,Variant Barcode,Image Src,Cost per item\r\n";
@@ -505,7 +495,7 @@ namespace WebSite.Tests
         [Fact]
         public void ShopifyPelvilorEnrichesTheProductsItFinds()
         {
-            var client = SignedIn();
+            var client = Site.SignedIn(Permission.ProductAdd | Permission.CustomerManagementEdit);
             if (!ImportTests.Rows("attributs").Any(a => (string)a["NameFr"] == "Format"))
             {
                 Site.Insert("attributs", JsonConvert.SerializeObject(new { NameFr = "Format", Values = new object[0] }));
@@ -538,7 +528,7 @@ namespace WebSite.Tests
         [Fact]
         public void SnipcartProductsAreImportedWithAProductPerFormat()
         {
-            var client = SignedIn();
+            var client = Site.SignedIn(Permission.ProductAdd | Permission.CustomerManagementEdit);
             var folder = Path.Combine(Site.Root, "src", "App_Data", "import", "snipcart", "images");
             Directory.CreateDirectory(folder);
             var picture = Path.Combine(folder, _tag + ".png");
@@ -584,7 +574,7 @@ namespace WebSite.Tests
         [Fact]
         public void SquareItemLibraryIsImportedAndItsStockAdjusted()
         {
-            var client = SignedIn();
+            var client = Site.SignedIn(Permission.ProductAdd | Permission.CustomerManagementEdit);
             string token1 = "T1" + _tag, token2 = "T2" + _tag;
             var header = "Token,Item Name,Description,Category,SKU,Price,Tax - TPS (5%),Tax - TVQ (9.975%),Current Quantity Boutique\r\n";
             var export = header
@@ -613,7 +603,7 @@ namespace WebSite.Tests
         [Fact]
         public void SquareApiImportCreatesProductsWithPictureAndStockFromTheStandIn()
         {
-            var client = SignedIn();
+            var client = Site.SignedIn(Permission.ProductAdd | Permission.CustomerManagementEdit);
             using (var site = new LocalSite())
             {
                 site.Add("/bougie.png", Png);
