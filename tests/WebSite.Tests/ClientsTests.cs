@@ -191,7 +191,7 @@ namespace WebSite.Tests
         public void WebService_ShipOrder_StoresTheTrackingAndMailsTheOrderShippedPage()
         {
             var email = $"expedie-{_tag}@example.com";
-            var idSale = Sale(NewStore(), 1, NewCustomer(email), Day, (NewProduct("Expédié", 10), 1, 10));
+            var idSale = Sale(NewStore(), 9001, NewCustomer(email), Day, (NewProduct("Expédié", 10), 1, 10));
             Assert.Null(Result(Soap("ShipOrder", $"<idOrder>{idSale}</idOrder><trackingCode>TRK{_tag}</trackingCode><sendEmail>true</sendEmail>"), "ShipOrder"));
             Assert.Contains("\"ShippingTracking\":\"TRK" + _tag + "\"", Data("[Order]", idSale));
             var mail = Mail(email);
@@ -200,7 +200,7 @@ namespace WebSite.Tests
             Assert.Contains("POSViewOrder.aspx?trans=1&amp;id=" + idSale, mail);
 
             // A customer whose address can't receive it: the tracking is kept, the error text comes back.
-            var idOther = Sale(NewStore(), 1, NewCustomer("pas-un-courriel-" + _tag), Day, (NewProduct("Expédié", 10), 1, 10));
+            var idOther = Sale(NewStore(), 9001, NewCustomer("pas-un-courriel-" + _tag), Day, (NewProduct("Expédié", 10), 1, 10));
             Assert.StartsWith("Error lors de l'envoie du email NoEmail", Result(Soap("ShipOrder", $"<idOrder>{idOther}</idOrder><trackingCode>X{_tag}</trackingCode><sendEmail>true</sendEmail>"), "ShipOrder"));
             Assert.Contains("\"ShippingTracking\":\"X" + _tag + "\"", Data("[Order]", idOther));
         }
@@ -225,16 +225,16 @@ namespace WebSite.Tests
             var idGroup = 900000 + new Random().Next(99999);
             var member = NewCustomer($"membre-{_tag}@example.com", idGroup);
             var other = NewCustomer($"autre-{_tag}@example.com");
-            Sale(idStore, 1, member, Day.AddHours(10), (p1, 2, 10), (p2, 1, 5));
-            Sale(idStore, 2, other, Day.AddHours(11), (p1, 3, 10));
-            Sale(idStore, 2, 0, Day.AddHours(12), (p2, 4, 5));
-            Sale(NewStore(), 1, member, Day.AddHours(10), (p1, 7, 10));
+            Sale(idStore, 9001, member, Day.AddHours(10), (p1, 2, 10), (p2, 1, 5));
+            Sale(idStore, 9002, other, Day.AddHours(11), (p1, 3, 10));
+            Sale(idStore, 9002, 0, Day.AddHours(12), (p2, 4, 5));
+            Sale(NewStore(), 9001, member, Day.AddHours(10), (p1, 7, 10));
 
             var all = SalesReport(new[] { idStore }, new int[0], 0, 0);
             Assert.Equal((5, 10m), all[p1]);
             Assert.Equal((5, 5m), all[p2]);
 
-            var pos1 = SalesReport(new[] { idStore }, new[] { 1 }, 0, 0);
+            var pos1 = SalesReport(new[] { idStore }, new[] { 9001 }, 0, 0);
             Assert.Equal((2, 10m), pos1[p1]);
             Assert.Equal((1, 5m), pos1[p2]);
 
@@ -256,7 +256,7 @@ namespace WebSite.Tests
             var idStore = NewStore();
             var idProduct = NewProduct("Téléchargé", 12);
             var idCustomer = NewCustomer($"telecharge-{_tag}@example.com");
-            var idSale = Sale(idStore, 3, idCustomer, Day.AddHours(9), (idProduct, 2, 12));
+            var idSale = Sale(idStore, 9003, idCustomer, Day.AddHours(9), (idProduct, 2, 12));
 
             var byRange = Download<SaleStats>($"type=SaleStats&from={Day.Ticks}&to={Day.AddDays(1).Ticks}");
             var day = Assert.Single(byRange, s => s.Date == Day);
@@ -284,10 +284,10 @@ namespace WebSite.Tests
             var idStore = NewStore();
             var p1 = NewProduct("Ligne un", 3.25m);
             var p2 = NewProduct("Ligne deux", 19.99m);
-            var idSale = Sale(idStore, 4, 0, Day.AddHours(14), (p1, 3, 3.25m), (p2, 1, 19.99m));
+            var idSale = Sale(idStore, 9004, 0, Day.AddHours(14), (p1, 3, 3.25m), (p2, 1, 19.99m));
 
             var decoded = Assert.Single(Download<Transaction>($"type=Transaction&invoice={idSale}&from={Day:yyyy-MM-dd}&to={Day.AddDays(1):yyyy-MM-dd}"));
-            Assert.Equal((idSale, TransactionType.Sales, idStore, 4, "Caissier", Day.AddHours(14), 29.74m),
+            Assert.Equal((idSale, TransactionType.Sales, idStore, 9004, "Caissier", Day.AddHours(14), 29.74m),
                 (decoded.Id, decoded.Type, decoded.IdStore, decoded.IdPOS, decoded.Employee, decoded.DateCreated, decoded.Total));
             Assert.Equal(new[] { (p1, 3m, 3.25m, 9.75m), (p2, 1m, 19.99m, 19.99m) }, decoded.Lines.Select(l => (l.IdProduct, l.Qty, l.UnitPrice, l.SubTotal)));
 
@@ -311,7 +311,7 @@ namespace WebSite.Tests
             var idStore = NewStore();
             var mine = NewProduct("Du fournisseur", 20, new { IdCategorySuppliers = new[] { idSupplier }, CostMaterial = 8, Inventories = new Dictionary<int, object> { [idStore] = new { Qty = 7 } } });
             var notMine = NewProduct("D'un autre", 30);
-            Sale(idStore, 1, 0, Day.AddHours(10), (mine, 2, 20), (notMine, 1, 30));
+            Sale(idStore, 9001, 0, Day.AddHours(10), (mine, 2, 20), (notMine, 1, 30));
 
             var cookies = new CookieContainer();
             var client = Site.Client(cookies);

@@ -215,6 +215,27 @@ namespace WebSite.Tests
         [Fact]
         public void PaymentLabelsAndCashCountAreSavedAndShownAgain()
         {
+            // the labels and counting are put back at the end: the payment page's tests read the default labels
+            var saved = new[] { "_CustomTextsOblelor", "PaymentsCounting" }.ToDictionary(k => k, Setting);
+            try
+            {
+                PaymentLabelsAndCashCount();
+            }
+            finally
+            {
+                foreach (var setting in saved)
+                {
+                    Site.Scalar("delete from settings where [key] = @k", new System.Data.SqlClient.SqlParameter("@k", setting.Key));
+                    if (setting.Value != null)
+                    {
+                        Site.SetSetting(setting.Key, setting.Value);
+                    }
+                }
+            }
+        }
+
+        private static void PaymentLabelsAndCashCount()
+        {
             var client = Site.SignedIn(Permission.StoreEdit);
             var visa = Unique("Visa");
             var other = Unique("Autre");
@@ -316,6 +337,7 @@ namespace WebSite.Tests
             Assert.Contains("var _stores = [", store);
             Assert.Contains("Nouveau magasin", Site.Text(client.GetAsync("/admin/config/Magasin.aspx?new=1").Result));
             Assert.Contains("Impossible de trouver le magasin #999999", Site.Text(client.GetAsync("/admin/config/Magasin.aspx?id=999999").Result));
+            Site.Scalar("delete from stores where id = @id", new System.Data.SqlClient.SqlParameter("@id", idStore)); // the sign-in tests count the active stores
 
             var transport = Site.Text(client.GetAsync("/admin/config/Transport.aspx").Result);
             Assert.Contains("var _transportSchedules = [", transport);
