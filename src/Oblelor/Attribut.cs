@@ -51,6 +51,8 @@ namespace Oblelor
         public bool IsDeleted { get; set; }
         /// <summary>The product page filters the variants by this attribute.</summary>
         public bool FilterProductPage { get; set; }
+        /// <summary>Offered as a filter in the left menu of the product listings (the imports set it).</summary>
+        public bool FilterLeftMenu { get; set; }
         /// <summary>Sent to the page with the product's data, not listed with the attributes.</summary>
         public bool ExportOnline { get; set; }
         /// <summary>An attribute whose values group this one's (a colour's shade); 0 for none.</summary>

@@ -17,6 +17,9 @@ namespace Oblelor
             _settings = settings;
         }
 
+        /// <summary>Every product.</summary>
+        public List<Product> GetAll() => _products.Find();
+
         /// <summary>The favourite (star) products listed on the site, the latest made favourite first, up to NbStarProducts.</summary>
         public List<Product> GetStar() =>
             _products.Find().Where(p => p.IsFavorite && p.CanBeViewOnline && p.Status != ProductStatus.Hidden)

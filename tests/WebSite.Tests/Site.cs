@@ -79,6 +79,17 @@ namespace WebSite.Tests
                 new SqlParameter("@k", key), new SqlParameter("@v", (object)value ?? DBNull.Value));
         }
 
+        /// <summary>Makes the MySQL database anew on ./start's MariaDB (root, with a password that the import pages name) and runs the script in it: an import's source.</summary>
+        public static void MySqlSource(string database, string script)
+        {
+            using (var conn = new MySql.Data.MySqlClient.MySqlConnection("Server=localhost;Uid=root;Pwd=YOUR_PASSWORD;CharSet=utf8"))
+            {
+                conn.Open();
+                new MySql.Data.MySqlClient.MySqlCommand($"DROP DATABASE IF EXISTS `{database}`; CREATE DATABASE `{database}`; USE `{database}`;", conn).ExecuteNonQuery();
+                new MySql.Data.MySqlClient.MySqlScript(conn, script).Execute();
+            }
+        }
+
         public static string Log(string name)
         {
             var file = Path.Combine(Root, "src", "App_Data", "Logs", name + ".log");

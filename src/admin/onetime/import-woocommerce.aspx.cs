@@ -5,7 +5,7 @@ using Oblelor.Import;
 using MySql.Data.MySqlClient;
 using Pos;
 using Pos.Shared;
-using Pos.Shared.Images;
+using static Pos.Shared.Images;
 using System;
 using System.Collections.Generic;
 using System.Data;
