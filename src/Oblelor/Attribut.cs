@@ -61,6 +61,8 @@ namespace Oblelor
         public HashSet<int> IdCategories { get; set; }
         /// <summary>Not offered when a product is created.</summary>
         public bool NotVisibleToNewProduct { get; set; }
+        /// <summary>Its id in the shop an import read it from (the PrestaShop attribute group); 0 for not imported.</summary>
+        public int ImportRef { get; set; }
 
         [JsonIgnore]
         public string Name => Translation.Lang == "en" && !string.IsNullOrWhiteSpace(NameEn) ? NameEn : NameFr;

@@ -39,6 +39,8 @@ namespace Oblelor
         /// <summary>The store's registration numbers for the federal and the provincial tax.</summary>
         public string Tax1 { get; set; }
         public string Tax2 { get; set; }
+        /// <summary>Its id in the shop an import read it from (the PrestaShop id_store); 0 for none.</summary>
+        public int IdReference { get; set; }
 
         /// <summary>The store serves orders of that delivery: pickup from its inventory for pickup, the others from its inventory for shipping.</summary>
         public bool Can(DeliveryOption delivery) => delivery == DeliveryOption.PICKUP ? InventoryForPickup : InventoryForShipping;

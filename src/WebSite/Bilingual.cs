@@ -21,6 +21,13 @@ namespace WebSite
 
         public string this[string lang] => lang == "en" ? En : Fr;
 
+        /// <summary>Sets the text of that language ("en", else French); returns this text.</summary>
+        public Bilingual Set(string lang, string text)
+        {
+            if (lang == "en") En = text; else Fr = text;
+            return this;
+        }
+
         /// <summary>The text in the current language.</summary>
         [JsonIgnore]
         public string Text => this[Translation.Lang];

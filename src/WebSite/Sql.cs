@@ -69,13 +69,16 @@ namespace WebSite
         public static int DbNullToInt(this object value, int defaultValue = 0) =>
             value == null || value is DBNull ? defaultValue : Convert.ToInt32(value);
 
-        public static string DbNullToString(object value, string defaultValue = "") =>
+        public static string DbNullToString(this object value, string defaultValue = "") =>
             value == null || value is DBNull ? defaultValue : Convert.ToString(value);
+
+        public static long DbNullToInt64(this object value, long defaultValue = 0) =>
+            value == null || value is DBNull ? defaultValue : Convert.ToInt64(value);
 
         public static decimal DbNullToDecimal(object value, decimal defaultValue = 0) =>
             value == null || value is DBNull ? defaultValue : Convert.ToDecimal(value);
 
-        public static DateTime DbNullToDateTime(object value) =>
+        public static DateTime DbNullToDateTime(this object value) =>
             value == null || value is DBNull ? DateTime.MinValue : Convert.ToDateTime(value);
 
         public static bool DbNullToBool(object value, bool defaultValue = false) =>

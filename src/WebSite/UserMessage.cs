@@ -19,7 +19,7 @@ namespace WebSite
         {
         }
 
-        public UserMessage(MsgCategory category, string text, string title)
+        public UserMessage(MsgCategory category, string text, string title = null)
         {
             Category = category;
             Text = text;
@@ -58,6 +58,11 @@ namespace WebSite
 
         public static UserMessage AddMessage(MsgCategory category, string text, string titleOverride) => AddMessage(category, text, titleOverride, null, null);
 
-        public static void ClearMessage() => GetMessages().Clear();
+        /// <summary>Starts a new list: a list that GetMessages handed out keeps its messages.</summary>
+        public static void ClearMessage()
+        {
+            HttpContext.Current.Session?.Remove("messages");
+            HttpContext.Current.Items.Remove("messages");
+        }
     }
 }

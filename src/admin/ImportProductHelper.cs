@@ -51,6 +51,9 @@ namespace WebSite.Admin
             return id == 0 ? null : GlobalDb.DefaultNotNull.Categories.Get(id);
         }
 
+        /// <summary>Reads the categories and brands again at the next lookup (another import may have changed them).</summary>
+        public static void ResetCache() => ImportCategoryHelper.Reset(false);
+
         /// <summary>The one value told as a barcode or a code (UnmixedCodeBarcode(code, null)).</summary>
         public static CodeBarcode UnmixedCodeBarcode(string code) => UnmixedCodeBarcode(code, null);
 

@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
@@ -158,14 +161,35 @@ namespace WebSite.Tests
             Assert.Equal(2, Credits(byReferrer).Length);
         }
 
-        // 2. GoDaddy shop
+        // 2. GoDaddy shop: the product API's address is fixed (https://<id>.mysimplestore.com); Web.config's default proxy
+        // sends it to the GoDaddy stand-in (stubs/GoDaddy on 8196), which serves the products and pictures handed to it.
 
         [Fact]
-        public void GoDaddyShopPageGivesTheWebsiteIdThenTheFixedApiIsCalled()
+        public void GoDaddyShopPageGivesTheWebsiteIdThenItsProductsAndPicturesAreCopied()
         {
             var client = Site.SignedIn(Permission.OneTimeImportation);
             var port = new Random().Next(20000, 30000);
             var requested = new List<string>();
+            var shop = "shop" + _tag;
+            var id = new Random().Next(100000000, 999999999);
+            byte[] picture;
+            using (var bitmap = new Bitmap(4, 3))
+            using (var stream = new MemoryStream())
+            {
+                bitmap.Save(stream, ImageFormat.Jpeg);
+                picture = stream.ToArray();
+            }
+            var product = new
+            {
+                id, slug = "tasse-" + _tag, name = "Mug " + _tag, description = "<p>\u00C2\u00A0Blue mug \u00C2\u00A0</p>",
+                price = new { display = "$12.50", numeric = 12.50m, currency = "CAD" },
+                assets = new[] { new { type = "image", zoom_image_url = $"https://{shop}.mysimplestore.com/images/{_tag}.jpg" }, new { type = "video", zoom_image_url = (string)null } },
+            };
+            using (var standIn = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:8196") })
+            {
+                Assert.True(standIn.PutAsync("/stand-in/shops/" + shop, new StringContent(JsonConvert.SerializeObject(new { products = new[] { product } }))).Result.IsSuccessStatusCode);
+                Assert.True(standIn.PutAsync($"/stand-in/files/{shop}.mysimplestore.com/images/{_tag}.jpg", new ByteArrayContent(picture)).Result.IsSuccessStatusCode);
+            }
             using (var listener = new HttpListener())
             {
                 listener.Prefixes.Add($"http://127.0.0.1:{port}/");
@@ -179,14 +203,18 @@ namespace WebSite.Tests
                     context.Response.Close();
                 }, null);
 
-                var logged = Site.Log("errors").Length;
-                var response = Post(client, "/admin/onetime/ImportProductGoDaddy.aspx", new Dictionary<string, string> { ["txtUrl"] = $"http://127.0.0.1:{port}/boutique" }, "cmdImport");
+                var page = Submit(client, "/admin/onetime/ImportProductGoDaddy.aspx", new Dictionary<string, string> { ["txtUrl"] = $"http://127.0.0.1:{port}/boutique" }, "cmdImport");
                 Assert.Equal(new[] { "/boutique" }, requested);
-                // The product API's address is fixed in the code (https://<id>.mysimplestore.com): here its name can't be resolved.
-                Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
-                var error = Site.Log("errors").Substring(logged);
-                Assert.Contains("NameResolutionFailure", error);
-                Assert.Contains("ImportProductGoDaddy.cmdImport_Click", error);
+                Assert.Contains("#1 / 1", page);
+            }
+            var created = Rows("products").Single(p => (int?)p["IdReference"] == id);
+            Assert.Equal("Mug " + _tag, (string)created["TitleEn"]);
+            Assert.Equal(12.50m, (decimal)created["Price"]);
+            Assert.Equal("<p>Blue mug </p>", (string)created["DescriptionEn"]); // the mojibake "\u00C2\u00A0" dropped at both ends
+            var pictureId = (int)created["Pictures"].Single();
+            using (var image = Image.FromStream(new MemoryStream(Site.Client().GetByteArrayAsync($"/i/{pictureId}.jpg").Result)))
+            {
+                Assert.Equal(new Size(4, 3), image.Size);
             }
         }
 

@@ -31,7 +31,7 @@ namespace WebSite.Tests
         }
 
         /// <summary>Opens the page and clicks the button, sending several files: the page's hidden fields, the files by control ID.</summary>
-        private static string PostFiles(HttpClient client, string path, string buttonId, Dictionary<string, byte[]> files)
+        private static string PostFiles(HttpClient client, string path, string buttonId, Dictionary<string, byte[]> files, params string[] checkedIds)
         {
             var html = client.GetStringAsync(path).Result;
             var content = new MultipartFormDataContent();
@@ -41,6 +41,10 @@ namespace WebSite.Tests
             }
             string NameOf(string id) => System.Text.RegularExpressions.Regex.Match(html, "name=\"([^\"]*\\$" + id + ")\"").Groups[1].Value;
             content.Add(new StringContent("ok"), NameOf(buttonId));
+            foreach (var id in checkedIds)
+            {
+                content.Add(new StringContent("on"), NameOf(id));
+            }
             foreach (var file in files)
             {
                 content.Add(new ByteArrayContent(file.Value), NameOf(file.Key), file.Key + ".txt");
@@ -647,6 +651,206 @@ namespace WebSite.Tests
             Assert.Equal("Cire d'abeille", (string)large["DescriptionFr"]);
             Assert.Equal(7m, (decimal)small["Inventories"].First.First["Qty"]);
             Assert.Equal(Png, (byte[])Site.Scalar("select data from images where id = @id", new SqlParameter("@id", (int)small["PictureId"])));
+        }
+
+        // ---------- RetailPoint ----------
+
+        private const string RetailPage = "/admin/import/ImportRetailPoint.aspx";
+        private const string RetailLines = "cdscale,numseq,descript,scaledesc,DELETED\r\n";
+        private const string RetailMatrix = "rp_barcode,CdProduit,numprodfou,DESCRIPTL1,COUTRFOU,PRIX1,CDFOURN,datecreati,DEPARTMENT,SUBDEPARTM,SEASON,specificat,cdscale,NumSeqX,NumSeqY,NumSeqZ,QteEnMain\r\n";
+        private const string RetailCustomers = "cdclient,email,prenom,nomfamille,lignedadd1,lignedadd2,appartemen,cdville,cdprovet,cdpays,codepostal,tel,telautre,memo,datecreati,fidelpoints,consent_pub,creditf,accountbal\r\n";
+        private const string RetailGifts = "GIFTSTAT,CDCLIENT,CURRENTVAL,STARTVALUE,DSOLD,NOTEORCERT,NUMBER\r\n";
+
+        private string Barcode() => "6" + _random.Next(10000, 99999) + _random.Next(100000, 999999);
+
+        // Rows written since the test began (a reset table may give its ids again while other tables keep their rows).
+        private int _lastLine, _lastCredit;
+
+        private void MarkLastRows()
+        {
+            _lastLine = Convert.ToInt32(Site.Scalar("select isnull(max(id), 0) from OrderLine"));
+            _lastCredit = Convert.ToInt32(Site.Scalar("select isnull(max(id), 0) from credit"));
+        }
+
+        private decimal StockMoved(int idProduct) => Convert.ToDecimal(Site.Scalar("select isnull(sum(Qty), 0) from OrderLine where idProduct = @p and id > @l", new SqlParameter("@p", idProduct), new SqlParameter("@l", _lastLine)));
+
+        private static string AttributValue(JObject product, string attributName)
+        {
+            var attribut = ImportTests.Rows("attributs").Single(a => (string)a["NameFr"] == attributName);
+            var idValue = (int)product["AttributeValues"][((int)attribut["Id"]).ToString()][0];
+            return (string)attribut["Values"].Single(v => (int)v["Id"] == idValue)["TitleFr"];
+        }
+
+        [Fact]
+        public void RetailPointMigrationImportsProductsCustomersStockGiftCardsAndCredits()
+        {
+            var client = Site.SignedIn(Permission.ProductAdd | Permission.CustomerManagementEdit);
+            MarkLastRows();
+            var scale = _random.Next(10000, 99999).ToString();
+            string red = Barcode(), blue = Barcode(), n = _random.Next(100000, 999999).ToString(), email = $"rp-{_tag}@example.com";
+            var idClient = _random.Next(1000000, 9999999);
+            var files = new Dictionary<string, byte[]>
+            {
+                // A deleted line is skipped; a line without its label takes the scale's description.
+                ["uploadFileLineX"] = Default(RetailLines + $"{scale},1,ROUGE,,0\r\n{scale},2,BLEU,,0\r\n{scale},3,VERT,,1\r\n"),
+                ["uploadFileLineY"] = Default(RetailLines + $"{scale},1,PETIT,,0\r\n{scale},2,,GRAND,0\r\n"),
+                ["uploadFileMatrix"] = Default(RetailMatrix
+                    + $"{red},RP{_tag},F-{_tag},CHANDAIL LAINE,12.50,29.99,TRICOTS {n},15/3/2024,VETEMENTS {n},CHANDAILS {n},HIVER,Laine douce,{scale},1,1,0,5\r\n"
+                    + $"{blue},RP{_tag},F-{_tag},CHANDAIL LAINE,12.50,29.99,TRICOTS {n},15/3/2024,VETEMENTS {n},CHANDAILS {n},HIVER,Laine douce,{scale},2,2,0,3\r\n"
+                    + $",RPX{_tag},,SANS CODE,1,2,,,,,,,,0,0,0,1\r\n"),
+                ["uploadFileCustomer"] = Default(RetailCustomers
+                    + $"{idClient},{email},MARIE,TREMBLAY,12 RUE PRINCIPALE,,3,QUEBEC,QC,CA,G1A 1A1,418-555-0101,418-555-0102,Cliente fidèle,2/1/2020,150,True,25.00,5.00\r\n"),
+                ["uploadFileGiftCardAndCreditNote"] = Default(RetailGifts
+                    + $"ACTIVE,{idClient},40.00,50.00,2023-11-20,1,RPG{_tag}\r\nACTIVE,{idClient},0,15.00,2023-10-05,2,RPC{_tag}\r\nUSED,{idClient},0,20.00,2023-01-01,1,RPU{_tag}\r\n"),
+            };
+            var html = PostFiles(client, RetailPage, "cmdGo", files);
+            foreach (var message in new[] { "Importation de 2 X", "Importation de 2 Y", "Création de 2 nouveaux produits", "Ajoute d'inventaire pour 2 produits", "Produits sans code à barre (ignoré): 1", "Nouveaux clients: 1", "Note de crédit: 1", "Cartes cadeaux importés: 1", "Notes de crédit importés: 1", "Ignoré: 1" })
+            {
+                Assert.Contains(message, html);
+            }
+
+            var products = ImportTests.Rows("products").Where(p => (string)p["Code"] == "RP" + _tag).ToList();
+            var redOne = products.Single(p => (string)p["BarCode"] == red);
+            var blueOne = products.Single(p => (string)p["BarCode"] == blue);
+            Assert.Equal("Chandail Laine", (string)redOne["TitleFr"]);
+            Assert.Equal(29.99m, (decimal)redOne["Price"]);
+            Assert.Equal("F-" + _tag, (string)redOne["CodeSupplier"]);
+            Assert.Equal(new DateTime(2024, 3, 15), (DateTime)redOne["DateCreated"]);
+            var category = ImportTests.Rows("category").Single(c => (int)c["Id"] == (int)redOne["IdCategoryDefault"]);
+            Assert.Equal("Chandails " + n, (string)category["TitleFr"]);
+            Assert.Equal("Vetements " + n, (string)ImportTests.Rows("category").Single(c => (int)c["Id"] == (int)category["IdParent"])["TitleFr"]);
+            Assert.Equal("Tricots " + n, (string)ImportTests.Rows("category").Single(c => (int)c["Id"] == (int)redOne["IdCategoryBrand"])["TitleFr"]);
+            Assert.Equal("Rouge", AttributValue(redOne, "X" + scale));
+            Assert.Equal("Petit", AttributValue(redOne, "Y" + scale));
+            Assert.Equal("Bleu", AttributValue(blueOne, "X" + scale));
+            Assert.Equal("Grand", AttributValue(blueOne, "Y" + scale));
+            Assert.Equal("Hiver", AttributValue(blueOne, "Saison"), ignoreCase: true);
+            Assert.Equal(-5m, StockMoved((int)redOne["Id"]));
+            Assert.Equal(-3m, StockMoved((int)blueOne["Id"]));
+            var productPage = Site.Get($"/Product.aspx?id={(int)redOne["Id"]}");
+            Assert.Contains("Chandail Laine", Site.Text(Site.Get(productPage.Headers.Location.ToString())));
+
+            var customer = ImportTests.Rows("customer").Single(c => (string)c["Email"] == email);
+            Assert.Equal(idClient, (int)customer["IdReferrer"]);
+            Assert.Equal("Marie", (string)customer["FirstName"]);
+            Assert.Equal("Tremblay", (string)customer["LastName"]);
+            Assert.Equal("12 Rue Principale #3", (string)customer["Address1"]);
+            Assert.Equal("Quebec", (string)customer["City"]);
+            Assert.Equal("418-555-0102", (string)customer["Cell"]);
+            Assert.Equal(150, (int)customer["Points"]);
+            Assert.True((bool)customer["Newsletter"]);
+            Assert.Equal(new DateTime(2020, 1, 2), (DateTime)customer["DateCreated"]);
+            var idCustomer = new SqlParameter("@c", (int)customer["Id"]);
+            // Credit: creditf - accountbal; the credit note: its value taken, on its date.
+            Assert.Equal(20m, Convert.ToDecimal(Site.Scalar("select sum(Amount) from credit where IdCustomer = @c and Amount > 0 and id > @k", idCustomer, new SqlParameter("@k", _lastCredit))));
+            Assert.Equal(new DateTime(2023, 10, 5), (DateTime)Site.Scalar("select [Date] from credit where IdCustomer = @c and Amount = -15 and id > @k", new SqlParameter("@c", (int)customer["Id"]), new SqlParameter("@k", _lastCredit)));
+            Assert.Equal(40m, Convert.ToDecimal(Site.Scalar("select amount from gift where number = @n and [date] = '2023-11-20' and userid = @c", new SqlParameter("@n", "RPG" + _tag), new SqlParameter("@c", (int)customer["Id"]))));
+            Assert.Equal(0, Site.Count("select count(*) from gift where number in (@u, @c)", new SqlParameter("@u", "RPU" + _tag), new SqlParameter("@c", "RPC" + _tag)));
+            Assert.Contains("RPG" + _tag, client.GetStringAsync("/admin/GiftCards.aspx").Result);
+
+            Assert.Contains("Vous devrez fournir les fichiers X, y et Z", PostFiles(client, RetailPage, "cmdGo", new Dictionary<string, byte[]> { ["uploadFileMatrix"] = Default(RetailMatrix) }, "chkCombineXYZ"));
+        }
+
+        [Fact]
+        public void RetailPointMissingProductsAreListedThenTheirStockImportedAlone()
+        {
+            var client = Site.SignedIn(Permission.ProductAdd | Permission.CustomerManagementEdit);
+            MarkLastRows();
+            var file = Path.Combine(Site.Root, "src", "admin", "import", "products-to-reimport.txt");
+            var groupBy = Site.Scalar("select value from settings where [key] = 'GroupBy'") as string;
+            var scale = "T" + _random.Next(10000, 99999);
+            var x = Site.Insert("attributs", $"{{\"NameFr\":\"X{scale}\",\"IsMatrix\":true,\"Values\":[{{\"Id\":1,\"TitleFr\":\"Rouge\"}},{{\"Id\":2,\"TitleFr\":\"Bleu\"}}]}}");
+            var red = InsertProduct(new { Code = "RM" + _tag, TitleFr = "Tuque", AttributeValues = new Dictionary<string, int[]> { [x.ToString()] = new[] { 1 } } });
+            var blue = InsertProduct(new { Code = "RM" + _tag, TitleFr = "Tuque", AttributeValues = new Dictionary<string, int[]> { [x.ToString()] = new[] { 2 } } });
+            string Row(int value, int qty, string rowScale = null) => $",RM{_tag},,TUQUE,5,10,,1/1/2024,,,,,{rowScale ?? scale},{value},0,0,{qty}\r\n";
+            try
+            {
+                File.Delete(file);
+                // Listed: the rows in stock whose scale is not a number, as code-x-y-z.
+                var html = PostFiles(client, RetailPage, "cmdImportMatricIdNotDigit", new Dictionary<string, byte[]> { ["uploadFileMatrix"] = Default(RetailMatrix + Row(1, 4) + Row(2, 0) + Row(3, 2, "12345") + Row(4, 2, "")) });
+                Assert.Contains("1 produits", html);
+                Assert.Equal(new[] { $"RM{_tag}-1-0-0" }, JsonConvert.DeserializeObject<string[]>(File.ReadAllText(file)));
+                Assert.Contains("Produits manquants: 1", client.GetStringAsync(RetailPage).Result);
+
+                // Part 4: the stock of the listed products only, found by code and X value.
+                html = PostFiles(client, RetailPage, "cmdGo", new Dictionary<string, byte[]> { ["uploadFileMatrix"] = Default(RetailMatrix + Row(1, 7) + Row(2, 9)) }, "chkOnlyInventory", "chkYOver1000Only");
+                Assert.Contains("Ajoute d'inventaire pour 1 produits", html);
+                Assert.Equal(-7m, StockMoved(red));
+                Assert.Equal(0m, StockMoved(blue));
+                Assert.EndsWith(" partie 4", (string)ImportTests.Data(Site.Scalar("select data from [Order] where id = (select max(idOrder) from OrderLine where idProduct = @p)", new SqlParameter("@p", red)))["Notes"]);
+
+                File.Delete(file);
+                Assert.Contains("Manque le fichier", PostFiles(client, RetailPage, "cmdGo", new Dictionary<string, byte[]> { ["uploadFileMatrix"] = Default(RetailMatrix + Row(2, 9)) }, "chkOnlyInventory", "chkYOver1000Only"));
+                // Without part 4, every product of the file found by its code and X value.
+                Assert.Contains("Ajoute d'inventaire pour 1 produits", PostFiles(client, RetailPage, "cmdGo", new Dictionary<string, byte[]> { ["uploadFileMatrix"] = Default(RetailMatrix + Row(2, 9)) }, "chkOnlyInventory"));
+                Assert.Equal(-9m, StockMoved(blue));
+            }
+            finally
+            {
+                File.Delete(file);
+                // The inventory-only import sets GroupBy to Name for the whole site: put it back.
+                if (groupBy != "1")
+                {
+                    Site.SetSetting("GroupBy", groupBy);
+                    Site.Restart();
+                }
+            }
+        }
+
+        [Fact]
+        public void RetailPointMatchesProductsByBarcodeCustomersByEmailThenNumberAndCombinesLines()
+        {
+            var client = Site.SignedIn(Permission.ProductAdd | Permission.CustomerManagementEdit);
+            MarkLastRows();
+            var idStore = int.Parse(System.Text.RegularExpressions.Regex.Match(client.GetStringAsync(RetailPage).Result, "<option[^>]*value=\"(\\d+)\"").Groups[1].Value);
+            var scale = _random.Next(10000, 99999).ToString();
+            string known = Barcode(), same = Barcode(), combined1 = Barcode(), combined2 = Barcode(), label = "NOIR " + _random.Next(100000, 999999);
+            var inventory = new Dictionary<string, object> { [idStore.ToString()] = new { Qty = 2m } };
+            var knownId = InsertProduct(new { Code = "RK" + _tag, TitleFr = "Connu", BarCode = known, Inventories = inventory });
+            var sameId = InsertProduct(new { Code = "RS" + _tag, TitleFr = "Pareil", BarCode = same, Inventories = inventory });
+            int byNumber = _random.Next(1000000, 9999999), byEmail = _random.Next(1000000, 9999999);
+            var email = $"rpk-{_tag}@example.com";
+            var emailId = Site.Insert("customer", JsonConvert.SerializeObject(new { FirstName = "Ancien", LastName = "E" + _tag, Email = email, Credit = 5m }));
+            var numberId = Site.Insert("customer", JsonConvert.SerializeObject(new { FirstName = "Ancien", LastName = "N" + _tag, IdReferrer = byNumber }));
+            string Row(string barcode, string code, string rowScale, int value, int qty) => $"{barcode},{code},,NOUVEAU,1,2,,1/1/2024,,,,,{rowScale},{value},{value},0,{qty}\r\n";
+
+            var html = PostFiles(client, RetailPage, "cmdGo", new Dictionary<string, byte[]>
+            {
+                ["uploadFileLineY"] = Default(RetailLines + $"{scale},1,PETIT,,0\r\n"),
+                ["uploadFileMatrix"] = Default(RetailMatrix + Row(known, "AUTRE", scale, 1, 5) + Row(same, "AUTRE", "", 0, 2)),
+                ["uploadFileCustomer"] = Default(RetailCustomers + $"{byEmail},{email},JULIE,E{_tag},,,,,,,,,,,,0,False,25,5\r\n{byNumber},,PAUL,N{_tag},,,,,,,,,,,,0,False,0,0\r\n"),
+                ["uploadFileGiftCardAndCreditNote"] = Default(RetailGifts + $"ACTIVE,{byNumber},0,30,2023-01-02,1,RPK{_tag}\r\nACTIVE,{byNumber},0,0,2023-01-02,1,RPZ{_tag}\r\n"),
+            });
+            // Known barcodes: no new product, the Y line added where missing, the stock difference counted.
+            Assert.Contains("Pas de nouveau produit créé", html);
+            Assert.Contains("Mise à jour de 1 produits", html);
+            Assert.Contains("Produits sans changement de quantité en inventaire: 1", html);
+            var knownProduct = ImportTests.Data(Site.Scalar("select data from products where id = @id", new SqlParameter("@id", knownId)));
+            Assert.Equal("Petit", AttributValue(knownProduct, "Y" + scale));
+            Assert.Equal(-3m, StockMoved(knownId));
+            Assert.Equal(0m, StockMoved(sameId));
+            // Customers: found by e-mail, else by their RetailPoint number; the credit given is what they lack.
+            Assert.Contains("Clients mis à jour: 2", html);
+            var julie = Customers("E" + _tag).Single();
+            Assert.Equal("Julie", (string)julie["FirstName"]);
+            Assert.Equal(emailId, (int)julie["Id"]);
+            Assert.Equal(15m, Convert.ToDecimal(Site.Scalar("select sum(Amount) from credit where IdCustomer = @c and id > @k", new SqlParameter("@c", (int)julie["Id"]), new SqlParameter("@k", _lastCredit))));
+            Assert.Equal(numberId, (int)Customers("N" + _tag).Single()["Id"]);
+            // A card without its current value takes its start value; one with neither is ignored.
+            Assert.Contains("Ignoré: 1", html);
+            Assert.Equal(30m, Convert.ToDecimal(Site.Scalar("select amount from gift where number = @n and userid = @c", new SqlParameter("@n", "RPK" + _tag), new SqlParameter("@c", numberId))));
+
+            // Combined lines: one attribute X whose values are the labels, the scales' numbers mapped to them.
+            string scale1 = _random.Next(10000, 99999).ToString(), scale2 = _random.Next(10000, 99999).ToString();
+            html = PostFiles(client, RetailPage, "cmdGo", new Dictionary<string, byte[]>
+            {
+                ["uploadFileLineX"] = Default(RetailLines + $"{scale1},1,{label},,0\r\n{scale2},1,BLANC,,0\r\n{scale2},2,{label},,0\r\n"),
+                ["uploadFileMatrix"] = Default(RetailMatrix + Row(combined1, "RC" + _tag, scale1, 1, 0) + Row(combined2, "RC" + _tag, scale2, 2, 0)),
+            }, "chkCombineXYZ");
+            Assert.Contains("Création de 2 nouveaux produits", html);
+            var labelTitle = "Noir " + label.Substring(5);
+            Assert.Equal(labelTitle, AttributValue(ImportTests.Rows("products").Single(p => (string)p["BarCode"] == combined1), "X"));
+            Assert.Equal(labelTitle, AttributValue(ImportTests.Rows("products").Single(p => (string)p["BarCode"] == combined2), "X"));
         }
     }
 }

@@ -36,6 +36,11 @@ namespace Pos.Shared
         public bool WithoutProduct { get; set; }
         /// <summary>Categories are shown by this order, then by title.</summary>
         public int DisplayOrder { get; set; }
+        /// <summary>DisplayOrder, under the name the PrestaShop import sets it by (the source's position).</summary>
+        [JsonIgnore]
+        public int Delay { get => DisplayOrder; set => DisplayOrder = value; }
+        /// <summary>When it was added in the shop an import read it from.</summary>
+        public System.DateTime DateAdded { get; set; }
         /// <summary>A text added to the page of each of its products.</summary>
         public string DescriptionIncludedFr { get; set; }
         public string DescriptionIncludedEn { get; set; }

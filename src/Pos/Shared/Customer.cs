@@ -42,6 +42,8 @@ namespace Pos.Shared
         public string Email { get; set; }
         /// <summary>MD5 of the password (UtilCrypto.ComputeMd5).</summary>
         public string Password { get; set; }
+        /// <summary>The salt of Password when the shop it was imported from hashed it with one.</summary>
+        public string Salt { get; set; }
         public string FirstName { get; set; }
         public string LastName { get; set; }
 

@@ -19,6 +19,16 @@ namespace Pos.Shared
             new SqlParameter("@c", IdCustomer == 0 ? (object)DBNull.Value : IdCustomer),
         });
 
+        /// <summary>Gives the saved movement that date (the day the card was sold in the system it comes from).</summary>
+        public void SetDate(DateTime date)
+        {
+            Sql.ExectSql("update gift set [date] = @new where number = @n and amount = @a and [date] = @old", new[]
+            {
+                new SqlParameter("@new", date), new SqlParameter("@n", Number), new SqlParameter("@a", Amount), new SqlParameter("@old", Date),
+            });
+            Date = date;
+        }
+
         /// <summary>The movements of the card, oldest first.</summary>
         public static List<GiftTransaction> Find(string number)
         {

@@ -16,12 +16,13 @@ namespace Pos.Shared
         {
         }
 
-        /// <summary>A product; a new one (isNew) is dated now.</summary>
+        /// <summary>A product; a new one (isNew) is dated now, with no supplier yet (an empty set the imports add to).</summary>
         public Product(bool isNew)
         {
             if (isNew)
             {
                 DateCreated = DateTime.Now;
+                IdCategorySuppliers = new HashSet<int>();
             }
         }
 
@@ -564,7 +565,7 @@ namespace Pos.Shared
         public void Save() => GlobalDb.DefaultNotNull.Products.Upsert(this);
 
         /// <summary>Saves the product as Save() does, on its own connection: the caller's connection and transaction are not used.</summary>
-        public void Save(System.Data.SqlClient.SqlConnection sqlConnection, System.Data.SqlClient.SqlTransaction transaction) => Save();
+        public void Save(System.Data.SqlClient.SqlConnection sqlConnection, System.Data.SqlClient.SqlTransaction transaction = null) => Save();
 
         /// <summary>Forgets the copy of the product read during this request (its categories moved).</summary>
         public void ResetCaching() => HttpContext.Current?.Items.Remove("Product#" + Id);
@@ -793,6 +794,8 @@ namespace Pos.Shared
         public string NoteInternal { get; set; }
         /// <summary>Weighed at the counter: its price is for one kg.</summary>
         public bool SaleByWeight { get; set; }
+        /// <summary>The weight of one unit, as the shop it was imported from gave it.</summary>
+        public double Weight { get; set; }
         /// <summary>Bought by volume (a case, a bag) rather than by unit.</summary>
         public bool BulkPurchase { get; set; }
         /// <summary>The products added to the invoice with it (a deposit), by id, with their quantity for one unit.</summary>
@@ -859,6 +862,9 @@ namespace Pos.Shared
             PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(nameof(Pictures)));
             return true;
         }
+
+        /// <summary>Makes the picture (table images) the primary one.</summary>
+        public void SetPictureId(int idPicture) => PictureId = idPicture;
 
         /// <summary>Measured in kg or g, and its volume is 1 kg.</summary>
         [JsonIgnore]

@@ -7,6 +7,7 @@ namespace Pos.Shared
         Sell = Normal,
         ITEM = Normal,
         Inventory = Normal,
+        Product = Normal,
         /// <summary>Not kept in inventory (a service, a composite of other products).</summary>
         Service = 1,
         COMPOSIT_VIRTUAL = Service,

@@ -32,6 +32,8 @@ namespace Pos.Shared
         /// <summary>On goods received from another store (TransfertIn): the transfer (Transfer) they came by; its goods are no longer in transfer.</summary>
         public int IdTransferReceived { get; set; }
         public string Notes { get; set; }
+        /// <summary>The key the transaction was committed under.</summary>
+        public Guid IdCommit { get; set; }
         /// <summary>Name of the employee who made it.</summary>
         public string Employee { get; set; }
         /// <summary>The customer's tax code (province, exemption).</summary>

@@ -37,6 +37,9 @@ namespace Pos.Shared
 
         public static bool IsEnglish(string code) => string.Equals(code, "en", StringComparison.OrdinalIgnoreCase);
 
+        /// <summary>The site has texts in that language: French or English.</summary>
+        public static bool IsLangSupport(string code) => IsEnglish(code) || string.Equals(code, "fr", StringComparison.OrdinalIgnoreCase);
+
         private static Dictionary<string, Dictionary<string, string>> Texts
         {
             get

@@ -303,7 +303,7 @@ namespace WebSite.Admin.import
                             product.IdCategoryBrand = fabricant.Id;
                         }
 
-                        DateTime.TryParseExact(reader["datecreati"], DateFormat, Thread.CurrentThread.CurrentCulture, System.Globalization.DateTimeStyles.None, out product.DateCreated);
+                        DateTime.TryParseExact(reader["datecreati"], DateFormat, Thread.CurrentThread.CurrentCulture, System.Globalization.DateTimeStyles.None, out DateTime dateCreated); product.DateCreated = dateCreated;
                         product.IdCategoryDefault = ImportProductHelper.GetCategoryOrCreated(Util.LowerCaseName(reader["DEPARTMENT"], false), Util.LowerCaseName(reader["SUBDEPARTM"], false)).Id;
 
                         ImportProductHelper.AddAttrib(product, "Saison", reader["SEASON"], false);
@@ -433,7 +433,7 @@ namespace WebSite.Admin.import
             ImportGiftCardAndCreditNote();
         }
 
-        private void ImportLineFile(FileUpload file, string prefix)
+        private void ImportLineFile(System.Web.UI.WebControls.FileUpload file, string prefix)
         {
             if (file.HasFile)
             {

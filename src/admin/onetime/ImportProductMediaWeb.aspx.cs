@@ -101,8 +101,8 @@ namespace WebSite.Admin.onetime
 				int refId = Util.StrToInt(category.Ref, 0);
 				if (refId != 0)
 				{
-					// Add throws if two local categories share the same Ref.
-					_categories.Add(refId, category);
+					// Categories of other imports may share a Ref: the last one read is kept.
+					_categories[refId] = category;
 				}
 			}
 			using (var connection = new MySqlConnection("Server=localhost;Database=dalvovex;Uid=root;Pwd=YOUR_PASSWORD;"))
