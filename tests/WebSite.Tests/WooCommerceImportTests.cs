@@ -59,10 +59,13 @@ namespace WebSite.Tests
                     while (reader.Read())
                     {
                         var o = reader.IsDBNull(1) ? null : JObject.Parse(Encoding.UTF8.GetString((byte[])reader[1]));
-                        if (o != null && where(o))
+                        if (o != null)
                         {
                             o["Id"] = reader.GetInt32(0);
-                            rows.Add(o);
+                            if (where(o))
+                            {
+                                rows.Add(o);
+                            }
                         }
                     }
                 }
