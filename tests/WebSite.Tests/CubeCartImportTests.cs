@@ -74,6 +74,9 @@ INSERT INTO ij8i_cubecart_addressbook VALUES (1, 0, 0, '2 rue Livraison', '', 'L
                     Assert.Equal(0, symlink(real + entry, Site.Root + "/" + Folder + entry));
                 }
                 IdProductBefore = Site.Insert("products", "{\"Code\":\"AVANT-" + t + "\"}");
+                // The opening stock goes to a point of sale of the first active store.
+                var store = ImportTests.Rows("stores").First(s => (bool?)s["Enable"] == true);
+                Site.Insert("pos", $"{{\"Name\":\"Caisse {t}\",\"IdStore\":{store["Id"]}}}");
                 using (var c = new SqlConnection(Site.Db))
                 {
                     c.Open();
@@ -87,11 +90,12 @@ INSERT INTO ij8i_cubecart_addressbook VALUES (1, 0, 0, '2 rue Livraison', '', 'L
 
             public void Dispose()
             {
-                // The job numbers these tables from 1 again; promotions, credits, carts still name the old ids: the counters go back past them.
+                // The job numbers these tables from 1 again; promotions, credits, carts still name the old ids: the counters go back past them and past the job's rows.
                 for (var i = 0; i < Tables.Length; i++)
                 {
                     Site.Scalar($"delete from {Tables[i]} where id = {_counters[i]}");
-                    Site.Scalar($"DBCC CHECKIDENT ('{Tables[i]}', RESEED, {_counters[i]})");
+                    var past = Math.Max(_counters[i], Convert.ToInt32(Site.Scalar($"select isnull(max(id), 0) from {Tables[i]}")));
+                    Site.Scalar($"DBCC CHECKIDENT ('{Tables[i]}', RESEED, {past})");
                 }
                 // and the products the first start made (gift card, deposit, note, miscellaneous), which the start makes only once, are put back.
                 _baseProducts.ForEach(p => Site.Scalar("insert into products (code, Data) values (@c, @d)", new SqlParameter("@c", p[0]), new SqlParameter("@d", p[1])));

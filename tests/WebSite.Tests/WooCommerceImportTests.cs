@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
@@ -48,30 +47,7 @@ namespace WebSite.Tests
 
         private string Meta(long id, string key, string value) => $"INSERT INTO wp_postmeta (post_id, meta_key, meta_value) VALUES ({_id + id}, '{key}', '{value}');\n";
 
-        private static List<JObject> Rows(string table, Func<JObject, bool> where)
-        {
-            var rows = new List<JObject>();
-            using (var c = new SqlConnection(Site.Db))
-            {
-                c.Open();
-                using (var reader = new SqlCommand($"select id, data from {table}", c).ExecuteReader())
-                {
-                    while (reader.Read())
-                    {
-                        var o = reader.IsDBNull(1) ? null : JObject.Parse(Encoding.UTF8.GetString((byte[])reader[1]));
-                        if (o != null)
-                        {
-                            o["Id"] = reader.GetInt32(0);
-                            if (where(o))
-                            {
-                                rows.Add(o);
-                            }
-                        }
-                    }
-                }
-            }
-            return rows;
-        }
+        private static List<JObject> Rows(string table, Func<JObject, bool> where) => ImportTests.Rows(table).Where(where).ToList();
 
         private JObject Product(long id) => Rows("products", p => (long?)p["IdReference"] == _id + id).SingleOrDefault();
 
