@@ -275,6 +275,7 @@ INSERT INTO ps_product_attribute_image VALUES ({a},{a});";
                 var t = shop.Tag;
                 Import(shop.Admin, _shop.UrlImages);
                 var before = new[] { $"{n + 1}-{n + 1}", $"{n + 2}-0" }.Select(c => (int)Product(c)["Id"]).ToList();
+                var stockBefore = Stock(Product($"{n + 2}-0"));
 
                 Site.MySqlSource(shop.Database, Dump(n, t) + $@"
 INSERT INTO ps_supplier VALUES ({n + 3},'Nouveau {t}',1);
@@ -294,6 +295,8 @@ INSERT INTO ps_stock_available VALUES ({n + 3},0,1,2);");
                 Assert.Equal(ByRef(CategoryType.Category, n + 4).Single()["Id"], added["IdCategoryDefault"]);
                 Assert.Equal(ByRef(CategoryType.Supplier, n + 3).Single()["Id"], added["IdCategorySuppliers"][0]);
                 Assert.Equal(-2m, Stock(added));
+                // The stock already imported is in the product's: the rerun moves none of it again.
+                Assert.Equal(stockBefore, Stock(Product($"{n + 2}-0")));
             }
         }
 

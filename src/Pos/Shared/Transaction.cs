@@ -219,6 +219,7 @@ namespace Pos.Shared
             };
             if (Id == 0)
             {
+                MoveStock();
                 Id = Convert.ToInt32(Sql.ExectScalar("insert into [Order] (type, IdCustomer, idStore, idPos, DateCreated, data) values (@type, @c, @s, @p, @d, @data); select SCOPE_IDENTITY()", parameters));
             }
             else
@@ -227,12 +228,37 @@ namespace Pos.Shared
             }
             foreach (var line in Lines)
             {
-                Sql.ExectSql("insert into OrderLine (idOrder, idProduct, Qty, UnitPrice, SubTotal, tax1, tax2, Cost, data) values (@o, @p, @q, @u, @s, @t1, @t2, @cost, @data)", new[]
+                Sql.ExectSql("insert into OrderLine (idOrder, idProduct, Qty, UnitPrice, SubTotal, tax1, tax2, Cost, InvBefore, data) values (@o, @p, @q, @u, @s, @t1, @t2, @cost, @inv, @data)", new[]
                 {
-                    new SqlParameter("@o", Id), new SqlParameter("@p", line.IdProduct), new SqlParameter("@q", line.Qty), new SqlParameter("@u", line.UnitPrice),
+                    new SqlParameter("@inv", line.InvBefore), new SqlParameter("@o", Id), new SqlParameter("@p", line.IdProduct), new SqlParameter("@q", line.Qty), new SqlParameter("@u", line.UnitPrice),
                     new SqlParameter("@s", line.SubTotal), new SqlParameter("@t1", line.Tax1), new SqlParameter("@t2", line.Tax2),
                     new SqlParameter("@cost", (object)line.Cost ?? DBNull.Value), new SqlParameter("@data", System.Text.Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(line))),
                 });
+            }
+        }
+
+        /// <summary>
+        /// A new transaction moves the stock of its store: each line takes its quantity out of the
+        /// product's (a negative line puts it in) and keeps the quantity it found (InvBefore). Orders
+        /// to suppliers, bills, cost changes, petty cash and returns not put back move none.
+        /// </summary>
+        private void MoveStock()
+        {
+            if (Type == TransactionType.None || Type == TransactionType.PettyCash || Type == TransactionType.SupplierOrder || Type == TransactionType.AccountPayable
+                || Type == TransactionType.CostChange || Type == TransactionType.ReturnTaken)
+            {
+                return;
+            }
+            foreach (var line in Lines.Where(l => l.IdProduct != 0))
+            {
+                var product = line.Product ?? GlobalDb.DefaultNotNull.Products.Get(line.IdProduct);
+                if (product != null && product.Type != ProductType.Service)
+                {
+                    var inventory = product.GetInventoryForStore(IdStore);
+                    line.InvBefore = inventory.Qty;
+                    inventory.Qty -= line.Qty;
+                    product.Save();
+                }
             }
         }
 
