@@ -89,18 +89,6 @@ namespace WebSite.Tests
             }
         }
 
-        private static string AdminPass(string key, string value, DateTime expiry)
-        {
-            using (var aes = Aes.Create())
-            using (var sha = SHA256.Create())
-            {
-                aes.Key = sha.ComputeHash(Encoding.UTF8.GetBytes(key));
-                var plain = Encoding.UTF8.GetBytes(expiry.ToUniversalTime().ToString("o") + "|" + value);
-                var cipher = aes.CreateEncryptor().TransformFinalBlock(plain, 0, plain.Length);
-                return HttpUtility.UrlEncode(Convert.ToBase64String(aes.IV.Concat(cipher).ToArray()));
-            }
-        }
-
         [Fact]
         public void PrintableOrderOpensOnlyWithTheLinkOfTheDayOrAnAdminPass()
         {
@@ -120,10 +108,10 @@ namespace WebSite.Tests
             // The point of sale's links carry the employee's password, encrypted with the key it shares with the site, until they expire.
             Site.SetSetting("_EncryptionKey", "clef-de-test");
             Site.Restart(); // the site reads the key at its start
-            var old = AdminPass("clef-de-test", "employee", DateTime.Now.AddMinutes(-1));
+            var old = SignInTests.Link("clef-de-test", "employee", DateTime.Now.AddMinutes(-1));
             Assert.Contains(expired, Site.Text(Site.Get("/POSViewOrder.aspx?trans=1&id=" + idSale + "&pass=" + old)));
             Assert.Contains(expired, Site.Text(Site.Get("/POSViewOrder.aspx?trans=1&id=" + idSale + "&pass=pas-un-lien")));
-            var pass = AdminPass("clef-de-test", "employee", DateTime.Now.AddHours(1));
+            var pass = SignInTests.Link("clef-de-test", "employee", DateTime.Now.AddHours(1));
             Assert.Contains("Bol vendu", Site.Text(Site.Get("/POSViewOrder.aspx?trans=1&id=" + idSale + "&pass=" + pass)));
         }
 

@@ -78,7 +78,8 @@ namespace WebSite.Tests
         }
 
         /// <summary>Saves the transaction as the point of sale does: its row of [Order] and its lines in OrderLine.</summary>
-        private static int Save(Transaction t)
+        /// <summary>Saves the sale with its lines as the point of sale does (its rows only: no stock moves).</summary>
+        internal static int Save(Transaction t)
         {
             t.Id = Convert.ToInt32(Site.Scalar("insert into [Order] (type, IdCustomer, idStore, idPos, DateCreated, data) values (@type, @c, @s, 0, @d, @data); select SCOPE_IDENTITY()",
                 new SqlParameter("@type", (int)t.Type), new SqlParameter("@c", t.IdCustomer == 0 ? (object)DBNull.Value : t.IdCustomer), new SqlParameter("@s", t.IdStore),
@@ -93,7 +94,7 @@ namespace WebSite.Tests
             return t.Id;
         }
 
-        private static string Html(HttpClient client, string path)
+        internal static string Html(HttpClient client, string path)
         {
             var response = client.GetAsync(path).Result;
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);

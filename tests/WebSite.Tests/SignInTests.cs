@@ -55,7 +55,8 @@ namespace WebSite.Tests
             Assert.StartsWith("/admin/Login.aspx?ReturnUrl=", client.GetAsync("/admin/Security.aspx?restart=true").Result.Headers.Location.ToString());
         }
 
-        private static string Link(string key, string value, DateTime expiry)
+        /// <summary>A pass as the point-of-sale program writes it in its e-mailed links (Encryption.DecryptWithDate reads it): the value and its expiry, AES under the key's SHA-256.</summary>
+        internal static string Link(string key, string value, DateTime expiry)
         {
             using (var aes = Aes.Create())
             using (var sha = SHA256.Create())

@@ -75,27 +75,9 @@ namespace WebSite.Tests
         private static Dictionary<PaymentMethod, decimal> Paid(PaymentMethod method) => new Dictionary<PaymentMethod, decimal> { [method] = 0 };
 
         /// <summary>Saves the transaction as the point of sale does: its row of [Order] and its lines in OrderLine.</summary>
-        private static int Save(Transaction t)
-        {
-            t.Id = Convert.ToInt32(Site.Scalar("insert into [Order] (type, IdCustomer, idStore, idPos, DateCreated, data) values (@type, @c, @s, 0, @d, @data); select SCOPE_IDENTITY()",
-                new SqlParameter("@type", (int)t.Type), new SqlParameter("@c", t.IdCustomer == 0 ? (object)DBNull.Value : t.IdCustomer), new SqlParameter("@s", t.IdStore),
-                new SqlParameter("@d", t.DateCreated), new SqlParameter("@data", Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(t)))));
-            foreach (var l in t.Lines)
-            {
-                Site.Scalar("insert into OrderLine (idOrder, idProduct, Qty, UnitPrice, SubTotal, tax1, tax2, Cost, data) values (@o, @p, @q, @u, @s, @t1, @t2, @cost, @data)",
-                    new SqlParameter("@o", t.Id), new SqlParameter("@p", l.IdProduct), new SqlParameter("@q", l.Qty), new SqlParameter("@u", l.UnitPrice), new SqlParameter("@s", l.SubTotal),
-                    new SqlParameter("@t1", l.Tax1), new SqlParameter("@t2", l.Tax2), new SqlParameter("@cost", (object)l.Cost ?? DBNull.Value),
-                    new SqlParameter("@data", Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(l))));
-            }
-            return t.Id;
-        }
+        private static int Save(Transaction t) => ReportTests.Save(t);
 
-        private static string Html(HttpClient client, string path)
-        {
-            var response = client.GetAsync(path).Result;
-            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-            return response.Content.ReadAsStringAsync().Result;
-        }
+        private static string Html(HttpClient client, string path) => ReportTests.Html(client, path);
 
         /// <summary>The value of a variable the page registers for its script.</summary>
         private static JToken Variable(string html, string name)

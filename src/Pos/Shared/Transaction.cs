@@ -251,7 +251,7 @@ namespace Pos.Shared
             }
             foreach (var line in Lines.Where(l => l.IdProduct != 0))
             {
-                var product = line.Product ?? GlobalDb.DefaultNotNull.Products.Get(line.IdProduct);
+                var product = line.Product;
                 if (product != null && product.Type != ProductType.Service)
                 {
                     var inventory = product.GetInventoryForStore(IdStore);
