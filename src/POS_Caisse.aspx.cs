@@ -259,6 +259,7 @@ namespace WebSite
             try
             {
                 _order.SourceWeb = true;
+                _order.HasShippingAddress = radShippingAddressDifferent.Checked;
                 string email = this.email.Text.Trim();
                 var customer = _order.Customer;
                 var exist = Db.Customers.GetByEmail(email);

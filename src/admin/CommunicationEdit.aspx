@@ -5,9 +5,11 @@
     <h2>Français</h2>
     <p>Titre <input id="titlefr" size="80" /></p>
     <textarea id="htmlfr" rows="12" cols="100"></textarea>
+    <div class="english">
     <h2>English</h2>
     <p>Title <input id="titleen" size="80" /></p>
     <textarea id="htmlen" rows="12" cols="100"></textarea>
+    </div>
     <p><button type="button" id="save">Enregistrer</button> <span id="saved"></span></p>
     <h2>Envoyer un test</h2>
     <p>Courriel <input id="testEmail" /> <select id="testLang"><option>fr</option><option>en</option></select>

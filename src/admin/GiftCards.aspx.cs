@@ -57,7 +57,7 @@ order by date desc", conn);
         {
             Page.ClientScript.RegisterStartupScript(this.GetType(),
                 "GiftCards", "var _giftcards = '" +
-                        HttpUtility.JavaScriptStringEncode(JsonConvert.SerializeObject(GiftCardData.Find(this.Db).OrderBy(c => c.Customer))) + "'", true);
+                        HttpUtility.JavaScriptStringEncode(JsonConvert.SerializeObject(GiftCardData.Find(this.Db).OrderBy(c => c.Customer))) + "';", true);
         }
     }
 }

@@ -24,3 +24,18 @@ function addToCart(id, button, outOfStock) {
     request.send();
     return false;
 }
+
+// A product card's thumbnail, clicked: the card's main picture shows the thumbnail's larger picture
+// (data-hi-rez, else its own), and the thumbnail takes the main picture in its place.
+function swapImageWithParent(thumbnail) {
+    for (var parent = thumbnail.parentNode; parent && parent.querySelector; parent = parent.parentNode) {
+        var primary = parent.querySelector('.product-image-primary');
+        if (primary) {
+            var picture = thumbnail.getAttribute('data-hi-rez') || thumbnail.src;
+            thumbnail.setAttribute('data-hi-rez', primary.src);
+            thumbnail.src = primary.src;
+            primary.src = picture;
+            return;
+        }
+    }
+}

@@ -21,7 +21,7 @@ namespace WebSite.Tests
     /// <summary>The admin pages with which an employee shapes what the public shop shows (issue 10).</summary>
     public class AdminContentTests : IClassFixture<AdminContentTests.HomeSettings>
     {
-        /// <summary>A home page with the modules these pages feed, and the portfolio module in select-only mode; the site started again to read them.</summary>
+        /// <summary>A home page with the modules these pages feed, the portfolio module in select-only mode and the analytics tags; the site started again to read them.</summary>
         public class HomeSettings
         {
             public readonly string Key = Guid.NewGuid().ToString("N").Substring(0, 8);
@@ -40,6 +40,8 @@ namespace WebSite.Tests
                 Site.SetSetting("_HomePageSettings", JsonConvert.SerializeObject(home));
                 Site.SetSetting("_homepageBanners", null);
                 Site.SetSetting("_ModulePortfolioSettings", "{\"Enable\":true,\"CanCreate\":false}");
+                Site.SetSetting("GoogleAnalytics", "G-" + Key);
+                Site.SetSetting("FacebookPixel", Key);
                 Site.Restart();
             }
         }
@@ -363,6 +365,36 @@ namespace WebSite.Tests
         }
 
         [Fact]
+        public void MasterPagesLinkTheirScriptsStylesAndTagsAndEachFileIsServed()
+        {
+            var client = Site.SignedIn(Permission.ALLOW_CONFIG);
+            var css = "header { color: #" + _key.Substring(0, 6) + "; }";
+            client.PostAsync("/admin/api/editor/save?type=css", new StringContent(css)).Wait();
+            client.PostAsync("/admin/api/editor/save?type=js", new StringContent("var custom" + _key + ";")).Wait();
+            try
+            {
+                foreach (var path in new[] { "/fr/", "/fr/Inscription.aspx", "/admin/stickerEditor/StickerEditorPage.aspx" })
+                {
+                    var html = client.GetStringAsync(path).Result;
+                    var urls = Regex.Matches(html, "<(?:script|link)\\s[^>]*(?:src|href)=\"(/[^/\"][^\"]*)\"").Cast<Match>().Select(m => HttpUtility.HtmlDecode(m.Groups[1].Value)).ToList();
+                    Assert.Contains("/js/jquery.min.js", urls);
+                    urls.ForEach(url => Assert.True(client.GetAsync(url).Result.StatusCode == HttpStatusCode.OK, path + " links " + url));
+                }
+                var home = Site.Get("/fr/").Content.ReadAsStringAsync().Result;
+                Assert.Matches("(?s)/js/oblelor.js.*/css/oblelor-custom.css\\?v=\\d+.*/js/oblelor-custom.js\\?v=\\d+", home);
+                Assert.Equal(css, Site.Get("/css/oblelor-custom.css").Content.ReadAsStringAsync().Result);
+                Assert.Contains("function gtag(){dataLayer.push(arguments);} gtag('js', new Date()); gtag('config', \"G-" + _key + "\");", home);
+                Assert.Contains("fbq('init', \"" + _key + "\");", home);
+            }
+            finally
+            {
+                client.PostAsync("/admin/api/editor/save?type=css", new StringContent("")).Wait();
+                client.PostAsync("/admin/api/editor/save?type=js", new StringContent("")).Wait();
+            }
+            Assert.DoesNotContain("oblelor-custom", Site.Get("/fr/").Content.ReadAsStringAsync().Result);
+        }
+
+        [Fact]
         public void BrandsAreListedAndCategoriesOpen()
         {
             var client = Site.SignedIn(Permission.EDIT_BRAND);
@@ -386,7 +418,7 @@ namespace WebSite.Tests
             var sticker = Site.Insert("stickers", "{\"Name\":\"Étiquette " + _key + "\"}");
             Site.Insert("taxes", "{\"TaxCode\":\"W\",\"Name\":\"Générale " + _key + "\"}");
             Site.Insert("taxes", "{\"TaxCode\":\"Y\",\"Name\":\"Régionale " + _key + "\",\"Match\":\"QC\"}");
-            var page = Site.SignedIn(Permission.ALLOW_CONFIG).GetAsync("/admin/StickerEditor/StickerEditorPage.aspx").Result.Content.ReadAsStringAsync().Result;
+            var page = Site.SignedIn(Permission.ALLOW_CONFIG).GetAsync("/admin/stickerEditor/StickerEditorPage.aspx").Result.Content.ReadAsStringAsync().Result;
             string Variable(string name) => Regex.Match(page, "var " + name + " = (.*?);(var |//)").Groups[1].Value;
 
             Assert.Matches("\"Name\":\"Étiquette " + _key + "\"[^}]*\"Id\":" + sticker + "}", Variable("_stickers"));
@@ -396,7 +428,7 @@ namespace WebSite.Tests
             Assert.Contains("{\"Id\":3,\"Name\":\"unité\"}", Variable("_bulkUnitInfos"));
             Assert.StartsWith("[{\"k\":", Variable("_groups"));
             Assert.Contains("\"TextField1\":\"Texte 1\"", page);
-            Assert.Contains("<script src=\"/admin/StickerEditor/StickerEditor.js?v=", page);
+            Assert.Contains("<script src=\"/admin/stickerEditor/StickerEditor.js?v=", page);
         }
     }
 }

@@ -42,6 +42,31 @@ namespace WebSite.Tests
         }
 
         [Fact]
+        public void CheckoutToAnotherAddressKeepsItAndTheNextVisitOpensIt()
+        {
+            Site.SetSetting("_TransportSchedules", "[{\"ShippedCanBe\":true}]");
+            Site.Restart();
+            try
+            {
+                var client = Site.Client(CartCookie(1));
+                WebForm.Post(client, "/fr/POS_Caisse.aspx", new Dictionary<string, string>
+                {
+                    ["fname"] = "Lou", ["lname"] = "Colis", ["email"] = "lou.colis@example.com", ["phone"] = "1", ["txtAddress1"] = "3 rue", ["txtCity"] = "Gaspé", ["zip"] = "G4X",
+                    ["shipping"] = "radShippingAddressDifferent", ["txtShipAddress1"] = "9 chemin du Quai", ["txtShipCity"] = "Percé", ["txtShipPostalCode"] = "G0C",
+                }, "cmdComplete");
+                var idCustomer = Site.Count("select id from customer where Email = 'lou.colis@example.com'");
+                Assert.Contains("\"IsShipAddressDifferent\":true", Data("customer", "id", idCustomer));
+                Assert.Contains("\"HasShippingAddress\":true", Data("InternetOrder", "IdCustomer", idCustomer));
+                Assert.Contains("$('#radShippingAddressDifferent').click();", client.GetStringAsync("/fr/POS_Caisse.aspx").Result);
+            }
+            finally
+            {
+                Site.SetSetting("_TransportSchedules", null);
+                Site.Restart();
+            }
+        }
+
+        [Fact]
         public void CheckoutOfAKnownEmailUsesThatCustomerAndAnEmptyCartGoesBack()
         {
             var known = Site.Insert("customer", "{\"Email\":\"connu@example.com\",\"FirstName\":\"Ancien\"}");

@@ -55,6 +55,7 @@ namespace WebSite.Tests
             html = Html($"/fr/c/{balls}/balles-{key}");
             Assert.Contains($"<h1>Jouets {key} > Balles {key}</h1>", html);
             Assert.Contains("Des balles qui rebondissent", html);
+            Assert.Contains("document.body.classList.add('page-listing');", html);
             Assert.Equal(new List<int> { blue, red }, Cards(html));
             Assert.Contains("<span class=\"price-discount\" itemprop=\"price\" value=\"7.5\">", html);
             Assert.Contains($"<div class=\"product-promotion\" title=\"Solde {key}\">Balles {key} -25%</div>", html);
