@@ -94,7 +94,6 @@ static class Program
         create or replace function isnull(anycompatible, anycompatible) returns anycompatible language sql immutable as 'select coalesce($1, $2)';
         create or replace function isnull(boolean, int) returns boolean language sql immutable as 'select coalesce($1, $2 <> 0)';
         create or replace function getdate() returns timestamp language sql as 'select clock_timestamp()::timestamp';
-        create or replace function len(text) returns int language sql immutable as 'select length(rtrim($1))';
         create or replace function newid() returns uuid language sql as 'select gen_random_uuid()';
         create or replace function scope_identity() returns numeric language plpgsql as 'begin return lastval(); exception when others then return null; end';
         create or replace function tsql_name(text) returns text language sql immutable as $$select regexp_replace(lower(translate($1, '[]"', '')), '^dbo\.', '')$$;
@@ -108,19 +107,6 @@ static class Program
         create or replace function dateadd(text, float8, timestamp) returns timestamp language sql immutable as $$select $3 + $2 *
           case tsql_part($1) when 'quarter' then interval '3 months' when 'doy' then interval '1 day' when 'dow' then interval '1 day'
           when 'milliseconds' then interval '1 millisecond' else ('1 ' || tsql_part($1))::interval end$$;
-        create or replace function datediff(text, timestamp, timestamp) returns int language sql immutable as $$select (case p
-          when 'year' then date_part('year', $3) - date_part('year', $2)
-          when 'quarter' then date_part('year', $3) * 4 + date_part('quarter', $3) - date_part('year', $2) * 4 - date_part('quarter', $2)
-          when 'month' then date_part('year', $3) * 12 + date_part('month', $3) - date_part('year', $2) * 12 - date_part('month', $2)
-          when 'week' then (($3::date - date_part('dow', $3)::int) - ($2::date - date_part('dow', $2)::int)) / 7
-          when 'milliseconds' then floor(date_part('epoch', $3 - $2) * 1000)
-          when 'hour' then (date_part('epoch', date_trunc(p, $3)) - date_part('epoch', date_trunc(p, $2))) / 3600
-          when 'minute' then (date_part('epoch', date_trunc(p, $3)) - date_part('epoch', date_trunc(p, $2))) / 60
-          when 'second' then date_part('epoch', date_trunc(p, $3)) - date_part('epoch', date_trunc(p, $2))
-          else $3::date - $2::date end)::int from tsql_part($1) p$$;
-        create or replace function datepart(text, timestamp) returns int language sql immutable as $$select (case p
-          when 'dow' then date_part('dow', $2) + 1 when 'milliseconds' then date_part('milliseconds', $2)::int % 1000
-          else date_part(p, $2) end)::int from tsql_part($1) p$$;
         -- DBCC CHECKIDENT (t, RESEED, n), and the end of IDENTITY_INSERT (n null: past the largest value)
         create or replace function tsql_reseed(text, bigint) returns void language plpgsql as $$
         declare r regclass := to_regclass(quote_ident(tsql_name($1))); c text; n bigint := $2;
@@ -142,24 +128,14 @@ static class Program
         """;
 }
 
-// One client's PostgreSQL session: runs the mapped statements one by one, in autocommit or in the
-// SqlTransaction's transaction, where a savepoint keeps a failed statement from aborting it.
+// One client's PostgreSQL session: runs the mapped statements one by one, each in autocommit.
 class Session : IDisposable
 {
     public readonly NpgsqlConnection Pg;
-    public NpgsqlTransaction Tx;
     public string LastSql;
 
     public Session(NpgsqlConnection pg) => Pg = pg;
     public void Dispose() => Pg.Dispose();
-
-    public void EndTx(bool commit)
-    {
-        var tx = Tx;
-        Tx = null;
-        if (tx == null) return;
-        if (commit) tx.Commit(); else tx.Rollback();
-    }
 
     public void Run(string text, Dictionary<string, (object, NpgsqlDbType)> ps, Tokens w, bool rpc)
     {
@@ -168,40 +144,30 @@ class Session : IDisposable
 
     void Exec(Stmt st, Dictionary<string, (object, NpgsqlDbType)> ps, Tokens w, bool rpc, string text)
     {
-        Tx?.Save("tsql");
-        try
+        if (st.Cond != null)
         {
-            if (st.Cond != null)
-            {
-                using var c = Command(st.Cond, ps);
-                if (c.ExecuteScalar() is true) foreach (var b in st.Body) Exec(b, ps, w, rpc, text);
-            }
-            else if (st.Silent) { using var c = Command(st, ps); c.ExecuteNonQuery(); }
+            using var c = Command(st.Cond, ps);
+            if (c.ExecuteScalar() is true) foreach (var b in st.Body) Exec(b, ps, w, rpc, text);
+        }
+        else if (st.Silent) { using var c = Command(st, ps); c.ExecuteNonQuery(); }
+        else
+        {
+            using var c = Command(st, ps);
+            using var r = c.ExecuteReader();
+            if (r.FieldCount > 0) w.Rows(r, text, rpc);
             else
             {
-                using var c = Command(st, ps);
-                using var r = c.ExecuteReader();
-                if (r.FieldCount > 0) w.Rows(r, text, rpc);
-                else
-                {
-                    r.Close();
-                    bool dml = Regex.IsMatch(st.Sql, @"^\s*(insert|update|delete|merge)\b", RegexOptions.IgnoreCase);
-                    w.Done(rpc ? Tokens.DoneInProc : Tokens.DoneTok, dml ? 0x11 : 0x01, dml ? 0xC5 : 0, Math.Max(0, r.RecordsAffected));
-                }
+                r.Close();
+                bool dml = Regex.IsMatch(st.Sql, @"^\s*(insert|update|delete|merge)\b", RegexOptions.IgnoreCase);
+                w.Done(rpc ? Tokens.DoneInProc : Tokens.DoneTok, dml ? 0x11 : 0x01, dml ? 0xC5 : 0, Math.Max(0, r.RecordsAffected));
             }
-            Tx?.Release("tsql");
-        }
-        catch
-        {
-            try { Tx?.Rollback("tsql"); } catch { }
-            throw;
         }
     }
 
     NpgsqlCommand Command(Stmt st, Dictionary<string, (object, NpgsqlDbType)> ps)
     {
         LastSql = st.Sql;
-        var cmd = new NpgsqlCommand(st.Sql, Pg, Tx) { CommandTimeout = 0 };
+        var cmd = new NpgsqlCommand(st.Sql, Pg) { CommandTimeout = 0 };
         foreach (var n in st.Names)
         {
             if (!ps.TryGetValue(n, out var v)) throw new InvalidOperationException($"Must declare the scalar variable \"@{n}\".");

@@ -89,7 +89,7 @@ static class TSql
                 int j = i;
                 while (j < s.Length && IsWord(s[j])) j++;
                 var w = s[i..j].ToLowerInvariant();
-                if (w == "case" || (w == "begin" && !Regex.IsMatch(s[j..], @"^\s+tran", I))) block++;
+                if (w == "case" || w == "begin") block++;
                 else if (w == "end") block--;
                 i = j - 1;
             }
@@ -155,10 +155,8 @@ static class TSql
     {
         s = Regex.Replace(s, @"(\bwith\s*)?\(\s*nolock\s*\)", "", I);
         s = Regex.Replace(s, @"(\bdbo\b|""dbo"")\s*\.\s*", "", I);
-        s = Regex.Replace(s, @"@@identity\b", "scope_identity()", I);
-        s = Regex.Replace(s, @"\b(dateadd|datediff|datepart)\s*\(\s*(\w+)\s*,", "$1('$2',", I);
+        s = Regex.Replace(s, @"\bdateadd\s*\(\s*(\w+)\s*,", "dateadd('$1',", I);
         if (Regex.IsMatch(s, @"^(create|alter)\s+table\b", I)) s = Ddl(s);
-        else if (Regex.IsMatch(s, @"^create\s+(unique\s+)?((non)?clustered\s+)?index\b", I)) s = Clean(s);
         s = Top(s);
         var st = new Stmt();
         s = Regex.Replace(s, @"@(\w+)", m =>
@@ -204,7 +202,6 @@ static class TSql
         // A type follows a column name, which follows "(", "," , ADD or ALTER COLUMN.
         s = Regex.Replace(s, @"(?<=(?:\(|,|\badd|\bcolumn)\s*(?:""[^""]*""|\w+)\s+)""?([a-z]\w*)""?(\s*\([^)]*\))?",
             m => MapType(m.Groups[1].Value.ToLowerInvariant(), m.Groups[2].Value) ?? m.Value, I);
-        s = Regex.Replace(s, @"\badd\s+constraint\s+\S+\s+default\s+(.+?)\s+for\s+(\S+)\s*$", "alter column $2 set default $1", I);
         var add = Regex.Match(s, @"^alter\s+table\s+\S+\s+add\s", I);
         if (!add.Success) return s;
         // ALTER TABLE t ADD a int, b int: PostgreSQL wants ADD before each column.

@@ -1,6 +1,6 @@
 // Stand-in for SQL Server: the TDS 7.4 side. One Tds object serves one client connection of
-// System.Data.SqlClient: PRELOGIN, LOGIN7, SQL batches, sp_executesql RPCs, transaction manager
-// requests and attentions; Tokens writes the reply tokens ([MS-TDS] 2.2.7).
+// System.Data.SqlClient: PRELOGIN, LOGIN7, SQL batches and sp_executesql RPCs; Tokens writes the
+// reply tokens ([MS-TDS] 2.2.7).
 using System.Globalization;
 using System.Net.Sockets;
 using System.Numerics;
@@ -140,7 +140,6 @@ class Tds
     readonly Tokens w = new();
     int packetSize = 4096;
     byte packetId;
-    long txId;
     Session sess;
 
     public Tds(TcpClient client, string pg) { this.client = client; this.pg = pg; net = client.GetStream(); }
@@ -149,17 +148,14 @@ class Tds
     {
         try
         {
-            while (Read(out var type, out var status, out var d))
+            while (Read(out var type, out var d))
             {
-                if ((status & 0x08) != 0 && sess?.Tx != null) sess.EndTx(false); // connection reset by the pool
                 switch (type)
                 {
                     case 0x12: PreLogin(); break;
                     case 0x10: Login(d); break;
                     case 0x01: int p = SkipHeaders(d); Exec(Encoding.Unicode.GetString(d, p, d.Length - p), new(), false); break;
                     case 0x03: Rpc(d); break;
-                    case 0x0E: Tm(d); break;
-                    case 0x06: w.Done(Tokens.DoneTok, 0x20, 0, 0); break; // attention: the request has already been answered
                 }
                 Send();
                 if (sess != null && sess.Pg.State != System.Data.ConnectionState.Open) break;
@@ -169,16 +165,16 @@ class Tds
         finally { sess?.Dispose(); client.Close(); }
     }
 
-    bool Read(out byte type, out byte status, out byte[] data)
+    bool Read(out byte type, out byte[] data)
     {
         var ms = new MemoryStream();
         var h = new byte[8];
-        type = status = 0;
+        type = 0;
         data = null;
         for (bool first = true; ; first = false)
         {
             try { net.ReadExactly(h); } catch (EndOfStreamException) { return false; }
-            if (first) { type = h[0]; status = h[1]; }
+            if (first) type = h[0];
             var body = new byte[((h[2] << 8) | h[3]) - 8];
             net.ReadExactly(body);
             ms.Write(body);
@@ -311,7 +307,7 @@ class Tds
                 p += vl;
                 return (vl == 0 ? DBNull.Value : d[p - 1] != 0, NpgsqlDbType.Boolean);
             }
-            case 0x6A or 0x6C: // DECIMALN, NUMERICN
+            case 0x6C: // NUMERICN (decimal)
             {
                 p += 2;
                 int scale = d[p++], vl = d[p++];
@@ -330,14 +326,6 @@ class Tds
                 p += vl;
                 return (v, vl == 4 ? NpgsqlDbType.Real : NpgsqlDbType.Double);
             }
-            case 0x6E: // MONEYN
-            {
-                p++;
-                int vl = d[p++];
-                object v = vl switch { 0 => DBNull.Value, 4 => BitConverter.ToInt32(d, p) / 10000m, _ => (((long)BitConverter.ToInt32(d, p) << 32) | BitConverter.ToUInt32(d, p + 4)) / 10000m };
-                p += vl;
-                return (v, NpgsqlDbType.Numeric);
-            }
             case 0x6F: // DATETIMN
             {
                 p++;
@@ -345,15 +333,14 @@ class Tds
                 object v = vl switch
                 {
                     0 => DBNull.Value,
-                    4 => new DateTime(1900, 1, 1).AddDays(BitConverter.ToUInt16(d, p)).AddMinutes(BitConverter.ToUInt16(d, p + 2)),
                     _ => new DateTime(1900, 1, 1).AddDays(BitConverter.ToInt32(d, p)).AddMilliseconds(Math.Round(BitConverter.ToUInt32(d, p + 4) * 10 / 3.0))
                 };
                 p += vl;
                 return (v, NpgsqlDbType.Timestamp);
             }
-            case 0x28 or 0x2A: // DATEN, DATETIME2N
+            case 0x2A: // DATETIME2N
             {
-                int scale = type == 0x2A ? d[p++] : 0, vl = d[p++];
+                int scale = d[p++], vl = d[p++];
                 if (vl == 0) return (DBNull.Value, NpgsqlDbType.Timestamp);
                 long time = 0;
                 for (int i = vl - 4; i >= 0; i--) time = (time << 8) | d[p + i];
@@ -369,26 +356,15 @@ class Tds
                 p += vl;
                 return (vl == 0 ? DBNull.Value : new Guid(d.AsSpan(p - 16, 16)), NpgsqlDbType.Uuid);
             }
-            case 0xA5 or 0xAD or 0xA7 or 0xAF or 0xE7 or 0xEF: // (var)binary, (var)char, n(var)char
+            case 0xA5 or 0xE7: // varbinary, nvarchar
             {
                 bool plp = BitConverter.ToUInt16(d, p) == 0xFFFF;
                 p += 2;
-                bool bin = type == 0xA5 || type == 0xAD;
+                bool bin = type == 0xA5;
                 if (!bin) p += 5; // collation
                 var b = Var(d, ref p, plp);
                 if (bin) return (b ?? (object)DBNull.Value, NpgsqlDbType.Bytea);
-                object s = b == null ? DBNull.Value : type >= 0xE7 ? Encoding.Unicode.GetString(b) : Encoding.Latin1.GetString(b);
-                return (s, NpgsqlDbType.Unknown);
-            }
-            case 0x63 or 0x23 or 0x22: // NTEXT, TEXT, IMAGE
-            {
-                p += type == 0x22 ? 4 : 9;
-                int len = BitConverter.ToInt32(d, p);
-                p += 4;
-                if (len < 0) return (DBNull.Value, type == 0x22 ? NpgsqlDbType.Bytea : NpgsqlDbType.Unknown);
-                var b = d[p..(p + len)];
-                p += len;
-                return type == 0x22 ? (b, NpgsqlDbType.Bytea) : (type == 0x63 ? Encoding.Unicode.GetString(b) : Encoding.Latin1.GetString(b), NpgsqlDbType.Unknown);
+                return (b == null ? DBNull.Value : Encoding.Unicode.GetString(b), NpgsqlDbType.Unknown);
             }
             default: throw new NotSupportedException($"parameter type 0x{type:X2}");
         }
@@ -410,39 +386,5 @@ class Tds
         for (int n; (n = BitConverter.ToInt32(d, p)) != 0; p += n) { p += 4; ms.Write(d, p, n); }
         p += 4;
         return ms.ToArray();
-    }
-
-    // Transaction manager request: begin, commit, rollback (SqlTransaction; no savepoints).
-    void Tm(byte[] d)
-    {
-        int p = SkipHeaders(d);
-        int req = BitConverter.ToUInt16(d, p);
-        p += 2;
-        try
-        {
-            if (req == 5) { Begin(d[p]); }
-            else if (req is 7 or 8)
-            {
-                int flags = d[p + 1 + d[p] * 2];
-                sess.EndTx(req == 7);
-                w.Env(req == 7 ? 9 : 10, Array.Empty<byte>(), BitConverter.GetBytes(txId));
-                if ((flags & 1) != 0) Begin(2);
-            }
-            else throw new NotSupportedException($"transaction request {req}");
-            w.Done(Tokens.DoneTok, 0, 0, 0);
-        }
-        catch (Exception e) when (e is not IOException) { Fail(e, Tokens.DoneTok); }
-    }
-
-    void Begin(int iso)
-    {
-        sess.Tx = sess.Pg.BeginTransaction(iso switch
-        {
-            1 => System.Data.IsolationLevel.ReadUncommitted,
-            3 or 5 => System.Data.IsolationLevel.RepeatableRead,
-            4 => System.Data.IsolationLevel.Serializable,
-            _ => System.Data.IsolationLevel.ReadCommitted
-        });
-        w.Env(8, BitConverter.GetBytes(++txId), Array.Empty<byte>());
     }
 }
