@@ -77,20 +77,14 @@ namespace LumenWorks.Framework.IO.Csv
         {
             get
             {
-                var index = GetFieldIndex(field);
+                Start();
+                var index = _headers == null ? -1 : Array.FindIndex(_headers, h => string.Equals(h, field, StringComparison.CurrentCultureIgnoreCase));
                 if (index < 0)
                 {
                     throw new ArgumentException("'" + field + "' field header not found.", nameof(field));
                 }
                 return this[index];
             }
-        }
-
-        /// <summary>The index of the header's field of that name (any case); -1 when there is none.</summary>
-        public int GetFieldIndex(string header)
-        {
-            Start();
-            return _headers == null ? -1 : Array.FindIndex(_headers, h => string.Equals(h, header, StringComparison.CurrentCultureIgnoreCase));
         }
 
         /// <summary>The header's names (empty without a header).</summary>

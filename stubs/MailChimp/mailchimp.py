@@ -8,7 +8,6 @@ Every request needs HTTP Basic authentication whose password is an API key ("...
 - GET  /3.0/lists/{id}/members?status=&count=&offset=   {"members": [...], total_items}
 - PUT  /3.0/lists/{id}/members/{md5 of lower e-mail}    adds or updates the member ({email_address,
   status_if_new, status, merge_fields}); answers it
-- PATCH /3.0/lists/{id}/members/{hash}  {"status": ...} changes a member (e.g. "unsubscribed")
 
 The site reaches it through the private setting _MailChimpUrl (by default http://127.0.0.1:8193/3.0/).
 """
@@ -87,7 +86,7 @@ class Handler(BaseHTTPRequestHandler):
             return self.answer(200, list_json(lst))
         self.answer(404, {"title": "Resource Not Found", "status": 404})
 
-    def member(self, create):
+    def do_PUT(self):
         if not self.authorized():
             return
         parts, _ = self.route()
@@ -97,8 +96,6 @@ class Handler(BaseHTTPRequestHandler):
                 members = LISTS[parts[1]]["members"]
                 m = members.get(parts[3])
                 if m is None:
-                    if not create:
-                        return self.answer(404, {"title": "Resource Not Found", "status": 404})
                     email = body.get("email_address", "")
                     if hashlib.md5(email.lower().encode()).hexdigest() != parts[3]:
                         return self.answer(400, {"title": "Invalid Resource", "status": 400, "detail": "hash of email_address"})
@@ -109,12 +106,6 @@ class Handler(BaseHTTPRequestHandler):
                 m["merge_fields"].update(body.get("merge_fields") or {})
                 return self.answer(200, m)
         self.answer(404, {"title": "Resource Not Found", "status": 404})
-
-    def do_PUT(self):
-        self.member(True)
-
-    def do_PATCH(self):
-        self.member(False)
 
     def log_message(self, fmt, *args):
         sys.stderr.write("%s %s\n" % (self.command, self.path))
