@@ -6,7 +6,7 @@ WebSite.ImageUpload.UploadFile), on 127.0.0.1 (port: first argument, 8192; folde
   is not the one given.
 - GET /images/{id}: answers what was stored (404 for nothing).
 
-The site reaches it through the private setting _ImageHostUrl (by default http://127.0.0.1:8192/images/).
+The site reaches it through the private setting _ImageHostUrl (which ./start sets to http://127.0.0.1:8192/images/).
 """
 import hashlib
 import os

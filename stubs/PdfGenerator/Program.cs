@@ -1,5 +1,5 @@
 // Stand-in for the PDF micro-service that the site's PdfGeneratorFromMicroService calls (private
-// setting PdfGeneratorUrl, by default http://127.0.0.1:8191/pdf): GET /pdf?url=<page> fetches the
+// setting _PdfGeneratorUrl, which ./start sets to http://127.0.0.1:8191/pdf): GET /pdf?url=<page> fetches the
 // page and answers a PDF (PdfPig, Helvetica) of the page's text, line by line. No layout, no images.
 using System.Net;
 using System.Text;

@@ -9,7 +9,7 @@ kept in memory only:
 - POST /v2/inventory/counts/batch-retrieve {"catalog_object_ids": [...]}: the counts of those objects ({"counts": [...]}).
 
 Both API calls want a bearer token ("Authorization: Bearer <token>"), as Square does; any non-empty token is
-accepted. The site reaches it through the private setting _SquareApiUrl (by default http://127.0.0.1:8194/).
+accepted. The site reaches it through the private setting _SquareApiUrl (which ./start sets to http://127.0.0.1:8194/).
 """
 import json
 import sys

@@ -108,10 +108,10 @@ namespace Pos.Shared
         public string WebSite => Get("WebSite");
 
         /// <summary>The PDF micro-service (PdfGeneratorFromMicroService): it answers a PDF of the page at ?url=.</summary>
-        public string PdfGeneratorUrl => GetPrivate("PdfGeneratorUrl") ?? "http://127.0.0.1:8191/pdf";
+        public string PdfGeneratorUrl => GetPrivate("PdfGeneratorUrl");
 
         /// <summary>The image host that the image sync sends the images to (ImageUpload.UploadFile): it stores the body of a PUT at {url}{id}.</summary>
-        public string ImageHostUrl => GetPrivate("ImageHostUrl") ?? "http://127.0.0.1:8192/images/";
+        public string ImageHostUrl => GetPrivate("ImageHostUrl");
 
         /// <summary>The site shows its temporary home page (homepage.aspx) instead of the shop.</summary>
         public bool TmpPage => GetBool("TmpPage");
@@ -271,8 +271,8 @@ namespace Pos.Shared
         // The MySQL database that the imports read (admin/import/MySqlHelper), kept private.
         /// <summary>The access token of the shop's Square account (admin/import/ImportSquare.aspx); private setting _SquareApiKey.</summary>
         public string SquareApiKey { get => GetPrivate("SquareApiKey"); set => Update("_SquareApiKey", value); }
-        /// <summary>The address of the Square API: private setting _SquareApiUrl, by default the Square stand-in (stubs/Square) on 127.0.0.1:8194.</summary>
-        public string SquareApiUrl => GetPrivate("SquareApiUrl") ?? "http://127.0.0.1:8194/";
+        /// <summary>The address of the Square API: private setting _SquareApiUrl, by default Square's own.</summary>
+        public string SquareApiUrl => GetPrivate("SquareApiUrl") ?? "https://connect.squareup.com/";
         public string MySqlDatabase { get => GetPrivate("MySqlDatabase"); set => Update("_MySqlDatabase", value); }
         public string MySqlUsername { get => GetPrivate("MySqlUsername"); set => Update("_MySqlUsername", value); }
         public string MySqlPassword { get => GetPrivate("MySqlPassword"); set => Update("_MySqlPassword", value); }
