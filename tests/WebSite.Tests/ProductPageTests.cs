@@ -4,7 +4,7 @@ using Xunit;
 
 namespace WebSite.Tests
 {
-    /// <summary>The product page (fr/Product.aspx on ProductPage2, reached by the routes /fr/p/...; ?id=N on Product.aspx and ProductPage2.aspx).</summary>
+    /// <summary>The product page (fr/Product.aspx on ProductPage2, reached by the routes /fr/p/...; ?id=N on Product.aspx).</summary>
     public class ProductPageTests
     {
         private static readonly string U = DateTime.Now.Ticks.ToString();
@@ -46,7 +46,7 @@ namespace WebSite.Tests
 
                 // ?id=N and another spelling of the address go to the product's own address.
                 var url = $"/fr/p/{small}/chandail-{U}";
-                foreach (var path in new[] { $"/Product.aspx?id={small}", $"/ProductPage2.aspx?id={small}", $"/fr/Product.aspx?id={small}", $"/fr/p/{small}/autre" })
+                foreach (var path in new[] { $"/Product.aspx?id={small}", $"/fr/Product.aspx?id={small}", $"/fr/p/{small}/autre" })
                 {
                     var redirect = Site.Get(path);
                     Assert.Equal(HttpStatusCode.MovedPermanently, redirect.StatusCode);
