@@ -1,32 +1,12 @@
 <%@ Page Language="C#" AutoEventWireup="true" CodeBehind="../POS_Caisse.aspx.cs" Inherits="WebSite.POS_Caisse" MasterPageFile="~/fr/MP.Master" Title="Caisse" %>
-<script runat="server">
-    static readonly string[] Countries = { "CA|Canada", "US|États-Unis" };
-    static readonly string[] Provinces = { "|", "AB|Alberta", "BC|Colombie-Britannique", "PE|Île-du-Prince-Édouard", "MB|Manitoba", "NB|Nouveau-Brunswick",
-        "NS|Nouvelle-Écosse", "NU|Nunavut", "ON|Ontario", "QC|Québec", "SK|Saskatchewan", "NL|Terre-Neuve-et-Labrador", "NT|Territoires du Nord-Ouest", "YT|Yukon" };
-
-    // The options of a plain select, the one whose code is selected marked so.
-    static string Options(string[] items, string selected)
-    {
-        var b = new System.Text.StringBuilder();
-        foreach (var item in items)
-        {
-            var c = item.Split('|');
-            b.Append("<option value=\"" + c[0] + "\"" + (string.Equals(c[0], selected, StringComparison.OrdinalIgnoreCase) ? " selected" : "") + ">" + HttpUtility.HtmlEncode(c[1]) + "</option>");
-        }
-        return b.ToString();
-    }
-</script>
 <asp:Content ContentPlaceHolderID="cp" runat="server">
     <h1>Caisse</h1>
     <asp:ValidationSummary ID="ValidationSummary1" runat="server" />
 
     <h2>Vos coordonnées</h2>
-    <p><asp:Label AssociatedControlID="fname" runat="server" Text="Prénom" /> <asp:TextBox ID="fname" runat="server" />
-        <asp:RequiredFieldValidator runat="server" ControlToValidate="fname" ErrorMessage="Le prénom est requis." Text="*" /></p>
-    <p><asp:Label AssociatedControlID="lname" runat="server" Text="Nom" /> <asp:TextBox ID="lname" runat="server" />
-        <asp:RequiredFieldValidator runat="server" ControlToValidate="lname" ErrorMessage="Le nom est requis." Text="*" /></p>
+    <p><asp:Label AssociatedControlID="fname" runat="server" Text="Prénom" /> <asp:TextBox ID="fname" runat="server" /></p>
+    <p><asp:Label AssociatedControlID="lname" runat="server" Text="Nom" /> <asp:TextBox ID="lname" runat="server" /></p>
     <p><asp:Label AssociatedControlID="email" runat="server" Text="Courriel" /> <asp:TextBox ID="email" runat="server" />
-        <asp:RequiredFieldValidator runat="server" ControlToValidate="email" ErrorMessage="Le courriel est requis." Text="*" Display="Dynamic" />
         <asp:RegularExpressionValidator ID="rRegExEmail" runat="server" ControlToValidate="email" ErrorMessage="Le courriel n'est pas valide." Text="*" Display="Dynamic" /></p>
     <p><asp:Label AssociatedControlID="phone" runat="server" Text="Téléphone" /> <asp:TextBox ID="phone" runat="server" /></p>
     <p><asp:Label AssociatedControlID="txtCell" runat="server" Text="Cellulaire" /> <asp:TextBox ID="txtCell" runat="server" /></p>
@@ -35,8 +15,8 @@
     <p><asp:Label AssociatedControlID="txtAddress1" runat="server" Text="Adresse" /> <asp:TextBox ID="txtAddress1" runat="server" /></p>
     <p><asp:Label AssociatedControlID="txtAddress2" runat="server" Text="Adresse (suite)" /> <asp:TextBox ID="txtAddress2" runat="server" /></p>
     <p><asp:Label AssociatedControlID="txtCity" runat="server" Text="Ville" /> <asp:TextBox ID="txtCity" runat="server" /></p>
-    <p><label for="lstProvince">Province</label> <select id="lstProvince" name="lstProvince"><%= Options(Provinces, Province) %></select></p>
-    <p><label for="lstCountry">Pays</label> <select id="lstCountry" name="lstCountry"><%= Options(Countries, Country) %></select></p>
+    <p><label for="lstProvince">Province</label> <select id="lstProvince" name="lstProvince"><option value=""></option><% foreach (var p in Pos.Shared.Customer.Provinces) { %><option value="<%= p.Key %>"<%= p.Key == Province ? " selected" : "" %>><%: p.Value %></option><% } %></select></p>
+    <p><label for="lstCountry">Pays</label> <select id="lstCountry" name="lstCountry"><% foreach (var c in Pos.Shared.Settings.Current.ShippingCountries) { %><option<%= c == Country ? " selected" : "" %>><%: c %></option><% } %></select></p>
     <p><asp:Label AssociatedControlID="zip" runat="server" Text="Code postal" /> <asp:TextBox ID="zip" runat="server" /></p>
 
     <div id="sectionShipping" runat="server">
@@ -51,8 +31,8 @@
             <p><asp:Label AssociatedControlID="txtShipAddress1" runat="server" Text="Adresse" /> <asp:TextBox ID="txtShipAddress1" runat="server" /></p>
             <p><asp:Label AssociatedControlID="txtShipAddress2" runat="server" Text="Adresse (suite)" /> <asp:TextBox ID="txtShipAddress2" runat="server" /></p>
             <p><asp:Label AssociatedControlID="txtShipCity" runat="server" Text="Ville" /> <asp:TextBox ID="txtShipCity" runat="server" /></p>
-            <p><label for="lstShipProvince">Province</label> <select id="lstShipProvince" name="lstShipProvince"><%= Options(Provinces, ShipProvince) %></select></p>
-            <p><label for="lstShipCountry">Pays</label> <select id="lstShipCountry" name="lstShipCountry"><%= Options(Countries, ShipCountry) %></select></p>
+            <p><label for="lstShipProvince">Province</label> <select id="lstShipProvince" name="lstShipProvince"><option value=""></option><% foreach (var p in Pos.Shared.Customer.Provinces) { %><option value="<%= p.Key %>"<%= p.Key == ShipProvince ? " selected" : "" %>><%: p.Value %></option><% } %></select></p>
+            <p><label for="lstShipCountry">Pays</label> <select id="lstShipCountry" name="lstShipCountry"><% foreach (var c in Pos.Shared.Settings.Current.ShippingCountries) { %><option<%= c == ShipCountry ? " selected" : "" %>><%: c %></option><% } %></select></p>
             <p><asp:Label AssociatedControlID="txtShipPostalCode" runat="server" Text="Code postal" /> <asp:TextBox ID="txtShipPostalCode" runat="server" /></p>
         </div>
     </div>

@@ -9,7 +9,8 @@ namespace Pos.Shared
     /// <summary>A customer of the shop and the stores (table customer).</summary>
     public class Customer : StandardObject
     {
-        private static readonly Dictionary<string, string> Provinces = new Dictionary<string, string>
+        /// <summary>The provinces and territories by code, with their names.</summary>
+        public static readonly Dictionary<string, string> Provinces = new Dictionary<string, string>
         {
             ["AB"] = "Alberta", ["BC"] = "Colombie-Britannique", ["MB"] = "Manitoba", ["NB"] = "Nouveau-Brunswick",
             ["NL"] = "Terre-Neuve-et-Labrador", ["NS"] = "Nouvelle-Écosse", ["NT"] = "Territoires du Nord-Ouest", ["NU"] = "Nunavut",
