@@ -18,19 +18,7 @@
             });
             location.search = q.toString();
         }
-        // Draws the charts the page writes as plain tables of their rows.
-        var google = {
-            charts: { setOnLoadCallback: function (draw) { document.addEventListener('DOMContentLoaded', draw); } },
-            visualization: {
-                arrayToDataTable: function (rows) { return { rows: rows, getNumberOfRows: function () { return rows.length - 1; } }; },
-                BarChart: function (element) {
-                    this.draw = function (data) {
-                        var table = element.appendChild(document.createElement('table'));
-                        data.rows.forEach(function (row) { var tr = table.insertRow(); row.forEach(function (v) { tr.insertCell().textContent = v; }); });
-                    };
-                }
-            }
-        };
     </script>
+    <script src="/stubs/GoogleCharts/loader.js"></script>
     <%= Result %>
 </asp:Content>
