@@ -84,9 +84,6 @@ namespace Pos.Shared
         public decimal RebateAmount(Product product) =>
             Points != 0 || !IsAffecting(product) ? 0 : Math.Round(product.Price * Percentage / 100, 2, MidpointRounding.AwayFromZero);
 
-        /// <summary>The product's price with the rebate.</summary>
-        public decimal PriceWithPromotion(Product product) => product.Price - RebateAmount(product);
-
         public void Save()
         {
             _table.Upsert(this);
@@ -143,7 +140,6 @@ namespace Pos.Shared
 
         public static string Render(IEnumerable<Promotion> promotions) => string.Concat(promotions.Select(p => p.ToHtml()));
 
-        /// <summary>Creates the liquidation promotion when there is none; true when it was created.</summary>
         /// <summary>Deletes the promotions whose end has passed (IsExpired); returns how many.</summary>
         public static int DeletedExpiredPromotion()
         {
@@ -153,6 +149,7 @@ namespace Pos.Shared
             return expired.Count;
         }
 
+        /// <summary>Creates the liquidation promotion when there is none; true when it was created.</summary>
         public static bool AutoCreateLiquidationPromotion()
         {
             if (_table.Find().Any(p => p.IsLiquidation))
