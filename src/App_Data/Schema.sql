@@ -1,7 +1,7 @@
 -- Schema of the shop / point-of-sale database: every table and column that the first commit's SQL names,
--- in its shape after the patches of Admin/Patch.aspx.cs (a new install starts at settings Version 548).
+-- in its shape after the patches of admin/Patch.aspx.cs (a new install starts at settings Version 548).
 
--- used by: Admin/Patch.aspx.cs
+-- used by: admin/Patch.aspx.cs
 CREATE TABLE [dbo].[ApiKeys] (
     [id] int identity(1,1) not null primary key,
     [Token] varchar(100) NOT NULL,
@@ -9,7 +9,7 @@ CREATE TABLE [dbo].[ApiKeys] (
 )
 GO
 
--- used by: Admin/Patch.aspx.cs, Admin/POS_Delete.aspx.cs
+-- used by: admin/Patch.aspx.cs, admin/POS_Delete.aspx.cs
 CREATE TABLE [dbo].[CashierCounts] (
     [id] int identity(1,1) not null primary key,
     [idStore] int NULL,
@@ -21,14 +21,14 @@ CREATE TABLE [dbo].[CashierCounts] (
 )
 GO
 
--- used by: Admin/ImportDatabaseCubeCart.aspx.cs
+-- used by: admin/ImportDatabaseCubeCart.aspx.cs
 CREATE TABLE [dbo].[category] (
     [id] int identity(1,1) not null primary key,
     [data] varbinary(max) NULL
 )
 GO
 
--- used by: Admin/AjaxComputers.ashx.cs, Admin/Security.aspx.cs
+-- used by: admin/AjaxComputers.ashx.cs, admin/Security.aspx.cs
 CREATE TABLE [dbo].[Computers] (
     [id] int identity(1,1) not null primary key,
     [ComputerName] nvarchar(255) NOT NULL DEFAULT (N''),
@@ -40,7 +40,7 @@ CREATE TABLE [dbo].[Computers] (
 )
 GO
 
--- used by: AdminGeneral.aspx.cs, Admin/Contest.aspx.cs, Admin/ImportDatabaseCubeCart.aspx.cs, Admin/Patch.aspx.cs, Fr/Password_Change.aspx.cs
+-- used by: AdminGeneral.aspx.cs, admin/Contest.aspx.cs, admin/ImportDatabaseCubeCart.aspx.cs, admin/Patch.aspx.cs, fr/Password_Change.aspx.cs
 CREATE TABLE [dbo].[customer] (
     [id] int identity(1,1) not null primary key,
     [data] varbinary(max) NULL,
@@ -53,7 +53,7 @@ CREATE TABLE [dbo].[customer] (
 )
 GO
 
--- used by: Admin/ApiListDeletedObject.cs, Admin/ApiUndeleteObject.cs
+-- used by: admin/ApiListDeletedObject.cs, admin/ApiUndeleteObject.cs
 CREATE TABLE [dbo].[deleted] (
     [id] int identity(1,1) not null primary key,
     [idDeleted] int NULL,
@@ -63,21 +63,21 @@ CREATE TABLE [dbo].[deleted] (
 )
 GO
 
--- used by: Admin/ApiUndeleteObject.cs
+-- used by: admin/ApiUndeleteObject.cs
 CREATE TABLE [dbo].[Employees] (
     [id] int identity(1,1) not null primary key,
     [data] varbinary(max) NULL
 )
 GO
 
--- used by: Admin/ApiUndeleteObject.cs
+-- used by: admin/ApiUndeleteObject.cs
 CREATE TABLE [dbo].[GenericPages] (
     [id] int identity(1,1) not null primary key,
     [data] varbinary(max) NULL
 )
 GO
 
--- used by: Admin/GiftCards.aspx.cs, Admin/ImportGiftCard.aspx.cs, Admin/Patch.aspx.cs, Admin/POS_Delete.aspx.cs
+-- used by: admin/GiftCards.aspx.cs, admin/ImportGiftCard.aspx.cs, admin/Patch.aspx.cs, admin/POS_Delete.aspx.cs
 CREATE TABLE [dbo].[Gift] (
     [number] nvarchar(50) NOT NULL DEFAULT (N''),
     [amount] decimal(18,4) NOT NULL DEFAULT (0),
@@ -92,7 +92,7 @@ CREATE TABLE [dbo].[Gift] (
 )
 GO
 
--- used by: Admin/ImportDatabaseCubeCart.aspx.cs, Pos/Shared/Images.cs and WebSite/ImageUpload.cs (the image sync: DateSync is null until sent)
+-- used by: admin/ImportDatabaseCubeCart.aspx.cs, Pos/Shared/Images.cs and WebSite/ImageUpload.cs (the image sync: DateSync is null until sent)
 CREATE TABLE [dbo].[images] (
     [id] int identity(1,1) not null primary key,
     [data] varbinary(max) NULL,
@@ -111,14 +111,14 @@ CREATE TABLE [dbo].[InternetOrder] (
 )
 GO
 
--- used by: Admin/Patch.aspx.cs, Oblelor/MessageEmployee.cs (AdminGeneral.aspx.cs)
+-- used by: admin/Patch.aspx.cs, Oblelor/MessageEmployee.cs (AdminGeneral.aspx.cs)
 CREATE TABLE [dbo].[messages] (
     [id] int identity(1,1) not null primary key,
     [data] varbinary(max) NULL
 )
 GO
 
--- used by: AdminGeneral.aspx.cs, Admin/ImportDatabaseCubeCart.aspx.cs, Admin/ImportProduct.aspx.cs, Admin/InventoryProblems.aspx.cs, Admin/onetime/ImportProductWithSupplier.aspx.cs, Admin/Patch.aspx.cs, Admin/POS_Delete.aspx.cs, Admin/SalesByBrandHandler.cs, Admin/SalesByCategoryHandler.cs, Service.asmx.cs
+-- used by: AdminGeneral.aspx.cs, admin/ImportDatabaseCubeCart.aspx.cs, admin/ImportProduct.aspx.cs, admin/InventoryProblems.aspx.cs, admin/onetime/ImportProductWithSupplier.aspx.cs, admin/Patch.aspx.cs, admin/POS_Delete.aspx.cs, admin/SalesByBrandHandler.cs, admin/SalesByCategoryHandler.cs, Service.asmx.cs
 CREATE TABLE [dbo].[Order] (
     [id] int identity(1,1) not null primary key,
     [type] int NOT NULL DEFAULT (0),
@@ -133,7 +133,7 @@ CREATE TABLE [dbo].[Order] (
 )
 GO
 
--- used by: AdminGeneral.aspx.cs, Admin/ApiFixInventoryInvoice.cs, Admin/ImportDatabaseCubeCart.aspx.cs, Admin/ImportProduct.aspx.cs, Admin/InventoryProblems.aspx.cs, Admin/onetime/ImportProductWithSupplier.aspx.cs, Admin/Patch.aspx.cs, Admin/SalesByBrandHandler.cs, Admin/SalesByCategoryHandler.cs, Service.asmx.cs
+-- used by: AdminGeneral.aspx.cs, admin/ApiFixInventoryInvoice.cs, admin/ImportDatabaseCubeCart.aspx.cs, admin/ImportProduct.aspx.cs, admin/InventoryProblems.aspx.cs, admin/onetime/ImportProductWithSupplier.aspx.cs, admin/Patch.aspx.cs, admin/SalesByBrandHandler.cs, admin/SalesByCategoryHandler.cs, Service.asmx.cs
 CREATE TABLE [dbo].[OrderLine] (
     [id] int identity(1,1) not null primary key,
     [idOrder] int NULL,
@@ -149,14 +149,14 @@ CREATE TABLE [dbo].[OrderLine] (
 )
 GO
 
--- used by: Admin/POS_Delete.aspx.cs
+-- used by: admin/POS_Delete.aspx.cs
 CREATE TABLE [dbo].[pos] (
     [id] int identity(1,1) not null primary key,
     [data] varbinary(max) NULL
 )
 GO
 
--- used by: Admin/ApiUndeleteObject.cs, Admin/ImportDatabaseCubeCart.aspx.cs, Admin/Patch.aspx.cs, Global.asax.cs
+-- used by: admin/ApiUndeleteObject.cs, admin/ImportDatabaseCubeCart.aspx.cs, admin/Patch.aspx.cs, Global.asax.cs
 CREATE TABLE [dbo].[Products] (
     [id] int identity(1,1) not null primary key,
     [code] nvarchar(100) NULL,
@@ -164,14 +164,14 @@ CREATE TABLE [dbo].[Products] (
 )
 GO
 
--- used by: Admin/ApiUndeleteObject.cs
+-- used by: admin/ApiUndeleteObject.cs
 CREATE TABLE [dbo].[Promotions] (
     [id] int identity(1,1) not null primary key,
     [data] varbinary(max) NULL
 )
 GO
 
--- used by: Admin/Patch.aspx.cs, Oblelor.Database.DatabasePunch (admin/WebPunch.aspx)
+-- used by: admin/Patch.aspx.cs, Oblelor.Database.DatabasePunch (admin/WebPunch.aspx)
 CREATE TABLE [dbo].[Punchs] (
     [id] int identity(1,1) not null primary key,
     [data] varbinary(max) NULL,
@@ -181,20 +181,20 @@ CREATE TABLE [dbo].[Punchs] (
 )
 GO
 
--- used by: Admin/Patch.aspx.cs
+-- used by: admin/Patch.aspx.cs
 CREATE TABLE [dbo].[Roles] (
     [Id] int identity(100,1) not null primary key,
     [Data] varbinary(max) NULL
 )
 GO
 
--- used by: Admin/GenerateData.aspx.cs
+-- used by: admin/GenerateData.aspx.cs
 CREATE TABLE [dbo].[SalesStats] (
     [date] datetime NULL
 )
 GO
 
--- used by: Admin/Patch.aspx.cs
+-- used by: admin/Patch.aspx.cs
 CREATE TABLE [dbo].[Sessions] (
     [key] varchar(100) NOT NULL,
     [value] varbinary(1000) NOT NULL,
@@ -204,7 +204,7 @@ CREATE TABLE [dbo].[Sessions] (
 )
 GO
 
--- used by: Admin/Patch.aspx.cs
+-- used by: admin/Patch.aspx.cs
 CREATE TABLE [dbo].[settings] (
     [key] nvarchar(100) NOT NULL,
     [value] nvarchar(max) NULL,
@@ -212,7 +212,7 @@ CREATE TABLE [dbo].[settings] (
 )
 GO
 
--- used by: Admin/Patch.aspx.cs
+-- used by: admin/Patch.aspx.cs
 CREATE TABLE [dbo].[Specifications] (
     [Id] int identity(1,1) not null primary key,
     [Data] varbinary(max) NULL
@@ -275,7 +275,7 @@ CREATE TABLE [dbo].[taxes] (
 )
 GO
 
--- used by: Admin/DefaultAdmin.aspx.cs (Db.EmployeeOnline)
+-- used by: admin/DefaultAdmin.aspx.cs (Db.EmployeeOnline)
 CREATE TABLE [dbo].[EmployeesOnline] (
     [id] int identity(1,1) not null primary key,
     [data] varbinary(max) NULL

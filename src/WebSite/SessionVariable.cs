@@ -86,11 +86,11 @@ namespace WebSite
         /// <summary>The signed-in employee sees every store's data.</summary>
         public static bool HasAccessToAllStores => CurrentEmployee?.HasAccessToAllStores == true;
 
-        /// <summary>The signed-in employee sees the store's data; store 0 (all stores) only with access to all of them.</summary>
         /// <summary>The signed-in employee sees that employee: he sees every store, or one of the employee's stores.</summary>
         public static bool CanViewEmployee(Employee employee) =>
             CurrentEmployee != null && (CurrentEmployee.HasAccessToAllStores || employee.IdStores?.Any(CurrentEmployee.HasAccessToStore) == true);
 
+        /// <summary>The signed-in employee sees the store's data; store 0 (all stores) only with access to all of them.</summary>
         public static bool HasAccess(int idStore) => CurrentEmployee?.HasAccessToStore(idStore) == true;
 
         /// <summary>Sends to the sign-in page an employee who lacks the permission, or anyone not signed in.</summary>

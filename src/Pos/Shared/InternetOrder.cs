@@ -210,7 +210,6 @@ namespace Pos.Shared
 
         public bool IsAlreadyConfirmed() => Status != InternetOrderStatus.WaitingPayment;
 
-        /// <summary>The billing address, the customer's when the order has none yet.</summary>
         /// <summary>The order as a point-of-sale transaction (a sale, its lines at the order's prices and taxes, its payments), not saved.</summary>
         public Transaction ToTransaction()
         {
@@ -234,6 +233,7 @@ namespace Pos.Shared
             return transaction;
         }
 
+        /// <summary>The billing address, the customer's when the order has none yet.</summary>
         public Address GetBillingAddress() => BillingAddress ?? (BillingAddress = Customer?.GetBillingAddress() ?? new Address());
 
         public Address GetShippingAddress() => ShippingAddress ?? (ShippingAddress = new Address());
