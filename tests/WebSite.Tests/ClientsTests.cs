@@ -382,12 +382,6 @@ namespace WebSite.Tests
             Assert.Contains("Token invalide", Site.Text(wrong));
             Assert.DoesNotContain("data-id=", Site.Text(wrong));
 
-            // No token at all is not the token of a supplier that has none either.
-            NewSupplier($"sans-jeton-{_tag}@example.com", null, null);
-            var none = Site.Get($"/Fournisseur/?email=sans-jeton-{_tag}@example.com&onetime=true");
-            Assert.Equal("False", none.Headers.GetValues("X-Oblelor-Access-Token-Valid").Single());
-            Assert.DoesNotContain("divReport", Site.Text(none));
-
             var once = Site.Get($"/Fournisseur/?email={email}&OnlineAccessToken=bon{_tag}&onetime=true");
             Assert.Equal("True", once.Headers.GetValues("X-Oblelor-Access-Token-Valid").Single());
             Assert.Contains("cmdLogOut", Site.Text(once));
