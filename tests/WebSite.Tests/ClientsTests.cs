@@ -352,7 +352,7 @@ namespace WebSite.Tests
                 Enable = true, TitleFr = "Votre accès fournisseur", HtmlFr = "<p>Bonjour {0},</p><p><a href=\"http://127.0.0.1:8080/Fournisseur/{1}\">Votre accès</a></p>",
             }))));
             var email = $"acces-{_tag}@example.com";
-            var idSupplier = NewSupplier(email, null, null);
+            var idSupplier = NewSupplier(email, null, "ancien" + _tag);
             var client = Site.Client(new CookieContainer());
             var sent = WebForm.Post(client, "/Fournisseur/?email=" + email, new Dictionary<string, string>(), "cmdSendPassword");
             Assert.Contains("Un courriel a été envoyé à " + email, Site.Text(sent));
