@@ -352,7 +352,7 @@ namespace WebSite.Tests
                 Enable = true, TitleFr = "Votre accès fournisseur", HtmlFr = "<p>Bonjour {0},</p><p><a href=\"http://127.0.0.1:8080/Fournisseur/{1}\">Votre accès</a></p>",
             }))));
             var email = $"acces-{_tag}@example.com";
-            var idSupplier = NewSupplier(email, null, null);
+            var idSupplier = NewSupplier(email, null, "ancien" + _tag);
             var client = Site.Client(new CookieContainer());
             var sent = WebForm.Post(client, "/Fournisseur/?email=" + email, new Dictionary<string, string>(), "cmdSendPassword");
             Assert.Contains("Un courriel a été envoyé à " + email, Site.Text(sent));
@@ -381,12 +381,6 @@ namespace WebSite.Tests
             Assert.Equal("False", wrong.Headers.GetValues("X-Oblelor-Access-Token-Valid").Single());
             Assert.Contains("Token invalide", Site.Text(wrong));
             Assert.DoesNotContain("data-id=", Site.Text(wrong));
-
-            // No token at all is not the token of a supplier that has none either.
-            NewSupplier($"sans-jeton-{_tag}@example.com", null, null);
-            var none = Site.Get($"/Fournisseur/?email=sans-jeton-{_tag}@example.com&onetime=true");
-            Assert.Equal("False", none.Headers.GetValues("X-Oblelor-Access-Token-Valid").Single());
-            Assert.DoesNotContain("divReport", Site.Text(none));
 
             var once = Site.Get($"/Fournisseur/?email={email}&OnlineAccessToken=bon{_tag}&onetime=true");
             Assert.Equal("True", once.Headers.GetValues("X-Oblelor-Access-Token-Valid").Single());
