@@ -22,15 +22,15 @@ namespace WebSite.Admin
             context.Response.Redirect(context.Request.Path + "?" + values, true);
         }
 
+        /// <summary>The day of a yyyy-MM-dd text (as a date field sends it), else of the text in the site's culture.</summary>
+        public static DateTime ParseDate(string text) =>
+            DateTime.TryParseExact(text?.Trim(), "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var date) ? date : DateTime.Parse(text).Date;
+
         /// <summary>
         /// The period of the query's "from" and "to" (yyyy-MM-dd, both days included), else the
         /// default one. "to" comes back as the end of its last day: the start of the next day, or
         /// with endOfDay the last moment of the day itself.
         /// </summary>
-        /// <summary>The day of a yyyy-MM-dd text (as a date field sends it), else of the text in the site's culture.</summary>
-        public static DateTime ParseDate(string text) =>
-            DateTime.TryParseExact(text?.Trim(), "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var date) ? date : DateTime.Parse(text).Date;
-
         public static void GetDateFromTo(HttpContext context, out DateTime from, out DateTime to, AdminReportDefaultTimeFrame timeFrame = AdminReportDefaultTimeFrame.Today, bool endOfDay = false, bool forIndividualReport = false)
         {
             var today = DateTime.Today;

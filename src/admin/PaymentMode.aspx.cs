@@ -33,7 +33,7 @@ namespace WebSite.Admin
 
             AdminReportUtil.GetDateFromTo(Context, out _dateStart, out _dateTo, AdminReportDefaultTimeFrame.Today, false);
 
-            var transactions = Transaction.FindByDate(_dateStart, _dateTo.AddDays(1), TransactionType.Receipt, null);
+            var transactions = Transaction.FindByDate(_dateStart, _dateTo, TransactionType.Receipt, null);
             Dictionary<PaymentMethod, PaymentMethodTaxes> dbResult = new Dictionary<PaymentMethod, PaymentMethodTaxes>();
 
             foreach (Transaction receipt in transactions)

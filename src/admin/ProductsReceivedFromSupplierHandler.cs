@@ -41,7 +41,7 @@ namespace WebSite.Admin
             AdminReportUtil.GetDateFromTo(context, out From, out To, AdminReportDefaultTimeFrame.Today);
             int idBrand = Util.StrToInt(context.Request.QueryString["idBrand"], 0);
 
-            var trans = Pos.Shared.Transaction.FindByDate(From, To.AddDays(1), TransactionType.PurchaseOrder);
+            var trans = Pos.Shared.Transaction.FindByDate(From, To, TransactionType.PurchaseOrder);
             foreach (var one in trans)
             {
                 one.LoadLines();

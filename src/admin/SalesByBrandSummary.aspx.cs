@@ -25,7 +25,7 @@ namespace WebSite.Admin
                 DateTime from, To;
                 AdminReportUtil.GetDateFromTo(Context, out from, out To, AdminReportDefaultTimeFrame.Today);
 
-                _title += " du " + Util.ToString(from) + " au " + Util.ToString(To);
+                _title += " du " + Util.ToString(from) + " au " + Util.ToString(To.AddDays(-1));
 
                 Title = _title;
             }

@@ -22,7 +22,7 @@ namespace WebSite.Admin
             {
                 DateTime from, to;
                 AdminReportUtil.GetDateFromTo(this.Context, out from, out to);
-                _title += " du " + Pos.Shared.Util.ToString(from) + " au " + Pos.Shared.Util.ToString(to);
+                _title += " du " + Pos.Shared.Util.ToString(from) + " au " + Pos.Shared.Util.ToString(to.AddDays(-1));
                 Title = _title;
             }
 

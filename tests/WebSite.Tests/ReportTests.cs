@@ -172,7 +172,9 @@ namespace WebSite.Tests
             Assert.Equal(new[] { 6m, 24m, 2m, 20m, 1m, 2m, 8m, 5m },
                 new[] { "Inventory", "InventoryValue", "QtySold", "AmtSold", "Tax1", "Tax2", "Cost", "QtyReceived" }.Select(k => (decimal)row[k]));
 
-            Assert.Contains("/Api/SalesByBrandSummary", Html(client, "/admin/SalesByBrandSummary.aspx"));
+            var summaryPage = Html(client, $"/admin/SalesByBrandSummary.aspx?from={Day:yyyy-MM-dd}&to={Day:yyyy-MM-dd}");
+            Assert.Contains("/Api/SalesByBrandSummary", summaryPage);
+            Assert.Contains($"du {Day:yyyy-MM-dd} au {Day:yyyy-MM-dd}", summaryPage); // a report of one day is headed by that day
             var rows = Json(client, $"/Api/SalesByBrandSummary?store={store}&from={Day:yyyy-MM-dd}&to={Day:yyyy-MM-dd}");
             foreach (var id in new[] { brand, supplier })
             {

@@ -232,6 +232,7 @@ namespace WebSite.Tests
             var game = NewProduct("Billes", 20, 8);
             // 2 × 20 + 5 shipping, TPS 2.00, TVQ 3.99: 50.99, paid 20 cash and 30.99 Visa.
             Save(Sale(store, day.AddHours(10), 5, new Dictionary<PaymentMethod, decimal> { [PaymentMethod.Cash] = 20, [PaymentMethod.CreditCardVisa] = 0 }, Line(game, 2, 20)));
+            Save(Sale(store, day.AddDays(1).AddHours(9), 0, Paid(PaymentMethod.Cash), Line(game, 1, 20))); // the next day: not in the report of the day
             Assert.Contains("Login.aspx", Site.SignedIn(Permission.ReportSales).GetAsync("/admin/PaymentMode.aspx").Result.Headers.Location.ToString());
             var client = Site.SignedIn(Permission.ReportsPOSPaymentMode);
 
