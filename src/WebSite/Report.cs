@@ -249,7 +249,7 @@ where [order].DateCreated >= @from and [order].DateCreated < @to order by orderl
             SecurityDeposit = Sql.DbNullToDecimal(Sql.ExectScalar("select sum(orderline.SubTotal) from orderline inner join products on products.id = orderline.idProduct where products.code = @code",
                 new SqlParameter("@code", "DepotSecurite")));
             var sales = Transaction.FindByDate(DateTime.MinValue, DateTime.MaxValue, TransactionType.Sales);
-            CreditNotes = -sales.Sum(t => t.Payment?.Get(PaymentMethod.CreditNote) ?? 0);
+            CreditNotes = -sales.Sum(t => t.Payment?.Get(PaymentMethod.CreditAndDebitNote) ?? 0);
             var settings = Pos.Shared.Settings.Current;
             PointsValue = sales.Where(t => t.IdCustomer != 0).GroupBy(t => t.IdCustomer)
                 .Select(g => Math.Floor((decimal)g.Sum(t => t.Stamps - t.StampsUsed) / settings.StampExchangeNb))

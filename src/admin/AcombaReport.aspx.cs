@@ -291,12 +291,12 @@ namespace WebSite.Admin
 
         private decimal GetSumOfPaymentWith(IList<Transaction> transactions, PaymentMethod method)
         {
-            if (method == PaymentMethod.Comptant)
+            if (method == PaymentMethod.Cash)
                 return 0;
 
             decimal sum = 0;
             if (method == PaymentMethod.DebitOrCredit)
-                sum += transactions.Sum(t => t.Payment.Get(method)) + transactions.Sum(t => t.Payment.Get(PaymentMethod.Comptant));
+                sum += transactions.Sum(t => t.Payment.Get(method)) + transactions.Sum(t => t.Payment.Get(PaymentMethod.Cash));
             else if (method == PaymentMethod.PointReward)
                 sum += transactions.Sum(t => t.AmountPayWithPoints);
             else

@@ -16,8 +16,8 @@ namespace WebSite.Admin
         private readonly Random _rnd = new Random();
         private readonly List<Product> _products = Product.FindAll().Where(p => p.Active).ToList();
         private readonly PaymentMethod[] _paymentMethods = {
-                                      PaymentMethod.Unspecified,
-                                      PaymentMethod.MC_Visa,
+                                      PaymentMethod.Cash,
+                                      PaymentMethod.CreditCardVisa,
                                       PaymentMethod.Debit,
                                       PaymentMethod.GiftCard};
 
@@ -227,7 +227,7 @@ namespace WebSite.Admin
             order.Delivery = (DeliveryOption)(_rnd.Next(1, 7));
             order.Recalculate();
             order.Payments.Set(_paymentMethods[_rnd.Next(_paymentMethods.Length)], order.Total);
-            var total = order.Payments.Get(PaymentMethod.Unspecified);
+            var total = order.Payments.Get(PaymentMethod.Cash);
             if (total > 0)
             {
                 decimal change = total * 100 % 5;
@@ -235,7 +235,7 @@ namespace WebSite.Admin
                 {
                     change /= 100;
                     order.Payments.Set(PaymentMethod.Rounding, change);
-                    order.Payments.Add(PaymentMethod.Unspecified, -change);
+                    order.Payments.Add(PaymentMethod.Cash, -change);
                 }
             }
 

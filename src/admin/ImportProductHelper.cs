@@ -162,7 +162,7 @@ namespace WebSite.Admin
                 case "units":
                 case "unite":
                 case "unites":
-                    return BulkUnit.Units;
+                    return BulkUnit.Quantity;
                 default:
                     return BulkUnit.Unknown;
             }

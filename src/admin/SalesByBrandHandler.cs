@@ -58,7 +58,7 @@ namespace WebSite.Admin
                             {
                                 e = new SalesByBrand();
                                 e.Title = p.GetTitleNoExtra();
-                                if (p.Unit != Oblelor.BulkUnit.None)
+                                if (p.Unit != Oblelor.BulkUnit.Unknown)
                                 {
                                     // On ajoute l'unité au titre de produit 
                                     e.Title += " " + p.Unit.ToText();

@@ -93,8 +93,8 @@ namespace WebSite.Admin
 			txtPaymentOtherEn.Text = tr.GetT("Payment" + Pos.Shared.PaymentMethod.Hidden1.ToString(), false);
 			// Credit notes have labels but no counting checkbox, so they never appear in the
 			// counting list.
-			txtPaymentCreditNoteFr.Text = tr.GetT("Payment" + Pos.Shared.PaymentMethod.CreditNote.ToString(), true);
-			txtPaymentCreditNoteEn.Text = tr.GetT("Payment" + Pos.Shared.PaymentMethod.CreditNote.ToString(), false);
+			txtPaymentCreditNoteFr.Text = tr.GetT("Payment" + Pos.Shared.PaymentMethod.CreditAndDebitNote.ToString(), true);
+			txtPaymentCreditNoteEn.Text = tr.GetT("Payment" + Pos.Shared.PaymentMethod.CreditAndDebitNote.ToString(), false);
 			// PaymentsCounting holds a JSON array of integer enum values; an empty or missing
 			// setting leaves every box unchecked.
 			string paymentCounting = Settings.Get("PaymentsCounting");
@@ -131,7 +131,7 @@ namespace WebSite.Admin
 			tr.Add("Payment" + Pos.Shared.PaymentMethod.Generic2.ToString(), new Bilingual(txtPaymentGeneric2Fr.Text, txtPaymentGeneric2En.Text));
 			tr.Add("Payment" + Pos.Shared.PaymentMethod.Cheque.ToString(), new Bilingual(txtPaymentCheckFr.Text, txtPaymentCheckEn.Text));
 			tr.Add("Payment" + Pos.Shared.PaymentMethod.Hidden1.ToString(), new Bilingual(txtPaymentOtherFr.Text, txtPaymentOtherEn.Text));
-			tr.Add("Payment" + Pos.Shared.PaymentMethod.CreditNote.ToString(), new Bilingual(txtPaymentCreditNoteFr.Text, txtPaymentCreditNoteEn.Text));
+			tr.Add("Payment" + Pos.Shared.PaymentMethod.CreditAndDebitNote.ToString(), new Bilingual(txtPaymentCreditNoteFr.Text, txtPaymentCreditNoteEn.Text));
 			tr.SaveToSetting();
 
 			// Order here differs from Bind but does not matter, since Bind reads the list into a

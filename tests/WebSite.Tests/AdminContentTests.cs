@@ -392,8 +392,7 @@ namespace WebSite.Tests
             Assert.Matches("\"Name\":\"Étiquette " + _key + "\"[^}]*\"Id\":" + sticker + "}", Variable("_stickers"));
             Assert.Contains("Générale " + _key, Variable("_taxes"));
             Assert.DoesNotContain("Régionale " + _key, Variable("_taxes"));
-            Assert.Contains("{\"Id\":0,\"Name\":\"original\"}", Variable("_bulkUnitInfos"));
-            Assert.Contains("{\"Id\":3,\"Name\":\"unité\"}", Variable("_bulkUnitInfos"));
+            Assert.Equal("[{\"Id\":0,\"Name\":\"original\"},{\"Id\":1,\"Name\":\"kilogram\"},{\"Id\":2,\"Name\":\"gram\"},{\"Id\":3,\"Name\":\"unité\"}]", Variable("_bulkUnitInfos"));
             Assert.StartsWith("[{\"k\":", Variable("_groups"));
             Assert.Contains("\"TextField1\":\"Texte 1\"", page);
             Assert.Contains("<script src=\"/admin/StickerEditor/StickerEditor.js?v=", page);

@@ -216,6 +216,7 @@ namespace WebSite.Tests
             Assert.Equal(new[] { 0, 1 }, taxes.Where(t => (string)t["TaxCode"] == "S").Select(t => (int)t["Scope"]).OrderBy(x => x));
             var methods = Variable(html, "_paymentMethodNames").Select(m => (int)m["Id"]).ToList();
             Assert.Contains((int)PaymentMethod.CreditCardVisa, methods);
+            Assert.Equal(methods.Distinct(), methods);
             Assert.DoesNotContain((int)PaymentMethod.Change, methods);
             Assert.DoesNotContain((int)PaymentMethod.InternalCredit, methods);
             Assert.NotNull(Variable(html, "_categoriesName"));

@@ -1,13 +1,13 @@
 namespace Pos.Shared
 {
-    /// <summary>How a customer pays (keys of Payments.Amounts); the spellings the pages use are aliases of one value.</summary>
+    /// <summary>How a customer pays (keys of Payments.Amounts).</summary>
     public enum PaymentMethod
     {
         None = 0,
-        Cash = 1, Comptant = Cash, Unspecified = Cash,
+        Cash = 1,
         Cheque = 2,
         Debit = 3,
-        CreditCardVisa = 4, MC_Visa = CreditCardVisa,
+        CreditCardVisa = 4,
         CreditCardMasterCard = 5,
         CreditCardAmex = 6,
         GiftCard = 7,
@@ -33,6 +33,6 @@ namespace Pos.Shared
         PointReward = 19,
         /// <summary>The rounding of a cash total to 5 cents.</summary>
         Rounding = 20,
-        CreditNote = 21, CreditAndDebitNote = CreditNote,
+        CreditAndDebitNote = 21,
     }
 }

@@ -20,7 +20,7 @@ namespace Pos.Shared
                 case PaymentMethod.GiftCard: return "Carte cadeau";
                 case PaymentMethod.PayPal: return "PayPal";
                 case PaymentMethod.InteracTransfer: return "Virement Interac";
-                case PaymentMethod.CreditNote: return "Note de crédit";
+                case PaymentMethod.CreditAndDebitNote: return "Note de crédit";
                 default: return method.ToString();
             }
         }

@@ -26,9 +26,9 @@ namespace WebSite.Admin.StickerEditor
             foreach (BulkUnit bulkUnit in Enum.GetValues(typeof(BulkUnit)))
             {
                 var name = bulkUnit.ToString();
-                if (bulkUnit == BulkUnit.Original)
+                if (bulkUnit == BulkUnit.Unknown)
                     name = "original";
-                else if (bulkUnit == BulkUnit.Unit)
+                else if (bulkUnit == BulkUnit.Quantity)
                     name = "unité";
                 bulkUnits.Add(new BulkUnitInfo { Id = (int)bulkUnit, Name = name.ToLower() });
             }

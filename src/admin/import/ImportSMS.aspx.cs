@@ -154,7 +154,7 @@ namespace WebSite.Admin.import
             // unit) is saved first, because the pack product then points to it for restocking.
             if (volume > Decimal.One)
             {
-                product.Unit = bByWeight ? BulkUnit.Kg : BulkUnit.Units;
+                product.Unit = bByWeight ? BulkUnit.Kilogram : BulkUnit.Quantity;
                 // secondary product (not recommended for sale, but with base unit like KG)
                 productBase = Util.Clone(product);
 
