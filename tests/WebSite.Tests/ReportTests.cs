@@ -41,12 +41,12 @@ namespace WebSite.Tests
         private int NewCategory(string title, int idParent, WebSite.CategoryType type = WebSite.CategoryType.Category) =>
             Site.Insert("category", JsonConvert.SerializeObject(new { TitleFr = title + " " + _tag, IdParent = idParent, Type = type }));
 
-        private int NewProduct(string title, decimal price, decimal cost, char taxCode = 'S', int idCategory = 0, int idBrand = 0, object inventories = null)
+        private int NewProduct(string title, decimal price, decimal cost, char taxCode = 'S', int idCategory = 0, int idBrand = 0, object inventories = null, BulkUnit unit = BulkUnit.Unknown)
         {
             var code = "R" + Guid.NewGuid().ToString("N").Substring(0, 8);
             var id = Site.Insert("products", JsonConvert.SerializeObject(new
             {
-                Code = code, TitleFr = title + " " + _tag, Price = price, CostMaterial = cost, TaxCode = taxCode.ToString(),
+                Code = code, TitleFr = title + " " + _tag, Price = price, CostMaterial = cost, TaxCode = taxCode.ToString(), Unit = unit,
                 IdCategoryDefault = idCategory, IdCategories = idCategory == 0 ? new int[0] : new[] { idCategory }, IdCategoryBrand = idBrand, Inventories = inventories,
             }));
             Site.Scalar("update products set code = @c where id = @id", new SqlParameter("@c", code), new SqlParameter("@id", id));
@@ -161,14 +161,14 @@ namespace WebSite.Tests
             var store = NewStore("Marques");
             var supplier = NewCategory("Fournisseur", 0, WebSite.CategoryType.Supplier);
             var brand = Site.Insert("category", JsonConvert.SerializeObject(new { TitleFr = "Marque " + _tag, Type = WebSite.CategoryType.Brand, IdDistributors = new[] { supplier } }));
-            var product = NewProduct("Toupie", 10, 4, 'S', 0, brand, new Dictionary<int, object> { [store] = new { Qty = 6 } });
+            var product = NewProduct("Toupie", 10, 4, 'S', 0, brand, new Dictionary<int, object> { [store] = new { Qty = 6 } }, BulkUnit.Gram);
             Save(Sale(store, Day.AddHours(10), "Julie", PaymentMethod.Cash, Line(product, 2, 10, 'S', 4)));
             Save(new Transaction { Type = TransactionType.TransfertIn, IdStore = store, DateCreated = Day.AddHours(9), Lines = { Line(product, 5, 0) } });
             var client = Site.SignedIn(Permission.ReportSalesByCategory);
 
             Assert.Contains("/Api/SalesByBrand", Html(client, $"/admin/SalesByBrandDetailed.aspx?idBrand={brand}&from={Day:yyyy-MM-dd}&to={Day:yyyy-MM-dd}"));
             var row = (JObject)Json(client, $"/Api/SalesByBrand?idBrand={brand}&store={store}&from={Day:yyyy-MM-dd}&to={Day:yyyy-MM-dd}").Single();
-            Assert.Equal("Toupie " + _tag, (string)row["Title"]);
+            Assert.Equal("Toupie " + _tag + " g", (string)row["Title"]);
             Assert.Equal(new[] { 6m, 24m, 2m, 20m, 1m, 2m, 8m, 5m },
                 new[] { "Inventory", "InventoryValue", "QtySold", "AmtSold", "Tax1", "Tax2", "Cost", "QtyReceived" }.Select(k => (decimal)row[k]));
 
