@@ -23,7 +23,7 @@ namespace Oblelor
 
         /// <summary>A product may hold several values of the attribute.</summary>
         public bool CanAssignMultipleValues { get; set; }
-        /// <summary>Its values are to be sorted by title (set by the imports; the pages show them as given).</summary>
+        /// <summary>Its values are shown sorted by title (ValuesSorted); the imports set it.</summary>
         public bool SortingAutomatic { get; set; }
 
         /// <summary>Saves the attribute, giving each new value (id 0) the next free id.</summary>
@@ -75,13 +75,13 @@ namespace Oblelor
         public bool IsYesOrNo => Values == null || Values.Count <= 1;
 
         [JsonIgnore]
-        public IEnumerable<AttributValue> ValuesSorted => Values;
+        public IEnumerable<AttributValue> ValuesSorted => SortingAutomatic ? Values.OrderBy(v => v.Title) : Values;
 
         /// <summary>The position of each value (by id) in the order they are shown.</summary>
         public Dictionary<ushort, int> GetSortingOrder()
         {
             var order = new Dictionary<ushort, int>();
-            foreach (var value in Values)
+            foreach (var value in ValuesSorted)
             {
                 if (!order.ContainsKey(value.Id))
                 {
@@ -96,7 +96,7 @@ namespace Oblelor
         {
             Id = Id,
             Title = Name,
-            Values = Values.Where(v => !onlyValuesGiven || (values != null && values.Contains(v.Id)))
+            Values = ValuesSorted.Where(v => !onlyValuesGiven || (values != null && values.Contains(v.Id)))
                 .Select(v => new MiniAttribValue { Id = v.Id, Text = v.Title }).ToList(),
         };
     }

@@ -35,7 +35,7 @@ namespace WebSite.Tests
             try
             {
                 var category = Site.Insert("category", $"{{\"TitleFr\":\"Vêtements {U}\",\"IdParent\":1,\"Active\":true}}");
-                var size = Site.Insert("attributs", $"{{\"NameFr\":\"Taille {U}\",\"IsMatrix\":true,\"VisibleOnline\":true,\"Values\":[{{\"Id\":1,\"TitleFr\":\"Petit\"}},{{\"Id\":2,\"TitleFr\":\"Grand\"}}]}}");
+                var size = Site.Insert("attributs", $"{{\"NameFr\":\"Taille {U}\",\"IsMatrix\":true,\"VisibleOnline\":true,\"SortingAutomatic\":true,\"Values\":[{{\"Id\":1,\"TitleFr\":\"Petit\"}},{{\"Id\":2,\"TitleFr\":\"Grand\"}}]}}");
                 var inCategory = $",\"IdCategories\":[{category}],\"IdCategoryDefault\":{category}";
                 var group = $",\"GroupByKey\":\"Chandail {U}\"";
                 var small = Product($"Chandail {U}", 24, inCategory + group + Stock(2) + $",\"AttributeValues\":{{\"{size}\":[1]}},\"DescriptionFr\":\"Un chandail <b>chaud</b>\"");
@@ -61,9 +61,10 @@ namespace WebSite.Tests
                 Assert.Matches(@"""Price"":18(\.0+)?\}", page);
                 Assert.Contains("\"InStock\":true,\"CanBeAddedToCart\":true}", page);
                 Assert.Contains("<span class=\"availability availability-stock-available\">En inventaire</span>", page);
-                Assert.Contains("var attribs = [{\"Id\":" + size + ",\"Title\":\"Taille " + U + "\",\"Values\":[{\"Id\":1,\"Text\":\"Petit\"},{\"Id\":2,\"Text\":\"Grand\"}]}]", page);
-                Assert.Contains("var products = [{\"Id\":" + small + ",", page);
-                Assert.Contains("{\"Id\":" + large + ",", page);
+                // the attribute's values, and the variants by them, sorted by title
+                Assert.Contains("var attribs = [{\"Id\":" + size + ",\"Title\":\"Taille " + U + "\",\"Values\":[{\"Id\":2,\"Text\":\"Grand\"},{\"Id\":1,\"Text\":\"Petit\"}]}]", page);
+                Assert.Contains("var products = [{\"Id\":" + large + ",", page);
+                Assert.Contains("{\"Id\":" + small + ",", page);
                 Assert.Matches(@"""PriceDiscount"":18(\.0+)?,", page);
                 Assert.Contains("var product = {\"Id\":" + small + ",", page);
                 Assert.Contains($"var _suggestions = [", page);
