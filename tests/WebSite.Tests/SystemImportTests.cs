@@ -491,7 +491,7 @@ namespace WebSite.Tests
             var size = ImportTests.Rows("attributs").Single(a => (string)a["NameFr"] == "Taille " + _tag);
             List<string> SizesOf(JObject variant) => variant["AttributeValues"][(string)size["Id"]].Select(id => (string)size["Values"].Single(v => (int)v["Id"] == (int)id)["TitleFr"]).ToList();
             Assert.Equal(new[] { "Petit" }, SizesOf(variants[0]));
-            Assert.Contains("Grand", SizesOf(variants[1]));
+            Assert.Equal(new[] { "Grand" }, SizesOf(variants[1])); // in place of the size of the row it is cloned from
             // Not published: left out.
             Assert.DoesNotContain(ImportTests.Rows("products"), p => (string)p["CodeRef"] == "cache-" + _tag);
             Assert.Contains("Pas de fichier...", Post(client, "/admin/import/ImportShopify.aspx", "cmdUpload"));

@@ -451,7 +451,7 @@ namespace Pos.Shared
 
         public bool IsAttributSet(int idAttribut, ushort idValue) => GetAttribValues(idAttribut)?.Contains(idValue) ?? false;
 
-        /// <summary>Adds the value to those the product has of the attribute.</summary>
+        /// <summary>Adds the value to those the product has of the attribute; for an attribute of one value, in place of it.</summary>
         public void AttributSet(int idAttribut, ushort idValue)
         {
             if (AttributeValues == null)
@@ -461,6 +461,10 @@ namespace Pos.Shared
             if (!AttributeValues.TryGetValue(idAttribut, out var values))
             {
                 AttributeValues[idAttribut] = values = new HashSet<ushort>();
+            }
+            if (GlobalDb.DefaultNotNull.Attributs.Cache(idAttribut)?.CanAssignMultipleValues == false)
+            {
+                values.Clear();
             }
             values.Add(idValue);
         }
