@@ -205,6 +205,7 @@ INSERT INTO ps_product_attribute_image VALUES ({a},{a});";
 
             // Stock: an inventory transaction of the physical quantities.
             Assert.Equal(new[] { -3m, -5m, -4m }, new[] { small, Product($"{n + 1}-{n + 2}"), mug }.Select(Stock));
+            Assert.Equal(DateTime.Today, Convert.ToDateTime(Site.Scalar("select max(o.DateCreated) from [Order] o join OrderLine l on l.idOrder = o.id where l.idProduct = @p", new SqlParameter("@p", (int)mug["Id"]))).Date); // dated the day it is made
             var listing = Site.Text(Site.Get($"/fr/ListingPage2.aspx?cat={(int)clothes["Id"]}"));
             Assert.Contains("Tasse " + _shop.Tag, listing);
             Assert.Contains("T-shirt " + _shop.Tag, listing);

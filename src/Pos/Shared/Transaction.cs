@@ -23,7 +23,8 @@ namespace Pos.Shared
         public int IdStore { get; set; }
         public int IdPOS { get; set; }
         public int IdCustomer { get; set; }
-        public DateTime DateCreated { get; set; }
+        /// <summary>When it was made: by default, the moment the object is created.</summary>
+        public DateTime DateCreated { get; set; } = DateTime.Now;
         /// <summary>Made on the web site rather than at a store's counter.</summary>
         public bool IsWeb { get; set; }
         public int IdInternetOrder { get; set; }
