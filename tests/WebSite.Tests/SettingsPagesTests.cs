@@ -647,6 +647,8 @@ namespace WebSite.Tests
             Assert.Contains("Punch out", Click(client, "cmdPunchOut"));
             Assert.Null(_copy.Get("EmployeesOnline", online));
             Assert.Equal(1, Convert.ToInt32(_copy.Scalar("select count(*) from Punchs where idEmployee = @e", new SqlParameter("@e", employee))));
+            var timesheet = _copy.SignedIn(Permission.OpenCashDrawer | Permission.ManageEmployeePunch).GetStringAsync($"/admin/WebPunch.aspx?from={DateTime.Now.AddHours(-3):yyyy-MM-dd}&to={DateTime.Today:yyyy-MM-dd}").Result;
+            Assert.Matches($"punch-{u}</td><td>3:00</td>", timesheet); // the period from the punch-in until the punch-out
         }
             private int Version => Convert.ToInt32(_copy.Scalar("select [value] from settings where [key] = 'Version'"));
 
