@@ -294,6 +294,10 @@ namespace WebSite.Tests
             // Without the invoice, the lines stay unread.
             var listed = Download<Transaction>($"type=Transaction&idStores={idStore}&from={Day:yyyy-MM-dd}&to={Day.AddDays(1):yyyy-MM-dd}");
             Assert.Empty(Assert.Single(listed).Lines ?? new List<TransactionLine>());
+
+            // With an amount range, the limit counts the transactions in the range, not a cheaper one made before.
+            Sale(idStore, 9004, 0, Day.AddHours(9), (p1, 1, 3.25m));
+            Assert.Equal(idSale, Assert.Single(Download<Transaction>($"type=Transaction&idStores={idStore}&amount1=20&amount2=100&limit=1&from={Day:yyyy-MM-dd}&to={Day.AddDays(1):yyyy-MM-dd}")).Id);
         }
 
         // ---- Job 3: the supplier intranet ----

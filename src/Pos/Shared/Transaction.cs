@@ -336,10 +336,14 @@ namespace Pos.Shared
             if (type != TransactionType.None) Add("type = @type", "@type", (int)type);
             if (from > DateTime.MinValue) Add("DateCreated >= @from", "@from", from, SqlDbType.DateTime2);
             if (to < DateTime.MaxValue) Add("DateCreated < @to", "@to", to, SqlDbType.DateTime2);
-            if (idStores != null) where.Add("idStore in (" + string.Join(",", idStores.Select(s => s.ToString()).DefaultIfEmpty("-1")) + ")");
-            if (idPoss != null) where.Add("idPos in (" + string.Join(",", idPoss.Select(s => s.ToString()).DefaultIfEmpty("-1")) + ")");
-            if (idProducts != null) where.Add("id in (select idOrder from OrderLine where idProduct in (" + string.Join(",", idProducts.Select(s => s.ToString()).DefaultIfEmpty("-1")) + "))");
-            var sql = "select " + (limit > 0 ? "top " + limit + " " : "") + "id, data from [Order]" + (where.Count == 0 ? "" : " where " + string.Join(" and ", where)) + " order by DateCreated, id";
+            string In(int[] ids) => string.Join(",", ids.Select(i => { var name = "@in" + parameters.Count; parameters.Add(new SqlParameter(name, SqlDbType.Int) { Value = i }); return name; }).DefaultIfEmpty("-1"));
+            if (idStores != null) where.Add("idStore in (" + In(idStores) + ")");
+            if (idPoss != null) where.Add("idPos in (" + In(idPoss) + ")");
+            if (idProducts != null) where.Add("id in (select idOrder from OrderLine where idProduct in (" + In(idProducts) + "))");
+            // The amounts are in the data: with an amount range, the limit counts the rows kept, not the rows read.
+            var byAmount = amount1 != 0 || amount2 != 0;
+            if (limit > 0 && !byAmount) parameters.Add(new SqlParameter("@limit", SqlDbType.Int) { Value = limit });
+            var sql = "select " + (limit > 0 && !byAmount ? "top (@limit) " : "") + "id, data from [Order]" + (where.Count == 0 ? "" : " where " + string.Join(" and ", where)) + " order by DateCreated, id";
             var list = new List<Transaction>();
             using (var conn = Sql.GetConnection())
             using (var reader = Sql.CreateCommand(conn, sql, parameters.ToArray()).ExecuteReader())
@@ -348,9 +352,13 @@ namespace Pos.Shared
                 {
                     var transaction = JsonConvert.DeserializeObject<Transaction>(System.Text.Encoding.UTF8.GetString((byte[])reader[1]));
                     transaction.Id = reader.GetInt32(0);
-                    if (amount1 == 0 && amount2 == 0 || transaction.Total >= amount1 && transaction.Total <= amount2)
+                    if (!byAmount || transaction.Total >= amount1 && transaction.Total <= amount2)
                     {
                         list.Add(transaction);
+                        if (list.Count == limit)
+                        {
+                            break;
+                        }
                     }
                 }
             }
