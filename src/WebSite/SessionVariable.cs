@@ -113,7 +113,9 @@ namespace WebSite
         public static void Login(string email, string password)
         {
             var customer = GlobalDb.DefaultNotNull.Customers.GetByEmail(email);
-            if (customer == null || string.IsNullOrEmpty(customer.Password) || customer.Password != UtilCrypto.ComputeMd5(password))
+            // A customer imported with a salt (CubeCart) keeps that shop's hash: MD5 of the salt's MD5 and the password's MD5.
+            if (customer == null || string.IsNullOrEmpty(customer.Password) || customer.Password != UtilCrypto.ComputeMd5(password)
+                && (string.IsNullOrEmpty(customer.Salt) || customer.Password != UtilCrypto.ComputeMd5(UtilCrypto.ComputeMd5(customer.Salt) + UtilCrypto.ComputeMd5(password))))
             {
                 throw new OblelorException(Translation.GetText("LogginFailed"));
             }

@@ -59,7 +59,7 @@ INSERT INTO ij8i_cubecart_image_index VALUES (10, 4, 0), (10, 1, 1), (10, 3, 0);
 INSERT INTO ij8i_cubecart_inventory VALUES (10, 'POM-{t}', 'Pomme &amp; cie {t}', '<p>Croquante</p>', 2.50, 1.10, 0.250, '2020-05-06 10:00:00', 2, 1, 7),
   (11, 'POI-{t}', 'Poire {t}', 'Juteuse', 3.00, 1.50, 0.300, '0000-00-00 00:00:00', 3, 0, 0);
 INSERT INTO ij8i_cubecart_geo_country VALUES (38, 'Canada');
-INSERT INTO ij8i_cubecart_customer VALUES (1, 'alice-{t}@example.com', 'Alice', 'Tremblay', '(514) 555-1234', '438-555-9876', 1600000000, 'sel{t}', 'hash{t}', 38),
+INSERT INTO ij8i_cubecart_customer VALUES (1, 'alice-{t}@example.com', 'Alice', 'Tremblay', '(514) 555-1234', '438-555-9876', 1600000000, 'sel{t}', MD5(CONCAT(MD5('sel{t}'), MD5('pomme{t}'))), 38),
   (2, 'bob-{t}@example.com', 'Bob', 'Roy', '', '', 1500000000, '', 'hash', 38);
 INSERT INTO ij8i_cubecart_addressbook VALUES (1, 0, 0, '2 rue Livraison', '', 'Laval', 'QC', 'H7A 1A1'), (1, 1, 1, '1 rue Facture', 'app. 3', 'Montréal', 'QC', 'H2X 1Y4'),
   (2, 1, 1, '5 rue Unique', '', 'Québec', 'QC', 'G1R 1A1'), (2, 0, 0, '5 rue Unique', '', 'Québec', 'QC', 'G1R 1A1');");
@@ -184,6 +184,11 @@ INSERT INTO ij8i_cubecart_addressbook VALUES (1, 0, 0, '2 rue Livraison', '', 'L
             Assert.Equal("5145551234", (string)alice["Phone"]);
             Assert.Equal(new DateTime(2020, 9, 13, 12, 26, 40, DateTimeKind.Utc), ((DateTime)alice["LastLogIn"]).ToUniversalTime());
             Assert.Equal("sel" + _shop.Tag, (string)alice["Salt"]);
+            // She signs in with her password, as CubeCart hashed it with her salt.
+            HttpStatusCode SignIn(string password) => WebForm.Post(Site.Client(new CookieContainer()), "/fr/Login.aspx",
+                new Dictionary<string, string> { ["txtEmail"] = $"alice-{_shop.Tag}@example.com", ["txtPassword"] = password }, "cmdLoggin").StatusCode;
+            Assert.Equal(HttpStatusCode.Redirect, SignIn("pomme" + _shop.Tag));
+            Assert.Equal(HttpStatusCode.OK, SignIn("poire" + _shop.Tag));
             Assert.Equal("Canada", (string)alice["Country"]);
             Assert.Equal("1 rue Facture", (string)alice["Address1"]);
             Assert.True((bool)alice["IsShipAddressDifferent"]);
