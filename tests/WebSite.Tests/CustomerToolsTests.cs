@@ -264,7 +264,8 @@ namespace WebSite.Tests
         public void GiftCardsWithABalanceAreListedAndAnEmptyCardIsResetAtOnce()
         {
             var idCustomer = NewCustomer(Email("cadeau"), new { FirstName = "Lea", LastName = "Cadeau" + _tag });
-            string withBalance = CardNumber(), empty = CardNumber(), expired = CardNumber();
+            // the empty card is one of the loyalty program's ("amis" and 8 digits), as the gift card import takes them
+            string withBalance = CardNumber(), empty = "amis" + CardNumber().Substring(8), expired = CardNumber();
             Gift(withBalance, 50, idCustomer);
             Gift(withBalance, -20);
             Gift(empty, 10);

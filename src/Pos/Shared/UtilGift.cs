@@ -1,11 +1,11 @@
-using System.Linq;
+using System.Text.RegularExpressions;
 
 namespace Pos.Shared
 {
     public static class UtilGift
     {
-        /// <summary>The text reads as a gift card number: digits only, at least 8 (GiftCardInfo.GenerateNumber makes 16).</summary>
+        /// <summary>The text reads as a gift card number (DatabaseInterface.GiftCardPattern, as the gift card import checks them).</summary>
         public static bool IsGiftCard(string number) =>
-            !string.IsNullOrEmpty(number) && number.Length >= 8 && number.All(char.IsDigit);
+            number != null && Regex.IsMatch(number, DatabaseInterface.GiftCardPattern);
     }
 }
