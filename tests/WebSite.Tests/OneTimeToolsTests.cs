@@ -216,6 +216,10 @@ namespace WebSite.Tests
             {
                 Assert.Equal(new Size(4, 3), image.Size);
             }
+            using (var image = Image.FromStream(new MemoryStream(Site.Client().GetByteArrayAsync($"/i/{pictureId}.jpg?size=2").Result)))
+            {
+                Assert.Equal(2, image.Width); // the size a page asks for: neither side over it
+            }
         }
 
         // 3. Supplier price list

@@ -31,14 +31,16 @@ namespace WebSite.Tests
         {
             Site.SetSetting("GroupProducts", "true");
             Site.SetSetting("_ProductNbSuggestions", "4");
+            Site.SetSetting("WebDisplayScreenNote", "true");
             Site.Restart();
             try
             {
-                var category = Site.Insert("category", $"{{\"TitleFr\":\"Vêtements {U}\",\"IdParent\":1,\"Active\":true}}");
+                var video = "v" + U.Substring(U.Length - 10);
+                var category = Site.Insert("category", $"{{\"TitleFr\":\"Vêtements {U}\",\"IdParent\":1,\"Active\":true,\"ImageId\":900000002,\"Videos\":[{{\"Url\":\"https://youtu.be/{video}\"}}],\"NoteScreen\":\"Note {U}\"}}");
                 var size = Site.Insert("attributs", $"{{\"NameFr\":\"Taille {U}\",\"IsMatrix\":true,\"VisibleOnline\":true,\"SortingAutomatic\":true,\"Values\":[{{\"Id\":1,\"TitleFr\":\"Petit\"}},{{\"Id\":2,\"TitleFr\":\"Grand\"}}]}}");
                 var inCategory = $",\"IdCategories\":[{category}],\"IdCategoryDefault\":{category}";
                 var group = $",\"GroupByKey\":\"Chandail {U}\"";
-                var small = Product($"Chandail {U}", 24, inCategory + group + Stock(2) + $",\"AttributeValues\":{{\"{size}\":[1]}},\"DescriptionFr\":\"Un chandail <b>chaud</b>\"");
+                var small = Product($"Chandail {U}", 24, inCategory + group + Stock(2) + $",\"AttributeValues\":{{\"{size}\":[1]}},\"DescriptionFr\":\"Un chandail <b>chaud</b>\",\"PictureId\":900000001");
                 var large = Product($"Chandail {U}", 26, inCategory + group + $",\"AttributeValues\":{{\"{size}\":[2]}}");
                 var suggestion = Product($"Tuque {U}", 12, inCategory + Stock(5));
                 Promotion($"Soldes {U}", 25, small, "2020-01-01T00:00:00", "2099-01-01T00:00:00");
@@ -56,6 +58,10 @@ namespace WebSite.Tests
                 var page = Page(url);
                 Assert.Contains($"<h1 class=\"product-title\">Chandail {U}</h1>", page);
                 Assert.Contains("Un chandail <b>chaud</b>", page);
+                // its category's picture (after its own), video and note are shown with it
+                Assert.Contains("src=\"/i/900000001.jpg\" alt=\"Chandail " + U + "\" onerror=\"this.remove()\" /><img class=\"product-image-small\" src=\"/i/900000002.jpg\"", page);
+                Assert.Contains("youtube.com/embed/" + video, page);
+                Assert.Contains($"<div class='product-note'>Note {U}</div>", page);
                 Assert.Contains($"\"Promo\":{{\"Id\":", page);
                 Assert.Contains($"\"Description\":\"Soldes {U}\",\"ValidTo\":", page);
                 Assert.Matches(@"""Price"":18(\.0+)?\}", page);
@@ -81,6 +87,7 @@ namespace WebSite.Tests
             {
                 Site.SetSetting("GroupProducts", null);
                 Site.SetSetting("_ProductNbSuggestions", null);
+                Site.SetSetting("WebDisplayScreenNote", null);
                 Site.Restart();
             }
         }

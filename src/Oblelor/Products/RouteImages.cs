@@ -6,7 +6,7 @@ using WebSite;
 
 namespace Oblelor.Products
 {
-    /// <summary>/i/{id}.jpg: the image #id of the table images.</summary>
+    /// <summary>/i/{id}.jpg: the image #id of the table images; with ?size=, scaled down so that neither side exceeds size pixels.</summary>
     public class RouteImages : RouteBase, IRouteHandler, IHttpHandler
     {
         private static readonly Regex Pattern = new Regex(@"^/i/(\d+)\.(jpg|jpeg|png|gif|webp)$", RegexOptions.IgnoreCase);
@@ -40,6 +40,15 @@ namespace Oblelor.Products
             {
                 context.Response.StatusCode = 404;
                 return;
+            }
+            var size = Pos.Shared.Util.StrToInt(context.Request.QueryString["size"], 0);
+            if (size > 0)
+            {
+                using (var stream = new System.IO.MemoryStream(image))
+                using (var img = System.Drawing.Image.FromStream(stream))
+                {
+                    image = Pos.Shared.Images.CompressToJpg(img, image.Length, size) ?? image;
+                }
             }
             context.Response.ContentType = MimeMapping.GetMimeMapping(context.Request.Path);
             context.Response.Cache.SetCacheability(HttpCacheability.Public);

@@ -46,6 +46,10 @@ namespace Pos.Shared
         public string DescriptionIncludedEn { get; set; }
         /// <summary>Its description is added to the page of each of its products.</summary>
         public bool IncludeDescriptionInProduct { get; set; }
+        /// <summary>Videos added to those of each of its products (Product.VideosIncludingCategories).</summary>
+        public List<Video> Videos { get; set; }
+        /// <summary>A note added to the screen note of each of its products (Product.NoteScreenWithCats).</summary>
+        public string NoteScreen { get; set; }
 
         // A supplier's details, as its orders print them.
         public string Address { get; set; }

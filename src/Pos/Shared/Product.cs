@@ -191,8 +191,8 @@ namespace Pos.Shared
             return sb.ToString().Trim('-');
         }
 
-        /// <summary>The address of the picture #idFile (table images); null for none.</summary>
-        public static string GetUrlPicture(int idFile, string title, int size) => idFile == 0 ? null : $"/i/{idFile}.jpg";
+        /// <summary>The address of the picture #idFile (table images), scaled down to size pixels when size is positive; null for none.</summary>
+        public static string GetUrlPicture(int idFile, string title, int size) => idFile == 0 ? null : $"/i/{idFile}.jpg" + (size > 0 ? "?size=" + size : "");
 
         public string GetPictureUrl(int size) => GetUrlPicture(PictureId, TitleWeb, size);
 
@@ -205,16 +205,20 @@ namespace Pos.Shared
         [JsonIgnore]
         public bool HasPicture => PictureId != 0;
 
-        /// <summary>The pictures of the product, the primary first.</summary>
+        /// <summary>The product's categories and their parents.</summary>
+        private IEnumerable<Category> CategoriesComplete => IdCategoriesComplete.Select(GlobalDb.DefaultNotNull.Categories.Cache).Where(c => c != null);
+
+        /// <summary>The pictures of the product, the primary first, then those of its categories.</summary>
         [JsonIgnore]
-        public IEnumerable<int> PicturesIncludingCategories => new[] { PictureId }.Concat(Pictures).Where(id => id != 0).Distinct();
+        public IEnumerable<int> PicturesIncludingCategories => new[] { PictureId }.Concat(Pictures).Concat(CategoriesComplete.Select(c => c.ImageId)).Where(id => id != 0).Distinct();
 
         /// <summary>The videos of the product.</summary>
         [JsonIgnore]
         public IEnumerable<Video> VideosInherited => Videos ?? new List<Video>();
 
+        /// <summary>The videos of the product, then those of its categories.</summary>
         [JsonIgnore]
-        public IEnumerable<Video> VideosIncludingCategories => VideosInherited;
+        public IEnumerable<Video> VideosIncludingCategories => VideosInherited.Concat(CategoriesComplete.Where(c => c.Videos != null).SelectMany(c => c.Videos));
 
         [JsonIgnore]
         public bool IsGiftCard => Code == "CertificatCadeau";
@@ -343,9 +347,9 @@ namespace Pos.Shared
         [JsonIgnore]
         public decimal VolumeNormalized => Unit == BulkUnit.Gram ? Volume / 1000 : Volume;
 
-        /// <summary>The product's note for the screen.</summary>
+        /// <summary>The product's note for the screen, then those of its categories.</summary>
         [JsonIgnore]
-        public string NoteScreenWithCats => NoteScreen;
+        public string NoteScreenWithCats => string.Join("<br />", new[] { NoteScreen }.Concat(CategoriesComplete.Select(c => c.NoteScreen)).Where(n => !string.IsNullOrWhiteSpace(n)));
 
         [JsonIgnore]
         public IEnumerable<int> DistributorsEffective => IdCategorySuppliers ?? new HashSet<int>();
