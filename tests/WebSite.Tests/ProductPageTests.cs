@@ -31,14 +31,16 @@ namespace WebSite.Tests
         {
             Site.SetSetting("GroupProducts", "true");
             Site.SetSetting("_ProductNbSuggestions", "4");
+            Site.SetSetting("WebDisplayScreenNote", "true");
             Site.Restart();
             try
             {
-                var category = Site.Insert("category", $"{{\"TitleFr\":\"Vêtements {U}\",\"IdParent\":1,\"Active\":true}}");
-                var size = Site.Insert("attributs", $"{{\"NameFr\":\"Taille {U}\",\"IsMatrix\":true,\"VisibleOnline\":true,\"Values\":[{{\"Id\":1,\"TitleFr\":\"Petit\"}},{{\"Id\":2,\"TitleFr\":\"Grand\"}}]}}");
+                var video = "v" + U.Substring(U.Length - 10);
+                var category = Site.Insert("category", $"{{\"TitleFr\":\"Vêtements {U}\",\"IdParent\":1,\"Active\":true,\"ImageId\":900000002,\"Videos\":[{{\"Url\":\"https://youtu.be/{video}\"}}],\"NoteScreen\":\"Note {U}\"}}");
+                var size = Site.Insert("attributs", $"{{\"NameFr\":\"Taille {U}\",\"IsMatrix\":true,\"VisibleOnline\":true,\"SortingAutomatic\":true,\"Values\":[{{\"Id\":1,\"TitleFr\":\"Petit\"}},{{\"Id\":2,\"TitleFr\":\"Grand\"}}]}}");
                 var inCategory = $",\"IdCategories\":[{category}],\"IdCategoryDefault\":{category}";
                 var group = $",\"GroupByKey\":\"Chandail {U}\"";
-                var small = Product($"Chandail {U}", 24, inCategory + group + Stock(2) + $",\"AttributeValues\":{{\"{size}\":[1]}},\"DescriptionFr\":\"Un chandail <b>chaud</b>\"");
+                var small = Product($"Chandail {U}", 24, inCategory + group + Stock(2) + $",\"AttributeValues\":{{\"{size}\":[1]}},\"DescriptionFr\":\"Un chandail <b>chaud</b>\",\"PictureId\":900000001");
                 var large = Product($"Chandail {U}", 26, inCategory + group + $",\"AttributeValues\":{{\"{size}\":[2]}}");
                 var suggestion = Product($"Tuque {U}", 12, inCategory + Stock(5));
                 Promotion($"Soldes {U}", 25, small, "2020-01-01T00:00:00", "2099-01-01T00:00:00");
@@ -56,14 +58,19 @@ namespace WebSite.Tests
                 var page = Page(url);
                 Assert.Contains($"<h1 class=\"product-title\">Chandail {U}</h1>", page);
                 Assert.Contains("Un chandail <b>chaud</b>", page);
+                // its category's picture (after its own), video and note are shown with it
+                Assert.Contains("src=\"/i/900000001.jpg\" alt=\"Chandail " + U + "\" onerror=\"this.remove()\" /><img class=\"product-image-small\" src=\"/i/900000002.jpg\"", page);
+                Assert.Contains("youtube.com/embed/" + video, page);
+                Assert.Contains($"<div class='product-note'>Note {U}</div>", page);
                 Assert.Contains($"\"Promo\":{{\"Id\":", page);
                 Assert.Contains($"\"Description\":\"Soldes {U}\",\"ValidTo\":", page);
                 Assert.Matches(@"""Price"":18(\.0+)?\}", page);
                 Assert.Contains("\"InStock\":true,\"CanBeAddedToCart\":true}", page);
                 Assert.Contains("<span class=\"availability availability-stock-available\">En inventaire</span>", page);
-                Assert.Contains("var attribs = [{\"Id\":" + size + ",\"Title\":\"Taille " + U + "\",\"Values\":[{\"Id\":1,\"Text\":\"Petit\"},{\"Id\":2,\"Text\":\"Grand\"}]}]", page);
-                Assert.Contains("var products = [{\"Id\":" + small + ",", page);
-                Assert.Contains("{\"Id\":" + large + ",", page);
+                // the attribute's values, and the variants by them, sorted by title
+                Assert.Contains("var attribs = [{\"Id\":" + size + ",\"Title\":\"Taille " + U + "\",\"Values\":[{\"Id\":2,\"Text\":\"Grand\"},{\"Id\":1,\"Text\":\"Petit\"}]}]", page);
+                Assert.Contains("var products = [{\"Id\":" + large + ",", page);
+                Assert.Contains("{\"Id\":" + small + ",", page);
                 Assert.Matches(@"""PriceDiscount"":18(\.0+)?,", page);
                 Assert.Contains("var product = {\"Id\":" + small + ",", page);
                 Assert.Contains($"var _suggestions = [", page);
@@ -80,6 +87,7 @@ namespace WebSite.Tests
             {
                 Site.SetSetting("GroupProducts", null);
                 Site.SetSetting("_ProductNbSuggestions", null);
+                Site.SetSetting("WebDisplayScreenNote", null);
                 Site.Restart();
             }
         }

@@ -216,6 +216,7 @@ namespace WebSite.Tests
             Assert.Equal(new[] { 0, 1 }, taxes.Where(t => (string)t["TaxCode"] == "S").Select(t => (int)t["Scope"]).OrderBy(x => x));
             var methods = Variable(html, "_paymentMethodNames").Select(m => (int)m["Id"]).ToList();
             Assert.Contains((int)PaymentMethod.CreditCardVisa, methods);
+            Assert.Equal(methods.Distinct(), methods);
             Assert.DoesNotContain((int)PaymentMethod.Change, methods);
             Assert.DoesNotContain((int)PaymentMethod.InternalCredit, methods);
             Assert.NotNull(Variable(html, "_categoriesName"));
@@ -232,6 +233,7 @@ namespace WebSite.Tests
             var game = NewProduct("Billes", 20, 8);
             // 2 × 20 + 5 shipping, TPS 2.00, TVQ 3.99: 50.99, paid 20 cash and 30.99 Visa.
             Save(Sale(store, day.AddHours(10), 5, new Dictionary<PaymentMethod, decimal> { [PaymentMethod.Cash] = 20, [PaymentMethod.CreditCardVisa] = 0 }, Line(game, 2, 20)));
+            Save(Sale(store, day.AddDays(1).AddHours(9), 0, Paid(PaymentMethod.Cash), Line(game, 1, 20))); // the next day: not in the report of the day
             Assert.Contains("Login.aspx", Site.SignedIn(Permission.ReportSales).GetAsync("/admin/PaymentMode.aspx").Result.Headers.Location.ToString());
             var client = Site.SignedIn(Permission.ReportsPOSPaymentMode);
 
