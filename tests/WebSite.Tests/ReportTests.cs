@@ -77,7 +77,6 @@ namespace WebSite.Tests
             return sale;
         }
 
-        /// <summary>Saves the transaction as the point of sale does: its row of [Order] and its lines in OrderLine.</summary>
         /// <summary>Saves the sale with its lines as the point of sale does (its rows only: no stock moves).</summary>
         internal static int Save(Transaction t)
         {
