@@ -253,7 +253,7 @@ namespace WebSite.Fr
 
                 // use settings per page
                 int moduleIndex = 0;
-                foreach (var module in _HomePageSetting.Modules)
+                foreach (var module in _HomePageSetting.Modules ?? Enumerable.Empty<HomePageSetting.HomePagePageModule>())
                 {
                     if (module.Enable == true)
                     {

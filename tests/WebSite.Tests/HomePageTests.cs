@@ -122,6 +122,25 @@ namespace WebSite.Tests
         }
 
         [Fact]
+        public void HomePageWithoutModulesShowsItsTitle()
+        {
+            var saved = (string)Site.Scalar("select [value] from settings where [key] = '_HomePageSettings'");
+            Site.SetSetting("_HomePageSettings", "{\"title\":{\"Fr\":\"Sans modules " + _key + "\"},\"Modules\":null}");
+            Site.Restart();
+            try
+            {
+                var response = Site.Get("/fr/");
+                Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+                Assert.Matches("<title>\\s*Sans modules " + _key + "\\s*</title>", Site.Text(response));
+            }
+            finally
+            {
+                Site.SetSetting("_HomePageSettings", saved);
+                Site.Restart();
+            }
+        }
+
+        [Fact]
         public void ProductCardsShowThePromotionRebateAndTheStockState()
         {
             var idPromo = AddProduct(InStock("En promo " + _key, 20m));
