@@ -261,7 +261,7 @@ namespace WebSite.Fr
 
         private void BindProductTemplate()
         {
-            if (_cat != null && _cat.WithoutProduct && sectionProducts != null)
+            if (!ProductListing.IsSearchQueryDefined && _cat != null && _cat.WithoutProduct && sectionProducts != null)
             {
                 sectionProducts.Visible = false;
                 Pos.Shared.UtilWeb.RegisterJavascriptVariable(this, "_listing", new ListingApi { Title = ListingTitle, Breadcrumb =  ProductListing.GetBreadcumbLinks(), });

@@ -358,7 +358,7 @@ namespace WebSite.Fr
 		/// True only after BindCategoryTemplate has run for a category without products; then no
 		/// products are listed and no Google list event is sent.
 		/// </summary>
-		private bool IsSubCategoriesDisplay => _cat != null && _cat.WithoutProduct && subCategoryTemplate != null;
+		private bool IsSubCategoriesDisplay => !ProductListing.IsSearchQueryDefined && _cat != null && _cat.WithoutProduct && subCategoryTemplate != null;
 
 		protected void Page_PreRender(object sender, EventArgs e)
 		{

@@ -67,6 +67,8 @@ namespace WebSite.Tests
             Assert.Equal(new List<int> { blue }, Cards(Html($"/fr/c/{balls}/balles-{key}?min=15&max=25")));
             Assert.Equal(new List<int> { red }, Cards(Html($"/fr/m/{brand}/marque-{key}")));
             Assert.Equal(new List<int> { blue, red }, Cards(Html($"/fr/Search.aspx?q=balle+{key}")));
+            Assert.Equal(new List<int> { blue, red }, Cards(Html($"/fr/c/{toys}/jouets-{key}?q=balle+{key}")));
+            Assert.Contains($"\"Products\":[{{\"Id\":{blue},", Html($"/fr/ListingPage2.aspx?cat={toys}&q=balle+{key}"));
             Assert.Equal(new List<int> { red }, Cards(Html($"/fr/Promo/{promotion}/balles-{key}-25")));
             Assert.Contains(red, Cards(Html("/fr/Rabais?page=all")));
             Assert.Contains(blue, Cards(Html("/fr/Favoris?page=all")));
