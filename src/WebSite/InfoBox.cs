@@ -33,7 +33,7 @@ namespace WebSite
 
         public string RenderHtml() =>
             $"<div class=\"col-6 col-sm-4 box-nb-{Id}\"><a href=\"{HttpUtility.HtmlAttributeEncode(UrlNavigation)}\"><img src=\"{HttpUtility.HtmlAttributeEncode(UrlImage)}\" alt=\"{HttpUtility.HtmlAttributeEncode(Title1)}\"></a>" +
-            $"<a class=t1 href=\"{HttpUtility.HtmlAttributeEncode(UrlNavigation)}\">{Title1}</a><span class=t2>{Title2}</span></div>";
+            $"<a class=t1 href=\"{HttpUtility.HtmlAttributeEncode(UrlNavigation)}\">{HttpUtility.HtmlEncode(Title1)}</a><span class=t2>{HttpUtility.HtmlEncode(Title2)}</span></div>";
 
         /// <summary>The boxes of the set in the current language, in a row when includeContainer.</summary>
         public static string RenderSet(int boxesType, bool includeContainer)

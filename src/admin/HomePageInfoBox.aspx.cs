@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Web.UI;
 
@@ -6,6 +8,8 @@ namespace WebSite.Admin
 {
     public partial class HomePageInfoBox : Page
     {
+        private static readonly HashSet<string> ImageExtensions = new HashSet<string> { ".jpg", ".jpeg", ".png", ".gif", ".webp" };
+
         private int Set
         {
             get { return Pos.Shared.Util.StrToInt(Request.QueryString["set"], 1); }
@@ -47,16 +51,19 @@ namespace WebSite.Admin
                 row.AppendFormat(@"<span class=lang{0}>", box.Lang);
                 row.Append(box.RenderHtml());
                 row.Append(string.Format(@"<img src=""/images/pos/delete.png"" title=""Effacer"" class=imgDelete 
-onclick=""InfoBoxDelete({0}, '{1}')"" />", box.Id, Pos.Shared.Util.EspaceSingleQuote(box.Title1)));
+onclick=""InfoBoxDelete({0}, '{1}')"" />", box.Id, JsAttribute(box.Title1)));
                 row.Append(string.Format(@"<img src=""/admin/images/edit.png"" title=""Modifier"" class=imgModify 
 onclick=""InfoBoxEdit({0}, '{1}', '{2}', '{3}', '{4}', {5})"" />",
-                    box.Id, box.Lang, box.UrlNavigation, Pos.Shared.Util.EspaceSingleQuote(box.Title1),
-                    Pos.Shared.Util.EspaceSingleQuote(box.Title2), box.DisplayOrder));
+                    box.Id, JsAttribute(box.Lang), JsAttribute(box.UrlNavigation), JsAttribute(box.Title1),
+                    JsAttribute(box.Title2), box.DisplayOrder));
                 row.Append(@"</span>");
 
             }
             return row.ToString();
         }
+
+        /// <summary>The text as a JavaScript string's content inside an HTML attribute.</summary>
+        private static string JsAttribute(string text) => System.Web.HttpUtility.HtmlAttributeEncode(System.Web.HttpUtility.JavaScriptStringEncode(text));
 
         protected void cmdSaveBox_Click(object sender, EventArgs e)
         {
@@ -80,7 +87,15 @@ onclick=""InfoBoxEdit({0}, '{1}', '{2}', '{3}', '{4}', {5})"" />",
 
             if (file.HasFile)
             {
-                var newFilePath = "/images/infobox/" + file.FileName;
+                var extension = Path.GetExtension(file.FileName).ToLowerInvariant();
+                if (!ImageExtensions.Contains(extension))
+                {
+                    UserMessage.AddMessage(MsgCategory.Error, "L'image doit être un fichier " + string.Join(", ", ImageExtensions), "Image invalide");
+                    return;
+                }
+                var newFilePath = "/images/infobox/" + Pos.Shared.Util.MakeValidFileName(file.FileName);
+                if (File.Exists(Server.MapPath(newFilePath)))
+                    newFilePath = "/images/infobox/" + Guid.NewGuid().ToString("N") + extension;
                 var newFilePathServer = Server.MapPath(newFilePath);
                 Pos.Shared.Util.CreateFolderIfNeeded(newFilePathServer);
                 file.SaveAs(newFilePathServer);

@@ -172,12 +172,25 @@ namespace WebSite.Tests
             Assert.True(File.Exists(Path.Combine(Site.Root, "src", "images", "infobox", fileName)));
             Assert.Equal("fr", box.Lang);
 
-            PostWithFile(client, page, new Dictionary<string, string> { ["txtMessageBoxId"] = box.Id.ToString(), ["txtTitle1"] = "Modifiée " + _key, ["txtTitle2"] = "Sous-titre", ["txtUrl"] = "/fr/m", ["txtDisplayOrder"] = "1" }, "cmdSaveBox", null, null, null);
-            var edited = InfoBox(2, "Modifiée " + _key);
+            var image = File.ReadAllBytes(Path.Combine(Site.Root, "src", "images", "infobox", fileName));
+            PostWithFile(client, page, new Dictionary<string, string> { ["txtTitle1"] = "Autre " + _key }, "cmdSaveBox", "file", fileName, Png(20, 20));
+            var other = InfoBox(2, "Autre " + _key);
+            Assert.Equal(image, File.ReadAllBytes(Path.Combine(Site.Root, "src", "images", "infobox", fileName))); // the first box keeps its image
+            Assert.True(File.Exists(Path.Combine(Site.Root, "src", other.UrlImage.TrimStart('/'))));
+            PostWithFile(client, page, new Dictionary<string, string> { ["txtTitle1"] = "Page " + _key }, "cmdSaveBox", "file", "page-" + _key + ".aspx", Encoding.UTF8.GetBytes("bonjour"));
+            Assert.False(File.Exists(Path.Combine(Site.Root, "src", "images", "infobox", "page-" + _key + ".aspx")));
+
+            var title = "Modifiée \"l'été\" <" + _key + ">";
+            PostWithFile(client, page, new Dictionary<string, string> { ["txtMessageBoxId"] = box.Id.ToString(), ["txtTitle1"] = title, ["txtTitle2"] = "Sous-titre", ["txtUrl"] = "/fr/m?a='b'", ["txtDisplayOrder"] = "1" }, "cmdSaveBox", null, null, null);
+            var edited = InfoBox(2, title);
             Assert.Equal(box.Id, edited.Id);
             Assert.Equal(box.UrlImage, edited.UrlImage);
-            Assert.Contains("Modifiée " + _key, Site.Text(Site.Get("/fr/")));
-            Assert.Contains("Modifiée " + _key, Site.Text(client.GetAsync(page).Result));
+            Assert.Contains(HttpUtility.HtmlEncode(title), Site.Get("/fr/").Content.ReadAsStringAsync().Result);
+            var admin = client.GetAsync(page).Result.Content.ReadAsStringAsync().Result;
+            string Js(string text) => HttpUtility.JavaScriptStringEncode(text);
+            Assert.Equal($"InfoBoxEdit({box.Id}, 'fr', '{Js("/fr/m?a='b'")}', '{Js(title)}', 'Sous-titre', 1)",
+                HttpUtility.HtmlDecode(Regex.Match(admin, "onclick=\"(InfoBoxEdit\\(" + box.Id + ",[^\"]*)\"").Groups[1].Value));
+            client.GetAsync(page + "&delete=" + other.Id).Wait();
 
             AssertRefused(Site.SignedIn(Permission.ALLOW_CONFIG).GetAsync(page + "&delete=" + box.Id).Result);
             client.GetAsync(page + "&delete=" + box.Id).Wait();
