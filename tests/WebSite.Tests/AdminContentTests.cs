@@ -370,7 +370,12 @@ namespace WebSite.Tests
             var page = Site.Text(client.GetAsync("/admin/config/FileEditor.aspx?type=css&file=invoice").Result);
             Assert.Contains(css, page);
             Assert.Contains("Feuille de style ajoutée aux factures web", page);
-            Assert.Contains("JavaScript ajouter au site web", Site.Text(client.GetAsync("/admin/config/FileEditor.aspx?type=js").Result));
+            var js = "el.innerHTML = '<p>' + n + '</p>';";
+            client.PostAsync("/admin/api/editor/save?type=js", new StringContent(js)).Wait();
+            var editor = client.GetAsync("/admin/config/FileEditor.aspx?type=js").Result.Content.ReadAsStringAsync().Result;
+            Assert.Contains("JavaScript ajouter au site web", editor);
+            Assert.Contains(HttpUtility.HtmlEncode(js), editor); // shown as text, not as markup
+            client.PostAsync("/admin/api/editor/save?type=js", new StringContent("")).Wait();
 
             Assert.NotEqual(HttpStatusCode.OK, Site.Client().PostAsync("/admin/api/editor/save?type=css&file=invoice", new StringContent("x")).Result.StatusCode);
             client.PostAsync("/admin/api/editor/save?type=css&file=invoice", new StringContent("")).Wait();

@@ -23,7 +23,7 @@ namespace WebSite.Admin.config
                 var file = ApiEditorSave.GetFileNameFromQueryString(Context);
                 if (File.Exists(file))
                 {
-                    editor.InnerHtml = File.ReadAllText(file);
+                    editor.InnerText = File.ReadAllText(file);
                 }
 
                 var titre = "JavaScript ajouter au site web";
