@@ -30,7 +30,7 @@ namespace WebSite.Admin
                 if (_idProducts.Count == 1)
                     return ComputeProblem(_idProducts.First());
                 else
-                    return string.Join("<br>", _idProducts.Select(id => Product.Cache(id).Title));
+                    return string.Join("<br>", _idProducts.Select(id => System.Web.HttpUtility.HtmlEncode(Product.Cache(id).Title)));
             }
             return null;
         }
@@ -77,8 +77,8 @@ order by [order].idStore, orderline.id ";
                                     WriteSummary(p, lastIdFound, curInv);
                                 lastIdFound = idStore;
                                 _sbStore.Clear();
-                                _sbStore.Append($"<div class='store' v-if=\"activeStore.Id == {lastIdFound}\" data-name=\"{DatabaseInterface.GetStoreName(lastIdFound)}\" data-id=\"{lastIdFound}\">");
-                                _sbStore.AppendFormat("<h3>{0}</h3>", DatabaseInterface.GetStoreName(lastIdFound));
+                                _sbStore.Append($"<div class='store' v-if=\"activeStore.Id == {lastIdFound}\" data-name=\"{System.Web.HttpUtility.HtmlAttributeEncode(DatabaseInterface.GetStoreName(lastIdFound))}\" data-id=\"{lastIdFound}\">");
+                                _sbStore.AppendFormat("<h3>{0}</h3>", System.Web.HttpUtility.HtmlEncode(DatabaseInterface.GetStoreName(lastIdFound)));
                                 curInv = Sql.DbNullToDecimal(r["InvBefore"]);
                                 _sbStore.AppendFormat("<table>" +
                                     "<thead><tr><td>Date</td><td>Facture</td><td>Opération</td><td>Inventaire avant</td><td>Quantité</td><td>Inventaire après<td></td></tr></thead>");
@@ -174,7 +174,7 @@ order by [order].idStore, orderline.id ";
             _sbStore.AppendFormat("</td><td>{0}</td></tr>", value);
             _sbStore.Append("</table></div>");
 
-            if (_fix && ((int)curInv != currentInventory))
+            if (_fix && (curInv != currentInventory))
             {
                 p.GetInventoryForStore(idStore).Qty = currentInventory;
                 p.Save();
@@ -186,8 +186,8 @@ order by [order].idStore, orderline.id ";
                 {
                     _sbProduct.Append($"<h2>");
                     if (!string.IsNullOrWhiteSpace(p.Code))
-                        _sbProduct.AppendFormat("[{0}] ", p.Code);
-                    _sbProduct.AppendFormat("{0}</h2>", p.TitleFull);
+                        _sbProduct.AppendFormat("[{0}] ", System.Web.HttpUtility.HtmlEncode(p.Code));
+                    _sbProduct.AppendFormat("{0}</h2>", System.Web.HttpUtility.HtmlEncode(p.TitleFull));
                 }
                 _sbProduct.Append(_sbStore);
             }

@@ -149,15 +149,16 @@ namespace WebSite.Tests
         [Fact]
         public void AuditShowsALineWhoseInventoryBeforeIsWrongAndFixRepairsIt()
         {
-            var store = NewStore("Audit");
-            var product = NewProduct("Cerf-volant " + _tag, new { Inventories = new Dictionary<int, object> { [store] = new { Qty = 8 } } });
+            var store = NewStore("Audit <Est>");
+            var product = NewProduct("Cerf-volant <2 m> " + _tag, new { Inventories = new Dictionary<int, object> { [store] = new { Qty = 8 } } });
             Save(TransactionType.Restock, store, Day.AddHours(9), (product, -10, 0));
             Save(TransactionType.Sales, store, Day.AddHours(10), (product, 2, 10));
             var wrong = Save(TransactionType.Sales, store, Day.AddHours(11), (product, 1, 9))[0];
             var client = Site.SignedIn(Permission.ReportSales, store);
 
             var html = Html(client, "/admin/InventoryProblems.aspx?id=" + product);
-            Assert.Contains("<h3>Audit " + _tag + "</h3>", html);
+            Assert.Contains("<h3>Audit &lt;Est&gt; " + _tag + "</h3>", html);
+            Assert.Contains("Cerf-volant &lt;2 m&gt; " + _tag + "</h2>", html);
             Assert.Contains("<span class=err alt='qté DB'>9</span> <span alt='qté calculé'>(8)</span>", html);
             Assert.Contains($"onclick='fix({wrong}, 8", html);
 
