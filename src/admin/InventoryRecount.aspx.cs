@@ -93,6 +93,7 @@ namespace WebSite.Admin
 
         protected void cmdModeInventaire_Click(object sender, EventArgs e)
         {
+            InventoryModeStatus status = null;
             try
             {
                 int idStore = Util.ToInt(lstInventoryModeStoreStart.SelectedValue);
@@ -102,11 +103,11 @@ namespace WebSite.Admin
                     return;
                 }
 
-                Status = new InventoryModeStatus();
-                Status.Store = Pos.Shared.DatabaseInterface.GetStoreName(idStore);
-                Status.Percentage = 0;
-                Status.Display = "Préparation pour le mode inventaire...";
-                WebSocketServerAdmin.Broadcast(Status);
+                Status = status = new InventoryModeStatus();
+                status.Store = Pos.Shared.DatabaseInterface.GetStoreName(idStore);
+                status.Percentage = 0;
+                status.Display = "Préparation pour le mode inventaire...";
+                WebSocketServerAdmin.Broadcast(status);
 
                 var products = Product.FindAll(false).Where(p => p.Inventories != null).ToArray();
                 int prodSent = 0;
@@ -145,9 +146,9 @@ namespace WebSite.Admin
 
                         if (prodSent % 5 == 0)
                         {
-                            Status.Percentage = prodSent / (double)products.Length;
-                            Status.Display = p.TitleFull;
-                            WebSocketServerAdmin.Broadcast(Status);
+                            status.Percentage = prodSent / (double)products.Length;
+                            status.Display = p.TitleFull;
+                            WebSocketServerAdmin.Broadcast(status);
                         }
 
                         prodSent++;
@@ -168,10 +169,11 @@ namespace WebSite.Admin
             catch (Exception ex)
             {
                 ExceptionLog.Log("Error while moving to inventory mode", ex);
+                UserMessage.AddMessage(MsgCategory.Error, ex.Message, "Erreur lors du passage en mode inventaire");
             }
             finally
             {
-                Status = null;
+                System.Threading.Interlocked.CompareExchange(ref Status, null, status);
             }
         }
     }
