@@ -96,8 +96,11 @@ namespace WebSite.Admin
                 banner.IsImage = true;
                 try
                 {
-                    System.Drawing.Image img = System.Drawing.Image.FromFile(fullFilename);
-                    var returnValue = Pos.Shared.Images.CompressToJpg(img, FileUploadBannerImage.FileBytes.Length, 1920);
+                    byte[] returnValue;
+                    using (System.Drawing.Image img = System.Drawing.Image.FromFile(fullFilename))
+                    {
+                        returnValue = Pos.Shared.Images.CompressToJpg(img, FileUploadBannerImage.FileBytes.Length, 1920);
+                    }
 
                     // only overwrite if we could compress the image
                     if(returnValue != null)
