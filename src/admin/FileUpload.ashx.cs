@@ -211,6 +211,7 @@ namespace WebSite.Admin
                         {
                             using (Stream writeStream = new FileStream(fileSavePath, FileMode.CreateNew, FileAccess.Write))
                             {
+                                httpPostedFile.InputStream.Position = 0; // a failed attempt has read part of it
                                 FromStreamToStream(httpPostedFile.InputStream, writeStream);
                             }
                         }
