@@ -14,6 +14,7 @@ namespace WebSite.Admin
 
         protected void Page_Load(object sender, EventArgs e)
         {
+            SessionVariable.EnsurePermission(Pos.Shared.Permission.ReportSales);
             this.lstStore.Visible = Pos.Shared.DatabaseInterface.IsMultipleStore;
 
             foreach (Oblelor.Store store in Pos.Shared.DatabaseInterface.StoresWithAccess)

@@ -12,7 +12,7 @@ using WebSite;
 
 namespace WebSite.Admin
 {
-    public partial class ReportProductsSales : System.Web.UI.Page
+    public partial class ReportProductsSales : AdminPage
     {
         protected ucDateRangePicker ucDateRangePicker;
         protected TextBox txtCodes;
@@ -20,6 +20,7 @@ namespace WebSite.Admin
 
         protected void Page_Load(object sender, EventArgs e)
         {
+            EnsurePermission(Permission.ReportSales);
             if (!IsPostBack)
             {
                 txtCodes.Text = ((Oblelor.SettingsBase)Settings.Current).Get("_ReportProducts", null);

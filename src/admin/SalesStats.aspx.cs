@@ -25,7 +25,7 @@ namespace WebSite.Admin
         /// </summary>
         protected void Page_Load(object sender, EventArgs e)
         {
-            SessionVariable.EnsurePermission(Pos.Shared.Permission.Translate);
+            SessionVariable.EnsurePermission(Pos.Shared.Permission.ReportSales);
 
             if (SessionVariable.HasPermission(Pos.Shared.Permission.StoreEdit))
             {

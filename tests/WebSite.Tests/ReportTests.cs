@@ -404,7 +404,7 @@ namespace WebSite.Tests
             var red = Site.Insert("products", JsonConvert.SerializeObject(new { Code = "R" + _tag, TitleFr = "Chandail " + _tag, Price = 10, AttributeValues = new Dictionary<int, int[]> { [colour] = new[] { 1 } }, Inventories = new Dictionary<int, object> { [store] = new { Qty = 4 } } }));
             Save(Sale(store, day.AddHours(10).AddMinutes(5), "Julie", PaymentMethod.Cash, Line(red, 2, 10)));
             Save(Sale(store, day.AddHours(10).AddMinutes(25), "Julie", PaymentMethod.Cash, Line(red, 1, 10)));
-            var client = Site.SignedIn(Permission.UpdateTexts | Permission.ReportSales | Permission.BackOffice | Permission.REPORT_BY_ATTRIB);
+            var client = Site.SignedIn(Permission.ReportSales | Permission.BackOffice | Permission.REPORT_BY_ATTRIB);
             Html(client, $"/admin/ReportPage.aspx?date={day:yyyy-MM-dd}&Recompute=true&Save=true");
 
             var html = Html(client, "/admin/SalesStats.aspx");

@@ -102,7 +102,7 @@ namespace WebSite.Tests
             Save(web);
             var punch = Site.Insert("Punchs", JsonConvert.SerializeObject(new Punch { IdStore = store, IdEmployee = 999999, TimePunchIn = Day.AddHours(9), TimePunchOut = Day.AddHours(12) }));
             Site.Scalar("update Punchs set idEmployee = 999999, [date] = @d, idStore = @s where id = @id", new SqlParameter("@d", Day.AddHours(9)), new SqlParameter("@s", store), new SqlParameter("@id", punch));
-            var client = Site.SignedIn(Permission.ReportSales);
+            var client = Site.SignedIn(Permission.FullReport);
 
             var redirect = client.GetAsync("/admin/report/PerformanceWeb.aspx").Result;
             Assert.Contains($"from={DateTime.Today:yyyy-MM-dd}", redirect.Headers.Location.ToString());
@@ -329,15 +329,18 @@ namespace WebSite.Tests
             var pages = new Dictionary<string, Permission>
             {
                 ["Sales"] = Permission.ReportSales, ["Inventory"] = Permission.ReportSales, ["Employees"] = Permission.ReportEmployee,
-                ["NotificationsByCustomer"] = Permission.ReportNotifications, ["CustomersSummary"] = Permission.ReportSales,
+                ["NotificationsByCustomer"] = Permission.ReportNotifications, ["CustomersSummary"] = Permission.ReportSales, ["InventoryAdjustement"] = Permission.ReportSales,
             };
-            var other = Site.SignedIn(Permission.ManageReferrers);
+            var other = Site.SignedIn(Permission.UpdateTexts);
             foreach (var page in pages)
             {
                 Assert.Contains("Login.aspx", other.GetAsync($"/admin/report/{page.Key}.aspx?{Range}").Result.Headers.Location.ToString());
                 Assert.Contains("<h1>", Html(Site.SignedIn(page.Value), $"/admin/report/{page.Key}.aspx?{Range}"));
             }
-            Assert.Contains("<h1>Ajustements d'inventaire</h1>", Html(Site.Client(), "/admin/report/InventoryAdjustement.aspx"));
+            foreach (var page in new[] { "ReportCashierCounts", "ReportProductsSales", "SalesStats", "report/PerformanceWeb" })
+            {
+                Assert.Contains("Login.aspx", other.GetAsync($"/admin/{page}.aspx?{Range}").Result.Headers.Location?.ToString() ?? page);
+            }
             var sales = Site.SignedIn(Permission.ReportSales);
             Assert.Equal(false, (bool)Variable(Html(sales, "/admin/report/Sales.aspx"), "_displayBarcodes"));
             var week = sales.GetAsync("/admin/report/CustomersSummary.aspx").Result.Headers.Location.ToString();

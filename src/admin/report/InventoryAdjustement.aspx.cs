@@ -3,11 +3,11 @@ using System;
 
 namespace WebSite.Admin.report
 {
-    public partial class InventoryAdjustement : System.Web.UI.Page
+    public partial class InventoryAdjustement : AdminPage
     {
         protected void Page_Load(object sender, EventArgs e)
         {
-
+            EnsurePermission(Pos.Shared.Permission.ReportSales);
         }
     }
 }

@@ -36,6 +36,7 @@ namespace WebSite.Admin.report
 
         protected void Page_Load(object sender, EventArgs e)
         {
+            SessionVariable.EnsurePermission(Permission.FullReport);
             AdminReportUtil.RedirectToDefaultDateIfNeeded(
                 Context,
                 AdminReportDefaultTimeFrame.Today);
