@@ -17,13 +17,13 @@ namespace WebSite.Admin
 
     protected void Page_PreRender(object sender, EventArgs e)
     {
-      SessionVariable.EnsurePermission(Permission.ManageReferrers);
       grid.DataSource = _referrers;
       grid.DataBind();
     }
 
     protected void Page_Load(object sender, EventArgs e)
     {
+      SessionVariable.EnsurePermission(Permission.ManageReferrers);
       Pos.Shared.UtilWeb.RegisterJavascriptVariable(this, "_settings", new { RefDisplayWelcome = Pos.Shared.Settings.Current.RefDisplayWelcome });
     }
 
@@ -43,8 +43,8 @@ namespace WebSite.Admin
     protected void grid_RowUpdating(object sender, GridViewUpdateEventArgs e)
     {
       Referrer obj = _referrers[e.RowIndex];
-      obj.Code = e.NewValues["Code"].ToString();
-      obj.Name = e.NewValues["Name"].ToString();
+      obj.Code = e.NewValues["Code"]?.ToString();
+      obj.Name = e.NewValues["Name"]?.ToString();
       obj.Save();
       grid.EditIndex = -1;
     }

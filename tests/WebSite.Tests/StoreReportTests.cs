@@ -282,6 +282,11 @@ namespace WebSite.Tests
             var code = "REF" + _tag;
 
             var added = Html(client, path);
+            var form = Regex.Matches(added, "<input type=\"hidden\" name=\"([^\"]+)\" id=\"[^\"]*\" value=\"([^\"]*)\"").Cast<Match>().ToDictionary(m => m.Groups[1].Value, m => System.Web.HttpUtility.HtmlDecode(m.Groups[2].Value));
+            form[Regex.Match(added, "name=\"([^\"]*cmdAdd)\"").Groups[1].Value] = "Ajouter";
+            var count = Site.Count("select count(*) from referrers");
+            Site.SignedIn(Permission.UpdateTexts).PostAsync(path, new FormUrlEncodedContent(form)).Wait();
+            Assert.Equal(count, Site.Count("select count(*) from referrers")); // a user without the permission adds nothing
             Assert.Contains("_settings.RefDisplayWelcome", added);
             Assert.NotNull(Variable(added, "_settings")["RefDisplayWelcome"]);
             var editing = PostBack(client, path, added, added, "Ajouter");
