@@ -49,7 +49,7 @@ namespace WebSite.Admin
             var prod = Product.Cache(line.IdProduct);
             if (prod == null)
             {
-              ((List<object[]>)result.aaData).Add(new object[] { t.Id, t.DateCreated, line.Qty, 0, 0, 0, 0, 0, 0, 0, line.ProductCode, null, null, line.Desc, null });
+              ((List<object[]>)result.aaData).Add(new object[] { t.Id, t.DateCreated, line.Qty, 0, 0, 0, 0, 0, 0, 0, 0, line.ProductCode, null, null, line.Desc, null });
             }
             else
             {

@@ -129,6 +129,7 @@ namespace WebSite.Tests
         public void TransferReportListsTheLinesSentFromOneStoreToTheOther()
         {
             var (from, to, product) = Transfer();
+            Save(new Transaction { Type = TransactionType.Transfer, IdStore = from, IdStoreTransferTo = to, DateCreated = Day.AddHours(10), Lines = { new TransactionLine { ProductCode = "X" + _tag, Desc = "Disparu " + _tag, Qty = 2 } } });
             var client = Site.SignedIn(Permission.AdvancedReports | Permission.ReportSales | Permission.AccessToOldReports);
 
             Assert.Contains($"WebPageReportTransfer.aspx?idStoreFrom={from}&amp;idStoreTo={to}", Html(client, $"/admin/ReportPage.aspx?date={Day:yyyy-MM-dd}&Recompute=true").Replace("&idStoreTo", "&amp;idStoreTo"));
@@ -136,8 +137,9 @@ namespace WebSite.Tests
             Assert.Contains($"Transfert de Entrepôt {_tag} vers Boutique {_tag}", System.Web.HttpUtility.HtmlDecode(page));
             Assert.Contains("/admin/ReportTransfer.axd", page);
             var rows = (JArray)JObject.Parse(Html(client, $"/admin/ReportTransfer.axd?idStoreFrom={from}&idStoreTo={to}&" + Range))["aaData"];
-            var row = (JArray)rows.Single();
-            Assert.Equal("Casse-tête " + _tag, (string)row[14]);
+            Assert.Equal(new[] { "Casse-tête " + _tag, "Disparu " + _tag }, rows.Select(r => (string)r[14]));
+            Assert.Equal(new[] { 16, 16 }, rows.Select(r => r.Count()));
+            Assert.Equal("X" + _tag, (string)rows[1][11]);
             Assert.Empty(JObject.Parse(Html(client, $"/admin/ReportTransfer.axd?idStoreFrom={to}&idStoreTo={from}&" + Range))["aaData"]);
         }
 
