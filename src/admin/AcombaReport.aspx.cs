@@ -212,7 +212,7 @@ namespace WebSite.Admin
             }
             if (totalGiftCardActivated != totalAmountGiftcard)
             {
-                AddEntry(entries, false, totalAmountGiftcard - totalGiftCardActivated, string.Format(settings.AccountGiftCardAjustement ?? giftCardSetting.Account, store.Name), "Cartes cadeaux activées non payé");
+                AddEntry(entries, false, totalAmountGiftcard - totalGiftCardActivated, string.Format(settings.AccountGiftCardAjustement ?? giftCardSetting?.Account ?? settings.AccountGiftCard, store.Name), "Cartes cadeaux activées non payé");
             }
             if (settings.SalesByDepartement)
             {

@@ -181,6 +181,8 @@ namespace WebSite.Tests
             var visa = Save(web);
             Save(Sale(store, Day.AddHours(12), 0, new Dictionary<PaymentMethod, decimal> { [PaymentMethod.Debit] = 10, [PaymentMethod.Cheque] = 0 }, Line(game, 3, 10)));
             Save(Sale(store, Day.AddDays(-1).AddHours(12), 0, Paid(PaymentMethod.Debit), Line(game, 1, 10)));
+            var gift = Site.Insert("products", JsonConvert.SerializeObject(new { Code = "CertificatCadeau", TitleFr = "Carte " + _tag }));
+            Save(Sale(store, Day.AddDays(-1).AddHours(13), 0, Paid(PaymentMethod.Debit), new TransactionLine { IdProduct = gift, Qty = 1, UnitPrice = 25, SubTotal = 25 }));
             Site.SetSetting("_AccountingSetting", JsonConvert.SerializeObject(Accounts));
             Site.Restart();
             var client = Site.SignedIn(Permission.ReportSales);
@@ -203,6 +205,7 @@ namespace WebSite.Tests
             var week = Variable(Html(client, $"/admin/AcombaReport.aspx?from={Day.AddDays(-1):yyyy-MM-dd}&to={Day:yyyy-MM-dd}&oneEntry=true"), "_reports")
                 .Where(r => (string)r["Store"] == "Journal " + _tag).ToList();
             var merged = Assert.Single(week)["Entries"];
+            Assert.Equal(25m, (decimal)merged.Single(e => (string)e["Description"] == "Cartes cadeaux activées non payé")["Credit"]);
             Assert.Equal(-60m, merged.Where(e => (string)e["Description"] == "Ventes - Journal " + _tag).Sum(e => (decimal)e["Debit"] - (decimal)e["Credit"]));
             Assert.Equal(0m, merged.Sum(e => (decimal)e["Debit"] - (decimal)e["Credit"]));
         }
