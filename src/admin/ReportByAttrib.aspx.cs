@@ -170,14 +170,11 @@ namespace WebSite.Admin
                     foreach (var cat in groupByCategory.OrderBy(l => l.Key))
                     {
                         sb.Append("<div class='div-cat'>");
-                        // Stays 0 when the category heading is hidden, which then filters stock to
-                        // products whose default category id is 0.
-                        int idCategory = 0;
+                        // The group's category filters the stock, whether its heading is shown or not.
+                        int idCategory = cat.First().P.IdCategoryDefault;
                         if (displayCat)
                         {
                             sb.Append("<h3 class='brand-name'>" + HttpUtility.HtmlEncode(cat.Key) + "</h3>");
-
-                            idCategory = cat.First().P.IdCategoryDefault;
                         }
 
                         // id increases across all stores, brands and categories, so each chart div

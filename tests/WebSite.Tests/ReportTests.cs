@@ -401,7 +401,7 @@ namespace WebSite.Tests
             var store = NewStore("Graphiques");
             var day = DateTime.Today.AddDays(-5);
             var colour = Site.Insert("attributs", JsonConvert.SerializeObject(new { NameFr = "Couleur " + _tag, Values = new[] { new { Id = 1, TitleFr = "Rouge" }, new { Id = 2, TitleFr = "Bleu" } } }));
-            var red = Site.Insert("products", JsonConvert.SerializeObject(new { Code = "R" + _tag, TitleFr = "Chandail " + _tag, Price = 10, AttributeValues = new Dictionary<int, int[]> { [colour] = new[] { 1 } }, Inventories = new Dictionary<int, object> { [store] = new { Qty = 4 } } }));
+            var red = Site.Insert("products", JsonConvert.SerializeObject(new { Code = "R" + _tag, TitleFr = "Chandail " + _tag, Price = 10, IdCategoryDefault = NewCategory("Chandails", 1), AttributeValues = new Dictionary<int, int[]> { [colour] = new[] { 1 } }, Inventories = new Dictionary<int, object> { [store] = new { Qty = 4 } } }));
             Save(Sale(store, day.AddHours(10).AddMinutes(5), "Julie", PaymentMethod.Cash, Line(red, 2, 10)));
             Save(Sale(store, day.AddHours(10).AddMinutes(25), "Julie", PaymentMethod.Cash, Line(red, 1, 10)));
             var client = Site.SignedIn(Permission.ReportSales | Permission.BackOffice | Permission.REPORT_BY_ATTRIB);
@@ -424,6 +424,7 @@ namespace WebSite.Tests
             var byAttribute = Html(client, $"/admin/ReportByAttrib.aspx?attrib1={colour}&from={day:yyyy-MM-dd}&to={day:yyyy-MM-dd}");
             Assert.Matches("\\['Rouge',3(\\.0*)?,4(\\.0*)?\\]", byAttribute);
             Assert.DoesNotContain("['Bleu'", byAttribute);
+            Assert.Matches("\\['Rouge',3(\\.0*)?,4(\\.0*)?\\]", Html(client, $"/admin/ReportByAttrib.aspx?attrib1={colour}&from={day:yyyy-MM-dd}&to={day:yyyy-MM-dd}&group-by-category=true"));
         }
 
         [Fact]
