@@ -530,8 +530,7 @@ namespace WebSite.Admin
                     foreach (var item in _reports)
                     {
                         item.AdjustementPerCategory = new Dictionary<string, decimal>();
-                        // Reads Adjustements directly, unlike the AdjustementsNotNull used above.
-                        foreach (var adjustment in item.Adjustements)
+                        foreach (var adjustment in item.AdjustementsNotNull)
                         {
                             // The category set ignores case in the current culture, so names that
                             // differ only by case share one row.
@@ -1107,9 +1106,8 @@ namespace WebSite.Admin
         }
         private void RenderSalesPerBrand(StringBuilder sb, Category cat)
         {
-            // Last() is taken outside any try, so with no reports the exception goes up to the
-            // caller.
-            var sales = _reports.Last().GetSalesByCategory(cat.Id);
+            // With no reports (no store access) there are no sales to show.
+            var sales = _reports.LastOrDefault()?.GetSalesByCategory(cat.Id) ?? 0;
             if (sales != 0)
             {
                 RenderCategoryInfo(sb, cat);
@@ -1497,9 +1495,10 @@ namespace WebSite.Admin
 
         private void LogError(StringBuilder sb, Exception ex)
         {
-            // Frame 1 of the exception's stack trace is taken as the method name. GetFrame returns
-            // null when the trace has fewer frames, and this line then throws.
-            sb.Append("Error: " + HttpUtility.HtmlEncode(new StackTrace(ex).GetFrame(1).GetMethod().Name + " " + ex.Message));
+            // Frame 1 of the exception's stack trace is taken as the method name, or frame 0 when
+            // the exception was thrown in the render method itself.
+            var trace = new StackTrace(ex);
+            sb.Append("Error: " + HttpUtility.HtmlEncode((trace.GetFrame(1) ?? trace.GetFrame(0)).GetMethod().Name + " " + ex.Message));
         }
     }
 

@@ -292,6 +292,7 @@ namespace WebSite.Tests
             Assert.Equal(3m, net["Mien " + _tag]);
             Assert.DoesNotContain("Autre " + _tag, net.Keys);
             Assert.DoesNotContain("Total", net.Keys);
+            Assert.Contains("Ventes par marques", Html(Site.SignedIn(Permission.ReportSales | Permission.AccessToOldReports, int.MaxValue), $"/admin/ReportPage.aspx?date={Day:yyyy-MM-dd}")); // an employee of no store
 
             var range = $"&from={Day:yyyy-MM-dd}&to={Day:yyyy-MM-dd}";
             Assert.Equal(1m, (decimal)Json(client, $"/Api/SalesByCategory?idCats={category}&store={mine}{range}").Single()["QtySold"]);
