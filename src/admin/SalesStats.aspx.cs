@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Web;
 using System.Web.UI;
@@ -150,13 +151,13 @@ namespace WebSite.Admin
                     : _stores.Sum(store => saleStats.GetReportForStore(store.Id).NetSales);
                 if (_stores.Count == 1)
                 {
-                    // Amounts use f2 with the current culture; a culture with a comma decimal
-                    // separator would add extra array elements.
-                    textResult.Add($"['{functionFormatDate(saleStats.DateStart)}', {total:f2}]");
+                    // Amounts are written with a point as the decimal separator, as javascript
+                    // reads them, whatever the culture.
+                    textResult.Add($"['{functionFormatDate(saleStats.DateStart)}', {total.ToString("f2", CultureInfo.InvariantCulture)}]");
                 }
                 else
                 {
-                    textResult.Add($"['{functionFormatDate(saleStats.DateStart)}', {total:f2}, {String.Join(",", _stores.Select(store => saleStats.GetReportForStore(store.Id).NetSales.ToString("f2")))} ]");
+                    textResult.Add($"['{functionFormatDate(saleStats.DateStart)}', {total.ToString("f2", CultureInfo.InvariantCulture)}, {String.Join(",", _stores.Select(store => saleStats.GetReportForStore(store.Id).NetSales.ToString("f2", CultureInfo.InvariantCulture)))} ]");
                 }
             }
         }
