@@ -102,7 +102,7 @@ namespace WebSite.Tests
             Save(web);
             var punch = Site.Insert("Punchs", JsonConvert.SerializeObject(new Punch { IdStore = store, IdEmployee = 999999, TimePunchIn = Day.AddHours(9), TimePunchOut = Day.AddHours(12) }));
             Site.Scalar("update Punchs set idEmployee = 999999, [date] = @d, idStore = @s where id = @id", new SqlParameter("@d", Day.AddHours(9)), new SqlParameter("@s", store), new SqlParameter("@id", punch));
-            var client = Site.SignedIn(Permission.ReportSales);
+            var client = Site.SignedIn(Permission.FullReport);
 
             var redirect = client.GetAsync("/admin/report/PerformanceWeb.aspx").Result;
             Assert.Contains($"from={DateTime.Today:yyyy-MM-dd}", redirect.Headers.Location.ToString());
@@ -129,6 +129,7 @@ namespace WebSite.Tests
         public void TransferReportListsTheLinesSentFromOneStoreToTheOther()
         {
             var (from, to, product) = Transfer();
+            Save(new Transaction { Type = TransactionType.Transfer, IdStore = from, IdStoreTransferTo = to, DateCreated = Day.AddHours(10), Lines = { new TransactionLine { ProductCode = "X" + _tag, Desc = "Disparu " + _tag, Qty = 2 } } });
             var client = Site.SignedIn(Permission.AdvancedReports | Permission.ReportSales | Permission.AccessToOldReports);
 
             Assert.Contains($"WebPageReportTransfer.aspx?idStoreFrom={from}&amp;idStoreTo={to}", Html(client, $"/admin/ReportPage.aspx?date={Day:yyyy-MM-dd}&Recompute=true").Replace("&idStoreTo", "&amp;idStoreTo"));
@@ -136,8 +137,9 @@ namespace WebSite.Tests
             Assert.Contains($"Transfert de Entrepôt {_tag} vers Boutique {_tag}", System.Web.HttpUtility.HtmlDecode(page));
             Assert.Contains("/admin/ReportTransfer.axd", page);
             var rows = (JArray)JObject.Parse(Html(client, $"/admin/ReportTransfer.axd?idStoreFrom={from}&idStoreTo={to}&" + Range))["aaData"];
-            var row = (JArray)rows.Single();
-            Assert.Equal("Casse-tête " + _tag, (string)row[14]);
+            Assert.Equal(new[] { "Casse-tête " + _tag, "Disparu " + _tag }, rows.Select(r => (string)r[14]));
+            Assert.Equal(new[] { 16, 16 }, rows.Select(r => r.Count()));
+            Assert.Equal("X" + _tag, (string)rows[1][11]);
             Assert.Empty(JObject.Parse(Html(client, $"/admin/ReportTransfer.axd?idStoreFrom={to}&idStoreTo={from}&" + Range))["aaData"]);
         }
 
@@ -179,6 +181,8 @@ namespace WebSite.Tests
             var visa = Save(web);
             Save(Sale(store, Day.AddHours(12), 0, new Dictionary<PaymentMethod, decimal> { [PaymentMethod.Debit] = 10, [PaymentMethod.Cheque] = 0 }, Line(game, 3, 10)));
             Save(Sale(store, Day.AddDays(-1).AddHours(12), 0, Paid(PaymentMethod.Debit), Line(game, 1, 10)));
+            var gift = Site.Insert("products", JsonConvert.SerializeObject(new { Code = "CertificatCadeau", TitleFr = "Carte " + _tag }));
+            Save(Sale(store, Day.AddDays(-1).AddHours(13), 0, Paid(PaymentMethod.Debit), new TransactionLine { IdProduct = gift, Qty = 1, UnitPrice = 25, SubTotal = 25 }));
             Site.SetSetting("_AccountingSetting", JsonConvert.SerializeObject(Accounts));
             Site.Restart();
             var client = Site.SignedIn(Permission.ReportSales);
@@ -201,6 +205,7 @@ namespace WebSite.Tests
             var week = Variable(Html(client, $"/admin/AcombaReport.aspx?from={Day.AddDays(-1):yyyy-MM-dd}&to={Day:yyyy-MM-dd}&oneEntry=true"), "_reports")
                 .Where(r => (string)r["Store"] == "Journal " + _tag).ToList();
             var merged = Assert.Single(week)["Entries"];
+            Assert.Equal(25m, (decimal)merged.Single(e => (string)e["Description"] == "Cartes cadeaux activées non payé")["Credit"]);
             Assert.Equal(-60m, merged.Where(e => (string)e["Description"] == "Ventes - Journal " + _tag).Sum(e => (decimal)e["Debit"] - (decimal)e["Credit"]));
             Assert.Equal(0m, merged.Sum(e => (decimal)e["Debit"] - (decimal)e["Credit"]));
         }
@@ -282,6 +287,11 @@ namespace WebSite.Tests
             var code = "REF" + _tag;
 
             var added = Html(client, path);
+            var form = Regex.Matches(added, "<input type=\"hidden\" name=\"([^\"]+)\" id=\"[^\"]*\" value=\"([^\"]*)\"").Cast<Match>().ToDictionary(m => m.Groups[1].Value, m => System.Web.HttpUtility.HtmlDecode(m.Groups[2].Value));
+            form[Regex.Match(added, "name=\"([^\"]*cmdAdd)\"").Groups[1].Value] = "Ajouter";
+            var count = Site.Count("select count(*) from referrers");
+            Site.SignedIn(Permission.UpdateTexts).PostAsync(path, new FormUrlEncodedContent(form)).Wait();
+            Assert.Equal(count, Site.Count("select count(*) from referrers")); // a user without the permission adds nothing
             Assert.Contains("_settings.RefDisplayWelcome", added);
             Assert.NotNull(Variable(added, "_settings")["RefDisplayWelcome"]);
             var editing = PostBack(client, path, added, added, "Ajouter");
@@ -329,15 +339,18 @@ namespace WebSite.Tests
             var pages = new Dictionary<string, Permission>
             {
                 ["Sales"] = Permission.ReportSales, ["Inventory"] = Permission.ReportSales, ["Employees"] = Permission.ReportEmployee,
-                ["NotificationsByCustomer"] = Permission.ReportNotifications, ["CustomersSummary"] = Permission.ReportSales,
+                ["NotificationsByCustomer"] = Permission.ReportNotifications, ["CustomersSummary"] = Permission.ReportSales, ["InventoryAdjustement"] = Permission.ReportSales,
             };
-            var other = Site.SignedIn(Permission.ManageReferrers);
+            var other = Site.SignedIn(Permission.UpdateTexts);
             foreach (var page in pages)
             {
                 Assert.Contains("Login.aspx", other.GetAsync($"/admin/report/{page.Key}.aspx?{Range}").Result.Headers.Location.ToString());
                 Assert.Contains("<h1>", Html(Site.SignedIn(page.Value), $"/admin/report/{page.Key}.aspx?{Range}"));
             }
-            Assert.Contains("<h1>Ajustements d'inventaire</h1>", Html(Site.Client(), "/admin/report/InventoryAdjustement.aspx"));
+            foreach (var page in new[] { "ReportCashierCounts", "ReportProductsSales", "SalesStats", "report/PerformanceWeb" })
+            {
+                Assert.Contains("Login.aspx", other.GetAsync($"/admin/{page}.aspx?{Range}").Result.Headers.Location?.ToString() ?? page);
+            }
             var sales = Site.SignedIn(Permission.ReportSales);
             Assert.Equal(false, (bool)Variable(Html(sales, "/admin/report/Sales.aspx"), "_displayBarcodes"));
             var week = sales.GetAsync("/admin/report/CustomersSummary.aspx").Result.Headers.Location.ToString();
