@@ -265,6 +265,11 @@ namespace WebSite
                 var exist = Db.Customers.GetByEmail(email);
                 if (exist != null && (customer==null || exist.Id!=customer.Id))
                 {
+                    if (!SessionVariable.IsLogged || SessionVariable.CurrentCustomerId != exist.Id)
+                    {
+                        UserMessage.AddMessage(MsgCategory.Warning, string.Format(Translation.GetText("EmailInUseText"), email));
+                        return;
+                    }
                     var adr = _order.GetBillingAddress();
                     exist.Province = adr.Region;
                     exist.ProvinceCode = adr.RegionCode;

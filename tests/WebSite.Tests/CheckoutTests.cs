@@ -67,18 +67,19 @@ namespace WebSite.Tests
         }
 
         [Fact]
-        public void CheckoutOfAKnownEmailUsesThatCustomerAndAnEmptyCartGoesBack()
+        public void CheckoutOfAKnownEmailWithoutSigningInIsRefusedAndAnEmptyCartGoesBack()
         {
             var known = Site.Insert("customer", "{\"Email\":\"connu@example.com\",\"FirstName\":\"Ancien\"}");
             Site.Scalar("update customer set Email = 'connu@example.com' where id = @id", new SqlParameter("@id", known));
             var client = Site.Client(CartCookie(1));
-            WebForm.Post(client, "/fr/POS_Caisse.aspx", new Dictionary<string, string>
+            var refused = WebForm.Post(client, "/fr/POS_Caisse.aspx", new Dictionary<string, string>
             {
                 ["fname"] = "Nouveau", ["lname"] = "Nom", ["email"] = "Connu@Example.com", ["phone"] = "1", ["txtAddress1"] = "2 rue", ["txtCity"] = "Laval", ["zip"] = "H7A",
             }, "cmdComplete");
+            Assert.Contains("Le courriel Connu@Example.com est déjà utilisé par un compte.", Site.Text(refused));
             Assert.Equal(1, Site.Count("select count(*) from customer where Email = 'connu@example.com'"));
-            Assert.Contains("\"FirstName\":\"Nouveau\"", Data("customer", "id", known));
-            Assert.Contains("\"IdCustomer\":" + known, Data("InternetOrder", "IdCustomer", known));
+            Assert.Contains("\"FirstName\":\"Ancien\"", Data("customer", "id", known));
+            Assert.Equal(0, Site.Count("select count(*) from InternetOrder where IdCustomer = @c", new SqlParameter("@c", known)));
 
             Assert.Equal("/fr/POS_Sommaire.aspx", Site.Client(CartCookie(0)).GetAsync("/fr/POS_Caisse.aspx").Result.Headers.Location.ToString());
         }
