@@ -448,18 +448,18 @@ namespace WebSite
                     var sbCustomer = new StringBuilder();
                     if (!string.IsNullOrWhiteSpace(oCustomer.Company))
                     {
-                        sbCustomer.AppendFormat("<b>{0}</b><br />", oCustomer.Company);
+                        sbCustomer.AppendFormat("<b>{0}</b><br />", HttpUtility.HtmlEncode(oCustomer.Company));
                     }
 
-                    sbCustomer.AppendFormat("<b>{0}</b><br />", oCustomer.NameWithoutCompany);
+                    sbCustomer.AppendFormat("<b>{0}</b><br />", HttpUtility.HtmlEncode(oCustomer.NameWithoutCompany));
 
                     if (billingAddess != null)
                     {
                         sbCustomer.Append(billingAddess.ToHtml());
                     }
 
-                    sbCustomer.AppendFormat("{0} {1}<br />", oCustomer.Phone, oCustomer.Cell);
-                    sbCustomer.Append(oCustomer.Email);
+                    sbCustomer.AppendFormat("{0} {1}<br />", HttpUtility.HtmlEncode(oCustomer.Phone), HttpUtility.HtmlEncode(oCustomer.Cell));
+                    sbCustomer.Append(HttpUtility.HtmlEncode(oCustomer.Email));
 
                     if (shippingAddress != null)
                     {
@@ -617,13 +617,13 @@ namespace WebSite
                 {
                     if (note.IsCustomer)
                     {
-                        sbNotes.Append("<br>" + oOrder.Customer?.Name + ":");
-                        sbNotes.Append(note.Text);
+                        sbNotes.Append("<br>" + HttpUtility.HtmlEncode(oOrder.Customer?.Name) + ":");
+                        sbNotes.Append(HttpUtility.HtmlEncode(note.Text));
                     }
                     else if (note.IsVisibleToCustomer || !_visibleByCustomer)
                     {
                         sbNotes.Append("<br>" + note.Employee + ":");
-                        sbNotes.Append(note.Text);
+                        sbNotes.Append(HttpUtility.HtmlEncode(note.Text));
                     }
                 }
             }
@@ -631,7 +631,7 @@ namespace WebSite
             if (!_visibleByCustomer)
             {
                 sbNotes.Append("<br>");
-                sbNotes.Append(oOrder.Notes);
+                sbNotes.Append(HttpUtility.HtmlEncode(oOrder.Notes));
             }
 
             if (shippingAddress != null)
@@ -1337,7 +1337,7 @@ namespace WebSite
 
             if (!string.IsNullOrWhiteSpace(trans.Notes))
             {
-                lblNote.Text += "<br>" + trans.Notes.SurroundWithSymbols();
+                lblNote.Text += "<br>" + HttpUtility.HtmlEncode(trans.Notes.SurroundWithSymbols());
             }
 
             if (trans.Type == TransactionType.SupplierOrder || trans.Type == TransactionType.AccountPayable)

@@ -29,16 +29,19 @@ namespace WebSite.Tests
             var response = WebForm.Post(client, "/fr/POS_Caisse.aspx", new Dictionary<string, string>
             {
                 ["fname"] = "Jeanne", ["lname"] = "Tremblay", ["email"] = "jeanne@example.com", ["phone"] = "5145550000",
-                ["txtAddress1"] = "1 rue Principale", ["txtCity"] = "Montréal", ["zip"] = "H1H 1H1", ["txtComment"] = "Sonner deux fois",
+                ["txtAddress1"] = "1 rue Principale", ["txtCity"] = "Montréal", ["zip"] = "H1H 1H1", ["txtComment"] = "Sonner deux fois <porte du garage>",
             }, "cmdComplete");
 
             Assert.Equal("/fr/paymentPage.aspx", response.Headers.Location.ToString());
             var idCustomer = Site.Count("select id from customer where Email = 'JEANNE@example.com'");
             Assert.Contains("\"LastName\":\"Tremblay\"", Data("customer", "id", idCustomer));
             var order = Data("InternetOrder", "IdCustomer", idCustomer);
-            Assert.Contains("\"Notes\":\"Sonner deux fois\"", order);
+            Assert.Contains("\"Notes\":\"Sonner deux fois <porte du garage>\"", order);
             Assert.Contains("\"SourceWeb\":true", order);
             Assert.Contains("\"Region\":\"Québec\",\"RegionCode\":\"QC\"", order);
+            // The printable order shows the customer's note as text.
+            var idOrder = Site.Count("select id from InternetOrder where IdCustomer = @c", new SqlParameter("@c", idCustomer));
+            Assert.Contains("Sonner deux fois &lt;porte du garage&gt;", Site.Get(Pos.Shared.Util.GetWebUrl(idOrder, false)).Content.ReadAsStringAsync().Result);
         }
 
         [Fact]
