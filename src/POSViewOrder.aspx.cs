@@ -135,7 +135,7 @@ namespace WebSite
 
             if (Request.QueryString["filetype"] == "pdf")
             {
-                var url = new UriBuilder(Request.Url);
+                var url = new UriBuilder(new Uri(new Uri(Settings.Current.WebSite), Request.Url.PathAndQuery));
 
                 // On enlève filetype de mon URL afin qu'elle s'affiche en mode web du côté du générateur de PDF
                 var qs = HttpUtility.ParseQueryString(url.Query); 
