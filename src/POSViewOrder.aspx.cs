@@ -931,7 +931,7 @@ namespace WebSite
                 {
                     lblPaymenetMode.Text = string.Join("<br>", trans.Payment.Methods().Select(pm => $"{PaymentModeUtil.ToString(pm)}: {trans.Payment.Amounts[pm]:c2}"));
 
-                    if (trans.Ext.SecurityDepositUsed > 0)
+                    if (trans.Ext?.SecurityDepositUsed > 0)
                     {
                         lblPaymenetMode.Text += $"<br>{Translation.GetText("SecurityDeposit")}: {trans.Ext.SecurityDepositUsed:c}";
                     }
@@ -1354,7 +1354,7 @@ namespace WebSite
                     lblNote.Text += $"<br><br>{Translation.GetText("TotalRebate")}: {totRebateAmount:c}";
                 }
 
-                if (trans.Ext.PromoCodes != null)
+                if (trans.Ext?.PromoCodes != null)
                 {
                     lblNote.Text += $"<br><br>{Translation.GetText("PromotionCode")}: {String.Join(",", trans.Ext.PromoCodes)}";
                 }

@@ -45,9 +45,9 @@ namespace WebSite.Tests
         }
 
         /// <summary>A sale of the point of sale to the customer: one line, paid cash.</summary>
-        private static int Sale(int idCustomer, int idProduct, string desc)
+        private static int Sale(int idCustomer, int idProduct, string desc, string json = "")
         {
-            var id = Site.Insert("[Order]", $"{{\"Type\":1,\"IdCustomer\":{idCustomer},\"IdStore\":1,\"DateCreated\":\"2026-03-05T15:30:00\",\"Employee\":\"Marie\",\"Tax1\":1.50,\"Tax2\":2.99,\"Total\":34.49,\"Payment\":{{\"Amounts\":{{\"Cash\":34.49}}}},\"ShippingTracking\":\"7023210039414604\"}}");
+            var id = Site.Insert("[Order]", $"{{\"Type\":1{json},\"IdCustomer\":{idCustomer},\"IdStore\":1,\"DateCreated\":\"2026-03-05T15:30:00\",\"Employee\":\"Marie\",\"Tax1\":1.50,\"Tax2\":2.99,\"Total\":34.49,\"Payment\":{{\"Amounts\":{{\"Cash\":34.49}}}},\"ShippingTracking\":\"7023210039414604\"}}");
             Site.Scalar("update [Order] set type = 1, IdCustomer = @c, idStore = 1, DateCreated = @d where id = @id",
                 new SqlParameter("@c", idCustomer), new SqlParameter("@d", new DateTime(2026, 3, 5)), new SqlParameter("@id", id));
             Site.Scalar("insert into OrderLine (idOrder, idProduct, Qty, UnitPrice, SubTotal, data) values (@o, @p, 3, 10, 30, @data)",
@@ -71,7 +71,7 @@ namespace WebSite.Tests
             Assert.Contains("Théière en fonte", text);
             Assert.Contains("Léa Gagnon", text);
 
-            var idSale = Sale(idCustomer, idProduct, "Tasse vendue au comptoir");
+            var idSale = Sale(idCustomer, idProduct, "Tasse vendue au comptoir", ",\"Ext\":null"); // saved without extended data
             text = Site.Text(Site.Get(SaleUrl(idSale)));
             Assert.Contains("Facture #" + idSale, text);
             Assert.Contains("Tasse vendue au comptoir", text);
