@@ -28,7 +28,7 @@ namespace WebSite.Admin
             {
                 if (AdminMP.LoginFromPassword(p))
                 {
-                    Response.Redirect(UtilUrl.RemoveQueryString(url, "pass"));
+                    Response.Redirect(UtilUrl.RemoveQueryString(IsOnThisSite(url) ? url : null, "pass"));
                     return;
                 }
                 else
@@ -78,11 +78,15 @@ namespace WebSite.Admin
         {
             string tmp = Request.QueryString["ReturnUrl"];
             Log("redirect to url: " + tmp);
-            if (!string.IsNullOrWhiteSpace(tmp))
+            if (IsOnThisSite(tmp))
                 Response.Redirect(tmp);
             else
                 Response.Redirect("/admin/");
         }
+
+        /// <summary>The return address is a page of this site (a path from its root), not an address of another one.</summary>
+        static bool IsOnThisSite(string url) =>
+            url != null && url.StartsWith("/") && !url.StartsWith("//") && !url.StartsWith("/\\");
 
         static void Log(string info)
         {

@@ -38,6 +38,9 @@ namespace WebSite.Tests
             Assert.Equal(HttpStatusCode.OK, home.StatusCode);
             Assert.Contains("Déconnexion", Site.Text(home));
             Assert.Contains("$('.multi-store').hide();", Site.Text(home));
+            // A return address on another site leads to the admin's home instead.
+            var outside = WebForm.Post(Site.Client(new CookieContainer()), "/admin/Login.aspx?ReturnUrl=https%3a%2f%2fautre.example%2fadmin%2f", new Dictionary<string, string> { ["txtPassword"] = "Secret-marie" }, "cmdConnect");
+            Assert.Equal("/admin/", outside.Headers.Location.ToString());
 
             client.GetAsync("/admin/Login.aspx?action=Logout").Wait();
             Assert.StartsWith("/admin/Login.aspx?ReturnUrl=", client.GetAsync("/admin/Default.aspx").Result.Headers.Location.ToString());
@@ -82,6 +85,8 @@ namespace WebSite.Tests
             var valid = client.GetAsync("/admin/Login.aspx?ReturnUrl=%2fadmin%2fDefault.aspx&pass=" + Link("clef-de-test", hash, DateTime.Now.AddHours(1))).Result;
             Assert.Equal("/admin/Default.aspx", valid.Headers.Location.ToString());
             Assert.Equal(HttpStatusCode.OK, client.GetAsync("/admin/Default.aspx").Result.StatusCode);
+            var outside = Site.Get("/admin/Login.aspx?ReturnUrl=https%3a%2f%2fautre.example%2fadmin%2f&pass=" + Link("clef-de-test", hash, DateTime.Now.AddHours(1)));
+            Assert.Equal("/", outside.Headers.Location.ToString());
 
             var expired = Site.Client(new CookieContainer());
             var old = expired.GetAsync("/admin/Login.aspx?ReturnUrl=%2fadmin%2f&pass=" + Link("clef-de-test", hash, DateTime.Now.AddMinutes(-1))).Result;
