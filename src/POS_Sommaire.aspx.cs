@@ -41,7 +41,7 @@ namespace WebSite
                     }
                     ClientScript.RegisterStartupScript(this.GetType(), "IsShipping", "$('#rowSummaryShip').hide();", true);
                 }
-                if (!IsPostBack && _order.IsShipping && _order.Lines.Count > 1 && _order.Lines.Any(l => l.Product.IsInStock(_order)) && _order.Lines.Any(l => !l.Product.IsInStock(_order)))
+                if (!IsPostBack && _order.IsShipping && _order.Lines.Count > 1 && _order.Lines.Any(l => l.Product?.IsInStock(_order) == true) && _order.Lines.Any(l => l.Product?.IsInStock(_order) == false))
                 {
                     UserMessage.AddMessage(MsgCategory.Danger, Translation.GetText("WarningProductShippedWhenAllAvailable"));
                 }

@@ -66,7 +66,9 @@ namespace WebSite.Tests
             var inStock = NewProduct("Bougie", "10", ",\"Inventories\":{\"" + idStore + "\":{\"Qty\":5}}");
             var outOfStock = NewProduct("Lampe", "20");
             var hidden = NewProduct("Vase " + key, "5", ",\"NotDisplayWebSite\":true");
-            var id = Cart("{\"Lines\":[" + Line(inStock, 2, "1") + "," + Line(outOfStock, 1, "20") + "," + Line(hidden, 1, "5") + "]}", out var cookies);
+            var deleted = NewProduct("Pot", "4");
+            Site.Scalar("delete from products where id = @id", new SqlParameter("@id", deleted));
+            var id = Cart("{\"Lines\":[" + Line(deleted, 1, "4") + "," + Line(inStock, 2, "1") + "," + Line(outOfStock, 1, "20") + "," + Line(hidden, 1, "5") + "]}", out var cookies);
 
             var html = Site.Text(Site.Get("/fr/POS_Sommaire.aspx", cookies));
 
@@ -76,6 +78,7 @@ namespace WebSite.Tests
             var order = Data("InternetOrder", id);
             Assert.Contains($"\"IdProduct\":{inStock},\"Qty\":2.0,\"UnitPrice\":10.0", order);
             Assert.DoesNotContain($"\"IdProduct\":{hidden}", order);
+            Assert.DoesNotContain($"\"IdProduct\":{deleted}", order);
 
             Site.Scalar("update InternetOrder set Status = 1, data = @d where id = @id",
                 new SqlParameter("@d", Encoding.UTF8.GetBytes(order.Replace("\"Status\":0", "\"Status\":1"))), new SqlParameter("@id", id));
