@@ -2,6 +2,7 @@ using Oblelor;
 using Oblelor.Modules.Google;
 using Pos.Shared;
 using System;
+using System.Globalization;
 using System.Linq;
 using WebSite;
 
@@ -42,7 +43,7 @@ public partial class fr_Confirmation : System.Web.UI.Page
             if (Current.IsGoogleConfigured)
             {
                 ClientScript.RegisterStartupScript(this.GetType(), "google_purchase_event",
-                    string.Format(
+                    string.Format(CultureInfo.InvariantCulture,
 @"gtag(""event"", ""purchase"", {{
     transaction_id: {0},
     value: {1},
@@ -65,7 +66,7 @@ public partial class fr_Confirmation : System.Web.UI.Page
             if (!string.IsNullOrWhiteSpace(Current.FacebookPixel))
             {
                 ClientScript.RegisterStartupScript(GetType(), "fbpixelPurchase",
-                    $"fbq('track', 'Purchase', {{ value: {order.Total}, currency:'{order.Currency}' }});", true);
+                    $"fbq('track', 'Purchase', {{ value: {order.Total.ToString(CultureInfo.InvariantCulture)}, currency:'{order.Currency}' }});", true);
             }
 
             //Google Adword
@@ -75,7 +76,7 @@ public partial class fr_Confirmation : System.Web.UI.Page
 $@"gtag('event', 'conversion', {{
     send_to: '{Current.GoogleAdsConversionId}/{Current.GoogleAdsConversionLabel}',
     transaction_id: {order.Id},
-    value: {order.Total},
+    value: {order.Total.ToString(CultureInfo.InvariantCulture)},
     currency: '{order.Currency}'
   }});", true);
             }

@@ -178,7 +178,7 @@ namespace WebSite
                 if (set.IsGoogleConfigured)
                 {
                     ClientScript.RegisterStartupScript(this.GetType(), "begin_checkout", $@"gtag(""event"", ""begin_checkout"", {{
-    value: {order.Total},
+    value: {order.Total.ToString(System.Globalization.CultureInfo.InvariantCulture)},
     currency: '{order.Currency}',
     coupon: ""{order.PromoCodes?.FirstOrDefault()}"",
     items: {Util.SerializedJsonNoDefault(Google.GoogleProductList.GetGoogleProducts(order, Db.Categories, set.LangDefault))}
