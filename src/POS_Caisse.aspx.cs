@@ -178,7 +178,7 @@ namespace WebSite
                 if (set.IsGoogleConfigured)
                 {
                     ClientScript.RegisterStartupScript(this.GetType(), "begin_checkout", $@"gtag(""event"", ""begin_checkout"", {{
-    value: {order.Total},
+    value: {order.Total.ToString(System.Globalization.CultureInfo.InvariantCulture)},
     currency: '{order.Currency}',
     coupon: ""{order.PromoCodes?.FirstOrDefault()}"",
     items: {Util.SerializedJsonNoDefault(Google.GoogleProductList.GetGoogleProducts(order, Db.Categories, set.LangDefault))}
@@ -265,6 +265,11 @@ namespace WebSite
                 var exist = Db.Customers.GetByEmail(email);
                 if (exist != null && (customer==null || exist.Id!=customer.Id))
                 {
+                    if (!SessionVariable.IsLogged || SessionVariable.CurrentCustomerId != exist.Id)
+                    {
+                        UserMessage.AddMessage(MsgCategory.Warning, string.Format(Translation.GetText("EmailInUseText"), email));
+                        return;
+                    }
                     var adr = _order.GetBillingAddress();
                     exist.Province = adr.Region;
                     exist.ProvinceCode = adr.RegionCode;

@@ -29,16 +29,19 @@ namespace WebSite.Tests
             var response = WebForm.Post(client, "/fr/POS_Caisse.aspx", new Dictionary<string, string>
             {
                 ["fname"] = "Jeanne", ["lname"] = "Tremblay", ["email"] = "jeanne@example.com", ["phone"] = "5145550000",
-                ["txtAddress1"] = "1 rue Principale", ["txtCity"] = "Montréal", ["zip"] = "H1H 1H1", ["txtComment"] = "Sonner deux fois",
+                ["txtAddress1"] = "1 rue Principale", ["txtCity"] = "Montréal", ["zip"] = "H1H 1H1", ["txtComment"] = "Sonner deux fois <porte du garage>",
             }, "cmdComplete");
 
             Assert.Equal("/fr/paymentPage.aspx", response.Headers.Location.ToString());
             var idCustomer = Site.Count("select id from customer where Email = 'JEANNE@example.com'");
             Assert.Contains("\"LastName\":\"Tremblay\"", Data("customer", "id", idCustomer));
             var order = Data("InternetOrder", "IdCustomer", idCustomer);
-            Assert.Contains("\"Notes\":\"Sonner deux fois\"", order);
+            Assert.Contains("\"Notes\":\"Sonner deux fois <porte du garage>\"", order);
             Assert.Contains("\"SourceWeb\":true", order);
             Assert.Contains("\"Region\":\"Québec\",\"RegionCode\":\"QC\"", order);
+            // The printable order shows the customer's note as text.
+            var idOrder = Site.Count("select id from InternetOrder where IdCustomer = @c", new SqlParameter("@c", idCustomer));
+            Assert.Contains("Sonner deux fois &lt;porte du garage&gt;", Site.Get(Pos.Shared.Util.GetWebUrl(idOrder, false)).Content.ReadAsStringAsync().Result);
         }
 
         [Fact]
@@ -67,18 +70,19 @@ namespace WebSite.Tests
         }
 
         [Fact]
-        public void CheckoutOfAKnownEmailUsesThatCustomerAndAnEmptyCartGoesBack()
+        public void CheckoutOfAKnownEmailWithoutSigningInIsRefusedAndAnEmptyCartGoesBack()
         {
             var known = Site.Insert("customer", "{\"Email\":\"connu@example.com\",\"FirstName\":\"Ancien\"}");
             Site.Scalar("update customer set Email = 'connu@example.com' where id = @id", new SqlParameter("@id", known));
             var client = Site.Client(CartCookie(1));
-            WebForm.Post(client, "/fr/POS_Caisse.aspx", new Dictionary<string, string>
+            var refused = WebForm.Post(client, "/fr/POS_Caisse.aspx", new Dictionary<string, string>
             {
                 ["fname"] = "Nouveau", ["lname"] = "Nom", ["email"] = "Connu@Example.com", ["phone"] = "1", ["txtAddress1"] = "2 rue", ["txtCity"] = "Laval", ["zip"] = "H7A",
             }, "cmdComplete");
+            Assert.Contains("Le courriel Connu@Example.com est déjà utilisé par un compte.", Site.Text(refused));
             Assert.Equal(1, Site.Count("select count(*) from customer where Email = 'connu@example.com'"));
-            Assert.Contains("\"FirstName\":\"Nouveau\"", Data("customer", "id", known));
-            Assert.Contains("\"IdCustomer\":" + known, Data("InternetOrder", "IdCustomer", known));
+            Assert.Contains("\"FirstName\":\"Ancien\"", Data("customer", "id", known));
+            Assert.Equal(0, Site.Count("select count(*) from InternetOrder where IdCustomer = @c", new SqlParameter("@c", known)));
 
             Assert.Equal("/fr/POS_Sommaire.aspx", Site.Client(CartCookie(0)).GetAsync("/fr/POS_Caisse.aspx").Result.Headers.Location.ToString());
         }
