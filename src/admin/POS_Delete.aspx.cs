@@ -84,7 +84,7 @@ using Pos.Shared;
             int count = NbTransaction(IdPosToDelete);
             UserMessage.AddMessage(MsgCategory.Warning, "Transactions affectés: " + count.ToString());
 
-            cmdDelete.Enabled = true;
+            cmdDelete.Enabled = IdPosToReplace != 0;
         }
 
         protected void cmdDelete_Click(object sender, EventArgs e)
