@@ -79,10 +79,8 @@ namespace WebSite.Admin
                                 dbResult[method] = ptax;
                             }
 
-                            ptax.TotalSales += ratio * receipt.Total;
-                            ptax.Tax1 += ratio * receipt.Tax1;
-                            ptax.Tax2 += ratio * receipt.Tax2;
-                            ptax.Transport += ratio * receipt.ShippingCost;
+                            // The refunded deposit paid that part of the sale; the taxes and shipping are counted above.
+                            ptax.TotalSales += ratio * dep;
                         }
                     }
                 }

@@ -244,6 +244,18 @@ namespace WebSite.Tests
             Assert.Equal(new[] { 20m, 0.78m, 1.57m, 1.96m }, new[] { "TotalSales", "Tax1", "Tax2", "Transport" }.Select(k => Math.Round((decimal)rows["Comptant"][k], 2)));
             Assert.Equal(new[] { 30.99m, 1.22m, 2.42m, 3.04m }, new[] { "TotalSales", "Tax1", "Tax2", "Transport" }.Select(k => Math.Round((decimal)rows["Visa"][k], 2)));
             Assert.Equal(new[] { 50.99m, 2m, 3.99m, 5m }, new[] { "TotalSales", "Tax1", "Tax2", "Transport" }.Select(k => Math.Round(rows.Values.Sum(r => (decimal)r[k]), 2)));
+
+            // A deposit of 30 paid by Visa, then refunded on a receipt of 2 × 20 paid in cash for the rest: the 30 goes to Visa, the taxes once.
+            var customer = Site.Insert("customer", JsonConvert.SerializeObject(new { FirstName = "Dépôt " + _tag }));
+            TransactionLine Deposit(decimal amount) => new TransactionLine { ProductCode = "DepotSecurite", Qty = 1, UnitPrice = amount, SubTotal = amount };
+            foreach (var t in new[] { Sale(store, day.AddDays(2), 0, Paid(PaymentMethod.CreditCardVisa), Deposit(30)), Sale(store, day.AddDays(3), 0, Paid(PaymentMethod.Cash), Line(game, 2, 20), Deposit(-30)) })
+            {
+                t.IdCustomer = customer;
+                Save(t);
+            }
+            rows = Variable(Html(client, $"/admin/PaymentMode.aspx?from={day.AddDays(3):yyyy-MM-dd}&to={day.AddDays(3):yyyy-MM-dd}"), "_SummaryByPaymentMethod").ToDictionary(m => (string)m["Name"]);
+            Assert.Equal(new[] { 15.99m, 30m }, new[] { "Comptant", "Visa" }.Select(k => Math.Round((decimal)rows[k]["TotalSales"], 2)));
+            Assert.Equal(new[] { 2m, 3.99m }, new[] { "Tax1", "Tax2" }.Select(k => Math.Round(rows.Values.Sum(r => (decimal)r[k]), 2)));
         }
 
         /// <summary>Posts the page as a browser does: its hidden fields, the text fields in the fragment of its HTML given (in their order), and the button of that fragment with that text (a submit, or the __doPostBack of its onclick).</summary>
