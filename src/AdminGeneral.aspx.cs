@@ -121,10 +121,11 @@ namespace WebSite
                 // A product with no default gets its first remaining category as the default. A
                 // product left with no categories keeps a default of 0.
                 if ((product.IdCategoryDefault == 0) && product.IdCategories.Any())
+                {
                     product.IdCategoryDefault = product.IdCategories.First();
+                    save = true;
+                }
 
-                // Changing only the default category does not set save, so that change is
-                // persisted only when a category or brand was also removed.
                 if (save)
                 {
                     product.Save();
