@@ -385,7 +385,7 @@ EXEC sp_rename 'Products.DataBinary', 'Data', 'COLUMN';", null);
 
                 case 541:
                     // Mettre à date en texte configurable
-                    ReportFileOperation(Oblelor.IO.FileManipulation.Replace("<%= DateTime.Today.Year %>", "<t>YearCurrent</t>", null), new List<string> { "default.aspx" }, "Mettre à date en texte configurable");
+                    ReportFileOperation(Oblelor.IO.FileManipulation.Replace("<%= DateTime.Today.Year %>", "<t>YearCurrent</t>", null), GetRootFile("default.aspx"), "Mettre à date en texte configurable");
                     goto case 999;
 
                 case 540:
