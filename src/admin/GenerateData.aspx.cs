@@ -54,6 +54,8 @@ namespace WebSite.Admin
 
         protected void Page_Load(object sender, EventArgs e)
         {
+            if (IsPostBack)
+                return;
             int nbReceiveStock = Util.StrToInt(Request.QueryString["NbReceiveStock"], 0);
             int nbDays = Util.StrToInt(Request.QueryString["NbDays"], 0);
             int nbSales = Util.StrToInt(Request.QueryString["NbSales"], 0);
@@ -223,6 +225,9 @@ namespace WebSite.Admin
 
                 order.AddItem(prod, _rnd.Next(1, qty + 1));
             }
+
+            if (order.Lines.Count == 0)
+                return;
 
             order.Delivery = (DeliveryOption)(_rnd.Next(1, 7));
             order.Recalculate();
