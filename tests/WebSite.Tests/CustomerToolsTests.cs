@@ -68,9 +68,10 @@ namespace WebSite.Tests
         public void AutomaticEmailIsEditedEnabledAndSentAsTest()
         {
             var email = Email("courriel");
-            NewCustomer(email, new { FirstName = "Lea", LastName = "Courriel" });
+            var idCustomer = NewCustomer(email, new { FirstName = "Lea", LastName = "Courriel" });
             var admin = Site.SignedIn(Permission.ALLOW_CONFIG);
             var url = "/admin/AjaxCommunication.ashx?id=14&action=";
+            Assert.Equal(idCustomer.ToString(), Body(admin.GetAsync(url + "getUserId&value=" + email).Result));
 
             Assert.Equal("", SendTest(admin, 14, "Demande " + _tag, "<p>Texte " + _tag + "</p>", email));
             Assert.Equal("<p>Texte " + _tag + "</p>", Body(admin.GetAsync(url + "getfr").Result));
@@ -398,6 +399,8 @@ namespace WebSite.Tests
             Assert.Contains($"Supprimer Caisse 1 {_tag}", page);
             page = Postback(admin, path, page, new Dictionary<string, string> { ["lstStore"] = idStore.ToString(), ["lstPosToDelete"] = removed.ToString(), ["lstPOSTOReplace"] = kept.ToString() }, "lstPOSTOReplace");
             Assert.Contains("Transactions affectés: 2", page);
+            // the blank replacement chosen then turns the button off
+            Assert.Matches("<input(?=[^>]*cmdDelete\")[^>]*disabled", Postback(admin, path, page, new Dictionary<string, string> { ["lstStore"] = idStore.ToString(), ["lstPosToDelete"] = removed.ToString(), ["lstPOSTOReplace"] = "" }, "lstPOSTOReplace"));
             page = Postback(admin, path, page, new Dictionary<string, string> { ["lstStore"] = idStore.ToString(), ["lstPosToDelete"] = removed.ToString(), ["lstPOSTOReplace"] = kept.ToString() }, "cmdDelete", true);
 
             Assert.Contains("Replacement fait sur 2 transaction(s)", page);

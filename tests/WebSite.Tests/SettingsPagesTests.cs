@@ -474,9 +474,11 @@ namespace WebSite.Tests
             var parent = _copy.Insert("category", new { TitleFr = "Parent " + u, IdParent = 1, Active = true });
             var child = _copy.Insert("category", new { TitleFr = "Enfant " + u, IdParent = parent, Active = true });
             var categorized = Product(new { Code = u + "-K", TitleFr = "Classé " + u, IdCategories = new[] { 1, parent, child, 999999 }, IdCategoryBrand = 888888 });
+            var defaultless = Product(new { Code = u + "-D", TitleFr = "Sans défaut " + u, IdCategories = new[] { child } }); // nothing to remove: only the default is set
             Assert.Contains("catégorie par défault modifiés", Click(client, "cmdSetDefaultCategory"));
             Assert.Equal(new[] { child }, Read(categorized)["IdCategories"].ToObject<int[]>());
             Assert.Equal(child, (int)Read(categorized)["IdCategoryDefault"]);
+            Assert.Equal(child, (int?)Read(defaultless)["IdCategoryDefault"]);
             Assert.Equal(0, (int)Read(categorized)["IdCategoryBrand"]);
 
             // Code out of the titles, unless it has no digit, one character or reads as a price.
@@ -667,6 +669,8 @@ namespace WebSite.Tests
             File.WriteAllText(robots, "User-agent: *\nDisallow: /admin/\n");
             var master = Path.Combine(_copy.Folder, "src", "fr", "MP.Master");
             File.WriteAllText(master, File.ReadAllText(master).Replace("</body>", "<!-- © <%= DateTime.Today.Year %> TOUS DROITS RÉSERVÉS -->\n</body>"));
+            var home = Path.Combine(_copy.Folder, "src", "default.aspx"); // the site root's home page
+            File.AppendAllText(home, "<!-- © <%= DateTime.Today.Year %> -->");
             // The database taken back to 515: what the steps after it create taken away.
             _copy.Scalar("drop table ApiKeys; drop table Roles; drop table Sessions; alter table OrderLine drop column Cost");
 
@@ -692,6 +696,7 @@ namespace WebSite.Tests
             _copy.Scalar("select top 1 Cost from OrderLine");
             Assert.Contains("Disallow: /fr/Listing.aspx\nDisallow: /en/Listing.aspx", File.ReadAllText(robots).Replace("\r\n", "\n"));
             Assert.Contains("<!-- © <t>YearCurrent</t> <t>AllRightReserves</t> -->", File.ReadAllText(master));
+            Assert.EndsWith("<!-- © <t>YearCurrent</t> -->", File.ReadAllText(home));
             Assert.DoesNotContain("Install patch", Site.Text(client.GetAsync("/admin/Patch.aspx").Result));
 
             // The checkout's own files are untouched.
