@@ -88,7 +88,7 @@ namespace WebSite.Admin
                         int idParent = Sql.DbNullToInt(rdr["cat_parent_id"]);
                         catAdd.TitleFr = HttpUtility.HtmlDecode(Sql.DbNullToString(rdr["cat_name"]));
 
-                        byte[] icone = rdr["cat_image"] as byte[];
+                        byte[] icone = rdr["cat_image"] as byte[] ?? System.Text.Encoding.UTF8.GetBytes(Sql.DbNullToString(rdr["cat_image"]));
                         if(icone.Length > 0)
                         {
                             int idCloudImage = Util.StrToInt(System.Text.Encoding.UTF8.GetString(icone));

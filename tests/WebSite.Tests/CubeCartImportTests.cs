@@ -43,7 +43,7 @@ namespace WebSite.Tests
                 var t = Tag;
                 Site.MySqlSource("briririx", $@"
 CREATE TABLE ij8i_cubecart_filemanager (file_id int, filename varchar(255), md5hash varchar(32));
-CREATE TABLE ij8i_cubecart_category (cat_id int, cat_parent_id int, cat_name varchar(255), cat_image varbinary(250) NOT NULL DEFAULT '');
+CREATE TABLE ij8i_cubecart_category (cat_id int, cat_parent_id int, cat_name varchar(255), cat_image varbinary(250));
 CREATE TABLE ij8i_cubecart_manufacturers (id int, name varchar(255), image int);
 CREATE TABLE ij8i_cubecart_image_index (product_id int, file_id int, main_img tinyint);
 CREATE TABLE ij8i_cubecart_inventory (product_id int, product_code varchar(64), name varchar(255), description text, sale_price decimal(16,2), cost_price decimal(16,2),
@@ -53,7 +53,7 @@ CREATE TABLE ij8i_cubecart_customer (customer_id int, email varchar(255), first_
   registered int, salt varchar(32), password varchar(64), country int);
 CREATE TABLE ij8i_cubecart_addressbook (customer_id int, billing tinyint, `default` tinyint, line1 varchar(255), line2 varchar(255), town varchar(255), state varchar(255), postcode varchar(16));
 INSERT INTO ij8i_cubecart_filemanager VALUES (1, 'p{t}/pomme.png', 'md5pomme{t}'), (2, 'logo-{t}.png', 'md5logo{t}'), (3, 'absente-{t}.png', 'md5absente{t}'), (4, 'fruits-{t}.png', 'md5fruits{t}');
-INSERT INTO ij8i_cubecart_category VALUES (1, 0, 'Fruits {t}', '4'), (2, 1, 'Pommes &amp; poires {t}', ''), (3, 99, 'Orpheline {t}', '');
+INSERT INTO ij8i_cubecart_category VALUES (1, 0, 'Fruits {t}', '4'), (2, 1, 'Pommes &amp; poires {t}', ''), (3, 99, 'Orpheline {t}', NULL);
 INSERT INTO ij8i_cubecart_manufacturers VALUES (1, 'Verger {t}', 2), (2, 'Sans logo {t}', 0);
 INSERT INTO ij8i_cubecart_image_index VALUES (10, 4, 0), (10, 1, 1), (10, 3, 0);
 INSERT INTO ij8i_cubecart_inventory VALUES (10, 'POM-{t}', 'Pomme &amp; cie {t}', '<p>Croquante</p>', 2.50, 1.10, 0.250, '2020-05-06 10:00:00', 2, 1, 7),
@@ -147,6 +147,7 @@ INSERT INTO ij8i_cubecart_addressbook VALUES (1, 0, 0, '2 rue Livraison', '', 'L
             var orphan = Row("category", "TitleFr", "Orpheline " + _shop.Tag);
             var imported = ImportTests.Rows("category").Single(c => (int)c["Id"] == (int)orphan["IdParent"]);
             Assert.Equal("Importées", (string)imported["TitleFr"]);
+            Assert.Equal(0, (int)orphan["ImageId"]); // its image NULL
             Assert.Equal(1, (int)imported["IdParent"]);
 
             var brand = Row("category", "TitleFr", "Verger " + _shop.Tag);
