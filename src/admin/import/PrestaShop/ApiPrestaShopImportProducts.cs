@@ -6,6 +6,7 @@ using System.Web;
 using System.Web.SessionState;
 using MySql.Data.MySqlClient;
 using System.Data.SqlClient;
+using System.Data;
 using System.Data.Common;
 using Oblelor;
 using System.IO;
@@ -130,7 +131,7 @@ namespace WebSite.Admin.import.PrestaShop
             using (var cmd = new MySqlCommand("select * from ps_attribute order by id_attribute_group, position", MySqlHelper.GetConnection()))
             {
 
-                using (var reader = cmd.ExecuteReader())
+                using (var reader = cmd.ExecuteReader(CommandBehavior.CloseConnection))
                 {
                     while (reader.Read())
                     {
@@ -154,7 +155,7 @@ namespace WebSite.Admin.import.PrestaShop
                             // On cherche les langues
 
                             using (var cmd2 = new MySqlCommand($"select id_lang, public_name from {TablePrefix}attribute_group_lang where id_attribute_group = {refIdAttrGroup}", MySqlHelper.GetConnection()))
-                            using (var reader2 = cmd2.ExecuteReader())
+                            using (var reader2 = cmd2.ExecuteReader(CommandBehavior.CloseConnection))
                             {
                                 while (reader2.Read())
                                 {
@@ -189,7 +190,7 @@ namespace WebSite.Admin.import.PrestaShop
     FROM {TablePrefix}attribute_lang
     inner join {TablePrefix}attribute on {TablePrefix}attribute.id_attribute = {TablePrefix}attribute_lang.id_attribute
     where id_attribute_group = {refIdAttrGroup}", MySqlHelper.GetConnection()))
-                            using (var reader2 = cmd2.ExecuteReader())
+                            using (var reader2 = cmd2.ExecuteReader(CommandBehavior.CloseConnection))
                             {
                                 while (reader2.Read())
                                 {
@@ -269,7 +270,7 @@ namespace WebSite.Admin.import.PrestaShop
             using (var cmd = new MySqlCommand("select * from ps_supplier ", MySqlHelper.GetConnection()))
             {
 
-                using (var reader = cmd.ExecuteReader())
+                using (var reader = cmd.ExecuteReader(CommandBehavior.CloseConnection))
                 {
                     while (reader.Read())
                     {
@@ -334,7 +335,7 @@ namespace WebSite.Admin.import.PrestaShop
             using (var cmd = new MySqlCommand("select * from ps_manufacturer ", MySqlHelper.GetConnection()))
             {
 
-                using (var reader = cmd.ExecuteReader())
+                using (var reader = cmd.ExecuteReader(CommandBehavior.CloseConnection))
                 {
                     while (reader.Read())
                     {
@@ -358,7 +359,7 @@ namespace WebSite.Admin.import.PrestaShop
                                 c.Active = false;
 
                             using (var cmd2 = new MySqlCommand($"SELECT id_lang, description, meta_title, meta_description FROM {TablePrefix}manufacturer_lang  where id_manufacturer = {refId}", MySqlHelper.GetConnection()))
-                            using (var reader2 = cmd2.ExecuteReader())
+                            using (var reader2 = cmd2.ExecuteReader(CommandBehavior.CloseConnection))
                             {
                                 while (reader2.Read())
                                 {
@@ -421,7 +422,7 @@ namespace WebSite.Admin.import.PrestaShop
             using (var cmd = new MySqlCommand("select * from ps_category order by level_depth", MySqlHelper.GetConnection()))
             {
 
-                using (var reader = cmd.ExecuteReader())
+                using (var reader = cmd.ExecuteReader(CommandBehavior.CloseConnection))
                 {
                     while (reader.Read())
                     {
@@ -462,7 +463,7 @@ namespace WebSite.Admin.import.PrestaShop
 
                             using (var cmd2 = new MySqlCommand($@"SELECT id_lang, {TablePrefix}category_lang.name, description, meta_title, meta_description FROM {TablePrefix}category_lang 
                      where id_category = {refId}", MySqlHelper.GetConnection()))
-                            using (var reader2 = cmd2.ExecuteReader())
+                            using (var reader2 = cmd2.ExecuteReader(CommandBehavior.CloseConnection))
                             {
                                 while (reader2.Read())
                                 {
@@ -527,7 +528,7 @@ namespace WebSite.Admin.import.PrestaShop
                     "order by ps_product.id_product, id_product_attribute desc", MySqlHelper.GetConnection()))
                 {
 
-                    using (MySqlDataReader reader = cmd.ExecuteReader())
+                    using (MySqlDataReader reader = cmd.ExecuteReader(CommandBehavior.CloseConnection))
                     {
                         int lastProductId = 0;
                         while (reader.Read())
