@@ -317,6 +317,21 @@ INSERT INTO ps_stock_available VALUES ({n + 3},0,1,2);");
                 Assert.Equal(first.ToString(), JObject.Parse(Site.Text(Post(shop.Admin, "/api/prestashop/db-status")))["Stores"].ToString());
                 Assert.Single(Rows("stores", s => (int?)s["IdReference"] == n + 2));
                 Site.Scalar("delete from stores where id in (@m, @c)", new SqlParameter("@m", mapped), new SqlParameter("@c", (int)created["Id"]));
+
+                // With no local store at all, each shop gets a new one.
+                var stores = Rows("stores", s => true);
+                Site.Scalar("delete from stores");
+                try
+                {
+                    Assert.Equal(HttpStatusCode.OK, Post(shop.Admin, "/api/prestashop/db-status").StatusCode);
+                    Assert.Equal(new[] { $"Québec {shop.Tag} #{n + 1}", $"Lévis {shop.Tag} #{n + 2}" }, Rows("stores", s => true).Select(s => (string)s["Name"]));
+                }
+                finally
+                {
+                    Site.Scalar("delete from stores");
+                    stores.ForEach(s => Site.Scalar("set identity_insert stores on; insert into stores (id, data) values (@id, @d); set identity_insert stores off",
+                        new SqlParameter("@id", (int)s["Id"]), new SqlParameter("@d", Encoding.UTF8.GetBytes(s.ToString()))));
+                }
             }
         }
     }

@@ -5,6 +5,7 @@ using System.Web;
 using System.Data.SqlClient;
 using Oblelor;
 using MySql.Data.MySqlClient;
+using System.Data;
 using System.Data.Common;
 using WebSite;
 
@@ -69,7 +70,7 @@ namespace WebSite.Admin.import.PrestaShop
                 try
                 {
                     using (var cmdPref = new MySqlCommand("select id_store, city from ps_store ", MySqlHelper.GetConnection()))
-                    using (MySqlDataReader readerCip = cmdPref.ExecuteReader())
+                    using (MySqlDataReader readerCip = cmdPref.ExecuteReader(CommandBehavior.CloseConnection))
                     {
                         var stores = Db.Stores.Find();
 
@@ -85,9 +86,9 @@ namespace WebSite.Admin.import.PrestaShop
                             if (s == null)
                             {
                                 // Only while no local store has a reference yet, the first local
-                                // store is claimed by the first source shop; later unmatched shops
-                                // get new stores.
-                                if (stores.All(s2 => s2.IdReference == 0))
+                                // store is claimed by the first source shop; later unmatched shops,
+                                // and all of them when there is no local store, get new stores.
+                                if (stores.Count > 0 && stores.All(s2 => s2.IdReference == 0))
                                 {
                                     s = stores.First();
                                     s.IdReference = idStore;
