@@ -174,6 +174,20 @@ INSERT INTO oc_product_to_category VALUES ({fresh}, {category});");
             Assert.Equal(new[] { "Outils " + _tag, "Tools " + _tag, "FR", "EN" }, Texts(Row("category", (int)n["IdCategoryDefault"])));
         }
 
+        [Fact]
+        public void OpenCartProductWithoutImageIsPutInEachOfItsCategories()
+        {
+            int first = _id + 41, second = _id + 42, product = _id + 43;
+            Site.MySqlSource("oc_test_categories", string.Format(OpenCartTables, "oc_") + $@"
+INSERT INTO oc_category VALUES ({first}, 0), ({second}, 0);
+INSERT INTO oc_product VALUES ({product}, 'OCC-{_tag}', NULL, 5, 0);
+INSERT INTO oc_product_to_category VALUES ({product}, {first}), ({product}, {second});");
+
+            Assert.Contains("Nouveaux: 1", OpenCart(Site.SignedIn(Permission.OneTimeImportation), "oc_test_categories", "YOUR_PASSWORD", "cmdImportProduct"));
+            var categories = Row("products", IdOfCode("OCC-" + _tag))["IdCategories"].Select(id => (string)Row("category", (int)id)["Ref"]);
+            Assert.Equal(new[] { first.ToString(), second.ToString() }, categories.OrderBy(r => r));
+        }
+
         // 2. MediaWeb: the page imports on each visit, from the fixed database dalvovex.
 
         private static void OldShopImage(string name, byte[] data) =>

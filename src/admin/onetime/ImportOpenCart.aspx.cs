@@ -149,7 +149,7 @@ namespace WebSite.Admin.onetime
 
                             if (p.PictureId == 0)
                             {
-                                string imagePath = (string)reader["image"];
+                                string imagePath = Sql.DbNullToString(reader["image"]);
                                 if (AddImageToProduct(p, imagePath))
                                 {
                                     p.Save();
@@ -287,7 +287,7 @@ namespace WebSite.Admin.onetime
                                 if (!p.IdCategoriesComplete.Contains(c))
                                 {
                                     p.IdCategoryDefault = c;
-                                    p.IdCategories = new HashSet<int> { p.IdCategoryDefault };
+                                    (p.IdCategories ?? (p.IdCategories = new HashSet<int>())).Add(c);
                                     p.Save();
                                 }
                             }
