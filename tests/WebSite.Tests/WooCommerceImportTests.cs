@@ -110,10 +110,12 @@ namespace WebSite.Tests
                 Assert.NotEqual(0, (int)red["PictureId"]);
                 Assert.Equal((int)red["PictureId"], (int)blue["PictureId"]);
 
-                // The product goes in its term's parent, created under the import's root; a top-level term gives none.
-                var clothes = Category((int)red["IdCategoryDefault"]);
-                Assert.Equal(new[] { "Vêtements " + _tag, (t + 1).ToString(), "ImportWoocommerce" }, new[] { (string)clothes["TitleFr"], (string)clothes["Ref"], (string)Category((int)clothes["IdParent"])["Ref"] });
-                Assert.Equal(0, (int)cup["IdCategoryDefault"]);
+                // The product goes in its term's category, created under its parent's; a top-level one under the import's root.
+                var sweaters = Category((int)red["IdCategoryDefault"]);
+                var clothes = Category((int)sweaters["IdParent"]);
+                Assert.Equal(new[] { (t + 2).ToString(), "Vêtements " + _tag, (t + 1).ToString(), "ImportWoocommerce" },
+                    new[] { (string)sweaters["Ref"], (string)clothes["TitleFr"], (string)clothes["Ref"], (string)Category((int)clothes["IdParent"])["Ref"] });
+                Assert.Equal((int)clothes["Id"], (int)cup["IdCategoryDefault"]);
                 Assert.NotEqual(0, (int)cup["PictureId"]);
 
                 var page = Site.Text(Site.Client().GetAsync($"/fr/p/{cup["Id"]}/tasse").Result);

@@ -311,13 +311,12 @@ where object_id = {idRef}", cProduct))
                                             if (taxonomy == "product_cat")
                                             {
 
-                                                // The category linked is the term's parent, not the
-                                                // term itself; a top-level term has parent 0 and
-                                                // GetCategory returns 0 for it.
-                                                var parentCat = dPro["parent"].DbNullToInt64();
+                                                // The category linked is the term itself; GetCategory
+                                                // creates it under its parent's.
+                                                var idCat = dPro["term_id"].DbNullToInt64();
 
                                                 var productController = new ProductController(this.Db);
-                                                productController.AddCategory(p, GetCategory(parentCat));
+                                                productController.AddCategory(p, GetCategory(idCat));
                                             }
                                             else if (taxonomy.StartsWith("pa_"))
                                             {
