@@ -122,6 +122,11 @@ namespace WebSite.Tests
                 Assert.Contains("T" + _tag, page);
                 Assert.Contains("$12.00", page);
                 Assert.Contains("En inventaire", page);
+
+                // Run again with one more image: the product has the shop's two pictures, none twice.
+                Site.MySqlSource(Database, Tables("wp_", true, rows + Post(13, "t", "attachment", "inherit", 3, guid: url("chandail.png"))));
+                Click(Site.SignedIn(Permission.OneTimeImportation), "cmdImportProduct");
+                Assert.Equal(2, Product(3)["Pictures"].Count());
             }
             finally
             {

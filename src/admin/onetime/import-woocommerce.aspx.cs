@@ -248,12 +248,14 @@ where {WordPressPrefix}posts.post_type = 'product' and post_Status = 'publish'",
                             var images = GetImages(idRef);
                             this.Log("  Images: " + string.Join(", ", images.Select(s => s.Path)));
                             // Images are uploaded again only when their count differs from the
-                            // product's pictures; with equal counts, existing picture ids are
-                            // paired by position, which assumes the same order as the attachment
-                            // query.
+                            // product's pictures, and then replace them; with equal counts, existing
+                            // picture ids are paired by position, which assumes the same order as
+                            // the attachment query.
                             if (images.Count != p.Pictures.Count)
                             {
                                 this.Log("  Téléchargé les images:" + images.Count);
+                                p.Pictures.Clear();
+                                p.PictureId = 0;
                                 foreach (var i in images)
                                 {
                                     if ( UploadImageToOblelor(i))
