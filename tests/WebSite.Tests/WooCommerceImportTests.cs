@@ -178,6 +178,7 @@ namespace WebSite.Tests
             Assert.Equal(new[] { "T" + _tag, "Tasse", "Tasse en grès", "Mug", "Stoneware mug" }, new[] { "Code", "TitleFr", "DescriptionFr", "TitleEn", "DescriptionEn" }.Select(k => (string)cup[k]));
             Assert.Null(Product(2));
             Assert.Null((string)Product(3)["TitleEn"]);
+            Assert.Equal("<p>Bol</p>", (string)Product(3)["DescriptionFr"]); // no excerpt: the content
 
             // Without WPML's table, the English post is a product of its own, in French.
             Site.MySqlSource(Database, Tables("wp_", false, posts.Replace("Tasse", "Tasse 2")));

@@ -552,11 +552,12 @@ where object_id = {idRef}", cProduct))
         }
 
         /// <summary>
-        /// The short excerpt is preferred over the full content whenever it is not null.
+        /// The short excerpt is preferred over the full content whenever it is not empty.
         /// </summary>
         private string GetProductDescription(IDataReader dr)
         {
-            return dr["post_excerpt"].DbNullToString() ?? dr["post_content"].DbNullToString();
+            var excerpt = dr["post_excerpt"].DbNullToString();
+            return string.IsNullOrWhiteSpace(excerpt) ? dr["post_content"].DbNullToString() : excerpt;
         }
 
         /// <summary>
