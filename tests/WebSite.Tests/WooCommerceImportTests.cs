@@ -110,16 +110,23 @@ namespace WebSite.Tests
                 Assert.NotEqual(0, (int)red["PictureId"]);
                 Assert.Equal((int)red["PictureId"], (int)blue["PictureId"]);
 
-                // The product goes in its term's parent, created under the import's root; a top-level term gives none.
-                var clothes = Category((int)red["IdCategoryDefault"]);
-                Assert.Equal(new[] { "Vêtements " + _tag, (t + 1).ToString(), "ImportWoocommerce" }, new[] { (string)clothes["TitleFr"], (string)clothes["Ref"], (string)Category((int)clothes["IdParent"])["Ref"] });
-                Assert.Equal(0, (int)cup["IdCategoryDefault"]);
+                // The product goes in its term's category, created under its parent's; a top-level one under the import's root.
+                var sweaters = Category((int)red["IdCategoryDefault"]);
+                var clothes = Category((int)sweaters["IdParent"]);
+                Assert.Equal(new[] { (t + 2).ToString(), "Vêtements " + _tag, (t + 1).ToString(), "ImportWoocommerce" },
+                    new[] { (string)sweaters["Ref"], (string)clothes["TitleFr"], (string)clothes["Ref"], (string)Category((int)clothes["IdParent"])["Ref"] });
+                Assert.Equal((int)clothes["Id"], (int)cup["IdCategoryDefault"]);
                 Assert.NotEqual(0, (int)cup["PictureId"]);
 
                 var page = Site.Text(Site.Client().GetAsync($"/fr/p/{cup["Id"]}/tasse").Result);
                 Assert.Contains("T" + _tag, page);
                 Assert.Contains("$12.00", page);
                 Assert.Contains("En inventaire", page);
+
+                // Run again with one more image: the product has the shop's two pictures, none twice.
+                Site.MySqlSource(Database, Tables("wp_", true, rows + Post(13, "t", "attachment", "inherit", 3, guid: url("chandail.png"))));
+                Click(Site.SignedIn(Permission.OneTimeImportation), "cmdImportProduct");
+                Assert.Equal(2, Product(3)["Pictures"].Count());
             }
             finally
             {
@@ -171,6 +178,7 @@ namespace WebSite.Tests
             Assert.Equal(new[] { "T" + _tag, "Tasse", "Tasse en grès", "Mug", "Stoneware mug" }, new[] { "Code", "TitleFr", "DescriptionFr", "TitleEn", "DescriptionEn" }.Select(k => (string)cup[k]));
             Assert.Null(Product(2));
             Assert.Null((string)Product(3)["TitleEn"]);
+            Assert.Equal("<p>Bol</p>", (string)Product(3)["DescriptionFr"]); // no excerpt: the content
 
             // Without WPML's table, the English post is a product of its own, in French.
             Site.MySqlSource(Database, Tables("wp_", false, posts.Replace("Tasse", "Tasse 2")));

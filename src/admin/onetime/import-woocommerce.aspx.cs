@@ -248,12 +248,14 @@ where {WordPressPrefix}posts.post_type = 'product' and post_Status = 'publish'",
                             var images = GetImages(idRef);
                             this.Log("  Images: " + string.Join(", ", images.Select(s => s.Path)));
                             // Images are uploaded again only when their count differs from the
-                            // product's pictures; with equal counts, existing picture ids are
-                            // paired by position, which assumes the same order as the attachment
-                            // query.
+                            // product's pictures, and then replace them; with equal counts, existing
+                            // picture ids are paired by position, which assumes the same order as
+                            // the attachment query.
                             if (images.Count != p.Pictures.Count)
                             {
                                 this.Log("  Téléchargé les images:" + images.Count);
+                                p.Pictures.Clear();
+                                p.PictureId = 0;
                                 foreach (var i in images)
                                 {
                                     if ( UploadImageToOblelor(i))
@@ -311,13 +313,12 @@ where object_id = {idRef}", cProduct))
                                             if (taxonomy == "product_cat")
                                             {
 
-                                                // The category linked is the term's parent, not the
-                                                // term itself; a top-level term has parent 0 and
-                                                // GetCategory returns 0 for it.
-                                                var parentCat = dPro["parent"].DbNullToInt64();
+                                                // The category linked is the term itself; GetCategory
+                                                // creates it under its parent's.
+                                                var idCat = dPro["term_id"].DbNullToInt64();
 
                                                 var productController = new ProductController(this.Db);
-                                                productController.AddCategory(p, GetCategory(parentCat));
+                                                productController.AddCategory(p, GetCategory(idCat));
                                             }
                                             else if (taxonomy.StartsWith("pa_"))
                                             {
@@ -551,11 +552,12 @@ where object_id = {idRef}", cProduct))
         }
 
         /// <summary>
-        /// The short excerpt is preferred over the full content whenever it is not null.
+        /// The short excerpt is preferred over the full content whenever it is not empty.
         /// </summary>
         private string GetProductDescription(IDataReader dr)
         {
-            return dr["post_excerpt"].DbNullToString() ?? dr["post_content"].DbNullToString();
+            var excerpt = dr["post_excerpt"].DbNullToString();
+            return string.IsNullOrWhiteSpace(excerpt) ? dr["post_content"].DbNullToString() : excerpt;
         }
 
         /// <summary>
