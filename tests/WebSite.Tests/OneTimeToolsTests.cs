@@ -233,7 +233,6 @@ namespace WebSite.Tests
             var existing = InsertProduct(new { Code = "OLD" + _tag, BarCode = barcode2, TitleFr = "Ancien", Price = 1m });
             var brand = "Marque" + _tag;
             var file = "Code barre\tCode\tNom\tInventaire\tCout\tPrix\n" +
-                       "Rapport\t\t\t\t\t\n" +
                        $"Fournisseur:\t{brand}\t\t\t\t\n" +
                        $"Département:\tRayon {_tag}\t\t\t\t\n" +
                        $"{barcode1}\tN{_tag}\t{brand} Savon doux\t3\t$2.50\t$4.99\n" +

@@ -38,8 +38,8 @@ namespace WebSite.Admin.onetime
 				this.file.SaveAs(tempFileName);
 				// Tab-separated with a header row; the constructor's true consumes the header.
 				CsvReader reader = new CsvReader(new StreamReader(tempFileName, this.Encoding), true, '\t');
-				// The first data record is read here and never processed by the loop below, so it
-				// is skipped.
+				// The first data record is read here; the loop below processes it before reading
+				// the next.
 				if (!reader.ReadNextRecord())
 				{
 					UserMessage.AddMessage(MsgCategory.ERROR, "Impossible de lire le fichier");
@@ -90,7 +90,7 @@ namespace WebSite.Admin.onetime
 				Transaction transaction = StartNewTransaction();
 				HashSet<int> productWithInventory = new HashSet<int>();
 
-				while (reader.ReadNextRecord())
+				do
 				{
 					var line = reader[0];
 					if (!string.IsNullOrWhiteSpace(line))
@@ -207,7 +207,7 @@ namespace WebSite.Admin.onetime
 							}
 						}
 					}
-				}
+				} while (reader.ReadNextRecord());
 				if (chkInventory.Checked)
 				{
 					// 2 on setzéro les produits pas dans la liste.
