@@ -305,16 +305,19 @@ namespace WebSite.Tests
         // 5. Title replace
 
         [Fact]
-        public void TextIsReplacedInProductTitles()
+        public void TextIsReplacedAsWrittenInTheTickedLanguageOnly()
         {
             var client = Site.SignedIn(Permission.OneTimeImportation);
-            var id = InsertProduct(new { Code = "T" + _tag, TitleFr = $"Pomme {_tag} rouge", TitleEn = $"Apple {_tag} red", Price = 1m });
+            var id = InsertProduct(new { Code = "T" + _tag, TitleFr = $"Pomme {_tag} (1.5 kg) rouge", TitleEn = $"Apple {_tag} (1.5 kg) red", Price = 1m });
             var other = InsertProduct(new { Code = "U" + _tag, TitleFr = "Poire", Price = 1m });
+            string Replace(string from, string by, string language) =>
+                Submit(client, "/admin/onetime/RemplacerTitreProduit.aspx", new Dictionary<string, string> { ["txtReplaceFrom"] = from, ["txtReplaceBy"] = by, [language] = "on" }, "cmdReplace");
 
-            var page = Submit(client, "/admin/onetime/RemplacerTitreProduit.aspx", new Dictionary<string, string> { ["txtReplaceFrom"] = _tag, ["txtReplaceBy"] = "bio" }, "cmdReplace");
-            Assert.Contains("Remplacement effectué sur 1 produits", page);
+            Assert.Contains("Remplacement effectué sur 1 produits", Replace($"{_tag} (1.5 kg)", "bio", "chkFr"));
             Assert.Equal("Pomme bio rouge", (string)Row("products", id)["TitleFr"]);
-            Assert.Equal("Apple bio red", (string)Row("products", id)["TitleEn"]);
+            Assert.Equal($"Apple {_tag} (1.5 kg) red", (string)Row("products", id)["TitleEn"]);
+            Assert.Contains("Remplacement effectué sur 1 produits", Replace($"{_tag} (1.5", "organic (1,5", "chkEn"));
+            Assert.Equal("Apple organic (1,5 kg) red", (string)Row("products", id)["TitleEn"]);
             Assert.Equal("Poire", (string)Row("products", other)["TitleFr"]);
         }
 

@@ -30,17 +30,17 @@ namespace WebSite.Admin.onetime
 				foreach (Product product in Product.FindAll(false))
 				{
 					bool flag = false;
-					if ((product.TitleFr != null) && product.TitleFr.Contains(this.txtReplaceFrom.Text))
+					if (this.chkFr.Checked && (product.TitleFr != null) && product.TitleFr.Contains(this.txtReplaceFrom.Text))
 					{
-						// Contains is case-sensitive, but the replace is a case-insensitive regex,
-						// so only titles holding the exact casing are touched and the search text
-						// is read as a pattern.
-						product.TitleFr = Regex.Replace(product.TitleFr, this.txtReplaceFrom.Text, this.txtReplaceBy.Text, RegexOptions.IgnoreCase);
+						// Contains is case-sensitive, but the replace is a case-insensitive regex
+						// of the escaped search text, so only titles holding the exact casing are
+						// touched.
+						product.TitleFr = Regex.Replace(product.TitleFr, Regex.Escape(this.txtReplaceFrom.Text), this.txtReplaceBy.Text, RegexOptions.IgnoreCase);
 						flag = true;
 					}
-					if ((product.TitleEn != null) && product.TitleEn.Contains(this.txtReplaceFrom.Text))
+					if (this.chkEn.Checked && (product.TitleEn != null) && product.TitleEn.Contains(this.txtReplaceFrom.Text))
 					{
-						product.TitleEn = Regex.Replace(product.TitleEn, this.txtReplaceFrom.Text, this.txtReplaceBy.Text, RegexOptions.IgnoreCase);
+						product.TitleEn = Regex.Replace(product.TitleEn, Regex.Escape(this.txtReplaceFrom.Text), this.txtReplaceBy.Text, RegexOptions.IgnoreCase);
 						flag = true;
 					}
 					// Only products with a changed title are saved and counted in the message.
