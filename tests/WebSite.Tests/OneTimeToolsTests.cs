@@ -261,8 +261,9 @@ namespace WebSite.Tests
 
         // 4. Best suppliers report
 
-        private string ImportBest(HttpClient client, string report) =>
-            Submit(client, "/admin/onetime/ImportSupplierBest.aspx", new Dictionary<string, string>(), "cmdImport", "FileUpload1", Encoding.UTF8.GetPreamble().Concat(Encoding.UTF8.GetBytes(report)).ToArray());
+        // Without a byte-order mark, in the machine's usual encoding.
+        private string ImportBest(HttpClient client, string report, bool bom = true) =>
+            Submit(client, "/admin/onetime/ImportSupplierBest.aspx", new Dictionary<string, string>(), "cmdImport", "FileUpload1", bom ? Encoding.UTF8.GetPreamble().Concat(Encoding.UTF8.GetBytes(report)).ToArray() : Encoding.Default.GetBytes(report));
 
         private static string Block(string code, string name, string region) =>
             $"{code}\t{name}\n\t12 rue Principale\n\t{region}\n\tligne ignorée\n\tTéléphone: 819-555-1111\n\tTélécopieur: 819-555-2222\n\tE-Mail: achats@example.com\n\tContact: Jean Tremblay\n";
@@ -271,13 +272,13 @@ namespace WebSite.Tests
         public void BestReportBlocksBecomeSuppliers()
         {
             var client = Site.SignedIn(Permission.OneTimeImportation);
-            var report = "Best\nListe des fournisseurs\n\nPage 1\nNo Fournisseur\tNom\n" + Block("B1" + _tag, "Acme " + _tag, "Sherbrooke QC\tNo Client: 4455");
-            var page = ImportBest(client, report);
+            var report = "Best\nListe des fournisseurs\n\nPage 1\nNo Fournisseur\tNom\n" + Block("B1" + _tag, "Épicerie " + _tag, "Sherbrooke QC\tNo Client: 4455");
+            var page = ImportBest(client, report, bom: false);
             Assert.Contains("Importé 1 fournisseurs", page);
 
             var supplier = Rows("category").Single(c => (string)c["Ref"] == "B1" + _tag);
             Assert.Equal(CategoryType.Supplier, TypeOf(supplier));
-            Assert.Equal("Acme " + _tag, (string)supplier["TitleFr"]);
+            Assert.Equal("Épicerie " + _tag, (string)supplier["TitleFr"]);
             Assert.Equal("12 rue Principale", (string)supplier["Address1"]);
             Assert.Equal("Sherbrooke QC", (string)supplier["Province"]);
             Assert.Equal("No Client: 4455", (string)supplier["Notes"]);

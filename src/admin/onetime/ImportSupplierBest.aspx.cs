@@ -26,10 +26,9 @@ namespace WebSite.Admin.onetime
                 suppliers[existingSupplier.Ref ?? existingSupplier.Title] = existingSupplier;
             }
 
-            // Encoding.ASCII is the fallback only: with detection on, a byte-order mark switches
-            // to UTF-8 or UTF-16, and without one accented bytes decode as '?', so the
-            // "Téléphone:" and "Télécopieur:" prefixes only match in a file that carries a BOM.
-            StreamReader sr = new StreamReader(FileUpload1.FileContent, System.Text.Encoding.ASCII, true);
+            // Encoding.Default is the fallback only: with detection on, a byte-order mark switches
+            // to UTF-8 or UTF-16; without one the file is read in the machine's usual encoding.
+            StreamReader sr = new StreamReader(FileUpload1.FileContent, System.Text.Encoding.Default, true);
 
             int count = 0;
             int lineNumber = 0;
