@@ -185,9 +185,10 @@ namespace WebSite.Tests
                 price = new { display = "$12.50", numeric = 12.50m, currency = "CAD" },
                 assets = new[] { new { type = "image", zoom_image_url = $"https://{shop}.mysimplestore.com/images/{_tag}.jpg" }, new { type = "video", zoom_image_url = (string)null } },
             };
+            var plain = new { id = id + 1, slug = "plat-" + _tag, name = "Plate " + _tag, product.price, assets = new object[0] }; // no description
             using (var standIn = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:8196") })
             {
-                Assert.True(standIn.PutAsync("/stand-in/shops/" + shop, new StringContent(JsonConvert.SerializeObject(new { products = new[] { product } }))).Result.IsSuccessStatusCode);
+                Assert.True(standIn.PutAsync("/stand-in/shops/" + shop, new StringContent(JsonConvert.SerializeObject(new { products = new object[] { product, plain } }))).Result.IsSuccessStatusCode);
                 Assert.True(standIn.PutAsync($"/stand-in/files/{shop}.mysimplestore.com/images/{_tag}.jpg", new ByteArrayContent(picture)).Result.IsSuccessStatusCode);
             }
             using (var listener = new HttpListener())
@@ -205,9 +206,10 @@ namespace WebSite.Tests
 
                 var page = Submit(client, "/admin/onetime/ImportProductGoDaddy.aspx", new Dictionary<string, string> { ["txtUrl"] = $"http://127.0.0.1:{port}/boutique" }, "cmdImport");
                 Assert.Equal(new[] { "/boutique" }, requested);
-                Assert.Contains("#1 / 1", page);
+                Assert.Contains("#2 / 2", page);
             }
             var created = Rows("products").Single(p => (int?)p["IdReference"] == id);
+            Assert.Null((string)Rows("products").Single(p => (int?)p["IdReference"] == id + 1)["DescriptionEn"]);
             Assert.Equal("Mug " + _tag, (string)created["TitleEn"]);
             Assert.Equal(12.50m, (decimal)created["Price"]);
             Assert.Equal("<p>Blue mug </p>", (string)created["DescriptionEn"]); // the mojibake "\u00C2\u00A0" dropped at both ends

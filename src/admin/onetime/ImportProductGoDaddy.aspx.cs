@@ -41,12 +41,12 @@ namespace WebSite.Admin.onetime
                     p3.Price = p.price.numeric;
                     p3.DescriptionEn = p2.description;
 
-                    if (p3.DescriptionEn.StartsWith("<p>Â\u00A0"))
+                    if (p3.DescriptionEn != null && p3.DescriptionEn.StartsWith("<p>Â\u00A0"))
                     {
                         p3.DescriptionEn = "<p>" + p3.DescriptionEn.Substring(5);
                     }
 
-                    if (p3.DescriptionEn.EndsWith(" Â\u00A0</p>"))
+                    if (p3.DescriptionEn != null && p3.DescriptionEn.EndsWith(" Â\u00A0</p>"))
                     {
                         p3.DescriptionEn = p3.DescriptionEn.Substring(0, p3.DescriptionEn.Length - 6) + "</p>";
                     }
