@@ -369,10 +369,14 @@ namespace WebSite.Tests
             var sac = "Café " + _tag;
             var sacReference = InsertProduct(new { TitleFr = sac + " vrac", Volume = 1m, GroupByKey = sac });
             var sacOnly = InsertProduct(new { Code = "SAC", TitleFr = sac + " sac", Volume = 1m, GroupByKey = sac, ReInventoryIdProduct = sacReference });
+            var references = "Orge " + _tag; // every product a bulk reference: none to change
+            var orge = InsertProduct(new { Code = "O" + _tag, BarCode = "55" + _tag, TitleFr = references + " vrac", Volume = 1m, GroupByKey = references });
+            InsertProduct(new { TitleFr = references + " fin", Volume = 2m, GroupByKey = references });
 
             var changed = RemoveBarcodes(client);
             Assert.Equal("33" + _tag, (string)Row("products", noVolume)["BarCode"]);
             Assert.Equal("44" + _tag, (string)Row("products", single)["BarCode"]);
+            Assert.Equal("55" + _tag, (string)Row("products", orge)["BarCode"]);
             Assert.Contains(sac + " sac", changed);
             Assert.Null((string)Row("products", sacOnly)["Code"]);
         }

@@ -49,6 +49,8 @@ namespace WebSite.Admin.onetime
 
                 // Null if every product in the group is a bulk reference.
                 var product = g.FirstOrDefault(p => !p.IsBulkReference);
+                if (product == null)
+                    continue;
                 bool isModified = false;
                 if (!string.IsNullOrWhiteSpace(product.Barcodes)){
                     product.Barcodes = null;
