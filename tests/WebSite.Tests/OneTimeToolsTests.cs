@@ -232,14 +232,15 @@ namespace WebSite.Tests
             var client = Site.SignedIn(Permission.OneTimeImportation);
             var barcode1 = "77" + new Random().Next(10000000, 99999999);
             var barcode2 = "78" + new Random().Next(10000000, 99999999);
-            var existing = InsertProduct(new { Code = "OLD" + _tag, BarCode = barcode2, TitleFr = "Ancien", Price = 1m });
+            var existing = InsertProduct(new { Code = "OLD" + _tag, BarCode = barcode2, TitleFr = "Ancien", Price = 1m, Inventories = new Dictionary<int, object> { [1] = new { QtyOrdered = 4m } } });
             var brand = "Marque" + _tag;
             var file = "Code barre\tCode\tNom\tInventaire\tCout\tPrix\n" +
                        $"Fournisseur:\t{brand}\t\t\t\t\n" +
                        $"Département:\tRayon {_tag}\t\t\t\t\n" +
                        $"{barcode1}\tN{_tag}\t{brand} Savon doux\t3\t$2.50\t$4.99\n" +
                        $"{barcode2}\tE{_tag}\tShampoing\t0\t$1.10\t$3.00\n";
-            var page = Submit(client, "/admin/onetime/ImportProductWithSupplier.aspx", new Dictionary<string, string> { ["chkUtf8"] = "on" }, "cmdImport", "file", Encoding.UTF8.GetBytes(file));
+            string Import(Dictionary<string, string> options) => Submit(client, "/admin/onetime/ImportProductWithSupplier.aspx", options, "cmdImport", "file", Encoding.UTF8.GetBytes(file));
+            var page = Import(new Dictionary<string, string> { ["chkUtf8"] = "on" });
             Assert.Contains($"{barcode1} {brand} Savon doux", page);
 
             var categories = Rows("category");
@@ -259,6 +260,17 @@ namespace WebSite.Tests
             Assert.Equal("Shampoing", (string)updated["TitleFr"]);
             Assert.Equal("E" + _tag, (string)updated["Code"]);
             Assert.Equal(3m, (decimal)updated["Price"]);
+
+            // The same list in inventory mode (no other field changes): stocks become the list's, nothing stays on order. The job deletes
+            // every order and numbers them from 1 again: the counters are put back past the ids other rows name.
+            var counters = new[] { "[Order]", "OrderLine" }.ToDictionary(t => t, t => Site.Scalar($"insert into {t} (data) values (null); select SCOPE_IDENTITY()"));
+            Import(new Dictionary<string, string> { ["chkUtf8"] = "on", ["chkInventory"] = "on" });
+            foreach (var counter in counters)
+            {
+                Site.Scalar($"DBCC CHECKIDENT ('{counter.Key}', RESEED, {counter.Value})");
+            }
+            Assert.Equal(new[] { 3m }, Row("products", (int)created["Id"]).SelectTokens("Inventories.*.Qty").Select(t => (decimal)t));
+            Assert.DoesNotContain(Row("products", existing).SelectTokens("Inventories.*.QtyOrdered"), t => (decimal)t != 0);
         }
 
         // 4. Best suppliers report

@@ -183,6 +183,7 @@ namespace WebSite.Admin.onetime
 								// Clearing inventories forces the saved product to start from no
 								// stock before the transaction re-adds it.
 								prod.Inventories = null;
+								save = true;
 							}
 							if (save)
 							{
