@@ -185,9 +185,10 @@ namespace WebSite.Tests
                 price = new { display = "$12.50", numeric = 12.50m, currency = "CAD" },
                 assets = new[] { new { type = "image", zoom_image_url = $"https://{shop}.mysimplestore.com/images/{_tag}.jpg" }, new { type = "video", zoom_image_url = (string)null } },
             };
+            var plain = new { id = id + 1, slug = "plat-" + _tag, name = "Plate " + _tag, product.price, assets = new object[0] }; // no description
             using (var standIn = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:8196") })
             {
-                Assert.True(standIn.PutAsync("/stand-in/shops/" + shop, new StringContent(JsonConvert.SerializeObject(new { products = new[] { product } }))).Result.IsSuccessStatusCode);
+                Assert.True(standIn.PutAsync("/stand-in/shops/" + shop, new StringContent(JsonConvert.SerializeObject(new { products = new object[] { product, plain } }))).Result.IsSuccessStatusCode);
                 Assert.True(standIn.PutAsync($"/stand-in/files/{shop}.mysimplestore.com/images/{_tag}.jpg", new ByteArrayContent(picture)).Result.IsSuccessStatusCode);
             }
             using (var listener = new HttpListener())
@@ -205,9 +206,10 @@ namespace WebSite.Tests
 
                 var page = Submit(client, "/admin/onetime/ImportProductGoDaddy.aspx", new Dictionary<string, string> { ["txtUrl"] = $"http://127.0.0.1:{port}/boutique" }, "cmdImport");
                 Assert.Equal(new[] { "/boutique" }, requested);
-                Assert.Contains("#1 / 1", page);
+                Assert.Contains("#2 / 2", page);
             }
             var created = Rows("products").Single(p => (int?)p["IdReference"] == id);
+            Assert.Null((string)Rows("products").Single(p => (int?)p["IdReference"] == id + 1)["DescriptionEn"]);
             Assert.Equal("Mug " + _tag, (string)created["TitleEn"]);
             Assert.Equal(12.50m, (decimal)created["Price"]);
             Assert.Equal("<p>Blue mug </p>", (string)created["DescriptionEn"]); // the mojibake "\u00C2\u00A0" dropped at both ends
@@ -230,15 +232,15 @@ namespace WebSite.Tests
             var client = Site.SignedIn(Permission.OneTimeImportation);
             var barcode1 = "77" + new Random().Next(10000000, 99999999);
             var barcode2 = "78" + new Random().Next(10000000, 99999999);
-            var existing = InsertProduct(new { Code = "OLD" + _tag, BarCode = barcode2, TitleFr = "Ancien", Price = 1m });
+            var existing = InsertProduct(new { Code = "OLD" + _tag, BarCode = barcode2, TitleFr = "Ancien", Price = 1m, Inventories = new Dictionary<int, object> { [1] = new { QtyOrdered = 4m } } });
             var brand = "Marque" + _tag;
             var file = "Code barre\tCode\tNom\tInventaire\tCout\tPrix\n" +
-                       "Rapport\t\t\t\t\t\n" +
                        $"Fournisseur:\t{brand}\t\t\t\t\n" +
                        $"Département:\tRayon {_tag}\t\t\t\t\n" +
                        $"{barcode1}\tN{_tag}\t{brand} Savon doux\t3\t$2.50\t$4.99\n" +
                        $"{barcode2}\tE{_tag}\tShampoing\t0\t$1.10\t$3.00\n";
-            var page = Submit(client, "/admin/onetime/ImportProductWithSupplier.aspx", new Dictionary<string, string> { ["chkUtf8"] = "on" }, "cmdImport", "file", Encoding.UTF8.GetBytes(file));
+            string Import(Dictionary<string, string> options) => Submit(client, "/admin/onetime/ImportProductWithSupplier.aspx", options, "cmdImport", "file", Encoding.UTF8.GetBytes(file));
+            var page = Import(new Dictionary<string, string> { ["chkUtf8"] = "on" });
             Assert.Contains($"{barcode1} {brand} Savon doux", page);
 
             var categories = Rows("category");
@@ -258,12 +260,24 @@ namespace WebSite.Tests
             Assert.Equal("Shampoing", (string)updated["TitleFr"]);
             Assert.Equal("E" + _tag, (string)updated["Code"]);
             Assert.Equal(3m, (decimal)updated["Price"]);
+
+            // The same list in inventory mode (no other field changes): stocks become the list's, nothing stays on order. The job deletes
+            // every order and numbers them from 1 again: the counters are put back past the ids other rows name.
+            var counters = new[] { "[Order]", "OrderLine" }.ToDictionary(t => t, t => Site.Scalar($"insert into {t} (data) values (null); select SCOPE_IDENTITY()"));
+            Import(new Dictionary<string, string> { ["chkUtf8"] = "on", ["chkInventory"] = "on" });
+            foreach (var counter in counters)
+            {
+                Site.Scalar($"DBCC CHECKIDENT ('{counter.Key}', RESEED, {counter.Value})");
+            }
+            Assert.Equal(new[] { 3m }, Row("products", (int)created["Id"]).SelectTokens("Inventories.*.Qty").Select(t => (decimal)t));
+            Assert.DoesNotContain(Row("products", existing).SelectTokens("Inventories.*.QtyOrdered"), t => (decimal)t != 0);
         }
 
         // 4. Best suppliers report
 
-        private string ImportBest(HttpClient client, string report) =>
-            Submit(client, "/admin/onetime/ImportSupplierBest.aspx", new Dictionary<string, string>(), "cmdImport", "FileUpload1", Encoding.UTF8.GetPreamble().Concat(Encoding.UTF8.GetBytes(report)).ToArray());
+        // Without a byte-order mark, in the machine's usual encoding.
+        private string ImportBest(HttpClient client, string report, bool bom = true) =>
+            Submit(client, "/admin/onetime/ImportSupplierBest.aspx", new Dictionary<string, string>(), "cmdImport", "FileUpload1", bom ? Encoding.UTF8.GetPreamble().Concat(Encoding.UTF8.GetBytes(report)).ToArray() : Encoding.Default.GetBytes(report));
 
         private static string Block(string code, string name, string region) =>
             $"{code}\t{name}\n\t12 rue Principale\n\t{region}\n\tligne ignorée\n\tTéléphone: 819-555-1111\n\tTélécopieur: 819-555-2222\n\tE-Mail: achats@example.com\n\tContact: Jean Tremblay\n";
@@ -272,13 +286,13 @@ namespace WebSite.Tests
         public void BestReportBlocksBecomeSuppliers()
         {
             var client = Site.SignedIn(Permission.OneTimeImportation);
-            var report = "Best\nListe des fournisseurs\n\nPage 1\nNo Fournisseur\tNom\n" + Block("B1" + _tag, "Acme " + _tag, "Sherbrooke QC\tNo Client: 4455");
-            var page = ImportBest(client, report);
+            var report = "Best\nListe des fournisseurs\n\nPage 1\nNo Fournisseur\tNom\n" + Block("B1" + _tag, "Épicerie " + _tag, "Sherbrooke QC\tNo Client: 4455");
+            var page = ImportBest(client, report, bom: false);
             Assert.Contains("Importé 1 fournisseurs", page);
 
             var supplier = Rows("category").Single(c => (string)c["Ref"] == "B1" + _tag);
             Assert.Equal(CategoryType.Supplier, TypeOf(supplier));
-            Assert.Equal("Acme " + _tag, (string)supplier["TitleFr"]);
+            Assert.Equal("Épicerie " + _tag, (string)supplier["TitleFr"]);
             Assert.Equal("12 rue Principale", (string)supplier["Address1"]);
             Assert.Equal("Sherbrooke QC", (string)supplier["Province"]);
             Assert.Equal("No Client: 4455", (string)supplier["Notes"]);
@@ -306,16 +320,19 @@ namespace WebSite.Tests
         // 5. Title replace
 
         [Fact]
-        public void TextIsReplacedInProductTitles()
+        public void TextIsReplacedAsWrittenInTheTickedLanguageOnly()
         {
             var client = Site.SignedIn(Permission.OneTimeImportation);
-            var id = InsertProduct(new { Code = "T" + _tag, TitleFr = $"Pomme {_tag} rouge", TitleEn = $"Apple {_tag} red", Price = 1m });
+            var id = InsertProduct(new { Code = "T" + _tag, TitleFr = $"Pomme {_tag} (1.5 kg) rouge", TitleEn = $"Apple {_tag} (1.5 kg) red", Price = 1m });
             var other = InsertProduct(new { Code = "U" + _tag, TitleFr = "Poire", Price = 1m });
+            string Replace(string from, string by, string language) =>
+                Submit(client, "/admin/onetime/RemplacerTitreProduit.aspx", new Dictionary<string, string> { ["txtReplaceFrom"] = from, ["txtReplaceBy"] = by, [language] = "on" }, "cmdReplace");
 
-            var page = Submit(client, "/admin/onetime/RemplacerTitreProduit.aspx", new Dictionary<string, string> { ["txtReplaceFrom"] = _tag, ["txtReplaceBy"] = "bio" }, "cmdReplace");
-            Assert.Contains("Remplacement effectué sur 1 produits", page);
+            Assert.Contains("Remplacement effectué sur 1 produits", Replace($"{_tag} (1.5 kg)", "bio", "chkFr"));
             Assert.Equal("Pomme bio rouge", (string)Row("products", id)["TitleFr"]);
-            Assert.Equal("Apple bio red", (string)Row("products", id)["TitleEn"]);
+            Assert.Equal($"Apple {_tag} (1.5 kg) red", (string)Row("products", id)["TitleEn"]);
+            Assert.Contains("Remplacement effectué sur 1 produits", Replace($"{_tag} (1.5", "organic (1,5", "chkEn"));
+            Assert.Equal("Apple organic (1,5 kg) red", (string)Row("products", id)["TitleEn"]);
             Assert.Equal("Poire", (string)Row("products", other)["TitleFr"]);
         }
 
@@ -364,10 +381,14 @@ namespace WebSite.Tests
             var sac = "Café " + _tag;
             var sacReference = InsertProduct(new { TitleFr = sac + " vrac", Volume = 1m, GroupByKey = sac });
             var sacOnly = InsertProduct(new { Code = "SAC", TitleFr = sac + " sac", Volume = 1m, GroupByKey = sac, ReInventoryIdProduct = sacReference });
+            var references = "Orge " + _tag; // every product a bulk reference: none to change
+            var orge = InsertProduct(new { Code = "O" + _tag, BarCode = "55" + _tag, TitleFr = references + " vrac", Volume = 1m, GroupByKey = references });
+            InsertProduct(new { TitleFr = references + " fin", Volume = 2m, GroupByKey = references });
 
             var changed = RemoveBarcodes(client);
             Assert.Equal("33" + _tag, (string)Row("products", noVolume)["BarCode"]);
             Assert.Equal("44" + _tag, (string)Row("products", single)["BarCode"]);
+            Assert.Equal("55" + _tag, (string)Row("products", orge)["BarCode"]);
             Assert.Contains(sac + " sac", changed);
             Assert.Null((string)Row("products", sacOnly)["Code"]);
         }
