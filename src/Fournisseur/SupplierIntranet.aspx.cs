@@ -185,7 +185,7 @@ namespace WebSite.Fournisseur
                 accessToken = Request.QueryString["OnlineAccessToken"];
                 Session["SupplierLoginSession"] = _session;
 
-                var token = accessToken == _session.Supplier.OnlineAccessToken;
+                var token = accessToken != null && accessToken == _session.Supplier.OnlineAccessToken;
                 Context.Response.Headers.Add("X-Oblelor-Access-Token-Valid", token.ToString());
                 if ( token )
                 {
@@ -260,7 +260,7 @@ namespace WebSite.Fournisseur
                 return;
             }
 
-            if (Request.QueryString["OnlineAccessToken"] == _session.Supplier.OnlineAccessToken)
+            if (Request.QueryString["OnlineAccessToken"] != null && Request.QueryString["OnlineAccessToken"] == _session.Supplier.OnlineAccessToken)
             {
                 // On met à jour le mot de passe 
 

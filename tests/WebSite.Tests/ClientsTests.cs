@@ -356,7 +356,7 @@ namespace WebSite.Tests
                 Enable = true, TitleFr = "Votre accès fournisseur", HtmlFr = "<p>Bonjour {0},</p><p><a href=\"http://127.0.0.1:8080/Fournisseur/{1}\">Votre accès</a></p>",
             }))));
             var email = $"acces-{_tag}@example.com";
-            var idSupplier = NewSupplier(email, null, "ancien" + _tag);
+            var idSupplier = NewSupplier(email, null, null);
             var client = Site.Client(new CookieContainer());
             var sent = WebForm.Post(client, "/Fournisseur/?email=" + email, new Dictionary<string, string>(), "cmdSendPassword");
             Assert.Contains("Un courriel a été envoyé à " + email, Site.Text(sent));
@@ -390,6 +390,15 @@ namespace WebSite.Tests
             Assert.Equal("True", once.Headers.GetValues("X-Oblelor-Access-Token-Valid").Single());
             Assert.Contains("cmdLogOut", Site.Text(once));
             Assert.False(once.Headers.TryGetValues("Set-Cookie", out var setCookies) && setCookies.Any(c => c.StartsWith("supplierpwd")));
+
+            // A supplier without a token: no token is not theirs, neither to open once nor to set a password.
+            var idNone = NewSupplier($"sans-jeton-{_tag}@example.com", "secret", null);
+            var none = Site.Get($"/Fournisseur/?email=sans-jeton-{_tag}@example.com&onetime=true");
+            Assert.Equal("False", none.Headers.GetValues("X-Oblelor-Access-Token-Valid").Single());
+            Assert.DoesNotContain("cmdLogOut", Site.Text(none));
+            var guessed = WebForm.Post(Site.Client(new CookieContainer()), $"/Fournisseur/?email=sans-jeton-{_tag}@example.com", new Dictionary<string, string> { ["txtPassword"] = "autre" }, "cmdConnect");
+            Assert.Contains("Mot de passe non correspondant", Site.Text(guessed));
+            Assert.Contains(Oblelor.Security.UtilCrypto.ComputeMd5WithSalt("secret"), Data("category", idNone));
         }
 
         // ---- Job 4: the e-mail pages ----
