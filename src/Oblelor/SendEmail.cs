@@ -66,12 +66,20 @@ namespace Oblelor
             }
         }
 
+        /// <summary>The key that the site's own fetch of an e-mail page carries, new at each start of the site.</summary>
+        private static readonly string PageKey = Guid.NewGuid().ToString("N");
+        private const string PageKeyHeader = "X-Oblelor-Email-Key";
+
+        /// <summary>The request is the site's own fetch of an e-mail page (GetPage): only it has the pages show the customer or supplier that an id names.</summary>
+        public static bool FetchedBySite(System.Web.HttpRequest request) => request.Headers[PageKeyHeader] == PageKey;
+
         /// <summary>What the e-mail page (its address under /fr/emails/, or absolute) renders.</summary>
         public static string GetPage(string url)
         {
             var absolute = url.StartsWith("http", StringComparison.OrdinalIgnoreCase) ? url : Settings.Current.WebSite.TrimEnd('/') + "/fr/emails/" + url.TrimStart('/');
             using (var client = new WebClient { Encoding = Encoding.UTF8 })
             {
+                client.Headers.Add(PageKeyHeader, PageKey);
                 return client.DownloadString(absolute);
             }
         }

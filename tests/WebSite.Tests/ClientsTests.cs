@@ -197,6 +197,8 @@ namespace WebSite.Tests
             var mail = Mail(email);
             Assert.StartsWith("Votre commande a été expédiée", mail);
             Assert.Contains("TRK" + _tag, mail);
+            Assert.Contains($"Client {_tag},", mail);
+            Assert.Contains($"envoyé à {email}.", mail);
             Assert.Contains("POSViewOrder.aspx?trans=1&amp;id=" + idSale, mail);
 
             // A customer whose address can't receive it: the tracking is kept, the error text comes back.
@@ -368,6 +370,7 @@ namespace WebSite.Tests
             Assert.Contains($"Bonjour Fournisseur {_tag},", mail);
             var link = Regex.Match(mail, "href=\"http://127.0.0.1:8080(/Fournisseur/[^\"]+)\"").Groups[1].Value;
             Assert.Equal($"/Fournisseur/?email={email}&OnlineAccessToken={token}", System.Web.HttpUtility.HtmlDecode(link));
+            Assert.DoesNotContain(token, Site.Text(Site.Get($"/fr/emails/GenericPage.aspx?idCommunication=17&idCustomer={idSupplier}")));
 
             var first = Site.Client(new CookieContainer());
             var set = WebForm.Post(first, System.Web.HttpUtility.HtmlDecode(link), new Dictionary<string, string> { ["txtPassword"] = "nouveau" + _tag }, "cmdConnect");
@@ -426,8 +429,8 @@ namespace WebSite.Tests
 
             var newComputer = Site.Text(Site.Get($"/fr/emails/PageNewComputer.aspx?idCustomer={idCustomer}"));
             Assert.Contains("nouvel ordinateur", newComputer);
-            Assert.Contains($"Bonjour Léa Client {_tag},", newComputer);
-            Assert.Contains($"envoyé à {email}.", newComputer);
+            Assert.DoesNotContain($"Client {_tag}", newComputer);
+            Assert.DoesNotContain(email, newComputer);
         }
     }
 }

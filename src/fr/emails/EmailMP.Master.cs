@@ -94,7 +94,7 @@ namespace WebSite.Fr.emails
             }
             else
             {
-                var idCustomer = Util.StrToInt(Request.QueryString["idCustomer"], 0);
+                var idCustomer = SendEmail.FetchedBySite(Request) ? Util.StrToInt(Request.QueryString["idCustomer"], 0) : 0;
                 if (idCustomer != 0)
                 {
                     Customer = Db.Customers.Get(idCustomer);

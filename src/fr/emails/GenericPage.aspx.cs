@@ -70,7 +70,7 @@ namespace WebSite.Fr.emails
         protected void Page_Load(object sender, EventArgs e)
         {
             var idCommunication = (CommunicationType)Util.StrToInt( Request.QueryString["idCommunication"], 0);
-            var idCustomer = Util.StrToInt(Request.QueryString["idCustomer"],0);
+            var idCustomer = SendEmail.FetchedBySite(Request) ? Util.StrToInt(Request.QueryString["idCustomer"],0) : 0;
 
             if (idCommunication == CommunicationType.SupplierInventoryAndSalesEmail)
             {
