@@ -417,15 +417,15 @@ namespace WebSite.Tests
             var idCustomer = NewCustomer(email);
             var idOrder = Site.Insert("InternetOrder", $"{{\"IdCustomer\":{idCustomer},\"Status\":1}}");
 
-            var page = Site.Text(Site.Get($"/fr/emails/GenericPage.aspx?idCommunication=14&idCustomer={idCustomer}&idInternetOrder={idOrder}&montant=12%2C50"));
-            Assert.Matches($@"<title>\s*Pour Léa Client {_tag}\s*</title>", page);
-            Assert.Contains($"<p>Courriel {email}, commande {idOrder}, nom Léa Client {_tag}, montant 12,50</p>", page);
+            // Asked by other than the site's own mailing, the pages name no customer by id; a value shows as given.
+            var page = Site.Get($"/fr/emails/GenericPage.aspx?idCommunication=14&idCustomer={idCustomer}&idInternetOrder={idOrder}&montant=R%26D%20%2B%205%25").Content.ReadAsStringAsync().Result;
+            Assert.Matches(@"<title>\s*Pour Prénom Nom\s*</title>", page);
+            Assert.Contains($"<p>Courriel email@example.com, commande {idOrder}, nom Prénom Nom, montant R&amp;D + 5%</p>", page);
             Assert.DoesNotContain("note interne", page);
 
             var idUnique = Guid.NewGuid();
             Site.Scalar("insert into CampaignRecipients (IdUnique, IdUser, Email) values (@u, @c, @e)", new SqlParameter("@u", idUnique), new SqlParameter("@c", idCustomer), new SqlParameter("@e", email));
             Assert.Contains($"<p>Courriel {email}, commande , nom Léa Client {_tag}, montant </p>", Site.Text(Site.Get($"/fr/emails/GenericPage.aspx?idCommunication=14&id={idUnique}")));
-            Assert.Contains("<p>Courriel email@example.com, commande , nom Prénom Nom, montant </p>", Site.Text(Site.Get("/fr/emails/GenericPage.aspx?idCommunication=14")));
 
             var newComputer = Site.Text(Site.Get($"/fr/emails/PageNewComputer.aspx?idCustomer={idCustomer}"));
             Assert.Contains("nouvel ordinateur", newComputer);

@@ -198,7 +198,7 @@ namespace WebSite.Fr.emails
 
         public string ToString(string format, IFormatProvider formatProvider)
         {
-            return HttpUtility.UrlDecode(_tags.Get( format) ?? string.Empty);
+            return HttpUtility.HtmlEncode(_tags.Get( format) ?? string.Empty);
         }
     }
 }
