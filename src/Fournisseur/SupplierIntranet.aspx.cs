@@ -333,7 +333,7 @@ namespace WebSite.Fournisseur
             Func<ProductInventory, bool> istoreFilter = (r) => { return idStoreFilter == 0 || r.IdStore == idStoreFilter; };
 
             // Retours
-            var transactions = Transaction.FindByDate(fra, til, TransactionType.CustomerRefund);
+            var transactions = Transaction.FindByDate(fra, til, TransactionType.CustomerRefund, idStoreFilter == 0 ? null : new[] { idStoreFilter });
             var returnQtyPerProduct = new Dictionary<int, decimal>();
             foreach (var transaction in transactions) 
             {

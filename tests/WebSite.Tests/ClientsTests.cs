@@ -318,6 +318,10 @@ namespace WebSite.Tests
             var mine = NewProduct("Du fournisseur", 20, new { IdCategorySuppliers = new[] { idSupplier }, CostMaterial = 8, Inventories = new Dictionary<int, object> { [idStore] = new { Qty = 7 } } });
             var notMine = NewProduct("D'un autre", 30);
             Sale(idStore, 9001, 0, Day.AddHours(10), (mine, 2, 20), (notMine, 1, 30));
+            foreach (var (store, qty) in new[] { (idStore, 1), (NewStore(), 3) })
+            {
+                Site.Scalar("update [Order] set type = 13 where id = @id", new SqlParameter("@id", Sale(store, 9001, 0, Day.AddHours(11), (mine, qty, 20))));
+            }
 
             var cookies = new CookieContainer();
             var client = Site.Client(cookies);
@@ -330,6 +334,7 @@ namespace WebSite.Tests
             Assert.Equal("Du fournisseur " + _tag, cells[3]);
             Assert.Equal("7", cells[4]);
             Assert.Equal("2", cells[8]);
+            Assert.Equal("1", cells[9]);
             Assert.DoesNotContain($"data-id='{notMine}'", signedIn);
             Assert.Contains("<span id=\"nbSales\">2</span>", signedIn);
             Assert.Contains("<span id=\"invNbItems\">7</span>", signedIn);
