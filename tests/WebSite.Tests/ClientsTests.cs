@@ -436,6 +436,11 @@ namespace WebSite.Tests
             Assert.Contains("nouvel ordinateur", newComputer);
             Assert.DoesNotContain($"Client {_tag}", newComputer);
             Assert.DoesNotContain(email, newComputer);
+
+            // A recipient who is no customer (a subscriber) gets it at their address.
+            var subscriber = Guid.NewGuid();
+            Site.Scalar("insert into CampaignRecipients (IdUnique, IdUser, Email) values (@u, 0, @e)", new SqlParameter("@u", subscriber), new SqlParameter("@e", "abonne-" + email));
+            Assert.Contains($"envoyé à abonne-{email}.", Site.Text(Site.Get($"/fr/emails/PageNewComputer.aspx?id={subscriber}")));
         }
     }
 }

@@ -90,14 +90,14 @@ namespace WebSite.Fr.emails
 
                 Email = recipient.Email;
                 IdUnique = recipient.IdUnique.ToString("N");
-                Customer = Db.Customers.Get(recipient.IdUser);
+                Customer = Db.Customers.Get(recipient.IdUser) ?? Customer;
             }
             else
             {
                 var idCustomer = SendEmail.FetchedBySite(Request) ? Util.StrToInt(Request.QueryString["idCustomer"], 0) : 0;
                 if (idCustomer != 0)
                 {
-                    Customer = Db.Customers.Get(idCustomer);
+                    Customer = Db.Customers.Get(idCustomer) ?? Customer;
                     Email = Customer.Email;
                     IdUnique = Guid.Empty.ToString("N");
                 }
