@@ -197,6 +197,8 @@ namespace WebSite.Tests
             var mail = Mail(email);
             Assert.StartsWith("Votre commande a été expédiée", mail);
             Assert.Contains("TRK" + _tag, mail);
+            Assert.Contains($"Client {_tag},", mail);
+            Assert.Contains($"envoyé à {email}.", mail);
             Assert.Contains("POSViewOrder.aspx?trans=1&amp;id=" + idSale, mail);
 
             // A customer whose address can't receive it: the tracking is kept, the error text comes back.
@@ -316,6 +318,10 @@ namespace WebSite.Tests
             var mine = NewProduct("Du fournisseur", 20, new { IdCategorySuppliers = new[] { idSupplier }, CostMaterial = 8, Inventories = new Dictionary<int, object> { [idStore] = new { Qty = 7 } } });
             var notMine = NewProduct("D'un autre", 30);
             Sale(idStore, 9001, 0, Day.AddHours(10), (mine, 2, 20), (notMine, 1, 30));
+            foreach (var (store, qty) in new[] { (idStore, 1), (NewStore(), 3) })
+            {
+                Site.Scalar("update [Order] set type = 13 where id = @id", new SqlParameter("@id", Sale(store, 9001, 0, Day.AddHours(11), (mine, qty, 20))));
+            }
 
             var cookies = new CookieContainer();
             var client = Site.Client(cookies);
@@ -328,6 +334,7 @@ namespace WebSite.Tests
             Assert.Equal("Du fournisseur " + _tag, cells[3]);
             Assert.Equal("7", cells[4]);
             Assert.Equal("2", cells[8]);
+            Assert.Equal("1", cells[9]);
             Assert.DoesNotContain($"data-id='{notMine}'", signedIn);
             Assert.Contains("<span id=\"nbSales\">2</span>", signedIn);
             Assert.Contains("<span id=\"invNbItems\">7</span>", signedIn);
@@ -356,7 +363,7 @@ namespace WebSite.Tests
                 Enable = true, TitleFr = "Votre accès fournisseur", HtmlFr = "<p>Bonjour {0},</p><p><a href=\"http://127.0.0.1:8080/Fournisseur/{1}\">Votre accès</a></p>",
             }))));
             var email = $"acces-{_tag}@example.com";
-            var idSupplier = NewSupplier(email, null, "ancien" + _tag);
+            var idSupplier = NewSupplier(email, null, null);
             var client = Site.Client(new CookieContainer());
             var sent = WebForm.Post(client, "/Fournisseur/?email=" + email, new Dictionary<string, string>(), "cmdSendPassword");
             Assert.Contains("Un courriel a été envoyé à " + email, Site.Text(sent));
@@ -368,6 +375,7 @@ namespace WebSite.Tests
             Assert.Contains($"Bonjour Fournisseur {_tag},", mail);
             var link = Regex.Match(mail, "href=\"http://127.0.0.1:8080(/Fournisseur/[^\"]+)\"").Groups[1].Value;
             Assert.Equal($"/Fournisseur/?email={email}&OnlineAccessToken={token}", System.Web.HttpUtility.HtmlDecode(link));
+            Assert.DoesNotContain(token, Site.Text(Site.Get($"/fr/emails/GenericPage.aspx?idCommunication=17&idCustomer={idSupplier}")));
 
             var first = Site.Client(new CookieContainer());
             var set = WebForm.Post(first, System.Web.HttpUtility.HtmlDecode(link), new Dictionary<string, string> { ["txtPassword"] = "nouveau" + _tag }, "cmdConnect");
@@ -390,6 +398,15 @@ namespace WebSite.Tests
             Assert.Equal("True", once.Headers.GetValues("X-Oblelor-Access-Token-Valid").Single());
             Assert.Contains("cmdLogOut", Site.Text(once));
             Assert.False(once.Headers.TryGetValues("Set-Cookie", out var setCookies) && setCookies.Any(c => c.StartsWith("supplierpwd")));
+
+            // A supplier without a token: no token is not theirs, neither to open once nor to set a password.
+            var idNone = NewSupplier($"sans-jeton-{_tag}@example.com", "secret", null);
+            var none = Site.Get($"/Fournisseur/?email=sans-jeton-{_tag}@example.com&onetime=true");
+            Assert.Equal("False", none.Headers.GetValues("X-Oblelor-Access-Token-Valid").Single());
+            Assert.DoesNotContain("cmdLogOut", Site.Text(none));
+            var guessed = WebForm.Post(Site.Client(new CookieContainer()), $"/Fournisseur/?email=sans-jeton-{_tag}@example.com", new Dictionary<string, string> { ["txtPassword"] = "autre" }, "cmdConnect");
+            Assert.Contains("Mot de passe non correspondant", Site.Text(guessed));
+            Assert.Contains(Oblelor.Security.UtilCrypto.ComputeMd5WithSalt("secret"), Data("category", idNone));
         }
 
         // ---- Job 4: the e-mail pages ----
@@ -405,20 +422,25 @@ namespace WebSite.Tests
             var idCustomer = NewCustomer(email);
             var idOrder = Site.Insert("InternetOrder", $"{{\"IdCustomer\":{idCustomer},\"Status\":1}}");
 
-            var page = Site.Text(Site.Get($"/fr/emails/GenericPage.aspx?idCommunication=14&idCustomer={idCustomer}&idInternetOrder={idOrder}&montant=12%2C50"));
-            Assert.Matches($@"<title>\s*Pour Léa Client {_tag}\s*</title>", page);
-            Assert.Contains($"<p>Courriel {email}, commande {idOrder}, nom Léa Client {_tag}, montant 12,50</p>", page);
+            // Asked by other than the site's own mailing, the pages name no customer by id; a value shows as given.
+            var page = Site.Get($"/fr/emails/GenericPage.aspx?idCommunication=14&idCustomer={idCustomer}&idInternetOrder={idOrder}&montant=R%26D%20%2B%205%25").Content.ReadAsStringAsync().Result;
+            Assert.Matches(@"<title>\s*Pour Prénom Nom\s*</title>", page);
+            Assert.Contains($"<p>Courriel email@example.com, commande {idOrder}, nom Prénom Nom, montant R&amp;D + 5%</p>", page);
             Assert.DoesNotContain("note interne", page);
 
             var idUnique = Guid.NewGuid();
             Site.Scalar("insert into CampaignRecipients (IdUnique, IdUser, Email) values (@u, @c, @e)", new SqlParameter("@u", idUnique), new SqlParameter("@c", idCustomer), new SqlParameter("@e", email));
             Assert.Contains($"<p>Courriel {email}, commande , nom Léa Client {_tag}, montant </p>", Site.Text(Site.Get($"/fr/emails/GenericPage.aspx?idCommunication=14&id={idUnique}")));
-            Assert.Contains("<p>Courriel email@example.com, commande , nom Prénom Nom, montant </p>", Site.Text(Site.Get("/fr/emails/GenericPage.aspx?idCommunication=14")));
 
             var newComputer = Site.Text(Site.Get($"/fr/emails/PageNewComputer.aspx?idCustomer={idCustomer}"));
             Assert.Contains("nouvel ordinateur", newComputer);
-            Assert.Contains($"Bonjour Léa Client {_tag},", newComputer);
-            Assert.Contains($"envoyé à {email}.", newComputer);
+            Assert.DoesNotContain($"Client {_tag}", newComputer);
+            Assert.DoesNotContain(email, newComputer);
+
+            // A recipient who is no customer (a subscriber) gets it at their address.
+            var subscriber = Guid.NewGuid();
+            Site.Scalar("insert into CampaignRecipients (IdUnique, IdUser, Email) values (@u, 0, @e)", new SqlParameter("@u", subscriber), new SqlParameter("@e", "abonne-" + email));
+            Assert.Contains($"envoyé à abonne-{email}.", Site.Text(Site.Get($"/fr/emails/PageNewComputer.aspx?id={subscriber}")));
         }
     }
 }
