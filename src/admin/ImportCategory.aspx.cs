@@ -144,7 +144,7 @@ namespace WebSite.Admin
                 // postback. Only its path travels in session.
                 string physicalFilePath = System.IO.Path.GetTempFileName();
                 file.SaveAs(physicalFilePath);
-                var csv = new CsvReader(new StreamReader(physicalFilePath, Encoding), true, Delimiter);
+                using var csv = new CsvReader(new StreamReader(physicalFilePath, Encoding), true, Delimiter);
                 Session[ImportFile] = physicalFilePath;
                 // This reads the first data row after the header, which is shown as a sample
                 // beside each header. A file with a header and no data stops here.
@@ -281,6 +281,10 @@ namespace WebSite.Admin
 
         protected void cmdRestart_Click(object sender, EventArgs e)
         {
+            if (Session[ImportFile] is string path)
+            {
+                File.Delete(path);
+            }
             Session[ImportFile] = null;
         }
 
@@ -309,7 +313,7 @@ namespace WebSite.Admin
         {
             // Reads the temp file saved by the upload step, with the same encoding and delimiter
             // settings, so the header row is skipped again.
-            var csv = new CsvReader(new StreamReader(Session[ImportFile] as string, Encoding, true), true, Delimiter);
+            using var csv = new CsvReader(new StreamReader(Session[ImportFile] as string, Encoding, true), true, Delimiter);
             var type = (CategoryType)Util.StrToInt(lstCategoryType.SelectedValue);
 
             // GetColumnIndexFor returns -1 when no column list selects the property; every index

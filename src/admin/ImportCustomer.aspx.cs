@@ -230,7 +230,7 @@ namespace WebSite.Admin
             var tmpFile = Path.GetTempFileName();
             file.SaveAs(tmpFile);
 
-            var csv = new CsvReader(new StreamReader(tmpFile, Encoding), true, Delimiter);
+            using var csv = new CsvReader(new StreamReader(tmpFile, Encoding), true, Delimiter);
             Session[ImportFile] = tmpFile;
             // A file with no data row after the header fails here, though its path stays in
             // session.
@@ -345,6 +345,10 @@ namespace WebSite.Admin
 
         protected void cmdRestart_Click(object sender, EventArgs e)
         {
+            if (Session[ImportFile] is string path)
+            {
+                File.Delete(path);
+            }
             Session[ImportFile] = null;
         }
 
@@ -354,7 +358,7 @@ namespace WebSite.Admin
         /// </summary>
         protected void cmdImport_Click(object sender, EventArgs e)
         {
-            var csv = new CsvReader(new StreamReader(Session[ImportFile] as string, Encoding), true, Delimiter);
+            using var csv = new CsvReader(new StreamReader(Session[ImportFile] as string, Encoding), true, Delimiter);
 
             // Each index is -1 when no column is mapped to that property; if two columns share one
             // property, the first wins.

@@ -1145,6 +1145,10 @@ namespace WebSite.Admin
 
         protected void cmdRestart_Click(object sender, EventArgs e)
         {
+            if (base.Session["ImportProduct"] is string path)
+            {
+                File.Delete(path);
+            }
             base.Session["ImportProduct"] = null;
         }
 

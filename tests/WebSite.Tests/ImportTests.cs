@@ -72,14 +72,22 @@ namespace WebSite.Tests
             return Site.Text(response);
         }
 
-        /// <summary>Uploads the file to the wizard, then imports it with the options; returns the page the import shows.</summary>
-        private static string Import(HttpClient client, string path, string file, Encoding encoding, Dictionary<string, string> options, Action<string> onMapped = null)
+        /// <summary>Uploads the file to the wizard (in the matrix mode given), then imports it with the options; returns the page the import shows.</summary>
+        private static string Import(HttpClient client, string path, string file, Encoding encoding, Dictionary<string, string> options, Action<string> onMapped = null, string matrix = null)
         {
             var html = client.GetStringAsync(path).Result;
-            var mapped = Submit(client, path, html, new Dictionary<string, string> { ["txtDelimiter"] = ";" }, "cmdUpload", "file", encoding.GetBytes(file));
+            var upload = encoding.GetBytes(file);
+            var fields = new Dictionary<string, string> { ["txtDelimiter"] = ";" };
+            if (matrix != null)
+            {
+                fields[matrix] = "on";
+            }
+            var mapped = Submit(client, path, html, fields, "cmdUpload", "file", upload);
             onMapped?.Invoke(mapped);
             var result = Submit(client, path, mapped, options, "cmdImport");
             Submit(client, path, result, new Dictionary<string, string>(), "cmdRestart");
+            // The restart deletes the upload's temporary copy (the site shares this machine's temporary folder).
+            Assert.DoesNotContain(Directory.GetFiles(Path.GetTempPath(), "tmp*.tmp"), f => File.ReadAllBytes(f).SequenceEqual(upload));
             return result;
         }
 
