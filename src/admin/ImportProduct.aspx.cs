@@ -1513,6 +1513,7 @@ namespace WebSite.Admin
                                             foreach (Product product2 in value2)
                                             {
                                                 CreateOrUpdateProduct(product2, csvReader);
+                                                ProductProcessed.Add(product2.Id);
                                             }
                                             // Clearing the list makes a later row with the same
                                             // supplier code find an empty list. That row updates

@@ -352,7 +352,7 @@ namespace WebSite.Tests
             var idReference = (int)Data(Site.Scalar("select data from products where id = @id", new SqlParameter("@id", byRef)))["IdReference"];
             decimal Price(int id) => (decimal)Data(Site.Scalar("select data from products where id = @id", new SqlParameter("@id", id)))["Price"];
             string ImportBy(int mode, string file) => Import(client, "/admin/ImportProduct.aspx", file, Encoding.UTF8,
-                new Dictionary<string, string> { ["lstMatchBy"] = mode.ToString(), ["chkUpdateExisting"] = "on" });
+                new Dictionary<string, string> { ["lstMatchBy"] = mode.ToString(), ["chkUpdateExisting"] = "on", ["chkInventoryReset"] = "on" });
 
             // 0: barcode then code, each value tried in both lookups: a code written in the barcode column finds its product.
             ImportBy(0, $"UPC;Prix\nC{_tag};2\n222{_tag};3\n");
@@ -361,10 +361,11 @@ namespace WebSite.Tests
             // 1: the reference.
             ImportBy(1, $"Id;Prix\n{idReference};4\n");
             Assert.Equal(4m, Price(byRef));
-            // 2: the supplier's code updates every product that shares it.
-            ImportBy(2, $"code fournisseur;Prix\nS{_tag};5\n");
+            // 2: the supplier's code updates every product that shares it; the stock reset of the products absent from the file leaves them.
+            ImportBy(2, $"code fournisseur;Prix;Qty\nS{_tag};5;9\n");
             Assert.Equal(5m, Price(bySupplier1));
             Assert.Equal(5m, Price(bySupplier2));
+            Assert.Equal(9m, (decimal)Data(Site.Scalar("select data from products where id = @id", new SqlParameter("@id", bySupplier2)))["Inventories"].First.First["Qty"]);
             // 3: the barcode only: a code in the barcode column finds nothing.
             ImportBy(3, $"UPC;Prix\n111{_tag};6\nE{_tag};6\n");
             Assert.Equal(6m, Price(byBarcode));
