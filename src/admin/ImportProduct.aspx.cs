@@ -1442,7 +1442,7 @@ namespace WebSite.Admin
                                         ReadValueToTemplate(iTitle, csvReader);
                                         // A parent row with an empty title takes its code as the
                                         // title, so child rows always inherit some title.
-                                        if (string.IsNullOrWhiteSpace(_templateValues[iTitle]))
+                                        if (iTitle != -1 && string.IsNullOrWhiteSpace(_templateValues[iTitle]))
                                         {
                                             _templateValues[iTitle] = _templateValues[iCode];
                                         }
@@ -2278,7 +2278,7 @@ namespace WebSite.Admin
             {
                 if (iTitle != -1)
                 {
-                    if (flag2)
+                    if (flag2 && _templateValues.ContainsKey(iTitle))
                     {
                         pro.TitleFr = _templateValues[iTitle];
                     }

@@ -380,16 +380,18 @@ namespace WebSite.Tests
         {
             var client = Site.SignedIn(Permission.CategoryEdit);
             InsertProduct(new { Code = "K" + _tag, TitleFr = "Gardé " + _tag, TaxCode = "F", Price = 1 });
-            var file = "Code;Titre;Taxe;Categorie(s)\n"
-                + $"K{_tag};Gardé {_tag};1;\n"
-                + $"L{_tag};Zéro {_tag};0;Jardin {_tag}(Outils {_tag}(Pelles {_tag}))/Promo {_tag}\n"
-                + $"M{_tag};Fédérale {_tag};FED;\n";
+            // A "variation" row without its parent (WooCommerce off) keeps its own title.
+            var file = "Code;Titre;Taxe;Categorie(s);Type\n"
+                + $"K{_tag};Gardé {_tag};1;;\n"
+                + $"L{_tag};Zéro {_tag};0;Jardin {_tag}(Outils {_tag}(Pelles {_tag}))/Promo {_tag};\n"
+                + $"M{_tag};Fédérale {_tag};FED;;variation\n";
             Import(client, "/admin/ImportProduct.aspx", file, Encoding.UTF8,
                 new Dictionary<string, string> { ["chkUpdateExisting"] = "on", ["chkIfNotFoundImport"] = "on", ["txtIfNotFoundImportIn"] = "Import " + _tag });
 
             Assert.Equal("F", (string)Product("K" + _tag)["TaxCode"]);
             Assert.Equal("Z", (string)Product("L" + _tag)["TaxCode"]);
             Assert.Equal("F", (string)Product("M" + _tag)["TaxCode"]);
+            Assert.Equal("Fédérale " + _tag, (string)Product("M" + _tag)["TitleFr"]);
             var root = Category("Import " + _tag);
             var garden = Category("Jardin " + _tag);
             var tools = Category("Outils " + _tag);
@@ -402,6 +404,10 @@ namespace WebSite.Tests
             var zero = Product("L" + _tag);
             Assert.Equal(new[] { (int)root["Id"], (int)shovels["Id"], (int)promo["Id"] }.OrderBy(i => i), zero["IdCategories"].Values<int>().OrderBy(i => i));
             Assert.Equal((int)shovels["Id"], (int)zero["IdCategoryDefault"]);
+
+            // Acomba matrix without a title column: the template row (a code, no barcode) is read, its child without a title is listed as not imported.
+            var page = Import(client, "/admin/ImportProduct.aspx", $"Code;UPC;Prix\nN{_tag};;3\n;9{_tag};4\n", Encoding.UTF8, On("chkIfNotFoundImport"), matrix: "chkMatrixAcomba");
+            Assert.Contains("1 information non-importé / ignoré", page);
         }
     }
 }
