@@ -80,10 +80,11 @@ namespace WebSite.Tests
         public void AvantageCustomersAreImportedFromTheReport()
         {
             var client = Site.SignedIn(Permission.ProductAdd | Permission.CustomerManagementEdit);
-            string phone = Phone(), cell = Phone(), number = _random.Next(100000, 999999).ToString();
+            string phone = Phone(), cell = Phone(), other = Phone(), number = _random.Next(100000, 999999).ToString();
+            // A second number goes to the notes; the cell given again is not repeated there.
             var report = "Avantage,,,\r\nListe générale des clients,,,\r\n"
                 + $"{phone},PIERRE LAVOIE {number} #12,12 rue Principale,(418) {cell.Substring(3)}\r\n"
-                + ",,Québec,\r\n";
+                + $",,Québec,(418) {other.Substring(3)}\r\n,,,(418) {cell.Substring(3)}\r\n";
             var html = Post(client, "/admin/import/ImportAvantage.aspx", "cmdImportCustomer", "FileUploadCustomer", Default(report));
             Assert.Contains("Nouveau: 1, existant: 0", html);
             // The name comes in capitals, with a note after "#".
@@ -93,6 +94,7 @@ namespace WebSite.Tests
             Assert.Equal(Util.PhoneNumberFormatting(cell.Substring(3)), (string)customer["Cell"]);
             Assert.Equal("12 rue Principale", (string)customer["Address1"]);
             Assert.Equal("Québec", (string)customer["City"]);
+            Assert.Equal(Util.PhoneNumberFormatting(other.Substring(3)), ((string)customer["Notes"]).Trim());
         }
 
         [Fact]
@@ -102,12 +104,15 @@ namespace WebSite.Tests
             var known = Phone();
             Site.Insert("customer", JsonConvert.SerializeObject(new { FirstName = "Connu", LastName = "K" + _tag, Phone = Util.PhoneNumberFormatting(known) }));
             // The report gives the known number without its area code: its last seven digits match.
+            // The rows that follow a known customer are its own, not the customer's before.
             var report = "Liste générale des clients,,,\r\n"
                 + $"1999999,Trop Court A{_tag},1 rue,\r\n"
-                + $"{known.Substring(3)},Déjà Connu B{_tag},2 rue,\r\n";
+                + $"{Phone()},Nouveau C{_tag},3 rue,\r\n,,Laval,\r\n"
+                + $"{known.Substring(3)},Déjà Connu B{_tag},2 rue,\r\n,,Lévis,\r\n";
             var html = Post(client, "/admin/import/ImportAvantage.aspx", "cmdImportCustomer", "FileUploadCustomer", Default(report));
             Assert.Contains("rejected: 1999999", html);
-            Assert.Contains("Nouveau: 0, existant: 1", html);
+            Assert.Contains("Nouveau: 1, existant: 1", html);
+            Assert.Equal("Laval", (string)Customers("C" + _tag).Single()["City"]);
             Assert.Empty(Customers("A" + _tag));
             Assert.Empty(Customers("B" + _tag));
             Assert.Contains("Pas de fichier...", Post(client, "/admin/import/ImportAvantage.aspx", "cmdImportCustomer"));

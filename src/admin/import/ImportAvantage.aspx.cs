@@ -102,14 +102,6 @@ namespace WebSite.Admin.import
                                 // rows can still add to it.
                                 continue;
                             }
-                            // Only the numbers from the database are in the set, so duplicates
-                            // inside the file itself are imported twice.
-                            if (phones.Contains(phone))
-                            {
-                                iNotUnique++;
-                                continue;   //numero deja existant dans notre liste
-                            }
-                            iLine = 0;
                             // The previous customer is saved only when the next one starts, once
                             // all its continuation rows have been read.
                             if (customer != null)  //remplissage de la db avec le nom et le num
@@ -118,6 +110,14 @@ namespace WebSite.Admin.import
                                 iDrawnIn++;
                             }
                             customer = null;
+                            // Only the numbers from the database are in the set, so duplicates
+                            // inside the file itself are imported twice.
+                            if (phones.Contains(phone))
+                            {
+                                iNotUnique++;
+                                continue;   //numero deja existant dans notre liste
+                            }
+                            iLine = 0;
                             var name = Util.LowerCaseName(csv[1].Trim());
                             if (string.IsNullOrWhiteSpace(name)) //si nom nulle 
                                 continue; //retour 
@@ -160,11 +160,11 @@ namespace WebSite.Admin.import
                                         // on préfère le numéro avec extension affiché
                                         customer.Phone = ext;
                                     }
-                                    else if (customer.Cell == null || ext != customer.Cell)
+                                    else if (customer.Cell == null)
                                     {
                                         customer.Cell = ext;
                                     }
-                                    else
+                                    else if (ext != customer.Cell)
                                     {
                                         customer.Notes = customer.Notes + Environment.NewLine + ext;
                                     }
