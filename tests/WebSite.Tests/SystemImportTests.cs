@@ -265,15 +265,15 @@ namespace WebSite.Tests
             var json = Path.Combine(album, _tag + ".json");
             var picture = Path.Combine(folder, _tag + ".png");
             File.WriteAllBytes(picture, Png);
-            // Facebook writes its export's accents as escaped UTF-8 bytes, as this one.
+            // Facebook writes its export's accents as escaped UTF-8 bytes, as this one, and escapes its quotes.
             File.WriteAllText(json, "{\"name\":\"Album " + _tag + "\",\"photos\":["
-                + "{\"uri\":\"photos_and_videos/" + _tag + ".png\",\"title\":\"Bol en c\\u00c3\\u00a9ramique " + _tag + "\",\"creation_timestamp\":" + stamp + "},"
+                + "{\"uri\":\"photos_and_videos/" + _tag + ".png\",\"title\":\"Bol \\\"luxe\\\" en c\\u00c3\\u00a9ramique " + _tag + "\",\"creation_timestamp\":" + stamp + "},"
                 + "{\"uri\":\"photos_and_videos/" + _tag + ".png\",\"title\":\"\",\"creation_timestamp\":" + (stamp + 1) + "}]}");
             try
             {
                 Post(client, "/admin/import/ImportFacebook.aspx", "cmdImport");
                 var products = ImportTests.Rows("products").Where(p => (int?)p["IdReference"] == stamp).ToList();
-                Assert.Equal("Bol en céramique " + _tag, (string)products.Single()["TitleFr"]);
+                Assert.Equal("Bol \"luxe\" en céramique " + _tag, (string)products.Single()["TitleFr"]);
                 Assert.Equal(Png, (byte[])Site.Scalar("select data from images where id = @id", new SqlParameter("@id", (int)products.Single()["PictureId"])));
                 Assert.Equal("Album " + _tag, (string)ImportTests.Rows("category").Single(c => (int)c["Id"] == (int)products.Single()["IdCategoryDefault"])["TitleFr"]);
                 Assert.Empty(ImportTests.Rows("products").Where(p => (int?)p["IdReference"] == stamp + 1));

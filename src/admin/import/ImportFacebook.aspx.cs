@@ -78,7 +78,7 @@ namespace WebSite.Admin.import
                 string s = (System.IO.File.ReadAllText(file, enc));
 
                 Encoding iso = Encoding.GetEncoding("ISO-8859-1");
-                string unescaped = Regex.Unescape(s);
+                string unescaped = Regex.Replace(s, @"\\u00([89a-fA-F][0-9a-fA-F])", m => ((char)Convert.ToInt32(m.Groups[1].Value, 16)).ToString());
                 s = Encoding.UTF8.GetString(iso.GetBytes(unescaped));
 
                 var albums = JsonConvert.DeserializeObject<FacebookAlbums>(s);
