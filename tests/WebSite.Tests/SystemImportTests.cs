@@ -304,10 +304,14 @@ namespace WebSite.Tests
             var script = "barcode\tname\n"
                 + $"{single}\tBière {_tag}\t10\tBières {_tag}\t20\tBrasseur {_tag}\t341\tml\t{idConsigne}\tCons. 0.10\t1\t1.50\t2.99\tFalse\tFalse\n"
                 + $"00{pack}\tCaisse {_tag}\t10\tBières {_tag}\t20\tBrasseur {_tag}\t0\t\t0\t\t12\t24.00\t39.99\tTrue\tFalse\n"
-                + $"{known}\tAutre nom\t10\tBières {_tag}\t20\tBrasseur {_tag}\t0\t\t0\t\t1\t1\t1\tFalse\tFalse\n";
+                + $"{known}\tAutre nom\t10\tBières {_tag}\t20\tBrasseur {_tag}\t0\t\t0\t\t1\t1\t1\tFalse\tFalse\n"
+                + $"00{digits[0]}0\tCourt {_tag}\t10\tBières {_tag}\t20\tBrasseur {_tag}\t0\t\t0\t\t1\t1\t1\tFalse\tFalse\n";
+            // A child's line cut after a shorter barcode; a parent line that ends the file.
             var parentChild = "LPos\r\nListe de PLU avec Parent-Enfant\r\n"
                 + new string(' ', 9) + "00" + pack + "  Caisse " + _tag + "\r\n\r\n"
-                + new string(' ', 62) + Column("12", 6) + new string(' ', 4) + "00" + child + "\r\n";
+                + new string(' ', 62) + Column("12", 6) + new string(' ', 4) + "00" + child + "\r\n"
+                + new string(' ', 9) + "00" + known + "  Connu\r\n" + new string(' ', 62) + Column("6", 6) + new string(' ', 4) + "00" + digits + "\r\n"
+                + new string(' ', 9) + "00" + pack + "  Caisse\r\n";
             var stock = "LPos\r\nInventaire en main\r\n"
                 + (new string(' ', 8) + "00" + single + new string(' ', 5) + ("Bière " + _tag).PadRight(30) + new string(' ', 23) + Column("24", 6)).PadRight(120) + "\r\n"
                 + (new string(' ', 8) + "ZZ" + digits + "9999" + new string(' ', 5) + "Inconnu".PadRight(30) + new string(' ', 23) + Column("3", 6)).PadRight(120) + "\r\n";
@@ -341,6 +345,8 @@ namespace WebSite.Tests
             Assert.Equal(12m, (decimal)childProduct["Volume"]);
             Assert.Equal((int)childProduct["Id"], (int)caseOf12["ReInventoryIdProduct"]);
             Assert.Equal(12m, (decimal)caseOf12["ReInventoryQty"]);
+            Assert.Equal(6m, (decimal)ImportTests.Rows("products").Single(p => (string)p["BarCode"] == digits)["Volume"]);
+            Assert.Equal(digits[0] + "0", (string)ImportTests.Rows("products").Single(p => (string)p["TitleFr"] == "Court " + _tag)["BarCode"]);
 
             // A product already there only gets its tax code.
             var knownProduct = ImportTests.Data(Site.Scalar("select data from products where id = @id", new SqlParameter("@id", idKnown)));

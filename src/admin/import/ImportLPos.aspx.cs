@@ -24,7 +24,7 @@ namespace WebSite.Admin.import
             barcode = barcode.Trim();
             if (barcode.StartsWith("00"))
             {
-                if (barcode[3] != '0' || barcode[4] != '0')
+                if (barcode.Length < 5 || barcode[3] != '0' || barcode[4] != '0')
                 {
                     barcode = barcode.Substring(2);
                 }
@@ -187,14 +187,18 @@ namespace WebSite.Admin.import
                     {
                         line = reader.ReadLine();
                         lineNumber++;
-                    } while (line.Length <= 70);
+                    } while (line != null && line.Length <= 70);
+                    if (line == null)
+                    {
+                        break;
+                    }
                     qty = Util.StrToInt(line.Substring(62, 6));
                     if (qty <= 1)
                     {
                         continue;
                     }
 
-                    string childBarcode = line.Substring(72, 14);
+                    string childBarcode = line.PadRight(86).Substring(72, 14);
                     childBarcode = TrimBarcode(childBarcode);
 
                     if (!productByBarCode.TryGetValue(childBarcode, out Pos.Shared.Product childProduct))
