@@ -379,6 +379,7 @@ namespace WebSite.Tests
                 + SmsRow((0, "Sousdépt:"), (2, "Vrac " + _tag))
                 + SmsRow((0, "SU " + _tag), (1, "RIZ BASMATI"), (9, "4.99"), (10, "0"), (16, "2024-03-01"), (21, "2.50"), (20, "1"))
                 + SmsRow((0, "SP " + _tag), (1, "FARINE 10 KG"), (8, "X"), (9, "19.99"), (10, "2.49"), (19, "1.10"), (20, "10"), (21, "11.00"))
+                + SmsRow((0, "Sous-dépt.:"), (2, "Sec " + _tag))
                 + SmsRow((0, barcode), (1, "SEL"), (9, "1.50"), (20, "1"))
                 + SmsRow((0, "SE " + _tag), (1, "EXISTANT"), (9, "9"), (20, "1"));
             var html = Post(client, "/admin/import/ImportSMS.aspx", "cmdImportProducts", "FileUploadProduct", Default(products));
@@ -389,8 +390,10 @@ namespace WebSite.Tests
             Assert.Equal(2.50m, (decimal)unit["CostMaterial"]);
             Assert.Equal(new DateTime(2024, 3, 1), (DateTime)unit["DateCreated"]);
             Assert.Equal("Vrac " + _tag, (string)ImportTests.Rows("category").Single(c => (int)c["Id"] == (int)unit["IdCategoryDefault"])["TitleFr"]);
-            // A code that reads as a barcode is the product's barcode.
-            Assert.Equal("Sel", (string)ImportTests.Rows("products").Single(p => (string)p["BarCode"] == barcode)["TitleFr"]);
+            // A code that reads as a barcode is the product's barcode; the other label of a sub-department sets the category too.
+            var salt = ImportTests.Rows("products").Single(p => (string)p["BarCode"] == barcode);
+            Assert.Equal("Sel", (string)salt["TitleFr"]);
+            Assert.Equal("Sec " + _tag, (string)ImportTests.Rows("category").Single(c => (int)c["Id"] == (int)salt["IdCategoryDefault"])["TitleFr"]);
             // A bag of 10 kg: a product of the kilogram (its base price, its base cost) that the bag restocks by 10.
             var bags = ImportTests.Rows("products").Where(p => (string)p["Code"] == "SP-" + _tag).ToList();
             var kg = bags.Single(p => (decimal)p["Volume"] == 10m);
@@ -402,15 +405,20 @@ namespace WebSite.Tests
             Assert.Equal(10m, (decimal)bag["ReInventoryQty"]);
             Assert.True((bool)bag["SaleByWeight"]);
 
-            var inventory = SmsRow((0, "Valeur d'inventaire")) + SmsRow((0, "SU-" + _tag), (6, "2"), (7, "3")) + SmsRow((0, "ZZ-" + _tag), (6, "1"), (7, "1"));
+            // A code with a space as the products' dash; 2.3 kg of a product sold by weight: 2300 g.
+            var inventory = SmsRow((0, "Valeur d'inventaire")) + SmsRow((0, "SU " + _tag), (6, "2"), (7, "3")) + SmsRow((0, "ZZ-" + _tag), (6, "1"), (7, "1")) + SmsRow((0, "SP-" + _tag), (6, "1"), (7, "2.3"));
             html = Post(client, "/admin/import/ImportSMS.aspx", "cmdImportInventory", "FileUploadInventory", Default(inventory));
-            Assert.Contains("Inventaire importé: 1. pas de changement: 0, Produits non trouvé: 1", html);
+            Assert.Contains("Inventaire importé: 2. pas de changement: 0, Produits non trouvé: 1", html);
             Assert.Equal(6m, (decimal)Product("SU-" + _tag)["Inventories"].First.First["Qty"]);
+            Assert.Equal(2300m, ImportTests.Rows("products").Where(p => (string)p["Code"] == "SP-" + _tag).Sum(p => p["Inventories"]?.Children<JProperty>().Sum(i => (decimal)i.Value["Qty"]) ?? 0));
 
-            var suppliers = SmsRow((1, "Liste de prix par fournisseur")) + SmsRow((0, "Fourn.:"), (2, "Meunerie " + _tag)) + SmsRow((0, "SU " + _tag));
+            // A product listed under two suppliers has both.
+            var suppliers = SmsRow((1, "Liste de prix par fournisseur")) + SmsRow((0, "Fourn.:"), (2, "Meunerie " + _tag)) + SmsRow((0, "SU " + _tag))
+                + SmsRow((0, "Fourn.:"), (2, "Grossiste " + _tag)) + SmsRow((0, "SU " + _tag));
             Post(client, "/admin/import/ImportSMS.aspx", "cmdImportSupplier", "FileUploadSupplier", Default(suppliers));
             var supplier = ImportTests.Rows("category").Single(c => (string)c["TitleFr"] == "Meunerie " + _tag);
-            Assert.Equal((int)supplier["Id"], (int)Product("SU-" + _tag)["IdCategorySuppliers"][0]);
+            var wholesaler = ImportTests.Rows("category").Single(c => (string)c["TitleFr"] == "Grossiste " + _tag);
+            Assert.Equal(new[] { (int)supplier["Id"], (int)wholesaler["Id"] }.OrderBy(i => i), Product("SU-" + _tag)["IdCategorySuppliers"].Values<int>().OrderBy(i => i));
 
             Assert.Contains("Le fichier doit contenir la ligne", Post(client, "/admin/import/ImportSMS.aspx", "cmdImportProducts", "FileUploadProduct", Default(SmsRow((0, "Autre rapport")))));
         }

@@ -76,7 +76,7 @@ namespace WebSite.Admin.import
                             }
                             // A sub-department row sets the category used for every product row
                             // that follows, until the next such row.
-                            if (col0.StartsWith("Sousdépt:"))
+                            if (col0.StartsWith("Sousdépt:") || col0.StartsWith("Sous-dépt.:"))
                             {
                                 string sCategory = reader[2];
                                 if (!string.IsNullOrWhiteSpace(sCategory))
@@ -256,6 +256,10 @@ namespace WebSite.Admin.import
         private void ImportInventory(CsvReader reader)
         {
             string code = reader[0];
+            if (!string.IsNullOrWhiteSpace(code))
+            {
+                code = code.Trim().Replace(" ", "-");
+            }
             List<Product> products = _productsLookupByCode[code].ToList();
 
             if (products.Count == 0)
@@ -273,8 +277,8 @@ namespace WebSite.Admin.import
 
 
             // Stock is quantity times volume, rounded; e.g. 3 × 2.5 gives 7.5, which rounds to 8
-            // (banker's rounding), and products sold by weight get 8000 (grams).
-            decimal inv = Math.Round(qty * volume);
+            // (banker's rounding), and products sold by weight get 7500 (grams).
+            decimal inv = qty * volume;
             if (products.Any((p) => p.SaleByWeight))
             {
                 // Convert KG to Gram
@@ -282,7 +286,7 @@ namespace WebSite.Admin.import
             }
 
             int idStore = Settings.Current.IdStore;
-            IEnumerable<Product> modifiedPOs = ImportProductHelper.SetTotalInventory(products, (int)inv, idStore);
+            IEnumerable<Product> modifiedPOs = ImportProductHelper.SetTotalInventory(products, (int)Math.Round(inv), idStore);
 
             foreach (Product modifiedPO in modifiedPOs)
             {
@@ -383,9 +387,9 @@ namespace WebSite.Admin.import
                 {
                     if (product.IdCategorySuppliers == null || !product.IdCategorySuppliers.Contains(_idCat))
                     {
-                        // The supplier set is replaced by this single supplier rather than added
-                        // to, so a product keeps only the last supplier that lists it.
-                        product.IdCategorySuppliers = new HashSet<int> { _idCat };
+                        // The supplier is added to the product's suppliers, so a product listed
+                        // under several suppliers keeps each of them.
+                        (product.IdCategorySuppliers ?? (product.IdCategorySuppliers = new HashSet<int>())).Add(_idCat);
                         product.Save();
                         _iImported++;
                     }
