@@ -429,11 +429,13 @@ namespace WebSite.Tests
         {
             var client = Site.SignedIn(Permission.ProductAdd | Permission.CustomerManagementEdit);
             Site.Insert("customer", JsonConvert.SerializeObject(new { FirstName = "Jean", LastName = "K" + _tag }));
+            Site.Insert("customer", JsonConvert.SerializeObject(new { FirstName = "Luc", LastName = "C" + _tag, Company = "Garage " + _tag }));
             string cell = Phone(), phone = Phone(), third = Phone();
             var export = "Customers\r\n"
                 + "Customer,Contact 1,Add. 1 rue,Add. 1 rue 2,Add. 1 ville,Add. 1 province,Add. 1 pays,Code postal,Tél. 1,Tél. 2,Tél. 3,Courriel,Site web,# Compte clients\r\n"
                 + $"Boulangerie {_tag},Anne S{_tag},4 rue du Pain,,Québec,QC,Canada,G1A 1A1,{cell},{phone},{third},anne-{_tag}@example.com,https://pain.example.com,12\r\n"
-                + $",Jean K{_tag},1 rue,,Québec,QC,Canada,G1A 1A1,,,,,,13\r\n";
+                + $",Jean K{_tag},1 rue,,Québec,QC,Canada,G1A 1A1,,,,,,13\r\n"
+                + $"Garage {_tag},Luc C{_tag},2 rue,,Québec,QC,Canada,G1A 1A1,,,,,,14\r\n";
             var html = Post(client, "/admin/import/ImportSage.aspx", "cmdImportClient", "FileUploadClient", Default(export));
             Assert.Contains("Importation de 1 clients", html);
             var anne = Customers("S" + _tag).Single();
@@ -445,6 +447,7 @@ namespace WebSite.Tests
             Assert.Equal(Util.PhoneNumberFormatting(third), (string)anne["Notes"]);
             Assert.Equal("https://pain.example.com", (string)anne["WebSite"]);
             Assert.Single(Customers("K" + _tag));
+            Assert.Single(Customers("C" + _tag));
 
             Assert.Contains("il doit avoir le mots 'Customers'", Post(client, "/admin/import/ImportSage.aspx", "cmdImportClient", "FileUploadClient", Default("Clients\r\n")));
         }

@@ -27,12 +27,13 @@ namespace WebSite.Admin.import
                 return;
             }
 
-            // Keys are customer names compared case-insensitively under the current culture, so
-            // "Dupont" and "DUPONT" count as one existing customer.
+            // Keys are customer names with their company (Customer.NameAndCompany) compared
+            // case-insensitively under the current culture, so "Dupont" and "DUPONT" count as one
+            // existing customer.
             Dictionary<string, Customer> existing = new Dictionary<string, Customer>(StringComparer.CurrentCultureIgnoreCase);
             foreach(Customer c in Db.Customers.Find())
             {
-                string name = c.Name;
+                string name = Customer.NameAndCompany(c.Company, c.Name);
                 if (!string.IsNullOrWhiteSpace(name))
                 {
                     existing[name] = c;
@@ -62,9 +63,8 @@ namespace WebSite.Admin.import
                         string companyName = reader[0];
                         string contactName = reader[1];
 
-                        // The lookup key comes from Customer.NameAndCompany, while the dictionary
-                        // above is keyed on Name alone; a match only skips the row when both
-                        // produce the same text.
+                        // The lookup key comes from Customer.NameAndCompany, as the dictionary's
+                        // keys above.
                         string key = Customer.NameAndCompany(companyName, contactName);
                         Customer c;
                         if (existing.TryGetValue(key, out c))
