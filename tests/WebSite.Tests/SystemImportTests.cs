@@ -485,16 +485,17 @@ namespace WebSite.Tests
                 site.Add("/chandail.png", Png);
                 var export = Header
                     + $"chandail-{_tag},Chandail {_tag},<p>Doux</p>,Marque {_tag},,Hiver {_tag},TRUE,Taille {_tag},Petit,,,,,S1,3,25.00,TRUE,{barcode},{site.Root}/chandail.png,10.00\r\n"
-                    + $"chandail-{_tag},,,,,,,,Grand,,,,,S2,0,27.00,FALSE,,,11.00\r\n"
-                    + $"cache-{_tag},Caché {_tag},,,,,FALSE,Title,Default Title,,,,,S3,1,5.00,TRUE,,,1\r\n";
+                    + $"chandail-{_tag},,,,,,,,Grand,,,,,S2,0,27.00,FALSE,,{site.Root}/chandail.png,11.00\r\n"
+                    + $"cache-{_tag},Caché {_tag},,,,,FALSE,Title,Default Title,,,,,S3,1,5.00,TRUE,,,1\r\n"
+                    + $"bas-{_tag},Bas {_tag},,,,,TRUE,Title,Default Title,,,,,S4,1,5.00,TRUE,,,1\r\n";
                 var html = Post(client, "/admin/import/ImportShopify.aspx", "cmdUpload", "fileUploadProduct", Encoding.UTF8.GetBytes(export),
                     new Dictionary<string, string> { ["chkCreateProduct"] = "on", ["chkAddPhotos"] = "on" });
-                Assert.Contains("2 produit(s) sauvegardé. 0 produit(s) non importé", html);
+                Assert.Contains("3 produit(s) sauvegardé. 0 produit(s) non importé", html);
 
-                // Imported again: each row finds its variant by handle and size, and nothing is created.
+                // Imported again: each row finds its variant by handle and size (its picture goes to it alone), and nothing is created.
                 html = Post(client, "/admin/import/ImportShopify.aspx", "cmdUpload", "fileUploadProduct", Encoding.UTF8.GetBytes(export),
-                    new Dictionary<string, string> { ["chkCreateProduct"] = "on", ["chkAddPhotos"] = "on" });
-                Assert.Contains("0 produit(s) sauvegardé. 2 produit(s) non importé", html);
+                    new Dictionary<string, string> { ["chkCreateProduct"] = "on", ["chkUpdatePhotos"] = "on" });
+                Assert.Contains("2 produit(s) sauvegardé. 1 produit(s) non importé", html);
             }
             var variants = ImportTests.Rows("products").Where(p => (string)p["CodeRef"] == "chandail-" + _tag).OrderBy(p => (int)p["Id"]).ToList();
             Assert.Equal(2, variants.Count);
@@ -507,6 +508,7 @@ namespace WebSite.Tests
             Assert.Equal(27m, (decimal)variants[1]["Price"]);
             Assert.Equal("Z", (string)variants[1]["TaxCode"]);
             Assert.Equal(Png, (byte[])Site.Scalar("select data from images where id = @id", new SqlParameter("@id", (int)variants[0]["PictureId"])));
+            Assert.Equal(new[] { 2, 3 }, variants.Select(v => v["Pictures"].Count())); // the second has the first's too, cloned from it
             Assert.Equal("Marque " + _tag, (string)ImportTests.Rows("category").Single(c => (int)c["Id"] == (int)variants[0]["IdCategoryBrand"])["TitleFr"]);
             Assert.Equal("Hiver " + _tag, (string)ImportTests.Rows("category").Single(c => (int)c["Id"] == (int)variants[0]["IdCategoryDefault"])["TitleFr"]);
             // The size of each variant: the option name of the first row carries over to the next.
@@ -514,8 +516,9 @@ namespace WebSite.Tests
             List<string> SizesOf(JObject variant) => variant["AttributeValues"][(string)size["Id"]].Select(id => (string)size["Values"].Single(v => (int)v["Id"] == (int)id)["TitleFr"]).ToList();
             Assert.Equal(new[] { "Petit" }, SizesOf(variants[0]));
             Assert.Equal(new[] { "Grand" }, SizesOf(variants[1])); // in place of the size of the row it is cloned from
-            // Not published: left out.
+            // Not published: left out. A new product without a barcode takes none of the product before it.
             Assert.DoesNotContain(ImportTests.Rows("products"), p => (string)p["CodeRef"] == "cache-" + _tag);
+            Assert.Single(ImportTests.Rows("products"), p => (string)p["CodeRef"] == "bas-" + _tag);
             Assert.Contains("Pas de fichier...", Post(client, "/admin/import/ImportShopify.aspx", "cmdUpload"));
         }
         [Fact]

@@ -139,8 +139,8 @@ namespace WebSite.Admin.import
 
             // Titre peut être vide si plusieurs SKU: http://www.shopifyanatomy.com/wp-content/uploads/2015/02/shopify-table.png
             string body = reader["Body (HTML)"];
-            // A title marks the first row of a product, so the carried product is dropped;
-            // blank-title rows are variants of the product before.
+            // A title marks the first row of a product, so the carried product and barcode are
+            // dropped; blank-title rows are variants of the product before.
             if (string.IsNullOrWhiteSpace(title))
             {
                 title = null;
@@ -148,6 +148,7 @@ namespace WebSite.Admin.import
             else
             {
                 _lastProduct = null;
+                _lastBarcode = null;
             }
             if (body.Length == 0)
             {
@@ -182,7 +183,7 @@ namespace WebSite.Admin.import
             }
             // A value with no option name takes the name from the previous row of this product,
             // e.g. Option1 Value "Red" becomes Color=Red.
-            if (option1Name == string.Empty && option1Value != string.Empty && _lastProduct != null)
+            if (option1Name == string.Empty && option1Value != string.Empty && title == null)
             {
                 option1Name = _lastProductOption1;
             }
@@ -200,7 +201,7 @@ namespace WebSite.Admin.import
 
             string option2Name = reader["Option2 Name"];
             string option2Value = reader["Option2 Value"];
-            if (option2Name == string.Empty && option2Value != string.Empty && _lastProduct != null)
+            if (option2Name == string.Empty && option2Value != string.Empty && title == null)
             {
                 option2Name = _lastProductOption2;
             }
@@ -216,7 +217,7 @@ namespace WebSite.Admin.import
 
             string option3Name = reader["Option3 Name"];
             string option3Value = reader["Option3 Value"];
-            if (option3Name == string.Empty && option3Value != string.Empty && _lastProduct != null)
+            if (option3Name == string.Empty && option3Value != string.Empty && title == null)
             {
                 option3Name = _lastProductOption3;
             }
@@ -230,6 +231,9 @@ namespace WebSite.Admin.import
                                    select pro).ToList();
             }
 
+            _lastProductOption1 = option1Name;
+            _lastProductOption2 = option2Name;
+            _lastProductOption3 = option3Name;
             bool bProductSaved = false;
             if (existing == null || existing.Count == 0)
             {
@@ -350,9 +354,6 @@ namespace WebSite.Admin.import
 
                 _lastProduct = product;
 
-                _lastProductOption1 = option1Name;
-                _lastProductOption2 = option2Name;
-                _lastProductOption3 = option3Name;
                 if (existing == null)
                 {
                     existing = new List<Product>();
