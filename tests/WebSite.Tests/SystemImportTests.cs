@@ -534,11 +534,13 @@ namespace WebSite.Tests
             using (var site = new LocalSite())
             {
                 site.Add("/tisane.png", Png);
+                // A first row without a barcode is reported too.
                 var export = "Handle,Title,Body (HTML),Vendor,Type,Tags,Published,Option1 Name,Option1 Value,Option2 Name,Option2 Value,Option3 Name,Option3 Value,Variant Barcode,Image Src\r\n"
+                    + $"autre-{_tag},Autre {_tag},,,,,TRUE,,,,,,,,\r\n"
                     + $"tisane-{_tag},Tisane,,Herboriste {_tag},100 g {_tag},\"Tisanes {_tag}, Bio {_tag}\",TRUE,Title,Default Title,,,,,{barcode},{site.Root}/tisane.png\r\n"
                     + $"inconnu-{_tag},Inconnu {_tag},,,,,TRUE,,,,,,,99{barcode},\r\n";
                 var html = Post(client, "/admin/import/ImportShopifyPelvilor.aspx", "cmdUpload", "fileUploadProduct", Encoding.UTF8.GetBytes(export));
-                Assert.Contains("1 produit(s) sauvegardé. 1 produit(s) non importé", html);
+                Assert.Contains("1 produit(s) sauvegardé. 2 produit(s) non importé", html);
                 Assert.Contains($"99{barcode} Inconnu {_tag}", html);
             }
             var product = ImportTests.Data(Site.Scalar("select data from products where id = @id", new SqlParameter("@id", id)));

@@ -60,7 +60,10 @@ namespace WebSite.Admin.import
                     _existingProducts[identifier] = products = new List<Product>();
 
                 }
-                products.Add(product);
+                if (!products.Contains(product))
+                {
+                    products.Add(product);
+                }
             }
         }
 
@@ -122,6 +125,7 @@ namespace WebSite.Admin.import
             if (!string.IsNullOrWhiteSpace(title))
             {
                 _lastProduct = null;
+                _lastBarcode = null;
             }
             else
             {
@@ -138,7 +142,7 @@ namespace WebSite.Admin.import
             {
                 if (string.IsNullOrEmpty(barCode))
                 {
-                    barCode = _lastBarcode;
+                    barCode = _lastBarcode ?? barCode;
                 }
                 if (!string.IsNullOrEmpty(barCode))
                 {
@@ -293,7 +297,10 @@ namespace WebSite.Admin.import
                 products = new List<Product>();
             }
 
-            products.Add(product);
+            if (!products.Contains(product))
+            {
+                products.Add(product);
+            }
         }
     }
 }
