@@ -728,10 +728,11 @@ namespace WebSite.Tests
                 ["uploadFileCustomer"] = Default(RetailCustomers
                     + $"{idClient},{email},MARIE,TREMBLAY,12 RUE PRINCIPALE,,3,QUEBEC,QC,CA,G1A 1A1,418-555-0101,418-555-0102,Cliente fidèle,2/1/2020,150,True,25.00,5.00\r\n"),
                 ["uploadFileGiftCardAndCreditNote"] = Default(RetailGifts
-                    + $"ACTIVE,{idClient},40.00,50.00,2023-11-20,1,RPG{_tag}\r\nACTIVE,{idClient},0,15.00,2023-10-05,2,RPC{_tag}\r\nUSED,{idClient},0,20.00,2023-01-01,1,RPU{_tag}\r\n"),
+                    + $"ACTIVE,{idClient},40.00,50.00,2023-11-20,1,RPG{_tag}\r\nACTIVE,{idClient},0,15.00,2023-10-05,2,RPC{_tag}\r\nUSED,{idClient},0,20.00,2023-01-01,1,RPU{_tag}\r\n"
+                    + $"ACTIVE,{idClient + 1},0,12.00,2023-10-05,2,RPN{_tag}\r\n"),
             };
             var html = PostFiles(client, RetailPage, "cmdGo", files);
-            foreach (var message in new[] { "Importation de 2 X", "Importation de 2 Y", "Création de 2 nouveaux produits", "Ajoute d'inventaire pour 2 produits", "Produits sans code à barre (ignoré): 1", "Nouveaux clients: 1", "Note de crédit: 1", "Cartes cadeaux importés: 1", "Notes de crédit importés: 1", "Ignoré: 1" })
+            foreach (var message in new[] { "ne trouve pas le client", "Importation de 2 X", "Importation de 2 Y", "Création de 2 nouveaux produits", "Ajoute d'inventaire pour 2 produits", "Produits sans code à barre (ignoré): 1", "Nouveaux clients: 1", "Note de crédit: 1", "Cartes cadeaux importés: 1", "Notes de crédit importés: 1", "Ignoré: 1" })
             {
                 Assert.Contains(message, html);
             }

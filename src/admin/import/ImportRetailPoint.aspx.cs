@@ -637,7 +637,7 @@ namespace WebSite.Admin.import
                         {
                             Credit credit = new Credit();
                             credit.Amount = -amount;
-                            if (cust == null)
+                            if (cust.Id == 0)
                             {
                                 UserMessage.AddMessage(MsgCategory.Error, string.Format("Note de crédit {0:c} ne trouve pas le client", credit.Amount));
                             }
