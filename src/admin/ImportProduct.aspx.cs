@@ -1145,6 +1145,10 @@ namespace WebSite.Admin
 
         protected void cmdRestart_Click(object sender, EventArgs e)
         {
+            if (base.Session["ImportProduct"] is string path)
+            {
+                File.Delete(path);
+            }
             base.Session["ImportProduct"] = null;
         }
 
@@ -1438,7 +1442,7 @@ namespace WebSite.Admin
                                         ReadValueToTemplate(iTitle, csvReader);
                                         // A parent row with an empty title takes its code as the
                                         // title, so child rows always inherit some title.
-                                        if (string.IsNullOrWhiteSpace(_templateValues[iTitle]))
+                                        if (iTitle != -1 && string.IsNullOrWhiteSpace(_templateValues[iTitle]))
                                         {
                                             _templateValues[iTitle] = _templateValues[iCode];
                                         }
@@ -1509,6 +1513,7 @@ namespace WebSite.Admin
                                             foreach (Product product2 in value2)
                                             {
                                                 CreateOrUpdateProduct(product2, csvReader);
+                                                ProductProcessed.Add(product2.Id);
                                             }
                                             // Clearing the list makes a later row with the same
                                             // supplier code find an empty list. That row updates
@@ -2273,7 +2278,7 @@ namespace WebSite.Admin
             {
                 if (iTitle != -1)
                 {
-                    if (flag2)
+                    if (flag2 && _templateValues.ContainsKey(iTitle))
                     {
                         pro.TitleFr = _templateValues[iTitle];
                     }

@@ -72,14 +72,22 @@ namespace WebSite.Tests
             return Site.Text(response);
         }
 
-        /// <summary>Uploads the file to the wizard, then imports it with the options; returns the page the import shows.</summary>
-        private static string Import(HttpClient client, string path, string file, Encoding encoding, Dictionary<string, string> options, Action<string> onMapped = null)
+        /// <summary>Uploads the file to the wizard (in the matrix mode given), then imports it with the options; returns the page the import shows.</summary>
+        private static string Import(HttpClient client, string path, string file, Encoding encoding, Dictionary<string, string> options, Action<string> onMapped = null, string matrix = null)
         {
             var html = client.GetStringAsync(path).Result;
-            var mapped = Submit(client, path, html, new Dictionary<string, string> { ["txtDelimiter"] = ";" }, "cmdUpload", "file", encoding.GetBytes(file));
+            var upload = encoding.GetBytes(file);
+            var fields = new Dictionary<string, string> { ["txtDelimiter"] = ";" };
+            if (matrix != null)
+            {
+                fields[matrix] = "on";
+            }
+            var mapped = Submit(client, path, html, fields, "cmdUpload", "file", upload);
             onMapped?.Invoke(mapped);
             var result = Submit(client, path, mapped, options, "cmdImport");
             Submit(client, path, result, new Dictionary<string, string>(), "cmdRestart");
+            // The restart deletes the upload's temporary copy (the site shares this machine's temporary folder).
+            Assert.DoesNotContain(Directory.GetFiles(Path.GetTempPath(), "tmp*.tmp"), f => File.ReadAllBytes(f).SequenceEqual(upload));
             return result;
         }
 
@@ -344,7 +352,7 @@ namespace WebSite.Tests
             var idReference = (int)Data(Site.Scalar("select data from products where id = @id", new SqlParameter("@id", byRef)))["IdReference"];
             decimal Price(int id) => (decimal)Data(Site.Scalar("select data from products where id = @id", new SqlParameter("@id", id)))["Price"];
             string ImportBy(int mode, string file) => Import(client, "/admin/ImportProduct.aspx", file, Encoding.UTF8,
-                new Dictionary<string, string> { ["lstMatchBy"] = mode.ToString(), ["chkUpdateExisting"] = "on" });
+                new Dictionary<string, string> { ["lstMatchBy"] = mode.ToString(), ["chkUpdateExisting"] = "on", ["chkInventoryReset"] = "on" });
 
             // 0: barcode then code, each value tried in both lookups: a code written in the barcode column finds its product.
             ImportBy(0, $"UPC;Prix\nC{_tag};2\n222{_tag};3\n");
@@ -353,10 +361,11 @@ namespace WebSite.Tests
             // 1: the reference.
             ImportBy(1, $"Id;Prix\n{idReference};4\n");
             Assert.Equal(4m, Price(byRef));
-            // 2: the supplier's code updates every product that shares it.
-            ImportBy(2, $"code fournisseur;Prix\nS{_tag};5\n");
+            // 2: the supplier's code updates every product that shares it; the stock reset of the products absent from the file leaves them.
+            ImportBy(2, $"code fournisseur;Prix;Qty\nS{_tag};5;9\n");
             Assert.Equal(5m, Price(bySupplier1));
             Assert.Equal(5m, Price(bySupplier2));
+            Assert.Equal(9m, (decimal)Data(Site.Scalar("select data from products where id = @id", new SqlParameter("@id", bySupplier2)))["Inventories"].First.First["Qty"]);
             // 3: the barcode only: a code in the barcode column finds nothing.
             ImportBy(3, $"UPC;Prix\n111{_tag};6\nE{_tag};6\n");
             Assert.Equal(6m, Price(byBarcode));
@@ -371,16 +380,18 @@ namespace WebSite.Tests
         {
             var client = Site.SignedIn(Permission.CategoryEdit);
             InsertProduct(new { Code = "K" + _tag, TitleFr = "Gardé " + _tag, TaxCode = "F", Price = 1 });
-            var file = "Code;Titre;Taxe;Categorie(s)\n"
-                + $"K{_tag};Gardé {_tag};1;\n"
-                + $"L{_tag};Zéro {_tag};0;Jardin {_tag}(Outils {_tag}(Pelles {_tag}))/Promo {_tag}\n"
-                + $"M{_tag};Fédérale {_tag};FED;\n";
+            // A "variation" row without its parent (WooCommerce off) keeps its own title.
+            var file = "Code;Titre;Taxe;Categorie(s);Type\n"
+                + $"K{_tag};Gardé {_tag};1;;\n"
+                + $"L{_tag};Zéro {_tag};0;Jardin {_tag}(Outils {_tag}(Pelles {_tag}))/Promo {_tag};\n"
+                + $"M{_tag};Fédérale {_tag};FED;;variation\n";
             Import(client, "/admin/ImportProduct.aspx", file, Encoding.UTF8,
                 new Dictionary<string, string> { ["chkUpdateExisting"] = "on", ["chkIfNotFoundImport"] = "on", ["txtIfNotFoundImportIn"] = "Import " + _tag });
 
             Assert.Equal("F", (string)Product("K" + _tag)["TaxCode"]);
             Assert.Equal("Z", (string)Product("L" + _tag)["TaxCode"]);
             Assert.Equal("F", (string)Product("M" + _tag)["TaxCode"]);
+            Assert.Equal("Fédérale " + _tag, (string)Product("M" + _tag)["TitleFr"]);
             var root = Category("Import " + _tag);
             var garden = Category("Jardin " + _tag);
             var tools = Category("Outils " + _tag);
@@ -393,6 +404,10 @@ namespace WebSite.Tests
             var zero = Product("L" + _tag);
             Assert.Equal(new[] { (int)root["Id"], (int)shovels["Id"], (int)promo["Id"] }.OrderBy(i => i), zero["IdCategories"].Values<int>().OrderBy(i => i));
             Assert.Equal((int)shovels["Id"], (int)zero["IdCategoryDefault"]);
+
+            // Acomba matrix without a title column: the template row (a code, no barcode) is read, its child without a title is listed as not imported.
+            var page = Import(client, "/admin/ImportProduct.aspx", $"Code;UPC;Prix\nN{_tag};;3\n;9{_tag};4\n", Encoding.UTF8, On("chkIfNotFoundImport"), matrix: "chkMatrixAcomba");
+            Assert.Contains("1 information non-importé / ignoré", page);
         }
     }
 }

@@ -80,10 +80,11 @@ namespace WebSite.Tests
         public void AvantageCustomersAreImportedFromTheReport()
         {
             var client = Site.SignedIn(Permission.ProductAdd | Permission.CustomerManagementEdit);
-            string phone = Phone(), cell = Phone(), number = _random.Next(100000, 999999).ToString();
+            string phone = Phone(), cell = Phone(), other = Phone(), number = _random.Next(100000, 999999).ToString();
+            // A second number goes to the notes; the cell given again is not repeated there.
             var report = "Avantage,,,\r\nListe générale des clients,,,\r\n"
                 + $"{phone},PIERRE LAVOIE {number} #12,12 rue Principale,(418) {cell.Substring(3)}\r\n"
-                + ",,Québec,\r\n";
+                + $",,Québec,(418) {other.Substring(3)}\r\n,,,(418) {cell.Substring(3)}\r\n";
             var html = Post(client, "/admin/import/ImportAvantage.aspx", "cmdImportCustomer", "FileUploadCustomer", Default(report));
             Assert.Contains("Nouveau: 1, existant: 0", html);
             // The name comes in capitals, with a note after "#".
@@ -93,6 +94,7 @@ namespace WebSite.Tests
             Assert.Equal(Util.PhoneNumberFormatting(cell.Substring(3)), (string)customer["Cell"]);
             Assert.Equal("12 rue Principale", (string)customer["Address1"]);
             Assert.Equal("Québec", (string)customer["City"]);
+            Assert.Equal(Util.PhoneNumberFormatting(other.Substring(3)), ((string)customer["Notes"]).Trim());
         }
 
         [Fact]
@@ -102,12 +104,15 @@ namespace WebSite.Tests
             var known = Phone();
             Site.Insert("customer", JsonConvert.SerializeObject(new { FirstName = "Connu", LastName = "K" + _tag, Phone = Util.PhoneNumberFormatting(known) }));
             // The report gives the known number without its area code: its last seven digits match.
+            // The rows that follow a known customer are its own, not the customer's before.
             var report = "Liste générale des clients,,,\r\n"
                 + $"1999999,Trop Court A{_tag},1 rue,\r\n"
-                + $"{known.Substring(3)},Déjà Connu B{_tag},2 rue,\r\n";
+                + $"{Phone()},Nouveau C{_tag},3 rue,\r\n,,Laval,\r\n"
+                + $"{known.Substring(3)},Déjà Connu B{_tag},2 rue,\r\n,,Lévis,\r\n";
             var html = Post(client, "/admin/import/ImportAvantage.aspx", "cmdImportCustomer", "FileUploadCustomer", Default(report));
             Assert.Contains("rejected: 1999999", html);
-            Assert.Contains("Nouveau: 0, existant: 1", html);
+            Assert.Contains("Nouveau: 1, existant: 1", html);
+            Assert.Equal("Laval", (string)Customers("C" + _tag).Single()["City"]);
             Assert.Empty(Customers("A" + _tag));
             Assert.Empty(Customers("B" + _tag));
             Assert.Contains("Pas de fichier...", Post(client, "/admin/import/ImportAvantage.aspx", "cmdImportCustomer"));
@@ -260,15 +265,15 @@ namespace WebSite.Tests
             var json = Path.Combine(album, _tag + ".json");
             var picture = Path.Combine(folder, _tag + ".png");
             File.WriteAllBytes(picture, Png);
-            // Facebook writes its export's accents as escaped UTF-8 bytes, as this one.
+            // Facebook writes its export's accents as escaped UTF-8 bytes, as this one, and escapes its quotes.
             File.WriteAllText(json, "{\"name\":\"Album " + _tag + "\",\"photos\":["
-                + "{\"uri\":\"photos_and_videos/" + _tag + ".png\",\"title\":\"Bol en c\\u00c3\\u00a9ramique " + _tag + "\",\"creation_timestamp\":" + stamp + "},"
+                + "{\"uri\":\"photos_and_videos/" + _tag + ".png\",\"title\":\"Bol \\\"luxe\\\" en c\\u00c3\\u00a9ramique " + _tag + "\",\"creation_timestamp\":" + stamp + "},"
                 + "{\"uri\":\"photos_and_videos/" + _tag + ".png\",\"title\":\"\",\"creation_timestamp\":" + (stamp + 1) + "}]}");
             try
             {
                 Post(client, "/admin/import/ImportFacebook.aspx", "cmdImport");
                 var products = ImportTests.Rows("products").Where(p => (int?)p["IdReference"] == stamp).ToList();
-                Assert.Equal("Bol en céramique " + _tag, (string)products.Single()["TitleFr"]);
+                Assert.Equal("Bol \"luxe\" en céramique " + _tag, (string)products.Single()["TitleFr"]);
                 Assert.Equal(Png, (byte[])Site.Scalar("select data from images where id = @id", new SqlParameter("@id", (int)products.Single()["PictureId"])));
                 Assert.Equal("Album " + _tag, (string)ImportTests.Rows("category").Single(c => (int)c["Id"] == (int)products.Single()["IdCategoryDefault"])["TitleFr"]);
                 Assert.Empty(ImportTests.Rows("products").Where(p => (int?)p["IdReference"] == stamp + 1));
@@ -299,10 +304,14 @@ namespace WebSite.Tests
             var script = "barcode\tname\n"
                 + $"{single}\tBière {_tag}\t10\tBières {_tag}\t20\tBrasseur {_tag}\t341\tml\t{idConsigne}\tCons. 0.10\t1\t1.50\t2.99\tFalse\tFalse\n"
                 + $"00{pack}\tCaisse {_tag}\t10\tBières {_tag}\t20\tBrasseur {_tag}\t0\t\t0\t\t12\t24.00\t39.99\tTrue\tFalse\n"
-                + $"{known}\tAutre nom\t10\tBières {_tag}\t20\tBrasseur {_tag}\t0\t\t0\t\t1\t1\t1\tFalse\tFalse\n";
+                + $"{known}\tAutre nom\t10\tBières {_tag}\t20\tBrasseur {_tag}\t0\t\t0\t\t1\t1\t1\tFalse\tFalse\n"
+                + $"00{digits[0]}0\tCourt {_tag}\t10\tBières {_tag}\t20\tBrasseur {_tag}\t0\t\t0\t\t1\t1\t1\tFalse\tFalse\n";
+            // A child's line cut after a shorter barcode; a parent line that ends the file.
             var parentChild = "LPos\r\nListe de PLU avec Parent-Enfant\r\n"
                 + new string(' ', 9) + "00" + pack + "  Caisse " + _tag + "\r\n\r\n"
-                + new string(' ', 62) + Column("12", 6) + new string(' ', 4) + "00" + child + "\r\n";
+                + new string(' ', 62) + Column("12", 6) + new string(' ', 4) + "00" + child + "\r\n"
+                + new string(' ', 9) + "00" + known + "  Connu\r\n" + new string(' ', 62) + Column("6", 6) + new string(' ', 4) + "00" + digits + "\r\n"
+                + new string(' ', 9) + "00" + pack + "  Caisse\r\n";
             var stock = "LPos\r\nInventaire en main\r\n"
                 + (new string(' ', 8) + "00" + single + new string(' ', 5) + ("Bière " + _tag).PadRight(30) + new string(' ', 23) + Column("24", 6)).PadRight(120) + "\r\n"
                 + (new string(' ', 8) + "ZZ" + digits + "9999" + new string(' ', 5) + "Inconnu".PadRight(30) + new string(' ', 23) + Column("3", 6)).PadRight(120) + "\r\n";
@@ -336,6 +345,8 @@ namespace WebSite.Tests
             Assert.Equal(12m, (decimal)childProduct["Volume"]);
             Assert.Equal((int)childProduct["Id"], (int)caseOf12["ReInventoryIdProduct"]);
             Assert.Equal(12m, (decimal)caseOf12["ReInventoryQty"]);
+            Assert.Equal(6m, (decimal)ImportTests.Rows("products").Single(p => (string)p["BarCode"] == digits)["Volume"]);
+            Assert.Equal(digits[0] + "0", (string)ImportTests.Rows("products").Single(p => (string)p["TitleFr"] == "Court " + _tag)["BarCode"]);
 
             // A product already there only gets its tax code.
             var knownProduct = ImportTests.Data(Site.Scalar("select data from products where id = @id", new SqlParameter("@id", idKnown)));
@@ -368,6 +379,7 @@ namespace WebSite.Tests
                 + SmsRow((0, "Sousdépt:"), (2, "Vrac " + _tag))
                 + SmsRow((0, "SU " + _tag), (1, "RIZ BASMATI"), (9, "4.99"), (10, "0"), (16, "2024-03-01"), (21, "2.50"), (20, "1"))
                 + SmsRow((0, "SP " + _tag), (1, "FARINE 10 KG"), (8, "X"), (9, "19.99"), (10, "2.49"), (19, "1.10"), (20, "10"), (21, "11.00"))
+                + SmsRow((0, "Sous-dépt.:"), (2, "Sec " + _tag))
                 + SmsRow((0, barcode), (1, "SEL"), (9, "1.50"), (20, "1"))
                 + SmsRow((0, "SE " + _tag), (1, "EXISTANT"), (9, "9"), (20, "1"));
             var html = Post(client, "/admin/import/ImportSMS.aspx", "cmdImportProducts", "FileUploadProduct", Default(products));
@@ -378,8 +390,10 @@ namespace WebSite.Tests
             Assert.Equal(2.50m, (decimal)unit["CostMaterial"]);
             Assert.Equal(new DateTime(2024, 3, 1), (DateTime)unit["DateCreated"]);
             Assert.Equal("Vrac " + _tag, (string)ImportTests.Rows("category").Single(c => (int)c["Id"] == (int)unit["IdCategoryDefault"])["TitleFr"]);
-            // A code that reads as a barcode is the product's barcode.
-            Assert.Equal("Sel", (string)ImportTests.Rows("products").Single(p => (string)p["BarCode"] == barcode)["TitleFr"]);
+            // A code that reads as a barcode is the product's barcode; the other label of a sub-department sets the category too.
+            var salt = ImportTests.Rows("products").Single(p => (string)p["BarCode"] == barcode);
+            Assert.Equal("Sel", (string)salt["TitleFr"]);
+            Assert.Equal("Sec " + _tag, (string)ImportTests.Rows("category").Single(c => (int)c["Id"] == (int)salt["IdCategoryDefault"])["TitleFr"]);
             // A bag of 10 kg: a product of the kilogram (its base price, its base cost) that the bag restocks by 10.
             var bags = ImportTests.Rows("products").Where(p => (string)p["Code"] == "SP-" + _tag).ToList();
             var kg = bags.Single(p => (decimal)p["Volume"] == 10m);
@@ -391,15 +405,20 @@ namespace WebSite.Tests
             Assert.Equal(10m, (decimal)bag["ReInventoryQty"]);
             Assert.True((bool)bag["SaleByWeight"]);
 
-            var inventory = SmsRow((0, "Valeur d'inventaire")) + SmsRow((0, "SU-" + _tag), (6, "2"), (7, "3")) + SmsRow((0, "ZZ-" + _tag), (6, "1"), (7, "1"));
+            // A code with a space as the products' dash; 2.3 kg of a product sold by weight: 2300 g.
+            var inventory = SmsRow((0, "Valeur d'inventaire")) + SmsRow((0, "SU " + _tag), (6, "2"), (7, "3")) + SmsRow((0, "ZZ-" + _tag), (6, "1"), (7, "1")) + SmsRow((0, "SP-" + _tag), (6, "1"), (7, "2.3"));
             html = Post(client, "/admin/import/ImportSMS.aspx", "cmdImportInventory", "FileUploadInventory", Default(inventory));
-            Assert.Contains("Inventaire importé: 1. pas de changement: 0, Produits non trouvé: 1", html);
+            Assert.Contains("Inventaire importé: 2. pas de changement: 0, Produits non trouvé: 1", html);
             Assert.Equal(6m, (decimal)Product("SU-" + _tag)["Inventories"].First.First["Qty"]);
+            Assert.Equal(2300m, ImportTests.Rows("products").Where(p => (string)p["Code"] == "SP-" + _tag).Sum(p => p["Inventories"]?.Children<JProperty>().Sum(i => (decimal)i.Value["Qty"]) ?? 0));
 
-            var suppliers = SmsRow((1, "Liste de prix par fournisseur")) + SmsRow((0, "Fourn.:"), (2, "Meunerie " + _tag)) + SmsRow((0, "SU " + _tag));
+            // A product listed under two suppliers has both.
+            var suppliers = SmsRow((1, "Liste de prix par fournisseur")) + SmsRow((0, "Fourn.:"), (2, "Meunerie " + _tag)) + SmsRow((0, "SU " + _tag))
+                + SmsRow((0, "Fourn.:"), (2, "Grossiste " + _tag)) + SmsRow((0, "SU " + _tag));
             Post(client, "/admin/import/ImportSMS.aspx", "cmdImportSupplier", "FileUploadSupplier", Default(suppliers));
             var supplier = ImportTests.Rows("category").Single(c => (string)c["TitleFr"] == "Meunerie " + _tag);
-            Assert.Equal((int)supplier["Id"], (int)Product("SU-" + _tag)["IdCategorySuppliers"][0]);
+            var wholesaler = ImportTests.Rows("category").Single(c => (string)c["TitleFr"] == "Grossiste " + _tag);
+            Assert.Equal(new[] { (int)supplier["Id"], (int)wholesaler["Id"] }.OrderBy(i => i), Product("SU-" + _tag)["IdCategorySuppliers"].Values<int>().OrderBy(i => i));
 
             Assert.Contains("Le fichier doit contenir la ligne", Post(client, "/admin/import/ImportSMS.aspx", "cmdImportProducts", "FileUploadProduct", Default(SmsRow((0, "Autre rapport")))));
         }
@@ -410,11 +429,13 @@ namespace WebSite.Tests
         {
             var client = Site.SignedIn(Permission.ProductAdd | Permission.CustomerManagementEdit);
             Site.Insert("customer", JsonConvert.SerializeObject(new { FirstName = "Jean", LastName = "K" + _tag }));
+            Site.Insert("customer", JsonConvert.SerializeObject(new { FirstName = "Luc", LastName = "C" + _tag, Company = "Garage " + _tag }));
             string cell = Phone(), phone = Phone(), third = Phone();
             var export = "Customers\r\n"
                 + "Customer,Contact 1,Add. 1 rue,Add. 1 rue 2,Add. 1 ville,Add. 1 province,Add. 1 pays,Code postal,Tél. 1,Tél. 2,Tél. 3,Courriel,Site web,# Compte clients\r\n"
                 + $"Boulangerie {_tag},Anne S{_tag},4 rue du Pain,,Québec,QC,Canada,G1A 1A1,{cell},{phone},{third},anne-{_tag}@example.com,https://pain.example.com,12\r\n"
-                + $",Jean K{_tag},1 rue,,Québec,QC,Canada,G1A 1A1,,,,,,13\r\n";
+                + $",Jean K{_tag},1 rue,,Québec,QC,Canada,G1A 1A1,,,,,,13\r\n"
+                + $"Garage {_tag},Luc C{_tag},2 rue,,Québec,QC,Canada,G1A 1A1,,,,,,14\r\n";
             var html = Post(client, "/admin/import/ImportSage.aspx", "cmdImportClient", "FileUploadClient", Default(export));
             Assert.Contains("Importation de 1 clients", html);
             var anne = Customers("S" + _tag).Single();
@@ -426,6 +447,7 @@ namespace WebSite.Tests
             Assert.Equal(Util.PhoneNumberFormatting(third), (string)anne["Notes"]);
             Assert.Equal("https://pain.example.com", (string)anne["WebSite"]);
             Assert.Single(Customers("K" + _tag));
+            Assert.Single(Customers("C" + _tag));
 
             Assert.Contains("il doit avoir le mots 'Customers'", Post(client, "/admin/import/ImportSage.aspx", "cmdImportClient", "FileUploadClient", Default("Clients\r\n")));
         }
@@ -463,16 +485,17 @@ namespace WebSite.Tests
                 site.Add("/chandail.png", Png);
                 var export = Header
                     + $"chandail-{_tag},Chandail {_tag},<p>Doux</p>,Marque {_tag},,Hiver {_tag},TRUE,Taille {_tag},Petit,,,,,S1,3,25.00,TRUE,{barcode},{site.Root}/chandail.png,10.00\r\n"
-                    + $"chandail-{_tag},,,,,,,,Grand,,,,,S2,0,27.00,FALSE,,,11.00\r\n"
-                    + $"cache-{_tag},Caché {_tag},,,,,FALSE,Title,Default Title,,,,,S3,1,5.00,TRUE,,,1\r\n";
+                    + $"chandail-{_tag},,,,,,,,Grand,,,,,S2,0,27.00,FALSE,,{site.Root}/chandail.png,11.00\r\n"
+                    + $"cache-{_tag},Caché {_tag},,,,,FALSE,Title,Default Title,,,,,S3,1,5.00,TRUE,,,1\r\n"
+                    + $"bas-{_tag},Bas {_tag},,,,,TRUE,Title,Default Title,,,,,S4,1,5.00,TRUE,,,1\r\n";
                 var html = Post(client, "/admin/import/ImportShopify.aspx", "cmdUpload", "fileUploadProduct", Encoding.UTF8.GetBytes(export),
                     new Dictionary<string, string> { ["chkCreateProduct"] = "on", ["chkAddPhotos"] = "on" });
-                Assert.Contains("2 produit(s) sauvegardé. 0 produit(s) non importé", html);
+                Assert.Contains("3 produit(s) sauvegardé. 0 produit(s) non importé", html);
 
-                // Imported again: each row finds its variant by handle and size, and nothing is created.
+                // Imported again: each row finds its variant by handle and size (its picture goes to it alone), and nothing is created.
                 html = Post(client, "/admin/import/ImportShopify.aspx", "cmdUpload", "fileUploadProduct", Encoding.UTF8.GetBytes(export),
-                    new Dictionary<string, string> { ["chkCreateProduct"] = "on", ["chkAddPhotos"] = "on" });
-                Assert.Contains("0 produit(s) sauvegardé. 2 produit(s) non importé", html);
+                    new Dictionary<string, string> { ["chkCreateProduct"] = "on", ["chkUpdatePhotos"] = "on" });
+                Assert.Contains("2 produit(s) sauvegardé. 1 produit(s) non importé", html);
             }
             var variants = ImportTests.Rows("products").Where(p => (string)p["CodeRef"] == "chandail-" + _tag).OrderBy(p => (int)p["Id"]).ToList();
             Assert.Equal(2, variants.Count);
@@ -485,6 +508,7 @@ namespace WebSite.Tests
             Assert.Equal(27m, (decimal)variants[1]["Price"]);
             Assert.Equal("Z", (string)variants[1]["TaxCode"]);
             Assert.Equal(Png, (byte[])Site.Scalar("select data from images where id = @id", new SqlParameter("@id", (int)variants[0]["PictureId"])));
+            Assert.Equal(new[] { 2, 3 }, variants.Select(v => v["Pictures"].Count())); // the second has the first's too, cloned from it
             Assert.Equal("Marque " + _tag, (string)ImportTests.Rows("category").Single(c => (int)c["Id"] == (int)variants[0]["IdCategoryBrand"])["TitleFr"]);
             Assert.Equal("Hiver " + _tag, (string)ImportTests.Rows("category").Single(c => (int)c["Id"] == (int)variants[0]["IdCategoryDefault"])["TitleFr"]);
             // The size of each variant: the option name of the first row carries over to the next.
@@ -492,8 +516,9 @@ namespace WebSite.Tests
             List<string> SizesOf(JObject variant) => variant["AttributeValues"][(string)size["Id"]].Select(id => (string)size["Values"].Single(v => (int)v["Id"] == (int)id)["TitleFr"]).ToList();
             Assert.Equal(new[] { "Petit" }, SizesOf(variants[0]));
             Assert.Equal(new[] { "Grand" }, SizesOf(variants[1])); // in place of the size of the row it is cloned from
-            // Not published: left out.
+            // Not published: left out. A new product without a barcode takes none of the product before it.
             Assert.DoesNotContain(ImportTests.Rows("products"), p => (string)p["CodeRef"] == "cache-" + _tag);
+            Assert.Single(ImportTests.Rows("products"), p => (string)p["CodeRef"] == "bas-" + _tag);
             Assert.Contains("Pas de fichier...", Post(client, "/admin/import/ImportShopify.aspx", "cmdUpload"));
         }
         [Fact]
@@ -509,11 +534,13 @@ namespace WebSite.Tests
             using (var site = new LocalSite())
             {
                 site.Add("/tisane.png", Png);
+                // A first row without a barcode is reported too.
                 var export = "Handle,Title,Body (HTML),Vendor,Type,Tags,Published,Option1 Name,Option1 Value,Option2 Name,Option2 Value,Option3 Name,Option3 Value,Variant Barcode,Image Src\r\n"
+                    + $"autre-{_tag},Autre {_tag},,,,,TRUE,,,,,,,,\r\n"
                     + $"tisane-{_tag},Tisane,,Herboriste {_tag},100 g {_tag},\"Tisanes {_tag}, Bio {_tag}\",TRUE,Title,Default Title,,,,,{barcode},{site.Root}/tisane.png\r\n"
                     + $"inconnu-{_tag},Inconnu {_tag},,,,,TRUE,,,,,,,99{barcode},\r\n";
                 var html = Post(client, "/admin/import/ImportShopifyPelvilor.aspx", "cmdUpload", "fileUploadProduct", Encoding.UTF8.GetBytes(export));
-                Assert.Contains("1 produit(s) sauvegardé. 1 produit(s) non importé", html);
+                Assert.Contains("1 produit(s) sauvegardé. 2 produit(s) non importé", html);
                 Assert.Contains($"99{barcode} Inconnu {_tag}", html);
             }
             var product = ImportTests.Data(Site.Scalar("select data from products where id = @id", new SqlParameter("@id", id)));
@@ -701,10 +728,11 @@ namespace WebSite.Tests
                 ["uploadFileCustomer"] = Default(RetailCustomers
                     + $"{idClient},{email},MARIE,TREMBLAY,12 RUE PRINCIPALE,,3,QUEBEC,QC,CA,G1A 1A1,418-555-0101,418-555-0102,Cliente fidèle,2/1/2020,150,True,25.00,5.00\r\n"),
                 ["uploadFileGiftCardAndCreditNote"] = Default(RetailGifts
-                    + $"ACTIVE,{idClient},40.00,50.00,2023-11-20,1,RPG{_tag}\r\nACTIVE,{idClient},0,15.00,2023-10-05,2,RPC{_tag}\r\nUSED,{idClient},0,20.00,2023-01-01,1,RPU{_tag}\r\n"),
+                    + $"ACTIVE,{idClient},40.00,50.00,2023-11-20,1,RPG{_tag}\r\nACTIVE,{idClient},0,15.00,2023-10-05,2,RPC{_tag}\r\nUSED,{idClient},0,20.00,2023-01-01,1,RPU{_tag}\r\n"
+                    + $"ACTIVE,{idClient + 1},0,12.00,2023-10-05,2,RPN{_tag}\r\n"),
             };
             var html = PostFiles(client, RetailPage, "cmdGo", files);
-            foreach (var message in new[] { "Importation de 2 X", "Importation de 2 Y", "Création de 2 nouveaux produits", "Ajoute d'inventaire pour 2 produits", "Produits sans code à barre (ignoré): 1", "Nouveaux clients: 1", "Note de crédit: 1", "Cartes cadeaux importés: 1", "Notes de crédit importés: 1", "Ignoré: 1" })
+            foreach (var message in new[] { "ne trouve pas le client", "Importation de 2 X", "Importation de 2 Y", "Création de 2 nouveaux produits", "Ajoute d'inventaire pour 2 produits", "Produits sans code à barre (ignoré): 1", "Nouveaux clients: 1", "Note de crédit: 1", "Cartes cadeaux importés: 1", "Notes de crédit importés: 1", "Ignoré: 1" })
             {
                 Assert.Contains(message, html);
             }
