@@ -84,7 +84,7 @@ namespace WebSite.Tests
         }
 
         /// <summary>Calls a method of /Service.asmx as a SOAP 1.1 client does; returns its response element.</summary>
-        private static XElement Soap(string method, string parameters)
+        internal static XElement Soap(string method, string parameters)
         {
             var envelope = "<?xml version=\"1.0\" encoding=\"utf-8\"?><soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\"><soap:Body>"
                 + $"<{method} xmlns=\"{Ns}\">{parameters}</{method}></soap:Body></soap:Envelope>";

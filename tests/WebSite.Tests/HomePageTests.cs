@@ -124,9 +124,10 @@ namespace WebSite.Tests
         [Fact]
         public void HomePageWithoutModulesShowsItsTitle()
         {
+            // The point-of-sale program's settings update (web service) changes the running site's setting.
+            void Update(string value) => ClientsTests.Soap("SettingsUpdate", "<key>_HomePageSettings</key><value>" + System.Security.SecurityElement.Escape(value) + "</value>");
             var saved = (string)Site.Scalar("select [value] from settings where [key] = '_HomePageSettings'");
-            Site.SetSetting("_HomePageSettings", "{\"title\":{\"Fr\":\"Sans modules " + _key + "\"},\"Modules\":null}");
-            Site.Restart();
+            Update("{\"title\":{\"Fr\":\"Sans modules " + _key + "\"},\"Modules\":null}");
             try
             {
                 var response = Site.Get("/fr/");
@@ -135,8 +136,7 @@ namespace WebSite.Tests
             }
             finally
             {
-                Site.SetSetting("_HomePageSettings", saved);
-                Site.Restart();
+                Update(saved);
             }
         }
 
