@@ -324,7 +324,7 @@ INSERT INTO ps_stock_available VALUES ({n + 3},0,1,2);");
                 try
                 {
                     Assert.Equal(HttpStatusCode.OK, Post(shop.Admin, "/api/prestashop/db-status").StatusCode);
-                    Assert.Equal(new[] { $"Québec {shop.Tag} #{n + 1}", $"Lévis {shop.Tag} #{n + 2}" }, Rows("stores", s => true).Select(s => (string)s["Name"]));
+                    Assert.Equal(new[] { $"Québec {shop.Tag} #{n + 1}", $"Lévis {shop.Tag} #{n + 2}" }, Rows("stores", s => true).OrderBy(s => (int)s["Id"]).Select(s => (string)s["Name"]));
                 }
                 finally
                 {
