@@ -36,7 +36,7 @@ namespace Pos.Shared
         public bool WithoutProduct { get; set; }
         /// <summary>Categories are shown by this order, then by title.</summary>
         public int DisplayOrder { get; set; }
-        /// <summary>DisplayOrder, under the name the PrestaShop import sets it by (the source's position).</summary>
+        /// <summary>The same as DisplayOrder; an import sets it to the source's position.</summary>
         [JsonIgnore]
         public int Delay { get => DisplayOrder; set => DisplayOrder = value; }
         /// <summary>When it was added in the shop an import read it from.</summary>

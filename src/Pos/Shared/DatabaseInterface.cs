@@ -4,7 +4,7 @@ using Oblelor;
 
 namespace Pos.Shared
 {
-    /// <summary>The stores of the site's database, as the pages ask for them.</summary>
+    /// <summary>The stores, products and promotions of the site's database.</summary>
     public static class DatabaseInterface
     {
         private static List<Store> ActiveStores => GlobalDb.DefaultNotNull.Stores.ActiveStores;

@@ -11,7 +11,7 @@ namespace Pos.Shared
         public decimal Qty { get; set; }
         public decimal UnitPrice { get; set; }
 
-        /// <summary>Qty, as the listing names it.</summary>
+        /// <summary>The same as Qty.</summary>
         [JsonIgnore]
         public decimal Quantity { get => Qty; set => Qty = value; }
 

@@ -2,7 +2,7 @@ using System;
 
 namespace Pos.Shared
 {
-    /// <summary>What an employee may do, one bit each; the spellings the pages use are aliases of one value.</summary>
+    /// <summary>What an employee may do, one bit each; some values go by several names.</summary>
     [Flags]
     public enum Permission : long
     {

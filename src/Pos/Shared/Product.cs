@@ -473,11 +473,11 @@ namespace Pos.Shared
             values.Add(idValue);
         }
 
-        /// <summary>AttributeValues, under the name the imports use.</summary>
+        /// <summary>The same as AttributeValues.</summary>
         [JsonIgnore]
         public Dictionary<int, HashSet<ushort>> Attributes { get => AttributeValues; set => AttributeValues = value; }
 
-        /// <summary>Pictures (those after PictureId), under the name the imports use.</summary>
+        /// <summary>The same as Pictures.</summary>
         [JsonIgnore]
         public List<int> PicturesSecondary { get => Pictures; set => Pictures = value; }
 
@@ -752,7 +752,7 @@ namespace Pos.Shared
 
         // Read by the printed order (POSViewOrder) and the wish list.
         public string BarCode { get; set; }
-        /// <summary>BarCode, under the name the import pages use.</summary>
+        /// <summary>The same as BarCode.</summary>
         [JsonIgnore]
         public string Barcodes { get => BarCode; set => BarCode = value; }
         /// <summary>The product's code at its supplier.</summary>
@@ -828,7 +828,7 @@ namespace Pos.Shared
         /// <summary>Told when BarcodeAdd or AddPicture change the product.</summary>
         public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
 
-        /// <summary>IdCategories, under the name some imports use.</summary>
+        /// <summary>The same as IdCategories.</summary>
         [JsonIgnore]
         public HashSet<int> IdCategoryDefaultComplete => IdCategories;
 

@@ -293,7 +293,7 @@ namespace Pos.Shared
         /// <summary>The places customers may pick their order up besides the stores (a JSON list of names).</summary>
         public string[] DropLocations => JsonConvert.DeserializeObject<string[]>(Get("DropLocations") ?? "[]");
 
-        /// <summary>The store of this site: IdStoreDefault, under the name some pages use.</summary>
+        /// <summary>The store of this site (IdStoreDefault).</summary>
         public int IdStore => IdStoreDefault;
 
         public int IdStoreDefault

@@ -23,7 +23,7 @@ namespace Pos.Shared
 
         public static List<Tax> Find() => _table.Find();
 
-        /// <summary>Rate1 and Rate2, as the printed invoices name them.</summary>
+        /// <summary>The same as Rate1 and Rate2.</summary>
         [Newtonsoft.Json.JsonIgnore]
         public decimal Tax1 => Rate1;
         [Newtonsoft.Json.JsonIgnore]

@@ -116,7 +116,7 @@ namespace Pos.Shared
             }
         }
 
-        /// <summary>The employee who served, as the receipt names them.</summary>
+        /// <summary>The employee who served (Employee).</summary>
         [JsonIgnore]
         public string ServedByEmployeeBy => Employee;
 

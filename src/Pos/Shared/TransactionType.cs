@@ -1,6 +1,6 @@
 namespace Pos.Shared
 {
-    /// <summary>What a point-of-sale transaction ([Order].type) records; the spellings the pages use are aliases of one value.</summary>
+    /// <summary>What a point-of-sale transaction ([Order].type) records; some values go by several names.</summary>
     public enum TransactionType
     {
         None = 0,
