@@ -284,7 +284,6 @@ namespace Pos.Shared
             Pos.LogFile.Log("orders", $"#{Id} {reason}");
         }
 
-        // Read by the printed order (POSViewOrder) and the customer's account.
         /// <summary>The customer's language when ordering.</summary>
         public string Lang { get; set; }
         /// <summary>A web order is a sale.</summary>

@@ -43,7 +43,6 @@ namespace Pos.Shared
         [JsonIgnore]
         public Product Product { get => _product ?? (_product = Pos.Shared.Product.Cache(IdProduct)); set => _product = value; }
 
-        // Read by the printed order (POSViewOrder).
         /// <summary>The line's amount: its quantity at its price (UnitPriceOverrided when set).</summary>
         [JsonIgnore]
         public decimal SubTotal => (UnitPriceOverrided ?? UnitPrice) * Qty;

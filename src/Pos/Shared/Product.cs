@@ -750,7 +750,6 @@ namespace Pos.Shared
         /// <summary>The products listed on the web site, by id.</summary>
         public static Dictionary<int, Product> AllWebSiteDictionary(bool reload) => (!reload ? AllWebSite() : FindAll(false).Where(p => p.CanBeViewOnline && p.Status != ProductStatus.Hidden)).ToDictionary(p => p.Id);
 
-        // Read by the printed order (POSViewOrder) and the wish list.
         public string BarCode { get; set; }
         /// <summary>The same as BarCode.</summary>
         [JsonIgnore]
@@ -788,7 +787,6 @@ namespace Pos.Shared
                 .ThenBy(p => p.Title).ToList();
         }
 
-        // Written by the product import (admin/ImportProduct).
         /// <summary>The product's id in the system it was imported from; 0 for none.</summary>
         public int IdReference { get; set; }
         /// <summary>The clearance price; 0 for none.</summary>
