@@ -128,7 +128,7 @@ namespace Pos.Shared
         /// <summary>Address the site's e-mails come from.</summary>
         public string Email => Get("Email");
 
-        public SmtpSetting Smtp => Newtonsoft.Json.JsonConvert.DeserializeObject<SmtpSetting>(GetPrivate("Smtp") ?? "{}");
+        public SmtpSetting Smtp => JsonConvert.DeserializeObject<SmtpSetting>(GetPrivate("Smtp") ?? "{}");
 
         /// <summary>The variants of a product (same GroupByKey) show as one product with a choice.</summary>
         public bool GroupProducts => GetBool("GroupProducts");
