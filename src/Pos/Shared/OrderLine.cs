@@ -11,7 +11,7 @@ namespace Pos.Shared
         public decimal Qty { get; set; }
         public decimal UnitPrice { get; set; }
 
-        /// <summary>Qty, as the listing names it.</summary>
+        /// <summary>The same as Qty.</summary>
         [JsonIgnore]
         public decimal Quantity { get => Qty; set => Qty = value; }
 
@@ -43,7 +43,6 @@ namespace Pos.Shared
         [JsonIgnore]
         public Product Product { get => _product ?? (_product = Pos.Shared.Product.Cache(IdProduct)); set => _product = value; }
 
-        // Read by the printed order (POSViewOrder).
         /// <summary>The line's amount: its quantity at its price (UnitPriceOverrided when set).</summary>
         [JsonIgnore]
         public decimal SubTotal => (UnitPriceOverrided ?? UnitPrice) * Qty;

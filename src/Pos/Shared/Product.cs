@@ -473,11 +473,11 @@ namespace Pos.Shared
             values.Add(idValue);
         }
 
-        /// <summary>AttributeValues, under the name the imports use.</summary>
+        /// <summary>The same as AttributeValues.</summary>
         [JsonIgnore]
         public Dictionary<int, HashSet<ushort>> Attributes { get => AttributeValues; set => AttributeValues = value; }
 
-        /// <summary>Pictures (those after PictureId), under the name the imports use.</summary>
+        /// <summary>The same as Pictures.</summary>
         [JsonIgnore]
         public List<int> PicturesSecondary { get => Pictures; set => Pictures = value; }
 
@@ -750,9 +750,8 @@ namespace Pos.Shared
         /// <summary>The products listed on the web site, by id.</summary>
         public static Dictionary<int, Product> AllWebSiteDictionary(bool reload) => (!reload ? AllWebSite() : FindAll(false).Where(p => p.CanBeViewOnline && p.Status != ProductStatus.Hidden)).ToDictionary(p => p.Id);
 
-        // Read by the printed order (POSViewOrder) and the wish list.
         public string BarCode { get; set; }
-        /// <summary>BarCode, under the name the import pages use.</summary>
+        /// <summary>The same as BarCode.</summary>
         [JsonIgnore]
         public string Barcodes { get => BarCode; set => BarCode = value; }
         /// <summary>The product's code at its supplier.</summary>
@@ -788,7 +787,6 @@ namespace Pos.Shared
                 .ThenBy(p => p.Title).ToList();
         }
 
-        // Written by the product import (admin/ImportProduct).
         /// <summary>The product's id in the system it was imported from; 0 for none.</summary>
         public int IdReference { get; set; }
         /// <summary>The clearance price; 0 for none.</summary>
@@ -828,7 +826,7 @@ namespace Pos.Shared
         /// <summary>Told when BarcodeAdd or AddPicture change the product.</summary>
         public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
 
-        /// <summary>IdCategories, under the name some imports use.</summary>
+        /// <summary>The same as IdCategories.</summary>
         [JsonIgnore]
         public HashSet<int> IdCategoryDefaultComplete => IdCategories;
 

@@ -128,7 +128,7 @@ namespace Pos.Shared
         /// <summary>Address the site's e-mails come from.</summary>
         public string Email => Get("Email");
 
-        public SmtpSetting Smtp => Newtonsoft.Json.JsonConvert.DeserializeObject<SmtpSetting>(GetPrivate("Smtp") ?? "{}");
+        public SmtpSetting Smtp => JsonConvert.DeserializeObject<SmtpSetting>(GetPrivate("Smtp") ?? "{}");
 
         /// <summary>The variants of a product (same GroupByKey) show as one product with a choice.</summary>
         public bool GroupProducts => GetBool("GroupProducts");
@@ -293,7 +293,7 @@ namespace Pos.Shared
         /// <summary>The places customers may pick their order up besides the stores (a JSON list of names).</summary>
         public string[] DropLocations => JsonConvert.DeserializeObject<string[]>(Get("DropLocations") ?? "[]");
 
-        /// <summary>The store of this site: IdStoreDefault, under the name some pages use.</summary>
+        /// <summary>The store of this site (IdStoreDefault).</summary>
         public int IdStore => IdStoreDefault;
 
         public int IdStoreDefault
