@@ -1,6 +1,5 @@
 // Namespaces that the first commit's using lines name and that hold none of its classes yet.
 namespace Oblelor.Controllers.Caisse { }
-namespace Oblelor.Controllers.PaymentPage { }
 namespace Oblelor.Controls { }
 namespace Oblelor.Controls.YouTubeControl { }
 namespace Oblelor.Controls.UploadFileControl2 { }
@@ -24,14 +23,8 @@ namespace Pos.Shared.ModelNotMapped { }
 namespace Pos.Resources { }
 namespace Oblelor.Admin.Models { }
 namespace WebSite.Admin.Api { }
-namespace Common { }
 namespace Oblelor.Common { }
-namespace WebSite.Admin.import { }
-namespace Common.Tasks { }
-namespace Oblelor.IO { }
-namespace Oblelor.Modules.MailChimp { }
 namespace Oblelor.Modules.Worker { }
-namespace WebSite.Fournisseur { }
 namespace Pos.Shared.BusinessRule { }
 namespace Pos.Admin.Api.Reports { }
 namespace Oblelor.Admin.Reports { }
