@@ -1,4 +1,4 @@
-// Namespaces that the first commit's using lines name and that hold none of its classes yet.
+// Namespaces that using lines name and that hold no class.
 namespace Oblelor.Controllers.Caisse { }
 namespace Oblelor.Controls { }
 namespace Oblelor.Controls.YouTubeControl { }
