@@ -1,6 +1,6 @@
 namespace Oblelor
 {
-    /// <summary>Stores saved by the code that names the store table's helpers apart from Store.</summary>
+    /// <summary>Helpers of the store table.</summary>
     public static class DatabaseStoreExt
     {
         /// <summary>Saves the store (Store.Save).</summary>
