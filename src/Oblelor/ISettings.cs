@@ -5,7 +5,6 @@ namespace Oblelor
         string Get(string key, string defaultValue = null);
         void Update(string key, object value);
 
-        // Read through IDatabase.Settings by the listing pages.
         string Name { get; }
         string WebSite { get; }
         bool PickStoreEnable { get; }
@@ -13,7 +12,6 @@ namespace Oblelor
         int NbProductsPerPage { get; }
         int NewProductCountMaxListing { get; }
 
-        // Read through IDatabase.Settings by the printed order (POSViewOrder).
         string GetPictureUrlFullSize(int idImage);
     }
 }
