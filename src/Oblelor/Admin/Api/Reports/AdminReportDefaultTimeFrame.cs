@@ -1,6 +1,6 @@
 namespace Oblelor.Admin.Api.Reports
 {
-    /// <summary>The period a report shows when the request gives none; the spellings the pages use are aliases of one value.</summary>
+    /// <summary>The period a report shows when the request gives none; a second spelling of a period is an alias of its value.</summary>
     public enum AdminReportDefaultTimeFrame
     {
         Today,
