@@ -1,5 +1,5 @@
--- Schema of the shop / point-of-sale database: every table and column that the first commit's SQL names,
--- in its shape after the patches of admin/Patch.aspx.cs (a new install starts at settings Version 548).
+-- Schema of the shop / point-of-sale database: its tables and columns,
+-- in their shape after the patches of admin/Patch.aspx.cs (a new install starts at settings Version 548).
 
 -- used by: admin/Patch.aspx.cs
 CREATE TABLE [dbo].[ApiKeys] (
