@@ -37,8 +37,8 @@ class Tokens
         BVar("pg"); BVar(""); I32(1);
     }
 
-    static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 }; // Latin1_General, case-insensitive
-    static readonly DateTime Epoch1900 = new(1900, 1, 1);
+    public static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 }; // Latin1_General, case-insensitive
+    public static readonly DateTime Epoch1900 = new(1900, 1, 1);
 
     // A result set: COLMETADATA, ROWs, DONE with the row count. Rows are read first so that a
     // numeric column gets the largest scale of its values.
@@ -223,7 +223,7 @@ class Tds
             return;
         }
         w.Env(1, Encoding.Unicode.GetBytes(db), Encoding.Unicode.GetBytes("master"), true);
-        w.Env(7, new byte[] { 0x09, 0x04, 0xD0, 0x00, 0x34 }, Array.Empty<byte>());
+        w.Env(7, Tokens.Collation, Array.Empty<byte>());
         w.Env(4, Encoding.Unicode.GetBytes(packetSize.ToString()), Encoding.Unicode.GetBytes("4096"), true);
         var name = Encoding.Unicode.GetBytes("Microsoft SQL Server");
         w.B(0xAD); w.U16(1 + 4 + 1 + name.Length + 4);
@@ -333,7 +333,7 @@ class Tds
                 object v = vl switch
                 {
                     0 => DBNull.Value,
-                    _ => new DateTime(1900, 1, 1).AddDays(BitConverter.ToInt32(d, p)).AddMilliseconds(Math.Round(BitConverter.ToUInt32(d, p + 4) * 10 / 3.0))
+                    _ => Tokens.Epoch1900.AddDays(BitConverter.ToInt32(d, p)).AddMilliseconds(Math.Round(BitConverter.ToUInt32(d, p + 4) * 10 / 3.0))
                 };
                 p += vl;
                 return (v, NpgsqlDbType.Timestamp);
