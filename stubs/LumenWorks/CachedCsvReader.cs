@@ -1,5 +1,5 @@
 // Stand-in for LumenWorks' CachedCsvReader (LumenWorks.Framework.IO.Csv), which no package registry
-// serves: the reader of the later import pages, read forward as CsvReader does (comma-separated).
+// serves: the reader of the import pages under admin/import/, read forward as CsvReader does (comma-separated).
 // Compiled into the site; the parsing is CsvHelper's, through CsvReader.
 using System.IO;
 
