@@ -36,7 +36,7 @@ static class Program
                 if (string.IsNullOrWhiteSpace(batch)) continue;
                 try { s.Run(batch, new(), w, false); }
                 catch (Exception e) { Console.Error.WriteLine($"{file}: {e.Message}\n{batch.Trim()}"); return 1; }
-                w.O.SetLength(0);
+                w.Output.SetLength(0);
             }
             return 0;
         }

@@ -10,12 +10,12 @@ using NpgsqlTypes;
 
 class Tokens
 {
-    public readonly MemoryStream O = new();
-    public void B(int v) => O.WriteByte((byte)v);
+    public readonly MemoryStream Output = new();
+    public void B(int v) => Output.WriteByte((byte)v);
     public void U16(int v) { B(v); B(v >> 8); }
     public void I32(int v) { U16(v); U16(v >> 16); }
     public void I64(long v) { I32((int)v); I32((int)(v >> 32)); }
-    public void Bytes(byte[] b) => O.Write(b);
+    public void Bytes(byte[] b) => Output.Write(b);
     public void BVar(string s) { B(s.Length); Bytes(Encoding.Unicode.GetBytes(s)); }
 
     public const int DoneTok = 0xFD, DoneProc = 0xFE, DoneInProc = 0xFF;
@@ -186,8 +186,8 @@ class Tds
 
     void Send()
     {
-        var buf = w.O.ToArray();
-        w.O.SetLength(0);
+        var buf = w.Output.ToArray();
+        w.Output.SetLength(0);
         for (int off = 0; off < buf.Length; off += packetSize - 8)
         {
             int n = Math.Min(packetSize - 8, buf.Length - off);
