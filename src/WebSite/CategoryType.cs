@@ -1,6 +1,6 @@
 namespace WebSite
 {
-    /// <summary>What a category groups; the spellings the pages use are aliases of one value.</summary>
+    /// <summary>What a category groups; a second spelling of a kind is an alias of its value.</summary>
     public enum CategoryType
     {
         Category = 0, Categorie = Category, Normal = Category, Default = Category, Product = Category, PRODUCT = Category, Products = Category, Produit = Category, Daily = Category,

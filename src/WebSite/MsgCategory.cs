@@ -1,6 +1,6 @@
 namespace WebSite
 {
-    /// <summary>Kind of a message to the user; the spellings the pages use are aliases of one value.</summary>
+    /// <summary>Kind of a message to the user; a second spelling of a kind is an alias of its value.</summary>
     public enum MsgCategory
     {
         Info = 0, INFO = Info, INFORMATION = Info, Information = Info, Message = Info, Msg = Info, Normal = Info, Notice = Info, Notification = Info,
