@@ -128,7 +128,7 @@ namespace WebSite
 
                 if (Settings.Current.Version == 0)
                 {
-                    Settings.Current.Update("Version", 548.ToString());
+                    Settings.Current.Update("Version", Admin.Patch.LatestVersion.ToString());
                 }
 
                 Log("Code de taxes de base...");

@@ -121,7 +121,7 @@ $('.internal').removeClass('internal');
                 lnkInvoices.HRef += Settings.Current.Authentication;
             }
 
-            if (Settings.Current.Version != 548) UserMessage.AddMessage(MsgCategory.Info, "Mise à jour administrative nécessaire, contactez Oblelor");
+            if (Settings.Current.Version != Patch.LatestVersion) UserMessage.AddMessage(MsgCategory.Info, "Mise à jour administrative nécessaire, contactez Oblelor");
 
             if (SessionVariable.HasPermission(Permission.InvoicesView) && !SessionVariable.HasPermission(Permission.Payment))
             {
