@@ -112,8 +112,8 @@ namespace WebSite
                 }
                 else
                 {
-                    Sticker info2 = Db.Stickers.Get(Settings.Current.IdStickerDefault);
-                    if (info2 == null)
+                    Sticker configuredSticker = Db.Stickers.Get(Settings.Current.IdStickerDefault);
+                    if (configuredSticker == null)
                     {
                         Sticker s = Db.Stickers.Find().FirstOrDefault();
                         if (s != null)
