@@ -174,9 +174,8 @@ namespace WebSite
                     {
                         try
                         {
-                            var obj = System.Activator.CreateInstance(type, Oblelor.GlobalDb.DefaultNotNull);
-                            var ajax = (T) obj;
-                            func(ajax);
+                            var instance = (T) System.Activator.CreateInstance(type, Oblelor.GlobalDb.DefaultNotNull);
+                            func(instance);
                             Log($"{operation} {type}");
                         }
                         catch (System.Exception ex)
