@@ -7,17 +7,17 @@ namespace WebSite
     {
         protected void Page_Load(object sender, EventArgs e)
         {
-            Settings t = Settings.Current;
-            if(t.TmpPage)
+            Settings settings = Settings.Current;
+            if(settings.TmpPage)
             {
                 Server.Transfer("homepage.aspx");
                 return;
             }
-            if (!string.IsNullOrWhiteSpace(t.UrlExternal))
+            if (!string.IsNullOrWhiteSpace(settings.UrlExternal))
             {
-                Response.AddHeader("X-Oblelor-Redirect", "External site configured: " + t.UrlExternal);
+                Response.AddHeader("X-Oblelor-Redirect", "External site configured: " + settings.UrlExternal);
 
-                Response.Redirect(t.UrlExternal);
+                Response.Redirect(settings.UrlExternal);
                 return;
             }
             if (Translation.IsFrench || !System.IO.Directory.Exists(Server.MapPath("/en")))
