@@ -31,9 +31,9 @@ namespace WebSite
                 if (!Directory.Exists(Server.MapPath("/en/")))
                 {
                     var uriRedirect = new UriBuilder(uri);
-                    var path2 = uri.Segments.ToArray();
-                    path2[1] = "fr/";
-                    uriRedirect.Path = string.Join("", path2);
+                    var segments = uri.Segments.ToArray();
+                    segments[1] = "fr/";
+                    uriRedirect.Path = string.Join("", segments);
 
                     Response.Redirect(uriRedirect.ToString());
                 }
