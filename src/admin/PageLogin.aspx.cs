@@ -22,11 +22,11 @@ namespace WebSite.Admin
                 }
             }
 
-            string p = Request.QueryString["pass"];
+            string pass = Request.QueryString["pass"];
             string url = Request.QueryString["ReturnUrl"];
-            if (!string.IsNullOrWhiteSpace(p))
+            if (!string.IsNullOrWhiteSpace(pass))
             {
-                if (AdminMP.LoginFromPassword(p))
+                if (AdminMP.LoginFromPassword(pass))
                 {
                     Response.Redirect(UtilUrl.RemoveQueryString(IsOnThisSite(url) ? url : null, "pass"));
                     return;
@@ -76,10 +76,10 @@ namespace WebSite.Admin
 
         void RedirectToPage()
         {
-            string tmp = Request.QueryString["ReturnUrl"];
-            Log("redirect to url: " + tmp);
-            if (IsOnThisSite(tmp))
-                Response.Redirect(tmp);
+            string returnUrl = Request.QueryString["ReturnUrl"];
+            Log("redirect to url: " + returnUrl);
+            if (IsOnThisSite(returnUrl))
+                Response.Redirect(returnUrl);
             else
                 Response.Redirect("/admin/");
         }
