@@ -112,8 +112,8 @@ namespace WebSite
                 }
                 else
                 {
-                    Sticker info2 = Db.Stickers.Get(Settings.Current.IdStickerDefault);
-                    if (info2 == null)
+                    Sticker configuredSticker = Db.Stickers.Get(Settings.Current.IdStickerDefault);
+                    if (configuredSticker == null)
                     {
                         Sticker s = Db.Stickers.Find().FirstOrDefault();
                         if (s != null)
@@ -128,7 +128,7 @@ namespace WebSite
 
                 if (Settings.Current.Version == 0)
                 {
-                    Settings.Current.Update("Version", 548.ToString());
+                    Settings.Current.Update("Version", Admin.Patch.LatestVersion.ToString());
                 }
 
                 Log("Code de taxes de base...");
@@ -174,9 +174,8 @@ namespace WebSite
                     {
                         try
                         {
-                            var obj = System.Activator.CreateInstance(type, Oblelor.GlobalDb.DefaultNotNull);
-                            var ajax = (T) obj;
-                            func(ajax);
+                            var instance = (T) System.Activator.CreateInstance(type, Oblelor.GlobalDb.DefaultNotNull);
+                            func(instance);
                             Log($"{operation} {type}");
                         }
                         catch (System.Exception ex)
