@@ -60,7 +60,7 @@ namespace WebSite.Fr
                                         break;
                                     case ModuleName.logo: break;
                                     case ModuleName.banner:
-                                        var s = ((Oblelor.SettingsBase)Pos.Shared.Settings.Current).Get("_homepageBanners");
+                                        var s = Pos.Shared.Settings.Current.Get("_homepageBanners");
                                         if (s != null)
                                         {
                                             // use new api
@@ -308,7 +308,7 @@ namespace WebSite.Fr
                                     break;
                                 case ModuleName.banner:
                                     b.Append(module.TitleHtml);
-                                    var homepageBannerTemplate = ((Oblelor.SettingsBase)Pos.Shared.Settings.Current).Get("_homepageBanners");
+                                    var homepageBannerTemplate = Pos.Shared.Settings.Current.Get("_homepageBanners");
                                     if (!string.IsNullOrWhiteSpace(homepageBannerTemplate))
                                     {
                                         b.Append(homepageBannerTemplate);
