@@ -191,7 +191,7 @@ src=""{video.GetThumbmailUrl()}"" onclick=""swapImageWithParent(this)""  />");
                 }
                 else
                 {
-                    pointsHtml = string.Format(pointsHtml, points * (decimal)Settings.Current.StampExchangeValue / (decimal)Settings.Current.StampExchangeNb);
+                    pointsHtml = string.Format(pointsHtml, points * (decimal)Settings.Current.StampExchangeValue / Settings.Current.StampExchangeNb);
                 }
             }
 
