@@ -375,26 +375,26 @@ namespace WebSite.Fr
             sb.Append("<div class='product-images-small'>");
             StringBuilder imagesSmall = new StringBuilder();
 
-            int maxNbOfImages = 0;
+            int imageCount = 0;
             foreach (var idPicture in oProduct.PicturesIncludingCategories)
             {
                 imagesSmall.AppendFormat(@"<img class='product-image-small product-image-index-{0}' alt=""{1}""
-src=""{2}"" data-hi-rez=""{3}"" onclick=""swapImageWithParent(this)""  />", maxNbOfImages, HttpUtility.HtmlEncode(oProduct.Title), 
+src=""{2}"" data-hi-rez=""{3}"" onclick=""swapImageWithParent(this)""  />", imageCount, HttpUtility.HtmlEncode(oProduct.Title), 
                     Product.GetUrlPicture(idPicture, oProduct.TitleWeb, ImageSizeMini), Product.GetUrlPicture(idPicture, oProduct.TitleWeb, ImageSizeListing));
-                maxNbOfImages++;
-                if (maxNbOfImages == 5)
+                imageCount++;
+                if (imageCount == 5)
                     break;
             }
             foreach(var video in oProduct.VideosInherited)
             {
                 imagesSmall.AppendFormat(@"<img class='product-image-small product-image-index-{2}' alt=""{0}""
-src=""{1}"" onclick=""swapImageWithParent(this)""  />", HttpUtility.HtmlEncode(oProduct.Title), video.GetThumbmailUrl(), maxNbOfImages);
-                maxNbOfImages++;
-                if (maxNbOfImages == 5)
+src=""{1}"" onclick=""swapImageWithParent(this)""  />", HttpUtility.HtmlEncode(oProduct.Title), video.GetThumbmailUrl(), imageCount);
+                imageCount++;
+                if (imageCount == 5)
                     break;
             }
 
-            if (maxNbOfImages > 1)
+            if (imageCount > 1)
                 sb.Append(imagesSmall);
             sb.Append("</div>");
             var image = sb.ToString();
