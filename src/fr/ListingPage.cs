@@ -359,10 +359,10 @@ namespace WebSite.Fr
             var manufacturer = oProduct.CategoryBrand;
             if (manufacturer != null && manufacturer.Active)
             {
-                var listing2 = new ProductListing(db);
-                listing2.AddBrand(manufacturer.Id);
+                var brandListing = new ProductListing(db);
+                brandListing.AddBrand(manufacturer.Id);
                 brandName = manufacturer.Title;
-                brand = $"<div itemprop=\"brand\" class=\"product-brand\"><a href=\"{listing2.ToUrl()}\">{manufacturer.Title}</a></div>";
+                brand = $"<div itemprop=\"brand\" class=\"product-brand\"><a href=\"{brandListing.ToUrl()}\">{manufacturer.Title}</a></div>";
             }
 
 
