@@ -145,8 +145,8 @@ namespace WebSite.Fr
                 }
                 if (ProductListing.HasMoreThanOneFilter)
                 {
-                    var HtmlMeta = new HtmlMeta { Name = "robots", Content = "noindex,nofollow" };
-                    Header.Controls.Add(HtmlMeta);
+                    var metaRobots = new HtmlMeta { Name = "robots", Content = "noindex,nofollow" };
+                    Header.Controls.Add(metaRobots);
                     Response.Headers.Add("x-robots-tag", "noindex, nofollow");
                 }
 
