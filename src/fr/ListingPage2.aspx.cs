@@ -95,9 +95,9 @@ namespace WebSite.Fr
 				// permanent redirect, so one listing is indexed under one address.
 				if (ProductListing.AbsolutePath != null && !ProductListing.AbsolutePath.Contains("?") && !HttpUtility.UrlDecode(ProductListing.AbsolutePath).Equals(HttpUtility.UrlDecode(shouldBeUrl), StringComparison.CurrentCultureIgnoreCase))
 				{
-					var now = "Listing url is not the same: " + ProductListing.AbsolutePath + " vs " + shouldBeUrl + ". Lang:" + Translation.Lang;
-					Response.AddHeader("X-Oblelor-Redirect", now);
-					LogFile.Log("redirect", now);
+					var message = "Listing url is not the same: " + ProductListing.AbsolutePath + " vs " + shouldBeUrl + ". Lang:" + Translation.Lang;
+					Response.AddHeader("X-Oblelor-Redirect", message);
+					LogFile.Log("redirect", message);
 					Response.RedirectPermanent(shouldBeUrl);
 					// Nothing after the redirect may run: the rest of the load would add tags and
 					// session state for an address that is being left.
