@@ -710,16 +710,14 @@ namespace WebSite.Fr
 				if (cat == null || cat.Id == 1)
 					return null;
 
-				var selectedCat = cat;
-
 				StringBuilder builder = new StringBuilder();
-				if (selectedCat.Id > 1)
+				if (cat.Id > 1)
 				{
-					builder.AppendFormat("<a href=\"{1}\" class=menuLeftHeader>{0}</a>", HttpUtility.HtmlEncode(cat.Title), selectedCat.GetUrl());
+					builder.AppendFormat("<a href=\"{1}\" class=menuLeftHeader>{0}</a>", HttpUtility.HtmlEncode(cat.Title), cat.GetUrl());
 				}
 				builder.AppendFormat("<div class=menuLeftSection>", 0);
 
-				int numberDisplayed = MP.AddCategoriesToMenu(builder, 0, selectedCat, selectedCat, ProductListing);
+				int numberDisplayed = MP.AddCategoriesToMenu(builder, 0, cat, cat, ProductListing);
 				// No menu is drawn when no subcategory was shown.
 				if (numberDisplayed == 0)
 					return null;
