@@ -255,17 +255,17 @@ namespace WebSite
                 // Counts the pictures so the thumbnail strip replaces its template only when there
                 // are at least two. With one picture or none, the literal keeps its raw template
                 // text.
-                int nbFB = 0;
+                int nbPictures = 0;
                 foreach (var idPicture in _product.PicturesIncludingCategories)
                 {
                     // The template gets the picture id as {0} and the HTML-encoded title as {1}.
                     // Any other brace in the template would make AppendFormat throw.
                     sbImgSmall.AppendFormat(templateSmallText, idPicture, HttpUtility.HtmlEncode(_product.Title));
-                    nbFB++;
+                    nbPictures++;
                 }
 
                 // ajout des petites photos trouvées, seulement si la photo principale n'est pas UNIQUE
-                if (nbFB > 1)
+                if (nbPictures > 1)
                     templateSmallImages.Text = sbImgSmall.ToString();
 
             }
