@@ -471,13 +471,13 @@ namespace WebSite
                 {
                     // si pas de categorie alors on va avec la root
 
-                    var searchResult = _product.IdCategoryDefault == 0
+                    var parentCat = _product.IdCategoryDefault == 0
                         ? Db.Categories.GetRoot()
                         : Db.Categories.Get(catCurrent.IdParent);
-                    if (searchResult != null)
+                    if (parentCat != null)
                     {
                         // remove it if there's enough idChildren
-                        var families = searchResult.IdChildren.ToList();
+                        var families = parentCat.IdChildren.ToList();
                         // The product's own category is removed only when the parent has three or
                         // more children, so with small parents a sibling pick may come from that
                         // same category.
@@ -508,7 +508,7 @@ namespace WebSite
                         {
                             // Climbs the ancestors, adding at most one product per level, and
                             // stops after handling category 1, which is treated as the top. A null
-                            // parent makes searchResult.Id throw, and that exception is not caught
+                            // parent makes parentCat.Id throw, and that exception is not caught
                             // here.
                             while (true)
                             {
@@ -517,7 +517,7 @@ namespace WebSite
                                     if (finalList.Count >= Settings.Current.ProductNbSuggestions)
                                         goto fin;
                                     var gp = p2.GroupByKeyOrId;
-                                    if (groupsAdded.Contains(gp) || !p2.IdCategoriesComplete.Contains(searchResult.Id))
+                                    if (groupsAdded.Contains(gp) || !p2.IdCategoriesComplete.Contains(parentCat.Id))
                                         continue;
 
                                     // ok on rajoute
@@ -526,9 +526,9 @@ namespace WebSite
                                     break;
                                 }
 
-                                if (searchResult.Id == 1)
+                                if (parentCat.Id == 1)
                                     break;
-                                searchResult = Db.Categories.Get(searchResult.IdParent);
+                                parentCat = Db.Categories.Get(parentCat.IdParent);
                             }
                         }
                     }
