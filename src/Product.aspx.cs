@@ -477,24 +477,24 @@ namespace WebSite
                     if (parentCat != null)
                     {
                         // remove it if there's enough idChildren
-                        var families = parentCat.IdChildren.ToList();
+                        var idCategories = parentCat.IdChildren.ToList();
                         // The product's own category is removed only when the parent has three or
                         // more children, so with small parents a sibling pick may come from that
                         // same category.
-                        if (families.Count > 2)
+                        if (idCategories.Count > 2)
                         {
-                            families.Remove(_product.IdCategoryDefault);
+                            idCategories.Remove(_product.IdCategoryDefault);
                         }
 
                         // Each sibling category adds at most one product per pass.
-                        foreach (var family in families)
+                        foreach (var idCat in idCategories)
                         {
                             foreach (var p2 in tousLesProduits)
                             {
                                 if (finalList.Count >= Settings.Current.ProductNbSuggestions)
                                     goto fin;
                                 var gp = p2.GroupByKeyOrId;
-                                if (groupsAdded.Contains(gp) || !p2.IdCategoriesComplete.Contains(family))
+                                if (groupsAdded.Contains(gp) || !p2.IdCategoriesComplete.Contains(idCat))
                                     continue;
 
                                 // ok on rajoute
