@@ -759,13 +759,13 @@ namespace WebSite
                     if (group == null || !group.Any())
                         return null;
 
-                    var funXs = new StringBuilder();
+                    var sb = new StringBuilder();
 
                     // afficher un petit javacript de l'arbre produit
 
-                    funXs.Append("<div id='combine-choices'></div>");
+                    sb.Append("<div id='combine-choices'></div>");
 
-                    funXs.AppendLine(@"<script>");
+                    sb.AppendLine(@"<script>");
 
                     var allAttribs = new List<MiniAttrib>();
 
@@ -833,7 +833,7 @@ namespace WebSite
 
                     // rajout des produits
 
-                    funXs.AppendLine(@"var attribs = " + JsonConvert.SerializeObject(allAttribs) + ";");
+                    sb.AppendLine(@"var attribs = " + JsonConvert.SerializeObject(allAttribs) + ";");
 
                     var upProducts = new List<MiniProduct>();
 
@@ -864,15 +864,15 @@ namespace WebSite
                             current = pro;
                     }
 
-                    funXs.AppendLine(@"var products = " + JsonConvert.SerializeObject(upProducts) + ";");
+                    sb.AppendLine(@"var products = " + JsonConvert.SerializeObject(upProducts) + ";");
                     // When the current product is not viewable online it is missing from the
                     // group, and the product variable is left undefined.
                     if (current != null)
-                        funXs.AppendLine(@"var product = " + JsonConvert.SerializeObject(current) + ";" );
+                        sb.AppendLine(@"var product = " + JsonConvert.SerializeObject(current) + ";" );
 
-                    funXs.AppendLine(@"</script>");
+                    sb.AppendLine(@"</script>");
 
-                    return funXs.ToString();
+                    return sb.ToString();
                 }
                 catch (Exception e)
                 {
