@@ -835,7 +835,7 @@ namespace WebSite
 
                     sb.AppendLine(@"var attribs = " + JsonConvert.SerializeObject(allAttribs) + ";");
 
-                    var upProducts = new List<MiniProduct>();
+                    var miniProducts = new List<MiniProduct>();
 
                     MiniProduct current = null;
                     foreach (var p in group)
@@ -858,13 +858,13 @@ namespace WebSite
                                 pro.Attrib.Add(attr.Id, values.First());
                             }
                         }
-                        upProducts.Add(pro);
+                        miniProducts.Add(pro);
 
                         if (pro.Id == _product.Id)
                             current = pro;
                     }
 
-                    sb.AppendLine(@"var products = " + JsonConvert.SerializeObject(upProducts) + ";");
+                    sb.AppendLine(@"var products = " + JsonConvert.SerializeObject(miniProducts) + ";");
                     // When the current product is not viewable online it is missing from the
                     // group, and the product variable is left undefined.
                     if (current != null)
