@@ -264,9 +264,9 @@ namespace WebSite
 			listing.Breadcrumb = productListing.GetBreadcumbLinks(true);
 			UtilWeb.RegisterJavascriptVariable(this, "_listing", listing);
 			var breadJson = new global::WebSite.Models.LdJson.Breadcrumb(listing.Breadcrumb, Request.Url, preferablePath, pro.Title);
-			var jsonTest = breadJson.GetJavascript();
-			if(jsonTest != null)
-				ScriptManager.RegisterClientScriptBlock(Page, jsonTest.GetType(), "scriptBreadcrumbLdJson", jsonTest, false);
+			var breadcrumbScript = breadJson.GetJavascript();
+			if(breadcrumbScript != null)
+				ScriptManager.RegisterClientScriptBlock(Page, breadcrumbScript.GetType(), "scriptBreadcrumbLdJson", breadcrumbScript, false);
 
 			// Combined products always get structured data. Other products get it only when they
 			// can be added to the cart; otherwise a warning explains why they cannot be ordered.
