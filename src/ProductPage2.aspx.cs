@@ -919,13 +919,13 @@ namespace WebSite
 			// A value of 0 means there is no primary value to match, so suggestions keep their
 			// default thumbnail.
 			ushort primaryAttributValueToMatch = attribut != null ? (_product.GetAttribValues(attribut.Id)?.FirstOrDefault() ?? 0) : (ushort)0;
-			List<ProductApi> prods2 = new List<ProductApi>();
+			List<ProductApi> suggestionsApi = new List<ProductApi>();
 			var lang = Translation.Lang;
 			var order = SessionVariable.CurrentOrder;
 			foreach (var po in suggestions.Select(p=>p.GetTemplate()))
 			{
-				var proo = new ProductApi(po, lang, order,false,null);
-				proo.UrlImage = po.PictureUrlThumbnail;
+				var suggestionApi = new ProductApi(po, lang, order,false,null);
+				suggestionApi.UrlImage = po.PictureUrlThumbnail;
 				// For a combined suggestion, the thumbnail of the variant sharing this product's
 				// primary attribute value is shown when one exists.
 				if (primaryAttributValueToMatch != 0 && po.IsCombine)
@@ -933,13 +933,13 @@ namespace WebSite
 					Product primaryPro = po.GetProductsSameGroup()?.FirstOrDefault(pro => pro.GetAttribValues(Settings.Current.SortingDefaultAttrib)?.Contains(primaryAttributValueToMatch) ?? false);
 					if (primaryPro != null)
 					{
-						proo.UrlImage = primaryPro.PictureUrlThumbnail;
+						suggestionApi.UrlImage = primaryPro.PictureUrlThumbnail;
 					}
 				}
 
-				prods2.Add(proo);
+				suggestionsApi.Add(suggestionApi);
 			}
-			UtilWeb.RegisterJavascriptVariable(this, "_suggestions", prods2);
+			UtilWeb.RegisterJavascriptVariable(this, "_suggestions", suggestionsApi);
 		}
 
 		protected string Brand
