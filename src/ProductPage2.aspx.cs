@@ -520,26 +520,26 @@ namespace WebSite
 				List<MiniProduct> prods = new List<MiniProduct>();
 				MiniProduct currentProduct = null;
 
-				HashSet<int> picturesDiffA = new HashSet<int>();
+				HashSet<int> pictureIds = new HashSet<int>();
 				foreach (var id in products.Select(p => p.PictureId))
 				{
-					if (!picturesDiffA.Contains(id))
+					if (!pictureIds.Contains(id))
 					{
-						picturesDiffA.Add(id);
+						pictureIds.Add(id);
 					}
 				}
-				bool hasPicturesDiff = picturesDiffA.Count > 1;
+				bool hasPicturesDiff = pictureIds.Count > 1;
 
 				InternetOrder order = SessionVariable.CurrentOrder;
-				HashSet<decimal> pricesDiffA = new HashSet<decimal>();
+				HashSet<decimal> prices = new HashSet<decimal>();
 				foreach (var price in products.Select(p => order.GetPriceOf(p)))
 				{
-					if (!pricesDiffA.Contains(price))
+					if (!prices.Contains(price))
 					{
-						pricesDiffA.Add(price);
+						prices.Add(price);
 					}
 				}
-				bool hasPricesDiff = pricesDiffA.Count > 1;
+				bool hasPricesDiff = prices.Count > 1;
 
 				var multiStore = MultipleStoreVisibleOnline;
 				var currentStore = Db.Stores.Get(order.IdStore);
