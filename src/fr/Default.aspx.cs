@@ -39,7 +39,7 @@ namespace WebSite.Fr
                 string templatePromotion = this.templatePromotion?.Text;
                 string templateOutOfStock = this.templateOutOfStock?.Text;
                 string templatePreOrder = this.templatePreOrder?.Text;
-                string ctrlQtyUpDown = string.Empty;
+                string templateNew = string.Empty;
 
                 string strSettings = Pos.Shared.Settings.Current.HomePageSettings;
                 if (!string.IsNullOrWhiteSpace(strSettings))
@@ -117,7 +117,7 @@ namespace WebSite.Fr
                     _strTemplateStar = productTemplateStars.Text;
                     foreach (Product p in Product.AllWebSite().Where(p => p.IsFavorite).OrderByDescending(p => p.DateProductStar).Take(Pos.Shared.Settings.Current.NbStarProducts))
                     {
-                        result.Append(ListingPage.RenderProduct(p, _strTemplateStar, templatePromotion, templateOutOfStock, templatePreOrder, ctrlQtyUpDown, null));
+                        result.Append(ListingPage.RenderProduct(p, _strTemplateStar, templatePromotion, templateOutOfStock, templatePreOrder, templateNew, null));
                     }
 
                     productTemplateStars.Text = result.ToString();
@@ -133,7 +133,7 @@ namespace WebSite.Fr
                     ProductListing productsListing = GetProductListingNew();
                     foreach (Product p in productsListing.GetProductSorted().Take(24))
                     {
-                        result.Append(ListingPage.RenderProduct(p, _strTemplateNew, templatePromotion, templateOutOfStock, templatePreOrder, ctrlQtyUpDown, null));
+                        result.Append(ListingPage.RenderProduct(p, _strTemplateNew, templatePromotion, templateOutOfStock, templatePreOrder, templateNew, null));
                     }
 
                     productTemplateNew.Text = result.ToString();
