@@ -255,17 +255,17 @@ namespace WebSite
                 // Counts the pictures so the thumbnail strip replaces its template only when there
                 // are at least two. With one picture or none, the literal keeps its raw template
                 // text.
-                int nbFB = 0;
+                int nbPictures = 0;
                 foreach (var idPicture in _product.PicturesIncludingCategories)
                 {
                     // The template gets the picture id as {0} and the HTML-encoded title as {1}.
                     // Any other brace in the template would make AppendFormat throw.
                     sbImgSmall.AppendFormat(templateSmallText, idPicture, HttpUtility.HtmlEncode(_product.Title));
-                    nbFB++;
+                    nbPictures++;
                 }
 
                 // ajout des petites photos trouvées, seulement si la photo principale n'est pas UNIQUE
-                if (nbFB > 1)
+                if (nbPictures > 1)
                     templateSmallImages.Text = sbImgSmall.ToString();
 
             }
@@ -471,30 +471,30 @@ namespace WebSite
                 {
                     // si pas de categorie alors on va avec la root
 
-                    var searchResult = _product.IdCategoryDefault == 0
+                    var parentCat = _product.IdCategoryDefault == 0
                         ? Db.Categories.GetRoot()
                         : Db.Categories.Get(catCurrent.IdParent);
-                    if (searchResult != null)
+                    if (parentCat != null)
                     {
                         // remove it if there's enough idChildren
-                        var families = searchResult.IdChildren.ToList();
+                        var idCategories = parentCat.IdChildren.ToList();
                         // The product's own category is removed only when the parent has three or
                         // more children, so with small parents a sibling pick may come from that
                         // same category.
-                        if (families.Count > 2)
+                        if (idCategories.Count > 2)
                         {
-                            families.Remove(_product.IdCategoryDefault);
+                            idCategories.Remove(_product.IdCategoryDefault);
                         }
 
                         // Each sibling category adds at most one product per pass.
-                        foreach (var family in families)
+                        foreach (var idCat in idCategories)
                         {
                             foreach (var p2 in tousLesProduits)
                             {
                                 if (finalList.Count >= Settings.Current.ProductNbSuggestions)
                                     goto fin;
                                 var gp = p2.GroupByKeyOrId;
-                                if (groupsAdded.Contains(gp) || !p2.IdCategoriesComplete.Contains(family))
+                                if (groupsAdded.Contains(gp) || !p2.IdCategoriesComplete.Contains(idCat))
                                     continue;
 
                                 // ok on rajoute
@@ -508,7 +508,7 @@ namespace WebSite
                         {
                             // Climbs the ancestors, adding at most one product per level, and
                             // stops after handling category 1, which is treated as the top. A null
-                            // parent makes searchResult.Id throw, and that exception is not caught
+                            // parent makes parentCat.Id throw, and that exception is not caught
                             // here.
                             while (true)
                             {
@@ -517,7 +517,7 @@ namespace WebSite
                                     if (finalList.Count >= Settings.Current.ProductNbSuggestions)
                                         goto fin;
                                     var gp = p2.GroupByKeyOrId;
-                                    if (groupsAdded.Contains(gp) || !p2.IdCategoriesComplete.Contains(searchResult.Id))
+                                    if (groupsAdded.Contains(gp) || !p2.IdCategoriesComplete.Contains(parentCat.Id))
                                         continue;
 
                                     // ok on rajoute
@@ -526,9 +526,9 @@ namespace WebSite
                                     break;
                                 }
 
-                                if (searchResult.Id == 1)
+                                if (parentCat.Id == 1)
                                     break;
-                                searchResult = Db.Categories.Get(searchResult.IdParent);
+                                parentCat = Db.Categories.Get(parentCat.IdParent);
                             }
                         }
                     }
@@ -759,13 +759,13 @@ namespace WebSite
                     if (group == null || !group.Any())
                         return null;
 
-                    var funXs = new StringBuilder();
+                    var sb = new StringBuilder();
 
                     // afficher un petit javacript de l'arbre produit
 
-                    funXs.Append("<div id='combine-choices'></div>");
+                    sb.Append("<div id='combine-choices'></div>");
 
-                    funXs.AppendLine(@"<script>");
+                    sb.AppendLine(@"<script>");
 
                     var allAttribs = new List<MiniAttrib>();
 
@@ -833,9 +833,9 @@ namespace WebSite
 
                     // rajout des produits
 
-                    funXs.AppendLine(@"var attribs = " + JsonConvert.SerializeObject(allAttribs) + ";");
+                    sb.AppendLine(@"var attribs = " + JsonConvert.SerializeObject(allAttribs) + ";");
 
-                    var upProducts = new List<MiniProduct>();
+                    var miniProducts = new List<MiniProduct>();
 
                     MiniProduct current = null;
                     foreach (var p in group)
@@ -858,21 +858,21 @@ namespace WebSite
                                 pro.Attrib.Add(attr.Id, values.First());
                             }
                         }
-                        upProducts.Add(pro);
+                        miniProducts.Add(pro);
 
                         if (pro.Id == _product.Id)
                             current = pro;
                     }
 
-                    funXs.AppendLine(@"var products = " + JsonConvert.SerializeObject(upProducts) + ";");
+                    sb.AppendLine(@"var products = " + JsonConvert.SerializeObject(miniProducts) + ";");
                     // When the current product is not viewable online it is missing from the
                     // group, and the product variable is left undefined.
                     if (current != null)
-                        funXs.AppendLine(@"var product = " + JsonConvert.SerializeObject(current) + ";" );
+                        sb.AppendLine(@"var product = " + JsonConvert.SerializeObject(current) + ";" );
 
-                    funXs.AppendLine(@"</script>");
+                    sb.AppendLine(@"</script>");
 
-                    return funXs.ToString();
+                    return sb.ToString();
                 }
                 catch (Exception e)
                 {

@@ -264,9 +264,9 @@ namespace WebSite
 			listing.Breadcrumb = productListing.GetBreadcumbLinks(true);
 			UtilWeb.RegisterJavascriptVariable(this, "_listing", listing);
 			var breadJson = new global::WebSite.Models.LdJson.Breadcrumb(listing.Breadcrumb, Request.Url, preferablePath, pro.Title);
-			var jsonTest = breadJson.GetJavascript();
-			if(jsonTest != null)
-				ScriptManager.RegisterClientScriptBlock(Page, jsonTest.GetType(), "scriptBreadcrumbLdJson", jsonTest, false);
+			var breadcrumbScript = breadJson.GetJavascript();
+			if(breadcrumbScript != null)
+				ScriptManager.RegisterClientScriptBlock(Page, breadcrumbScript.GetType(), "scriptBreadcrumbLdJson", breadcrumbScript, false);
 
 			// Combined products always get structured data. Other products get it only when they
 			// can be added to the cart; otherwise a warning explains why they cannot be ordered.
@@ -520,26 +520,26 @@ namespace WebSite
 				List<MiniProduct> prods = new List<MiniProduct>();
 				MiniProduct currentProduct = null;
 
-				HashSet<int> picturesDiffA = new HashSet<int>();
+				HashSet<int> pictureIds = new HashSet<int>();
 				foreach (var id in products.Select(p => p.PictureId))
 				{
-					if (!picturesDiffA.Contains(id))
+					if (!pictureIds.Contains(id))
 					{
-						picturesDiffA.Add(id);
+						pictureIds.Add(id);
 					}
 				}
-				bool hasPicturesDiff = picturesDiffA.Count > 1;
+				bool hasPicturesDiff = pictureIds.Count > 1;
 
 				InternetOrder order = SessionVariable.CurrentOrder;
-				HashSet<decimal> pricesDiffA = new HashSet<decimal>();
+				HashSet<decimal> prices = new HashSet<decimal>();
 				foreach (var price in products.Select(p => order.GetPriceOf(p)))
 				{
-					if (!pricesDiffA.Contains(price))
+					if (!prices.Contains(price))
 					{
-						pricesDiffA.Add(price);
+						prices.Add(price);
 					}
 				}
-				bool hasPricesDiff = pricesDiffA.Count > 1;
+				bool hasPricesDiff = prices.Count > 1;
 
 				var multiStore = MultipleStoreVisibleOnline;
 				var currentStore = Db.Stores.Get(order.IdStore);
@@ -919,13 +919,13 @@ namespace WebSite
 			// A value of 0 means there is no primary value to match, so suggestions keep their
 			// default thumbnail.
 			ushort primaryAttributValueToMatch = attribut != null ? (_product.GetAttribValues(attribut.Id)?.FirstOrDefault() ?? 0) : (ushort)0;
-			List<ProductApi> prods2 = new List<ProductApi>();
+			List<ProductApi> suggestionsApi = new List<ProductApi>();
 			var lang = Translation.Lang;
 			var order = SessionVariable.CurrentOrder;
 			foreach (var po in suggestions.Select(p=>p.GetTemplate()))
 			{
-				var proo = new ProductApi(po, lang, order,false,null);
-				proo.UrlImage = po.PictureUrlThumbnail;
+				var suggestionApi = new ProductApi(po, lang, order,false,null);
+				suggestionApi.UrlImage = po.PictureUrlThumbnail;
 				// For a combined suggestion, the thumbnail of the variant sharing this product's
 				// primary attribute value is shown when one exists.
 				if (primaryAttributValueToMatch != 0 && po.IsCombine)
@@ -933,13 +933,13 @@ namespace WebSite
 					Product primaryPro = po.GetProductsSameGroup()?.FirstOrDefault(pro => pro.GetAttribValues(Settings.Current.SortingDefaultAttrib)?.Contains(primaryAttributValueToMatch) ?? false);
 					if (primaryPro != null)
 					{
-						proo.UrlImage = primaryPro.PictureUrlThumbnail;
+						suggestionApi.UrlImage = primaryPro.PictureUrlThumbnail;
 					}
 				}
 
-				prods2.Add(proo);
+				suggestionsApi.Add(suggestionApi);
 			}
-			UtilWeb.RegisterJavascriptVariable(this, "_suggestions", prods2);
+			UtilWeb.RegisterJavascriptVariable(this, "_suggestions", suggestionsApi);
 		}
 
 		protected string Brand

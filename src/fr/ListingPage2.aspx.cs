@@ -95,9 +95,9 @@ namespace WebSite.Fr
 				// permanent redirect, so one listing is indexed under one address.
 				if (ProductListing.AbsolutePath != null && !ProductListing.AbsolutePath.Contains("?") && !HttpUtility.UrlDecode(ProductListing.AbsolutePath).Equals(HttpUtility.UrlDecode(shouldBeUrl), StringComparison.CurrentCultureIgnoreCase))
 				{
-					var now = "Listing url is not the same: " + ProductListing.AbsolutePath + " vs " + shouldBeUrl + ". Lang:" + Translation.Lang;
-					Response.AddHeader("X-Oblelor-Redirect", now);
-					LogFile.Log("redirect", now);
+					var message = "Listing url is not the same: " + ProductListing.AbsolutePath + " vs " + shouldBeUrl + ". Lang:" + Translation.Lang;
+					Response.AddHeader("X-Oblelor-Redirect", message);
+					LogFile.Log("redirect", message);
 					Response.RedirectPermanent(shouldBeUrl);
 					// Nothing after the redirect may run: the rest of the load would add tags and
 					// session state for an address that is being left.
@@ -710,16 +710,14 @@ namespace WebSite.Fr
 				if (cat == null || cat.Id == 1)
 					return null;
 
-				var selectedCat = cat;
-
 				StringBuilder builder = new StringBuilder();
-				if (selectedCat.Id > 1)
+				if (cat.Id > 1)
 				{
-					builder.AppendFormat("<a href=\"{1}\" class=menuLeftHeader>{0}</a>", HttpUtility.HtmlEncode(cat.Title), selectedCat.GetUrl());
+					builder.AppendFormat("<a href=\"{1}\" class=menuLeftHeader>{0}</a>", HttpUtility.HtmlEncode(cat.Title), cat.GetUrl());
 				}
 				builder.AppendFormat("<div class=menuLeftSection>", 0);
 
-				int numberDisplayed = MP.AddCategoriesToMenu(builder, 0, selectedCat, selectedCat, ProductListing);
+				int numberDisplayed = MP.AddCategoriesToMenu(builder, 0, cat, cat, ProductListing);
 				// No menu is drawn when no subcategory was shown.
 				if (numberDisplayed == 0)
 					return null;
