@@ -42,15 +42,15 @@ namespace WebSite.Admin
                         switch (type)
                         {
                             case ObjectType.Category:
-                                Category obj = Newtonsoft.Json.JsonConvert.DeserializeObject<Category>(jsonString);
-                                if (obj == null)
+                                Category category = Newtonsoft.Json.JsonConvert.DeserializeObject<Category>(jsonString);
+                                if (category == null)
                                 {
                                     break;
                                 }
 
-                                obj.IsDeleted = false;
-                                Db.Categories.Restore(obj);
-                                return Oblelor.ApiResponseSimple.Ok(obj.Title);
+                                category.IsDeleted = false;
+                                Db.Categories.Restore(category);
+                                return Oblelor.ApiResponseSimple.Ok(category.Title);
 
                             case ObjectType.Product:
                                 Product prod = Newtonsoft.Json.JsonConvert.DeserializeObject<Product>(jsonString);
