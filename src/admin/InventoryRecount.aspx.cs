@@ -159,9 +159,9 @@ namespace WebSite.Admin
 
                 // Push également une info pour que les clients puissent démarrer automatiquement le mode inventaire sans
                 // attendre que le produit soit recyclé
-                var m2 = new StartInventoryModeMsg();
-                m2.IdStore = idStore;
-                WebSocketServerAdmin.Broadcast(m2);
+                var startMsg = new StartInventoryModeMsg();
+                startMsg.IdStore = idStore;
+                WebSocketServerAdmin.Broadcast(startMsg);
 
                 UserMessage.AddMessage(MsgCategory.Success, $"{prodSent} produits mis en mode inventaire");
                 Product.CacheRemoveAll();
