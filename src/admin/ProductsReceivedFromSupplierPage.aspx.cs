@@ -27,13 +27,13 @@ namespace WebSite.Admin
             if (IsPostBack == false)
             {
                 int idBrand = Util.StrToInt(Request.QueryString["idBrand"], 0);
-                foreach (var prod in Db.Categories.GetManufacturersOrSuppliers().OrderBy(x => x.Title))
+                foreach (var brand in Db.Categories.GetManufacturersOrSuppliers().OrderBy(x => x.Title))
                 {
-                    if (prod.Active || prod.Type == CategoryType.Brand) // Fom maintenance screen, user can disable a supplier
+                    if (brand.Active || brand.Type == CategoryType.Brand) // Fom maintenance screen, user can disable a supplier
                     {
-                        if (prod.Id == idBrand)
+                        if (brand.Id == idBrand)
                         {
-                            _title += prod.Title;
+                            _title += brand.Title;
                         }
                     }
                 }
