@@ -242,11 +242,11 @@ namespace WebSite.Admin
                     {
                         if (type == ReportType.Day)
                         {
-                            UserMessage.AddMessage(MsgCategory.Information, "Si d'autres ventes sont effectuées aujourd'hui les chiffres seront ajustés.", "Journée complétée?", (string)null, (string)null);
+                            UserMessage.AddMessage(MsgCategory.Information, "Si d'autres ventes sont effectuées aujourd'hui les chiffres seront ajustés.", "Journée complétée?", null, null);
                         }
                         else
                         {
-                            UserMessage.AddMessage(MsgCategory.Information, "Si d'autres ventes sont effectuées dans la période de temps les chiffres seront ajustés.", "Période de temps en cours!", (string)null, (string)null);
+                            UserMessage.AddMessage(MsgCategory.Information, "Si d'autres ventes sont effectuées dans la période de temps les chiffres seront ajustés.", "Période de temps en cours!", null, null);
                         }
                     }
                 }
@@ -1149,7 +1149,7 @@ namespace WebSite.Admin
             var dictOfAdjustementPerStore = lastStoreWithAccess.GroupBy(a => a.IdStore).OrderByDescending(g => g.Count());
             foreach (var g in dictOfAdjustementPerStore)
             {
-                var store = ((DatabaseWithNotification<Oblelor.Store>)Db.Stores).Get(g.Key);
+                var store = Db.Stores.Get(g.Key);
                 if (store != null)
                 {
                     sb.AppendFormat("<tr class=\"{1} hidden\"><td colspan=10><b class=indent2>{0}</b></td></tr>", HttpUtility.HtmlEncode(store.Name), cssClass);
