@@ -868,8 +868,8 @@ namespace WebSite.Admin
                     foreach (int paymentType in lastReport.Payments.OrderByDescending(kv => kv.Value).Select(kv => kv.Key))
                     {
                         string toot = null;
-                        // Code 21 gets a link to the credit note history for the same period.
-                        if (paymentType == 21) {
+                        // Credit and debit notes get a link to the credit note history for the same period.
+                        if (paymentType == (int)PaymentMethod.CreditAndDebitNote) {
                              toot = "<a href='CreditNotesHistory.aspx?from=" + UtilWeb.DateToString(Report.DateStart) + "&to=" + UtilWeb.DateToString(Report.DateEnd) + "'>détails</a>";
                         }
                         WriteRowWithNumber(sb, PaymentModeUtil.ToString((PaymentMethod)paymentType), null,
