@@ -867,14 +867,14 @@ namespace WebSite.Admin
                     // Payment types are sorted by the last report's amount, largest first.
                     foreach (int paymentType in lastReport.Payments.OrderByDescending(kv => kv.Value).Select(kv => kv.Key))
                     {
-                        string toot = null;
+                        string extraHtml = null;
                         // Credit and debit notes get a link to the credit note history for the same period.
                         if (paymentType == (int)PaymentMethod.CreditAndDebitNote) {
-                             toot = "<a href='CreditNotesHistory.aspx?from=" + UtilWeb.DateToString(Report.DateStart) + "&to=" + UtilWeb.DateToString(Report.DateEnd) + "'>détails</a>";
+                             extraHtml = "<a href='CreditNotesHistory.aspx?from=" + UtilWeb.DateToString(Report.DateStart) + "&to=" + UtilWeb.DateToString(Report.DateEnd) + "'>détails</a>";
                         }
                         WriteRowWithNumber(sb, PaymentModeUtil.ToString((PaymentMethod)paymentType), null,
                             _reports.Select(r => r.GetPayment(paymentType)).ToList(),
-                            _reports.Select(r => (decimal)r.GetPaymentCount(paymentType)).ToList(), ReportDisplayOption.Money, ReportDisplayOption.Smart, 0, null, toot);
+                            _reports.Select(r => (decimal)r.GetPaymentCount(paymentType)).ToList(), ReportDisplayOption.Money, ReportDisplayOption.Smart, 0, null, extraHtml);
                     }
 
                     WriteRowWithNumber(sb, "Total", "Total des paiements",
