@@ -980,17 +980,17 @@ namespace WebSite.Admin
                 {
                     if (item.Stat != null)
                     {
-                        foreach (SalePerStoreAndProduct item2 in item.Stat)
+                        foreach (SalePerStoreAndProduct perStoreAndProduct in item.Stat)
                         {
-                            if (dictId.Contains(item2.IdProduct))
+                            if (dictId.Contains(perStoreAndProduct.IdProduct))
                             {
-                                if (SalesPerProduct.ContainsKey(item2.IdProduct))
+                                if (SalesPerProduct.ContainsKey(perStoreAndProduct.IdProduct))
                                 {
-                                    SalesPerProduct[item2.IdProduct] += item2.Qty;
+                                    SalesPerProduct[perStoreAndProduct.IdProduct] += perStoreAndProduct.Qty;
                                 }
                                 else
                                 {
-                                    SalesPerProduct.Add(item2.IdProduct, item2.Qty);
+                                    SalesPerProduct.Add(perStoreAndProduct.IdProduct, perStoreAndProduct.Qty);
                                 }
                             }
                         }
