@@ -49,7 +49,7 @@ namespace WebSite.Admin
             var prod = Product.Cache(line.IdProduct);
             if (prod == null)
             {
-              ((List<object[]>)result.aaData).Add(new object[] { t.Id, t.DateCreated, line.Qty, 0, 0, 0, 0, 0, 0, 0, 0, line.ProductCode, null, null, line.Desc, null });
+              result.aaData.Add(new object[] { t.Id, t.DateCreated, line.Qty, 0, 0, 0, 0, 0, 0, 0, 0, line.ProductCode, null, null, line.Desc, null });
             }
             else
             {
@@ -57,7 +57,7 @@ namespace WebSite.Admin
               var costTotalAll = prod.CostTotal * line.Qty;
               var mat = tax.Tax1For(costTotalAll);
               var lab = tax.Tax2For(costTotalAll);
-              ((List<object[]>)result.aaData).Add(new object[] { t.Id, t.DateCreated, line.Qty, prod.CostMaterial, prod.CostTransport, prod.CostLabor, prod.CostTotal, costTotalAll, mat, lab, costTotalAll + mat + lab, prod.Code, prod.TaxCodeNotNull, prod.CategoryStr, prod.Title, prod.CategoryBrandStr });
+              result.aaData.Add(new object[] { t.Id, t.DateCreated, line.Qty, prod.CostMaterial, prod.CostTransport, prod.CostLabor, prod.CostTotal, costTotalAll, mat, lab, costTotalAll + mat + lab, prod.Code, prod.TaxCodeNotNull, prod.CategoryStr, prod.Title, prod.CategoryBrandStr });
             }
           }
         }

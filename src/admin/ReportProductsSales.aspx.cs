@@ -23,7 +23,7 @@ namespace WebSite.Admin
             EnsurePermission(Permission.ReportSales);
             if (!IsPostBack)
             {
-                txtCodes.Text = ((Oblelor.SettingsBase)Settings.Current).Get("_ReportProducts", null);
+                txtCodes.Text = Settings.Current.Get("_ReportProducts", null);
             }
         }
 

@@ -32,7 +32,7 @@ namespace WebSite.Admin
             {
                 // Store editors chart every store; other users only the stores they have access
                 // to.
-                _stores = ((Oblelor.Database.DatabaseWithNotification<Oblelor.Store>)Db.Stores).Find().ToList();
+                _stores = Db.Stores.Find().ToList();
             }
             else
             {
