@@ -55,9 +55,9 @@ namespace WebSite.Admin
             {
               var tax = line.Product?.GetTax() ?? Tax.Select('S');
               var costTotalAll = prod.CostTotal * line.Qty;
-              var mat = tax.Tax1For(costTotalAll);
-              var lab = tax.Tax2For(costTotalAll);
-              result.aaData.Add(new object[] { t.Id, t.DateCreated, line.Qty, prod.CostMaterial, prod.CostTransport, prod.CostLabor, prod.CostTotal, costTotalAll, mat, lab, costTotalAll + mat + lab, prod.Code, prod.TaxCodeNotNull, prod.CategoryStr, prod.Title, prod.CategoryBrandStr });
+              var tax1 = tax.Tax1For(costTotalAll);
+              var tax2 = tax.Tax2For(costTotalAll);
+              result.aaData.Add(new object[] { t.Id, t.DateCreated, line.Qty, prod.CostMaterial, prod.CostTransport, prod.CostLabor, prod.CostTotal, costTotalAll, tax1, tax2, costTotalAll + tax1 + tax2, prod.Code, prod.TaxCodeNotNull, prod.CategoryStr, prod.Title, prod.CategoryBrandStr });
             }
           }
         }
