@@ -12,13 +12,13 @@ namespace WebSite.Admin
 		
         protected void Page_Load(object sender, EventArgs e)
         {
-            var isCustomerId = Util.StrToInt(Request.QueryString["idCustomer"], 0);
-            var isCustomerName = Db.Customers.Get(isCustomerId);
+            var idCustomer = Util.StrToInt(Request.QueryString["idCustomer"], 0);
+            var customer = Db.Customers.Get(idCustomer);
 
-			if (isCustomerName != null)
+			if (customer != null)
 			{
-                lblName.Text = "de " + isCustomerName.Name;
-                this.Title = "Notes de crédit de " + isCustomerName.Name;
+                lblName.Text = "de " + customer.Name;
+                this.Title = "Notes de crédit de " + customer.Name;
 				
             }
 		}
