@@ -29,8 +29,8 @@ namespace WebSite.Admin
 
     protected void cmdAdd_Click(object sender, EventArgs e)
     {
-      Referrer obj = new Referrer();
-      obj.Save();
+      Referrer referrer = new Referrer();
+      referrer.Save();
       _referrers = Referrer.FindAll();
       grid.EditIndex = _referrers.Count - 1;
     }
@@ -42,17 +42,17 @@ namespace WebSite.Admin
 
     protected void grid_RowUpdating(object sender, GridViewUpdateEventArgs e)
     {
-      Referrer obj = _referrers[e.RowIndex];
-      obj.Code = e.NewValues["Code"]?.ToString();
-      obj.Name = e.NewValues["Name"]?.ToString();
-      obj.Save();
+      Referrer referrer = _referrers[e.RowIndex];
+      referrer.Code = e.NewValues["Code"]?.ToString();
+      referrer.Name = e.NewValues["Name"]?.ToString();
+      referrer.Save();
       grid.EditIndex = -1;
     }
 
     protected void grid_RowDeleting(object sender, GridViewDeleteEventArgs e)
     {
-      Referrer obj = _referrers[e.RowIndex];
-      obj.Delete();
+      Referrer referrer = _referrers[e.RowIndex];
+      referrer.Delete();
       _referrers = Referrer.FindAll();
     }
   }
