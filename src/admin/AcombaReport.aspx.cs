@@ -140,7 +140,7 @@ namespace WebSite.Admin
                     {
                         int idCategory = p?.IdCategoryRoot ?? 0;
                         Category c = Db.Categories.Get(idCategory);
-                        if (c == null || c.Type != CategoryType.Product || c.IdParent != 1)
+                        if (c == null || c.Type != CategoryType.Product || c.IdParent != Oblelor.Database.DatabaseCategory.IdRoot)
                             idCategory = 0;
                         salesPerCategories.AddToDictionary(idCategory, sub);
                     }
