@@ -100,7 +100,7 @@ namespace WebSite.Admin
         {
             context.Response.ContentType = "text/json";
 
-            AdminReportUtil.GetDateFromTo(context, out var fra, out var til, AdminReportDefaultTimeFrame.Today, true);
+            AdminReportUtil.GetDateFromTo(context, out var from, out var to, AdminReportDefaultTimeFrame.Today, true);
 
             AccountingIntegrationData data = new AccountingIntegrationData();
 
