@@ -211,8 +211,7 @@ group by idproduct, [order].Type", con);
                             decimal qtyVolume = qty;
                             if (groupByModel && product != null)
                             {
-                                decimal volum = product.Volume;
-                                if (volum > 0)
+                                if (product.Volume > 0)
                                 {
                                     qtyVolume *= product.VolumeNormalizedDisplay;
                                 }
