@@ -242,11 +242,11 @@ namespace WebSite.Admin
                     {
                         if (type == ReportType.Day)
                         {
-                            UserMessage.AddMessage(MsgCategory.Information, "Si d'autres ventes sont effectuées aujourd'hui les chiffres seront ajustés.", "Journée complétée?", (string)null, (string)null);
+                            UserMessage.AddMessage(MsgCategory.Information, "Si d'autres ventes sont effectuées aujourd'hui les chiffres seront ajustés.", "Journée complétée?", null, null);
                         }
                         else
                         {
-                            UserMessage.AddMessage(MsgCategory.Information, "Si d'autres ventes sont effectuées dans la période de temps les chiffres seront ajustés.", "Période de temps en cours!", (string)null, (string)null);
+                            UserMessage.AddMessage(MsgCategory.Information, "Si d'autres ventes sont effectuées dans la période de temps les chiffres seront ajustés.", "Période de temps en cours!", null, null);
                         }
                     }
                 }
@@ -867,14 +867,14 @@ namespace WebSite.Admin
                     // Payment types are sorted by the last report's amount, largest first.
                     foreach (int paymentType in lastReport.Payments.OrderByDescending(kv => kv.Value).Select(kv => kv.Key))
                     {
-                        string toot = null;
-                        // Code 21 gets a link to the credit note history for the same period.
-                        if (paymentType == 21) {
-                             toot = "<a href='CreditNotesHistory.aspx?from=" + UtilWeb.DateToString(Report.DateStart) + "&to=" + UtilWeb.DateToString(Report.DateEnd) + "'>détails</a>";
+                        string extraHtml = null;
+                        // Credit and debit notes get a link to the credit note history for the same period.
+                        if (paymentType == (int)PaymentMethod.CreditAndDebitNote) {
+                             extraHtml = "<a href='CreditNotesHistory.aspx?from=" + UtilWeb.DateToString(Report.DateStart) + "&to=" + UtilWeb.DateToString(Report.DateEnd) + "'>détails</a>";
                         }
                         WriteRowWithNumber(sb, PaymentModeUtil.ToString((PaymentMethod)paymentType), null,
                             _reports.Select(r => r.GetPayment(paymentType)).ToList(),
-                            _reports.Select(r => (decimal)r.GetPaymentCount(paymentType)).ToList(), ReportDisplayOption.Money, ReportDisplayOption.Smart, 0, null, toot);
+                            _reports.Select(r => (decimal)r.GetPaymentCount(paymentType)).ToList(), ReportDisplayOption.Money, ReportDisplayOption.Smart, 0, null, extraHtml);
                     }
 
                     WriteRowWithNumber(sb, "Total", "Total des paiements",
@@ -980,17 +980,17 @@ namespace WebSite.Admin
                 {
                     if (item.Stat != null)
                     {
-                        foreach (SalePerStoreAndProduct item2 in item.Stat)
+                        foreach (SalePerStoreAndProduct perStoreAndProduct in item.Stat)
                         {
-                            if (dictId.Contains(item2.IdProduct))
+                            if (dictId.Contains(perStoreAndProduct.IdProduct))
                             {
-                                if (SalesPerProduct.ContainsKey(item2.IdProduct))
+                                if (SalesPerProduct.ContainsKey(perStoreAndProduct.IdProduct))
                                 {
-                                    SalesPerProduct[item2.IdProduct] += item2.Qty;
+                                    SalesPerProduct[perStoreAndProduct.IdProduct] += perStoreAndProduct.Qty;
                                 }
                                 else
                                 {
-                                    SalesPerProduct.Add(item2.IdProduct, item2.Qty);
+                                    SalesPerProduct.Add(perStoreAndProduct.IdProduct, perStoreAndProduct.Qty);
                                 }
                             }
                         }
@@ -1149,7 +1149,7 @@ namespace WebSite.Admin
             var dictOfAdjustementPerStore = lastStoreWithAccess.GroupBy(a => a.IdStore).OrderByDescending(g => g.Count());
             foreach (var g in dictOfAdjustementPerStore)
             {
-                var store = ((DatabaseWithNotification<Oblelor.Store>)Db.Stores).Get(g.Key);
+                var store = Db.Stores.Get(g.Key);
                 if (store != null)
                 {
                     sb.AppendFormat("<tr class=\"{1} hidden\"><td colspan=10><b class=indent2>{0}</b></td></tr>", HttpUtility.HtmlEncode(store.Name), cssClass);
