@@ -827,14 +827,14 @@ namespace WebSite.Admin
         /// </summary>
         protected void cmdUpload_Click(object sender, EventArgs e)
         {
-            string text = Path.GetTempFileName();
-            file.SaveAs(text);
-            base.Session["ImportProduct"] = text;
+            string tempFile = Path.GetTempFileName();
+            file.SaveAs(tempFile);
+            base.Session["ImportProduct"] = tempFile;
             using (FileStream stream = OpenFileUploaded())
             {
-                using (StreamReader stream2 = StreamReaderAutoDetect.GetReader(stream))
+                using (StreamReader streamReader = StreamReaderAutoDetect.GetReader(stream))
                 {
-                    using (CsvReader csvReader = new CsvReader(stream2, hasHeaders: true, Delimiter))
+                    using (CsvReader csvReader = new CsvReader(streamReader, hasHeaders: true, Delimiter))
                     {
                         csvReader.SkipEmptyLines = true;
                         string[] fieldHeaders;
@@ -852,11 +852,11 @@ namespace WebSite.Admin
                         fieldHeaders = csvReader.GetFieldHeaders();
                         for (int i = 0; i < csvReader.FieldCount; i++)
                         {
-                            string text2 = csvReader[i];
-                            string text3 = ((i < fieldHeaders.Length) ? fieldHeaders[i] : string.Empty);
+                            string value = csvReader[i];
+                            string header = ((i < fieldHeaders.Length) ? fieldHeaders[i] : string.Empty);
                             // Columns with neither a header nor a sample value are left unbound,
                             // so they map to no field.
-                            if (string.IsNullOrWhiteSpace(text2) && string.IsNullOrWhiteSpace(text3))
+                            if (string.IsNullOrWhiteSpace(value) && string.IsNullOrWhiteSpace(header))
                             {
                                 continue;
                             }
@@ -864,234 +864,234 @@ namespace WebSite.Admin
                             {
                                 case 0:
                                     {
-                                        txtField1.Text = text2;
-                                        txtHeader1.Text = text3;
-                                        BindPropertyList(lstField1, text3);
-                                        BindAttributeList(lstAttrib1, text3);
+                                        txtField1.Text = value;
+                                        txtHeader1.Text = header;
+                                        BindPropertyList(lstField1, header);
+                                        BindAttributeList(lstAttrib1, header);
                                         break;
                                     }
                                 case 1:
                                     {
-                                        txtField2.Text = text2;
-                                        txtHeader2.Text = text3;
-                                        BindPropertyList(lstField2, text3);
-                                        BindAttributeList(lstAttrib2, text3);
+                                        txtField2.Text = value;
+                                        txtHeader2.Text = header;
+                                        BindPropertyList(lstField2, header);
+                                        BindAttributeList(lstAttrib2, header);
                                         break;
                                     }
                                 case 2:
                                     {
-                                        txtField3.Text = text2;
-                                        txtHeader3.Text = text3;
-                                        BindPropertyList(lstField3, text3);
-                                        BindAttributeList(lstAttrib3, text3);
+                                        txtField3.Text = value;
+                                        txtHeader3.Text = header;
+                                        BindPropertyList(lstField3, header);
+                                        BindAttributeList(lstAttrib3, header);
                                         break;
                                     }
                                 case 3:
                                     {
-                                        txtField4.Text = text2;
-                                        txtHeader4.Text = text3;
-                                        BindPropertyList(lstField4, text3);
-                                        BindAttributeList(lstAttrib4, text3);
+                                        txtField4.Text = value;
+                                        txtHeader4.Text = header;
+                                        BindPropertyList(lstField4, header);
+                                        BindAttributeList(lstAttrib4, header);
                                         break;
                                     }
                                 case 4:
                                     {
-                                        txtField5.Text = text2;
-                                        txtHeader5.Text = text3;
-                                        BindPropertyList(lstField5, text3);
-                                        BindAttributeList(lstAttrib5, text3);
+                                        txtField5.Text = value;
+                                        txtHeader5.Text = header;
+                                        BindPropertyList(lstField5, header);
+                                        BindAttributeList(lstAttrib5, header);
                                         break;
                                     }
                                 case 5:
                                     {
-                                        txtField6.Text = text2;
-                                        txtHeader6.Text = text3;
-                                        BindPropertyList(lstField6, text3);
-                                        BindAttributeList(lstAttrib6, text3);
+                                        txtField6.Text = value;
+                                        txtHeader6.Text = header;
+                                        BindPropertyList(lstField6, header);
+                                        BindAttributeList(lstAttrib6, header);
                                         break;
                                     }
                                 case 6:
                                     {
-                                        txtField7.Text = text2;
-                                        txtHeader7.Text = text3;
-                                        BindPropertyList(lstField7, text3);
-                                        BindAttributeList(lstAttrib7, text3);
+                                        txtField7.Text = value;
+                                        txtHeader7.Text = header;
+                                        BindPropertyList(lstField7, header);
+                                        BindAttributeList(lstAttrib7, header);
                                         break;
                                     }
                                 case 7:
                                     {
-                                        txtField8.Text = text2;
-                                        txtHeader8.Text = text3;
-                                        BindPropertyList(lstField8, text3);
-                                        BindAttributeList(lstAttrib8, text3);
+                                        txtField8.Text = value;
+                                        txtHeader8.Text = header;
+                                        BindPropertyList(lstField8, header);
+                                        BindAttributeList(lstAttrib8, header);
                                         break;
                                     }
                                 case 8:
                                     {
-                                        txtField9.Text = text2;
-                                        txtHeader9.Text = text3;
-                                        BindPropertyList(lstField9, text3);
-                                        BindAttributeList(lstAttrib9, text3);
+                                        txtField9.Text = value;
+                                        txtHeader9.Text = header;
+                                        BindPropertyList(lstField9, header);
+                                        BindAttributeList(lstAttrib9, header);
                                         break;
                                     }
                                 case 9:
                                     {
-                                        txtField10.Text = text2;
-                                        txtHeader10.Text = text3;
-                                        BindPropertyList(lstField10, text3);
-                                        BindAttributeList(lstAttrib10, text3);
+                                        txtField10.Text = value;
+                                        txtHeader10.Text = header;
+                                        BindPropertyList(lstField10, header);
+                                        BindAttributeList(lstAttrib10, header);
                                         break;
                                     }
                                 case 10:
                                     {
-                                        txtField11.Text = text2;
-                                        txtHeader11.Text = text3;
-                                        BindPropertyList(lstField11, text3);
-                                        BindAttributeList(lstAttrib11, text3);
+                                        txtField11.Text = value;
+                                        txtHeader11.Text = header;
+                                        BindPropertyList(lstField11, header);
+                                        BindAttributeList(lstAttrib11, header);
                                         break;
                                     }
                                 case 11:
                                     {
-                                        txtField12.Text = text2;
-                                        txtHeader12.Text = text3;
-                                        BindPropertyList(lstField12, text3);
-                                        BindAttributeList(lstAttrib12, text3);
+                                        txtField12.Text = value;
+                                        txtHeader12.Text = header;
+                                        BindPropertyList(lstField12, header);
+                                        BindAttributeList(lstAttrib12, header);
                                         break;
                                     }
                                 case 12:
                                     {
-                                        txtField13.Text = text2;
-                                        txtHeader13.Text = text3;
-                                        BindPropertyList(lstField13, text3);
-                                        BindAttributeList(lstAttrib13, text3);
+                                        txtField13.Text = value;
+                                        txtHeader13.Text = header;
+                                        BindPropertyList(lstField13, header);
+                                        BindAttributeList(lstAttrib13, header);
                                         break;
                                     }
                                 case 13:
                                     {
-                                        txtField14.Text = text2;
-                                        txtHeader14.Text = text3;
-                                        BindPropertyList(lstField14, text3);
-                                        BindAttributeList(lstAttrib14, text3);
+                                        txtField14.Text = value;
+                                        txtHeader14.Text = header;
+                                        BindPropertyList(lstField14, header);
+                                        BindAttributeList(lstAttrib14, header);
                                         break;
                                     }
                                 case 14:
                                     {
-                                        txtField15.Text = text2;
-                                        txtHeader15.Text = text3;
-                                        BindPropertyList(lstField15, text3);
-                                        BindAttributeList(lstAttrib15, text3);
+                                        txtField15.Text = value;
+                                        txtHeader15.Text = header;
+                                        BindPropertyList(lstField15, header);
+                                        BindAttributeList(lstAttrib15, header);
                                         break;
                                     }
                                 case 15:
                                     {
-                                        txtField16.Text = text2;
-                                        txtHeader16.Text = text3;
-                                        BindPropertyList(lstField16, text3);
-                                        BindAttributeList(lstAttrib16, text3);
+                                        txtField16.Text = value;
+                                        txtHeader16.Text = header;
+                                        BindPropertyList(lstField16, header);
+                                        BindAttributeList(lstAttrib16, header);
                                         break;
                                     }
                                 case 16:
                                     {
-                                        txtField17.Text = text2;
-                                        txtHeader17.Text = text3;
-                                        BindPropertyList(lstField17, text3);
-                                        BindAttributeList(lstAttrib17, text3);
+                                        txtField17.Text = value;
+                                        txtHeader17.Text = header;
+                                        BindPropertyList(lstField17, header);
+                                        BindAttributeList(lstAttrib17, header);
                                         break;
                                     }
                                 case 17:
                                     {
-                                        txtField18.Text = text2;
-                                        txtHeader18.Text = text3;
-                                        BindPropertyList(lstField18, text3);
-                                        BindAttributeList(lstAttrib18, text3);
+                                        txtField18.Text = value;
+                                        txtHeader18.Text = header;
+                                        BindPropertyList(lstField18, header);
+                                        BindAttributeList(lstAttrib18, header);
                                         break;
                                     }
                                 case 18:
                                     {
-                                        txtField19.Text = text2;
-                                        txtHeader19.Text = text3;
-                                        BindPropertyList(lstField19, text3);
-                                        BindAttributeList(lstAttrib19, text3);
+                                        txtField19.Text = value;
+                                        txtHeader19.Text = header;
+                                        BindPropertyList(lstField19, header);
+                                        BindAttributeList(lstAttrib19, header);
                                         break;
                                     }
                                 case 19:
                                     {
-                                        txtField20.Text = text2;
-                                        txtHeader20.Text = text3;
-                                        BindPropertyList(lstField20, text3);
-                                        BindAttributeList(lstAttrib20, text3);
+                                        txtField20.Text = value;
+                                        txtHeader20.Text = header;
+                                        BindPropertyList(lstField20, header);
+                                        BindAttributeList(lstAttrib20, header);
                                         break;
                                     }
                                 case 20:
                                     {
-                                        txtField21.Text = text2;
-                                        txtHeader21.Text = text3;
-                                        BindPropertyList(lstField21, text3);
-                                        BindAttributeList(lstAttrib21, text3);
+                                        txtField21.Text = value;
+                                        txtHeader21.Text = header;
+                                        BindPropertyList(lstField21, header);
+                                        BindAttributeList(lstAttrib21, header);
                                         break;
                                     }
                                 case 21:
                                     {
-                                        txtField22.Text = text2;
-                                        txtHeader22.Text = text3;
-                                        BindPropertyList(lstField22, text3);
-                                        BindAttributeList(lstAttrib22, text3);
+                                        txtField22.Text = value;
+                                        txtHeader22.Text = header;
+                                        BindPropertyList(lstField22, header);
+                                        BindAttributeList(lstAttrib22, header);
                                         break;
                                     }
                                 case 22:
                                     {
-                                        txtField23.Text = text2;
-                                        txtHeader23.Text = text3;
-                                        BindPropertyList(lstField23, text3);
-                                        BindAttributeList(lstAttrib23, text3);
+                                        txtField23.Text = value;
+                                        txtHeader23.Text = header;
+                                        BindPropertyList(lstField23, header);
+                                        BindAttributeList(lstAttrib23, header);
                                         break;
                                     }
                                 case 23:
                                     {
-                                        txtField24.Text = text2;
-                                        txtHeader24.Text = text3;
-                                        BindPropertyList(lstField24, text3);
-                                        BindAttributeList(lstAttrib24, text3);
+                                        txtField24.Text = value;
+                                        txtHeader24.Text = header;
+                                        BindPropertyList(lstField24, header);
+                                        BindAttributeList(lstAttrib24, header);
                                         break;
                                     }
                                 case 24:
                                     {
-                                        txtField25.Text = text2;
-                                        txtHeader25.Text = text3;
-                                        BindPropertyList(lstField25, text3);
-                                        BindAttributeList(lstAttrib25, text3);
+                                        txtField25.Text = value;
+                                        txtHeader25.Text = header;
+                                        BindPropertyList(lstField25, header);
+                                        BindAttributeList(lstAttrib25, header);
                                         break;
                                     }
                                 case 25:
                                     {
-                                        txtField26.Text = text2;
-                                        txtHeader26.Text = text3;
-                                        BindPropertyList(lstField26, text3);
-                                        BindAttributeList(lstAttrib26, text3);
+                                        txtField26.Text = value;
+                                        txtHeader26.Text = header;
+                                        BindPropertyList(lstField26, header);
+                                        BindAttributeList(lstAttrib26, header);
                                         break;
                                     }
                                 case 26:
                                     {
-                                        txtField27.Text = text2;
-                                        txtHeader27.Text = text3;
-                                        BindPropertyList(lstField27, text3);
-                                        BindAttributeList(lstAttrib27, text3);
+                                        txtField27.Text = value;
+                                        txtHeader27.Text = header;
+                                        BindPropertyList(lstField27, header);
+                                        BindAttributeList(lstAttrib27, header);
                                         break;
                                     }
                                 case 27:
                                     {
-                                        txtField28.Text = text2;
-                                        txtHeader28.Text = text3;
-                                        BindPropertyList(lstField28, text3);
-                                        BindAttributeList(lstAttrib28, text3);
+                                        txtField28.Text = value;
+                                        txtHeader28.Text = header;
+                                        BindPropertyList(lstField28, header);
+                                        BindAttributeList(lstAttrib28, header);
                                         break;
                                     }
                                 case 28:
                                     {
-                                        txtField29.Text = text2;
-                                        txtHeader29.Text = text3;
-                                        BindPropertyList(lstField29, text3);
-                                        BindAttributeList(lstAttrib29, text3);
+                                        txtField29.Text = value;
+                                        txtHeader29.Text = header;
+                                        BindPropertyList(lstField29, header);
+                                        BindAttributeList(lstAttrib29, header);
                                         break;
                                     }
                             }
