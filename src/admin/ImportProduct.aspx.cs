@@ -801,9 +801,9 @@ namespace WebSite.Admin
         protected void Page_PreRender(object sender, EventArgs e)
         {
             // The mapping step shows only while an uploaded file path is in session.
-            bool flag = base.Session[ImportFile] != null;
-            step2.Visible = flag;
-            step1.Visible = !flag;
+            bool hasFile = base.Session[ImportFile] != null;
+            step2.Visible = hasFile;
+            step1.Visible = !hasFile;
         }
 
         public char Delimiter
@@ -1134,8 +1134,8 @@ namespace WebSite.Admin
             // products. An attribute whose name equals the header exactly is preselected.
             foreach (Attribut item in _db.Attributs.Find().Where((Attribut a) => a.IdCategories == null && !a.NotVisibleToNewProduct))
             {
-                ListItem item2 = new ListItem(item.Name, item.Id.ToString());
-                lst.Items.Add(item2);
+                ListItem listItem = new ListItem(item.Name, item.Id.ToString());
+                lst.Items.Add(listItem);
                 if (header == item.Name)
                 {
                     lst.SelectedIndex = lst.Items.Count - 1;
@@ -1720,9 +1720,9 @@ namespace WebSite.Admin
         {
             using (FileStream stream = OpenFileUploaded())
             {
-                using (StreamReader stream2 = StreamReaderAutoDetect.GetReader(stream))
+                using (StreamReader streamReader = StreamReaderAutoDetect.GetReader(stream))
                 {
-                    using (CsvReader csvReader = new CsvReader(stream2, hasHeaders: true, Delimiter))
+                    using (CsvReader csvReader = new CsvReader(streamReader, hasHeaders: true, Delimiter))
                     {
                         while (csvReader.ReadNextRecord())
                         {
