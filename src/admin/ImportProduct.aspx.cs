@@ -1171,54 +1171,54 @@ namespace WebSite.Admin
                             UserMessage.AddMessage(MsgCategory.Error, "Doit contenir une colonne code");
                             return;
                         }
-                        HashSet<string> hashSet = new HashSet<string>(StringComparer.CurrentCultureIgnoreCase);
-                        List<string> list = new List<string>();
-                        HashSet<string> hashSet2 = new HashSet<string>(StringComparer.CurrentCultureIgnoreCase);
-                        List<string> list2 = new List<string>();
+                        HashSet<string> codesSeen = new HashSet<string>(StringComparer.CurrentCultureIgnoreCase);
+                        List<string> duplicateCodes = new List<string>();
+                        HashSet<string> barcodesSeen = new HashSet<string>(StringComparer.CurrentCultureIgnoreCase);
+                        List<string> duplicateBarcodes = new List<string>();
                         while (csvReader.ReadNextRecord())
                         {
-                            string text = csvReader[iCode];
-                            if (!string.IsNullOrWhiteSpace(text))
+                            string code = csvReader[iCode];
+                            if (!string.IsNullOrWhiteSpace(code))
                             {
-                                if (hashSet.Contains(text))
+                                if (codesSeen.Contains(code))
                                 {
-                                    list.Add(text);
+                                    duplicateCodes.Add(code);
                                 }
                                 else
                                 {
-                                    hashSet.Add(text);
+                                    codesSeen.Add(code);
                                 }
                             }
                             if (iBarCode == -1)
                             {
                                 continue;
                             }
-                            string text2 = csvReader[iBarCode];
-                            if (string.IsNullOrWhiteSpace(text2))
+                            string barcode = csvReader[iBarCode];
+                            if (string.IsNullOrWhiteSpace(barcode))
                             {
                                 continue;
                             }
-                            text2 = text2.Replace(" ", "");
-                            if (text2.Length == 11)
+                            barcode = barcode.Replace(" ", "");
+                            if (barcode.Length == 11)
                             {
-                                text2 = text2.PadLeft(12, '0');
+                                barcode = barcode.PadLeft(12, '0');
                             }
-                            if (hashSet2.Contains(text2))
+                            if (barcodesSeen.Contains(barcode))
                             {
-                                list2.Add(text2);
+                                duplicateBarcodes.Add(barcode);
                             }
                             else
                             {
-                                hashSet2.Add(text2);
+                                barcodesSeen.Add(barcode);
                             }
                         }
-                        if (list.Count > 0)
+                        if (duplicateCodes.Count > 0)
                         {
-                            UserMessage.AddMessage(MsgCategory.Success, string.Join("<br>", list), "Code dupliquer");
+                            UserMessage.AddMessage(MsgCategory.Success, string.Join("<br>", duplicateCodes), "Code dupliquer");
                         }
-                        if (list2.Count > 0)
+                        if (duplicateBarcodes.Count > 0)
                         {
-                            UserMessage.AddMessage(MsgCategory.Success, string.Join("<br>", list2), "Barcode dupliquer");
+                            UserMessage.AddMessage(MsgCategory.Success, string.Join("<br>", duplicateBarcodes), "Barcode dupliquer");
                         }
                     }
                 }
