@@ -1252,7 +1252,7 @@ namespace WebSite.Admin
                 {
                     _idCategoryImportByDefault = ImportCategoryHelper.GetCategory(txtIfNotFoundImportIn.Text, CategoryType.Normal);
                 }
-                HashSet<string> hashSet = new HashSet<string>(StringComparer.CurrentCultureIgnoreCase);
+                HashSet<string> codesNotFound = new HashSet<string>(StringComparer.CurrentCultureIgnoreCase);
                 iCode = GetColumnIndexFor("Code");
                 iBarCode = GetColumnIndexFor("BarCode");
                 iRef = GetColumnIndexFor("IdReference");
@@ -1323,78 +1323,78 @@ namespace WebSite.Admin
                 iType = GetColumnIndexFor("Type");
                 // Loads products without the cache, so the lookups below reflect the database at
                 // the start of this import.
-                List<Product> list = Product.FindAll(loadFromCache: false);
-                Dictionary<string, Product> dictionary = new Dictionary<string, Product>(StringComparer.CurrentCultureIgnoreCase);
-                foreach (Product item7 in list.Where((Product p) => !string.IsNullOrWhiteSpace(p.Code)))
+                List<Product> products = Product.FindAll(loadFromCache: false);
+                Dictionary<string, Product> productsByCode = new Dictionary<string, Product>(StringComparer.CurrentCultureIgnoreCase);
+                foreach (Product product in products.Where((Product p) => !string.IsNullOrWhiteSpace(p.Code)))
                 {
                     // When several products share a code, the first one loaded wins. Later
                     // duplicates cannot be reached by code.
-                    if (!dictionary.Keys.Contains(item7.Code))
+                    if (!productsByCode.Keys.Contains(product.Code))
                     {
-                        dictionary.Add(item7.Code, item7);
+                        productsByCode.Add(product.Code, product);
                     }
                 }
-                Dictionary<string, Product> dictionary2 = new Dictionary<string, Product>(StringComparer.CurrentCultureIgnoreCase);
-                foreach (Product item8 in list.Where((Product p) => !string.IsNullOrWhiteSpace(p.BarCode)))
+                Dictionary<string, Product> productsByBarcode = new Dictionary<string, Product>(StringComparer.CurrentCultureIgnoreCase);
+                foreach (Product product in products.Where((Product p) => !string.IsNullOrWhiteSpace(p.BarCode)))
                 {
-                    string[] barcodesParsed = item8.BarcodesParsed;
+                    string[] barcodesParsed = product.BarcodesParsed;
                     // Each parsed barcode of a product points back to it. When two products share
                     // a barcode, the one enumerated last wins, unlike the code lookup above.
                     foreach (string key in barcodesParsed)
                     {
-                        dictionary2[key] = item8;
+                        productsByBarcode[key] = product;
                     }
                 }
-                Dictionary<int, Product> dictionary3 = new Dictionary<int, Product>();
+                Dictionary<int, Product> productsByReference = new Dictionary<int, Product>();
                 // Products with a reference of 0 are left out, so a row whose id parses to 0 never
                 // matches through this lookup.
-                foreach (Product item9 in list.Where((Product p) => p.IdReference != 0))
+                foreach (Product product in products.Where((Product p) => p.IdReference != 0))
                 {
-                    if (!dictionary3.Keys.Contains(item9.IdReference))
+                    if (!productsByReference.Keys.Contains(product.IdReference))
                     {
-                        dictionary3.Add(item9.IdReference, item9);
+                        productsByReference.Add(product.IdReference, product);
                     }
                 }
                 // A supplier code can belong to several products, so it maps to a list. In
                 // supplier-code mode, every product in that list is updated from the same row.
-                Dictionary<string, List<Product>> dictionary4 = new Dictionary<string, List<Product>>(StringComparer.CurrentCultureIgnoreCase);
-                foreach (Product item10 in list.Where((Product p) => !string.IsNullOrWhiteSpace(p.CodeSupplier)))
+                Dictionary<string, List<Product>> productsBySupplierCode = new Dictionary<string, List<Product>>(StringComparer.CurrentCultureIgnoreCase);
+                foreach (Product product in products.Where((Product p) => !string.IsNullOrWhiteSpace(p.CodeSupplier)))
                 {
-                    if (!dictionary4.TryGetValue(item10.CodeSupplier, out var value))
+                    if (!productsBySupplierCode.TryGetValue(product.CodeSupplier, out var value))
                     {
-                        dictionary4[item10.CodeSupplier] = value = new List<Product>();
+                        productsBySupplierCode[product.CodeSupplier] = value = new List<Product>();
                     }
-                    value.Add(item10);
+                    value.Add(product);
                 }
-                Dictionary<string, Product> dictionary5 = new Dictionary<string, Product>(StringComparer.CurrentCultureIgnoreCase);
-                foreach (Product item11 in list.Where((Product p) => !string.IsNullOrWhiteSpace(p.TitleFr)))
+                Dictionary<string, Product> productsByTitle = new Dictionary<string, Product>(StringComparer.CurrentCultureIgnoreCase);
+                foreach (Product product in products.Where((Product p) => !string.IsNullOrWhiteSpace(p.TitleFr)))
                 {
                     // A title already taken is overwritten only by a product that is not a 1 kg
                     // unit. With duplicate titles, the non-1 kg variant is preferred and the 1 kg
                     // one is kept only when it is alone. The brand-prefixed key, for example "Acme
                     // Soap" for brand "Acme" and title "Soap", lets rows that carry the brand in
                     // the title match too.
-                    if (!dictionary5.ContainsKey(item11.TitleFr) || !item11.Is1Kg)
+                    if (!productsByTitle.ContainsKey(product.TitleFr) || !product.Is1Kg)
                     {
-                        dictionary5[item11.TitleFr] = item11;
-                        string categoryBrandStr = item11.CategoryBrandStr;
+                        productsByTitle[product.TitleFr] = product;
+                        string categoryBrandStr = product.CategoryBrandStr;
                         if (!string.IsNullOrWhiteSpace(categoryBrandStr))
                         {
-                            dictionary5[categoryBrandStr + " " + item11.TitleFr] = item11;
+                            productsByTitle[categoryBrandStr + " " + product.TitleFr] = product;
                         }
                     }
                 }
                 // The category helper is reset for this import. Its argument tells it whether the
                 // file carries an id column.
                 ImportCategoryHelper.Reset(iRef != -1);
-                foreach (Attribut item12 in _db.Attributs.Find())
+                foreach (Attribut attribut in _db.Attributs.Find())
                 {
-                    if (item12.NameFr != null)
+                    if (attribut.NameFr != null)
                     {
                         // New attributes get a display order after the highest existing one. The
                         // increment below makes the first new one sort last.
-                        _attribDisplayOrder = Math.Max(_attribDisplayOrder, item12.DisplayOrder);
-                        _attributesCache[item12.NameFr] = item12;
+                        _attribDisplayOrder = Math.Max(_attribDisplayOrder, attribut.DisplayOrder);
+                        _attributesCache[attribut.NameFr] = attribut;
                     }
                 }
                 _attribDisplayOrder++;
@@ -1413,7 +1413,7 @@ namespace WebSite.Admin
                 // Keyed by GroupByKeyOrId, this dictionary holds the per-product bulk profit
                 // percentage read from the file. After the loop it is looked up by
                 // GroupByKeyOrTitle for each title group.
-                Dictionary<string, decimal> dictionary6 = new Dictionary<string, decimal>();
+                Dictionary<string, decimal> bulkPercentages = new Dictionary<string, decimal>();
                 using (FileStream fileStream = OpenFileUploaded())
                 {
                     using (StreamReader stream = StreamReaderAutoDetect.GetReader(fileStream))
@@ -1470,18 +1470,18 @@ namespace WebSite.Admin
                                     CodeAndBarcodeMixedup(ref text2, ref barcode);
                                     if (!string.IsNullOrWhiteSpace(barcode))
                                     {
-                                        dictionary2.TryGetValue(barcode, out product);
+                                        productsByBarcode.TryGetValue(barcode, out product);
                                         if (product == null)
                                         {
-                                            dictionary.TryGetValue(barcode, out product);
+                                            productsByCode.TryGetValue(barcode, out product);
                                         }
                                     }
                                     if (product == null && !string.IsNullOrWhiteSpace(text2))
                                     {
-                                        dictionary.TryGetValue(text2, out product);
+                                        productsByCode.TryGetValue(text2, out product);
                                         if (product == null)
                                         {
-                                            dictionary2.TryGetValue(text2, out product);
+                                            productsByBarcode.TryGetValue(text2, out product);
                                         }
                                     }
                                 }
@@ -1492,7 +1492,7 @@ namespace WebSite.Admin
                                         int key4 = Util.StrToInt(csvReader[iRef]);
                                         if (product == null && iRef != -1)
                                         {
-                                            dictionary3.TryGetValue(key4, out product);
+                                            productsByReference.TryGetValue(key4, out product);
                                         }
                                     }
                                 }
@@ -1508,7 +1508,7 @@ namespace WebSite.Admin
                                             continue;
                                         }
                                         string text3 = csvReader[iCodeSupplier];
-                                        if (dictionary4.TryGetValue(text3, out var value2))
+                                        if (productsBySupplierCode.TryGetValue(text3, out var value2))
                                         {
                                             foreach (Product product2 in value2)
                                             {
@@ -1524,14 +1524,14 @@ namespace WebSite.Admin
                                         // Supplier codes with no existing product are reported as
                                         // "not found" at the end, even when a product is then
                                         // created for them.
-                                        hashSet.Add(text3);
+                                        codesNotFound.Add(text3);
                                         product = CreateOrUpdateProduct(product, csvReader);
                                         if (product != null)
                                         {
                                             // A newly created product is registered under its
                                             // supplier code, so a repeat of that code later in the
                                             // file is treated as existing.
-                                            dictionary4[product.CodeSupplier] = value2 = new List<Product>();
+                                            productsBySupplierCode[product.CodeSupplier] = value2 = new List<Product>();
                                             value2.Add(product);
                                         }
                                         continue;
@@ -1540,14 +1540,14 @@ namespace WebSite.Admin
                                     {
                                         if (barcode != null)
                                         {
-                                            dictionary2.TryGetValue(barcode, out product);
+                                            productsByBarcode.TryGetValue(barcode, out product);
                                         }
                                     }
                                     else if (lstMatchBy.SelectedIndex == 4)
                                     {
                                         // In title mode, the cell is matched as written against
                                         // plain titles and against "brand title" keys.
-                                        dictionary5.TryGetValue(csvReader[iTitle], out product);
+                                        productsByTitle.TryGetValue(csvReader[iTitle], out product);
                                     }
                                 }
                                 // With the inventory option, rows only add goods-reception lines
@@ -1569,7 +1569,7 @@ namespace WebSite.Admin
                                             {
                                                 // Only non-zero percentages are kept. A 0 in the
                                                 // column means the group keeps its computed profit.
-                                                dictionary6[product3.GroupByKeyOrId] = num10;
+                                                bulkPercentages[product3.GroupByKeyOrId] = num10;
                                             }
                                         }
                                     }
@@ -1586,7 +1586,7 @@ namespace WebSite.Admin
                             // matched by no row. Deletion takes precedence over the inventory
                             // reset. The reset only writes when the store quantity is not already
                             // 0.
-                            foreach (Product item13 in list)
+                            foreach (Product item13 in products)
                             {
                                 if (ProductProcessed.Contains(item13.Id))
                                 {
@@ -1623,7 +1623,7 @@ namespace WebSite.Admin
                                 // group reference.
                                 if (iBulkPercentage != -1)
                                 {
-                                    if (dictionary6.TryGetValue(item14.FirstOrDefault().GroupByKeyOrTitle, out var value3) && product4 != null)
+                                    if (bulkPercentages.TryGetValue(item14.FirstOrDefault().GroupByKeyOrTitle, out var value3) && product4 != null)
                                     {
                                         product4.ProfitPercentageIsLock = true;
                                         product4.ProfitPercentage = value3;
@@ -1694,9 +1694,9 @@ namespace WebSite.Admin
                                     UserMessage.AddMessage(MsgCategory.Success, string.Join("<br>", _productsSkipped), $"{_productsSkipped.Count} information non-importé / ignoré");
                                 }
                             }
-                            if (hashSet.Count > 0)
+                            if (codesNotFound.Count > 0)
                             {
-                                UserMessage.AddMessage(MsgCategory.Success, string.Join("<br>", hashSet), "Produit non trouvé");
+                                UserMessage.AddMessage(MsgCategory.Success, string.Join("<br>", codesNotFound), "Produit non trouvé");
                             }
                         }
                     }
