@@ -1404,8 +1404,8 @@ namespace WebSite.Admin
                 {
                     PreImportAcombaMatrix();
                 }
-                string text = base.Session["ImportProduct"] as string;
-                if (!File.Exists(text))
+                string fileName = base.Session["ImportProduct"] as string;
+                if (!File.Exists(fileName))
                 {
                     UserMessage.AddMessage(MsgCategory.Error, "Le fichier n'est plus disponible, recommencer");
                     return;
@@ -1422,7 +1422,7 @@ namespace WebSite.Admin
                         {
                             while (csvReader.ReadNextRecord())
                             {
-                                string text2 = ((iCode == -1) ? null : csvReader[iCode]);
+                                string code = ((iCode == -1) ? null : csvReader[iCode]);
                                 string barcode = ((iBarCode == -1) ? null : csvReader[iBarCode]);
                                 // In Acomba matrix mode, a row with a code and no barcode is a
                                 // parent or template row. Its code, title, brand, supplier and
@@ -1432,9 +1432,9 @@ namespace WebSite.Admin
                                 // own code cell is empty.
                                 if (chkMatrixAcomba.Checked)
                                 {
-                                    if (!string.IsNullOrWhiteSpace(barcode) || string.IsNullOrWhiteSpace(text2))
+                                    if (!string.IsNullOrWhiteSpace(barcode) || string.IsNullOrWhiteSpace(code))
                                     {
-                                        text2 = ReaderValueFromReaderOrTemplate(iCode, csvReader);
+                                        code = ReaderValueFromReaderOrTemplate(iCode, csvReader);
                                     }
                                     else
                                     {
@@ -1467,7 +1467,7 @@ namespace WebSite.Admin
                                     // Index 0 matches by barcode first and then by code. Each
                                     // value is also tried in the other lookup, so a code typed in
                                     // the barcode column, or the reverse, still finds the product.
-                                    CodeAndBarcodeMixedup(ref text2, ref barcode);
+                                    CodeAndBarcodeMixedup(ref code, ref barcode);
                                     if (!string.IsNullOrWhiteSpace(barcode))
                                     {
                                         productsByBarcode.TryGetValue(barcode, out product);
@@ -1476,12 +1476,12 @@ namespace WebSite.Admin
                                             productsByCode.TryGetValue(barcode, out product);
                                         }
                                     }
-                                    if (product == null && !string.IsNullOrWhiteSpace(text2))
+                                    if (product == null && !string.IsNullOrWhiteSpace(code))
                                     {
-                                        productsByCode.TryGetValue(text2, out product);
+                                        productsByCode.TryGetValue(code, out product);
                                         if (product == null)
                                         {
-                                            productsByBarcode.TryGetValue(text2, out product);
+                                            productsByBarcode.TryGetValue(code, out product);
                                         }
                                     }
                                 }
@@ -1489,10 +1489,10 @@ namespace WebSite.Admin
                                 {
                                     if (iRef != -1)
                                     {
-                                        int key4 = Util.StrToInt(csvReader[iRef]);
+                                        int idReference = Util.StrToInt(csvReader[iRef]);
                                         if (product == null && iRef != -1)
                                         {
-                                            productsByReference.TryGetValue(key4, out product);
+                                            productsByReference.TryGetValue(idReference, out product);
                                         }
                                     }
                                 }
@@ -1507,32 +1507,32 @@ namespace WebSite.Admin
                                         {
                                             continue;
                                         }
-                                        string text3 = csvReader[iCodeSupplier];
-                                        if (productsBySupplierCode.TryGetValue(text3, out var value2))
+                                        string codeSupplier = csvReader[iCodeSupplier];
+                                        if (productsBySupplierCode.TryGetValue(codeSupplier, out var matches))
                                         {
-                                            foreach (Product product2 in value2)
+                                            foreach (Product match in matches)
                                             {
-                                                CreateOrUpdateProduct(product2, csvReader);
-                                                ProductProcessed.Add(product2.Id);
+                                                CreateOrUpdateProduct(match, csvReader);
+                                                ProductProcessed.Add(match.Id);
                                             }
                                             // Clearing the list makes a later row with the same
                                             // supplier code find an empty list. That row updates
                                             // nothing and does not create a product either.
-                                            value2.Clear();
+                                            matches.Clear();
                                             continue;
                                         }
                                         // Supplier codes with no existing product are reported as
                                         // "not found" at the end, even when a product is then
                                         // created for them.
-                                        codesNotFound.Add(text3);
+                                        codesNotFound.Add(codeSupplier);
                                         product = CreateOrUpdateProduct(product, csvReader);
                                         if (product != null)
                                         {
                                             // A newly created product is registered under its
                                             // supplier code, so a repeat of that code later in the
                                             // file is treated as existing.
-                                            productsBySupplierCode[product.CodeSupplier] = value2 = new List<Product>();
-                                            value2.Add(product);
+                                            productsBySupplierCode[product.CodeSupplier] = matches = new List<Product>();
+                                            matches.Add(product);
                                         }
                                         continue;
                                     }
@@ -1558,18 +1558,18 @@ namespace WebSite.Admin
                                 }
                                 else
                                 {
-                                    Product product3 = CreateOrUpdateProduct(product, csvReader);
-                                    if (product3 != null)
+                                    Product imported = CreateOrUpdateProduct(product, csvReader);
+                                    if (imported != null)
                                     {
-                                        _productCreatedOrUpdated.Add(product3);
+                                        _productCreatedOrUpdated.Add(imported);
                                         if (iBulkPercentage != -1)
                                         {
-                                            decimal num10 = Util.StrToDecimal(ReaderValueFromReaderOrTemplate(iBulkPercentage, csvReader));
-                                            if (num10 != 0m)
+                                            decimal bulkPercentage = Util.StrToDecimal(ReaderValueFromReaderOrTemplate(iBulkPercentage, csvReader));
+                                            if (bulkPercentage != 0m)
                                             {
                                                 // Only non-zero percentages are kept. A 0 in the
                                                 // column means the group keeps its computed profit.
-                                                bulkPercentages[product3.GroupByKeyOrId] = num10;
+                                                bulkPercentages[imported.GroupByKeyOrId] = bulkPercentage;
                                             }
                                         }
                                     }
