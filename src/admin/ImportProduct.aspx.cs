@@ -1586,60 +1586,60 @@ namespace WebSite.Admin
                             // matched by no row. Deletion takes precedence over the inventory
                             // reset. The reset only writes when the store quantity is not already
                             // 0.
-                            foreach (Product item13 in products)
+                            foreach (Product product in products)
                             {
-                                if (ProductProcessed.Contains(item13.Id))
+                                if (ProductProcessed.Contains(product.Id))
                                 {
                                     continue;
                                 }
                                 if (chkDeleteProductNotImported.Checked)
                                 {
-                                    item13.Delete();
+                                    product.Delete();
                                     continue;
                                 }
                                 if (!chkInventoryReset.Checked)
                                 {
                                     continue;
                                 }
-                                ProductInventory inventoryForStore = item13.GetInventoryForStore(IdStore);
+                                ProductInventory inventoryForStore = product.GetInventoryForStore(IdStore);
                                 if (inventoryForStore.Qty != 0m)
                                 {
                                     inventoryForStore.Qty = 0m;
-                                    item13.Save();
+                                    product.Save();
                                 }
                             }
                             // Products with a positive volume are grouped by title, and each group
                             // is configured as one bulk family. For example, 500 g and 1 kg bags
                             // of the same title form one group.
-                            IEnumerable<IGrouping<string, Product>> enumerable = from p in _productCreatedOrUpdated
+                            IEnumerable<IGrouping<string, Product>> titleGroups = from p in _productCreatedOrUpdated
                                                                                  where p.Volume > 0m
                                                                                  group p by p.Title;
-                            foreach (IGrouping<string, Product> item14 in enumerable)
+                            foreach (IGrouping<string, Product> titleGroup in titleGroups)
                             {
-                                List<Product> list2 = item14.ToList();
-                                Product product4 = Product.BulkMatrixConfigure(list2, remove: true);
+                                List<Product> members = titleGroup.ToList();
+                                Product reference = Product.BulkMatrixConfigure(members, remove: true);
                                 // A bulk percentage column takes priority over a unit price
                                 // column. When both are mapped, the unit price is ignored for the
                                 // group reference.
                                 if (iBulkPercentage != -1)
                                 {
-                                    if (bulkPercentages.TryGetValue(item14.FirstOrDefault().GroupByKeyOrTitle, out var value3) && product4 != null)
+                                    if (bulkPercentages.TryGetValue(titleGroup.FirstOrDefault().GroupByKeyOrTitle, out var bulkPercentage) && reference != null)
                                     {
-                                        product4.ProfitPercentageIsLock = true;
-                                        product4.ProfitPercentage = value3;
+                                        reference.ProfitPercentageIsLock = true;
+                                        reference.ProfitPercentage = bulkPercentage;
                                     }
                                 }
-                                else if (iPriceUnit != -1 && product4 != null)
+                                else if (iPriceUnit != -1 && reference != null)
                                 {
                                     // The unit price comes from the first non-reference member of
                                     // the group and is applied only when it is non-zero.
-                                    Product product5 = item14.FirstOrDefault((Product p) => !p.IsBulkReference);
-                                    if (product5 != null)
+                                    Product variant = titleGroup.FirstOrDefault((Product p) => !p.IsBulkReference);
+                                    if (variant != null)
                                     {
-                                        _priceUnitLookup.TryGetValue(product5.Id, out var value4);
-                                        if (value4 != 0m)
+                                        _priceUnitLookup.TryGetValue(variant.Id, out var priceUnit);
+                                        if (priceUnit != 0m)
                                         {
-                                            product4.Price = value4;
+                                            reference.Price = priceUnit;
                                         }
                                     }
                                 }
@@ -1648,34 +1648,34 @@ namespace WebSite.Admin
                                 // normalized volume goes to the reference product, but only when
                                 // both the reference and that variant have no stock yet in this
                                 // store. This avoids overwriting stock already present.
-                                if (chkBulkAssignInventoryToReferenceUnit.Checked && list2.Count > 1 && product4 != null)
+                                if (chkBulkAssignInventoryToReferenceUnit.Checked && members.Count > 1 && reference != null)
                                 {
-                                    Product key2 = item14.OrderByDescending((Product g) => g.VolumeNormalized).First();
-                                    if (_inventoryPerTitleBulk.TryGetValue(key2, out var value5))
+                                    Product largest = titleGroup.OrderByDescending((Product g) => g.VolumeNormalized).First();
+                                    if (_inventoryPerTitleBulk.TryGetValue(largest, out var inventory))
                                     {
-                                        ProductInventory inventoryForStore2 = product4.GetInventoryForStore(IdStore);
-                                        ProductInventory inventoryForStore3 = key2.GetInventoryForStore(IdStore);
-                                        if (inventoryForStore2.Qty == 0m && product4 != key2 && inventoryForStore3.Qty == 0m)
+                                        ProductInventory referenceInventory = reference.GetInventoryForStore(IdStore);
+                                        ProductInventory largestInventory = largest.GetInventoryForStore(IdStore);
+                                        if (referenceInventory.Qty == 0m && reference != largest && largestInventory.Qty == 0m)
                                         {
-                                            inventoryForStore2.Qty = value5;
+                                            referenceInventory.Qty = inventory;
                                         }
                                     }
                                 }
                                 // Every member is saved after configuration, because
                                 // BulkMatrixConfigure and the inventory copy change members in
                                 // memory.
-                                foreach (Product item15 in list2)
+                                foreach (Product member in members)
                                 {
-                                    item15.Save();
+                                    member.Save();
                                 }
                             }
                             if (chkImportInventory.Checked)
                             {
                                 // Reception transactions are saved only after all rows are read,
                                 // since rows with the same date are added to the same transaction.
-                                foreach (Transaction lstTran in _lstTrans)
+                                foreach (Transaction transaction in _lstTrans)
                                 {
-                                    lstTran.Save();
+                                    transaction.Save();
                                 }
                                 UserMessage.AddMessage(MsgCategory.Success, "Importer réception de marchandise pour<br>" + string.Join("<br>", _productsAdded));
                             }
