@@ -1923,21 +1923,21 @@ namespace WebSite.Admin
             }
             if (iSupplier != -1)
             {
-                string text = ReaderValueFromReaderOrTemplate(iSupplier, reader);
-                if (!string.IsNullOrWhiteSpace(text))
+                string supplier = ReaderValueFromReaderOrTemplate(iSupplier, reader);
+                if (!string.IsNullOrWhiteSpace(supplier))
                 {
                     // A supplier with the same name as the brand clears the product's own
                     // suppliers, as the brand covers it. Otherwise, the first supplier seen for a
                     // brand becomes the brand's distributor, and the brand is saved at once. A
                     // supplier other than the brand's distributors is stored on the product.
                     // Without a brand, the supplier replaces the product's list.
-                    if (string.Equals(pro.CategoryBrandStr, text, StringComparison.CurrentCultureIgnoreCase))
+                    if (string.Equals(pro.CategoryBrandStr, supplier, StringComparison.CurrentCultureIgnoreCase))
                     {
                         pro.IdCategorySuppliers = null;
                     }
                     else
                     {
-                        int category = ImportCategoryHelper.GetCategory(text, CategoryType.Supplier);
+                        int category = ImportCategoryHelper.GetCategory(supplier, CategoryType.Supplier);
                         Category categoryBrand = pro.CategoryBrand;
                         if (categoryBrand != null)
                         {
@@ -1962,45 +1962,45 @@ namespace WebSite.Admin
             {
                 // For the numeric columns below, a value of 0 or one that cannot be parsed keeps
                 // the current value. A price or cost can never be set to 0 through the import.
-                decimal num = Util.StrToDecimal(ReaderValueFromReaderOrTemplate(iPrice, reader), obeyZero: true);
-                if (num != 0m)
+                decimal price = Util.StrToDecimal(ReaderValueFromReaderOrTemplate(iPrice, reader), obeyZero: true);
+                if (price != 0m)
                 {
-                    pro.Price = num;
+                    pro.Price = price;
                 }
             }
             if (iPriceLiquidation != -1)
             {
-                decimal num2 = Util.StrToDecimal(ReaderValueFromReaderOrTemplate(iPriceLiquidation, reader), obeyZero: true);
-                if (num2 != 0m)
+                decimal priceLiquidation = Util.StrToDecimal(ReaderValueFromReaderOrTemplate(iPriceLiquidation, reader), obeyZero: true);
+                if (priceLiquidation != 0m)
                 {
-                    pro.PriceLiquidation = num2;
+                    pro.PriceLiquidation = priceLiquidation;
                 }
             }
             if (iCost != -1)
             {
-                decimal num3 = Util.StrToDecimal(ReaderValueFromReaderOrTemplate(iCost, reader), obeyZero: true);
-                if (num3 != 0m)
+                decimal cost = Util.StrToDecimal(ReaderValueFromReaderOrTemplate(iCost, reader), obeyZero: true);
+                if (cost != 0m)
                 {
-                    pro.CostMaterial = num3;
+                    pro.CostMaterial = cost;
                 }
             }
             if (iPercentageProfit != -1)
             {
-                decimal num4 = Util.StrToDecimal(ReaderValueFromReaderOrTemplate(iPercentageProfit, reader), obeyZero: true);
-                if (num4 != 0m)
+                decimal profitPercentage = Util.StrToDecimal(ReaderValueFromReaderOrTemplate(iPercentageProfit, reader), obeyZero: true);
+                if (profitPercentage != 0m)
                 {
                     // A profit percentage from the file is locked so later cost changes do not
                     // recompute it.
-                    pro.ProfitPercentage = num4;
+                    pro.ProfitPercentage = profitPercentage;
                     pro.ProfitPercentageIsLock = true;
                 }
             }
             if (iPerItemShippingCost != -1)
             {
-                decimal num5 = Util.StrToDecimal(ReaderValueFromReaderOrTemplate(iPerItemShippingCost, reader), obeyZero: true);
-                if (num5 != 0m)
+                decimal perItemShippingCost = Util.StrToDecimal(ReaderValueFromReaderOrTemplate(iPerItemShippingCost, reader), obeyZero: true);
+                if (perItemShippingCost != 0m)
                 {
-                    pro.PerItemShippingCost = num5;
+                    pro.PerItemShippingCost = perItemShippingCost;
                 }
             }
             if (iNoteInternal != -1)
@@ -2040,17 +2040,17 @@ namespace WebSite.Admin
             {
                 pro.CodeSupplier = ReaderValueFromReaderOrTemplate(iCodeSupplier, reader);
             }
-            bool flag2 = false;
+            bool isVariation = false;
             // A WooCommerce "variation" row appends its short description to the description
             // inherited from its parent template.
             if (iType != -1 && reader[iType] == "variation")
             {
-                flag2 = true;
+                isVariation = true;
             }
             if (iDescription != -1)
             {
                 pro.DescriptionFr = ReaderValueFromReaderOrTemplate(iDescription, reader);
-                if (flag2)
+                if (isVariation)
                 {
                     pro.DescriptionFr = pro.DescriptionFr + " " + ReaderValueFromReaderOrTemplate(iDescription2, reader);
                 }
@@ -2067,26 +2067,26 @@ namespace WebSite.Admin
             // Food. The first added leaf becomes the default category if none was set.
             if (iCategories != -1)
             {
-                string text2 = ReaderValueFromReaderOrTemplate(iCategories, reader);
-                if (!string.IsNullOrWhiteSpace(text2))
+                string categories = ReaderValueFromReaderOrTemplate(iCategories, reader);
+                if (!string.IsNullOrWhiteSpace(categories))
                 {
                     int defaultValue;
                     if (chkMatrixWooCommerce.Checked)
                     {
-                        string[] array = text2.Split(",".ToCharArray());
-                        foreach (string text3 in array)
+                        string[] paths = categories.Split(",".ToCharArray());
+                        foreach (string path in paths)
                         {
-                            if (text3.Equals("Tous les produits", StringComparison.CurrentCultureIgnoreCase))
+                            if (path.Equals("Tous les produits", StringComparison.CurrentCultureIgnoreCase))
                             {
                                 continue;
                             }
-                            string[] phases = text3.Split(">".ToArray(), StringSplitOptions.RemoveEmptyEntries);
+                            string[] levels = path.Split(">".ToArray(), StringSplitOptions.RemoveEmptyEntries);
                             defaultValue = _idCategoryImportByDefault;
-                            foreach (string text4 in phases)
+                            foreach (string level in levels)
                             {
-                                string text5 = text4.Trim("\\ ".ToArray());
-                                text5 = HttpUtility.HtmlDecode(text5);
-                                defaultValue = ImportCategoryHelper.GetCategory(text5, CategoryType.Normal, null, defaultValue);
+                                string name = level.Trim("\\ ".ToArray());
+                                name = HttpUtility.HtmlDecode(name);
+                                defaultValue = ImportCategoryHelper.GetCategory(name, CategoryType.Normal, null, defaultValue);
                             }
                             if (defaultValue != _idCategoryImportByDefault && defaultValue != 1 && pro.IdCategories.Add(defaultValue))
                             {
@@ -2100,14 +2100,14 @@ namespace WebSite.Admin
                     }
                     else
                     {
-                        string[] array2 = text2.Split("/".ToCharArray());
-                        foreach (string text6 in array2)
+                        string[] paths = categories.Split("/".ToCharArray());
+                        foreach (string path in paths)
                         {
-                            string[] phases2 = text6.Split("()".ToArray(), StringSplitOptions.RemoveEmptyEntries);
+                            string[] levels = path.Split("()".ToArray(), StringSplitOptions.RemoveEmptyEntries);
                             defaultValue = _idCategoryImportByDefault;
-                            foreach (string text7 in phases2)
+                            foreach (string level in levels)
                             {
-                                defaultValue = ImportCategoryHelper.GetCategory(text7.Trim(), CategoryType.Normal, null, defaultValue);
+                                defaultValue = ImportCategoryHelper.GetCategory(level.Trim(), CategoryType.Normal, null, defaultValue);
                             }
                             if (defaultValue != _idCategoryImportByDefault && defaultValue != 1 && pro.IdCategories.Add(defaultValue))
                             {
@@ -2137,18 +2137,18 @@ namespace WebSite.Admin
                 }
                 if (iCat2 != -1)
                 {
-                    string text8 = reader[iCat2];
-                    if (!string.IsNullOrWhiteSpace(text8))
+                    string cat2 = reader[iCat2];
+                    if (!string.IsNullOrWhiteSpace(cat2))
                     {
-                        pro.IdCategoryDefault = ImportCategoryHelper.GetCategory(text8, CategoryType.Normal, null, pro.IdCategoryDefault);
+                        pro.IdCategoryDefault = ImportCategoryHelper.GetCategory(cat2, CategoryType.Normal, null, pro.IdCategoryDefault);
                     }
                 }
                 if (iCat3 != -1)
                 {
-                    string text9 = reader[iCat3];
-                    if (!string.IsNullOrWhiteSpace(text9))
+                    string cat3 = reader[iCat3];
+                    if (!string.IsNullOrWhiteSpace(cat3))
                     {
-                        pro.IdCategoryDefault = ImportCategoryHelper.GetCategory(text9, CategoryType.Normal, null, pro.IdCategoryDefault);
+                        pro.IdCategoryDefault = ImportCategoryHelper.GetCategory(cat3, CategoryType.Normal, null, pro.IdCategoryDefault);
                     }
                 }
                 if (pro.IdCategoryDefault != 0)
@@ -2278,7 +2278,7 @@ namespace WebSite.Admin
             {
                 if (iTitle != -1)
                 {
-                    if (flag2 && _templateValues.ContainsKey(iTitle))
+                    if (isVariation && _templateValues.ContainsKey(iTitle))
                     {
                         pro.TitleFr = _templateValues[iTitle];
                     }
