@@ -1866,13 +1866,13 @@ namespace WebSite.Admin
         private Product CreateOrUpdateProduct(Product pro, CsvReader reader)
         {
             _dirty = false;
-            Product product = null;
-            bool flag = false;
+            Product original = null;
+            bool inventoryChanged = false;
             if (pro != null)
             {
                 // The clone is taken before the update-allowed check so the comparison baseline is
                 // the untouched product.
-                product = Util.Clone(pro);
+                original = Util.Clone(pro);
                 if (!chkUpdateExisting.Checked)
                 {
                     return null;
@@ -2223,7 +2223,7 @@ namespace WebSite.Admin
             {
                 pro.TextField3En = reader[iGeneric3En];
             }
-            bool flag3 = false;
+            bool isMatrix = false;
             // Matrix rows need both an id and a first dimension column. A row whose matrix id
             // equals its own reference is the parent: it defines the dimension attributes, is
             // cached, and is then deleted instead of saved. Children found after their parent take
@@ -2231,21 +2231,21 @@ namespace WebSite.Admin
             // attributes named "<matrixId>-1", "-2" and "-3".
             if (iMatrixId != -1 && iMatrixDimension1 != -1)
             {
-                int num6 = Util.StrToInt(reader[iMatrixId]);
-                if (num6 != 0)
+                int matrixId = Util.StrToInt(reader[iMatrixId]);
+                if (matrixId != 0)
                 {
-                    flag3 = true;
-                    if (num6 == pro.IdReference)
+                    isMatrix = true;
+                    if (matrixId == pro.IdReference)
                     {
                         pro.Status = ProductStatus.Disabled;
                         MatrixDimensions matrixDimensions = new MatrixDimensions();
                         matrixDimensions.Dimension1 = _importHelper.GetAttributId(reader[iMatrixDimension1]);
                         matrixDimensions.Dimension2 = _importHelper.GetAttributId((iMatrixDimension2 == -1) ? null : reader[iMatrixDimension2]);
                         matrixDimensions.Dimension3 = _importHelper.GetAttributId((iMatrixDimension3 == -1) ? null : reader[iMatrixDimension3]);
-                        _attributesMatrixCache[num6] = matrixDimensions;
+                        _attributesMatrixCache[matrixId] = matrixDimensions;
                         pro.IsDeleted = true;
                     }
-                    else if (_attributesMatrixCache.TryGetValue(num6, out var value))
+                    else if (_attributesMatrixCache.TryGetValue(matrixId, out var value))
                     {
                         _importHelper.SetAttribut(pro, value.Dimension1, reader[iMatrixDimension1]);
                         _importHelper.SetAttribut(pro, value.Dimension2, (iMatrixDimension2 == -1) ? null : reader[iMatrixDimension2]);
@@ -2254,16 +2254,16 @@ namespace WebSite.Admin
                     else
                     {
                         pro.AttributeValues?.Clear();
-                        _importHelper.SetAttribut(pro, $"{num6}-1", reader[iMatrixDimension1]);
-                        _importHelper.SetAttribut(pro, $"{num6}-2", (iMatrixDimension2 == -1) ? null : reader[iMatrixDimension2]);
-                        _importHelper.SetAttribut(pro, $"{num6}-3", (iMatrixDimension3 == -1) ? null : reader[iMatrixDimension3]);
+                        _importHelper.SetAttribut(pro, $"{matrixId}-1", reader[iMatrixDimension1]);
+                        _importHelper.SetAttribut(pro, $"{matrixId}-2", (iMatrixDimension2 == -1) ? null : reader[iMatrixDimension2]);
+                        _importHelper.SetAttribut(pro, $"{matrixId}-3", (iMatrixDimension3 == -1) ? null : reader[iMatrixDimension3]);
                     }
                 }
             }
             // Matrix children keep the title as given. For other rows, Title2 and Title3 are
             // appended with spaces, so "Shirt" + "Red" gives "Shirt Red". WooCommerce variations
             // take the parent title from the template.
-            if (flag3)
+            if (isMatrix)
             {
                 if (iTitle != -1)
                 {
@@ -2284,16 +2284,16 @@ namespace WebSite.Admin
                     }
                     else
                     {
-                        string text10 = Util.LowerCaseName(ReaderValueFromReaderOrTemplate(iTitle, reader))?.Trim();
+                        string title = Util.LowerCaseName(ReaderValueFromReaderOrTemplate(iTitle, reader))?.Trim();
                         if (iTitle2 != -1)
                         {
-                            text10 = (text10 + " " + Util.LowerCaseName(reader[iTitle2])).Trim();
+                            title = (title + " " + Util.LowerCaseName(reader[iTitle2])).Trim();
                         }
                         if (iTitle3 != -1)
                         {
-                            text10 = (text10 + " " + Util.LowerCaseName(reader[iTitle3])).Trim();
+                            title = (title + " " + Util.LowerCaseName(reader[iTitle3])).Trim();
                         }
-                        pro.TitleFr = text10;
+                        pro.TitleFr = title;
                     }
                 }
                 if (iTitleEn != -1)
@@ -2305,9 +2305,9 @@ namespace WebSite.Admin
             // and never saved.
             if (string.IsNullOrWhiteSpace(pro.Code) && string.IsNullOrWhiteSpace(pro.BarCode) && string.IsNullOrWhiteSpace(pro.Title) && pro.IdReference == 0 && string.IsNullOrWhiteSpace(pro.CodeSupplier))
             {
-                string[] array3 = new string[reader.FieldCount];
-                reader.CopyCurrentRecordTo(array3);
-                _productsSkipped.Add(string.Join(" ", array3));
+                string[] cells = new string[reader.FieldCount];
+                reader.CopyCurrentRecordTo(cells);
+                _productsSkipped.Add(string.Join(" ", cells));
                 return null;
             }
             if (!pro.IsDeleted)
@@ -2321,10 +2321,10 @@ namespace WebSite.Admin
                 }
                 if (iVolume != -1 && iUnit != -1)
                 {
-                    string text11 = reader[iUnit];
-                    if (!string.IsNullOrWhiteSpace(text11))
+                    string unit = reader[iUnit];
+                    if (!string.IsNullOrWhiteSpace(unit))
                     {
-                        BulkUnit bulkUnit = ImportProductHelper.ParseUnit(text11);
+                        BulkUnit bulkUnit = ImportProductHelper.ParseUnit(unit);
                         if (bulkUnit != 0)
                         {
                             pro.Unit = bulkUnit;
@@ -2353,91 +2353,90 @@ namespace WebSite.Admin
                 // and "kg".
                 if (iVolumeAndUnit != -1)
                 {
-                    string text12 = reader[iVolumeAndUnit];
-                    if (!string.IsNullOrWhiteSpace(text12))
+                    string volumeAndUnit = reader[iVolumeAndUnit];
+                    if (!string.IsNullOrWhiteSpace(volumeAndUnit))
                     {
-                        StringBuilder stringBuilder = new StringBuilder();
-                        StringBuilder stringBuilder2 = new StringBuilder();
-                        StringBuilder stringBuilder3 = stringBuilder;
-                        string text13 = text12;
-                        foreach (char c2 in text13)
+                        StringBuilder volumeText = new StringBuilder();
+                        StringBuilder unitText = new StringBuilder();
+                        StringBuilder current = volumeText;
+                        foreach (char ch in volumeAndUnit)
                         {
-                            if (char.IsLetter(c2))
+                            if (char.IsLetter(ch))
                             {
-                                stringBuilder3 = stringBuilder2;
+                                current = unitText;
                             }
-                            stringBuilder3.Append(c2);
+                            current.Append(ch);
                         }
-                        BulkUnit bulkUnit2 = ImportProductHelper.ParseUnit(stringBuilder2.ToString());
-                        if (bulkUnit2 != 0)
+                        BulkUnit bulkUnit = ImportProductHelper.ParseUnit(unitText.ToString());
+                        if (bulkUnit != 0)
                         {
-                            pro.Unit = bulkUnit2;
+                            pro.Unit = bulkUnit;
                         }
-                        pro.Volume = Util.StrToDecimal(stringBuilder.ToString(), obeyZero: true);
+                        pro.Volume = Util.StrToDecimal(volumeText.ToString(), obeyZero: true);
                     }
                 }
                 if (iInventory != -1)
                 {
-                    decimal num7 = Util.StrToDecimal(reader[iInventory], obeyZero: true);
-                    if (num7 != 0m)
+                    decimal qty = Util.StrToDecimal(reader[iInventory], obeyZero: true);
+                    if (qty != 0m)
                     {
                         // With the reference-unit option, stock for non-reference bulk variants is
                         // held back for the group pass instead of being written to the variant.
                         if (chkBulkAssignInventoryToReferenceUnit.Checked && pro.VolumeNormalized > 0m && !pro.IsBulkReference)
                         {
-                            _inventoryPerTitleBulk[pro] = num7;
+                            _inventoryPerTitleBulk[pro] = qty;
                         }
                         else
                         {
                             ProductInventory inventoryForStore = pro.GetInventoryForStore(IdStore);
-                            if (inventoryForStore.Qty != num7)
+                            if (inventoryForStore.Qty != qty)
                             {
-                                flag = true;
-                                inventoryForStore.Qty = num7;
+                                inventoryChanged = true;
+                                inventoryForStore.Qty = qty;
                             }
                         }
                     }
                 }
                 if (iQtyMin != -1)
                 {
-                    decimal num8 = Util.StrToDecimal(reader[iQtyMin], obeyZero: true);
-                    if (num8 != 0m)
+                    decimal qtyMin = Util.StrToDecimal(reader[iQtyMin], obeyZero: true);
+                    if (qtyMin != 0m)
                     {
-                        ProductInventory inventoryForStore2 = pro.GetInventoryForStore(IdStore);
-                        if (inventoryForStore2.QtyMin != num8)
+                        ProductInventory inventoryForStore = pro.GetInventoryForStore(IdStore);
+                        if (inventoryForStore.QtyMin != qtyMin)
                         {
-                            flag = true;
-                            inventoryForStore2.QtyMin = num8;
+                            inventoryChanged = true;
+                            inventoryForStore.QtyMin = qtyMin;
                         }
                     }
                 }
                 if (iQtyMax != -1)
                 {
-                    decimal num9 = Util.StrToDecimal(reader[iQtyMax], obeyZero: true);
-                    if (num9 != 0m)
+                    decimal qtyMax = Util.StrToDecimal(reader[iQtyMax], obeyZero: true);
+                    if (qtyMax != 0m)
                     {
-                        ProductInventory inventoryForStore3 = pro.GetInventoryForStore(IdStore);
-                        if (inventoryForStore3.QtyMax != num9)
+                        ProductInventory inventoryForStore = pro.GetInventoryForStore(IdStore);
+                        if (inventoryForStore.QtyMax != qtyMax)
                         {
-                            flag = true;
-                            inventoryForStore3.QtyMax = num9;
+                            inventoryChanged = true;
+                            inventoryForStore.QtyMax = qtyMax;
                         }
                     }
                 }
                 if (iSubItem != -1)
                 {
-                    string text14 = reader[iSubItem];
+                    string subItemCode = reader[iSubItem];
                     // The sub-item is looked up by code and created with that text as both code
                     // and title when missing. It is attached with quantity 1 only when the product
                     // has no sub-items yet, so existing sub-items are never replaced.
-                    if (!string.IsNullOrWhiteSpace(text14))
+                    if (!string.IsNullOrWhiteSpace(subItemCode))
                     {
-                        Product product2 = Product.Cache(text14);
-                        if (product2 == null)
+                        Product subItem = Product.Cache(subItemCode);
+                        if (subItem == null)
                         {
-                            product2 = new Product();
-                            product2.Code = (product2.TitleFr = text14);
-                            product2.Save();
+                            subItem = new Product();
+                            subItem.Code = (subItem.TitleFr = subItemCode);
+                            subItem.Save();
                         }
                         if (pro.SubItems == null)
                         {
@@ -2445,7 +2444,7 @@ namespace WebSite.Admin
                         }
                         if (pro.SubItems.Count == 0)
                         {
-                            pro.SubItems.Add(product2.Id, 1m);
+                            pro.SubItems.Add(subItem.Id, 1m);
                         }
                     }
                 }
@@ -2454,25 +2453,25 @@ namespace WebSite.Admin
             // the file when one was given.
             if (chkDoNotImportIfInventoryIs0.Checked && pro.InStock <= 0m)
             {
-                string[] array4 = new string[reader.FieldCount];
-                reader.CopyCurrentRecordTo(array4);
-                _productsSkipped.Add(string.Join(" ", array4));
+                string[] cells = new string[reader.FieldCount];
+                reader.CopyCurrentRecordTo(cells);
+                _productsSkipped.Add(string.Join(" ", cells));
                 return null;
             }
             // A product without a usable title is skipped unless it carries attribute values,
             // which lets matrix children without their own title through.
             if ((string.IsNullOrWhiteSpace(pro.Title) || pro.Title == "0") && pro.AttributeValues == null)
             {
-                string[] array5 = new string[reader.FieldCount];
-                reader.CopyCurrentRecordTo(array5);
-                _productsSkipped.Add(string.Join(" ", array5));
+                string[] cells = new string[reader.FieldCount];
+                reader.CopyCurrentRecordTo(cells);
+                _productsSkipped.Add(string.Join(" ", cells));
                 return null;
             }
             if (pro.IsDeleted)
             {
                 pro.Delete();
             }
-            else if (product == null || _dirty || flag || Util.SerializedJson(product) != Util.SerializedJson(pro))
+            else if (original == null || _dirty || inventoryChanged || Util.SerializedJson(original) != Util.SerializedJson(pro))
             {
                 if (pro.Id == 0)
                 {
@@ -2492,10 +2491,10 @@ namespace WebSite.Admin
             // The group pass uses them afterward.
             if (iPriceUnit != -1)
             {
-                decimal num11 = Util.StrToDecimal(reader[iPriceUnit], obeyZero: true);
-                if (num11 > 0m)
+                decimal priceUnit = Util.StrToDecimal(reader[iPriceUnit], obeyZero: true);
+                if (priceUnit > 0m)
                 {
-                    _priceUnitLookup[pro.Id] = num11;
+                    _priceUnitLookup[pro.Id] = priceUnit;
                 }
             }
             return pro;
