@@ -716,10 +716,10 @@ namespace WebSite.Admin
             // Lookups also strip accents, so both spellings must exist.
             foreach (string key in _fieldMapping.Keys.ToArray())
             {
-                string text = key.StripAccent();
-                if (text != null && text != key)
+                string plainKey = key.StripAccent();
+                if (plainKey != null && plainKey != key)
                 {
-                    _fieldMapping[text] = _fieldMapping[key];
+                    _fieldMapping[plainKey] = _fieldMapping[key];
                 }
             }
             ctrlAttributes.Add(lstAttrib1);
@@ -760,27 +760,27 @@ namespace WebSite.Admin
         /// </summary>
         private void MapGenericTextFields()
         {
-            string text = ColGeneric1Fr;
-            _fieldMapping.Add(ColGeneric1, text);
-            _fieldMapping[Pos.Shared.Translation.GetText("TextField1", true)] = text;
-            _fieldMapping.Add(text, text);
-            text = ColGeneric1En;
-            _fieldMapping[Pos.Shared.Translation.GetText("TextField1", false)] = text;
-            _fieldMapping.Add(text, text);
-            text = ColGeneric2Fr;
-            _fieldMapping.Add(ColGeneric2, text);
-            _fieldMapping[Pos.Shared.Translation.GetText("TextField2", true)] = text;
-            _fieldMapping.Add(text, text);
-            text = ColGeneric2En;
-            _fieldMapping[Pos.Shared.Translation.GetText("TextField2", false)] = text;
-            _fieldMapping.Add(text, text);
-            text = ColGeneric3Fr;
-            _fieldMapping.Add(ColGeneric3, text);
-            _fieldMapping[Pos.Shared.Translation.GetText("TextField3", true)] = text;
-            _fieldMapping.Add(text, text);
-            text = ColGeneric3En;
-            _fieldMapping[Pos.Shared.Translation.GetText("TextField3", false)] = text;
-            _fieldMapping.Add(text, text);
+            string column = ColGeneric1Fr;
+            _fieldMapping.Add(ColGeneric1, column);
+            _fieldMapping[Pos.Shared.Translation.GetText("TextField1", true)] = column;
+            _fieldMapping.Add(column, column);
+            column = ColGeneric1En;
+            _fieldMapping[Pos.Shared.Translation.GetText("TextField1", false)] = column;
+            _fieldMapping.Add(column, column);
+            column = ColGeneric2Fr;
+            _fieldMapping.Add(ColGeneric2, column);
+            _fieldMapping[Pos.Shared.Translation.GetText("TextField2", true)] = column;
+            _fieldMapping.Add(column, column);
+            column = ColGeneric2En;
+            _fieldMapping[Pos.Shared.Translation.GetText("TextField2", false)] = column;
+            _fieldMapping.Add(column, column);
+            column = ColGeneric3Fr;
+            _fieldMapping.Add(ColGeneric3, column);
+            _fieldMapping[Pos.Shared.Translation.GetText("TextField3", true)] = column;
+            _fieldMapping.Add(column, column);
+            column = ColGeneric3En;
+            _fieldMapping[Pos.Shared.Translation.GetText("TextField3", false)] = column;
+            _fieldMapping.Add(column, column);
         }
 
         protected void Page_Load(object sender, EventArgs e)
@@ -791,9 +791,9 @@ namespace WebSite.Admin
             MappingField();
             if (!base.IsPostBack)
             {
-                foreach (Store item in Db.Stores.ActiveStores)
+                foreach (Store store in Db.Stores.ActiveStores)
                 {
-                    lstStore.Items.Add(new ListItem(item.Name, item.Id.ToString()));
+                    lstStore.Items.Add(new ListItem(store.Name, store.Id.ToString()));
                 }
             }
         }
@@ -1110,12 +1110,12 @@ namespace WebSite.Admin
             // without accents and case, is preselected.
             lst.Items.AddRange((from p in _fieldMapping.Values.Distinct().OrderBy((string a) => a).Select((string p) => new ListItem(p))
                                 select p).ToArray());
-            string text = header.StripAccent();
-            if (text == null)
+            string plainHeader = header.StripAccent();
+            if (plainHeader == null)
             {
                 return;
             }
-            _fieldMapping.TryGetValue(text, out var value);
+            _fieldMapping.TryGetValue(plainHeader, out var value);
             foreach (ListItem item in lst.Items)
             {
                 if (value != null && value.Equals(item.Value.StripAccent(), StringComparison.CurrentCultureIgnoreCase))
@@ -1132,11 +1132,11 @@ namespace WebSite.Admin
             lst.Items.Add(string.Empty);
             // Only global attributes are offered: none tied to categories and none hidden from new
             // products. An attribute whose name equals the header exactly is preselected.
-            foreach (Attribut item in _db.Attributs.Find().Where((Attribut a) => a.IdCategories == null && !a.NotVisibleToNewProduct))
+            foreach (Attribut attribut in _db.Attributs.Find().Where((Attribut a) => a.IdCategories == null && !a.NotVisibleToNewProduct))
             {
-                ListItem listItem = new ListItem(item.Name, item.Id.ToString());
+                ListItem listItem = new ListItem(attribut.Name, attribut.Id.ToString());
                 lst.Items.Add(listItem);
-                if (header == item.Name)
+                if (header == attribut.Name)
                 {
                     lst.SelectedIndex = lst.Items.Count - 1;
                 }
@@ -1763,15 +1763,15 @@ namespace WebSite.Admin
             }
             try
             {
-                string text = reader[columnIndex];
+                string value = reader[columnIndex];
                 if (chkMatrixAcomba.Checked || chkMatrixWooCommerce.Checked)
                 {
-                    if (string.IsNullOrWhiteSpace(text))
+                    if (string.IsNullOrWhiteSpace(value))
                     {
-                        _templateValues.TryGetValue(columnIndex, out text);
+                        _templateValues.TryGetValue(columnIndex, out value);
                     }
                 }
-                return text;
+                return value;
             }
             catch (MissingFieldCsvException)
             {
@@ -2511,18 +2511,18 @@ namespace WebSite.Admin
             {
                 if (value.StartsWith("http"))
                 {
-                    string text = Path.GetTempFileName();
-                    File.WriteAllBytes(text, _webClient.DownloadData(value));
-                    ImportImageFromFilename(pro, text);
+                    string tempFile = Path.GetTempFileName();
+                    File.WriteAllBytes(tempFile, _webClient.DownloadData(value));
+                    ImportImageFromFilename(pro, tempFile);
                     return;
                 }
-                string[] array = value.Split(",\r\n".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+                string[] fileNames = value.Split(",\r\n".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
                 string folder = Path.GetFullPath(base.Server.MapPath("/App_Data/ImportImages/"));
                 if (!folder.EndsWith(Path.DirectorySeparatorChar.ToString()))
                 {
                     folder += Path.DirectorySeparatorChar;
                 }
-                foreach (string fileName in array)
+                foreach (string fileName in fileNames)
                 {
                     string fullPath = Path.GetFullPath(Path.Combine(folder, fileName));
                     if (!fullPath.StartsWith(folder, StringComparison.OrdinalIgnoreCase))
