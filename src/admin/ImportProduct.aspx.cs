@@ -829,7 +829,7 @@ namespace WebSite.Admin
         {
             string tempFile = Path.GetTempFileName();
             file.SaveAs(tempFile);
-            base.Session["ImportProduct"] = tempFile;
+            base.Session[ImportFile] = tempFile;
             using (FileStream stream = OpenFileUploaded())
             {
                 using (StreamReader streamReader = StreamReaderAutoDetect.GetReader(stream))
@@ -1145,11 +1145,11 @@ namespace WebSite.Admin
 
         protected void cmdRestart_Click(object sender, EventArgs e)
         {
-            if (base.Session["ImportProduct"] is string path)
+            if (base.Session[ImportFile] is string path)
             {
                 File.Delete(path);
             }
-            base.Session["ImportProduct"] = null;
+            base.Session[ImportFile] = null;
         }
 
         protected void cmdDuplicate_Click(object sender, EventArgs e)
@@ -1158,7 +1158,7 @@ namespace WebSite.Admin
             // them to the database. Barcodes have spaces removed, and an 11-digit one is padded to
             // 12 with a leading zero, for example "12345678901" becomes "012345678901". Each extra
             // occurrence is listed again.
-            using (FileStream fs = File.Open(base.Session["ImportProduct"] as string, FileMode.Open))
+            using (FileStream fs = File.Open(base.Session[ImportFile] as string, FileMode.Open))
             {
                 using (StreamReader stream = StreamReaderAutoDetect.GetReader(fs))
                 {
@@ -1404,7 +1404,7 @@ namespace WebSite.Admin
                 {
                     PreImportAcombaMatrix();
                 }
-                string fileName = base.Session["ImportProduct"] as string;
+                string fileName = base.Session[ImportFile] as string;
                 if (!File.Exists(fileName))
                 {
                     UserMessage.AddMessage(MsgCategory.Error, "Le fichier n'est plus disponible, recommencer");
@@ -1713,7 +1713,7 @@ namespace WebSite.Admin
         {
             // Opens the temporary copy stored in session at upload. The file is reread for each
             // pass: headers, pre-pass, main import and duplicate check.
-            return File.Open(base.Session["ImportProduct"] as string, FileMode.Open);
+            return File.Open(base.Session[ImportFile] as string, FileMode.Open);
         }
 
         private void PreImportAcombaMatrix()
