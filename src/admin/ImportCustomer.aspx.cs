@@ -157,9 +157,9 @@ namespace WebSite.Admin
         /// </summary>
         protected void Page_PreRender(object sender, EventArgs e)
         {
-            var token = Session[ImportFile] != null;
-            step2.Visible = token;
-            step1.Visible = !token;
+            var hasFile = Session[ImportFile] != null;
+            step2.Visible = hasFile;
+            step1.Visible = !hasFile;
         }
 
         protected System.Web.UI.HtmlControls.HtmlGenericControl step2;
@@ -547,10 +547,10 @@ namespace WebSite.Admin
                             {
                                 // The number is used as the month of a date in year 1900; a value
                                 // over 12 throws, and the row lands in the error report.
-                                int day = Util.StrToInt(strBirthday);
-                                if (day > 0)
+                                int month = Util.StrToInt(strBirthday);
+                                if (month > 0)
                                 {
-                                    customer.BirthDay = new DateTime(1900, day, 1);
+                                    customer.BirthDay = new DateTime(1900, month, 1);
                                 }
                             }
                         }
@@ -574,12 +574,12 @@ namespace WebSite.Admin
                             // The file holds the target balance; a credit entry for the difference
                             // brings the stored balance to it. Stored 10, file 25 gives an entry
                             // of 15.
-                            var oldBalance = Util.StrToDecimal(csv[cCredit], true);
+                            var targetBalance = Util.StrToDecimal(csv[cCredit], true);
                             customer.Credit = Credit.GetBalanceOfCustomer(customer.Id);
-                            if (customer.Credit != oldBalance)
+                            if (customer.Credit != targetBalance)
                             {
                                 var c = new Credit();
-                                c.Amount = (oldBalance - customer.Credit);
+                                c.Amount = (targetBalance - customer.Credit);
                                 // A new customer must be saved first so the credit entry gets a
                                 // real customer id.
                                 if (customer.Id == 0)
@@ -588,7 +588,7 @@ namespace WebSite.Admin
                                 }
                                 c.IdCustomer = customer.Id;
                                 c.Save();
-                                customer.Credit = oldBalance;
+                                customer.Credit = targetBalance;
                             }
                         }
                         if (cGroup != -1)
@@ -656,38 +656,38 @@ namespace WebSite.Admin
                     {
                         // Example "12 Main;Laval;QC;H7A 1A1" gives four parts: address, city,
                         // province and postal code.
-                        var cities = cityOrAddress.Split(separators).Where(a => !string.IsNullOrWhiteSpace(a)).ToArray();
-                        if (cities.Length > 0)
+                        var parts = cityOrAddress.Split(separators).Where(a => !string.IsNullOrWhiteSpace(a)).ToArray();
+                        if (parts.Length > 0)
                         {
-                            if (cities.Length == 1)
+                            if (parts.Length == 1)
                             {
-                                c.City = cities[0];
+                                c.City = parts[0];
                             }
                             else
                             {
-                                c.Address1 = cities[0].Trim();
-                                c.City = cities[1].Trim();
+                                c.Address1 = parts[0].Trim();
+                                c.City = parts[1].Trim();
                             }
                         }
-                        if (cities.Length > 2)
+                        if (parts.Length > 2)
                         {
-                            if (cities.Count() == 3)
+                            if (parts.Count() == 3)
                             {
-                                c.PostalCode = cities[2].Trim();
+                                c.PostalCode = parts[2].Trim();
                             }
-                            else if (cities.Count() == 4)
+                            else if (parts.Count() == 4)
                             {
-                                c.Province = cities[2].Trim();
-                                c.PostalCode = cities[3].Trim();
+                                c.Province = parts[2].Trim();
+                                c.PostalCode = parts[3].Trim();
                             }
                             else
                             {
                                 // With five or more parts, the last three are city, province and
                                 // postal code, and the rest are joined as the address.
-                                c.Address1 = string.Join(",", cities.Take(cities.Length - 3));
-                                c.City = cities[cities.Length - 3].Trim();
-                                c.Province = cities[cities.Length - 2].Trim();
-                                c.PostalCode = cities[cities.Length - 1].Trim();
+                                c.Address1 = string.Join(",", parts.Take(parts.Length - 3));
+                                c.City = parts[parts.Length - 3].Trim();
+                                c.Province = parts[parts.Length - 2].Trim();
+                                c.PostalCode = parts[parts.Length - 1].Trim();
                             }
                         }
                     }
