@@ -600,7 +600,7 @@ namespace WebSite.Admin
                                 if (group == null)
                                 {
                                     group = new Group();
-                                    ((BaseObj)group).Db = Db;
+                                    group.Db = Db;
                                     group.Name = strGroup;
                                     group.Save();
                                 }
