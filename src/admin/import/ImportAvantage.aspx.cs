@@ -77,11 +77,11 @@ namespace WebSite.Admin.import
                 while (csv.ReadNextRecord())
                 {
                     iLine++;
-                    var iCreateAccount = csv[0];
+                    var firstCell = csv[0];
                     // Rows before the heading line are ignored.
                     if (!start)
                     {
-                        if (iCreateAccount == "Liste générale des clients")
+                        if (firstCell == "Liste générale des clients")
                         {
                             start = true; //traitement des lignes pret
                         }
@@ -90,7 +90,7 @@ namespace WebSite.Admin.import
                     {
                         // A first column that parses as a number begins a new customer; other rows
                         // continue the current one.
-                        var phone = (long)Util.StrToDecimal(iCreateAccount, true); //recuperation num
+                        var phone = (long)Util.StrToDecimal(firstCell, true); //recuperation num
                         if (phone > 0)
                         {
                             // Numbers under 2000000 are rejected as not a plausible phone.
@@ -226,10 +226,10 @@ namespace WebSite.Admin.import
             {
                 while (csv.ReadNextRecord())
                 {
-                    var iCreateAccount = csv[0];
+                    var firstCell = csv[0];
                     if (!start)
                     {
-                        if (iCreateAccount == "Analyse des stocks par fournisseur")
+                        if (firstCell == "Analyse des stocks par fournisseur")
                         {
                             start = true; //traitement des lignes pret
                         }
