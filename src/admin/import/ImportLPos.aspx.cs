@@ -175,7 +175,7 @@ namespace WebSite.Admin.import
                     }
                     barcode = TrimBarcode(barcode);
 
-                    if (!productByBarCode.TryGetValue(barcode, out Pos.Shared.Product parentProducts))
+                    if (!productByBarCode.TryGetValue(barcode, out Pos.Shared.Product parentProduct))
                     {
                         UserMessage.AddMessage(MsgCategory.Error, "Produit parent non trouvé: " + line);
                         continue;
@@ -204,7 +204,7 @@ namespace WebSite.Admin.import
                     if (!productByBarCode.TryGetValue(childBarcode, out Pos.Shared.Product childProduct))
                     {
                         // Creer le produit si il n'est pas dans la liste
-                        childProduct = Util.Clone(parentProducts);
+                        childProduct = Util.Clone(parentProduct);
                         childProduct.Inventories = null;
                         childProduct.Id = 0;
                         childProduct.Barcodes = childBarcode;
@@ -213,12 +213,12 @@ namespace WebSite.Admin.import
                     childProduct.Unit = Oblelor.BulkUnit.Quantity;
                     childProduct.Save();
 
-                    parentProducts.Volume = 1;
-                    parentProducts.Unit = Oblelor.BulkUnit.Quantity;
-                    parentProducts.ReInventoryIdProduct = childProduct.Id;
-                    parentProducts.ReInventoryQty = qty;
-                    parentProducts.Save();
-                    this.Response.Write($"#{lineNumber} {parentProducts}<br>{childProduct}");
+                    parentProduct.Volume = 1;
+                    parentProduct.Unit = Oblelor.BulkUnit.Quantity;
+                    parentProduct.ReInventoryIdProduct = childProduct.Id;
+                    parentProduct.ReInventoryQty = qty;
+                    parentProduct.Save();
+                    this.Response.Write($"#{lineNumber} {parentProduct}<br>{childProduct}");
                 }
             }
             // Taire Inventaires
