@@ -321,10 +321,10 @@ namespace WebSite.Admin.import
                         {
                             // This report puts its title in column 1, while the other two reports
                             // put it in column 0.
-                            var col0 = reader[1];
+                            var col1 = reader[1];
                             if (!bUneFois)
                             {
-                                if (col0 == "Liste de prix par fournisseur")
+                                if (col1 == "Liste de prix par fournisseur")
                                 {
                                     bUneFois = true;
                                     continue;
