@@ -66,7 +66,7 @@ namespace WebSite.Admin.import
             }
 
             int productImported = 0;
-            int productCreated = 0;
+            int productSkipped = 0;
 
             // The index is rebuilt on every click but never cleared, so a second upload on the
             // same page instance would add duplicate entries.
@@ -94,10 +94,10 @@ namespace WebSite.Admin.import
                         }
                         else
                         {
-                            productCreated++;
+                            productSkipped++;
                         }
                     }
-                    UserMessage.AddMessage(MsgCategory.Message, string.Format("{0} produit(s) sauvegardé. {1} produit(s) non importé", productImported, productCreated));
+                    UserMessage.AddMessage(MsgCategory.Message, string.Format("{0} produit(s) sauvegardé. {1} produit(s) non importé", productImported, productSkipped));
                 }
             }
         }
