@@ -27,41 +27,41 @@ namespace WebSite.Admin.onetime
             var lookup = new System.Collections.Generic.HashSet<int>(
                 Product.FindAll(false).Where(p=> p.IdReference != 0).Select(p=> p.IdReference));
 
-            foreach (var p in res.products)
+            foreach (var listing in res.products)
             {
                 i++;
-                if (!lookup.Contains(p.id))
+                if (!lookup.Contains(listing.id))
                 {
-                    url = "https://" + id + ".mysimplestore.com/api/v2/products/" + p.slug + "?app=vnext";
+                    url = "https://" + id + ".mysimplestore.com/api/v2/products/" + listing.slug + "?app=vnext";
 
                     response = wc.DownloadString(url);
-                    var p2 = Newtonsoft.Json.JsonConvert.DeserializeObject<GoDaddyProductSingle>(response);
-                    Product p3 = new Product(true, null);
-                    p3.TitleEn = p2.name;
-                    p3.Price = p.price.numeric;
-                    p3.DescriptionEn = p2.description;
+                    var details = Newtonsoft.Json.JsonConvert.DeserializeObject<GoDaddyProductSingle>(response);
+                    Product product = new Product(true, null);
+                    product.TitleEn = details.name;
+                    product.Price = listing.price.numeric;
+                    product.DescriptionEn = details.description;
 
-                    if (p3.DescriptionEn != null && p3.DescriptionEn.StartsWith("<p>Â\u00A0"))
+                    if (product.DescriptionEn != null && product.DescriptionEn.StartsWith("<p>Â\u00A0"))
                     {
-                        p3.DescriptionEn = "<p>" + p3.DescriptionEn.Substring(5);
+                        product.DescriptionEn = "<p>" + product.DescriptionEn.Substring(5);
                     }
 
-                    if (p3.DescriptionEn != null && p3.DescriptionEn.EndsWith(" Â\u00A0</p>"))
+                    if (product.DescriptionEn != null && product.DescriptionEn.EndsWith(" Â\u00A0</p>"))
                     {
-                        p3.DescriptionEn = p3.DescriptionEn.Substring(0, p3.DescriptionEn.Length - 6) + "</p>";
+                        product.DescriptionEn = product.DescriptionEn.Substring(0, product.DescriptionEn.Length - 6) + "</p>";
                     }
 
-                    p3.IdReference = p2.id;
+                    product.IdReference = details.id;
 
-                    foreach (var a in p2.assets.Where(a => a.type == "image"))
+                    foreach (var a in details.assets.Where(a => a.type == "image"))
                     {
                         var data = wc.DownloadData(a.zoom_image_url);
-                        p3.AddPicture(ImageUpload.UploadImage(data, true));
+                        product.AddPicture(ImageUpload.UploadImage(data, true));
                     }
 
-                    p3.Save();
+                    product.Save();
 
-                    Context.Response.Write($"{p3.Title} #{i} / {res.products.Length}<br>");
+                    Context.Response.Write($"{product.Title} #{i} / {res.products.Length}<br>");
                     Context.Response.Flush();
                 }
             }
