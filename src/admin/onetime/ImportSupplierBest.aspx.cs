@@ -102,12 +102,10 @@ namespace WebSite.Admin.onetime
                 arr = line.Split("\t".ToCharArray());
                 if (arr.Length >= 2)
                 {
-                    string zip = arr[1];
-                    if (!string.IsNullOrWhiteSpace(zip))
+                    string region = arr[1];
+                    if (!string.IsNullOrWhiteSpace(region))
                     {
-                        // The second column of this line is stored as the region even though the
-                        // variable is called zip.
-                        supplier.Province = zip;
+                        supplier.Province = region;
                     }
                 }
 
