@@ -26,31 +26,31 @@ namespace WebSite.Admin.onetime
 			}
 			else
 			{
-				int num = 0;
+				int replacedCount = 0;
 				foreach (Product product in Product.FindAll(false))
 				{
-					bool flag = false;
+					bool changed = false;
 					if (this.chkFr.Checked && (product.TitleFr != null) && product.TitleFr.Contains(this.txtReplaceFrom.Text))
 					{
 						// Contains is case-sensitive, but the replace is a case-insensitive regex
 						// of the escaped search text, so only titles holding the exact casing are
 						// touched.
 						product.TitleFr = Regex.Replace(product.TitleFr, Regex.Escape(this.txtReplaceFrom.Text), this.txtReplaceBy.Text, RegexOptions.IgnoreCase);
-						flag = true;
+						changed = true;
 					}
 					if (this.chkEn.Checked && (product.TitleEn != null) && product.TitleEn.Contains(this.txtReplaceFrom.Text))
 					{
 						product.TitleEn = Regex.Replace(product.TitleEn, Regex.Escape(this.txtReplaceFrom.Text), this.txtReplaceBy.Text, RegexOptions.IgnoreCase);
-						flag = true;
+						changed = true;
 					}
 					// Only products with a changed title are saved and counted in the message.
-					if (flag)
+					if (changed)
 					{
 						product.Save();
-						num++;
+						replacedCount++;
 					}
 				}
-				UserMessage.AddMessage(MsgCategory.INFORMATION, string.Format("Remplacement effectué sur {0} produits", num));
+				UserMessage.AddMessage(MsgCategory.INFORMATION, string.Format("Remplacement effectué sur {0} produits", replacedCount));
 			}
 		}
 	}
