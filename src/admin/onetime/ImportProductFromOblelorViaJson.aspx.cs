@@ -40,13 +40,13 @@ namespace WebSite.Admin.onetime
                 JsonSerializer ser = JsonSerializer.Create(Util.JsonSettings);
                 List<ProductImport> lstProduct = ser.Deserialize<List<ProductImport>>(jr);
 
-                var dicLookupIdRefToIdProduct = Product.FindAll(false).GroupBy(p=> p.IdReference).ToDictionary(g=> g.Key, g=> g.First());
+                var productByIdRef = Product.FindAll(false).GroupBy(p=> p.IdReference).ToDictionary(g=> g.Key, g=> g.First());
 
                 foreach (ProductImport pImport in lstProduct)
                 {
                     if(pImport.PictureId != 0)
                     {
-                        if (dicLookupIdRefToIdProduct.TryGetValue(pImport.IdRef, out Product pSave))
+                        if (productByIdRef.TryGetValue(pImport.IdRef, out Product pSave))
                         {
                             // already exist in database
                             if (pSave.PictureId != pImport.PictureId || pSave.DescriptionFr != pImport.DescriptionFr || ImportAttribute(pSave, pImport))
