@@ -716,10 +716,10 @@ namespace WebSite.Admin
             // Lookups also strip accents, so both spellings must exist.
             foreach (string key in _fieldMapping.Keys.ToArray())
             {
-                string text = key.StripAccent();
-                if (text != null && text != key)
+                string plainKey = key.StripAccent();
+                if (plainKey != null && plainKey != key)
                 {
-                    _fieldMapping[text] = _fieldMapping[key];
+                    _fieldMapping[plainKey] = _fieldMapping[key];
                 }
             }
             ctrlAttributes.Add(lstAttrib1);
@@ -760,27 +760,27 @@ namespace WebSite.Admin
         /// </summary>
         private void MapGenericTextFields()
         {
-            string text = ColGeneric1Fr;
-            _fieldMapping.Add(ColGeneric1, text);
-            _fieldMapping[Pos.Shared.Translation.GetText("TextField1", true)] = text;
-            _fieldMapping.Add(text, text);
-            text = ColGeneric1En;
-            _fieldMapping[Pos.Shared.Translation.GetText("TextField1", false)] = text;
-            _fieldMapping.Add(text, text);
-            text = ColGeneric2Fr;
-            _fieldMapping.Add(ColGeneric2, text);
-            _fieldMapping[Pos.Shared.Translation.GetText("TextField2", true)] = text;
-            _fieldMapping.Add(text, text);
-            text = ColGeneric2En;
-            _fieldMapping[Pos.Shared.Translation.GetText("TextField2", false)] = text;
-            _fieldMapping.Add(text, text);
-            text = ColGeneric3Fr;
-            _fieldMapping.Add(ColGeneric3, text);
-            _fieldMapping[Pos.Shared.Translation.GetText("TextField3", true)] = text;
-            _fieldMapping.Add(text, text);
-            text = ColGeneric3En;
-            _fieldMapping[Pos.Shared.Translation.GetText("TextField3", false)] = text;
-            _fieldMapping.Add(text, text);
+            string column = ColGeneric1Fr;
+            _fieldMapping.Add(ColGeneric1, column);
+            _fieldMapping[Pos.Shared.Translation.GetText("TextField1", true)] = column;
+            _fieldMapping.Add(column, column);
+            column = ColGeneric1En;
+            _fieldMapping[Pos.Shared.Translation.GetText("TextField1", false)] = column;
+            _fieldMapping.Add(column, column);
+            column = ColGeneric2Fr;
+            _fieldMapping.Add(ColGeneric2, column);
+            _fieldMapping[Pos.Shared.Translation.GetText("TextField2", true)] = column;
+            _fieldMapping.Add(column, column);
+            column = ColGeneric2En;
+            _fieldMapping[Pos.Shared.Translation.GetText("TextField2", false)] = column;
+            _fieldMapping.Add(column, column);
+            column = ColGeneric3Fr;
+            _fieldMapping.Add(ColGeneric3, column);
+            _fieldMapping[Pos.Shared.Translation.GetText("TextField3", true)] = column;
+            _fieldMapping.Add(column, column);
+            column = ColGeneric3En;
+            _fieldMapping[Pos.Shared.Translation.GetText("TextField3", false)] = column;
+            _fieldMapping.Add(column, column);
         }
 
         protected void Page_Load(object sender, EventArgs e)
@@ -791,9 +791,9 @@ namespace WebSite.Admin
             MappingField();
             if (!base.IsPostBack)
             {
-                foreach (Store item in Db.Stores.ActiveStores)
+                foreach (Store store in Db.Stores.ActiveStores)
                 {
-                    lstStore.Items.Add(new ListItem(item.Name, item.Id.ToString()));
+                    lstStore.Items.Add(new ListItem(store.Name, store.Id.ToString()));
                 }
             }
         }
@@ -801,9 +801,9 @@ namespace WebSite.Admin
         protected void Page_PreRender(object sender, EventArgs e)
         {
             // The mapping step shows only while an uploaded file path is in session.
-            bool flag = base.Session[ImportFile] != null;
-            step2.Visible = flag;
-            step1.Visible = !flag;
+            bool hasFile = base.Session[ImportFile] != null;
+            step2.Visible = hasFile;
+            step1.Visible = !hasFile;
         }
 
         public char Delimiter
@@ -827,14 +827,14 @@ namespace WebSite.Admin
         /// </summary>
         protected void cmdUpload_Click(object sender, EventArgs e)
         {
-            string text = Path.GetTempFileName();
-            file.SaveAs(text);
-            base.Session["ImportProduct"] = text;
+            string tempFile = Path.GetTempFileName();
+            file.SaveAs(tempFile);
+            base.Session[ImportFile] = tempFile;
             using (FileStream stream = OpenFileUploaded())
             {
-                using (StreamReader stream2 = StreamReaderAutoDetect.GetReader(stream))
+                using (StreamReader streamReader = StreamReaderAutoDetect.GetReader(stream))
                 {
-                    using (CsvReader csvReader = new CsvReader(stream2, hasHeaders: true, Delimiter))
+                    using (CsvReader csvReader = new CsvReader(streamReader, hasHeaders: true, Delimiter))
                     {
                         csvReader.SkipEmptyLines = true;
                         string[] fieldHeaders;
@@ -852,11 +852,11 @@ namespace WebSite.Admin
                         fieldHeaders = csvReader.GetFieldHeaders();
                         for (int i = 0; i < csvReader.FieldCount; i++)
                         {
-                            string text2 = csvReader[i];
-                            string text3 = ((i < fieldHeaders.Length) ? fieldHeaders[i] : string.Empty);
+                            string value = csvReader[i];
+                            string header = ((i < fieldHeaders.Length) ? fieldHeaders[i] : string.Empty);
                             // Columns with neither a header nor a sample value are left unbound,
                             // so they map to no field.
-                            if (string.IsNullOrWhiteSpace(text2) && string.IsNullOrWhiteSpace(text3))
+                            if (string.IsNullOrWhiteSpace(value) && string.IsNullOrWhiteSpace(header))
                             {
                                 continue;
                             }
@@ -864,234 +864,234 @@ namespace WebSite.Admin
                             {
                                 case 0:
                                     {
-                                        txtField1.Text = text2;
-                                        txtHeader1.Text = text3;
-                                        BindPropertyList(lstField1, text3);
-                                        BindAttributeList(lstAttrib1, text3);
+                                        txtField1.Text = value;
+                                        txtHeader1.Text = header;
+                                        BindPropertyList(lstField1, header);
+                                        BindAttributeList(lstAttrib1, header);
                                         break;
                                     }
                                 case 1:
                                     {
-                                        txtField2.Text = text2;
-                                        txtHeader2.Text = text3;
-                                        BindPropertyList(lstField2, text3);
-                                        BindAttributeList(lstAttrib2, text3);
+                                        txtField2.Text = value;
+                                        txtHeader2.Text = header;
+                                        BindPropertyList(lstField2, header);
+                                        BindAttributeList(lstAttrib2, header);
                                         break;
                                     }
                                 case 2:
                                     {
-                                        txtField3.Text = text2;
-                                        txtHeader3.Text = text3;
-                                        BindPropertyList(lstField3, text3);
-                                        BindAttributeList(lstAttrib3, text3);
+                                        txtField3.Text = value;
+                                        txtHeader3.Text = header;
+                                        BindPropertyList(lstField3, header);
+                                        BindAttributeList(lstAttrib3, header);
                                         break;
                                     }
                                 case 3:
                                     {
-                                        txtField4.Text = text2;
-                                        txtHeader4.Text = text3;
-                                        BindPropertyList(lstField4, text3);
-                                        BindAttributeList(lstAttrib4, text3);
+                                        txtField4.Text = value;
+                                        txtHeader4.Text = header;
+                                        BindPropertyList(lstField4, header);
+                                        BindAttributeList(lstAttrib4, header);
                                         break;
                                     }
                                 case 4:
                                     {
-                                        txtField5.Text = text2;
-                                        txtHeader5.Text = text3;
-                                        BindPropertyList(lstField5, text3);
-                                        BindAttributeList(lstAttrib5, text3);
+                                        txtField5.Text = value;
+                                        txtHeader5.Text = header;
+                                        BindPropertyList(lstField5, header);
+                                        BindAttributeList(lstAttrib5, header);
                                         break;
                                     }
                                 case 5:
                                     {
-                                        txtField6.Text = text2;
-                                        txtHeader6.Text = text3;
-                                        BindPropertyList(lstField6, text3);
-                                        BindAttributeList(lstAttrib6, text3);
+                                        txtField6.Text = value;
+                                        txtHeader6.Text = header;
+                                        BindPropertyList(lstField6, header);
+                                        BindAttributeList(lstAttrib6, header);
                                         break;
                                     }
                                 case 6:
                                     {
-                                        txtField7.Text = text2;
-                                        txtHeader7.Text = text3;
-                                        BindPropertyList(lstField7, text3);
-                                        BindAttributeList(lstAttrib7, text3);
+                                        txtField7.Text = value;
+                                        txtHeader7.Text = header;
+                                        BindPropertyList(lstField7, header);
+                                        BindAttributeList(lstAttrib7, header);
                                         break;
                                     }
                                 case 7:
                                     {
-                                        txtField8.Text = text2;
-                                        txtHeader8.Text = text3;
-                                        BindPropertyList(lstField8, text3);
-                                        BindAttributeList(lstAttrib8, text3);
+                                        txtField8.Text = value;
+                                        txtHeader8.Text = header;
+                                        BindPropertyList(lstField8, header);
+                                        BindAttributeList(lstAttrib8, header);
                                         break;
                                     }
                                 case 8:
                                     {
-                                        txtField9.Text = text2;
-                                        txtHeader9.Text = text3;
-                                        BindPropertyList(lstField9, text3);
-                                        BindAttributeList(lstAttrib9, text3);
+                                        txtField9.Text = value;
+                                        txtHeader9.Text = header;
+                                        BindPropertyList(lstField9, header);
+                                        BindAttributeList(lstAttrib9, header);
                                         break;
                                     }
                                 case 9:
                                     {
-                                        txtField10.Text = text2;
-                                        txtHeader10.Text = text3;
-                                        BindPropertyList(lstField10, text3);
-                                        BindAttributeList(lstAttrib10, text3);
+                                        txtField10.Text = value;
+                                        txtHeader10.Text = header;
+                                        BindPropertyList(lstField10, header);
+                                        BindAttributeList(lstAttrib10, header);
                                         break;
                                     }
                                 case 10:
                                     {
-                                        txtField11.Text = text2;
-                                        txtHeader11.Text = text3;
-                                        BindPropertyList(lstField11, text3);
-                                        BindAttributeList(lstAttrib11, text3);
+                                        txtField11.Text = value;
+                                        txtHeader11.Text = header;
+                                        BindPropertyList(lstField11, header);
+                                        BindAttributeList(lstAttrib11, header);
                                         break;
                                     }
                                 case 11:
                                     {
-                                        txtField12.Text = text2;
-                                        txtHeader12.Text = text3;
-                                        BindPropertyList(lstField12, text3);
-                                        BindAttributeList(lstAttrib12, text3);
+                                        txtField12.Text = value;
+                                        txtHeader12.Text = header;
+                                        BindPropertyList(lstField12, header);
+                                        BindAttributeList(lstAttrib12, header);
                                         break;
                                     }
                                 case 12:
                                     {
-                                        txtField13.Text = text2;
-                                        txtHeader13.Text = text3;
-                                        BindPropertyList(lstField13, text3);
-                                        BindAttributeList(lstAttrib13, text3);
+                                        txtField13.Text = value;
+                                        txtHeader13.Text = header;
+                                        BindPropertyList(lstField13, header);
+                                        BindAttributeList(lstAttrib13, header);
                                         break;
                                     }
                                 case 13:
                                     {
-                                        txtField14.Text = text2;
-                                        txtHeader14.Text = text3;
-                                        BindPropertyList(lstField14, text3);
-                                        BindAttributeList(lstAttrib14, text3);
+                                        txtField14.Text = value;
+                                        txtHeader14.Text = header;
+                                        BindPropertyList(lstField14, header);
+                                        BindAttributeList(lstAttrib14, header);
                                         break;
                                     }
                                 case 14:
                                     {
-                                        txtField15.Text = text2;
-                                        txtHeader15.Text = text3;
-                                        BindPropertyList(lstField15, text3);
-                                        BindAttributeList(lstAttrib15, text3);
+                                        txtField15.Text = value;
+                                        txtHeader15.Text = header;
+                                        BindPropertyList(lstField15, header);
+                                        BindAttributeList(lstAttrib15, header);
                                         break;
                                     }
                                 case 15:
                                     {
-                                        txtField16.Text = text2;
-                                        txtHeader16.Text = text3;
-                                        BindPropertyList(lstField16, text3);
-                                        BindAttributeList(lstAttrib16, text3);
+                                        txtField16.Text = value;
+                                        txtHeader16.Text = header;
+                                        BindPropertyList(lstField16, header);
+                                        BindAttributeList(lstAttrib16, header);
                                         break;
                                     }
                                 case 16:
                                     {
-                                        txtField17.Text = text2;
-                                        txtHeader17.Text = text3;
-                                        BindPropertyList(lstField17, text3);
-                                        BindAttributeList(lstAttrib17, text3);
+                                        txtField17.Text = value;
+                                        txtHeader17.Text = header;
+                                        BindPropertyList(lstField17, header);
+                                        BindAttributeList(lstAttrib17, header);
                                         break;
                                     }
                                 case 17:
                                     {
-                                        txtField18.Text = text2;
-                                        txtHeader18.Text = text3;
-                                        BindPropertyList(lstField18, text3);
-                                        BindAttributeList(lstAttrib18, text3);
+                                        txtField18.Text = value;
+                                        txtHeader18.Text = header;
+                                        BindPropertyList(lstField18, header);
+                                        BindAttributeList(lstAttrib18, header);
                                         break;
                                     }
                                 case 18:
                                     {
-                                        txtField19.Text = text2;
-                                        txtHeader19.Text = text3;
-                                        BindPropertyList(lstField19, text3);
-                                        BindAttributeList(lstAttrib19, text3);
+                                        txtField19.Text = value;
+                                        txtHeader19.Text = header;
+                                        BindPropertyList(lstField19, header);
+                                        BindAttributeList(lstAttrib19, header);
                                         break;
                                     }
                                 case 19:
                                     {
-                                        txtField20.Text = text2;
-                                        txtHeader20.Text = text3;
-                                        BindPropertyList(lstField20, text3);
-                                        BindAttributeList(lstAttrib20, text3);
+                                        txtField20.Text = value;
+                                        txtHeader20.Text = header;
+                                        BindPropertyList(lstField20, header);
+                                        BindAttributeList(lstAttrib20, header);
                                         break;
                                     }
                                 case 20:
                                     {
-                                        txtField21.Text = text2;
-                                        txtHeader21.Text = text3;
-                                        BindPropertyList(lstField21, text3);
-                                        BindAttributeList(lstAttrib21, text3);
+                                        txtField21.Text = value;
+                                        txtHeader21.Text = header;
+                                        BindPropertyList(lstField21, header);
+                                        BindAttributeList(lstAttrib21, header);
                                         break;
                                     }
                                 case 21:
                                     {
-                                        txtField22.Text = text2;
-                                        txtHeader22.Text = text3;
-                                        BindPropertyList(lstField22, text3);
-                                        BindAttributeList(lstAttrib22, text3);
+                                        txtField22.Text = value;
+                                        txtHeader22.Text = header;
+                                        BindPropertyList(lstField22, header);
+                                        BindAttributeList(lstAttrib22, header);
                                         break;
                                     }
                                 case 22:
                                     {
-                                        txtField23.Text = text2;
-                                        txtHeader23.Text = text3;
-                                        BindPropertyList(lstField23, text3);
-                                        BindAttributeList(lstAttrib23, text3);
+                                        txtField23.Text = value;
+                                        txtHeader23.Text = header;
+                                        BindPropertyList(lstField23, header);
+                                        BindAttributeList(lstAttrib23, header);
                                         break;
                                     }
                                 case 23:
                                     {
-                                        txtField24.Text = text2;
-                                        txtHeader24.Text = text3;
-                                        BindPropertyList(lstField24, text3);
-                                        BindAttributeList(lstAttrib24, text3);
+                                        txtField24.Text = value;
+                                        txtHeader24.Text = header;
+                                        BindPropertyList(lstField24, header);
+                                        BindAttributeList(lstAttrib24, header);
                                         break;
                                     }
                                 case 24:
                                     {
-                                        txtField25.Text = text2;
-                                        txtHeader25.Text = text3;
-                                        BindPropertyList(lstField25, text3);
-                                        BindAttributeList(lstAttrib25, text3);
+                                        txtField25.Text = value;
+                                        txtHeader25.Text = header;
+                                        BindPropertyList(lstField25, header);
+                                        BindAttributeList(lstAttrib25, header);
                                         break;
                                     }
                                 case 25:
                                     {
-                                        txtField26.Text = text2;
-                                        txtHeader26.Text = text3;
-                                        BindPropertyList(lstField26, text3);
-                                        BindAttributeList(lstAttrib26, text3);
+                                        txtField26.Text = value;
+                                        txtHeader26.Text = header;
+                                        BindPropertyList(lstField26, header);
+                                        BindAttributeList(lstAttrib26, header);
                                         break;
                                     }
                                 case 26:
                                     {
-                                        txtField27.Text = text2;
-                                        txtHeader27.Text = text3;
-                                        BindPropertyList(lstField27, text3);
-                                        BindAttributeList(lstAttrib27, text3);
+                                        txtField27.Text = value;
+                                        txtHeader27.Text = header;
+                                        BindPropertyList(lstField27, header);
+                                        BindAttributeList(lstAttrib27, header);
                                         break;
                                     }
                                 case 27:
                                     {
-                                        txtField28.Text = text2;
-                                        txtHeader28.Text = text3;
-                                        BindPropertyList(lstField28, text3);
-                                        BindAttributeList(lstAttrib28, text3);
+                                        txtField28.Text = value;
+                                        txtHeader28.Text = header;
+                                        BindPropertyList(lstField28, header);
+                                        BindAttributeList(lstAttrib28, header);
                                         break;
                                     }
                                 case 28:
                                     {
-                                        txtField29.Text = text2;
-                                        txtHeader29.Text = text3;
-                                        BindPropertyList(lstField29, text3);
-                                        BindAttributeList(lstAttrib29, text3);
+                                        txtField29.Text = value;
+                                        txtHeader29.Text = header;
+                                        BindPropertyList(lstField29, header);
+                                        BindAttributeList(lstAttrib29, header);
                                         break;
                                     }
                             }
@@ -1110,12 +1110,12 @@ namespace WebSite.Admin
             // without accents and case, is preselected.
             lst.Items.AddRange((from p in _fieldMapping.Values.Distinct().OrderBy((string a) => a).Select((string p) => new ListItem(p))
                                 select p).ToArray());
-            string text = header.StripAccent();
-            if (text == null)
+            string plainHeader = header.StripAccent();
+            if (plainHeader == null)
             {
                 return;
             }
-            _fieldMapping.TryGetValue(text, out var value);
+            _fieldMapping.TryGetValue(plainHeader, out var value);
             foreach (ListItem item in lst.Items)
             {
                 if (value != null && value.Equals(item.Value.StripAccent(), StringComparison.CurrentCultureIgnoreCase))
@@ -1132,11 +1132,11 @@ namespace WebSite.Admin
             lst.Items.Add(string.Empty);
             // Only global attributes are offered: none tied to categories and none hidden from new
             // products. An attribute whose name equals the header exactly is preselected.
-            foreach (Attribut item in _db.Attributs.Find().Where((Attribut a) => a.IdCategories == null && !a.NotVisibleToNewProduct))
+            foreach (Attribut attribut in _db.Attributs.Find().Where((Attribut a) => a.IdCategories == null && !a.NotVisibleToNewProduct))
             {
-                ListItem item2 = new ListItem(item.Name, item.Id.ToString());
-                lst.Items.Add(item2);
-                if (header == item.Name)
+                ListItem listItem = new ListItem(attribut.Name, attribut.Id.ToString());
+                lst.Items.Add(listItem);
+                if (header == attribut.Name)
                 {
                     lst.SelectedIndex = lst.Items.Count - 1;
                 }
@@ -1145,11 +1145,11 @@ namespace WebSite.Admin
 
         protected void cmdRestart_Click(object sender, EventArgs e)
         {
-            if (base.Session["ImportProduct"] is string path)
+            if (base.Session[ImportFile] is string path)
             {
                 File.Delete(path);
             }
-            base.Session["ImportProduct"] = null;
+            base.Session[ImportFile] = null;
         }
 
         protected void cmdDuplicate_Click(object sender, EventArgs e)
@@ -1158,7 +1158,7 @@ namespace WebSite.Admin
             // them to the database. Barcodes have spaces removed, and an 11-digit one is padded to
             // 12 with a leading zero, for example "12345678901" becomes "012345678901". Each extra
             // occurrence is listed again.
-            using (FileStream fs = File.Open(base.Session["ImportProduct"] as string, FileMode.Open))
+            using (FileStream fs = File.Open(base.Session[ImportFile] as string, FileMode.Open))
             {
                 using (StreamReader stream = StreamReaderAutoDetect.GetReader(fs))
                 {
@@ -1171,54 +1171,54 @@ namespace WebSite.Admin
                             UserMessage.AddMessage(MsgCategory.Error, "Doit contenir une colonne code");
                             return;
                         }
-                        HashSet<string> hashSet = new HashSet<string>(StringComparer.CurrentCultureIgnoreCase);
-                        List<string> list = new List<string>();
-                        HashSet<string> hashSet2 = new HashSet<string>(StringComparer.CurrentCultureIgnoreCase);
-                        List<string> list2 = new List<string>();
+                        HashSet<string> codesSeen = new HashSet<string>(StringComparer.CurrentCultureIgnoreCase);
+                        List<string> duplicateCodes = new List<string>();
+                        HashSet<string> barcodesSeen = new HashSet<string>(StringComparer.CurrentCultureIgnoreCase);
+                        List<string> duplicateBarcodes = new List<string>();
                         while (csvReader.ReadNextRecord())
                         {
-                            string text = csvReader[iCode];
-                            if (!string.IsNullOrWhiteSpace(text))
+                            string code = csvReader[iCode];
+                            if (!string.IsNullOrWhiteSpace(code))
                             {
-                                if (hashSet.Contains(text))
+                                if (codesSeen.Contains(code))
                                 {
-                                    list.Add(text);
+                                    duplicateCodes.Add(code);
                                 }
                                 else
                                 {
-                                    hashSet.Add(text);
+                                    codesSeen.Add(code);
                                 }
                             }
                             if (iBarCode == -1)
                             {
                                 continue;
                             }
-                            string text2 = csvReader[iBarCode];
-                            if (string.IsNullOrWhiteSpace(text2))
+                            string barcode = csvReader[iBarCode];
+                            if (string.IsNullOrWhiteSpace(barcode))
                             {
                                 continue;
                             }
-                            text2 = text2.Replace(" ", "");
-                            if (text2.Length == 11)
+                            barcode = barcode.Replace(" ", "");
+                            if (barcode.Length == 11)
                             {
-                                text2 = text2.PadLeft(12, '0');
+                                barcode = barcode.PadLeft(12, '0');
                             }
-                            if (hashSet2.Contains(text2))
+                            if (barcodesSeen.Contains(barcode))
                             {
-                                list2.Add(text2);
+                                duplicateBarcodes.Add(barcode);
                             }
                             else
                             {
-                                hashSet2.Add(text2);
+                                barcodesSeen.Add(barcode);
                             }
                         }
-                        if (list.Count > 0)
+                        if (duplicateCodes.Count > 0)
                         {
-                            UserMessage.AddMessage(MsgCategory.Success, string.Join("<br>", list), "Code dupliquer");
+                            UserMessage.AddMessage(MsgCategory.Success, string.Join("<br>", duplicateCodes), "Code dupliquer");
                         }
-                        if (list2.Count > 0)
+                        if (duplicateBarcodes.Count > 0)
                         {
-                            UserMessage.AddMessage(MsgCategory.Success, string.Join("<br>", list2), "Barcode dupliquer");
+                            UserMessage.AddMessage(MsgCategory.Success, string.Join("<br>", duplicateBarcodes), "Barcode dupliquer");
                         }
                     }
                 }
@@ -1252,7 +1252,7 @@ namespace WebSite.Admin
                 {
                     _idCategoryImportByDefault = ImportCategoryHelper.GetCategory(txtIfNotFoundImportIn.Text, CategoryType.Normal);
                 }
-                HashSet<string> hashSet = new HashSet<string>(StringComparer.CurrentCultureIgnoreCase);
+                HashSet<string> codesNotFound = new HashSet<string>(StringComparer.CurrentCultureIgnoreCase);
                 iCode = GetColumnIndexFor("Code");
                 iBarCode = GetColumnIndexFor("BarCode");
                 iRef = GetColumnIndexFor("IdReference");
@@ -1323,78 +1323,78 @@ namespace WebSite.Admin
                 iType = GetColumnIndexFor("Type");
                 // Loads products without the cache, so the lookups below reflect the database at
                 // the start of this import.
-                List<Product> list = Product.FindAll(loadFromCache: false);
-                Dictionary<string, Product> dictionary = new Dictionary<string, Product>(StringComparer.CurrentCultureIgnoreCase);
-                foreach (Product item7 in list.Where((Product p) => !string.IsNullOrWhiteSpace(p.Code)))
+                List<Product> products = Product.FindAll(loadFromCache: false);
+                Dictionary<string, Product> productsByCode = new Dictionary<string, Product>(StringComparer.CurrentCultureIgnoreCase);
+                foreach (Product product in products.Where((Product p) => !string.IsNullOrWhiteSpace(p.Code)))
                 {
                     // When several products share a code, the first one loaded wins. Later
                     // duplicates cannot be reached by code.
-                    if (!dictionary.Keys.Contains(item7.Code))
+                    if (!productsByCode.Keys.Contains(product.Code))
                     {
-                        dictionary.Add(item7.Code, item7);
+                        productsByCode.Add(product.Code, product);
                     }
                 }
-                Dictionary<string, Product> dictionary2 = new Dictionary<string, Product>(StringComparer.CurrentCultureIgnoreCase);
-                foreach (Product item8 in list.Where((Product p) => !string.IsNullOrWhiteSpace(p.BarCode)))
+                Dictionary<string, Product> productsByBarcode = new Dictionary<string, Product>(StringComparer.CurrentCultureIgnoreCase);
+                foreach (Product product in products.Where((Product p) => !string.IsNullOrWhiteSpace(p.BarCode)))
                 {
-                    string[] barcodesParsed = item8.BarcodesParsed;
+                    string[] barcodesParsed = product.BarcodesParsed;
                     // Each parsed barcode of a product points back to it. When two products share
                     // a barcode, the one enumerated last wins, unlike the code lookup above.
                     foreach (string key in barcodesParsed)
                     {
-                        dictionary2[key] = item8;
+                        productsByBarcode[key] = product;
                     }
                 }
-                Dictionary<int, Product> dictionary3 = new Dictionary<int, Product>();
+                Dictionary<int, Product> productsByReference = new Dictionary<int, Product>();
                 // Products with a reference of 0 are left out, so a row whose id parses to 0 never
                 // matches through this lookup.
-                foreach (Product item9 in list.Where((Product p) => p.IdReference != 0))
+                foreach (Product product in products.Where((Product p) => p.IdReference != 0))
                 {
-                    if (!dictionary3.Keys.Contains(item9.IdReference))
+                    if (!productsByReference.Keys.Contains(product.IdReference))
                     {
-                        dictionary3.Add(item9.IdReference, item9);
+                        productsByReference.Add(product.IdReference, product);
                     }
                 }
                 // A supplier code can belong to several products, so it maps to a list. In
                 // supplier-code mode, every product in that list is updated from the same row.
-                Dictionary<string, List<Product>> dictionary4 = new Dictionary<string, List<Product>>(StringComparer.CurrentCultureIgnoreCase);
-                foreach (Product item10 in list.Where((Product p) => !string.IsNullOrWhiteSpace(p.CodeSupplier)))
+                Dictionary<string, List<Product>> productsBySupplierCode = new Dictionary<string, List<Product>>(StringComparer.CurrentCultureIgnoreCase);
+                foreach (Product product in products.Where((Product p) => !string.IsNullOrWhiteSpace(p.CodeSupplier)))
                 {
-                    if (!dictionary4.TryGetValue(item10.CodeSupplier, out var value))
+                    if (!productsBySupplierCode.TryGetValue(product.CodeSupplier, out var value))
                     {
-                        dictionary4[item10.CodeSupplier] = value = new List<Product>();
+                        productsBySupplierCode[product.CodeSupplier] = value = new List<Product>();
                     }
-                    value.Add(item10);
+                    value.Add(product);
                 }
-                Dictionary<string, Product> dictionary5 = new Dictionary<string, Product>(StringComparer.CurrentCultureIgnoreCase);
-                foreach (Product item11 in list.Where((Product p) => !string.IsNullOrWhiteSpace(p.TitleFr)))
+                Dictionary<string, Product> productsByTitle = new Dictionary<string, Product>(StringComparer.CurrentCultureIgnoreCase);
+                foreach (Product product in products.Where((Product p) => !string.IsNullOrWhiteSpace(p.TitleFr)))
                 {
                     // A title already taken is overwritten only by a product that is not a 1 kg
                     // unit. With duplicate titles, the non-1 kg variant is preferred and the 1 kg
                     // one is kept only when it is alone. The brand-prefixed key, for example "Acme
                     // Soap" for brand "Acme" and title "Soap", lets rows that carry the brand in
                     // the title match too.
-                    if (!dictionary5.ContainsKey(item11.TitleFr) || !item11.Is1Kg)
+                    if (!productsByTitle.ContainsKey(product.TitleFr) || !product.Is1Kg)
                     {
-                        dictionary5[item11.TitleFr] = item11;
-                        string categoryBrandStr = item11.CategoryBrandStr;
+                        productsByTitle[product.TitleFr] = product;
+                        string categoryBrandStr = product.CategoryBrandStr;
                         if (!string.IsNullOrWhiteSpace(categoryBrandStr))
                         {
-                            dictionary5[categoryBrandStr + " " + item11.TitleFr] = item11;
+                            productsByTitle[categoryBrandStr + " " + product.TitleFr] = product;
                         }
                     }
                 }
                 // The category helper is reset for this import. Its argument tells it whether the
                 // file carries an id column.
                 ImportCategoryHelper.Reset(iRef != -1);
-                foreach (Attribut item12 in _db.Attributs.Find())
+                foreach (Attribut attribut in _db.Attributs.Find())
                 {
-                    if (item12.NameFr != null)
+                    if (attribut.NameFr != null)
                     {
                         // New attributes get a display order after the highest existing one. The
                         // increment below makes the first new one sort last.
-                        _attribDisplayOrder = Math.Max(_attribDisplayOrder, item12.DisplayOrder);
-                        _attributesCache[item12.NameFr] = item12;
+                        _attribDisplayOrder = Math.Max(_attribDisplayOrder, attribut.DisplayOrder);
+                        _attributesCache[attribut.NameFr] = attribut;
                     }
                 }
                 _attribDisplayOrder++;
@@ -1404,8 +1404,8 @@ namespace WebSite.Admin
                 {
                     PreImportAcombaMatrix();
                 }
-                string text = base.Session["ImportProduct"] as string;
-                if (!File.Exists(text))
+                string fileName = base.Session[ImportFile] as string;
+                if (!File.Exists(fileName))
                 {
                     UserMessage.AddMessage(MsgCategory.Error, "Le fichier n'est plus disponible, recommencer");
                     return;
@@ -1413,7 +1413,7 @@ namespace WebSite.Admin
                 // Keyed by GroupByKeyOrId, this dictionary holds the per-product bulk profit
                 // percentage read from the file. After the loop it is looked up by
                 // GroupByKeyOrTitle for each title group.
-                Dictionary<string, decimal> dictionary6 = new Dictionary<string, decimal>();
+                Dictionary<string, decimal> bulkPercentages = new Dictionary<string, decimal>();
                 using (FileStream fileStream = OpenFileUploaded())
                 {
                     using (StreamReader stream = StreamReaderAutoDetect.GetReader(fileStream))
@@ -1422,7 +1422,7 @@ namespace WebSite.Admin
                         {
                             while (csvReader.ReadNextRecord())
                             {
-                                string text2 = ((iCode == -1) ? null : csvReader[iCode]);
+                                string code = ((iCode == -1) ? null : csvReader[iCode]);
                                 string barcode = ((iBarCode == -1) ? null : csvReader[iBarCode]);
                                 // In Acomba matrix mode, a row with a code and no barcode is a
                                 // parent or template row. Its code, title, brand, supplier and
@@ -1432,9 +1432,9 @@ namespace WebSite.Admin
                                 // own code cell is empty.
                                 if (chkMatrixAcomba.Checked)
                                 {
-                                    if (!string.IsNullOrWhiteSpace(barcode) || string.IsNullOrWhiteSpace(text2))
+                                    if (!string.IsNullOrWhiteSpace(barcode) || string.IsNullOrWhiteSpace(code))
                                     {
-                                        text2 = ReaderValueFromReaderOrTemplate(iCode, csvReader);
+                                        code = ReaderValueFromReaderOrTemplate(iCode, csvReader);
                                     }
                                     else
                                     {
@@ -1467,21 +1467,21 @@ namespace WebSite.Admin
                                     // Index 0 matches by barcode first and then by code. Each
                                     // value is also tried in the other lookup, so a code typed in
                                     // the barcode column, or the reverse, still finds the product.
-                                    CodeAndBarcodeMixedup(ref text2, ref barcode);
+                                    CodeAndBarcodeMixedup(ref code, ref barcode);
                                     if (!string.IsNullOrWhiteSpace(barcode))
                                     {
-                                        dictionary2.TryGetValue(barcode, out product);
+                                        productsByBarcode.TryGetValue(barcode, out product);
                                         if (product == null)
                                         {
-                                            dictionary.TryGetValue(barcode, out product);
+                                            productsByCode.TryGetValue(barcode, out product);
                                         }
                                     }
-                                    if (product == null && !string.IsNullOrWhiteSpace(text2))
+                                    if (product == null && !string.IsNullOrWhiteSpace(code))
                                     {
-                                        dictionary.TryGetValue(text2, out product);
+                                        productsByCode.TryGetValue(code, out product);
                                         if (product == null)
                                         {
-                                            dictionary2.TryGetValue(text2, out product);
+                                            productsByBarcode.TryGetValue(code, out product);
                                         }
                                     }
                                 }
@@ -1489,10 +1489,10 @@ namespace WebSite.Admin
                                 {
                                     if (iRef != -1)
                                     {
-                                        int key4 = Util.StrToInt(csvReader[iRef]);
+                                        int idReference = Util.StrToInt(csvReader[iRef]);
                                         if (product == null && iRef != -1)
                                         {
-                                            dictionary3.TryGetValue(key4, out product);
+                                            productsByReference.TryGetValue(idReference, out product);
                                         }
                                     }
                                 }
@@ -1507,32 +1507,32 @@ namespace WebSite.Admin
                                         {
                                             continue;
                                         }
-                                        string text3 = csvReader[iCodeSupplier];
-                                        if (dictionary4.TryGetValue(text3, out var value2))
+                                        string codeSupplier = csvReader[iCodeSupplier];
+                                        if (productsBySupplierCode.TryGetValue(codeSupplier, out var matches))
                                         {
-                                            foreach (Product product2 in value2)
+                                            foreach (Product match in matches)
                                             {
-                                                CreateOrUpdateProduct(product2, csvReader);
-                                                ProductProcessed.Add(product2.Id);
+                                                CreateOrUpdateProduct(match, csvReader);
+                                                ProductProcessed.Add(match.Id);
                                             }
                                             // Clearing the list makes a later row with the same
                                             // supplier code find an empty list. That row updates
                                             // nothing and does not create a product either.
-                                            value2.Clear();
+                                            matches.Clear();
                                             continue;
                                         }
                                         // Supplier codes with no existing product are reported as
                                         // "not found" at the end, even when a product is then
                                         // created for them.
-                                        hashSet.Add(text3);
+                                        codesNotFound.Add(codeSupplier);
                                         product = CreateOrUpdateProduct(product, csvReader);
                                         if (product != null)
                                         {
                                             // A newly created product is registered under its
                                             // supplier code, so a repeat of that code later in the
                                             // file is treated as existing.
-                                            dictionary4[product.CodeSupplier] = value2 = new List<Product>();
-                                            value2.Add(product);
+                                            productsBySupplierCode[product.CodeSupplier] = matches = new List<Product>();
+                                            matches.Add(product);
                                         }
                                         continue;
                                     }
@@ -1540,14 +1540,14 @@ namespace WebSite.Admin
                                     {
                                         if (barcode != null)
                                         {
-                                            dictionary2.TryGetValue(barcode, out product);
+                                            productsByBarcode.TryGetValue(barcode, out product);
                                         }
                                     }
                                     else if (lstMatchBy.SelectedIndex == 4)
                                     {
                                         // In title mode, the cell is matched as written against
                                         // plain titles and against "brand title" keys.
-                                        dictionary5.TryGetValue(csvReader[iTitle], out product);
+                                        productsByTitle.TryGetValue(csvReader[iTitle], out product);
                                     }
                                 }
                                 // With the inventory option, rows only add goods-reception lines
@@ -1558,18 +1558,18 @@ namespace WebSite.Admin
                                 }
                                 else
                                 {
-                                    Product product3 = CreateOrUpdateProduct(product, csvReader);
-                                    if (product3 != null)
+                                    Product imported = CreateOrUpdateProduct(product, csvReader);
+                                    if (imported != null)
                                     {
-                                        _productCreatedOrUpdated.Add(product3);
+                                        _productCreatedOrUpdated.Add(imported);
                                         if (iBulkPercentage != -1)
                                         {
-                                            decimal num10 = Util.StrToDecimal(ReaderValueFromReaderOrTemplate(iBulkPercentage, csvReader));
-                                            if (num10 != 0m)
+                                            decimal bulkPercentage = Util.StrToDecimal(ReaderValueFromReaderOrTemplate(iBulkPercentage, csvReader));
+                                            if (bulkPercentage != 0m)
                                             {
                                                 // Only non-zero percentages are kept. A 0 in the
                                                 // column means the group keeps its computed profit.
-                                                dictionary6[product3.GroupByKeyOrId] = num10;
+                                                bulkPercentages[imported.GroupByKeyOrId] = bulkPercentage;
                                             }
                                         }
                                     }
@@ -1586,60 +1586,60 @@ namespace WebSite.Admin
                             // matched by no row. Deletion takes precedence over the inventory
                             // reset. The reset only writes when the store quantity is not already
                             // 0.
-                            foreach (Product item13 in list)
+                            foreach (Product product in products)
                             {
-                                if (ProductProcessed.Contains(item13.Id))
+                                if (ProductProcessed.Contains(product.Id))
                                 {
                                     continue;
                                 }
                                 if (chkDeleteProductNotImported.Checked)
                                 {
-                                    item13.Delete();
+                                    product.Delete();
                                     continue;
                                 }
                                 if (!chkInventoryReset.Checked)
                                 {
                                     continue;
                                 }
-                                ProductInventory inventoryForStore = item13.GetInventoryForStore(IdStore);
+                                ProductInventory inventoryForStore = product.GetInventoryForStore(IdStore);
                                 if (inventoryForStore.Qty != 0m)
                                 {
                                     inventoryForStore.Qty = 0m;
-                                    item13.Save();
+                                    product.Save();
                                 }
                             }
                             // Products with a positive volume are grouped by title, and each group
                             // is configured as one bulk family. For example, 500 g and 1 kg bags
                             // of the same title form one group.
-                            IEnumerable<IGrouping<string, Product>> enumerable = from p in _productCreatedOrUpdated
+                            IEnumerable<IGrouping<string, Product>> titleGroups = from p in _productCreatedOrUpdated
                                                                                  where p.Volume > 0m
                                                                                  group p by p.Title;
-                            foreach (IGrouping<string, Product> item14 in enumerable)
+                            foreach (IGrouping<string, Product> titleGroup in titleGroups)
                             {
-                                List<Product> list2 = item14.ToList();
-                                Product product4 = Product.BulkMatrixConfigure(list2, remove: true);
+                                List<Product> members = titleGroup.ToList();
+                                Product reference = Product.BulkMatrixConfigure(members, remove: true);
                                 // A bulk percentage column takes priority over a unit price
                                 // column. When both are mapped, the unit price is ignored for the
                                 // group reference.
                                 if (iBulkPercentage != -1)
                                 {
-                                    if (dictionary6.TryGetValue(item14.FirstOrDefault().GroupByKeyOrTitle, out var value3) && product4 != null)
+                                    if (bulkPercentages.TryGetValue(titleGroup.FirstOrDefault().GroupByKeyOrTitle, out var bulkPercentage) && reference != null)
                                     {
-                                        product4.ProfitPercentageIsLock = true;
-                                        product4.ProfitPercentage = value3;
+                                        reference.ProfitPercentageIsLock = true;
+                                        reference.ProfitPercentage = bulkPercentage;
                                     }
                                 }
-                                else if (iPriceUnit != -1 && product4 != null)
+                                else if (iPriceUnit != -1 && reference != null)
                                 {
                                     // The unit price comes from the first non-reference member of
                                     // the group and is applied only when it is non-zero.
-                                    Product product5 = item14.FirstOrDefault((Product p) => !p.IsBulkReference);
-                                    if (product5 != null)
+                                    Product variant = titleGroup.FirstOrDefault((Product p) => !p.IsBulkReference);
+                                    if (variant != null)
                                     {
-                                        _priceUnitLookup.TryGetValue(product5.Id, out var value4);
-                                        if (value4 != 0m)
+                                        _priceUnitLookup.TryGetValue(variant.Id, out var priceUnit);
+                                        if (priceUnit != 0m)
                                         {
-                                            product4.Price = value4;
+                                            reference.Price = priceUnit;
                                         }
                                     }
                                 }
@@ -1648,34 +1648,34 @@ namespace WebSite.Admin
                                 // normalized volume goes to the reference product, but only when
                                 // both the reference and that variant have no stock yet in this
                                 // store. This avoids overwriting stock already present.
-                                if (chkBulkAssignInventoryToReferenceUnit.Checked && list2.Count > 1 && product4 != null)
+                                if (chkBulkAssignInventoryToReferenceUnit.Checked && members.Count > 1 && reference != null)
                                 {
-                                    Product key2 = item14.OrderByDescending((Product g) => g.VolumeNormalized).First();
-                                    if (_inventoryPerTitleBulk.TryGetValue(key2, out var value5))
+                                    Product largest = titleGroup.OrderByDescending((Product g) => g.VolumeNormalized).First();
+                                    if (_inventoryPerTitleBulk.TryGetValue(largest, out var inventory))
                                     {
-                                        ProductInventory inventoryForStore2 = product4.GetInventoryForStore(IdStore);
-                                        ProductInventory inventoryForStore3 = key2.GetInventoryForStore(IdStore);
-                                        if (inventoryForStore2.Qty == 0m && product4 != key2 && inventoryForStore3.Qty == 0m)
+                                        ProductInventory referenceInventory = reference.GetInventoryForStore(IdStore);
+                                        ProductInventory largestInventory = largest.GetInventoryForStore(IdStore);
+                                        if (referenceInventory.Qty == 0m && reference != largest && largestInventory.Qty == 0m)
                                         {
-                                            inventoryForStore2.Qty = value5;
+                                            referenceInventory.Qty = inventory;
                                         }
                                     }
                                 }
                                 // Every member is saved after configuration, because
                                 // BulkMatrixConfigure and the inventory copy change members in
                                 // memory.
-                                foreach (Product item15 in list2)
+                                foreach (Product member in members)
                                 {
-                                    item15.Save();
+                                    member.Save();
                                 }
                             }
                             if (chkImportInventory.Checked)
                             {
                                 // Reception transactions are saved only after all rows are read,
                                 // since rows with the same date are added to the same transaction.
-                                foreach (Transaction lstTran in _lstTrans)
+                                foreach (Transaction transaction in _lstTrans)
                                 {
-                                    lstTran.Save();
+                                    transaction.Save();
                                 }
                                 UserMessage.AddMessage(MsgCategory.Success, "Importer réception de marchandise pour<br>" + string.Join("<br>", _productsAdded));
                             }
@@ -1694,9 +1694,9 @@ namespace WebSite.Admin
                                     UserMessage.AddMessage(MsgCategory.Success, string.Join("<br>", _productsSkipped), $"{_productsSkipped.Count} information non-importé / ignoré");
                                 }
                             }
-                            if (hashSet.Count > 0)
+                            if (codesNotFound.Count > 0)
                             {
-                                UserMessage.AddMessage(MsgCategory.Success, string.Join("<br>", hashSet), "Produit non trouvé");
+                                UserMessage.AddMessage(MsgCategory.Success, string.Join("<br>", codesNotFound), "Produit non trouvé");
                             }
                         }
                     }
@@ -1713,16 +1713,16 @@ namespace WebSite.Admin
         {
             // Opens the temporary copy stored in session at upload. The file is reread for each
             // pass: headers, pre-pass, main import and duplicate check.
-            return File.Open(base.Session["ImportProduct"] as string, FileMode.Open);
+            return File.Open(base.Session[ImportFile] as string, FileMode.Open);
         }
 
         private void PreImportAcombaMatrix()
         {
             using (FileStream stream = OpenFileUploaded())
             {
-                using (StreamReader stream2 = StreamReaderAutoDetect.GetReader(stream))
+                using (StreamReader streamReader = StreamReaderAutoDetect.GetReader(stream))
                 {
-                    using (CsvReader csvReader = new CsvReader(stream2, hasHeaders: true, Delimiter))
+                    using (CsvReader csvReader = new CsvReader(streamReader, hasHeaders: true, Delimiter))
                     {
                         while (csvReader.ReadNextRecord())
                         {
@@ -1763,15 +1763,15 @@ namespace WebSite.Admin
             }
             try
             {
-                string text = reader[columnIndex];
+                string value = reader[columnIndex];
                 if (chkMatrixAcomba.Checked || chkMatrixWooCommerce.Checked)
                 {
-                    if (string.IsNullOrWhiteSpace(text))
+                    if (string.IsNullOrWhiteSpace(value))
                     {
-                        _templateValues.TryGetValue(columnIndex, out text);
+                        _templateValues.TryGetValue(columnIndex, out value);
                     }
                 }
-                return text;
+                return value;
             }
             catch (MissingFieldCsvException)
             {
@@ -1866,13 +1866,13 @@ namespace WebSite.Admin
         private Product CreateOrUpdateProduct(Product pro, CsvReader reader)
         {
             _dirty = false;
-            Product product = null;
-            bool flag = false;
+            Product original = null;
+            bool inventoryChanged = false;
             if (pro != null)
             {
                 // The clone is taken before the update-allowed check so the comparison baseline is
                 // the untouched product.
-                product = Util.Clone(pro);
+                original = Util.Clone(pro);
                 if (!chkUpdateExisting.Checked)
                 {
                     return null;
@@ -1923,21 +1923,21 @@ namespace WebSite.Admin
             }
             if (iSupplier != -1)
             {
-                string text = ReaderValueFromReaderOrTemplate(iSupplier, reader);
-                if (!string.IsNullOrWhiteSpace(text))
+                string supplier = ReaderValueFromReaderOrTemplate(iSupplier, reader);
+                if (!string.IsNullOrWhiteSpace(supplier))
                 {
                     // A supplier with the same name as the brand clears the product's own
                     // suppliers, as the brand covers it. Otherwise, the first supplier seen for a
                     // brand becomes the brand's distributor, and the brand is saved at once. A
                     // supplier other than the brand's distributors is stored on the product.
                     // Without a brand, the supplier replaces the product's list.
-                    if (string.Equals(pro.CategoryBrandStr, text, StringComparison.CurrentCultureIgnoreCase))
+                    if (string.Equals(pro.CategoryBrandStr, supplier, StringComparison.CurrentCultureIgnoreCase))
                     {
                         pro.IdCategorySuppliers = null;
                     }
                     else
                     {
-                        int category = ImportCategoryHelper.GetCategory(text, CategoryType.Supplier);
+                        int category = ImportCategoryHelper.GetCategory(supplier, CategoryType.Supplier);
                         Category categoryBrand = pro.CategoryBrand;
                         if (categoryBrand != null)
                         {
@@ -1962,45 +1962,45 @@ namespace WebSite.Admin
             {
                 // For the numeric columns below, a value of 0 or one that cannot be parsed keeps
                 // the current value. A price or cost can never be set to 0 through the import.
-                decimal num = Util.StrToDecimal(ReaderValueFromReaderOrTemplate(iPrice, reader), obeyZero: true);
-                if (num != 0m)
+                decimal price = Util.StrToDecimal(ReaderValueFromReaderOrTemplate(iPrice, reader), obeyZero: true);
+                if (price != 0m)
                 {
-                    pro.Price = num;
+                    pro.Price = price;
                 }
             }
             if (iPriceLiquidation != -1)
             {
-                decimal num2 = Util.StrToDecimal(ReaderValueFromReaderOrTemplate(iPriceLiquidation, reader), obeyZero: true);
-                if (num2 != 0m)
+                decimal priceLiquidation = Util.StrToDecimal(ReaderValueFromReaderOrTemplate(iPriceLiquidation, reader), obeyZero: true);
+                if (priceLiquidation != 0m)
                 {
-                    pro.PriceLiquidation = num2;
+                    pro.PriceLiquidation = priceLiquidation;
                 }
             }
             if (iCost != -1)
             {
-                decimal num3 = Util.StrToDecimal(ReaderValueFromReaderOrTemplate(iCost, reader), obeyZero: true);
-                if (num3 != 0m)
+                decimal cost = Util.StrToDecimal(ReaderValueFromReaderOrTemplate(iCost, reader), obeyZero: true);
+                if (cost != 0m)
                 {
-                    pro.CostMaterial = num3;
+                    pro.CostMaterial = cost;
                 }
             }
             if (iPercentageProfit != -1)
             {
-                decimal num4 = Util.StrToDecimal(ReaderValueFromReaderOrTemplate(iPercentageProfit, reader), obeyZero: true);
-                if (num4 != 0m)
+                decimal profitPercentage = Util.StrToDecimal(ReaderValueFromReaderOrTemplate(iPercentageProfit, reader), obeyZero: true);
+                if (profitPercentage != 0m)
                 {
                     // A profit percentage from the file is locked so later cost changes do not
                     // recompute it.
-                    pro.ProfitPercentage = num4;
+                    pro.ProfitPercentage = profitPercentage;
                     pro.ProfitPercentageIsLock = true;
                 }
             }
             if (iPerItemShippingCost != -1)
             {
-                decimal num5 = Util.StrToDecimal(ReaderValueFromReaderOrTemplate(iPerItemShippingCost, reader), obeyZero: true);
-                if (num5 != 0m)
+                decimal perItemShippingCost = Util.StrToDecimal(ReaderValueFromReaderOrTemplate(iPerItemShippingCost, reader), obeyZero: true);
+                if (perItemShippingCost != 0m)
                 {
-                    pro.PerItemShippingCost = num5;
+                    pro.PerItemShippingCost = perItemShippingCost;
                 }
             }
             if (iNoteInternal != -1)
@@ -2040,17 +2040,17 @@ namespace WebSite.Admin
             {
                 pro.CodeSupplier = ReaderValueFromReaderOrTemplate(iCodeSupplier, reader);
             }
-            bool flag2 = false;
+            bool isVariation = false;
             // A WooCommerce "variation" row appends its short description to the description
             // inherited from its parent template.
             if (iType != -1 && reader[iType] == "variation")
             {
-                flag2 = true;
+                isVariation = true;
             }
             if (iDescription != -1)
             {
                 pro.DescriptionFr = ReaderValueFromReaderOrTemplate(iDescription, reader);
-                if (flag2)
+                if (isVariation)
                 {
                     pro.DescriptionFr = pro.DescriptionFr + " " + ReaderValueFromReaderOrTemplate(iDescription2, reader);
                 }
@@ -2067,26 +2067,26 @@ namespace WebSite.Admin
             // Food. The first added leaf becomes the default category if none was set.
             if (iCategories != -1)
             {
-                string text2 = ReaderValueFromReaderOrTemplate(iCategories, reader);
-                if (!string.IsNullOrWhiteSpace(text2))
+                string categories = ReaderValueFromReaderOrTemplate(iCategories, reader);
+                if (!string.IsNullOrWhiteSpace(categories))
                 {
                     int defaultValue;
                     if (chkMatrixWooCommerce.Checked)
                     {
-                        string[] array = text2.Split(",".ToCharArray());
-                        foreach (string text3 in array)
+                        string[] paths = categories.Split(",".ToCharArray());
+                        foreach (string path in paths)
                         {
-                            if (text3.Equals("Tous les produits", StringComparison.CurrentCultureIgnoreCase))
+                            if (path.Equals("Tous les produits", StringComparison.CurrentCultureIgnoreCase))
                             {
                                 continue;
                             }
-                            string[] phases = text3.Split(">".ToArray(), StringSplitOptions.RemoveEmptyEntries);
+                            string[] levels = path.Split(">".ToArray(), StringSplitOptions.RemoveEmptyEntries);
                             defaultValue = _idCategoryImportByDefault;
-                            foreach (string text4 in phases)
+                            foreach (string level in levels)
                             {
-                                string text5 = text4.Trim("\\ ".ToArray());
-                                text5 = HttpUtility.HtmlDecode(text5);
-                                defaultValue = ImportCategoryHelper.GetCategory(text5, CategoryType.Normal, null, defaultValue);
+                                string name = level.Trim("\\ ".ToArray());
+                                name = HttpUtility.HtmlDecode(name);
+                                defaultValue = ImportCategoryHelper.GetCategory(name, CategoryType.Normal, null, defaultValue);
                             }
                             if (defaultValue != _idCategoryImportByDefault && defaultValue != 1 && pro.IdCategories.Add(defaultValue))
                             {
@@ -2100,14 +2100,14 @@ namespace WebSite.Admin
                     }
                     else
                     {
-                        string[] array2 = text2.Split("/".ToCharArray());
-                        foreach (string text6 in array2)
+                        string[] paths = categories.Split("/".ToCharArray());
+                        foreach (string path in paths)
                         {
-                            string[] phases2 = text6.Split("()".ToArray(), StringSplitOptions.RemoveEmptyEntries);
+                            string[] levels = path.Split("()".ToArray(), StringSplitOptions.RemoveEmptyEntries);
                             defaultValue = _idCategoryImportByDefault;
-                            foreach (string text7 in phases2)
+                            foreach (string level in levels)
                             {
-                                defaultValue = ImportCategoryHelper.GetCategory(text7.Trim(), CategoryType.Normal, null, defaultValue);
+                                defaultValue = ImportCategoryHelper.GetCategory(level.Trim(), CategoryType.Normal, null, defaultValue);
                             }
                             if (defaultValue != _idCategoryImportByDefault && defaultValue != 1 && pro.IdCategories.Add(defaultValue))
                             {
@@ -2137,18 +2137,18 @@ namespace WebSite.Admin
                 }
                 if (iCat2 != -1)
                 {
-                    string text8 = reader[iCat2];
-                    if (!string.IsNullOrWhiteSpace(text8))
+                    string cat2 = reader[iCat2];
+                    if (!string.IsNullOrWhiteSpace(cat2))
                     {
-                        pro.IdCategoryDefault = ImportCategoryHelper.GetCategory(text8, CategoryType.Normal, null, pro.IdCategoryDefault);
+                        pro.IdCategoryDefault = ImportCategoryHelper.GetCategory(cat2, CategoryType.Normal, null, pro.IdCategoryDefault);
                     }
                 }
                 if (iCat3 != -1)
                 {
-                    string text9 = reader[iCat3];
-                    if (!string.IsNullOrWhiteSpace(text9))
+                    string cat3 = reader[iCat3];
+                    if (!string.IsNullOrWhiteSpace(cat3))
                     {
-                        pro.IdCategoryDefault = ImportCategoryHelper.GetCategory(text9, CategoryType.Normal, null, pro.IdCategoryDefault);
+                        pro.IdCategoryDefault = ImportCategoryHelper.GetCategory(cat3, CategoryType.Normal, null, pro.IdCategoryDefault);
                     }
                 }
                 if (pro.IdCategoryDefault != 0)
@@ -2223,7 +2223,7 @@ namespace WebSite.Admin
             {
                 pro.TextField3En = reader[iGeneric3En];
             }
-            bool flag3 = false;
+            bool isMatrix = false;
             // Matrix rows need both an id and a first dimension column. A row whose matrix id
             // equals its own reference is the parent: it defines the dimension attributes, is
             // cached, and is then deleted instead of saved. Children found after their parent take
@@ -2231,21 +2231,21 @@ namespace WebSite.Admin
             // attributes named "<matrixId>-1", "-2" and "-3".
             if (iMatrixId != -1 && iMatrixDimension1 != -1)
             {
-                int num6 = Util.StrToInt(reader[iMatrixId]);
-                if (num6 != 0)
+                int matrixId = Util.StrToInt(reader[iMatrixId]);
+                if (matrixId != 0)
                 {
-                    flag3 = true;
-                    if (num6 == pro.IdReference)
+                    isMatrix = true;
+                    if (matrixId == pro.IdReference)
                     {
                         pro.Status = ProductStatus.Disabled;
                         MatrixDimensions matrixDimensions = new MatrixDimensions();
                         matrixDimensions.Dimension1 = _importHelper.GetAttributId(reader[iMatrixDimension1]);
                         matrixDimensions.Dimension2 = _importHelper.GetAttributId((iMatrixDimension2 == -1) ? null : reader[iMatrixDimension2]);
                         matrixDimensions.Dimension3 = _importHelper.GetAttributId((iMatrixDimension3 == -1) ? null : reader[iMatrixDimension3]);
-                        _attributesMatrixCache[num6] = matrixDimensions;
+                        _attributesMatrixCache[matrixId] = matrixDimensions;
                         pro.IsDeleted = true;
                     }
-                    else if (_attributesMatrixCache.TryGetValue(num6, out var value))
+                    else if (_attributesMatrixCache.TryGetValue(matrixId, out var value))
                     {
                         _importHelper.SetAttribut(pro, value.Dimension1, reader[iMatrixDimension1]);
                         _importHelper.SetAttribut(pro, value.Dimension2, (iMatrixDimension2 == -1) ? null : reader[iMatrixDimension2]);
@@ -2254,16 +2254,16 @@ namespace WebSite.Admin
                     else
                     {
                         pro.AttributeValues?.Clear();
-                        _importHelper.SetAttribut(pro, $"{num6}-1", reader[iMatrixDimension1]);
-                        _importHelper.SetAttribut(pro, $"{num6}-2", (iMatrixDimension2 == -1) ? null : reader[iMatrixDimension2]);
-                        _importHelper.SetAttribut(pro, $"{num6}-3", (iMatrixDimension3 == -1) ? null : reader[iMatrixDimension3]);
+                        _importHelper.SetAttribut(pro, $"{matrixId}-1", reader[iMatrixDimension1]);
+                        _importHelper.SetAttribut(pro, $"{matrixId}-2", (iMatrixDimension2 == -1) ? null : reader[iMatrixDimension2]);
+                        _importHelper.SetAttribut(pro, $"{matrixId}-3", (iMatrixDimension3 == -1) ? null : reader[iMatrixDimension3]);
                     }
                 }
             }
             // Matrix children keep the title as given. For other rows, Title2 and Title3 are
             // appended with spaces, so "Shirt" + "Red" gives "Shirt Red". WooCommerce variations
             // take the parent title from the template.
-            if (flag3)
+            if (isMatrix)
             {
                 if (iTitle != -1)
                 {
@@ -2278,22 +2278,22 @@ namespace WebSite.Admin
             {
                 if (iTitle != -1)
                 {
-                    if (flag2 && _templateValues.ContainsKey(iTitle))
+                    if (isVariation && _templateValues.ContainsKey(iTitle))
                     {
                         pro.TitleFr = _templateValues[iTitle];
                     }
                     else
                     {
-                        string text10 = Util.LowerCaseName(ReaderValueFromReaderOrTemplate(iTitle, reader))?.Trim();
+                        string title = Util.LowerCaseName(ReaderValueFromReaderOrTemplate(iTitle, reader))?.Trim();
                         if (iTitle2 != -1)
                         {
-                            text10 = (text10 + " " + Util.LowerCaseName(reader[iTitle2])).Trim();
+                            title = (title + " " + Util.LowerCaseName(reader[iTitle2])).Trim();
                         }
                         if (iTitle3 != -1)
                         {
-                            text10 = (text10 + " " + Util.LowerCaseName(reader[iTitle3])).Trim();
+                            title = (title + " " + Util.LowerCaseName(reader[iTitle3])).Trim();
                         }
-                        pro.TitleFr = text10;
+                        pro.TitleFr = title;
                     }
                 }
                 if (iTitleEn != -1)
@@ -2305,9 +2305,9 @@ namespace WebSite.Admin
             // and never saved.
             if (string.IsNullOrWhiteSpace(pro.Code) && string.IsNullOrWhiteSpace(pro.BarCode) && string.IsNullOrWhiteSpace(pro.Title) && pro.IdReference == 0 && string.IsNullOrWhiteSpace(pro.CodeSupplier))
             {
-                string[] array3 = new string[reader.FieldCount];
-                reader.CopyCurrentRecordTo(array3);
-                _productsSkipped.Add(string.Join(" ", array3));
+                string[] cells = new string[reader.FieldCount];
+                reader.CopyCurrentRecordTo(cells);
+                _productsSkipped.Add(string.Join(" ", cells));
                 return null;
             }
             if (!pro.IsDeleted)
@@ -2321,10 +2321,10 @@ namespace WebSite.Admin
                 }
                 if (iVolume != -1 && iUnit != -1)
                 {
-                    string text11 = reader[iUnit];
-                    if (!string.IsNullOrWhiteSpace(text11))
+                    string unit = reader[iUnit];
+                    if (!string.IsNullOrWhiteSpace(unit))
                     {
-                        BulkUnit bulkUnit = ImportProductHelper.ParseUnit(text11);
+                        BulkUnit bulkUnit = ImportProductHelper.ParseUnit(unit);
                         if (bulkUnit != 0)
                         {
                             pro.Unit = bulkUnit;
@@ -2353,91 +2353,90 @@ namespace WebSite.Admin
                 // and "kg".
                 if (iVolumeAndUnit != -1)
                 {
-                    string text12 = reader[iVolumeAndUnit];
-                    if (!string.IsNullOrWhiteSpace(text12))
+                    string volumeAndUnit = reader[iVolumeAndUnit];
+                    if (!string.IsNullOrWhiteSpace(volumeAndUnit))
                     {
-                        StringBuilder stringBuilder = new StringBuilder();
-                        StringBuilder stringBuilder2 = new StringBuilder();
-                        StringBuilder stringBuilder3 = stringBuilder;
-                        string text13 = text12;
-                        foreach (char c2 in text13)
+                        StringBuilder volumeText = new StringBuilder();
+                        StringBuilder unitText = new StringBuilder();
+                        StringBuilder current = volumeText;
+                        foreach (char ch in volumeAndUnit)
                         {
-                            if (char.IsLetter(c2))
+                            if (char.IsLetter(ch))
                             {
-                                stringBuilder3 = stringBuilder2;
+                                current = unitText;
                             }
-                            stringBuilder3.Append(c2);
+                            current.Append(ch);
                         }
-                        BulkUnit bulkUnit2 = ImportProductHelper.ParseUnit(stringBuilder2.ToString());
-                        if (bulkUnit2 != 0)
+                        BulkUnit bulkUnit = ImportProductHelper.ParseUnit(unitText.ToString());
+                        if (bulkUnit != 0)
                         {
-                            pro.Unit = bulkUnit2;
+                            pro.Unit = bulkUnit;
                         }
-                        pro.Volume = Util.StrToDecimal(stringBuilder.ToString(), obeyZero: true);
+                        pro.Volume = Util.StrToDecimal(volumeText.ToString(), obeyZero: true);
                     }
                 }
                 if (iInventory != -1)
                 {
-                    decimal num7 = Util.StrToDecimal(reader[iInventory], obeyZero: true);
-                    if (num7 != 0m)
+                    decimal qty = Util.StrToDecimal(reader[iInventory], obeyZero: true);
+                    if (qty != 0m)
                     {
                         // With the reference-unit option, stock for non-reference bulk variants is
                         // held back for the group pass instead of being written to the variant.
                         if (chkBulkAssignInventoryToReferenceUnit.Checked && pro.VolumeNormalized > 0m && !pro.IsBulkReference)
                         {
-                            _inventoryPerTitleBulk[pro] = num7;
+                            _inventoryPerTitleBulk[pro] = qty;
                         }
                         else
                         {
                             ProductInventory inventoryForStore = pro.GetInventoryForStore(IdStore);
-                            if (inventoryForStore.Qty != num7)
+                            if (inventoryForStore.Qty != qty)
                             {
-                                flag = true;
-                                inventoryForStore.Qty = num7;
+                                inventoryChanged = true;
+                                inventoryForStore.Qty = qty;
                             }
                         }
                     }
                 }
                 if (iQtyMin != -1)
                 {
-                    decimal num8 = Util.StrToDecimal(reader[iQtyMin], obeyZero: true);
-                    if (num8 != 0m)
+                    decimal qtyMin = Util.StrToDecimal(reader[iQtyMin], obeyZero: true);
+                    if (qtyMin != 0m)
                     {
-                        ProductInventory inventoryForStore2 = pro.GetInventoryForStore(IdStore);
-                        if (inventoryForStore2.QtyMin != num8)
+                        ProductInventory inventoryForStore = pro.GetInventoryForStore(IdStore);
+                        if (inventoryForStore.QtyMin != qtyMin)
                         {
-                            flag = true;
-                            inventoryForStore2.QtyMin = num8;
+                            inventoryChanged = true;
+                            inventoryForStore.QtyMin = qtyMin;
                         }
                     }
                 }
                 if (iQtyMax != -1)
                 {
-                    decimal num9 = Util.StrToDecimal(reader[iQtyMax], obeyZero: true);
-                    if (num9 != 0m)
+                    decimal qtyMax = Util.StrToDecimal(reader[iQtyMax], obeyZero: true);
+                    if (qtyMax != 0m)
                     {
-                        ProductInventory inventoryForStore3 = pro.GetInventoryForStore(IdStore);
-                        if (inventoryForStore3.QtyMax != num9)
+                        ProductInventory inventoryForStore = pro.GetInventoryForStore(IdStore);
+                        if (inventoryForStore.QtyMax != qtyMax)
                         {
-                            flag = true;
-                            inventoryForStore3.QtyMax = num9;
+                            inventoryChanged = true;
+                            inventoryForStore.QtyMax = qtyMax;
                         }
                     }
                 }
                 if (iSubItem != -1)
                 {
-                    string text14 = reader[iSubItem];
+                    string subItemCode = reader[iSubItem];
                     // The sub-item is looked up by code and created with that text as both code
                     // and title when missing. It is attached with quantity 1 only when the product
                     // has no sub-items yet, so existing sub-items are never replaced.
-                    if (!string.IsNullOrWhiteSpace(text14))
+                    if (!string.IsNullOrWhiteSpace(subItemCode))
                     {
-                        Product product2 = Product.Cache(text14);
-                        if (product2 == null)
+                        Product subItem = Product.Cache(subItemCode);
+                        if (subItem == null)
                         {
-                            product2 = new Product();
-                            product2.Code = (product2.TitleFr = text14);
-                            product2.Save();
+                            subItem = new Product();
+                            subItem.Code = (subItem.TitleFr = subItemCode);
+                            subItem.Save();
                         }
                         if (pro.SubItems == null)
                         {
@@ -2445,7 +2444,7 @@ namespace WebSite.Admin
                         }
                         if (pro.SubItems.Count == 0)
                         {
-                            pro.SubItems.Add(product2.Id, 1m);
+                            pro.SubItems.Add(subItem.Id, 1m);
                         }
                     }
                 }
@@ -2454,25 +2453,25 @@ namespace WebSite.Admin
             // the file when one was given.
             if (chkDoNotImportIfInventoryIs0.Checked && pro.InStock <= 0m)
             {
-                string[] array4 = new string[reader.FieldCount];
-                reader.CopyCurrentRecordTo(array4);
-                _productsSkipped.Add(string.Join(" ", array4));
+                string[] cells = new string[reader.FieldCount];
+                reader.CopyCurrentRecordTo(cells);
+                _productsSkipped.Add(string.Join(" ", cells));
                 return null;
             }
             // A product without a usable title is skipped unless it carries attribute values,
             // which lets matrix children without their own title through.
             if ((string.IsNullOrWhiteSpace(pro.Title) || pro.Title == "0") && pro.AttributeValues == null)
             {
-                string[] array5 = new string[reader.FieldCount];
-                reader.CopyCurrentRecordTo(array5);
-                _productsSkipped.Add(string.Join(" ", array5));
+                string[] cells = new string[reader.FieldCount];
+                reader.CopyCurrentRecordTo(cells);
+                _productsSkipped.Add(string.Join(" ", cells));
                 return null;
             }
             if (pro.IsDeleted)
             {
                 pro.Delete();
             }
-            else if (product == null || _dirty || flag || Util.SerializedJson(product) != Util.SerializedJson(pro))
+            else if (original == null || _dirty || inventoryChanged || Util.SerializedJson(original) != Util.SerializedJson(pro))
             {
                 if (pro.Id == 0)
                 {
@@ -2492,10 +2491,10 @@ namespace WebSite.Admin
             // The group pass uses them afterward.
             if (iPriceUnit != -1)
             {
-                decimal num11 = Util.StrToDecimal(reader[iPriceUnit], obeyZero: true);
-                if (num11 > 0m)
+                decimal priceUnit = Util.StrToDecimal(reader[iPriceUnit], obeyZero: true);
+                if (priceUnit > 0m)
                 {
-                    _priceUnitLookup[pro.Id] = num11;
+                    _priceUnitLookup[pro.Id] = priceUnit;
                 }
             }
             return pro;
@@ -2512,18 +2511,18 @@ namespace WebSite.Admin
             {
                 if (value.StartsWith("http"))
                 {
-                    string text = Path.GetTempFileName();
-                    File.WriteAllBytes(text, _webClient.DownloadData(value));
-                    ImportImageFromFilename(pro, text);
+                    string tempFile = Path.GetTempFileName();
+                    File.WriteAllBytes(tempFile, _webClient.DownloadData(value));
+                    ImportImageFromFilename(pro, tempFile);
                     return;
                 }
-                string[] array = value.Split(",\r\n".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+                string[] fileNames = value.Split(",\r\n".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
                 string folder = Path.GetFullPath(base.Server.MapPath("/App_Data/ImportImages/"));
                 if (!folder.EndsWith(Path.DirectorySeparatorChar.ToString()))
                 {
                     folder += Path.DirectorySeparatorChar;
                 }
-                foreach (string fileName in array)
+                foreach (string fileName in fileNames)
                 {
                     string fullPath = Path.GetFullPath(Path.Combine(folder, fileName));
                     if (!fullPath.StartsWith(folder, StringComparison.OrdinalIgnoreCase))
