@@ -294,7 +294,7 @@ namespace WebSite.Admin
                         customer.LastName = Sql.DbNullToString(rdr["last_name"]);
                         customer.Phone = Util.PhoneNormalized(Sql.DbNullToString(rdr["phone"]));
                         customer.Cell = Util.PhoneNormalized(Sql.DbNullToString(rdr["mobile"]));
-                        customer.LastLogIn = Util.UnixTimeToDateTime((double)Sql.DbNullToInt(rdr["registered"]));
+                        customer.LastLogIn = Util.UnixTimeToDateTime(Sql.DbNullToInt(rdr["registered"]));
                         customer.Salt = Sql.DbNullToString(rdr["salt"]);
                         customer.Password = Sql.DbNullToString(rdr["password"]);
                         customer.Country = customer.ShipCountry = Sql.DbNullToString(rdr["name"]);
