@@ -43,8 +43,7 @@ namespace WebSite.Admin.onetime
                 txtDebPassword.Text = "DB_PASSWORD_PLACEHOLDER";
             }
 
-            var connectionString = ConnectionString;
-            var cnn = new MySqlConnection(connectionString);
+            var cnn = new MySqlConnection(ConnectionString);
             cnn.Open();
             return cnn;
         }
