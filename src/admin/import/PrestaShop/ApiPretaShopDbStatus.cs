@@ -69,15 +69,15 @@ namespace WebSite.Admin.import.PrestaShop
 
                 try
                 {
-                    using (var cmdPref = new MySqlCommand("select id_store, city from ps_store ", MySqlHelper.GetConnection()))
-                    using (MySqlDataReader readerCip = cmdPref.ExecuteReader(CommandBehavior.CloseConnection))
+                    using (var cmd = new MySqlCommand("select id_store, city from ps_store ", MySqlHelper.GetConnection()))
+                    using (MySqlDataReader reader = cmd.ExecuteReader(CommandBehavior.CloseConnection))
                     {
                         var stores = Db.Stores.Find();
 
                         result.Stores = new List<PrestaShopStore>();
-                        while (readerCip.Read())
+                        while (reader.Read())
                         {
-                            var idStore = Sql.DbNullToInt(readerCip["id_store"]);
+                            var idStore = Sql.DbNullToInt(reader["id_store"]);
 
 
                             Store s = stores.FirstOrDefault(s2 => s2.IdReference == idStore);
@@ -98,7 +98,7 @@ namespace WebSite.Admin.import.PrestaShop
 
                             // Also used as the name of a newly created store; the cast throws on a
                             // null city, which the catch below does not handle.
-                            string name = $"{ (string)readerCip["city"]} #{idStore}";
+                            string name = $"{ (string)reader["city"]} #{idStore}";
                             if (s == null)
                             {
                                 s = new Store();
