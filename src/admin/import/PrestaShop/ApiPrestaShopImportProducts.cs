@@ -664,8 +664,8 @@ namespace WebSite.Admin.import.PrestaShop
                                 psSql = $"SELECT id_image FROM {TablePrefix}product_attribute_image where id_product_attribute = {idProductAttribute}";
                             }
 
-                            using (var rdrPic2 = new MySqlCommand(psSql, MySqlHelper.GetConnection()))
-                            using (var reader2 = rdrPic2.ExecuteReader())
+                            using (var cmdPic = new MySqlCommand(psSql, MySqlHelper.GetConnection()))
+                            using (var reader2 = cmdPic.ExecuteReader())
                             {
                                 while (reader2.Read())
                                 {
@@ -691,7 +691,7 @@ namespace WebSite.Admin.import.PrestaShop
                                 }
 
                                 reader2.Close();
-                                rdrPic2.Connection.Close();
+                                cmdPic.Connection.Close();
 
                                 // atribs
                                 var idAttributValue = Sql.DbNullToInt(reader["id_attribute"]);
