@@ -100,14 +100,14 @@ namespace WebSite.Admin
 
                         if (idParent == 0)
                         {
-                            catAdd.IdParent = 1;
+                            catAdd.IdParent = Oblelor.Database.DatabaseCategory.IdRoot;
                         }
                         else if (categories.ContainsKey(idParent) == false)
                         {
                             if(catImport == null)
                             {
                                 catImport = new Category();
-                                catImport.IdParent = 1;
+                                catImport.IdParent = Oblelor.Database.DatabaseCategory.IdRoot;
                                 catImport.Type = CategoryType.Product;
                                 catImport.TitleFr = "Importées";
                                 catImport.Save();

@@ -302,7 +302,7 @@ namespace WebSite.Admin.onetime
         {
             if (idCategoryOpenCart == 0)
             {
-                return 1; // default
+                return Oblelor.Database.DatabaseCategory.IdRoot; // default
             }
 
             // initialiser lookup
@@ -350,7 +350,7 @@ namespace WebSite.Admin.onetime
                     }
                 }
             }
-            return 1;  // default
+            return Oblelor.Database.DatabaseCategory.IdRoot;  // default
         }
 
         private void GetCategoryTitle(int idCategoryOpenCart, Category category)

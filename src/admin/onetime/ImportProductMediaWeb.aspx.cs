@@ -127,7 +127,7 @@ namespace WebSite.Admin.onetime
 							c.Type = CategoryType.PRODUCT;
 							// Every new category starts under parent 1; the second pass below
 							// moves it under its real parent once all categories exist.
-							c.IdParent = 1;
+							c.IdParent = Oblelor.Database.DatabaseCategory.IdRoot;
 							var imageFileName = Sql.DbNullToString(dr["categories_image"]);
 							if (!string.IsNullOrWhiteSpace(imageFileName))
 							{

@@ -627,7 +627,7 @@ INNER JOIN {WordPressPrefix}term_taxonomy ON {WordPressPrefix}term_taxonomy.term
                     cat.Ref = "ImportWoocommerce";
                     cat.TitleFr = "ImportWoocommerce";
                     cat.Type = CategoryType.Category;
-                    cat.IdParent = 1;
+                    cat.IdParent = Oblelor.Database.DatabaseCategory.IdRoot;
                     cat.Save();
                 }
                 _IdCatgoryRootImporting = cat.Id;

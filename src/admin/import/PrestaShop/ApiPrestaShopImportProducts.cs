@@ -453,7 +453,7 @@ namespace WebSite.Admin.import.PrestaShop
                             if (idParent != 0)
                                 c.IdParent = exisCategoryLookup[idParent].Id;
                             else
-                                c.IdParent = 1; // Racine
+                                c.IdParent = Oblelor.Database.DatabaseCategory.IdRoot; // Racine
 
                             c.DateAdded = Sql.DbNullToDateTime(reader["date_add"]);
 
