@@ -43,8 +43,7 @@ namespace WebSite.Admin.onetime
                 txtDebPassword.Text = "DB_PASSWORD_PLACEHOLDER";
             }
 
-            var connectionString = ConnectionString;
-            var cnn = new MySqlConnection(connectionString);
+            var cnn = new MySqlConnection(ConnectionString);
             cnn.Open();
             return cnn;
         }
@@ -303,7 +302,7 @@ namespace WebSite.Admin.onetime
         {
             if (idCategoryOpenCart == 0)
             {
-                return 1; // default
+                return Oblelor.Database.DatabaseCategory.IdRoot; // default
             }
 
             // initialiser lookup
@@ -351,7 +350,7 @@ namespace WebSite.Admin.onetime
                     }
                 }
             }
-            return 1;  // default
+            return Oblelor.Database.DatabaseCategory.IdRoot;  // default
         }
 
         private void GetCategoryTitle(int idCategoryOpenCart, Category category)
