@@ -31,9 +31,9 @@ namespace WebSite.Admin
 
             var resp = new List<PatchResponse>();
             var currentVersion = Settings.Current.Version;
-            WebSocketServerAdmin.Broadcast(new PatchingStart { CurrentVersion = currentVersion, LatestVersion = 548 });
+            WebSocketServerAdmin.Broadcast(new PatchingStart { CurrentVersion = currentVersion, LatestVersion = Patch.LatestVersion });
 
-            while(currentVersion < 548)
+            while(currentVersion < Patch.LatestVersion)
             {
                 var resp1 = new PatchResponse();
                 resp1.PatchNumber = currentVersion;
