@@ -35,27 +35,27 @@ namespace WebSite.Admin
 
             while(currentVersion < Patch.LatestVersion)
             {
-                var resp1 = new PatchResponse();
-                resp1.PatchNumber = currentVersion;
+                var patchResponse = new PatchResponse();
+                patchResponse.PatchNumber = currentVersion;
                 try
                 {
                     Patch.InstallPatch(currentVersion + 1);
                     currentVersion++;
-                    resp1.Success = true;
+                    patchResponse.Success = true;
                 }
                 catch(Exception ex)
                 {
                     ExceptionLog.Log("Failed to installed patch " + currentVersion, ex);
-                    resp1.Success = false;
+                    patchResponse.Success = false;
                     UserMessage.AddMessage(MsgCategory.ERROR, ex.Message, string.Format("Failed to install patch #{0}", currentVersion));
                 }
-                resp1.Messages = UserMessage.GetMessages();
+                patchResponse.Messages = UserMessage.GetMessages();
                 UserMessage.ClearMessage();
 
-                resp.Add(resp1);
-                CommunicationServer.Current.Broadcast(notifySocket, resp1);
+                resp.Add(patchResponse);
+                CommunicationServer.Current.Broadcast(notifySocket, patchResponse);
 
-                if(!resp1.Success)
+                if(!patchResponse.Success)
                     break;
             }
             UserMessage.ClearMessage();
