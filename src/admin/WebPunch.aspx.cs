@@ -243,24 +243,24 @@ namespace WebSite.Admin
       var selectedEmployee = lstAddEmployee.SelectedItem;
       if (selectedEmployee != null)
       {
-        var obj = new Oblelor.Punch();
-        obj.IdEmployee = int.Parse(selectedEmployee.Value);
-        obj.Name = selectedEmployee.Text;
-        obj.IdStore = Pos.Shared.Util.ToInt(lstStore.SelectedValue, 0);
-        if (obj.IdStore == 0)
+        var punch = new Oblelor.Punch();
+        punch.IdEmployee = int.Parse(selectedEmployee.Value);
+        punch.Name = selectedEmployee.Text;
+        punch.IdStore = Pos.Shared.Util.ToInt(lstStore.SelectedValue, 0);
+        if (punch.IdStore == 0)
         {
-          obj.IdStore = Settings.IdStoreDefault;
+          punch.IdStore = Settings.IdStoreDefault;
         }
         var date = AdminReportUtil.ParseDate(txtAddDate.Text);
-        obj.TimePunchIn = (DateTime)(obj.TimePunchInCorrected = date.AddHours(Pos.Shared.Util.StrToInt(txtAddFromHours.Text, 0)).AddMinutes(Pos.Shared.Util.StrToInt(txtAddFromMinutes.Text, 0)));
-        obj.TimePunchOut = (DateTime)(obj.TimePunchOutCorrected = date.AddHours(Pos.Shared.Util.StrToInt(txtAddToHours.Text, 0)).AddMinutes(Pos.Shared.Util.StrToInt(txtAddToMinutes.Text, 0)));
-        if (obj.TimePunchOutCorrected <= obj.TimePunchInCorrected)
+        punch.TimePunchIn = (DateTime)(punch.TimePunchInCorrected = date.AddHours(Pos.Shared.Util.StrToInt(txtAddFromHours.Text, 0)).AddMinutes(Pos.Shared.Util.StrToInt(txtAddFromMinutes.Text, 0)));
+        punch.TimePunchOut = (DateTime)(punch.TimePunchOutCorrected = date.AddHours(Pos.Shared.Util.StrToInt(txtAddToHours.Text, 0)).AddMinutes(Pos.Shared.Util.StrToInt(txtAddToMinutes.Text, 0)));
+        if (punch.TimePunchOutCorrected <= punch.TimePunchInCorrected)
         {
           UserMessage.AddMessage(MsgCategory.Error, "La time de fin doit être après la temps du début :)", titleOverride: "Impossible d'ajouter la période de temps");
           return;
         }
 
-        Db.Punchs.Upsert(obj);
+        Db.Punchs.Upsert(punch);
         UserMessage.AddMessage(MsgCategory.Information, "Période de temps ajouté");
       }
     }
