@@ -160,8 +160,8 @@ namespace WebSite.Admin
       sb.AppendFormat("<h3>{0}</h3>", System.Web.HttpUtility.HtmlEncode(storeName));
       foreach (var emp in punches.GroupBy(p => p.Name))
       {
-        var emloyeeTable = Db.Employees.Get(emp.First().IdEmployee);
-        if (emloyeeTable != null && emloyeeTable.IsPunchDisable)
+        var employee = Db.Employees.Get(emp.First().IdEmployee);
+        if (employee != null && employee.IsPunchDisable)
         {
           continue;
         }
