@@ -61,11 +61,11 @@ namespace WebSite.Admin
 
                 if (dep != decimal.Zero)
                 {
-                    var l2 = Transaction.Find(0, null, null, decimal.Zero, decimal.Zero, null, DateTime.MinValue, receipt.DateCreated, receipt.IdCustomer, TransactionType.Receipt, 1, TransactionSearchOptions.None, null, 0, null);
+                    var deposits = Transaction.Find(0, null, null, decimal.Zero, decimal.Zero, null, DateTime.MinValue, receipt.DateCreated, receipt.IdCustomer, TransactionType.Receipt, 1, TransactionSearchOptions.None, null, 0, null);
 
-                    if(l2.Count == 1)
+                    if(deposits.Count == 1)
                     {
-                        var foundDeposit = l2[0];
+                        var foundDeposit = deposits[0];
 
                         foreach (PaymentMethod method in foundDeposit.Payment.Methods())
                         {
