@@ -295,8 +295,7 @@ namespace WebSite.Admin
         private char GetLetter()
         {
             int number = _rnd.Next(0, 26);
-            char let = (char)(65 + number);
-            return let;
+            return (char)(65 + number);
         }
 
         private string RandomPhoneNumber()
