@@ -561,9 +561,6 @@ EXEC sp_rename 'Products.DataBinary', 'Data', 'COLUMN';", null);
                 case 523:
                     /// Erreur ajout au panier
                     ReportFileOperation(FileManipulation.Replace("addToCart(p)", "addToCart(p, $event)"), GetListingPages(), "Erreur ajout au panier (page liste)");
-                    // The earliest punch of each employee becomes DateCreated and the latest
-                    // becomes DateLastConnection. Punch rows for employees that no longer exist
-                    // are skipped.
                     ReportFileOperation(FileManipulation.Replace("addToCart(productData)", "addToCart(productData, $event)"), GetProductPages(), "Erreur ajout au panier (page produit)");
                     goto case 999;
 
@@ -833,6 +830,9 @@ Disallow: /", str => !str.Contains("Bytespider")), GetRootFile("robots.txt"), "R
                     // Prendre le min et le max d'un employé, via le Punch pour estimer date de création et connexion
                     var countEmp490 = 0;
 
+                    // The earliest punch of each employee becomes DateCreated and the latest
+                    // becomes DateLastConnection. Punch rows for employees that no longer exist
+                    // are skipped.
                     using (var connection = Sql.GetConnection())
                     using (var commandPublish = Sql.CreateCommand(connection, "select idEmployee, min(date) min, max(date) max from Punchs group by idEmployee"))
                     using (var reader = commandPublish.ExecuteReader())
