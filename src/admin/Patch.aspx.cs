@@ -834,8 +834,8 @@ Disallow: /", str => !str.Contains("Bytespider")), GetRootFile("robots.txt"), "R
                     // becomes DateLastConnection. Punch rows for employees that no longer exist
                     // are skipped.
                     using (var connection = Sql.GetConnection())
-                    using (var commandPublish = Sql.CreateCommand(connection, "select idEmployee, min(date) min, max(date) max from Punchs group by idEmployee"))
-                    using (var reader = commandPublish.ExecuteReader())
+                    using (var command = Sql.CreateCommand(connection, "select idEmployee, min(date) min, max(date) max from Punchs group by idEmployee"))
+                    using (var reader = command.ExecuteReader())
                     {
                         while (reader.Read())
                         {
