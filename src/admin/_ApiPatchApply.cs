@@ -31,31 +31,31 @@ namespace WebSite.Admin
 
             var resp = new List<PatchResponse>();
             var currentVersion = Settings.Current.Version;
-            WebSocketServerAdmin.Broadcast(new PatchingStart { CurrentVersion = currentVersion, LatestVersion = 548 });
+            WebSocketServerAdmin.Broadcast(new PatchingStart { CurrentVersion = currentVersion, LatestVersion = Patch.LatestVersion });
 
-            while(currentVersion < 548)
+            while(currentVersion < Patch.LatestVersion)
             {
-                var resp1 = new PatchResponse();
-                resp1.PatchNumber = currentVersion;
+                var patchResponse = new PatchResponse();
+                patchResponse.PatchNumber = currentVersion;
                 try
                 {
                     Patch.InstallPatch(currentVersion + 1);
                     currentVersion++;
-                    resp1.Success = true;
+                    patchResponse.Success = true;
                 }
                 catch(Exception ex)
                 {
                     ExceptionLog.Log("Failed to installed patch " + currentVersion, ex);
-                    resp1.Success = false;
+                    patchResponse.Success = false;
                     UserMessage.AddMessage(MsgCategory.ERROR, ex.Message, string.Format("Failed to install patch #{0}", currentVersion));
                 }
-                resp1.Messages = UserMessage.GetMessages();
+                patchResponse.Messages = UserMessage.GetMessages();
                 UserMessage.ClearMessage();
 
-                resp.Add(resp1);
-                CommunicationServer.Current.Broadcast(notifySocket, resp1);
+                resp.Add(patchResponse);
+                CommunicationServer.Current.Broadcast(notifySocket, patchResponse);
 
-                if(!resp1.Success)
+                if(!patchResponse.Success)
                     break;
             }
             UserMessage.ClearMessage();
