@@ -51,8 +51,8 @@ public class Service : WebService
             cat.IdParent = idCatNewRoot;
             cat.Save();
 
-            var allPromo = Product.FindAll(false);
-            foreach (var product in allPromo)
+            var allProducts = Product.FindAll(false);
+            foreach (var product in allProducts)
             {
                 product.ResetCaching();
             }
