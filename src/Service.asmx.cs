@@ -236,8 +236,7 @@ group by idProduct, UnitPrice, idCustomer", sbWhereClause), cn);
                     var idProduct = (int)dr[0];
                     var qty = (int)(decimal)dr[2];
 
-                    var value = (decimal)dr[1];
-                    var price = value;
+                    var price = (decimal)dr[1];
                     if (qty != 0 && qty != 1)
                     {
                         price = price / qty;
