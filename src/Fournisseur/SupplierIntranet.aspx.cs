@@ -119,11 +119,11 @@ namespace WebSite.Fournisseur
                 _session = new WebSite.Models.SupplierLoginSession();
                 divIdentification.Visible = true;
 
-                string token;
-                token = Request.QueryString["email"];
-                if (!String.IsNullOrWhiteSpace(token))
+                string email;
+                email = Request.QueryString["email"];
+                if (!String.IsNullOrWhiteSpace(email))
                 {
-                    SetEmail(token);
+                    SetEmail(email);
                 }
                 else
                 {
