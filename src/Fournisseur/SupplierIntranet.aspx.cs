@@ -185,9 +185,9 @@ namespace WebSite.Fournisseur
                 accessToken = Request.QueryString["OnlineAccessToken"];
                 Session["SupplierLoginSession"] = _session;
 
-                var token = accessToken != null && accessToken == _session.Supplier.OnlineAccessToken;
-                Context.Response.Headers.Add("X-Oblelor-Access-Token-Valid", token.ToString());
-                if ( token )
+                var tokenValid = accessToken != null && accessToken == _session.Supplier.OnlineAccessToken;
+                Context.Response.Headers.Add("X-Oblelor-Access-Token-Valid", tokenValid.ToString());
+                if ( tokenValid )
                 {
                     var onetime = Util.StrToBool(Request.QueryString["onetime"], false);
 
