@@ -321,12 +321,12 @@ namespace WebSite.Fournisseur
             var salePerProducts = SaleStats.GetTotalStatsBetween(fra, til.AddDays(-1));
             var qtySold = new Dictionary<int, decimal>();
             var totalSales = new Dictionary<int, decimal>();
-            foreach (var inv in salePerProducts)
+            foreach (var sale in salePerProducts)
             {
-                if (idStoreFilter == 0 || inv.IdStore == idStoreFilter)
+                if (idStoreFilter == 0 || sale.IdStore == idStoreFilter)
                 {
-                    Util.AddToDictionary(qtySold, inv.IdProduct, inv.Qty);
-                    Util.AddToDictionary(totalSales, inv.IdProduct, inv.Total);
+                    Util.AddToDictionary(qtySold, sale.IdProduct, sale.Qty);
+                    Util.AddToDictionary(totalSales, sale.IdProduct, sale.Total);
                 }
             }
 
