@@ -344,7 +344,7 @@ namespace WebSite.Fournisseur
 
 
             // Get all stocks and prices
-            var prods = Product.FindAll(false).Where(p => _session.HasAccessTo(p)); ;
+            var prods = Product.FindAll(false).Where(p => _session.HasAccessTo(p));
 
             foreach (var prod in prods)
             {
