@@ -119,11 +119,11 @@ namespace WebSite.Fournisseur
                 _session = new WebSite.Models.SupplierLoginSession();
                 divIdentification.Visible = true;
 
-                string token;
-                token = Request.QueryString["email"];
-                if (!String.IsNullOrWhiteSpace(token))
+                string email;
+                email = Request.QueryString["email"];
+                if (!String.IsNullOrWhiteSpace(email))
                 {
-                    SetEmail(token);
+                    SetEmail(email);
                 }
                 else
                 {
@@ -185,9 +185,9 @@ namespace WebSite.Fournisseur
                 accessToken = Request.QueryString["OnlineAccessToken"];
                 Session["SupplierLoginSession"] = _session;
 
-                var token = accessToken != null && accessToken == _session.Supplier.OnlineAccessToken;
-                Context.Response.Headers.Add("X-Oblelor-Access-Token-Valid", token.ToString());
-                if ( token )
+                var tokenValid = accessToken != null && accessToken == _session.Supplier.OnlineAccessToken;
+                Context.Response.Headers.Add("X-Oblelor-Access-Token-Valid", tokenValid.ToString());
+                if ( tokenValid )
                 {
                     var onetime = Util.StrToBool(Request.QueryString["onetime"], false);
 
@@ -321,12 +321,12 @@ namespace WebSite.Fournisseur
             var salePerProducts = SaleStats.GetTotalStatsBetween(fra, til.AddDays(-1));
             var qtySold = new Dictionary<int, decimal>();
             var totalSales = new Dictionary<int, decimal>();
-            foreach (var inv in salePerProducts)
+            foreach (var sale in salePerProducts)
             {
-                if (idStoreFilter == 0 || inv.IdStore == idStoreFilter)
+                if (idStoreFilter == 0 || sale.IdStore == idStoreFilter)
                 {
-                    Util.AddToDictionary(qtySold, inv.IdProduct, inv.Qty);
-                    Util.AddToDictionary(totalSales, inv.IdProduct, inv.Total);
+                    Util.AddToDictionary(qtySold, sale.IdProduct, sale.Qty);
+                    Util.AddToDictionary(totalSales, sale.IdProduct, sale.Total);
                 }
             }
 
@@ -344,7 +344,7 @@ namespace WebSite.Fournisseur
 
 
             // Get all stocks and prices
-            var prods = Product.FindAll(false).Where(p => _session.HasAccessTo(p)); ;
+            var prods = Product.FindAll(false).Where(p => _session.HasAccessTo(p));
 
             foreach (var prod in prods)
             {
