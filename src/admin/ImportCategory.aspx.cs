@@ -409,8 +409,8 @@ namespace WebSite.Admin
                 }
                 else
                 {
-                    // With no parent column mapped, every imported category is set under parent 1.
-                    category.IdParent = 1;
+                    // With no parent column mapped, every imported category is set under the root category.
+                    category.IdParent = Oblelor.Database.DatabaseCategory.IdRoot;
                 }
                 category.TitleFr = Util.LowerCaseName(csv[iTitle]);
                 if (string.IsNullOrWhiteSpace(category.TitleFr))
@@ -488,7 +488,7 @@ namespace WebSite.Admin
                 category.Active = true;
                 category.Type = type;
                 category.TitleFr = categoryName;
-                category.IdParent = 1;
+                category.IdParent = Oblelor.Database.DatabaseCategory.IdRoot;
                 // Excluding "Importé" itself stops the recursion; it is created once and then
                 // found by the lookup on later calls.
                 if (category.Type == type && (categoryName != "Importé"))

@@ -182,7 +182,7 @@ namespace WebSite.Admin.onetime
             {
                 if (idCategoryParent == 0)
                 {
-                    c.IdParent = 1;
+                    c.IdParent = DatabaseCategory.IdRoot;
                 }
                 else
                 {
@@ -191,7 +191,7 @@ namespace WebSite.Admin.onetime
             }
             else
             {
-                c.IdParent = 1;
+                c.IdParent = DatabaseCategory.IdRoot;
             }
 
             c.Save();

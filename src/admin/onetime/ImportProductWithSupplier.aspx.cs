@@ -254,9 +254,9 @@ namespace WebSite.Admin.onetime
 				category = new Category();
 				category.Active = true;
 				category.Type = type;
-				// Created under parent 1 with a normalized-case title.
+				// Created under the root category with a normalized-case title.
 				category.TitleFr = Util.LowerCaseName(categoryName);
-				category.IdParent = 1;
+				category.IdParent = Oblelor.Database.DatabaseCategory.IdRoot;
 				category.Save();
 			}
 
