@@ -526,7 +526,7 @@ namespace WebSite
                                     break;
                                 }
 
-                                if (parentCat.Id == 1)
+                                if (parentCat.Id == DatabaseCategory.IdRoot)
                                     break;
                                 parentCat = Db.Categories.Get(parentCat.IdParent);
                             }

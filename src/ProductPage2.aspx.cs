@@ -898,9 +898,9 @@ namespace WebSite
 										break;
 									}
 								}
-								// The climb stops at id 1. If Get returns null before that, the
+								// The climb stops at the root category. If Get returns null before that, the
 								// next pass dereferences parentCat.
-								if (parentCat.Id == 1)
+								if (parentCat.Id == Oblelor.Database.DatabaseCategory.IdRoot)
 								{
 									break;
 								}

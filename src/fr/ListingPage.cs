@@ -676,7 +676,7 @@ src=""{1}"" onclick=""swapImageWithParent(this)""  />", HttpUtility.HtmlEncode(o
                 var current = Db.Categories.Get(ProductListing.IdCategory);
                 
                 // disable sub-category menu if currently displaying promotion or root.
-                if (current == null || current.Id == 1)
+                if (current == null || current.Id == DatabaseCategory.IdRoot)
                     return null;
                 var sb = new StringBuilder();
                 if (current.Id > 1)

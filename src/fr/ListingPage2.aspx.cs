@@ -263,7 +263,7 @@ namespace WebSite.Fr
 			paging.PageTotal = (int)Math.Ceiling((double)TotalProducts / MaxNbOfProductPerPage);
 
 			var cat = Db.Categories.Get(ProductListing.IdCategory);
-			if (cat != null && cat.Id != 1)
+			if (cat != null && cat.Id != Oblelor.Database.DatabaseCategory.IdRoot)
 				listing.UrlCategoryImage = Pos.Shared.Product.GetUrlPicture(cat.ImageId, cat.Title, 0);
 
 			if (ProductListing.IdBrands != null && ProductListing.IdBrands.Count == 1)
@@ -707,7 +707,7 @@ namespace WebSite.Fr
 			get
 			{
 				var cat = Db.Categories.Get(ProductListing.IdCategory);
-				if (cat == null || cat.Id == 1)
+				if (cat == null || cat.Id == Oblelor.Database.DatabaseCategory.IdRoot)
 					return null;
 
 				StringBuilder builder = new StringBuilder();
